@@ -55,7 +55,7 @@ private static string SameText(string bk){return bk;}
 /// The range is valid when its end (Value) is not earlier than its start (Key), so a zero-length
 /// range passes.
 /// </summary>
-private static bool IsValidRange(KeyValuePair<DateTime,DateTime> bk){return bk.Value>=bk.Key;}private static bool IsNotBlank(string bk){return bk!=Resources.Messages.B();}
+private static bool IsValidRange(KeyValuePair<DateTime,DateTime> bk){return bk.Value>=bk.Key;}
 private static bool IsNotBlank2(string bk){return bk!=Resources.Messages.B();}
 /// <summary>
 /// DateTime.Parse throws FormatException when the chosen field does not hold a parseable date, so

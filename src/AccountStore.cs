@@ -696,6 +696,17 @@ namespace CameraArchive
             }
         }
 
+        /// <summary>
+        /// Writes the account file of a new profile generation into its staging folder: one
+        /// enabled owner with the given name, recovery address and password.
+        /// </summary>
+        internal void d(string aa, string ab, string ac, string ad)
+        {
+            string ae = Path.Combine(ac, Path.GetFileName(Path.GetDirectoryName(path)), Path.GetFileName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(ae));
+            FileProtection.WriteEncryptedFile(ae, ArchiveService.CreateSerializer().Serialize(new[] { new UserAccount { username = aa, recoveryEmail = ab, password = ad, role = Resources.Messages.EQ() } }));
+        }
+
         public object GetUserDetails()
         {
             lock (AccountStateGate)

@@ -256,7 +256,7 @@ namespace CameraArchive
             // require.
             return new StorageModels.CaptureBatch { sourceId = camera.id, cameraName = camera.name, cameraIp = camera.ip, cameraLocation = camera.location, capturedUtc = DateTime.UtcNow.ToString(Messages.p()), complete = true, capacityBaseline = true, capacityIdentity = CameraCapacityIdentity(camera), nativeFields = nativeFields, records = records.Select(ToBackupRecord).ToList() };
         }
-        private object BuildApplicationState() { return new { applicationSettings = LoadLogoSettings(), theme = LoadLicense(), fireLanguageSetting = LoadCapacityStore(), accounts = accounts.j(), arkerSettings = ListCameraSummaries() }; }
+        private object BuildApplicationState() { return new { applicationSettings = LoadLogoSettings(), theme = LoadLicense(), fireLanguageSetting = LoadCapacityStore(), accounts = accounts.GetUserDetails(), arkerSettings = ListCameraSummaries() }; }
         /// <summary>
         /// Files are read in ordinal name order and filtered to this camera's non-imported events.
         /// Duplicates by ContentHasher keep the first seen. The newest 5000 are kept and returned

@@ -262,7 +262,7 @@ namespace CameraArchive
 				// The name may have at most 128 characters and the location, which is required, at
 				// most 160. Name and phone are required only when no change options are passed.
 				// Start must be strictly before end, and no field may be rejected text.
-				if (plateCheck.plate == Resources.Messages.B() || Encoding.UTF8.GetByteCount(plateCheck.plate) > 31 || ((options == null && (name == Resources.Messages.B() || phone == Resources.Messages.B())) || name.Length > 128 || Encoding.UTF8.GetByteCount(phone) > 31) || location == Resources.Messages.B() || location.Length > 160 || !DateTime.TryParse(GetString(request, Resources.Messages.bs()), out start) || !DateTime.TryParse(GetString(request, Resources.Messages.bT()), out end) || end <= start || new string[] {plateCheck.plate, name, phone, location}.Any((text) => IsRejectedText(text))) {
+				if (plateCheck.plate == Resources.Messages.B() || Encoding.UTF8.GetByteCount(plateCheck.plate) > 31 || ((options == null && (name == Resources.Messages.B() || phone == Resources.Messages.B())) || name.Length > 128 || Encoding.UTF8.GetByteCount(phone) > 31) || location == Resources.Messages.B() || location.Length > 160 || !DateTime.TryParse(GetString(request, Resources.Messages.bs()), out start) || !DateTime.TryParse(GetString(request, Resources.Messages.bT()), out end) || end <= start || new string[] {plateCheck.plate, name, phone, location}.Any((text) => ContainsControlChar(text))) {
 					throw new Exception(Resources.Messages.gz());
 				}
 
@@ -291,7 +291,7 @@ namespace CameraArchive
 			this.UpdateOwnerDetails(stateTarget, request, !remove);
 			stateTarget.localPhone = !remove;
 			stateTarget.phoneNumber = replacement == null ? Resources.Messages.B() : replacement.phone;
-			ApplyChangeOptions(stateTarget, options);
+			ApplyPayment(stateTarget, options);
 			try {
 				// The old key is removed before the new one is added, so changing the plate moves
 				// the registration instead of leaving a copy under the old plate.
@@ -548,7 +548,7 @@ namespace CameraArchive
 			if (route == Resources.Messages.Hn()) {
 				// The session response reports whether no enabled administrator exists together
 				// with the signed-in user, or null for the user when there is no session.
-				this.WriteTextResponse(stream, 200, Resources.Messages.aw(), CreateSerializer().Serialize(new SetupUserPair<bool, UserPermissions<string, string, string[]>>(this.accounts.HasNoEnabledAdmin(), account == null ? null : new UserPermissions<string, string, string[]>(account.username, account.role, AccountStore.FilterPermissions(account.role, account.permissions)))), accounts.GetSessionCookieValue(cookie, trusted));
+				WriteTextResponse(stream, 200, Resources.Messages.aw(), CreateSerializer().Serialize(new SetupUserPair<bool, UserPermissions<string, string, string[]>>(this.accounts.HasNoEnabledAdmin(), account == null ? null : new UserPermissions<string, string, string[]>(account.username, account.role, AccountStore.FilterPermissions(account.role, account.permissions)))), accounts.GetSessionCookieValue(cookie, trusted));
 				return true;
 			}
 
@@ -561,7 +561,7 @@ namespace CameraArchive
 				string sessionToken = this.accounts.SignInInternal(GetString(request, Resources.Messages.cU()), GetString(request, Resources.Messages.aA()), out user, includeAssignments);
 				// The cookie value combines the HP() prefix with the new session token, and the
 				// returned permissions are filtered by the user's role.
-				this.WriteTextResponse(stream, 200, Resources.Messages.aw(), CreateSerializer().Serialize(new UserBox<UserPermissions<string, string, string[]>>(new UserPermissions<string, string, string[]>(user.username, user.role, AccountStore.FilterPermissions(user.role, user.permissions)))), accounts.GetSessionCookieValue(Resources.Messages.HP() + sessionToken, trusted));
+				WriteTextResponse(stream, 200, Resources.Messages.aw(), CreateSerializer().Serialize(new UserBox<UserPermissions<string, string, string[]>>(new UserPermissions<string, string, string[]>(user.username, user.role, AccountStore.FilterPermissions(user.role, user.permissions)))), accounts.GetSessionCookieValue(Resources.Messages.HP() + sessionToken, trusted));
 				return true;
 			}
 
@@ -570,7 +570,7 @@ namespace CameraArchive
 				// disabled, and a fixed response is sent.
 				accounts.RevokeSession(cookie, trusted);
 				accounts.DisableDevicesByToken(cookie);
-				this.WriteTextResponse(stream, 200, Resources.Messages.aw(), Resources.Messages.HQ(), Resources.Messages.Hq());
+				WriteTextResponse(stream, 200, Resources.Messages.aw(), Resources.Messages.HQ(), Resources.Messages.Hq());
 				return true;
 			}
 
@@ -685,7 +685,7 @@ namespace CameraArchive
 					creation.FolderHolder = holder;
 					// The limit counts only folders that CountsTowardFolderLimit accepts, so the
 					// check happens before a new entry is added.
-					if (folders.Count((folder) => CountsTowardFolderLimit(folder)) >= MaximumLocationFolders) {
+					if (folders.Count((folder) => IsActiveFolder(folder)) >= MaximumLocationFolders) {
 						throw new Exception(Resources.Messages.HV());
 					}
 

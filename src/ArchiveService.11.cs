@@ -231,13 +231,13 @@ namespace CameraArchive
                 // same camera id, IP and connection identity, and the index entry exists without
                 // needsRefresh.
                 bl.known = bp.capacityBaseline && bp.capacityIdentity == CameraCapacityIdentity(bk) && bp.complete && bp.sourceId == bk.id && bp.cameraIp == bk.ip && bn.entries.TryGetValue(bk.id, out bo) && !bo.needsRefresh;
-                bl.rows = bp.records.Where(IsCountedRecord).ToList();
+                bl.rows = bp.records.Where(IsRealVisitor).ToList();
                 // Counts distinct non-empty camera ids among sample records, not the records
                 // themselves.
-                bl.pending = bp.records.Where(IsSampleRecord).Select(bq => bq.cameraId).Where(bq => bq != "").Distinct(StringComparer.Ordinal).Count();
+                bl.pending = bp.records.Where(IsSampleRecord).Select(bq => bq.id).Where(bq => bq != "").Distinct(StringComparer.Ordinal).Count();
                 // NumberStyles.None rejects signs and whitespace, so "-1" or " 5" in any counted
                 // row makes the count unknown.
-                if (bl.rows.Any(bq => bq.capacityNumber == null || !int.TryParse(bq.capacityNumber, NumberStyles.None, CultureInfo.InvariantCulture, out int br) || br < 0)) bl.known = false;
+                if (bl.rows.Any(bq => bq.id == null || !int.TryParse(bq.id, NumberStyles.None, CultureInfo.InvariantCulture, out int br) || br < 0)) bl.known = false;
             }
             catch { bl.known = false; }
             return bl;
@@ -246,7 +246,7 @@ namespace CameraArchive
         {
             // The plate set is distinct and sorted ordinally, so the same plates always give the
             // same hash.
-            string[] bn = bm.rows.Select(PlateKeyOf).Where(bo => bo != "").Distinct(StringComparer.Ordinal).OrderBy(bo => bo, StringComparer.Ordinal).ToArray();
+            string[] bn = bm.rows.Select(NormalizedPlateOf).Where(bo => bo != "").Distinct(StringComparer.Ordinal).OrderBy(bo => bo, StringComparer.Ordinal).ToArray();
             // Adding or removing any plate, saving settings (which creates a new version GUID) or
             // a change in the known flag changes the fingerprint and voids earlier tokens.
             return KeyDerivation.HashToken(CreateSerializer().Serialize(new { cameraId = bk.id, cameraIp = bk.ip, version = bl.version, enabled = bl.enabled, limit = bl.limit, allowOverCapacity = bl.allowOverCapacity, countKnown = bm.known, exactPlates = bn }));
@@ -291,13 +291,13 @@ namespace CameraArchive
         {
             // count is the number of distinct non-empty plate keys. With plates A, B and C and a
             // limit of 3, a new plate D projects 4, while an existing plate B projects 3.
-            HashSet<string> bo = new HashSet<string>(bn.rows.Select(PlateKeyOf).Where(bx => bx != ""), StringComparer.Ordinal); int bp = bo.Count; string bq = NormalizePlate(GetString(bl, "plate"));
+            HashSet<string> bo = new HashSet<string>(bn.rows.Select(NormalizedPlateOf).Where(bx => bx != ""), StringComparer.Ordinal); int bp = bo.Count; string bq = NormalizePlate(GetString(bl, "plate"));
             string br = GetString(bl, "recordId");
             // With a recordId, the set is rebuilt without rows whose PlateKeyOf value equals
             // recordId before the submitted plate is added.
             if (br != "")
             {
-                bo = new HashSet<string>(bn.rows.Where(bx => !string.Equals(PlateKeyOf(bx), br, StringComparison.Ordinal)).Select(PlateKeyOf).Where(bx => bx != ""), StringComparer.Ordinal);
+                bo = new HashSet<string>(bn.rows.Where(bx => !string.Equals(NormalizedPlateOf(bx), br, StringComparison.Ordinal)).Select(NormalizedPlateOf).Where(bx => bx != ""), StringComparer.Ordinal);
             }
             // Without a plate, the projected count equals the current count.
             if (bq != "") bo.Add(bq); int bt = bq == "" ? bp : bo.Count;
@@ -399,7 +399,7 @@ namespace CameraArchive
         {
             // Rejects stale edits: the projected location and the submitted name and phone must
             // equal the stored ones, with null stored values treated as "".
-            if (GetString(bl, "sample") == "" || bk.registrationLocation != BuildProjection(bl, true)) throw new Exception("Zone location differs; reload data.");
+            if (GetString(bl, "sample") == "" || bk.registrationLocation != ResolveFolderKey(bl, true)) throw new Exception("Zone location differs; reload data.");
             string bm = bk.name ?? "", bn = bk.phone ?? ""; if (bm != GetString(bl, "name") || bn != GetString(bl, "phone")) throw new Exception("名称或电话有变化，请刷新后重试");
             string bo = GetString(bl, "ownerName").Trim(), bp = GetString(bl, "ownerPhone").Trim(), bq = GetString(bl, "plate").Trim();
             // The plate must be non-empty, at most 31 UTF-8 bytes and free of control characters.

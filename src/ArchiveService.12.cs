@@ -347,8 +347,8 @@ internal partial class ArchiveService : IDisposable {
         // Case-insensitive, so plates differing only in case are listed once, in the form seen
         // first in newest-first order.
         var known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var log in owner.Where(log => IsWrittenRegistration(log))) {
-            foreach (var item in new[] { log.plate, GetString(IsAllowedBackupFile(log.before), Messages.bC()), GetNewPlate(log) }) {
+        foreach (var log in owner.Where(log => IsPlateRegistration(log))) {
+            foreach (var item in new[] { log.plate, GetString(AsDictionary(log.before), Messages.bC()), GetNewPlate(log) }) {
                 if (!string.IsNullOrWhiteSpace(item))
                     known.Add(item.Trim());
             }
@@ -382,7 +382,7 @@ internal partial class ArchiveService : IDisposable {
     /// Messages.Bj() field.
     /// </summary>
     private static string GetNewPlate(ParkingEvent log) {
-        Dictionary<string, object> after = IsAllowedBackupFile(log.after);
+        Dictionary<string, object> after = AsDictionary(log.after);
         string plate = GetString(after, Messages.bC());
         return plate != Messages.B() ? plate : GetString(after, Messages.Bj());
     }
@@ -392,7 +392,7 @@ internal partial class ArchiveService : IDisposable {
     /// Messages.EI() field.
     /// </summary>
     private static object ToEventRow(ParkingEvent log, LocationResolver locations) {
-        Dictionary<string, object> before = IsAllowedBackupFile(log.before);
+        Dictionary<string, object> before = AsDictionary(log.before);
         string previousPlate = GetString(before, Messages.bC());
         string previousName = log.previousOwnerName;
         if (previousName == Messages.B())
@@ -417,7 +417,7 @@ internal partial class ArchiveService : IDisposable {
             // For each plate, matched case-insensitively, the earliest priced event time is chosen
             // by comparing the time strings as text, not as parsed dates.
             dates.originalDates = logs.Where(log => log.price != null).GroupBy(log => log.plate, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.Min(item => item.time), StringComparer.OrdinalIgnoreCase);
-            return ReadRows(location).GroupBy(record => record.plate, StringComparer.OrdinalIgnoreCase).Select(dates.Summarize).OrderBy(receipt => ParseDateOr(receipt.date, DateTimeOffset.MinValue)).ThenBy(receipt => receipt.key, StringComparer.OrdinalIgnoreCase).ToList();
+            return ReadRows(location).GroupBy(record => record.plate, StringComparer.OrdinalIgnoreCase).Select(dates.Summarize).OrderBy(receipt => ParseDateOr(receipt.registeredAt, DateTimeOffset.MinValue)).ThenBy(receipt => receipt.plate, StringComparer.OrdinalIgnoreCase).ToList();
         } catch (Exception) {
             return null;
         }

@@ -202,10 +202,10 @@ namespace CameraArchive
          if(GetString(request,Resources.Messages.aA()).Length<8||GetString(request,Resources.Messages.aA()).Length>128||GetString(request,Resources.Messages.aA())!=GetString(request,Resources.Messages.Ey()))throw new Exception(Resources.Messages.EZ());
          setupEmail=Recovery.VerifyChallenge(GetString(request,Resources.Messages.Ez()),GetString(request,Resources.Messages.Et()),Resources.Messages.ET(),Resources.Messages.ET(),GetString(request,Resources.Messages.Do()),DateTime.UtcNow);
         }
-        UserAccount initial=null;
+        UserSession initial=null;
         // initial is filled through the out parameter inside the delegate, so it is read only
         // after ExecuteLogged returns.
-        var setupCookie=(string)ExecuteLogged(Resources.Messages.gO(),Resources.Messages.EQ(),delegate{return accounts.SetupFirstAdmin(GetString(request,Resources.Messages.gO()),GetString(request,Resources.Messages.Gz()),out initial,setupEmail);});
+        var setupCookie=(string)ExecuteLogged(Resources.Messages.gO(),Resources.Messages.EQ(),delegate{return accounts.SetupFirstAdmin(GetString(request,Resources.Messages.aA()),GetString(request,Resources.Messages.Ey()),out initial,setupEmail);});
         WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(new{admin=new{username=initial.username,role=initial.role,permissions=AccountStore.FilterPermissions(initial.role,initial.permissions)}}),accounts.GetSessionCookie(Resources.Messages.HP()+setupCookie));return;
        }
      }

@@ -146,7 +146,7 @@ namespace CameraArchive {
                     if (registrations.TryGetValue(listKey, out var target)) {
                         // The native owner name is parsed from the after state as the camera's
                         // record format for that list.
-                        string nativeName = this.ParseParkingRecord(this.ToStringDictionary(after), list).name;
+                        string nativeName = ParseParkingRecord(ToStringDictionary(after), list).name;
                         // A local owner change stores the override together with the native name
                         // it replaces. Without one, a changed native name drops the override, so a
                         // rename made on the device takes effect.
@@ -174,7 +174,7 @@ namespace CameraArchive {
             if (!this.LoadRegistrations(camera).TryGetValue(list + Messages.ai() + id, out var registration) || !(registration.plate == plate) || registration.preserved == null) {
                 return null;
             }
-            return this.CreateSerializer().Deserialize<Dictionary<string, object>>(this.CreateSerializer().Serialize(registration.preserved));
+            return CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(registration.preserved));
         }
 
         /// <summary>
@@ -208,7 +208,7 @@ namespace CameraArchive {
                 // The preserved record is parsed with the vehicle's list and fills a phone or name
                 // that is still empty after the steps above. A phone filled this way is marked
                 // with Messages.Ku().
-                VehicleRecord nativeRecord = this.ParseParkingRecord(this.ToStringDictionary(registration.preserved), vehicle.list);
+                VehicleRecord nativeRecord = ParseParkingRecord(ToStringDictionary(registration.preserved), vehicle.list);
                 if (vehicle.phone == Messages.B() && nativeRecord.phone != Messages.B()) {
                     vehicle.phone = nativeRecord.phone;
                     vehicle.phoneSource = Messages.Ku();
@@ -289,7 +289,7 @@ namespace CameraArchive {
         /// </summary>
         private void EnsureNoActiveWork() {
             // CompareExchange with equal values reads the counter atomically without changing it.
-            if (backupWriting || Interlocked.CompareExchange(ref activeCameraReads, 0, 0) > 0 || loginSync.Values.Any((sync) => sync.running)) {
+            if (backupWriting || Interlocked.CompareExchange(ref activeCameraReads, 0, 0) > 0 || loginSync.Values.Any((sync) => sync.reading)) {
                 throw new Exception(Messages.Kw());
             }
             lock (excelJobsGate) {
@@ -587,7 +587,7 @@ namespace CameraArchive {
         /// </summary>
         private object ResolveRecordRequest(DeviceConfig camera, Dictionary<string, object> request) {
             if (IsSameVendor(camera) && !demo) {
-                return this.AddRecord(camera, request);
+                return this.SearchRecords(camera, request);
             }
             if (GetString(request, Messages.bw()) == Messages.Bs()) {
                 return this.ParseRecords(camera, request);
@@ -604,7 +604,7 @@ namespace CameraArchive {
             if (Encoding.UTF8.GetByteCount(plate) > 31 || plate.IndexOfAny(new char[4] { '*', '?', '[', ']' }) >= 0) {
                 throw new Exception(Messages.BK());
             }
-            int offset = this.GetInt(request, Messages.K(), 0);
+            int offset = GetInt(request, Messages.K(), 0);
             if (offset < 0 || offset > MaxParkingIds) {
                 throw new Exception(Messages.bx());
             }

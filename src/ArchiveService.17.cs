@@ -273,7 +273,7 @@ namespace CameraArchive
         private void SyncDocumentRecords(StorageModels.CaptureBatch document)
         {
             var byPlate = document.records.GroupBy(record => record.plate, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.ToList(), StringComparer.OrdinalIgnoreCase);
-            foreach (CameraInfo row in ParkedVehicles().Values.Where(item => item.cameraId == document.cameraId))
+            foreach (CameraInfo row in ParkedVehicles().Values.Where(item => item.cameraId == document.sourceId))
             {
                 List<StorageModels.VisitorRecord> matches; if (!byPlate.TryGetValue(row.plate, out matches)) matches = new List<StorageModels.VisitorRecord>();
                 if (matches.Count > 1) throw new Exception(Resources.Messages.li() + row.plate + Resources.Messages.lJ());

@@ -217,7 +217,7 @@ namespace CameraArchive
             // actor with a fixed role.
             object result; if (rows.Count == 0) result = ExecuteCheckedAction(Resources.Messages.dT(), q, new UserSession { username = actor, role = Resources.Messages.EQ() }, matcher.LoadRecord, true);
             else {
-                var r = rows[0]; var existing = HasConflict(c, r.list, r.id, r.plate);
+                var r = rows[0]; var existing = FetchRecordDetails(c, r.list, r.id, r.plate);
                 // A same-vendor record on the aL() list with both times blank has no window to
                 // check. Every other existing record needs two parseable times with the end after
                 // the start, or the row stops.

@@ -587,6 +587,7 @@ namespace CameraArchive
 
         private class ParkingEvent
         {
+            public int schemaVersion;
             public bool localPhone, locationChanged, applicationOnly, paymentChanged, localOwner, importedTransfer, additionalIdPayment;
             public string id = Messages.B(), time = Messages.B(), actor = Messages.B(), action = Messages.B(), camera = Messages.B(),
                          cameraId = Messages.B(), plate = Messages.B(), list = Messages.B(), status = Messages.B(),
@@ -1032,6 +1033,8 @@ namespace CameraArchive
         {
             public ArchiveService service;
             public ExportHandle snapshot;
+
+            public string LoadSnapshot() { return service.SerializeSnapshot(snapshot); }
         }
     }
 }

@@ -131,7 +131,7 @@ private static void AccumulateCharacterCount(ExportHandle snapshot, FilePart par
 private ExportHandle BuildApplicationSnapshot() {
     lock (gate) {
         var mapper = new JsonMapper();
-        mapper.service = this;
+        mapper.instance = this;
         var snapshot = new ExportHandle {
             revision = ++applicationSnapshotRevision,
             archiveEpoch = Interlocked.Read(ref archiveLocalEpoch),

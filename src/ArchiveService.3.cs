@@ -231,7 +231,7 @@ internal partial class ArchiveService
     void MarkStaleCalendars(ArchiveSnapshot2 source, List<Dictionary<string, string>> rows)
     {
         if (source.source != Messages.BI()) return;
-        foreach (ArchiveAvailabilityJob calendar in archiveAvailabilityJobs.Values.Where(delegate(ArchiveAvailabilityJob j) { return j.cameraId == source.cameraId && IsAvailabilityJobCurrent(j); }))
+        foreach (ArchiveAvailabilityJob calendar in archiveAvailabilityJobs.Values.Where(delegate(ArchiveAvailabilityJob j) { return j.camera.id == source.camera.id && IsAvailabilityJobCurrent(j); }))
         {
             DateTime month = new DateTime(calendar.year, calendar.monthNumber, 1), end = month.AddMonths(1).AddSeconds(-1);
             // Skips calendars whose month does not overlap the source's start and end.
@@ -282,7 +282,7 @@ internal partial class ArchiveService
             // The camera is copied through the serializer, so the job keeps its own DeviceConfig.
             // The month's day count sets the array size, 29 for February 2024, and every day
             // starts at Messages.Ba().
-            existing = new ArchiveAvailabilityJob { key = key, id = Guid.NewGuid().ToString(Messages.af()), cameraId = camera.id, identity = identity, camera = CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera)), month = GetString(request, Messages.e()), plate = plate, year = parsedMonth.Year, monthNumber = parsedMonth.Month, localEpoch = Interlocked.Read(ref archiveLocalEpoch), days = Enumerable.Range(1, DateTime.DaysInMonth(parsedMonth.Year, parsedMonth.Month)).Select(delegate(int d) { return new ArchiveDay { day = d, status = Messages.Ba(), checkedAt = "" }; }).ToArray() };
+            existing = new ArchiveAvailabilityJob { key = key, id = Guid.NewGuid().ToString(Messages.af()), cameraId = camera.id, identity = identity, camera = CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera)), month = GetString(request, Messages.e()), plate = plate, year = parsedMonth.Year, monthNumber = parsedMonth.Month, localEpoch = Interlocked.Read(ref archiveLocalEpoch), days = Enumerable.Range(1, DateTime.DaysInMonth(parsedMonth.Year, parsedMonth.Month)).Select(delegate(int d) { return new ArchiveDay { date = d.ToString(), status = Messages.Ba(), checkedAt = "" }; }).ToArray() };
             archiveAvailabilityJobs[key] = existing;
         }
         // Keeps about 64 jobs. With 70 jobs, the 6 earliest-finished completed jobs other than
@@ -291,7 +291,7 @@ internal partial class ArchiveService
         StartPendingJobs();
         // busy stays true until the job completes or is cancelled; pollMs suggests the polling
         // interval.
-        return new { jobId = existing.id, cameraId = existing.cameraId, month = existing.month, plate = existing.plate, busy = !existing.complete && !existing.cancelled, days = existing.days.Select(delegate(ArchiveDay day) { return new { day = day.day, status = day.status, checkedAt = day.checkedAt }; }).ToArray(), error = existing.error, pollMs = 120 };
+        return new { jobId = existing.id, cameraId = existing.cameraId, month = existing.month, plate = existing.plate, busy = !existing.complete && !existing.cancelled, days = existing.days.Select(delegate(ArchiveDay day) { return new { day = day.date, status = day.status, checkedAt = day.checkedAt }; }).ToArray(), error = existing.error, pollMs = 120 };
         }
     }
     /// <summary>

@@ -41,9 +41,9 @@ namespace CameraArchive
                 // Duplicate names are removed with ordinal comparison, so each index is loaded and
                 // counted only once.
                 var files = Directory.GetFiles(directory, Messages.Bz())
-                    .Select(ae)
-                    .Where(aF)
-                    .Select(af)
+                    .Select(GetFileNameOnly)
+                    .Where(HasArchiveExtension)
+                    .Select(StripSuffix)
                     .Distinct(StringComparer.Ordinal)
                     .ToArray();
                 foreach (var bucket in files)
@@ -111,7 +111,7 @@ namespace CameraArchive
             // SortedDictionary fixes the key order, so two rows with equal fields serialize to the
             // same text regardless of insertion order.
             return prefix + ArchiveTextFile(serializer.Serialize(new SortedDictionary<string, string>(
-                row.Where(b)
+                row.Where(IsNotExcludedKey)
                     .ToDictionary(p => p.Key, p => p.Value))));
         }
 
@@ -347,7 +347,7 @@ namespace CameraArchive
                 // their current size.
                 var retained = Directory.GetFiles(Path.Combine(dataDir, Messages.n()),
                     Messages.bJ(), SearchOption.AllDirectories).Sum(path => new FileInfo(path).Length);
-                var pending = plan.Values.Sum(value => ag(value));
+                var pending = plan.Values.Sum(value => EstimateTextBytes(value));
                 if (retained + pending > 536870912L)
                     throw new IOException(Messages.bj());
                 // Every planned document is validated under its archive-relative name before
@@ -386,7 +386,7 @@ namespace CameraArchive
         private void RunSnapshot(Dictionary<string, string> files)
         {
             var caches = new Dictionary<string, ArchiveDocument>(StringComparer.Ordinal);
-            foreach (var entry in files.Where(D))
+            foreach (var entry in files.Where(HasReservedPrefix))
             {
                 this.ValidateDocument(entry.Key, entry.Value);
                 caches[entry.Key] = CreateSerializer().Deserialize<ArchiveDocument>(entry.Value);
@@ -394,7 +394,7 @@ namespace CameraArchive
             ArchiveDocument content;
             string shardKey;
             ArchiveDocument source;
-            foreach (var entry in caches.Where(pair => GetPairKey(pair)))
+            foreach (var entry in caches.Where(pair => IsDocumentOfKind(pair)))
             {
                 source = entry.Value;
                 foreach (var window in source.windows)

@@ -154,7 +154,7 @@ namespace CameraArchive
                             pending.entries[camera.id].error = snapshotError;
                             // lastError is rebuilt from every marked entry, joined with
                             // Resources.Messages.P(), as "cameraId: error" pairs.
-                            pending.lastError = string.Join(Resources.Messages.P(), pending.entries.Values.Where(s => s.needsRefresh).Select(s => s.cameraId + ": " + s.error));
+                            pending.lastError = string.Join(Resources.Messages.P(), pending.entries.Values.Where(s => s.needsRefresh).Select(s => s.id + ": " + s.error));
                             SaveBackupIndex(pending);
                         }
                     }

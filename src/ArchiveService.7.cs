@@ -31,7 +31,7 @@ namespace CameraArchive {
         /// probes the device, returning success, a message and elapsed milliseconds.
         /// </summary>
         object RememberDevice(Dictionary<string, object> request) {
-            var lookup = new CameraLookup { id = GetString(request, Messages.aZ()) };
+            var lookup = new CameraIdMatcher { id = GetString(request, Messages.aZ()) };
             var existing = cameras.Find(lookup.Matches);
             var device = new DeviceConfig {
                 reader = GetString(request, Messages.cS()) == Messages.cs() ? Messages.cs() : Messages.cT(),
@@ -330,13 +330,13 @@ namespace CameraArchive {
         /// True when any stored record matches list, id and plate; errors from loading the backup
         /// file propagate.
         /// </summary>
-        bool HasRecord(DeviceConfig camera, string list, string id, string plate) { return LoadBackupFile(camera.id).records.Any(new ListIdPlateMatcher { list = list, id = id, plate = plate }.Matches); }
+        bool HasRecord(DeviceConfig camera, string list, string id, string plate) { return LoadBackupFile(camera.id).records.Any(new RecordKey { list = list, id = id, plate = plate }.Matches); }
         Dictionary<string, ParkingEvent> LoadLatestReceipts() {
             var latest = new Dictionary<string, ParkingEvent>();
             // History files are read in ordinal order of their key and later entries overwrite
             // earlier ones with the same id, so the last entry wins; each is cloned before being
             // stored.
-            if (Directory.Exists(HistoryFolder)) foreach (var file in Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy(GetHistoryFileKey, StringComparer.Ordinal))
+            if (Directory.Exists(HistoryFolder)) foreach (var file in Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy(GetFileNameOnly, StringComparer.Ordinal))
                 foreach (var entry in LoadHistoryEntries2(file)) latest[entry.id] = entry.Clone();
             return latest;
         }

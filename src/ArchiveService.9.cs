@@ -100,7 +100,7 @@ namespace CameraArchive
         {
             // The id reuses cloudCurrentRequestId unless it equals B(); otherwise it is a new
             // GUID. Owner name and phone are read only when after is a Dictionary<string, object>.
-            ParkingEvent record = new ParkingEvent { importedTransfer = !string.IsNullOrEmpty(importedTransferJobId), transferJobId = importedTransferJobId ?? Resources.Messages.B(), id = cloudCurrentRequestId != Resources.Messages.B() ? cloudCurrentRequestId : Guid.NewGuid().ToString(Resources.Messages.af()), time = DateTimeOffset.Now.ToString(Resources.Messages.p()), actor = actor, action = action, camera = device == null ? Resources.Messages.B() : device.name, cameraId = device == null ? Resources.Messages.B() : device.id, plate = plate, list = list, before = before, after = after, price = price, currency = currency, registrationLocation = registrationLocation,
+            ParkingEvent record = new ParkingEvent { schemaVersion = 1, importedTransfer = !string.IsNullOrEmpty(importedTransferJobId), transferJobId = importedTransferJobId ?? Resources.Messages.B(), id = cloudCurrentRequestId != Resources.Messages.B() ? cloudCurrentRequestId : Guid.NewGuid().ToString(Resources.Messages.af()), time = DateTimeOffset.Now.ToString(Resources.Messages.p()), actor = actor, action = action, camera = device == null ? Resources.Messages.B() : device.name, cameraId = device == null ? Resources.Messages.B() : device.id, plate = plate, list = list, before = before, after = after, price = price, currency = currency, registrationLocation = registrationLocation,
                 ownerName = after is Dictionary<string, object> ? GetString((Dictionary<string, object>)after, Resources.Messages.z()) : Resources.Messages.B(), phoneNumber = after is Dictionary<string, object> ? GetString((Dictionary<string, object>)after, Resources.Messages.DT()) : Resources.Messages.B(), status = Resources.Messages.Gl() };
             // For the Cp, CQ and Cq actions (SubmitRecord logs updates as Cp and deletes as CQ), a
             // missing location is worked out from the before state.
@@ -442,7 +442,7 @@ namespace CameraArchive
                 // record.
                 record.localPhone = !delete && !fetched.ContainsKey(Resources.Messages.EI());
                 if (record.localPhone) record.phoneNumber = phone;
-                ApplyOwnerChange(record, options);
+                ApplyPayment(record, options);
                 try
                 {
                     Dictionary<string, object> back = null;

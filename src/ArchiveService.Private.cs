@@ -93,18 +93,18 @@ namespace CameraArchive {
                 users = accounts.BuildCloudCache();
                 vehicle = LoadLicense();
                 privacy = LoadLogoSettings();
-                payload = new ParkingConfig<NamedLocation<string, string, string>[], ExpiringOption<bool, string, string>, CameraList, Dictionary<string, object>[], string, string>(cameras.Select<DeviceConfig, NamedLocation<string, string, string>>(ToCameraEntry).ToArray(), new ExpiringOption<bool, string, string>(vehicle.enabled, vehicle.expiryDate, vehicle.version), privacy, cameras.Select<DeviceConfig, Dictionary<string, object>>(BuildDeviceRecord).ToArray(), demo ? Resources.Messages.dE() : Resources.Messages.dd(), DateTime.UtcNow.ToString(Resources.Messages.p()));
+                payload = new ParkingConfig<NamedLocation<string, string, string>[], ExpiringOption<bool, string, string>, CameraList, Dictionary<string, object>[], string, string>(cameras.Select<DeviceConfig, NamedLocation<string, string, string>>(ToNamedLocation).ToArray(), new ExpiringOption<bool, string, string>(vehicle.enabled, vehicle.expiryDate, vehicle.version), privacy, cameras.Select<DeviceConfig, Dictionary<string, object>>(BuildDeviceRecord).ToArray(), demo ? Resources.Messages.dE() : Resources.Messages.dd(), DateTime.UtcNow.ToString(Resources.Messages.p()));
             }
             // Rows are keyed by their aZ() field. ToDictionary throws if two rows share an id.
             var submitRows = queueRows.Select((object item) => AsDictionary(item)).ToDictionary((Dictionary<string, object> item) => item[Resources.Messages.aZ()].ToString());
-            var past = submitRows.Where<KeyValuePair<string, Dictionary<string, object>>>(GetPairKey).Select<KeyValuePair<string, Dictionary<string, object>>, Dictionary<string, object>>(GetCacheKey).ToList();
+            var past = submitRows.Where<KeyValuePair<string, Dictionary<string, object>>>(IsChangedRecord).Select<KeyValuePair<string, Dictionary<string, object>>, Dictionary<string, object>>(GetRecordValue).ToList();
             // Ids the cloud already holds in cloudOptions.records that are no longer in the local
             // queue become deletions.
             var submitted = cloudOptions.records.Keys.Except(submitRows.Keys).ToList();
             // Events whose status is CS() are left out of receipts and history. IsReceiptPending
             // and IsHistoryPending then filter what remains.
-            var ledger = BuildReceiptIndex(queue.Values).receipts.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToSighting).Select(ToPayload).Where(IsReceiptPending).ToList();
-            var operations = queue.Values.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToActionEntry).Select(ToPayload).Where(IsHistoryPending).ToList();
+            var ledger = BuildReceiptIndex(queue.Values).receipts.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToSighting).Select(ToSightingDictionary).Where(IsChangedReceipt).ToList();
+            var operations = queue.Values.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToActionEntry).Select(ToActionLogDictionary).Where(IsChangedHistory).ToList();
             // The hash of the user list lets the list be sent only when it differs from the last
             // one uploaded.
             var usersHash = KeyDerivation.HashToken(CreateSerializer().Serialize(users));

@@ -487,8 +487,8 @@ namespace CameraArchive
 		private object RunSnapshot(Dictionary<string, object> request)
 		{
 			SnapshotExport export = new SnapshotExport();
-			export.b = request;
-			export.ahd = this;
+			export.value = request;
+			export.instance = this;
 			export.snapshot = this.BuildApplicationSnapshot();
 			return this.InvokeWithLocalStoreGate<FilePayload<string, string>>(new Func<FilePayload<string, string>>(export.Export));
 		}

@@ -142,9 +142,9 @@ namespace CameraArchive
             var z = new ReceiptIndex();
             // Grouping uses a joined string key. OrderByDescending then First keeps the latest
             // entry of each group, and the final OrderBy puts the groups back in time order.
-            foreach (var r in l.GroupBy(x => x.id + Resources.Messages.ai() + x.cameraId + Resources.Messages.ai() + x.apply)
-                               .Select(g => g.OrderByDescending(v => v.entryUtc).First())
-                               .OrderBy(x => x.entryUtc, StringComparer.Ordinal)) {
+            foreach (var r in l.GroupBy(x => x.id + Resources.Messages.ai() + x.cameraId + Resources.Messages.ai() + x.action)
+                               .Select(g => g.OrderByDescending(v => v.time).First())
+                               .OrderBy(x => x.time, StringComparer.Ordinal)) {
                 // Payment events become receipts unless they are imported records. The serializer
                 // round trip gives a separate copy, so later edits to current never change the log
                 // entry r.
@@ -439,7 +439,7 @@ namespace CameraArchive
                 throw new Exception(Resources.Messages.EZ());
             Recovery.VerifyChallenge(GetString(r,Resources.Messages.Ez()),email,Resources.Messages.ef(),secret,GetString(r,Resources.Messages.Do()),DateTime.UtcNow);
             // CreateGeneration supplies the argument pw when it calls the lambda.
-            AccountProfileStore.CreateGeneration(this.dataDir,pw=>this.accounts.d(Resources.Messages.EQ(),email,pw));
+            AccountProfileStore.CreateGeneration(this.dataDir,pw=>this.accounts.d(Resources.Messages.EQ(),email,pw,password));
             this.accountReplacementPending=true;
             Recovery.ClearAll();
             return new{accountReplacement=true};
@@ -664,14 +664,14 @@ namespace CameraArchive
             // before any request is sent.
             var card=BuildParkingRecordFields(r,p,apply);
             var payload=new{cards=new[]{card}};
-            this.InvokeWriteBoundary();
+            InvokeWriteBoundary();
             this.CheckResponseSuccess(this.SendDahuaRequest(config,Resources.Messages.FK(),Resources.Messages.Fk(),CreateSerializer().Serialize(payload),true));
         }
 
         private void RemoveParkingRecord(DeviceConfig config,string p){
             // The request body is JSON with block set to false and a single-element plates array.
             var payload=new{block=false,plates=new[]{p}};
-            this.InvokeWriteBoundary();
+            InvokeWriteBoundary();
             this.CheckResponseSuccess(this.SendDahuaRequest(config,Resources.Messages.FK(),Resources.Messages.FL(),CreateSerializer().Serialize(payload),true));
         }
 

@@ -39,11 +39,11 @@ namespace CameraArchive
         [ThreadStatic]
         private static bool deferImportedApplicationSnapshot;
         [ThreadStatic]
-        private static ApplicationSnapshot importedApplicationSnapshot;
+        private static ExportHandle importedApplicationSnapshot;
         [ThreadStatic]
         private static Exception importedApplicationSnapshotError;
-        private Dictionary<string, CameraJsonEntry> snapshotCameraJson;
-        private Dictionary<string, ArchiveJsonEntry> snapshotArchiveJson;
+        private Dictionary<string, TextItemA> snapshotCameraJson;
+        private Dictionary<string, ArchiveSnapshot> snapshotArchiveJson;
         private const string DefaultCloudEndpoint = "https://cloud-service.example/test/api.php";
         private const string NewAccountPurpose = "fresh-account";
         private const int DecodedHistoryCharacterLimit = 16 * 1024 * 1024;
@@ -64,7 +64,7 @@ namespace CameraArchive
         private bool archiveNativePaused;
         private int archiveAvailabilityActive;
         private int archiveAvailabilityLocalActive;
-        private Dictionary<string, LocalDecodedEntry> archiveLocalDecoded;
+        private Dictionary<string, CacheFile> archiveLocalDecoded;
         private object archiveLocalStoreGate;
         private long archiveLocalEpoch;
         private int archiveSnapshotActive;
@@ -80,7 +80,7 @@ namespace CameraArchive
         private ExcelImportCache cachedExcelImports;
         private volatile bool accountReplacementPending;
         private object decodedHistoryGate;
-        private Dictionary<string, DecodedHistoryFile> decodedHistoryFiles;
+        private Dictionary<string, DecodedFileEntry> decodedHistoryFiles;
         [ThreadStatic]
         private static string importedTransferJobId;
         [ThreadStatic]
@@ -101,7 +101,7 @@ namespace CameraArchive
         private fDisConnectCallBack disconnectCallback;
         private fHaveReConnectCallBack ReconnectCallback;
         internal Action ShutdownRequested;
-        private Dictionary<string, LocalRegistrationView> localRegistrationViews;
+        private Dictionary<string, BatchRecord> localRegistrationViews;
         private int activeCameraReads;
         private DesktopUpdater desktopUpdater;
 

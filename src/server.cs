@@ -55,7 +55,7 @@ internal partial class ArchiveService : IDisposable {
   // The callbacks are kept in fields so they stay referenced while the native library may call
   // them. A failed or throwing Init leaves sdkReady false, and QueryTrafficRecords then refuses to
   // run.
-  disconnectCallback=OnDisconnect;ReconnectCallback=OnReconnect;try{sdkReady=NETClient.Init(disconnectCallback,IntPtr.Zero,null);if(sdkReady)NETClient.SetAutoReconnect(ReconnectCallback,IntPtr.Zero);}catch{sdkReady=false;}
+  disconnectCallback=OnDeviceDisconnected;ReconnectCallback=OnDeviceReconnected;try{sdkReady=NETClient.Init(disconnectCallback,IntPtr.Zero,null);if(sdkReady)NETClient.SetAutoReconnect(ReconnectCallback,IntPtr.Zero);}catch{sdkReady=false;}
   // The account file is seeded with default content only when no encrypted file exists. The camera
   // configuration is refreshed once accounts are loaded.
   string account=Path.Combine(dataDir,Messages.Iw(),Messages.IX());if(!FileProtection.EncryptedFileExists(account))FileProtection.WriteEncryptedFile(account,Messages.Ix());accounts=new AccountStore(account);RefreshArchiveCameraConfiguration();
@@ -135,7 +135,7 @@ internal partial class ArchiveService : IDisposable {
    // disk.
    if(!cameras.Contains(t))cameras.Add(t);if(!demo)SaveCameras();else RefreshArchiveCameraConfiguration();return new{id=t.id,cameras=ListCameraSummaries()};
   }
-  string BuildCameraUrl(DeviceConfig c,string url,Dictionary<string,string> f)=>Messages.ic()+c.ip+Messages.iD()+c.httpPort+Messages.id()+url+Messages.iE()+string.Join(Messages.ie(),f.Select(x=>FormatQueryParameter(x)));
+  string BuildCameraUrl(DeviceConfig c,string url,Dictionary<string,string> f)=>Messages.ic()+c.ip+Messages.iD()+c.httpPort+Messages.id()+url+Messages.iE()+string.Join(Messages.ie(),f.Select(x=>EncodeQueryPair(x)));
   /// <summary>
   /// Requests to Messages.iF() with one of three action values pass through InvokeWriteBoundary
   /// before downloading. The telemetry label joins the file name with the action and name

@@ -1,0 +1,132 @@
+/*
+ * Members and small helper objects that other parts of the service call: row readers, matchers,
+ * projections for the cloud upload and the work items handed to the thread pool.
+ */
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using App.Snapshots;
+using Resources;
+
+namespace CameraArchive
+{
+    internal partial class ArchiveService
+    {
+        /// <summary>
+        /// Every registration and stored record of the cameras, filtered to one location.
+        /// </summary>
+        private IEnumerable<CameraRecord> ReadRows(string location) { return new PlateCameraEnumerator(-2) { Host = this, LocationFilter = location }; }
+
+        private static string PlateOf(Dictionary<string, string> row) { return FirstNonEmpty(row, Messages.bC()); }
+
+        private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { return GetDeviceTime(job.camera); }
+
+        private object QueryBackups(Dictionary<string, object> request) { throw new NotImplementedException(); }
+
+        /// <summary>
+        /// Writes one JSON reply with the caller's session cookie; run with gate released.
+        /// </summary>
+        private sealed class AgentWriteJob
+        {
+            public NetworkStream stream;
+            public string payload, renewal;
+
+            public bool Write() { WriteTextResponse(stream, 200, Messages.aw(), payload, renewal); return true; }
+        }
+
+        private sealed class WorkItemRunnerA
+        {
+            public ArchiveService service;
+            public ArchiveAvailabilityJob work;
+
+            public void Run(object state) { service.RunDailyJob(work); }
+        }
+
+        /// <summary>
+        /// Reads the rows of one stored window shard by shard, keeping those inside the range and
+        /// plate; a shard that is missing, unreadable or from another document throws.
+        /// </summary>
+        private sealed class ArchiveRowEnumerator : IEnumerable<Dictionary<string, string>>
+        {
+            public ArchiveService owner;
+            public DeviceConfig camera;
+            public ArchiveDocument local;
+            public ArchiveWindow window;
+            public DateTime start, end;
+            public string plate;
+
+            public ArchiveRowEnumerator(int state) { }
+
+            public IEnumerator<Dictionary<string, string>> GetEnumerator()
+            {
+                foreach (var shard in window.shards)
+                {
+                    ArchiveDocument content;
+                    try { content = owner.LoadCachedDocument(camera.id, shard); }
+                    catch (IOException error) { throw new ArchiveException(error.Message); }
+                    if (content.kind != Messages.Bv() || content.identity != local.identity || content.source != local.source || content.plate != local.plate || content.bucket != local.bucket) throw new ArchiveException(Messages.bK());
+                    foreach (var row in content.rows) if (owner.IsWithinFilter(row, start, end, plate)) yield return row;
+                }
+            }
+
+            IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
+        }
+
+        private sealed class ChannelFetchContext
+        {
+            public DeviceConfig Device;
+            public int channel;
+            public ArchiveService Owner;
+
+            public byte[] FetchSnapshotJpeg() { return Owner.FetchCameraFile(Device, Messages.tO(), new Dictionary<string, string> { { Messages.BP(), channel.ToString() } }); }
+        }
+
+        /// <summary>
+        /// Turns history events into the rows the cloud keeps: receipts and the action log.
+        /// </summary>
+        private sealed class RowProjector
+        {
+            public ArchiveService owner;
+            public LocationResolver locations;
+
+            public VehicleSighting<string, string, string, string, string, string, string, string, decimal?, string, string> ToSighting(ParkingEvent e)
+            {
+                return new VehicleSighting<string, string, string, string, string, string, string, string, decimal?, string, string>(e.id, e.time, e.action, e.camera, e.plate, e.list, e.ownerName, e.phoneNumber, e.price, e.currency, locations.ResolveName(e.registrationLocation));
+            }
+
+            public ActionLogEntry<string, string, string, string, string, string, string, string, string, string> ToActionEntry(ParkingEvent e)
+            {
+                return new ActionLogEntry<string, string, string, string, string, string, string, string, string, string>(e.id, e.time, e.actor, e.action, e.camera, e.plate, e.list, e.status, e.targetList, e.note);
+            }
+        }
+
+        /// <summary>
+        /// One cloud command on its way through the handlers the router uses for the same job.
+        /// </summary>
+        private sealed class ConfigRowMatcher
+        {
+            public ArchiveService owner;
+            public UserSession user;
+            public Dictionary<string, object> input, request;
+            public DeviceConfig camera;
+            public string operation;
+
+            public object RunImport() { return owner.CreateReservation(camera, request, false); }
+
+            public object RunChange() { return owner.ProcessRequest(camera, request, user.username, operation == Messages.dN(), false); }
+
+            public bool MatchesRecord(StorageModels.VisitorRecord record) { return NormalizePlate(record.plate) == NormalizePlate(GetString(request, Messages.Bj())); }
+        }
+
+        private sealed class ExistingFieldFinder
+        {
+            public List<VehicleRecord> existing;
+
+            public bool HasField(string field) { return existing.Any(record => record.raw is IDictionary raw && raw.Contains(field)); }
+        }
+    }
+}
