@@ -238,6 +238,17 @@ namespace CameraArchive
       }
      }
      RestoreFromRequest(headers);
+     HandleLicensedRequest(path,request,headers,stream,client,desktopAuthenticated);
+    }
+    catch(Exception e){WriteTextResponse(stream,400,Resources.Messages.az(),CreateSerializer().Serialize(new{message=e.Message,duplicateUsername=e is global::CameraArchive.ApiException}),Resources.Messages.B());}
+    }catch{}
+   }
+  }
+  /// <summary>
+  /// Everything after the licence check: camera requests, sessions, permission gates and the router.
+  /// </summary>
+  internal void HandleLicensedRequest(string path,Dictionary<string,object> request,Dictionary<string,string> headers,NetworkStream stream,TcpClient client,bool desktopAuthenticated)
+  {
      // The indexer throws when the license header is absent. The outer catch turns that into a
      // 400.
      var license=headers[Resources.Messages.Id()];
@@ -275,13 +286,9 @@ namespace CameraArchive
       if(path==Resources.Messages.dw())TryUpdateLocation(request);
       // Commands that passed every gate run through ExecuteAction. The result is written with the
       // caller's session cookie.
-      var r=ExecuteAction(path,request,current,()=>HandleCommand(path,request,license));
+      var router=new ApiRouter{Context=new ConnectionScope{parameters=request,license=license},Request=new RequestInfo{path=path},Client=new ApiScope{Host=this,client=client},current=current};var r=ExecuteAction(path,request,current,router.Route);
       WriteJsonResponse(stream,r,id,desktopAuthenticated);
      }
-    }
-    catch(Exception e){WriteTextResponse(stream,400,Resources.Messages.az(),CreateSerializer().Serialize(new{message=e.Message,duplicateUsername=e is global::CameraArchive.ApiException}),Resources.Messages.B());}
-    }catch{}
-   }
   }
   static void WriteTextResponse(NetworkStream stream,int code,string type,string text,string cookie="")
   {
