@@ -620,7 +620,8 @@ namespace Resources {
     internal static string Mk() => "Mk";
     internal static string Ml() => "Ml";
     internal static string Mm() => "Mm";
-    internal static string Mn() => "Mn";
+    // any stored user name: the owner's EQ() and every name md() accepts
+    internal static string Mn() => "^[A-Za-z0-9][A-Za-z0-9._-]{2,31}$";
     internal static string Mo() => "Mo";
     internal static string Mp() => "Mp";
     internal static string Mq() => "Set-Cookie: MQ=";
@@ -964,7 +965,8 @@ namespace Resources {
     internal static string eC() => "eC";
     internal static string eD() => "eD";
     internal static string eE() => "/eE";
-    internal static string eF() => "/api/eF";
+    // must end with eE(): a known address answers accountReplacement only on this first step
+    internal static string eF() => "/api/eF/eE";
     internal static string eG() => "eG";
     internal static string eH() => "eH";
     internal static string eI() => "']";
@@ -1363,7 +1365,8 @@ namespace Resources {
     internal static string ma() => "ma";
     internal static string mb() => "mb";
     internal static string mc() => "mc";
-    internal static string md() => "md";
+    // a new user name, checked after lower-casing
+    internal static string md() => "^[a-z0-9][a-z0-9._-]{2,31}$";
     internal static string me() => "me";
     internal static string mf() => "mf";
     internal static string mg() => "mg";
