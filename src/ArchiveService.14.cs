@@ -202,10 +202,10 @@ namespace CameraArchive
          if(GetString(request,Resources.Messages.aA()).Length<8||GetString(request,Resources.Messages.aA()).Length>128||GetString(request,Resources.Messages.aA())!=GetString(request,Resources.Messages.Ey()))throw new Exception(Resources.Messages.EZ());
          setupEmail=Recovery.VerifyChallenge(GetString(request,Resources.Messages.Ez()),GetString(request,Resources.Messages.Et()),Resources.Messages.ET(),Resources.Messages.ET(),GetString(request,Resources.Messages.Do()),DateTime.UtcNow);
         }
-        UserSession initial=null;
-        // initial is filled through the out parameter inside the delegate, so it is read only
-        // after ExecuteLogged returns.
-        var setupCookie=(string)ExecuteLogged(Resources.Messages.gO(),Resources.Messages.EQ(),delegate{return accounts.SetupFirstAdmin(GetString(request,Resources.Messages.aA()),GetString(request,Resources.Messages.Ey()),out initial,setupEmail);});
+        var setup=new SetupAccountCommand{Context=new ConnectionScope{parameters=request},Client=new ApiScope{Host=this,client=client},setupEmail=setupEmail};
+        // initial is filled through the out parameter inside Execute, so it is read only after
+        // ExecuteLogged returns.
+        var setupCookie=(string)ExecuteLogged(Resources.Messages.gO(),Resources.Messages.EQ(),setup.Execute);var initial=setup.initial;
         WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(new{admin=new{username=initial.username,role=initial.role,permissions=AccountStore.FilterPermissions(initial.role,initial.permissions)}}),accounts.GetSessionCookie(Resources.Messages.HP()+setupCookie));return;
        }
      }
@@ -216,7 +216,7 @@ namespace CameraArchive
        // The license is looked up and ApplyRegistrationChange runs before the invite is redeemed.
        // If either throws, the invite stays unredeemed and the caller gets 400.
        string username=accounts.GetInviteLicense(GetString(request,Resources.Messages.GM()));ApplyRegistrationChange(username,false);
-       string mobileCookie=(string)ExecuteLogged(Resources.Messages.go(),accounts.GetInviteUsername(GetString(request,Resources.Messages.GM())),delegate{return accounts.RedeemInvite(GetString(request,Resources.Messages.GM()),out _);});WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(new{username=username}),Resources.Messages.jw()+mobileCookie+Resources.Messages.jX());return;
+       string mobileCookie=(string)ExecuteLogged(Resources.Messages.go(),accounts.GetInviteUsername(GetString(request,Resources.Messages.GM())),new MobileAccountCommand{Context=new ConnectionScope{parameters=request},Client=new ApiScope{Host=this,client=client}}.Execute);WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(new{username=username}),Resources.Messages.jw()+mobileCookie+Resources.Messages.jX());return;
       }
      }
      if(path==Resources.Messages.jx())
