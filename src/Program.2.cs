@@ -273,10 +273,9 @@ namespace CameraArchive
                 if (x == Resources.Messages.ER()) {
                     if (!t || (!q && !s))
                         throw new Exception(Resources.Messages.Er());
-                    // The access is logged only when ES equals Cz. The logged operation does
-                    // nothing and returns null.
+                    // The settings are saved, and logged, only when ES equals Cz.
                     if (GetString(d, Resources.Messages.ES()) == Resources.Messages.Cz())
-                        this.ExecuteLogged(Resources.Messages.Es(), s ? session.username : Resources.Messages.ET(), () => null);
+                        this.ExecuteLogged(Resources.Messages.Es(), s ? session.username : Resources.Messages.ET(), () => { Recovery.SaveSettings(d); return null; });
                     return new {
                         email = Recovery.GetSettingsSnapshot(),
                         username = s ? this.accounts.GetRecoveryEmail() : Resources.Messages.B()
@@ -318,8 +317,8 @@ namespace CameraArchive
                     var confirmation = GetString(d, Resources.Messages.Ey());
                     if (password.Length < 8 || password.Length > 128 || password != confirmation)
                         throw new Exception(Resources.Messages.EZ());
-                    this.Recovery.VerifyChallenge(GetString(d, Resources.Messages.Ez()), e, Resources.Messages.EW(), this.accounts.GetAdminFingerprint(), GetString(d, Resources.Messages.Do()), DateTime.UtcNow);
-                    this.ExecuteLogged(Resources.Messages.eA(), Resources.Messages.EQ(), () => new { admin = password });
+                    var grant = this.Recovery.IssueResetGrant(GetString(d, Resources.Messages.Ez()), e, this.accounts.GetAdminFingerprint(), GetString(d, Resources.Messages.Do()), DateTime.UtcNow);
+                    this.ExecuteLogged(Resources.Messages.eA(), Resources.Messages.EQ(), () => { Recovery.ConsumeResetGrant(grant, e, this.accounts.GetAdminFingerprint(), DateTime.UtcNow); this.accounts.ChangePassword(password, confirmation); return null; });
                     Recovery.ClearAll();
                     return new { replacementCompleted = true };
                 }
@@ -327,11 +326,11 @@ namespace CameraArchive
                 if (x == Resources.Messages.ea()) {
                     if (!s)
                         throw new Exception(Resources.Messages.Ev());
-                    // VerifyChallenge returns the value that is logged as the operator and
-                    // returned as the mode.
+                    // VerifyChallenge returns the verified address, which becomes the recovery
+                    // address and is returned as the mode.
                     string z = Recovery.VerifyChallenge(GetString(d, Resources.Messages.Ez()), e, Resources.Messages.DW(),
                         this.accounts.GetAdminFingerprint(), GetString(d, Resources.Messages.Do()), DateTime.UtcNow);
-                    this.ExecuteLogged(Resources.Messages.eB(), session.username, () => new { @operator = z });
+                    this.ExecuteLogged(Resources.Messages.eB(), session.username, () => { this.accounts.SetRecoveryEmail(z); return null; });
                     Recovery.ClearAll();
                     return new { verified = true, mode = z };
                 }
