@@ -4,7 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Resources;
@@ -19,6 +22,8 @@ namespace CameraArchive.Tests
         public byte[] Bytes = new byte[0];
         public string Body { get { return Encoding.UTF8.GetString(Bytes); } }
         public Dictionary<string, object> Json { get { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(Body); } }
+        /// <summary>The message of an error reply.</summary>
+        public string Message { get { return (string)Json["message"]; } }
         public string Header(string name) { return Headers.Where(h => h.StartsWith(name + ":", StringComparison.OrdinalIgnoreCase)).Select(h => h.Substring(name.Length + 1).Trim()).FirstOrDefault(); }
         /// <summary>The session cookie the reply sets, as the Cookie header sends it back.</summary>
         public string Cookie { get { return string.Join("; ", Headers.Where(h => h.StartsWith("Set-Cookie:")).Select(h => h.Substring(11).Split(';')[0].Trim())); } }
@@ -39,6 +44,9 @@ namespace CameraArchive.Tests
         }
 
         public void Dispose() { Service.Dispose(); }
+
+        /// <summary>The service's account store, for the steps no route reaches without a licence.</summary>
+        public AccountStore Accounts { get { return (AccountStore)typeof(ArchiveService).GetField("accounts", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Service); } }
 
         public static int FreePort()
         {
@@ -101,10 +109,10 @@ namespace CameraArchive.Tests
             }
         }
 
-        /// <summary>Sets up the first administrator and returns the session cookie it is given.</summary>
+        /// <summary>Sets up the first administrator without e-mail (kG) and returns the session cookie it is given.</summary>
         public string SetUpAdmin(string password = "first-admin-pass")
         {
-            var reply = Post(Messages.jV(), new Dictionary<string, object> { { Messages.aA(), password }, { Messages.Ey(), password } });
+            var reply = Post(Messages.jV(), new Dictionary<string, object> { { Messages.aA(), password }, { Messages.Ey(), password }, { Messages.kG(), true } });
             if (reply.Status != 200) throw new InvalidOperationException(reply.Body);
             return reply.Cookie;
         }
@@ -119,6 +127,45 @@ namespace CameraArchive.Tests
             if (end < 0) return new Reply { Status = 0 };
             var lines = text.Substring(0, end).Split(new[] { "\r\n" }, StringSplitOptions.None);
             return new Reply { Status = int.Parse(lines[0].Split(' ')[1]), Headers = lines.Skip(1).ToArray(), Bytes = data.Skip(end + 4).ToArray() };
+        }
+    }
+
+    /// <summary>
+    /// The outgoing-mail server for the tests: netDumbster, a fake SMTP server, on 127.0.0.1 at
+    /// 2525 (one of the ports the mail settings accept), started once per test run.
+    /// </summary>
+    static class MailSink
+    {
+        public const int Port = 2525;
+        static netDumbster.smtp.SimpleSmtpServer server;
+        static readonly List<netDumbster.smtp.SmtpMessage> received = new List<netDumbster.smtp.SmtpMessage>();
+
+        public static void Start()
+        {
+            lock (typeof(MailSink))
+                for (int tries = 0; server == null; tries++)
+                {
+                    // Another test run on this machine may hold the port for a while.
+                    try
+                    {
+                        server = netDumbster.smtp.Configuration.Configure().WithAddress(IPAddress.Loopback).WithPort(Port).Build();
+                        server.MessageReceived += (sender, e) => { lock (received) received.Add(e.Message); };
+                    }
+                    catch (SocketException) { if (tries > 240) throw; Thread.Sleep(500); }
+                }
+        }
+
+        /// <summary>Waits for the message after the first seen ones sent to an address and returns its six-digit code.</summary>
+        public static string CodeFor(string address, int seen = 0)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                netDumbster.smtp.SmtpMessage[] mails;
+                lock (received) mails = received.Where(m => m.ToAddresses.Any(a => a.Address == address)).ToArray();
+                if (mails.Length > seen) return Regex.Match(mails[seen].MessageParts[0].BodyData, "[0-9]{6}").Value;
+                Thread.Sleep(100);
+            }
+            throw new TimeoutException("no mail for " + address);
         }
     }
 }

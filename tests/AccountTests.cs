@@ -1,0 +1,133 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using Resources;
+using Xunit;
+
+namespace CameraArchive.Tests
+{
+    public class AccountTests
+    {
+        static Dictionary<string, object> D(params object[] pairs)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
+            return d;
+        }
+
+        static string CookieHeader(string cookie) { return Messages.jT() + ": " + cookie; }
+
+        static Dictionary<string, object> User(Reply reply, string name)
+        {
+            return ((System.Collections.IEnumerable)reply.Json["users"]).Cast<Dictionary<string, object>>().SingleOrDefault(u => (string)u["username"] == name);
+        }
+
+        [Fact]
+        public void FirstAdminSignsInAndOutAtTheDesktop()
+        {
+            using (var host = new TestService())
+            {
+                Assert.Equal(400, host.Post(Messages.jV(), D(Messages.aA(), "owner-pass-1", Messages.Ey(), "owner-pass-2", Messages.kG(), true)).Status);
+                var cookie = host.SetUpAdmin("owner-pass-1");
+                Assert.Equal(false, host.Send("GET", Messages.jj()).Json["setup"]);
+                Assert.Equal(Messages.mC(), host.Post(Messages.jV(), D(Messages.aA(), "owner-pass-3", Messages.Ey(), "owner-pass-3", Messages.kG(), true)).Message);
+                var user = (Dictionary<string, object>)host.Post(Messages.Hn(), D(), CookieHeader(cookie)).Json["user"];
+                Assert.Equal(Messages.EQ(), user["username"]);
+
+                Assert.Equal(Messages.MT(), host.Post(Messages.HO(), D(Messages.cU(), Messages.EQ(), Messages.aA(), "wrong-pass")).Message);
+                var signIn = host.Post(Messages.HO(), D(Messages.cU(), Messages.EQ().ToLowerInvariant(), Messages.aA(), "owner-pass-1"));
+                Assert.Equal(200, signIn.Status);
+                Assert.Equal(200, host.Post(Messages.Hp(), D(), CookieHeader(signIn.Cookie)).Status);
+                Assert.Null(host.Post(Messages.Hn(), D(), CookieHeader(signIn.Cookie)).Json["user"]);
+                Assert.NotNull(host.Post(Messages.Hn(), D(), CookieHeader(cookie)).Json["user"]);
+                host.Dispose();
+                // A new service on the same data folder loads the stored owner.
+                using (var again = new TestService(dataDir: host.DataDir))
+                    Assert.Equal(200, again.Post(Messages.HO(), D(Messages.cU(), Messages.EQ(), Messages.aA(), "owner-pass-1")).Status);
+            }
+        }
+
+        [Fact]
+        public void RequestsWithoutKeyOrLicenceAreRefused()
+        {
+            using (var host = new TestService())
+            {
+                host.SetUpAdmin();
+                Assert.Equal(401, host.Send("POST", Messages.KD() + "tL", "{}", Messages.jp() + ": wrong").Status);
+                Assert.Equal(400, host.Send("POST", Messages.tL(), "{}", Messages.jp() + ": " + host.Service.AccessKey, "x-a: 1", "X-A: 2").Status);
+                Assert.Equal(Messages.IE(), host.Post(Messages.tL(), D()).Message);
+                Assert.Equal(Messages.Ie(), host.Post(Messages.jx(), D(Messages.Do(), "NOT-A-CODE")).Message);
+            }
+        }
+
+        [Fact]
+        public void ConsoleRedirectPresenceAndShutdown()
+        {
+            using (var host = new TestService())
+            {
+                var redirect = host.Send("GET", Messages.Jw());
+                Assert.Equal(302, redirect.Status);
+                Assert.Contains(host.Service.AccessKey, string.Join("\n", redirect.Headers));
+                Assert.Equal(403, host.Post(Messages.jl(), D(Messages.Dv(), Messages.jN())).Status);
+                var token = host.Service.CreateDesktopLifetime().Token;
+                Assert.Equal(200, host.Post(Messages.jl(), D(Messages.Dv(), Messages.jN(), Messages.CH(), token, Messages.jO(), "page")).Status);
+                Assert.Equal(200, host.Post(Messages.jl(), D(Messages.Dv(), Messages.jn(), Messages.CH(), token, Messages.jO(), "page")).Status);
+                Assert.Equal(403, host.Post(Messages.jl(), D(Messages.Dv(), Messages.jN(), Messages.CH(), token, Messages.jO(), "page")).Status);
+
+                bool stopped = false;
+                host.Service.ShutdownRequested = () => stopped = true;
+                Assert.Equal(403, host.Post(Messages.jS(), D(Messages.jt(), 1)).Status);
+                Assert.Equal(200, host.Post(Messages.jS(), D(Messages.jt(), Process.GetCurrentProcess().Id)).Status);
+                Assert.True(stopped);
+            }
+        }
+
+        [Fact]
+        public void OwnerManagesUsersThroughTheRouter()
+        {
+            using (var host = new TestService())
+            {
+                var owner = host.SetUpAdmin();
+                var created = host.Licensed(Messages.Gv(), D(Messages.cU(), "Clerk", Messages.aA(), "clerk-pass-1", Messages.tM(), new[] { Messages.aY() }), owner);
+                Assert.Equal(Messages.Mk(), User(created, "clerk")["role"]);
+                Assert.Equal(false, User(host.Licensed(Messages.Gv(), D(Messages.cU(), "clerk", Messages.aA(), "", Messages.DH(), Messages.Dh()), owner), "clerk")["enabled"]);
+                host.Licensed(Messages.Gv(), D(Messages.cU(), "clerk", Messages.aA(), ""), owner);
+
+                var clerk = host.Licensed(Messages.HO(), D(Messages.cU(), "clerk", Messages.aA(), "clerk-pass-1")).Cookie;
+                Assert.Equal(403, host.Licensed(Messages.tL(), D(), clerk).Status);
+                Assert.Equal(401, host.Licensed(Messages.tL(), D()).Status);
+
+                Assert.Equal(Messages.tm(), host.Licensed(Messages.Gw(), D(Messages.cU(), "clerk"), owner).Message);
+                Assert.Equal(true, User(host.Licensed(Messages.Gw(), D(Messages.cU(), "clerk", Messages.aC(), Messages.Cz()), owner), "clerk")["deleted"]);
+                Assert.Null(host.Licensed(Messages.Hn(), D(), clerk).Json["user"]);
+                Assert.Equal(false, User(host.Licensed(Messages.Gx(), D(Messages.cU(), "clerk", Messages.aC(), Messages.Cz()), owner), "clerk")["deleted"]);
+                Assert.Equal(Messages.Hw(), host.Licensed(Messages.KD() + "none", D(), owner).Json["message"]);
+            }
+        }
+
+        [Fact]
+        public void InviteIsCreatedAndRedeemedAndTheDeviceDisabled()
+        {
+            using (var host = new TestService())
+            {
+                var owner = host.SetUpAdmin();
+                host.Licensed(Messages.Gv(), D(Messages.cU(), "clerk", Messages.aA(), "clerk-pass-1", Messages.tM(), new[] { Messages.aY() }), owner);
+                var links = host.Licensed(Messages.Gy(), D(Messages.cU(), "clerk", Messages.tN(), "phone"), owner).Json;
+                Assert.Equal(15, links["expiresMinutes"]);
+                var urls = ((System.Collections.IEnumerable)links["urls"]).Cast<string>().ToArray();
+                // Links exist only where the machine has an outside IPv4 address.
+                var invite = urls.Length > 0 ? urls[0].Substring(urls[0].IndexOf(Messages.Ue()) + Messages.Ue().Length) : host.Accounts.CreateInvite("clerk", "phone", "test-licence");
+
+                UserSession device;
+                var token = host.Accounts.RedeemInvite(invite, out device);
+                var phone = Messages.mJ() + "=" + token;
+                Assert.Equal("clerk", ((Dictionary<string, object>)host.Licensed(Messages.Hn(), D(), phone).Json["user"])["username"]);
+                var listed = (System.Collections.IEnumerable)User(host.Licensed(Messages.tL(), D(), owner), "clerk")["devices"];
+                var id = (string)listed.Cast<Dictionary<string, object>>().Single()["id"];
+
+                Assert.Empty((System.Collections.IEnumerable)User(host.Licensed(Messages.Gz(), D(Messages.aZ(), id), owner), "clerk")["devices"]);
+                Assert.Null(host.Licensed(Messages.Hn(), D(), phone).Json["user"]);
+            }
+        }
+    }
+}
