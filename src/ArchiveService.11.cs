@@ -208,7 +208,7 @@ namespace CameraArchive
         /// A record counts as a sample when its id has the fixed prefix or its raw "saveStatus"
         /// equals "Saved", ignoring case.
         /// </summary>
-        static bool IsSampleRecord(StorageModels.VisitorRecord bk) { object bl; return bk.id.StartsWith("braranix-", StringComparison.Ordinal) || (bk.raw != null && bk.raw.TryGetValue("saveStatus", out bl) && string.Equals(Convert.ToString(bl), "Saved", StringComparison.OrdinalIgnoreCase)); }
+        static bool IsSampleRecord(StorageModels.VisitorRecord bk) { object bl; return bk.id.StartsWith(Resources.Messages.gg(), StringComparison.Ordinal) || (bk.raw != null && bk.raw.TryGetValue("saveStatus", out bl) && string.Equals(Convert.ToString(bl), "Saved", StringComparison.OrdinalIgnoreCase)); }
         PendingRows BuildCapacitySnapshot(DeviceConfig bk)
         {
             PendingRows bl = new PendingRows();
@@ -232,7 +232,7 @@ namespace CameraArchive
                 // needsRefresh.
                 bl.known = bp.capacityBaseline && bp.capacityIdentity == CameraCapacityIdentity(bk) && bp.complete && bp.sourceId == bk.id && bp.cameraIp == bk.ip && bn.entries.TryGetValue(bk.id, out bo) && !bo.needsRefresh;
                 bl.rows = bp.records.Where(IsRealVisitor).ToList();
-                // Counts distinct non-empty camera ids among sample records, not the records
+                // Counts distinct non-empty record ids among sample records, not the records
                 // themselves.
                 bl.pending = bp.records.Where(IsSampleRecord).Select(bq => bq.id).Where(bq => bq != "").Distinct(StringComparer.Ordinal).Count();
                 // NumberStyles.None rejects signs and whitespace, so "-1" or " 5" in any counted
@@ -293,11 +293,11 @@ namespace CameraArchive
             // limit of 3, a new plate D projects 4, while an existing plate B projects 3.
             HashSet<string> bo = new HashSet<string>(bn.rows.Select(NormalizedPlateOf).Where(bx => bx != ""), StringComparer.Ordinal); int bp = bo.Count; string bq = NormalizePlate(GetString(bl, "plate"));
             string br = GetString(bl, "recordId");
-            // With a recordId, the set is rebuilt without rows whose PlateKeyOf value equals
-            // recordId before the submitted plate is added.
+            // With a recordId, the set is rebuilt without rows whose id equals recordId before
+            // the submitted plate is added.
             if (br != "")
             {
-                bo = new HashSet<string>(bn.rows.Where(bx => !string.Equals(NormalizedPlateOf(bx), br, StringComparison.Ordinal)).Select(NormalizedPlateOf).Where(bx => bx != ""), StringComparer.Ordinal);
+                bo = new HashSet<string>(bn.rows.Where(bx => !string.Equals(bx.id, br, StringComparison.Ordinal)).Select(NormalizedPlateOf).Where(bx => bx != ""), StringComparer.Ordinal);
             }
             // Without a plate, the projected count equals the current count.
             if (bq != "") bo.Add(bq); int bt = bq == "" ? bp : bo.Count;
@@ -369,9 +369,9 @@ namespace CameraArchive
             if (!bo.allowOverCapacity) throw new Exception("Parking capacity is full");
             object bs, bt, bu, bw;
             // The echo must match the freshly computed confirmationContext, camera, plate,
-            // previousCount, limit and projectedCount exactly. In edit mode, recordId, list and
+            // count, limit and projectedCount exactly. In edit mode, recordId, list and
             // oldPlate must match too.
-            bool bv = bm != null && bm.TryGetValue("confirmOverCapacity", out bs) && bs is bool && (bool)bs && GetString(bm, "confirmationContext") == bq.confirmationContext && GetString(bm, "cameraId") == bk.id && NormalizePlate(GetString(bm, "plate")) == NormalizePlate(GetString(bn, "plate")) && bm.TryGetValue("previousCount", out bt) && bt is int && (int)bt == bq.count && bm.TryGetValue("limit", out bu) && bu is int && (int)bu == bq.limit && bm.TryGetValue("projectedCount", out bw) && bw is int && (int)bw == bq.projectedCount && (!bx || (GetString(bm, "recordId") == GetString(bn, "recordId") && GetString(bm, "list") == GetString(bn, "list") && NormalizePlate(GetString(bm, "oldPlate")) == NormalizePlate(GetString(bn, "oldPlate"))));
+            bool bv = bm != null && bm.TryGetValue("confirmOverCapacity", out bs) && bs is bool && (bool)bs && GetString(bm, "confirmationContext") == bq.confirmationContext && GetString(bm, "cameraId") == bk.id && NormalizePlate(GetString(bm, "plate")) == NormalizePlate(GetString(bn, "plate")) && bm.TryGetValue("count", out bt) && bt is int && (int)bt == bq.count && bm.TryGetValue("limit", out bu) && bu is int && (int)bu == bq.limit && bm.TryGetValue("projectedCount", out bw) && bw is int && (int)bw == bq.projectedCount && (!bx || (GetString(bm, "recordId") == GetString(bn, "recordId") && GetString(bm, "list") == GetString(bn, "list") && NormalizePlate(GetString(bm, "oldPlate")) == NormalizePlate(GetString(bn, "oldPlate"))));
             if (!bv) throw new Exception("Confirm the over-capacity allocation before saving");
             // The token comes from the status just computed, so EnsureWithinCapacity re-verifies
             // through the same path that nothing changed between the two calls.

@@ -715,7 +715,7 @@ namespace CameraArchive
 
         internal sealed class QuotaConfig
         {
-            public int format = 1;
+            public int schemaVersion = 1;
             public Dictionary<string, CameraQuota> cameras = new Dictionary<string, CameraQuota>();
         }
 

@@ -1121,7 +1121,7 @@ namespace CameraArchive
 				}
 				else if (this.Request.path.StartsWith(Resources.Messages.tk()))
 				{
-					result = this.Client.Host.HandleCapacityAction(this.Request.path, this.Context.parameters, this.current);
+					result = this.Client.Host.HandleCapacityAction(this.Request.path.Substring(Resources.Messages.tk().Length), this.Context.parameters, this.current);
 				}
 				else if (this.Request.path.StartsWith(Resources.Messages.Kc()))
 				{

@@ -1097,7 +1097,7 @@ namespace Resources {
     internal static string gd() => "gd";
     internal static string ge() => "ge";
     internal static string gf() => "gf";
-    internal static string gg() => "braranix-";
+    internal static string gg() => "gg";
     internal static string gh() => "gh";
     internal static string gi() => "gi";
     internal static string gj() => "gj";
