@@ -652,8 +652,9 @@ namespace CameraArchive
 			}
 
 			// The lookup never returns deleted folders, so a folder can't be deleted twice or
-			// renamed after deletion; create mode is the only mode that runs without a match.
-			holder.folder = FindFolder(folders, GetString(request, Resources.Messages.gb()), GetString(request, Resources.Messages.GO()), false);
+			// renamed after deletion; create mode looks up no folder, so its name check below
+			// compares the new name with every active folder.
+			holder.folder = mode == Resources.Messages.HS() ? null : FindFolder(folders, GetString(request, Resources.Messages.gb()), GetString(request, Resources.Messages.GO()), false);
 			if (mode != Resources.Messages.HS() && holder.folder == null) {
 				throw new Exception(Resources.Messages.Hs());
 			}

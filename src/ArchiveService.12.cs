@@ -183,8 +183,8 @@ internal partial class ArchiveService : IDisposable {
         return folder + Messages.hO() + plate;
     }
     /// <summary>
-    /// Returns the ranges, projected with a folder-key lookup, together with the keys and names of
-    /// deleted folders.
+    /// Returns the ranges, projected with a folder-key lookup, together with the names of active
+    /// folders and the keys and names of deleted folders.
     /// </summary>
     private static object BuildFolderIndex(List<FolderEntry> vehicles, List<FolderRange> ranges) {
         var projector = new FolderRangeProjector();
@@ -192,7 +192,7 @@ internal partial class ArchiveService : IDisposable {
         var adjusted = ranges.Select(projector.Project).ToList();
         var deleted = vehicles.Where(vehicle => vehicle.deleted).ToArray();
         return new FolderRanges<IEnumerable<string>, Dictionary<string, string>, List<FolderRangeQuery<string, string, bool, string, string, int, int, int>>>(
-            deleted.Select(vehicle => vehicle.key),
+            vehicles.Where(IsActiveFolder2).Select(FolderNameOf),
             deleted.ToDictionary(vehicle => vehicle.key, vehicle => vehicle.name, StringComparer.Ordinal),
             adjusted);
     }

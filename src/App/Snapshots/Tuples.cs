@@ -222,16 +222,16 @@ namespace App.Snapshots
         public TWidth width { get; }
     }
 
-    internal sealed class FolderRanges<TDeletedKeys,TDeletedNames,TAdjusted>
+    internal sealed class FolderRanges<TFolders,TDeletedNames,TAdjusted>
     {
-        public FolderRanges(TDeletedKeys deletedKeys, TDeletedNames deletedNames, TAdjusted adjusted)
+        public FolderRanges(TFolders folders, TDeletedNames deletedNames, TAdjusted adjusted)
         {
-            this.deletedKeys = deletedKeys;
+            this.folders = folders;
             this.deletedNames = deletedNames;
             this.adjusted = adjusted;
         }
 
-        public TDeletedKeys deletedKeys { get; }
+        public TFolders folders { get; }
         public TDeletedNames deletedNames { get; }
         public TAdjusted adjusted { get; }
     }
