@@ -21,16 +21,18 @@ namespace CameraArchive {
         /// <summary>
         /// Returns one camera's registrations, keyed by list and id joined with Messages.ai(). Each
         /// of up to two attempts lists the history files before and after building. The result is
-        /// kept only if both lists give the same identity, so a file added or removed mid-build
-        /// forces a rebuild. On a cache hit the cached dictionary instance itself is returned.
+        /// kept only if both lists give the same identity, so a file added, removed or extended
+        /// mid-build forces a rebuild. On a cache hit the cached dictionary instance itself is returned.
         /// </summary>
         private Dictionary<string, PlateRecord> LoadRegistrations(DeviceConfig camera) {
             lock (gate) {
                 for (int attempt = 0; attempt < 2; attempt++) {
                     // Ordinal sorting keeps the identity independent of the order the file system
-                    // lists files in; a missing folder counts as an empty history.
+                    // lists files in; a missing folder counts as an empty history. Each file's
+                    // length and write time are part of the identity, so an appended line
+                    // rebuilds the view.
                     string[] files = (!Directory.Exists(HistoryFolder) ? new string[0] : Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy((path) => path, StringComparer.Ordinal).ToArray());
-                    string identity = BuildHistoryPath(files);
+                    string identity = BuildHistoryPath(files.Select((path) => path + Messages.ai() + new FileInfo(path).Length + Messages.ai() + new FileInfo(path).LastWriteTimeUtc.Ticks).ToArray());
                     // Views are cached per camera id and IP, so the same id at another address
                     // gets its own view.
                     string key = camera.id + Messages.ai() + camera.ip;
@@ -41,7 +43,7 @@ namespace CameraArchive {
                     // Lists the files again after the build to detect history that changed while
                     // it ran.
                     string[] filesAfter = (!Directory.Exists(HistoryFolder) ? new string[0] : Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy((path) => path, StringComparer.Ordinal).ToArray());
-                    if (identity == BuildHistoryPath(filesAfter)) {
+                    if (identity == BuildHistoryPath(filesAfter.Select((path) => path + Messages.ai() + new FileInfo(path).Length + Messages.ai() + new FileInfo(path).LastWriteTimeUtc.Ticks).ToArray())) {
                         if (localRegistrationViews == null) { localRegistrationViews = new Dictionary<string, BatchRecord>(StringComparer.Ordinal); }
                         // Drops any stale view for this camera first, so it isn't counted by the
                         // trimming loops below.

@@ -180,11 +180,11 @@ namespace CameraArchive
             // the session role is EQ.
             if (privileged && (action != Resources.Messages.dT() || session.role != Resources.Messages.EQ())) throw new UnauthorizedAccessException(Resources.Messages.Gp());
             DeviceConfig camera = null; object before = null;
-            // Find returns the first camera whose name equals the aZ value, or null. The before
+            // Find returns the first camera whose id equals the aZ value, or null. The before
             // snapshot of camera settings is taken for GQ and Gq but not for dT.
             if (action == Resources.Messages.GQ() || action == Resources.Messages.Gq() || action == Resources.Messages.dT())
             {
-                if (GetString(details, Resources.Messages.aZ()) != Resources.Messages.B()) camera = cameras.Find(item => item.name == GetString(details, Resources.Messages.aZ()));
+                if (GetString(details, Resources.Messages.aZ()) != Resources.Messages.B()) camera = cameras.Find(item => item.id == GetString(details, Resources.Messages.aZ()));
                 if (camera != null && action != Resources.Messages.dT()) before = new { name = camera.name, location = camera.location, ip = camera.ip, httpPort = camera.httpPort, sdkPort = camera.sdkPort, reader = camera.reader };
             }
             // License state is read both before and after the operation, so its history line shows
