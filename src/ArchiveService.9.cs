@@ -465,7 +465,7 @@ namespace CameraArchive
                             // The id must parse as an integer, or int.Parse throws and the catch
                             // logs the failure.
                             if (delete) client.Call(Resources.Messages.gK(), (object)new { id = int.Parse(id) }, metadataList);
-                            else client.Call(Resources.Messages.cf(), (object)new { id = int.Parse(id), metadata = updated }, metadataList);
+                            else client.Call(Resources.Messages.cf(), (object)new { id = int.Parse(id), record = updated }, metadataList);
                             // The read-back uses the new plate, or the old one after a delete.
                             back = client.FindItem(listKey, id, delete ? previousPlate : plate);
                         }

@@ -104,7 +104,7 @@ namespace CameraArchive.Tests
         /// <summary>Sets up the first administrator and returns the session cookie it is given.</summary>
         public string SetUpAdmin(string password = "first-admin-pass")
         {
-            var reply = Post(Messages.jV(), new Dictionary<string, object> { { Messages.aA(), password }, { Messages.Ey(), password } });
+            var reply = Post(Messages.jV(), new Dictionary<string, object> { { Messages.aA(), password }, { Messages.Ey(), password }, { Messages.kG(), true } });
             if (reply.Status != 200) throw new InvalidOperationException(reply.Body);
             return reply.Cookie;
         }

@@ -439,7 +439,7 @@ namespace Resources {
     internal static string JO() => "JO";
     internal static string JP() => "JP";
     internal static string JQ() => "JQ";
-    internal static string JR() => "JR";
+    internal static string JR() => "^OK$"; // the camera's success reply, fH()
     internal static string JS() => "JS";
     internal static string JT() => "text/plain; charset=utf-8";
     internal static string JU() => "\r\n";
@@ -885,7 +885,7 @@ namespace Resources {
     internal static string cc() => "list";
     internal static string cd() => "cd";
     internal static string ce() => "recorder.getPlateListCounts";
-    internal static string cf() => "cf";
+    internal static string cf() => "recorder.modifyPlateListRecord"; // the camera method 6.cs calls by this name
     internal static string cg() => "cg";
     internal static string ch() => "ch";
     internal static string ci() => "ci";

@@ -392,12 +392,12 @@ namespace App.Snapshots
 
     internal sealed class RecordNumber<TRecordNo>
     {
-        public RecordNumber(TRecordNo recordNo)
+        public RecordNumber(TRecordNo id)
         {
-            this.recordNo = recordNo;
+            this.id = id;
         }
 
-        public TRecordNo recordNo { get; }
+        public TRecordNo id { get; }
     }
 
     internal sealed class RecordPage<TTotal,TRecords,TLimit,TLimited,TTableId,TLocation,TNote,TError>
