@@ -326,13 +326,13 @@ namespace CameraArchive
             {
                 rowNumber++;
                 DeviceConfig camera;
-                // A camera id in the request applies to every row. Otherwise column 2 must match
-                // exactly one camera name or serial, and column 3, when not B(), must equal that
-                // camera's name.
+                // A camera id in the request applies to every row. Otherwise columns 3 and 4 (the
+                // camera name and IP the export writes) must match exactly one camera, and column
+                // 3, when not B(), must equal that camera's name.
                 if (GetString(request, Resources.Messages.DR()) != Resources.Messages.B()) camera = FindCameraById(GetString(request, Resources.Messages.DR()));
                 else
                 {
-                    var matches = cameras.Where(candidate => string.Equals(candidate.name, row[2], StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.deviceSN, row[2], StringComparison.OrdinalIgnoreCase)).ToList();
+                    var matches = cameras.Where(new ArgumentMatcher { Arguments = row }.MatchesArgs).ToList();
                     if (matches.Count != 1) throw new Exception(Resources.Messages.lk() + rowNumber + Resources.Messages.lL());
                     camera = matches[0];
                     if (row[3] != Resources.Messages.B() && !string.Equals(camera.name, row[3], StringComparison.OrdinalIgnoreCase)) throw new Exception(Resources.Messages.lk() + rowNumber + Resources.Messages.ll());

@@ -6,7 +6,7 @@ namespace CameraArchive
 {
     internal class DeviceConfig
     {
-        public string id, name, location, ip, username, secret, reader, vendor, phoneField, deviceSN, src;
+        public string id, name, location, ip, username, secret, reader, vendor, phoneField, src;
         public int httpPort, sdkPort, channel;
         public bool online;
     }
