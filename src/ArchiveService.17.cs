@@ -84,7 +84,7 @@ namespace CameraArchive
                 inFlight = job.inFlight, writeDispatched = job.writeDispatched,
                 startedUtc = job.startedUtc, updatedUtc = job.updatedUtc,
                 finishedUtc = job.finishedUtc, lastSuccessfulPlate = job.lastSuccessfulPlate,
-                issues = job.issues.Take(100).Select(item => new ExcelJobIssue { plate = item.plate, reason = item.reason, verifyCamera = item.verifyCamera, outcome = item.outcome }).ToList()
+                issues = job.issues.Take(100).Select(CloneIssue).ToList()
             };
             return copy;
         }
@@ -273,7 +273,7 @@ namespace CameraArchive
         private void SyncDocumentRecords(StorageModels.CaptureBatch document)
         {
             var byPlate = document.records.GroupBy(record => record.plate, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.ToList(), StringComparer.OrdinalIgnoreCase);
-            foreach (CameraInfo row in ParkedVehicles().Values.Where(item => item.cameraId == document.sourceId))
+            foreach (CameraInfo row in ParkedVehicles().Values.Where(new DocumentCapture { doc = document }.MatchesSource))
             {
                 List<StorageModels.VisitorRecord> matches; if (!byPlate.TryGetValue(row.plate, out matches)) matches = new List<StorageModels.VisitorRecord>();
                 if (matches.Count > 1) throw new Exception(Resources.Messages.li() + row.plate + Resources.Messages.lJ());
