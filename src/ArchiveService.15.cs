@@ -231,7 +231,9 @@ namespace CameraArchive {
                     }
                 }
             }
-            // Runs once, after every vehicle has been updated.
+            // Runs once, after every vehicle has been updated: imported rows overlay the vehicles
+            // they match, and the others are added.
+            this.ApplyVehicleDetails(camera, vehicles);
             this.AddMissingEntries(camera, vehicles);
         }
 
