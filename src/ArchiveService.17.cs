@@ -84,7 +84,7 @@ namespace CameraArchive
                 inFlight = job.inFlight, writeDispatched = job.writeDispatched,
                 startedUtc = job.startedUtc, updatedUtc = job.updatedUtc,
                 finishedUtc = job.finishedUtc, lastSuccessfulPlate = job.lastSuccessfulPlate,
-                issues = job.issues.Take(100).Select(item => new ExcelJobIssue { plate = item.plate, reason = item.reason, verifyCamera = item.verifyCamera, outcome = item.outcome }).ToList()
+                issues = job.issues.Take(100).Select(CloneIssue).ToList()
             };
             return copy;
         }
@@ -273,7 +273,7 @@ namespace CameraArchive
         private void SyncDocumentRecords(StorageModels.CaptureBatch document)
         {
             var byPlate = document.records.GroupBy(record => record.plate, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.ToList(), StringComparer.OrdinalIgnoreCase);
-            foreach (CameraInfo row in ParkedVehicles().Values.Where(item => item.cameraId == document.sourceId))
+            foreach (CameraInfo row in ParkedVehicles().Values.Where(new DocumentCapture { doc = document }.MatchesSource))
             {
                 List<StorageModels.VisitorRecord> matches; if (!byPlate.TryGetValue(row.plate, out matches)) matches = new List<StorageModels.VisitorRecord>();
                 if (matches.Count > 1) throw new Exception(Resources.Messages.li() + row.plate + Resources.Messages.lJ());
@@ -326,13 +326,13 @@ namespace CameraArchive
             {
                 rowNumber++;
                 DeviceConfig camera;
-                // A camera id in the request applies to every row. Otherwise column 2 must match
-                // exactly one camera name or serial, and column 3, when not B(), must equal that
-                // camera's name.
+                // A camera id in the request applies to every row. Otherwise columns 3 and 4 (the
+                // camera name and IP the export writes) must match exactly one camera, and column
+                // 3, when not B(), must equal that camera's name.
                 if (GetString(request, Resources.Messages.DR()) != Resources.Messages.B()) camera = FindCameraById(GetString(request, Resources.Messages.DR()));
                 else
                 {
-                    var matches = cameras.Where(candidate => string.Equals(candidate.name, row[2], StringComparison.OrdinalIgnoreCase) || string.Equals(candidate.deviceSN, row[2], StringComparison.OrdinalIgnoreCase)).ToList();
+                    var matches = cameras.Where(new ArgumentMatcher { Arguments = row }.MatchesArgs).ToList();
                     if (matches.Count != 1) throw new Exception(Resources.Messages.lk() + rowNumber + Resources.Messages.lL());
                     camera = matches[0];
                     if (row[3] != Resources.Messages.B() && !string.Equals(camera.name, row[3], StringComparison.OrdinalIgnoreCase)) throw new Exception(Resources.Messages.lk() + rowNumber + Resources.Messages.ll());

@@ -439,7 +439,7 @@ namespace Resources {
     internal static string JO() => "JO";
     internal static string JP() => "JP";
     internal static string JQ() => "JQ";
-    internal static string JR() => "JR";
+    internal static string JR() => "^OK$"; // the camera's success reply, fH()
     internal static string JS() => "JS";
     internal static string JT() => "text/plain; charset=utf-8";
     internal static string JU() => "\r\n";
@@ -886,7 +886,7 @@ namespace Resources {
     internal static string cc() => "list";
     internal static string cd() => "cd";
     internal static string ce() => "recorder.getPlateListCounts";
-    internal static string cf() => "cf";
+    internal static string cf() => "recorder.modifyPlateListRecord"; // the camera method 6.cs calls by this name
     internal static string cg() => "cg";
     internal static string ch() => "ch";
     internal static string ci() => "ci";
@@ -1337,15 +1337,15 @@ namespace Resources {
     internal static string lj() => "lj";
     internal static string lk() => "lk";
     internal static string ll() => "ll";
-    internal static string lm() => "/api/cJ/lm";
-    internal static string ln() => "/api/cJ/ln";
-    internal static string lo() => "/api/cJ/lo";
+    internal static string lm() => "/lm";
+    internal static string ln() => "/ln";
+    internal static string lo() => "/lo";
     internal static string lp() => "lp";
     internal static string lq() => "lq";
-    internal static string lr() => "/api/cJ/lr";
+    internal static string lr() => "/lr";
     internal static string ls() => "ls";
     internal static string lt() => "lt";
-    internal static string lu() => "/api/cJ/lu";
+    internal static string lu() => "/lu";
     internal static string lv() => "lv";
     internal static string lw() => "lw";
     internal static string lx() => "lx";
