@@ -9,8 +9,10 @@
  *   - the object-style JSON API the program's ApiClient speaks: POST /rpc with
  *     {"method","params","object"}, answered {"result":true,"kj":{...},"object":n} or
  *     {"result":false,"error":"..."}, same authentication;
- *   - the SDK port the NetSDKCS stand-in connects to: one JSON object per line, see ServeSdk.
+ *   - the SDK port the NetSDKCS stand-in connects to: one JSON object per line, see ServeSdk;
+ *     the native stand-in of the same-vendor cameras (stubs/native) uses it too, see SameVendor.cs.
  * Seed file: {"channels":1, "fields":[...optional: the only record fields this model keeps...],
+ *   "snapshots":false (optional: a model without the same-vendor snapshot command),
  *   "gf":[{"id":1,"plateNumber":"A1","EL":"owner","startTime":"...","endTime":"..."}], "gF":[...],
  *   "passages":[{"id":"p1","plateNumber":"A1","time":"yyyy-MM-dd HH:mm:ss",...}]}.
  */
@@ -30,7 +32,7 @@ using System.Web.Script.Serialization;
 
 namespace CameraStandIn
 {
-    public sealed class StandInCamera : IDisposable
+    public sealed partial class StandInCamera : IDisposable
     {
         const string TimeFormat = "yyyy-MM-dd HH:mm:ss";
         static readonly DateTime Epoch = new DateTime(1970, 1, 1);
@@ -42,6 +44,7 @@ namespace CameraStandIn
         readonly HashSet<string> fields;
         readonly string user, password;
         readonly int channels;
+        readonly bool snapshots;
         readonly TcpListener http, sdk;
         int nextId = 1, nextObject = 1;
         volatile bool stopped;
@@ -58,6 +61,7 @@ namespace CameraStandIn
             this.user = user; this.password = password;
             var seed = Json.Deserialize<Dictionary<string, object>>(seedJson) ?? new Dictionary<string, object>();
             channels = seed.ContainsKey("channels") ? Convert.ToInt32(seed["channels"]) : 1;
+            snapshots = !seed.ContainsKey("snapshots") || Convert.ToBoolean(seed["snapshots"]);
             if (seed.ContainsKey("fields")) fields = new HashSet<string>(((System.Collections.ArrayList)seed["fields"]).Cast<string>()) { "id" };
             foreach (var name in lists.Keys)
                 if (seed.ContainsKey(name))
@@ -286,9 +290,10 @@ namespace CameraStandIn
         }
 
         /// <summary>tO: a JPEG frame of the channel; the bar's position follows the clock's seconds.</summary>
-        byte[] Snapshot(Dictionary<string, string> q)
+        byte[] Snapshot(Dictionary<string, string> q) { return Frame(GetInt(q, "BP", 0)); }
+
+        byte[] Frame(int channel)
         {
-            int channel = GetInt(q, "BP", 0);
             if (channel < 1 || channel > channels) throw new CameraError(404, "Error: no channel " + channel);
             using (var image = new Bitmap(160, 90))
             using (var g = Graphics.FromImage(image))
@@ -390,6 +395,8 @@ namespace CameraStandIn
                         reply = loggedIn ? new Dictionary<string, object> { { "ok", true } } : new Dictionary<string, object> { { "ok", false }, { "error", "login refused: wrong user name or password" } };
                     }
                     else if (!loggedIn) reply = new Dictionary<string, object> { { "ok", false }, { "error", "not logged in" } };
+                    else if (op == "stream") { StreamFrames(writer, request); return; }
+                    else if (op == "request" || op == "snapshot") reply = SameVendor(op, request);
                     else lock (gate) reply = SdkQuery(op, request);
                 }
                 catch (Exception e) { reply = new Dictionary<string, object> { { "ok", false }, { "error", e.Message } }; }
