@@ -686,7 +686,7 @@ namespace CameraArchive
 
         /// <summary>
         /// Refuses any plate that already has a record on the camera, writes it as a dp record,
-        /// then reads it back with the id set to the B value. The read-back must find exactly one
+        /// then reads it back by the id the card was written with. The read-back must find exactly one
         /// row. A match whose start time came back as the B value still succeeds, but with the FP
         /// reason added.
         /// </summary>
@@ -697,7 +697,7 @@ namespace CameraArchive
                 {Resources.Messages.Cy(),start.ToString(Resources.Messages.Bp())},
                 {Resources.Messages.CZ(),end.ToString(Resources.Messages.Bp())}};
             this.PushParkingRecord(config,purpose,list,Resources.Messages.dp());
-            var actual=this.FindSingleRecord(config,list,Resources.Messages.B(),plate);
+            var actual=this.FindSingleRecord(config,list,plate,plate);
             var success=MatchRecords(purpose,actual,list==Resources.Messages.aL());
             return new{status=success?Resources.Messages.FO():Resources.Messages.Fn(),success=success,reasons=success?
                 (actual!=null && GetString(actual,Resources.Messages.Cy())==Resources.Messages.B()?

@@ -226,8 +226,9 @@ namespace Resources {
     internal static string FH() => "FH";
     internal static string FI() => "FI";
     internal static string FJ() => "FJ";
-    internal static string FK() => "FK";
-    internal static string FL() => "FL";
+    // HTTP method of the same-vendor card push and delete (GET cv(), POST DL())
+    internal static string FK() => "PUT";
+    internal static string FL() => "/FL";
     internal static string FM() => "FM";
     internal static string FN() => "FN";
     internal static string FO() => "FO";
@@ -252,7 +253,7 @@ namespace Resources {
     internal static string Fh() => "Fh";
     internal static string Fi() => "Fi";
     internal static string Fj() => "Fj";
-    internal static string Fk() => "Fk";
+    internal static string Fk() => "/Fk";
     internal static string Fl() => "Fl";
     internal static string Fm() => "Fm";
     internal static string Fn() => "Fn";
@@ -972,18 +973,21 @@ namespace Resources {
     internal static string eI() => "']";
     internal static string eJ() => "eJ";
     internal static string eK() => "eK";
-    internal static string eL() => "eL";
-    internal static string eM() => "eM";
-    internal static string eN() => "eN";
+    // XML body of the same-vendor list request (its plate goes through SecurityElement.Escape)
+    internal static string eL() => "<eL><el>";
+    internal static string eM() => "<eM>";
+    internal static string eN() => "</eL>";
     internal static string eO() => "eO";
-    internal static string eP() => "eP";
+    // XPath of the status element of the same-vendor list reply
+    internal static string eP() => "//eP";
     internal static string eQ() => "eQ";
     internal static string eR() => "eR";
     internal static string eS() => "eS";
     internal static string eT() => "eT";
     internal static string eU() => "eU";
     internal static string eV() => "eV";
-    internal static string eW() => "eW";
+    // request targets of FetchText's request line need a leading '/' (as cW())
+    internal static string eW() => "/eW";
     internal static string eX() => "eX";
     internal static string eY() => "eY";
     internal static string eZ() => "eZ";
@@ -994,13 +998,14 @@ namespace Resources {
     internal static string ee() => "ee";
     internal static string ef() => "ef";
     internal static string eg() => "eg";
-    internal static string eh() => "eh";
+    // XPath opened here and closed by eI(): ReadXmlValue selects the child element by local name
+    internal static string eh() => "*[local-name()='";
     internal static string ei() => "ei";
     internal static string ej() => "ej";
     internal static string ek() => "ek";
-    internal static string el() => "el";
-    internal static string em() => "em";
-    internal static string en() => "en";
+    internal static string el() => "</el>";
+    internal static string em() => "</eM>";
+    internal static string en() => "/en";
     internal static string eo() => "eo";
     internal static string ep() => "ep";
     internal static string eq() => "eq";
