@@ -104,10 +104,10 @@ namespace CameraArchive
                         // DeviceConfig rather than the live one held in cameras.
                         ClonedRecordFactory bs = new ClonedRecordFactory { Host = this, copy = CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(bp)) };
                         object bq = RunWithoutLock<object>(bs.Clone);
-                        // The clone result is round-tripped into a dictionary so its "ok" and
+                        // The clone result is round-tripped into a dictionary so its "success" and
                         // "errors" members can be read whatever its concrete type is.
                         Dictionary<string, object> br = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(bq));
-                        if (!Convert.ToBoolean(br["ok"])) throw new Exception("Failed to read " + bp.name + ": " + string.Join("; ", CreateSerializer().Deserialize<string[]>(CreateSerializer().Serialize(br["errors"]))));
+                        if (!Convert.ToBoolean(br["success"])) throw new Exception("Failed to read " + bp.name + ": " + string.Join("; ", CreateSerializer().Deserialize<string[]>(CreateSerializer().Serialize(br["errors"]))));
                         // If the cameras were edited while the read ran, this camera is not marked
                         // done and the whole pass must start again.
                         if (bo.configuration != SerializeCameras()) throw new Exception("The camera configuration changed during synchronization. Restart synchronization");

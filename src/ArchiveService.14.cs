@@ -267,7 +267,7 @@ namespace CameraArchive
       // session. Everything after that requires one.
       if(HandleAccountRoute(path,request,id,desktopAuthenticated,stream))return;
       if(current==null){WriteTextResponse(stream,401,Resources.Messages.aw(),Resources.Messages.ax(),Resources.Messages.B());return;}
-      if(path.StartsWith(Resources.Messages.jY())){object accountReply=HandleSyncAction(path,id,current,request);WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(accountReply),accounts.GetSessionCookieValue(id,desktopAuthenticated));return;}
+      if(path.StartsWith(Resources.Messages.jY())){object accountReply=HandleSyncAction(path.Substring(Resources.Messages.jY().Length),id,current,request);WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(accountReply),accounts.GetSessionCookieValue(id,desktopAuthenticated));return;}
       // The permission gates run in order and the first failure returns 403 with its own message.
       // Sync routes returned earlier and skip them.
       if(path==Resources.Messages.jy()&&!AccountStore.HasPermission(current,Resources.Messages.dg())||path==Resources.Messages.jZ()&&!AccountStore.HasPermission(current,Resources.Messages.jz())){WriteTextResponse(stream,403,Resources.Messages.aw(),Resources.Messages.KA(),Resources.Messages.B());return;}
@@ -278,9 +278,9 @@ namespace CameraArchive
       if((path==Resources.Messages.av()||path==Resources.Messages.aW())&&!AccountStore.HasPermission(current,Resources.Messages.aY())||(path==Resources.Messages.Kj()||path==Resources.Messages.KK())&&!AccountStore.HasPermission(current,Resources.Messages.Kk())&&!AccountStore.HasPermission(current,Resources.Messages.KL())&&!AccountStore.IsAdmin(current)||path==Resources.Messages.Kl()&&!AccountStore.HasPermission(current,Resources.Messages.KM())&&!AccountStore.HasPermission(current,Resources.Messages.KL())&&!AccountStore.IsAdmin(current)){WriteTextResponse(stream,403,Resources.Messages.aw(),Resources.Messages.ay(),Resources.Messages.B());return;}
       if(path==Resources.Messages.Kl())
       {
-       // The camera is copied by a serialize and deserialize round trip, so FetchPreviewFrame can
+       // The camera is copied by a serialize and deserialize round trip, so CameraImageFetcher can
        // run outside the lock on a detached copy. The content type depends on demo.
-       var camera=FindCameraById(GetString(request,Resources.Messages.aZ()));var cameraCopy=CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera));var all=RunWithoutLock<byte[]>(()=>FetchPreviewFrame(cameraCopy));WriteBinaryResponse(stream,200,demo?Resources.Messages.jH():Resources.Messages.Km(),all,accounts.GetSessionCookieValue(id,desktopAuthenticated));return;
+       var camera=FindCameraById(GetString(request,Resources.Messages.aZ()));var fetcher=new CameraImageFetcher{Api=new ApiScope{Host=this,client=client},cameraCopy=CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera))};var all=RunWithoutLock<byte[]>(fetcher.FetchImage);WriteBinaryResponse(stream,200,demo?Resources.Messages.jH():Resources.Messages.Km(),all,accounts.GetSessionCookieValue(id,desktopAuthenticated));return;
       }
       if(path==Resources.Messages.dT()||path==Resources.Messages.KH()){ValidateOwnerRequest(request);if(!AsDictionary(request).HasValue)throw new Exception(Resources.Messages.KN());}
       if(path==Resources.Messages.dw())TryUpdateLocation(request);

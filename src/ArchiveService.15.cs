@@ -30,18 +30,18 @@ namespace CameraArchive {
                     // Ordinal sorting keeps the identity independent of the order the file system
                     // lists files in; a missing folder counts as an empty history.
                     string[] files = (!Directory.Exists(HistoryFolder) ? new string[0] : Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy((path) => path, StringComparer.Ordinal).ToArray());
-                    string identity = BuildHistoryPath(files);
+                    string identity = BuildHistoryPath(files.Select((path) => path + Messages.ai() + new FileInfo(path).Length).ToArray());
                     // Views are cached per camera id and IP, so the same id at another address
                     // gets its own view.
                     string key = camera.id + Messages.ai() + camera.ip;
                     // A cached view is reused only while its identity equals the one built from
-                    // the current file list.
+                    // the current file list and sizes, so an appended history line renews it.
                     if (localRegistrationViews != null && localRegistrationViews.TryGetValue(key, out var view) && view.identity == identity) { return view.details; }
                     Dictionary<string, PlateRecord> result = BuildRegistrations(camera, files);
                     // Lists the files again after the build to detect history that changed while
                     // it ran.
                     string[] filesAfter = (!Directory.Exists(HistoryFolder) ? new string[0] : Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy((path) => path, StringComparer.Ordinal).ToArray());
-                    if (identity == BuildHistoryPath(filesAfter)) {
+                    if (identity == BuildHistoryPath(filesAfter.Select((path) => path + Messages.ai() + new FileInfo(path).Length).ToArray())) {
                         if (localRegistrationViews == null) { localRegistrationViews = new Dictionary<string, BatchRecord>(StringComparer.Ordinal); }
                         // Drops any stale view for this camera first, so it isn't counted by the
                         // trimming loops below.

@@ -180,11 +180,11 @@ namespace CameraArchive
             // the session role is EQ.
             if (privileged && (action != Resources.Messages.dT() || session.role != Resources.Messages.EQ())) throw new UnauthorizedAccessException(Resources.Messages.Gp());
             DeviceConfig camera = null; object before = null;
-            // Find returns the first camera whose name equals the aZ value, or null. The before
-            // snapshot of camera settings is taken for GQ and Gq but not for dT.
+            // Find returns the camera whose id equals the aZ value, or null. The before snapshot of
+            // camera settings is taken for GQ and Gq but not for dT.
             if (action == Resources.Messages.GQ() || action == Resources.Messages.Gq() || action == Resources.Messages.dT())
             {
-                if (GetString(details, Resources.Messages.aZ()) != Resources.Messages.B()) camera = cameras.Find(item => item.name == GetString(details, Resources.Messages.aZ()));
+                if (GetString(details, Resources.Messages.aZ()) != Resources.Messages.B()) camera = cameras.Find(item => item.id == GetString(details, Resources.Messages.aZ()));
                 if (camera != null && action != Resources.Messages.dT()) before = new { name = camera.name, location = camera.location, ip = camera.ip, httpPort = camera.httpPort, sdkPort = camera.sdkPort, reader = camera.reader };
             }
             // License state is read both before and after the operation, so its history line shows
@@ -485,9 +485,9 @@ namespace CameraArchive
         private bool HasConflict(DeviceConfig camera, string list, string plate, string id)
         {
             if (!demo) return ReadParkingRecords(camera, list, plate).Any(item => item.plate == plate && (item.id == id || item.list == list));
-            // In demo mode, any other sample with the same plate counts as a conflict, whatever
-            // its list.
-            return samples[camera.id].Any(item => item.plate == plate && item.id != id);
+            // In demo mode, any other sample of the list with the same plate counts as a conflict,
+            // as the camera's list is read above.
+            return samples[camera.id].Any(item => item.plate == plate && item.id != id && item.list == list);
         }
         /// <summary>
         /// Used for history search: exact, case-sensitive equality with the event plate or the bC
