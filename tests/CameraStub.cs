@@ -51,6 +51,13 @@ namespace CameraArchive.Tests
             return settings;
         }
 
+        /// <summary>Changes one field of a stored vehicle through the camera's own web interface, as a change made on the device.</summary>
+        public void Change(string list, int id, string field, string value)
+        {
+            using (var web = new System.Net.WebClient { Credentials = new System.Net.NetworkCredential(User, Password) })
+                if (web.DownloadString("http://127.0.0.1:" + Camera.HttpPort + "/id/iF?Dv=iG&name=" + list + "&id=" + id + "&" + field + "=" + System.Uri.EscapeDataString(value)) != "OK") throw new InvalidOperationException(field);
+        }
+
         /// <summary>Adds the camera through GQ() with the given reader (web by default) and returns its id.</summary>
         public string Register(TestService host, string cookie, string reader = null, params KeyValuePair<string, object>[] extra)
         {
