@@ -25,7 +25,6 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace CameraStandIn
@@ -74,8 +73,8 @@ namespace CameraStandIn
                 }
             http = new TcpListener(IPAddress.Loopback, httpPort); http.Start();
             sdk = new TcpListener(IPAddress.Loopback, sdkPort); sdk.Start();
-            Task.Run(() => Accept(http, ServeHttp));
-            Task.Run(() => Accept(sdk, ServeSdk));
+            Run(() => Accept(http, ServeHttp));
+            Run(() => Accept(sdk, ServeSdk));
         }
 
         public void Dispose() { stopped = true; http.Stop(); sdk.Stop(); }
@@ -151,13 +150,17 @@ namespace CameraStandIn
 
         sealed class CameraError : Exception { public readonly int Code; public CameraError(int code, string message) : base(message) { Code = code; } }
 
+        /// <summary>Own threads, as SDK sessions stay open and would starve the thread pool.</summary>
+        static void Run(Action work) { new System.Threading.Thread(() => work()) { IsBackground = true }.Start(); }
+
         void Accept(TcpListener listener, Action<TcpClient> serve)
         {
             while (!stopped)
             {
                 TcpClient client;
                 try { client = listener.AcceptTcpClient(); } catch { if (stopped) return; continue; }
-                Task.Run(() => { using (client) try { serve(client); } catch { } });
+                client.NoDelay = true;
+                Run(() => { using (client) try { serve(client); } catch { } });
             }
         }
 
