@@ -37,7 +37,7 @@ namespace CameraArchive {
                     // gets its own view.
                     string key = camera.id + Messages.ai() + camera.ip;
                     // A cached view is reused only while its identity equals the one built from
-                    // the current file list.
+                    // the current file list and sizes, so an appended history line renews it.
                     if (localRegistrationViews != null && localRegistrationViews.TryGetValue(key, out var view) && view.identity == identity) { return view.details; }
                     Dictionary<string, PlateRecord> result = BuildRegistrations(camera, files);
                     // Lists the files again after the build to detect history that changed while
