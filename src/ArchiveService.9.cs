@@ -485,9 +485,9 @@ namespace CameraArchive
         private bool HasConflict(DeviceConfig camera, string list, string plate, string id)
         {
             if (!demo) return ReadParkingRecords(camera, list, plate).Any(item => item.plate == plate && (item.id == id || item.list == list));
-            // In demo mode, any other sample with the same plate counts as a conflict, whatever
-            // its list.
-            return samples[camera.id].Any(item => item.plate == plate && item.id != id);
+            // In demo mode, any other sample of the list with the same plate counts as a conflict,
+            // as the camera's list is read above.
+            return samples[camera.id].Any(item => item.plate == plate && item.id != id && item.list == list);
         }
         /// <summary>
         /// Used for history search: exact, case-sensitive equality with the event plate or the bC
