@@ -9,17 +9,17 @@ namespace CameraArchive.Tests
     /// <summary>Jobs 12-14 for cameras of the default vendor, against stand-in cameras and in demo mode.</summary>
     public class CameraTests
     {
-        static Dictionary<string, object> Req(params object[] pairs)
+        internal static Dictionary<string, object> Req(params object[] pairs)
         {
             var d = new Dictionary<string, object>();
             for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
             return d;
         }
 
-        static KeyValuePair<string, object> Set(string key, object value) { return new KeyValuePair<string, object>(key, value); }
+        internal static KeyValuePair<string, object> Set(string key, object value) { return new KeyValuePair<string, object>(key, value); }
 
         /// <summary>A dT() request as the console sends it (zone sample, a zero price, a location or a folder).</summary>
-        static Dictionary<string, object> Registration(string camera, string plate, string name, string folder = null)
+        internal static Dictionary<string, object> Registration(string camera, string plate, string name, string folder = null)
         {
             var request = Req(Messages.aZ(), camera, Messages.Bj(), plate, Messages.z(), name, Messages.DT(), "+4412345", Messages.cc(), Messages.ak(), Messages.bs(), "2024-02-01 00:00:00", Messages.bT(), "2030-01-01 00:00:00",
                 Messages.aC(), Messages.Cz(), Messages.dn(), folder ?? "LOC1", "deviceId", "d1", "sample", "s1", Messages.A(), "0", Messages.a(), Messages.b());
@@ -27,14 +27,14 @@ namespace CameraArchive.Tests
             return request;
         }
 
-        static string Hash(TestService host, string cookie, string camera, string list, string id, string plate)
+        internal static string Hash(TestService host, string cookie, string camera, string list, string id, string plate)
         {
             var reply = host.Licensed(Messages.Ka(), Req(Messages.aZ(), camera, Messages.cc(), list, Messages.DS(), id, Messages.Bj(), plate), cookie);
             Assert.Equal(200, reply.Status);
             return (string)reply.Json["dynamicOffenceKey"];
         }
 
-        static Dictionary<string, object> Plate(CameraStub camera, string list, string plate) { return camera.Camera.Items(list).FirstOrDefault(r => (string)r["plateNumber"] == plate); }
+        internal static Dictionary<string, object> Plate(CameraStub camera, string list, string plate) { return camera.Camera.Items(list).FirstOrDefault(r => (string)r["plateNumber"] == plate); }
 
         [Fact]
         public void CamerasAreAddedListedEditedAndRemoved()

@@ -1011,7 +1011,8 @@ namespace Resources {
     internal static string eq() => "eq";
     internal static string er() => "er";
     internal static string es() => "es";
-    internal static string et() => "et";
+    // must differ from eT() ignoring case: QueryParkingRecords matches list tags so
+    internal static string et() => "et2";
     internal static string eu() => "eu";
     internal static string ev() => "ev";
     internal static string ew() => "ew";

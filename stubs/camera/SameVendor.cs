@@ -6,7 +6,7 @@
  *     GET /eW            clock <eW><ew>yyyy-MM-ddTHH:mm:ss</ew></eW>
  *     POST /en           vehicle list page: body <eL><el>offset</el>[<eM>plate</eM>]</eL>,
  *                        reply <eO><eP><ep>total</ep><eQ>rows</eQ><er>row</er>...</eP></eO>, a
- *                        row holding es (eT allow list, et black list), id, ei plate, eJ owner,
+ *                        row holding es (eT allow list, et2 black list), id, ei plate, eJ owner,
  *                        ej start, eK end and the other fields the card had
  *     PUT /Fk            card push {"cards":[{id, ei, eJ, ej, eK, FG: FH allow / Fg black,
  *                        Fh: dp add / eY change, ...}]}, reply {"Fl":1} or {"Fl":0,"Fm":why}
@@ -84,7 +84,7 @@ namespace CameraStandIn
         {
             int offset = int.Parse((string)request.Element("el") ?? "0");
             var plate = (string)request.Element("eM") ?? "";
-            var rows = lists["gf"].Select(r => Tuple.Create("eT", r)).Concat(lists["gF"].Select(r => Tuple.Create("et", r)))
+            var rows = lists["gf"].Select(r => Tuple.Create("eT", r)).Concat(lists["gF"].Select(r => Tuple.Create("et2", r)))
                 .Where(t => plate == "" || PlateMatches(Text(t.Item2, "plateNumber"), plate)).ToList();
             var page = rows.Skip(offset).Take(100).ToList();
             var status = new XElement("eP", new XElement("ep", rows.Count), new XElement("eQ", page.Count));

@@ -21,6 +21,7 @@
  */
 #include <errno.h>
 #include <netdb.h>
+#include <poll.h>
 #include <pthread.h>
 #include <signal.h>
 #include <stdint.h>
@@ -304,7 +305,15 @@ static int open_connection(Connection *conn, const char *host, uint16_t port)
         int fd = socket(a->ai_family, a->ai_socktype, a->ai_protocol);
         if (fd < 0) continue;
         set_timeouts(fd, 10000, 5000);
-        if (connect(fd, a->ai_addr, a->ai_addrlen) == 0) conn->fd = fd;
+        int connected = connect(fd, a->ai_addr, a->ai_addrlen) == 0;
+        if (!connected && errno == EINTR) {
+            /* Interrupted by a signal of the host runtime: the connection goes on; wait for it. */
+            struct pollfd wait = { fd, POLLOUT, 0 };
+            int error = 0;
+            socklen_t size = sizeof error;
+            connected = poll(&wait, 1, 5000) == 1 && getsockopt(fd, SOL_SOCKET, SO_ERROR, &error, &size) == 0 && error == 0;
+        }
+        if (connected) conn->fd = fd;
         else close(fd);
     }
     freeaddrinfo(found);
@@ -324,6 +333,7 @@ static int send_line(Connection *conn, Text *line)
     append(line, "\n", 1);
     for (size_t sent = 0; sent < line->length;) {
         ssize_t n = send(conn->fd, line->data + sent, line->length - sent, MSG_NOSIGNAL);
+        if (n < 0 && errno == EINTR) continue;
         if (n <= 0) return fail(10);
         sent += (size_t)n;
     }
@@ -349,6 +359,7 @@ static char *read_line(Connection *conn)
             conn->pending = realloc(conn->pending, conn->capacity);
         }
         ssize_t got = recv(conn->fd, conn->pending + conn->length, conn->capacity - conn->length, 0);
+        if (got < 0 && errno == EINTR) continue;
         if (got <= 0) { lastError = 10; return NULL; }
         conn->length += (size_t)got;
     }
