@@ -71,7 +71,7 @@ namespace CameraArchive.Tests
                 var cookie = host.SetUpAdmin();
                 var id = Register(host, cookie, camera);
                 var reply = host.Licensed(Messages.dT(), Registration(id, "NEW1", "Ann"), cookie).Json;
-                Assert.True(Equals(reply["success"], true), string.Join(",", reply.Select(p => p.Key + "=" + p.Value)));
+                Assert.Equal(true, reply["success"]);
                 var card = Plate(camera, "gf", "NEW1");
                 Assert.Equal("NEW1", card["id"]);
                 Assert.Equal("Ann", card["EL"]);
@@ -157,11 +157,14 @@ namespace CameraArchive.Tests
                 var id = Register(host, cookie, camera);
                 var reply = Search(host, cookie, id);
                 Assert.True(reply.Status == 200 && (bool)reply.Json["complete"], reply.Body);
-                Assert.True(Equals(120, reply.Json["total"]), reply.Body);
+                // Nothing is stored yet: the 120 rows of three pages arrive in a replacement snapshot.
+                Assert.Equal("", reply.Json["error"]);
+                Assert.Equal(120, reply.Json["replacementTotal"]);
                 string first = null;
                 camera.Camera.ReplyEdit = (request, text) => request.StartsWith("POST /GA") ? first = first ?? text : text;
                 var refused = Search(host, cookie, Register(host, cookie, camera));
-                Assert.Equal(Messages.Gb(), refused.Json["error"]);
+                // The scan's error ends the search, either as the refusal or in the finished view.
+                Assert.Equal(Messages.Gb(), refused.Status == 200 ? refused.Json["error"] : refused.Message);
             }
         }
 
