@@ -379,9 +379,9 @@ internal partial class ArchiveService
             if (parts[2] != Messages.BU() + doc.bucket + Messages.aG() || doc.windows.Count > 4096 || doc.rows.Count != 0) throw new IOException(Messages.Bu());
             foreach (ArchiveWindow window in doc.windows) {
                 DateTime start = ParseArchiveTime(window.start), end = ParseArchiveTime(window.end);
-                // Shard names must look like data.NNNNNN.json, at most 256 of them and no
+                // Shard names must be this bucket's shard names, at most 256 of them and no
                 // duplicates.
-                if (end < start || !DateTime.TryParse(window.checkedUtc, out _) || window.shards == null || window.shards.Count > 256 || window.shards.Distinct(StringComparer.Ordinal).Count() != window.shards.Count || window.shards.Any(item => !Regex.IsMatch(item ?? "", @"^data\.[0-9]{6}\.json$"))) throw new IOException(Messages.BV());
+                if (end < start || !DateTime.TryParse(window.checkedUtc, out _) || window.shards == null || window.shards.Count > 256 || window.shards.Distinct(StringComparer.Ordinal).Count() != window.shards.Count || window.shards.Any(item => !Regex.IsMatch(item ?? "", Messages.BW() + doc.bucket + Messages.Bw()))) throw new IOException(Messages.BV());
             }
         } else if (doc.kind == Messages.Bv()) {
             if (!Regex.IsMatch(parts[2], Messages.BW() + doc.bucket + Messages.Bw()) || doc.windows.Count != 0 || doc.rows.Count > MaxParkingIds) throw new IOException(Messages.BX());

@@ -41,9 +41,9 @@ namespace CameraArchive
                 // Duplicate names are removed with ordinal comparison, so each index is loaded and
                 // counted only once.
                 var files = Directory.GetFiles(directory, Messages.Bz())
-                    .Select(GetFileNameOnly)
-                    .Where(HasArchiveExtension)
                     .Select(StripSuffix)
+                    .Where(HasArchiveExtension)
+                    .Select(GetFileNameOnly)
                     .Distinct(StringComparer.Ordinal)
                     .ToArray();
                 foreach (var bucket in files)
