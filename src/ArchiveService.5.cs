@@ -269,30 +269,7 @@ namespace CameraArchive
                 job.localStarted = true;
                 job.localRunning = true;
                 archiveSnapshotLocalActive++;
-                // A worker that finds a result stores it and sets localComplete, which
-                // StartPendingSnapshots requires. An ArchiveException leaves both result and
-                // message null, so the job is cancelled. Other errors finish the job with that
-                // error.
-                ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    CameraRangeResult result = null;
-                    string errorMessage = null;
-                    try
-                    {
-                        if (IsSnapshotCurrent(job)) result = CollectRows(job.camera, job.source, job.start, job.end, job.plate);
-                    }
-                    catch (ArchiveException) { }
-                    catch (Exception exception) { errorMessage = exception.Message; }
-                    lock (ArchiveJobsGate)
-                    {
-                        job.localRunning = false;
-                        archiveSnapshotLocalActive--;
-                        if (!IsSnapshotCurrent(job)) CancelSnapshot(job);
-                        else if (result != null) { job.preparedLocal = result; job.localComplete = true; }
-                        else if (string.IsNullOrWhiteSpace(errorMessage)) { CancelSnapshot(job); }
-                        else { job.error = errorMessage; job.complete = true; job.finishedUtc = DateTime.UtcNow; }
-                    }
-                });
+                ThreadPool.QueueUserWorkItem(_ => RunLocalSnapshotJob(job));
             }
         }
         /// <summary>
@@ -323,32 +300,7 @@ namespace CameraArchive
                 job.running = true;
                 archiveSnapshotActive++;
                 archiveSnapshotBusyCameras.Add(job.camera.id);
-                // The worker computes the rows hash outside the lock. Counters and busy cameras
-                // are released under the gate before the outcome is applied.
-                ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    FetchResult result = null;
-                    string rowsHash = null;
-                    string message = null;
-                    try
-                    {
-                        if (IsSnapshotCurrent(job))
-                        {
-                            result = RunSnapshotFetch(job);
-                            rowsHash = ComputeRowsHash(result.rows);
-                        }
-                    }
-                    catch (Exception exception) { message = exception.Message; }
-                    lock (ArchiveJobsGate)
-                    {
-                        job.running = false;
-                        if (archiveSnapshotActive > 0) archiveSnapshotActive--;
-                        archiveSnapshotBusyCameras.Remove(job.camera.id);
-                        if (!IsSnapshotCurrent(job)) CancelSnapshot(job);
-                        else if (message != null) { job.error = message; job.complete = true; job.finishedUtc = DateTime.UtcNow; }
-                        else if (result != null) CompleteSnapshot(job, result, rowsHash);
-                    }
-                });
+                ThreadPool.QueueUserWorkItem(_ => RunSnapshotJob(job));
             }
         }
         /// <summary>
