@@ -23,7 +23,10 @@ namespace CameraArchive
 
         private static string PlateOf(Dictionary<string, string> row) { return FirstNonEmpty(row, Messages.bC()); }
 
-        private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { return GetDeviceTime(job.camera); }
+        /// <summary>
+        /// The camera's clock, or null when it cannot be read, so a fetch goes on without it.
+        /// </summary>
+        private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
 
         private object QueryBackups(Dictionary<string, object> request) { throw new NotImplementedException(); }
 
