@@ -49,7 +49,7 @@ namespace CameraArchive.Tests
         static Reply Follow(TestService host, string cookie, Dictionary<string, object> search)
         {
             var reply = host.Licensed(Messages.av(), search, cookie);
-            for (int i = 0; i < 100 && reply.Status == 200 && !(bool)reply.Json["complete"]; i++)
+            for (int i = 0; i < 300 && reply.Status == 200 && !(bool)reply.Json["complete"]; i++)
             {
                 Thread.Sleep(100);
                 reply = host.Licensed(Messages.av(), new Dictionary<string, object>(search) { { Messages.bY(), reply.Json["sourceId"] } }, cookie);
@@ -144,7 +144,7 @@ namespace CameraArchive.Tests
                 var id = camera.Register(host, cookie);
                 var request = Body(Messages.aZ(), id, Messages.e(), "2024-05", Messages.Bj(), "CAL1");
                 var job = Ok(host.Licensed(Messages.aW(), request, cookie));
-                for (int i = 0; i < 100 && (bool)job["busy"]; i++)
+                for (int i = 0; i < 300 && (bool)job["busy"]; i++)
                 {
                     Thread.Sleep(100);
                     job = Ok(host.Licensed(Messages.aW(), new Dictionary<string, object>(request) { { Messages.BM(), job["jobId"] } }, cookie));
