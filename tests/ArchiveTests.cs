@@ -98,10 +98,12 @@ namespace CameraArchive.Tests
                 Assert.Equal(120, stored["stored"]);
                 Assert.Equal(0, stored["ranges"]);
 
-                // A shard that no longer validates makes a search that reads it fail.
-                var shard = Directory.GetFiles(Path.Combine(dataDir, Messages.n(), id), Messages.bh() + "*").First();
-                var path = shard.Substring(0, shard.Length - Messages.aH().Length);
-                FileProtection.WriteEncryptedFile(path, FileProtection.ReadEncryptedFile(path).Replace("\"format\":1", "\"format\":2"));
+                // Shards that no longer validate make a search that reads them fail.
+                foreach (var shard in Directory.GetFiles(Path.Combine(dataDir, Messages.n(), id), Messages.bh() + "*"))
+                {
+                    var path = shard.Substring(0, shard.Length - Messages.aH().Length);
+                    FileProtection.WriteEncryptedFile(path, FileProtection.ReadEncryptedFile(path).Replace("\"format\":1", "\"format\":2"));
+                }
                 Assert.Equal(Messages.BT(), Follow(host, cookie, Search(id, Messages.Bj(), "PL1")).Message);
             }
         }
