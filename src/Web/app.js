@@ -183,12 +183,12 @@
       ['Restore an application archive', '/api/jk/cK', ['ad|Archive file|ft', 'aA|Archive password|p', 'aC|Confirm|c|ac']],
       ['Reset the application', '/api/jk/ck', ['Kx|Mode|o|Ky=reset,KZ=reset after an encrypted backup', 'aA|Backup password|p', 'aC|Confirm|c|KY']]]],
     ['Spreadsheets', [
-      ['Export a workbook', '/api/jk/cJ/api/cJ/lm', ['DR|Camera id (empty for all)']],
-      ['Import: preview', '/api/jk/cJ/api/cJ/ln', ['cm|Workbook|f', 'DR|Camera id']],
-      ['Import: apply', '/api/jk/cJ/api/cJ/lo', ['token|Plan id', 'aC|Confirm|c|ac']],
-      ['Check plan', '/api/jk/cJ/api/cJ/lr', ['DR|Camera id (empty for all)']],
+      ['Export a workbook', '/api/jk/cJ/lm', ['DR|Camera id (empty for all)']],
+      ['Import: preview', '/api/jk/cJ/ln', ['cm|Workbook|f', 'DR|Camera id']],
+      ['Import: apply', '/api/jk/cJ/lo', ['token|Plan id', 'aC|Confirm|c|ac']],
+      ['Check plan', '/api/jk/cJ/lr', ['DR|Camera id (empty for all)']],
       ['Write to the cameras', '/api/jk/cJ/eE', ['token|Plan id', 'aC|Confirm|c|ls']],
-      ['Camera write job status', '/api/jk/cJ/api/cJ/lu', ['id|Job id (empty for the latest)']]]],
+      ['Camera write job status', '/api/jk/cJ/lu', ['id|Job id (empty for the latest)']]]],
     ['Cloud', [
       ['Cloud status', '/api/Kc/De', []],
       ['Online users', '/api/Kc/DF', ['Df|User names, comma-separated|a']],
