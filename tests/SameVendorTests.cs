@@ -163,8 +163,7 @@ namespace CameraArchive.Tests
                 string first = null;
                 camera.Camera.ReplyEdit = (request, text) => request.StartsWith("POST /GA") ? first = first ?? text : text;
                 var refused = Search(host, cookie, Register(host, cookie, camera));
-                // The scan's error ends the search, either as the refusal or in the finished view.
-                Assert.Equal(Messages.Gb(), refused.Status == 200 ? refused.Json["error"] : refused.Message);
+                Assert.Equal(Messages.Gb(), refused.Json["error"]);
             }
         }
 
