@@ -105,7 +105,9 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// One cloud command on its way through the handlers the router uses for the same job.
+        /// One cloud command on its way through the handlers the router uses for the same job;
+        /// MatchesRecord finds the record it leaves behind: its plate in its target list dV() (a
+        /// move) or its list cc().
         /// </summary>
         private sealed class ConfigRowMatcher
         {
@@ -119,7 +121,7 @@ namespace CameraArchive
 
             public object RunChange() { return owner.ProcessRequest(camera, request, user.username, operation == Messages.dN(), false); }
 
-            public bool MatchesRecord(StorageModels.VisitorRecord record) { return NormalizePlate(record.plate) == NormalizePlate(GetString(request, Messages.Bj())); }
+            public bool MatchesRecord(StorageModels.VisitorRecord record) { return record.list == (GetString(request, Messages.dV()) == Messages.B() ? GetString(request, Messages.cc()) : GetString(request, Messages.dV())) && NormalizePlate(record.plate) == NormalizePlate(GetString(request, Messages.Bj())); }
         }
 
         private sealed class ExistingFieldFinder

@@ -31,8 +31,6 @@ namespace CameraArchive {
         /// journal had to be reported, or when the service stops during the upload.
         /// </summary>
         void SynchronizeCloud() {
-            var projector = new RowProjector();
-            projector.owner = this;
             // cloudOptions is loaded once, under cloudStateGate. Later reads of its enabled flag
             // and hash maps happen outside this lock.
             lock (cloudStateGate) {
@@ -45,6 +43,14 @@ namespace CameraArchive {
                 return;
             }
             ApplyRegistrationChange(cloudOptions.license, false);
+            SynchronizeLicensedCloud();
+        }
+        /// <summary>
+        /// Everything in a sync cycle after the licence check.
+        /// </summary>
+        internal void SynchronizeLicensedCloud() {
+            var projector = new RowProjector();
+            projector.owner = this;
             // Metadata is refreshed when deviceKey equals the Resources.Messages.B() value or when
             // the cloudMetadataNext time has passed.
             if (cloudOptions.deviceKey == Resources.Messages.B() || DateTime.UtcNow >= cloudMetadataNext) {
@@ -234,9 +240,10 @@ namespace CameraArchive {
                     Func<object> action;
                     // Import path. After the confirmation is applied and the location is
                     // validated, the current plate matches are collected. If any exist, the header
-                    // must carry dR() set to true and a dr() hash of the matches' CH() values,
-                    // sorted ordinally and joined with P(). This ties the confirmation to exactly
-                    // that set of matches, whatever their order.
+                    // must carry dR() set to true and a dr() hash of the matches' uploaded row ids
+                    // (camera, list and record id, as BuildReceiptRecord hashes them), sorted
+                    // ordinally and joined with P(). This ties the confirmation to exactly that
+                    // set of matches, whatever their order.
                     if (context.operation == Resources.Messages.dp()) {
                         context.request = ApplyConfirmation(context.camera, context.request, AsDictionary(header.ContainsKey(Resources.Messages.dQ()) ? header[Resources.Messages.dQ()] : null), false);
                         ValidateLocation(context.request);
@@ -246,7 +253,7 @@ namespace CameraArchive {
                         var raw = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(CollectPlateMatches(context.request, false))));
                         var rows = (raw[Resources.Messages.dq()] as System.Collections.IEnumerable ?? new object[0]).Cast<object>().ToArray();
                         if (rows.Length > 0) {
-                            var values = rows.Cast<object>().Select(item => AsDictionary(item)).Select(item => GetString(item, Resources.Messages.CH())).OrderBy(item => item, StringComparer.Ordinal).ToArray();
+                            var values = rows.Cast<object>().Select(item => AsDictionary(item)).Select(item => KeyDerivation.HashToken(GetString(item, Resources.Messages.aZ()) + Resources.Messages.ai() + GetString(item, Resources.Messages.cc()) + GetString(item, Resources.Messages.DS()))).OrderBy(item => item, StringComparer.Ordinal).ToArray();
                             if (!Equals(header.ContainsKey(Resources.Messages.dR()) ? header[Resources.Messages.dR()] : false, true) || GetString(header, Resources.Messages.dr()) != KeyDerivation.HashToken(string.Join(Resources.Messages.P(), values))) {
                                 throw new Exception(Resources.Messages.dS());
                             }
@@ -272,7 +279,7 @@ namespace CameraArchive {
                         var vehicle = ParseParkingRecord(ToStringDictionary(parsed), bookingName);
                         ApplyRegistrations(context.camera, new List<VehicleRecord> { vehicle });
                         var current = FindCurrentRecord(context.camera.id, bookingName, vehicle.plate);
-                        var replicatedProposed = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(BuildReceiptRecord(context.camera, vehicle, new LocationResolver(LoadFolders(), null), current, HasRecord(context.camera, bookingName, slot, location2)))));
+                        var replicatedProposed = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(BuildReceiptRecord(context.camera, vehicle, new LocationResolver(LoadFolders(), null), current, LoadBackupFile(context.camera.id).records.Where(new RecordKey { list = bookingName, id = slot, plate = location2 }.Matches).Any(IsSampleRecord)))));
                         // The receipt rebuilt from the camera's current record must have the same
                         // DV() hash as the command's input. A different hash means the record is
                         // not the one the command was built against, so the command stops before

@@ -1,0 +1,143 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Reflection;
+using System.Security.Cryptography.X509Certificates;
+using System.Web.Script.Serialization;
+using Resources;
+using Xunit;
+
+namespace CameraArchive.Tests
+{
+    public class CloudTests
+    {
+        static Dictionary<string, object> D(params object[] pairs)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
+            return d;
+        }
+
+        static string CookieHeader(string cookie) { return Messages.jT() + ": " + cookie; }
+
+        [Fact]
+        public void ConnectStatusOnlineUsersAndDisconnect()
+        {
+            using (var cloud = new CloudStandIn())
+            using (var host = new TestService(demo: true))
+            {
+                var cookie = host.SetUpAdmin();
+                var status = host.Licensed(Messages.DG(), D(Messages.DH(), Messages.Bl()), cookie).Json;
+                var tenant = cloud.Tenant;
+                Assert.Equal(true, status["enabled"]);
+                Assert.Equal("online", status["onlineState"]);
+                Assert.Equal(tenant["id"], status["slug"]);
+                Assert.Equal(Messages.DB(), status["endpoint"]);
+                Assert.Equal("test-licence", tenant["licence"]);
+
+                status = host.Licensed(Messages.DF(), D(Messages.Df(), new[] { Messages.EQ() }), cookie).Json;
+                Assert.Equal(true, ((System.Collections.IList)status["accounts"]).Cast<Dictionary<string, object>>().Single()["onlineEnabled"]);
+                Assert.Equal(Messages.MX(), host.Licensed(Messages.DF(), D(Messages.Df(), new[] { "nobody" }), cookie).Message);
+                Assert.Equal(true, host.Licensed(Messages.De(), D(), cookie).Json["enabled"]);
+
+                Assert.Equal(false, host.Licensed(Messages.DG(), D(Messages.DH(), Messages.Dh()), cookie).Json["enabled"]);
+                Assert.Equal(Messages.DI(), host.Licensed(Messages.DG(), D(Messages.DH(), "maybe"), cookie).Message);
+            }
+        }
+
+        [Fact]
+        public void CommandForUserNotOnlineIsRefusedAndReported()
+        {
+            using (var cloud = new CloudStandIn())
+            using (var host = new TestService(demo: true))
+            {
+                var cookie = host.SetUpAdmin();
+                host.Licensed(Messages.DG(), D(Messages.DH(), Messages.Bl()), cookie);
+                cloud.Queue(D(Messages.aZ(), "c1", Messages.cU(), Messages.EQ(), Messages.Dv(), Messages.dp(), Messages.dm(), D(Messages.Cv(), D(Messages.DR(), Messages.IN(), Messages.Bj(), "NEW1"))));
+                host.Service.SynchronizeLicensedCloud();
+                var report = cloud.Reports.Single();
+                Assert.Equal("c1", report["id"]);
+                Assert.Equal(Messages.ED(), report["state"]);
+                Assert.Equal(Messages.Mx(), report["message"]);
+                Assert.Equal(0, cloud.Command("c1")["renewed"]);
+            }
+        }
+
+        [Fact]
+        public void BadSignatureAndExpiredLicenceAreRefused()
+        {
+            using (var host = new TestService(demo: true))
+            {
+                var cookie = host.SetUpAdmin();
+                using (var cloud = new CloudStandIn())
+                {
+                    host.Licensed(Messages.DG(), D(Messages.DH(), Messages.Bl()), cookie);
+                    var options = typeof(ArchiveService).GetField("cloudOptions", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Service);
+                    options.GetType().GetField("deviceKey").SetValue(options, new string('0', 64));
+                    var error = Assert.ThrowsAny<IOException>(() => host.Service.SynchronizeLicensedCloud());
+                    Assert.Equal("bad signature", error.Message);
+                    Assert.Equal(Messages.DJ(), error.GetType().GetField("Code").GetValue(error));
+                    Assert.Null(cloud.Tenant["config"]);
+                }
+                // The cloud refuses the licence: connecting fails and leaves the link off.
+                using (var cloud = new CloudStandIn("--expired", "test-licence"))
+                {
+                    Assert.Equal("subscription expired", host.Licensed(Messages.DG(), D(Messages.DH(), Messages.Bl()), cookie).Message);
+                    var status = host.Licensed(Messages.De(), D(), cookie).Json;
+                    Assert.Equal(false, status["enabled"]);
+                    Assert.Equal(Messages.Dk(), status["onlineState"]);
+                    Assert.Equal("subscription expired", status["lastError"]);
+                }
+            }
+        }
+    }
+
+    /// <summary>
+    /// The cloud stand-in (stubs/cloud/cloud.py) on 127.0.0.1:443 with its own folder; the service
+    /// reaches it through the hosts entry for cloud-service.example and trusts exactly its certificate.
+    /// </summary>
+    sealed class CloudStandIn : IDisposable
+    {
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "cloud-" + Guid.NewGuid().ToString("N"));
+        public string Commands { get { return Path.Combine(Dir, "commands.jsonl"); } }
+        readonly Process process;
+
+        public CloudStandIn(params string[] options)
+        {
+            if (!Dns.GetHostAddresses("cloud-service.example").Any(IPAddress.IsLoopback))
+                throw new InvalidOperationException("cloud-service.example must resolve to 127.0.0.1 (hosts entry, see README)");
+            var root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!File.Exists(Path.Combine(root, "stubs", "cloud", "cloud.py"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            for (int tries = 0; ; tries++)
+            {
+                process = Process.Start(new ProcessStartInfo("python3", string.Join(" ", new[] { Path.Combine(root, "stubs", "cloud", "cloud.py"), "--dir", Dir, "--commands", Commands }.Concat(options)))
+                { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+                if (process.StandardOutput.ReadLine() != null) break;
+                // Another test run may hold the port for a while.
+                if (tries > 60) throw new InvalidOperationException(process.StandardError.ReadToEnd());
+                System.Threading.Thread.Sleep(1000);
+            }
+            var pem = File.ReadAllText(Path.Combine(Dir, "cert.pem"));
+            var der = Convert.FromBase64String(string.Concat(pem.Split('\n').Where(l => !l.StartsWith("-----"))));
+            ServicePointManager.ServerCertificateValidationCallback = (sender, certificate, chain, errors) => certificate != null && certificate.GetRawCertData().SequenceEqual(der);
+        }
+
+        /// <summary>What the stand-in keeps, as it wrote it to state.json.</summary>
+        public Dictionary<string, object> State { get { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Dir, "state.json"))); } }
+
+        public Dictionary<string, object>[] Reports { get { return ((System.Collections.IList)State["reports"]).Cast<Dictionary<string, object>>().ToArray(); } }
+
+        /// <summary>The lease the stand-in keeps for a command it handed out.</summary>
+        public Dictionary<string, object> Command(string id) { return (Dictionary<string, object>)((Dictionary<string, object>)State["commands"])[id]; }
+
+        /// <summary>The one tenant the service was given.</summary>
+        public Dictionary<string, object> Tenant { get { return ((Dictionary<string, object>)State["tenants"]).Values.Cast<Dictionary<string, object>>().Single(); } }
+
+        public void Queue(object command) { File.AppendAllText(Commands, new JavaScriptSerializer().Serialize(command) + "\n"); }
+
+        public void Dispose() { if (!process.HasExited) process.Kill(); process.WaitForExit(); }
+    }
+}
