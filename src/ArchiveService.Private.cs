@@ -253,7 +253,7 @@ namespace CameraArchive {
                         var raw = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(CollectPlateMatches(context.request, false))));
                         var rows = (raw[Resources.Messages.dq()] as System.Collections.IEnumerable ?? new object[0]).Cast<object>().ToArray();
                         if (rows.Length > 0) {
-                            var values = rows.Cast<object>().Select(item => AsDictionary(item)).Select(item => KeyDerivation.HashToken(GetString(item, Resources.Messages.aZ()) + Resources.Messages.ai() + GetString(item, Resources.Messages.cc()) + GetString(item, Resources.Messages.DS()))).OrderBy(item => item, StringComparer.Ordinal).ToArray();
+                            var values = rows.Cast<object>().Select(item => AsDictionary(item)).Select(item => KeyDerivation.HashToken(GetString(item, Resources.Messages.aZ()) + Resources.Messages.ai() + GetString(item, Resources.Messages.cc()) + Resources.Messages.ai() + GetString(item, Resources.Messages.DS()))).OrderBy(item => item, StringComparer.Ordinal).ToArray();
                             if (!Equals(header.ContainsKey(Resources.Messages.dR()) ? header[Resources.Messages.dR()] : false, true) || GetString(header, Resources.Messages.dr()) != KeyDerivation.HashToken(string.Join(Resources.Messages.P(), values))) {
                                 throw new Exception(Resources.Messages.dS());
                             }

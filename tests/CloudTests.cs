@@ -49,6 +49,46 @@ namespace CameraArchive.Tests
         }
 
         [Fact]
+        public void CycleUploadsChangesAndRunsImportAndChangeCommands()
+        {
+            using (var cloud = new CloudStandIn())
+            using (var host = new TestService(demo: true))
+            {
+                var cookie = host.SetUpAdmin();
+                host.Licensed(Messages.DG(), D(Messages.DH(), Messages.Bl()), cookie);
+                host.Licensed(Messages.DF(), D(Messages.Df(), new[] { Messages.EQ() }), cookie);
+                foreach (var camera in new[] { Messages.IN(), Messages.IP() }) Assert.Equal(200, host.Licensed(Messages.cn(), D("cameraId", camera), cookie).Status);
+                host.Service.SynchronizeLicensedCloud();
+                var rows = cloud.Records;
+                Assert.Equal(rows.Keys.OrderBy(k => k), cloud.Batches[0]["dF"].OrderBy(k => k));
+                Assert.Equal(3, rows.Count);
+                Assert.Equal(Messages.EQ(), ((System.Collections.IList)cloud.Tenant["users"]).Cast<Dictionary<string, object>>().Single()["username"]);
+
+                // The plate is held on the other camera: the import carries the confirmation of that row.
+                var held = rows.Values.Single(r => (string)r[Messages.DR()] == Messages.IP());
+                cloud.Queue(D(Messages.aZ(), "c1", Messages.cU(), Messages.EQ(), Messages.Dv(), Messages.dp(), Messages.dm(), D(Messages.dR(), true, Messages.dr(), KeyDerivation.HashToken((string)held[Messages.aZ()]), Messages.Cv(),
+                    D(Messages.DR(), Messages.IN(), Messages.Bj(), held[Messages.Bj()], Messages.Ds(), "Owner Three", Messages.DT(), "555", Messages.Dt(), "Lot-A", Messages.cc(), Messages.ak(), Messages.bs(), "2025-01-01T00:00:00", Messages.bT(), "2030-01-01T00:00:00"))));
+                var row = rows.Values.Single(r => (string)r[Messages.DR()] == Messages.IN() && (string)r[Messages.cc()] == Messages.ak());
+                cloud.Queue(D(Messages.aZ(), "c2", Messages.cU(), Messages.EQ(), Messages.Dv(), "change", Messages.dm(), D(Messages.Cv(),
+                    D(Messages.DR(), Messages.IN(), Messages.DS(), row[Messages.DS()], Messages.cc(), Messages.ak(), Messages.Bj(), row[Messages.Bj()], Messages.DT(), "777", Messages.Dt(), "Lot-B", Messages.DV(), row[Messages.DV()]))));
+                host.Service.SynchronizeLicensedCloud();
+                host.Service.SynchronizeLicensedCloud();
+                host.Service.SynchronizeLicensedCloud();
+                foreach (var id in new[] { "c1", "c2" })
+                {
+                    Assert.Equal(Messages.Eb(), cloud.Reports.Single(r => (string)r["id"] == id)["state"]);
+                    Assert.Equal(1, cloud.Command(id)["renewed"]);
+                }
+                // Nothing changed before the import; then the imported row, then the changed one.
+                Assert.Empty(cloud.Batches[1]["dF"]);
+                var imported = cloud.Records.Values.Single(r => (string)r[Messages.DR()] == Messages.IN() && (string)r[Messages.Bj()] == (string)held[Messages.Bj()]);
+                Assert.Equal(new[] { imported[Messages.aZ()] }, cloud.Batches[2]["dF"]);
+                Assert.Equal(new[] { row[Messages.aZ()] }, cloud.Batches[3]["dF"]);
+                Assert.Equal("777", cloud.Records[(string)row[Messages.aZ()]][Messages.DT()]);
+            }
+        }
+
+        [Fact]
         public void CommandForUserNotOnlineIsRefusedAndReported()
         {
             using (var cloud = new CloudStandIn())
@@ -129,6 +169,11 @@ namespace CameraArchive.Tests
         public Dictionary<string, object> State { get { return new JavaScriptSerializer { MaxJsonLength = int.MaxValue }.Deserialize<Dictionary<string, object>>(File.ReadAllText(Path.Combine(Dir, "state.json"))); } }
 
         public Dictionary<string, object>[] Reports { get { return ((System.Collections.IList)State["reports"]).Cast<Dictionary<string, object>>().ToArray(); } }
+
+        public Dictionary<string, Dictionary<string, object>> Records { get { return ((Dictionary<string, object>)Tenant["records"]).ToDictionary(p => p.Key, p => (Dictionary<string, object>)p.Value); } }
+
+        /// <summary>The ids each upload carried, by key (dF records, df deletions, dG receipts, dg history).</summary>
+        public Dictionary<string, string[]>[] Batches { get { return ((System.Collections.IList)Tenant["batches"]).Cast<Dictionary<string, object>>().Select(b => b.ToDictionary(p => p.Key, p => ((System.Collections.IList)p.Value).Cast<string>().ToArray())).ToArray(); } }
 
         /// <summary>The lease the stand-in keeps for a command it handed out.</summary>
         public Dictionary<string, object> Command(string id) { return (Dictionary<string, object>)((Dictionary<string, object>)State["commands"])[id]; }

@@ -944,7 +944,7 @@ namespace Resources {
     internal static string di() => "di";
     internal static string dj() => "dj";
     internal static string dk() => "dk";
-    internal static string dl() => "null";
+    internal static string dl() => ""; // a cleared cloud journal: Deserialize<CloudJournal> gives null for it under Mono too (Mono throws on "null")
     internal static string dm() => "dm";
     internal static string dn() => "dn";
     internal static string @do() => "do";
