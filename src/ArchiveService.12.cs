@@ -71,8 +71,8 @@ internal partial class ArchiveService : IDisposable {
             { Messages.DV(), previousLocation },
             { Messages.aC(), Messages.Cz() },
             { Messages.Bj(), GetString(config, Messages.Bj()).Trim() },
-            { Messages.z(), payment.ownerChanged ? GetString(config, Messages.z()).Trim() : info.name ?? Messages.B() },
-            { Messages.DT(), payment.phoneChanged ? GetString(config, Messages.DT()).Trim() : info.phone ?? Messages.B() },
+            { Messages.z(), payment.ownerChanged ? GetString(config, "ownerName").Trim() : info.name ?? Messages.B() },
+            { Messages.DT(), payment.phoneChanged ? GetString(config, "ownerPhone").Trim() : info.phone ?? Messages.B() },
             { Messages.dn(), info.registrationLocation },
             { Messages.dv(), location },
             { Messages.bs(), info.start ?? Messages.B() },
@@ -183,8 +183,8 @@ internal partial class ArchiveService : IDisposable {
         return folder + Messages.hO() + plate;
     }
     /// <summary>
-    /// Returns the ranges, projected with a folder-key lookup, together with the keys and names of
-    /// deleted folders.
+    /// Returns the ranges, projected with a folder-key lookup, together with the names of active
+    /// folders and the keys and names of deleted folders.
     /// </summary>
     private static object BuildFolderIndex(List<FolderEntry> vehicles, List<FolderRange> ranges) {
         var projector = new FolderRangeProjector();
@@ -192,7 +192,7 @@ internal partial class ArchiveService : IDisposable {
         var adjusted = ranges.Select(projector.Project).ToList();
         var deleted = vehicles.Where(vehicle => vehicle.deleted).ToArray();
         return new FolderRanges<IEnumerable<string>, Dictionary<string, string>, List<FolderRangeQuery<string, string, bool, string, string, int, int, int>>>(
-            deleted.Select(vehicle => vehicle.key),
+            vehicles.Where(IsActiveFolder2).Select(FolderNameOf),
             deleted.ToDictionary(vehicle => vehicle.key, vehicle => vehicle.name, StringComparer.Ordinal),
             adjusted);
     }

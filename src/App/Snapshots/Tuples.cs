@@ -222,16 +222,16 @@ namespace App.Snapshots
         public TWidth width { get; }
     }
 
-    internal sealed class FolderRanges<TDeletedKeys,TDeletedNames,TAdjusted>
+    internal sealed class FolderRanges<TFolders,TDeletedNames,TAdjusted>
     {
-        public FolderRanges(TDeletedKeys deletedKeys, TDeletedNames deletedNames, TAdjusted adjusted)
+        public FolderRanges(TFolders folders, TDeletedNames deletedNames, TAdjusted adjusted)
         {
-            this.deletedKeys = deletedKeys;
+            this.folders = folders;
             this.deletedNames = deletedNames;
             this.adjusted = adjusted;
         }
 
-        public TDeletedKeys deletedKeys { get; }
+        public TFolders folders { get; }
         public TDeletedNames deletedNames { get; }
         public TAdjusted adjusted { get; }
     }
@@ -392,12 +392,12 @@ namespace App.Snapshots
 
     internal sealed class RecordNumber<TRecordNo>
     {
-        public RecordNumber(TRecordNo recordNo)
+        public RecordNumber(TRecordNo id)
         {
-            this.recordNo = recordNo;
+            this.id = id;
         }
 
-        public TRecordNo recordNo { get; }
+        public TRecordNo id { get; }
     }
 
     internal sealed class RecordPage<TTotal,TRecords,TLimit,TLimited,TTableId,TLocation,TNote,TError>
