@@ -51,40 +51,43 @@ namespace CameraArchive.Tests
         [Fact]
         public void CycleUploadsChangesAndRunsImportAndChangeCommands()
         {
+            var seed = new Dictionary<string, object> { { "gf", new[] { D("id", 1, "plateNumber", "EF789", "EL", "Owner Four", "startTime", "2024-01-01 00:00:00", "endTime", "2099-12-31 23:59:59") } }, { "gF", new object[0] } };
             using (var cloud = new CloudStandIn())
-            using (var host = new TestService(demo: true))
+            using (var north = new CameraStub())
+            using (var south = new CameraStub(seed))
+            using (var host = new TestService())
             {
                 var cookie = host.SetUpAdmin();
                 host.Licensed(Messages.DG(), D(Messages.DH(), Messages.Bl()), cookie);
                 host.Licensed(Messages.DF(), D(Messages.Df(), new[] { Messages.EQ() }), cookie);
-                foreach (var camera in new[] { Messages.IN(), Messages.IP() }) Assert.Equal(200, host.Licensed(Messages.cn(), D("cameraId", camera), cookie).Status);
+                foreach (var camera in new[] { north, south }) Assert.Equal(200, host.Licensed(Messages.cn(), D("cameraId", camera.Register(host, cookie)), cookie).Status);
                 host.Service.SynchronizeLicensedCloud();
                 var rows = cloud.Records;
                 Assert.Equal(rows.Keys.OrderBy(k => k), cloud.Batches[0]["dF"].OrderBy(k => k));
-                Assert.Equal(3, rows.Count);
+                Assert.Equal(4, rows.Count);
                 Assert.Equal(Messages.EQ(), ((System.Collections.IList)cloud.Tenant["users"]).Cast<Dictionary<string, object>>().Single()["username"]);
 
                 // The plate is held on the other camera: the import carries the confirmation of that row.
-                var held = rows.Values.Single(r => (string)r[Messages.DR()] == Messages.IP());
+                var held = rows.Values.Single(r => (string)r[Messages.DR()] == south.Id);
                 cloud.Queue(D(Messages.aZ(), "c1", Messages.cU(), Messages.EQ(), Messages.Dv(), Messages.dp(), Messages.dm(), D(Messages.dR(), true, Messages.dr(), KeyDerivation.HashToken((string)held[Messages.aZ()]), Messages.Cv(),
-                    D(Messages.DR(), Messages.IN(), Messages.Bj(), held[Messages.Bj()], Messages.Ds(), "Owner Three", Messages.DT(), "555", Messages.Dt(), "Lot-A", Messages.cc(), Messages.ak(), Messages.bs(), "2025-01-01T00:00:00", Messages.bT(), "2030-01-01T00:00:00"))));
-                var row = rows.Values.Single(r => (string)r[Messages.DR()] == Messages.IN() && (string)r[Messages.cc()] == Messages.ak());
+                    D(Messages.DR(), north.Id, Messages.Bj(), "EF789", Messages.Ds(), "Owner Five", Messages.DT(), "555", Messages.Dt(), "Lot-A", Messages.cc(), Messages.ak(), Messages.bs(), "2025-01-01T00:00:00", Messages.bT(), "2030-01-01T00:00:00"))));
+                var row = rows.Values.Single(r => (string)r[Messages.Bj()] == "AB123");
                 cloud.Queue(D(Messages.aZ(), "c2", Messages.cU(), Messages.EQ(), Messages.Dv(), "change", Messages.dm(), D(Messages.Cv(),
-                    D(Messages.DR(), Messages.IN(), Messages.DS(), row[Messages.DS()], Messages.cc(), Messages.ak(), Messages.Bj(), row[Messages.Bj()], Messages.DT(), "777", Messages.Dt(), "Lot-B", Messages.DV(), row[Messages.DV()]))));
+                    D(Messages.DR(), north.Id, Messages.DS(), row[Messages.DS()], Messages.cc(), Messages.ak(), Messages.dU(), "AB123", Messages.Bj(), "AB124", Messages.DT(), "777", Messages.Dt(), "Lot-B", Messages.DV(), row[Messages.DV()]))));
                 host.Service.SynchronizeLicensedCloud();
                 host.Service.SynchronizeLicensedCloud();
                 host.Service.SynchronizeLicensedCloud();
                 foreach (var id in new[] { "c1", "c2" })
                 {
-                    Assert.Equal(Messages.Eb(), cloud.Reports.Single(r => (string)r["id"] == id)["state"]);
+                    var report = cloud.Reports.Single(r => (string)r["id"] == id);
+                    Assert.Equal(Messages.Eb() + " " + Messages.EC(), report["state"] + " " + report["message"]);
                     Assert.Equal(1, cloud.Command(id)["renewed"]);
                 }
+                Assert.Equal(new[] { "AB124", "CD456", "EF789" }, north.Camera.Items("gf").Select(r => (string)r["plateNumber"]).OrderBy(p => p));
                 // Nothing changed before the import; then the imported row, then the changed one.
                 Assert.Empty(cloud.Batches[1]["dF"]);
-                var imported = cloud.Records.Values.Single(r => (string)r[Messages.DR()] == Messages.IN() && (string)r[Messages.Bj()] == (string)held[Messages.Bj()]);
-                Assert.Equal(new[] { imported[Messages.aZ()] }, cloud.Batches[2]["dF"]);
-                Assert.Equal(new[] { row[Messages.aZ()] }, cloud.Batches[3]["dF"]);
-                Assert.Equal("777", cloud.Records[(string)row[Messages.aZ()]][Messages.DT()]);
+                Assert.Equal(new[] { "EF789" }, cloud.Batches[2]["dF"].Select(id => cloud.Records[id][Messages.Bj()]));
+                Assert.Equal(new[] { "AB124" }, cloud.Batches[3]["dF"].Select(id => cloud.Records[id][Messages.Bj()]));
             }
         }
 
