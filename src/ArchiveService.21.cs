@@ -124,11 +124,15 @@ namespace CameraArchive
             public bool MatchesRecord(StorageModels.VisitorRecord record) { return record.list == (GetString(request, Messages.dV()) == Messages.B() ? GetString(request, Messages.cc()) : GetString(request, Messages.dV())) && NormalizePlate(record.plate) == NormalizePlate(GetString(request, Messages.Bj())); }
         }
 
+        /// <summary>
+        /// A phone field is in use when some existing record holds a value in it, the same test
+        /// ParseParkingRecord's FirstNonEmpty makes when it reads the phone.
+        /// </summary>
         private sealed class ExistingFieldFinder
         {
             public List<VehicleRecord> existing;
 
-            public bool HasField(string field) { return existing.Any(record => record.raw is IDictionary raw && raw.Contains(field)); }
+            public bool HasField(string field) { return existing.Any(record => record.raw is IDictionary raw && !string.IsNullOrWhiteSpace(Convert.ToString(raw[field]))); }
         }
     }
 }
