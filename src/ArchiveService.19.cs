@@ -650,6 +650,16 @@ namespace CameraArchive
                 return ResolveLocation(value, out folderKey);
             }
 
+            /// <summary>
+            /// The stored form of a display form that ResolveName gives: a folder's name, alone or
+            /// followed by the separator and an id, becomes that folder's key; other text stays.
+            /// </summary>
+            internal string ResolveKey(string value)
+            {
+                foreach (var folder in names) if (value == folder.Value || value.StartsWith(folder.Value + Messages.hO(), StringComparison.Ordinal)) return folder.Key + value.Substring(folder.Value.Length);
+                return value;
+            }
+
             internal VehicleRecord ApplyLocation(VehicleRecord record)
             {
                 string source = record.registrationLocation;

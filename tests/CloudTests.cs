@@ -67,13 +67,16 @@ namespace CameraArchive.Tests
                 Assert.Equal(4, rows.Count);
                 Assert.Equal(Messages.EQ(), ((System.Collections.IList)cloud.Tenant["users"]).Cast<Dictionary<string, object>>().Single()["username"]);
 
+                // A renamed folder: its key stays "North", the cloud sees and sends its name "Main".
+                host.Licensed(Messages.Hr() + Messages.HS(), D(Messages.z(), "North"), cookie);
+                host.Licensed(Messages.Hr() + Messages.Ht(), D(Messages.gb(), "North", Messages.z(), "Main"), cookie);
                 // The plate is held on the other camera: the import carries the confirmation of that row.
                 var held = rows.Values.Single(r => (string)r[Messages.DR()] == south.Id);
                 cloud.Queue(D(Messages.aZ(), "c1", Messages.cU(), Messages.EQ(), Messages.Dv(), Messages.dp(), Messages.dm(), D(Messages.dR(), true, Messages.dr(), KeyDerivation.HashToken((string)held[Messages.aZ()]), Messages.Cv(),
-                    D(Messages.DR(), north.Id, Messages.Bj(), "EF789", Messages.Ds(), "Owner Five", Messages.DT(), "555", Messages.Dt(), "Lot-A", Messages.cc(), Messages.ak(), Messages.bs(), "2025-01-01T00:00:00", Messages.bT(), "2030-01-01T00:00:00"))));
+                    D(Messages.DR(), north.Id, Messages.Bj(), "EF789", Messages.Ds(), "Owner Five", Messages.DT(), "555", Messages.Dt(), "Main", Messages.cc(), Messages.ak(), Messages.bs(), "2025-01-01T00:00:00", Messages.bT(), "2030-01-01T00:00:00"))));
                 var row = rows.Values.Single(r => (string)r[Messages.Bj()] == "AB123");
                 cloud.Queue(D(Messages.aZ(), "c2", Messages.cU(), Messages.EQ(), Messages.Dv(), "change", Messages.dm(), D(Messages.Cv(),
-                    D(Messages.DR(), north.Id, Messages.DS(), row[Messages.DS()], Messages.cc(), Messages.ak(), Messages.dU(), "AB123", Messages.Bj(), "AB124", Messages.DT(), "777", Messages.Dt(), "Lot-B", Messages.DV(), row[Messages.DV()]))));
+                    D(Messages.DR(), north.Id, Messages.DS(), row[Messages.DS()], Messages.cc(), Messages.ak(), Messages.dU(), "AB123", Messages.Bj(), "AB124", Messages.DT(), "777", Messages.Dt(), "Main", Messages.DV(), row[Messages.DV()]))));
                 host.Service.SynchronizeLicensedCloud();
                 host.Service.SynchronizeLicensedCloud();
                 host.Service.SynchronizeLicensedCloud();
@@ -84,6 +87,8 @@ namespace CameraArchive.Tests
                     Assert.Equal(1, cloud.Command(id)["renewed"]);
                 }
                 Assert.Equal(new[] { "AB124", "CD456", "EF789" }, north.Camera.Items("gf").Select(r => (string)r["plateNumber"]).OrderBy(p => p));
+                var listed = ((System.Collections.IList)host.Licensed(Messages.Kj(), D(Messages.aZ(), north.Id), cookie).Json["data"]).Cast<Dictionary<string, object>>();
+                Assert.Equal(new[] { "North", "North" }, listed.Where(r => (string)r["plate"] != "CD456" && (string)r["list"] == Messages.ak()).Select(r => r["parkingFolderKey"]));
                 // Nothing changed before the import; then the imported row, then the changed one.
                 Assert.Empty(cloud.Batches[1]["dF"]);
                 Assert.Equal(new[] { "EF789" }, cloud.Batches[2]["dF"].Select(id => cloud.Records[id][Messages.Bj()]));
