@@ -108,7 +108,9 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// One cloud command on its way through the handlers the router uses for the same job.
+        /// One cloud command on its way through the handlers the router uses for the same job;
+        /// MatchesRecord finds the record it leaves behind: its plate in its target list dV() (a
+        /// move) or its list cc().
         /// </summary>
         private sealed class ConfigRowMatcher
         {
@@ -122,14 +124,18 @@ namespace CameraArchive
 
             public object RunChange() { return owner.ProcessRequest(camera, request, user.username, operation == Messages.dN(), false); }
 
-            public bool MatchesRecord(StorageModels.VisitorRecord record) { return NormalizePlate(record.plate) == NormalizePlate(GetString(request, Messages.Bj())); }
+            public bool MatchesRecord(StorageModels.VisitorRecord record) { return record.list == (GetString(request, Messages.dV()) == Messages.B() ? GetString(request, Messages.cc()) : GetString(request, Messages.dV())) && NormalizePlate(record.plate) == NormalizePlate(GetString(request, Messages.Bj())); }
         }
 
+        /// <summary>
+        /// A phone field is in use when some existing record holds a value in it, the same test
+        /// ParseParkingRecord's FirstNonEmpty makes when it reads the phone.
+        /// </summary>
         private sealed class ExistingFieldFinder
         {
             public List<VehicleRecord> existing;
 
-            public bool HasField(string field) { return existing.Any(record => record.raw is IDictionary raw && raw.Contains(field)); }
+            public bool HasField(string field) { return existing.Any(record => record.raw is IDictionary raw && !string.IsNullOrWhiteSpace(Convert.ToString(raw[field]))); }
         }
     }
 }

@@ -31,8 +31,6 @@ namespace CameraArchive {
         /// journal had to be reported, or when the service stops during the upload.
         /// </summary>
         void SynchronizeCloud() {
-            var projector = new RowProjector();
-            projector.owner = this;
             // cloudOptions is loaded once, under cloudStateGate. Later reads of its enabled flag
             // and hash maps happen outside this lock.
             lock (cloudStateGate) {
@@ -45,6 +43,14 @@ namespace CameraArchive {
                 return;
             }
             ApplyRegistrationChange(cloudOptions.license, false);
+            SynchronizeLicensedCloud();
+        }
+        /// <summary>
+        /// Everything in a sync cycle after the licence check.
+        /// </summary>
+        internal void SynchronizeLicensedCloud() {
+            var projector = new RowProjector();
+            projector.owner = this;
             // Metadata is refreshed when deviceKey equals the Resources.Messages.B() value or when
             // the cloudMetadataNext time has passed.
             if (cloudOptions.deviceKey == Resources.Messages.B() || DateTime.UtcNow >= cloudMetadataNext) {
@@ -221,8 +227,10 @@ namespace CameraArchive {
                         throw new UnauthorizedAccessException(Resources.Messages.dM());
                     }
                     // Builds the request from the command input, taking most fields from keys of
-                    // the same name. Each 'T' in the two date fields is replaced by a space.
-                    context.request = new Dictionary<string, object>{{ Resources.Messages.aZ(), context.camera.id }, { Resources.Messages.Bj(), GetString(context.input, Resources.Messages.Bj()) }, { Resources.Messages.z(), GetString(context.input, Resources.Messages.Ds()) }, { Resources.Messages.DT(), GetString(context.input, Resources.Messages.DT()) }, { Resources.Messages.dn(), GetString(context.input, Resources.Messages.Dt()) }, { Resources.Messages.cc(), GetString(context.input, Resources.Messages.cc()) }, { Resources.Messages.bs(), GetString(context.input, Resources.Messages.bs()).Replace('T', ' ') }, { Resources.Messages.bT(), GetString(context.input, Resources.Messages.bT()).Replace('T', ' ') }, { Resources.Messages.A(), GetString(context.input, Resources.Messages.A()) }, { Resources.Messages.a(), GetString(context.input, Resources.Messages.a()) }, { Resources.Messages.aC(), Resources.Messages.Cz() }, { Resources.Messages.dO(), GetString(context.input, Resources.Messages.dO()) }};
+                    // the same name. Each 'T' in the two date fields is replaced by a space. The
+                    // location comes as the display text Dt() the upload carries and is stored
+                    // as its folder key.
+                    context.request = new Dictionary<string, object>{{ Resources.Messages.aZ(), context.camera.id }, { Resources.Messages.Bj(), GetString(context.input, Resources.Messages.Bj()) }, { Resources.Messages.z(), GetString(context.input, Resources.Messages.Ds()) }, { Resources.Messages.DT(), GetString(context.input, Resources.Messages.DT()) }, { Resources.Messages.dn(), new LocationResolver(LoadFolders(), null).ResolveKey(GetString(context.input, Resources.Messages.Dt())) }, { Resources.Messages.cc(), GetString(context.input, Resources.Messages.cc()) }, { Resources.Messages.bs(), GetString(context.input, Resources.Messages.bs()).Replace('T', ' ') }, { Resources.Messages.bT(), GetString(context.input, Resources.Messages.bT()).Replace('T', ' ') }, { Resources.Messages.A(), GetString(context.input, Resources.Messages.A()) }, { Resources.Messages.a(), GetString(context.input, Resources.Messages.a()) }, { Resources.Messages.aC(), Resources.Messages.Cz() }, { Resources.Messages.dO(), GetString(context.input, Resources.Messages.dO()) }};
                     var cached = LoadLicense();
                     // When the input carries a dO() value other than the B() value, it must equal
                     // the cached license version. If the cached version is the B() value, the
@@ -234,9 +242,10 @@ namespace CameraArchive {
                     Func<object> action;
                     // Import path. After the confirmation is applied and the location is
                     // validated, the current plate matches are collected. If any exist, the header
-                    // must carry dR() set to true and a dr() hash of the matches' CH() values,
-                    // sorted ordinally and joined with P(). This ties the confirmation to exactly
-                    // that set of matches, whatever their order.
+                    // must carry dR() set to true and a dr() hash of the matches' uploaded row ids
+                    // (camera, list and record id, as BuildReceiptRecord hashes them), sorted
+                    // ordinally and joined with P(). This ties the confirmation to exactly that
+                    // set of matches, whatever their order.
                     if (context.operation == Resources.Messages.dp()) {
                         context.request = ApplyConfirmation(context.camera, context.request, AsDictionary(header.ContainsKey(Resources.Messages.dQ()) ? header[Resources.Messages.dQ()] : null), false);
                         ValidateLocation(context.request);
@@ -246,7 +255,7 @@ namespace CameraArchive {
                         var raw = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(CollectPlateMatches(context.request, false))));
                         var rows = (raw[Resources.Messages.dq()] as System.Collections.IEnumerable ?? new object[0]).Cast<object>().ToArray();
                         if (rows.Length > 0) {
-                            var values = rows.Cast<object>().Select(item => AsDictionary(item)).Select(item => GetString(item, Resources.Messages.CH())).OrderBy(item => item, StringComparer.Ordinal).ToArray();
+                            var values = rows.Cast<object>().Select(item => AsDictionary(item)).Select(item => KeyDerivation.HashToken(GetString(item, Resources.Messages.aZ()) + Resources.Messages.ai() + GetString(item, Resources.Messages.cc()) + Resources.Messages.ai() + GetString(item, Resources.Messages.DS()))).OrderBy(item => item, StringComparer.Ordinal).ToArray();
                             if (!Equals(header.ContainsKey(Resources.Messages.dR()) ? header[Resources.Messages.dR()] : false, true) || GetString(header, Resources.Messages.dr()) != KeyDerivation.HashToken(string.Join(Resources.Messages.P(), values))) {
                                 throw new Exception(Resources.Messages.dS());
                             }
@@ -272,7 +281,7 @@ namespace CameraArchive {
                         var vehicle = ParseParkingRecord(ToStringDictionary(parsed), bookingName);
                         ApplyRegistrations(context.camera, new List<VehicleRecord> { vehicle });
                         var current = FindCurrentRecord(context.camera.id, bookingName, vehicle.plate);
-                        var replicatedProposed = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(BuildReceiptRecord(context.camera, vehicle, new LocationResolver(LoadFolders(), null), current, HasRecord(context.camera, bookingName, slot, location2)))));
+                        var replicatedProposed = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(BuildReceiptRecord(context.camera, vehicle, new LocationResolver(LoadFolders(), null), current, LoadBackupFile(context.camera.id).records.Where(new RecordKey { list = bookingName, id = slot, plate = location2 }.Matches).Any(IsSampleRecord)))));
                         // The receipt rebuilt from the camera's current record must have the same
                         // DV() hash as the command's input. A different hash means the record is
                         // not the one the command was built against, so the command stops before
