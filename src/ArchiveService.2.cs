@@ -300,7 +300,7 @@ private string SerializeSnapshot(ExportHandle snapshot) { VerifySnapshotCurrent(
     VerifySnapshotCurrent(snapshot); snapshot.text = result;
     return result; }
 
-private string SerializeSnapshotGuarded(ExportHandle snapshot) { return InvokeWithLocalStoreGate<string>(() => SerializeSnapshot(snapshot)); }
+private string SerializeSnapshotGuarded(ExportHandle snapshot) { var writer = new SnapshotWriter(); writer.instance = this; writer.snapshot = snapshot; return InvokeWithLocalStoreGate<string>(writer.WriteSnapshot); }
 
 /// <summary>
 /// Only one deferred import may be open at a time; a second call before TakeDeferredImport throws.

@@ -25,8 +25,6 @@ namespace CameraArchive
 
         private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { return GetDeviceTime(job.camera); }
 
-        private object QueryBackups(Dictionary<string, object> request) { throw new NotImplementedException(); }
-
         /// <summary>
         /// Writes one JSON reply with the caller's session cookie; run with gate released.
         /// </summary>

@@ -254,7 +254,7 @@ namespace CameraArchive
 		{
 			get
 			{
-				return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Messages.r());
+				return Path.Combine(root, Messages.r());
 			}
 		}
 		private string ExportBackupJson()

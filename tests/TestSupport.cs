@@ -36,11 +36,11 @@ namespace CameraArchive.Tests
         public readonly string DataDir;
         public readonly int Port;
 
-        public TestService(bool demo = false, string dataDir = null)
+        public TestService(bool demo = false, string dataDir = null, string root = null)
         {
             DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "ca-" + Guid.NewGuid().ToString("N"));
             Port = FreePort();
-            Service = new ArchiveService(AppDomain.CurrentDomain.BaseDirectory, DataDir, Port, true, demo);
+            Service = new ArchiveService(root ?? AppDomain.CurrentDomain.BaseDirectory, DataDir, Port, true, demo);
         }
 
         public void Dispose() { Service.Dispose(); }

@@ -758,7 +758,8 @@ namespace Resources {
     internal static string aF() => "-";
     internal static string aG() => ".aG";
     internal static string aH() => ".aH_";
-    internal static string aI() => ".aI";
+    // the previous copy FileProtection.WriteEncryptedFile keeps beside a replaced file
+    internal static string aI() => aH() + ah();
     internal static string aJ() => "aJ";
     internal static string aK() => "aK";
     internal static string aL() => "aL";
@@ -1250,7 +1251,8 @@ namespace Resources {
     internal static string kB() => "kB";
     internal static string kC() => "kC";
     internal static string kD() => "kD";
-    internal static string kE() => "kE";
+    // the staging file of FileProtection.WriteEncryptedFile
+    internal static string kE() => aH() + IL();
     internal static string kF() => ".kF";
     internal static string kG() => "kG";
     internal static string kH() => "kH";
@@ -1495,7 +1497,8 @@ namespace Resources {
     internal static string qx() => "qx";
     internal static string r() => "r";
     internal static string rg() => "rg";
-    internal static string s() => "s";
+    // the dot before a suffix: GetResetFiles must also take the encrypted file (+aH()) and its companions; IsSpecialValue pairs it with ".."
+    internal static string s() => ".";
     internal static string sV() => "sV";
     internal static string sW() => "sW";
     internal static string sX() => "sX";
