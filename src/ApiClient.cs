@@ -3,7 +3,7 @@
  * {"method","params","object"} as JSON to /rpc on the camera's web port, with the camera's user
  * and password as HTTP Basic credentials. The camera answers {"result":true, kj():{...}} (plus
  * "object" when a call creates one) or {"result":false,"error":"..."}. Objects created through
- * CreateObject live on the camera until ReleaseObjects or Dispose destroys them.
+ * CreateObject live on the camera until Dispose destroys them.
  */
 using System;
 using System.Collections.Generic;
@@ -51,13 +51,17 @@ namespace CameraArchive
             return items;
         }
 
-        public void ReleaseObjects()
+        /// <summary>
+        /// Releases what lookups hold open; FindItem holds nothing here. Objects made by CreateObject
+        /// stay usable until Dispose, since ConfirmRestore keeps one per list across its lookups.
+        /// </summary>
+        public void ReleaseObjects() { }
+
+        public void Dispose()
         {
-            foreach (var handle in created) Send("object.destroy", null, handle);
+            try { foreach (var handle in created) Send("object.destroy", null, handle); } catch { }
             created.Clear();
         }
-
-        public void Dispose() { try { ReleaseObjects(); } catch { } }
 
         System.Collections.ArrayList Page(string list, string id, string plate, int offset, int count)
         {
