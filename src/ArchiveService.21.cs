@@ -28,8 +28,6 @@ namespace CameraArchive
         /// </summary>
         private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
 
-        private object QueryBackups(Dictionary<string, object> request) { throw new NotImplementedException(); }
-
         /// <summary>
         /// Writes one JSON reply with the caller's session cookie; run with gate released.
         /// </summary>
