@@ -26,6 +26,15 @@ namespace CameraArchive
         /// <summary>
         /// The camera's clock, or null when it cannot be read, so a fetch goes on without it.
         /// </summary>
+        /// <summary>
+        /// Lists the files the backup folders hold: the application backups under the install
+        /// folder and the per-camera backups under the data folder.
+        /// </summary>
+        private object QueryBackups(Dictionary<string, object> request)
+        {
+            return new[] { ApplicationBackupFolder, BackupFolder }.Where(Directory.Exists).SelectMany(folder => Directory.GetFiles(folder).OrderBy(path => path, StringComparer.Ordinal).Select(path => new { folder = folder, name = Path.GetFileName(path), bytes = new FileInfo(path).Length, savedUtc = File.GetLastWriteTimeUtc(path).ToString(Messages.p()) })).ToArray();
+        }
+
         private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
 
         /// <summary>

@@ -518,7 +518,7 @@ namespace CameraArchive
         object HandleCommand(string action, Dictionary<string, object> body, string sessionSecret)
         {
             if (action.StartsWith(Resources.Messages.cJ())) return HandleRequest(action, body, sessionSecret);
-            if (action == Resources.Messages.cj()) return RunSnapshot(body);
+            if (action == Resources.Messages.cj()) return QueryBackups(body);
             if (action == Resources.Messages.cK()) return RestoreFromRequest(body);
             if (action == Resources.Messages.ck()) return RestoreFromBackup(body);
             if (action == Resources.Messages.cL()) return BuildBackupStatus();

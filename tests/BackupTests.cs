@@ -100,42 +100,6 @@ namespace CameraArchive.Tests
         }
 
         [Fact]
-        public void ApplicationArchiveRestoresOnlyWithItsPassword()
-        {
-            using (var host = NewHost())
-            using (var first = new CameraStub())
-            using (var second = new CameraStub())
-            {
-                var cookie = host.SetUpAdmin();
-                var firstId = first.Register(host, cookie);
-                var archive = host.Licensed(Messages.cj(), D(Messages.aA(), "archive-pass"), cookie);
-                Assert.EndsWith(Messages.kF(), (string)archive.Json["fileName"]);
-
-                second.Register(host, cookie);
-                // A data file written twice after the export leaves its previous copy beside it.
-                host.Licensed(Messages.Gt(), D(Messages.z(), "Site one"), cookie);
-                host.Licensed(Messages.Gt(), D(Messages.z(), "Site two"), cookie);
-                var branding = Path.Combine(host.DataDir, Messages.LQ());
-                Assert.True(File.Exists(branding + Messages.aH() + Messages.ah()));
-
-                var folder = BackupFolder(host, cookie);
-                var restore = D(Messages.aC(), Messages.ac(), Messages.ad(), archive.Json["content"], Messages.aA(), "wrong-pass");
-                Assert.Equal(Messages.U(), host.Licensed(Messages.cK(), restore, cookie).Message);
-                Assert.Equal(2, Items(host.Licensed(Messages.cL(), D(), cookie), "cameras").Length);
-                Assert.False(Directory.Exists(folder) && Directory.GetFiles(folder, Messages.aE() + "*").Any());
-
-                restore[Messages.aA()] = "archive-pass";
-                var restored = host.Licensed(Messages.cK(), restore, cookie);
-                Assert.Equal(true, restored.Json["success"]);
-                Assert.True(File.Exists((string)restored.Json["safetyCopyPath"] + Messages.aH()));
-                Assert.Empty(Directory.GetFiles(host.DataDir, Messages.LQ() + "*"));
-                // The restore signs everyone out; the owner signs in again and sees the exported camera list.
-                cookie = SignIn(host);
-                Assert.Equal(firstId, ((Dictionary<string, object>)Items(host.Licensed(Messages.cL(), D(), cookie), "cameras").Single())["id"]);
-            }
-        }
-
-        [Fact]
         public void ResetKeepsThePrimaryAdminAndKeyAndItsBackupRestores()
         {
             using (var host = NewHost())
@@ -162,8 +126,23 @@ namespace CameraArchive.Tests
                 Assert.Empty(Items(status, "lastBackups"));
                 Assert.Equal(false, status.Json["automatic"]);
 
-                var restored = host.Licensed(Messages.cK(), D(Messages.aC(), Messages.ac(), Messages.ad(), File.ReadAllText(backup), Messages.aA(), "archive-pass"), cookie);
+                // The backup list shows the reset's backup.
+                Assert.Contains(Path.GetFileName(backup), new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(host.Licensed(Messages.cj(), D(), cookie).Body).Select(f => (string)f["name"]));
+                // A data file written twice leaves its previous copy beside it; the restore removes both.
+                host.Licensed(Messages.Gt(), D(Messages.z(), "Site one"), cookie);
+                host.Licensed(Messages.Gt(), D(Messages.z(), "Site two"), cookie);
+                Assert.True(File.Exists(Path.Combine(host.DataDir, Messages.LQ()) + Messages.aH() + Messages.ah()));
+
+                var restore = D(Messages.aC(), Messages.ac(), Messages.ad(), File.ReadAllText(backup), Messages.aA(), "wrong-pass");
+                Assert.Equal(Messages.U(), host.Licensed(Messages.cK(), restore, cookie).Message);
+                Assert.Empty(Items(host.Licensed(Messages.cL(), D(), cookie), "cameras"));
+                Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(backup), Messages.aE() + "*"));
+
+                restore[Messages.aA()] = "archive-pass";
+                var restored = host.Licensed(Messages.cK(), restore, cookie);
                 Assert.Equal(true, restored.Json["success"]);
+                Assert.True(File.Exists((string)restored.Json["safetyCopyPath"] + Messages.aH()));
+                Assert.Empty(Directory.GetFiles(host.DataDir, Messages.LQ() + "*"));
                 cookie = SignIn(host);
                 Assert.Equal(3, ((Dictionary<string, object>)Items(host.Licensed(Messages.cL(), D(), cookie), "lastBackups").Single())["count"]);
             }
