@@ -131,7 +131,7 @@ namespace Resources {
     internal static string DS() => "recordId";
     internal static string DT() => "DT";
     internal static string DU() => "DU";
-    internal static string DV() => "DV";
+    internal static string DV() => "version"; // member of the jj() status probe reply that Launcher reads
     internal static string DW() => "DW";
     internal static string DX() => "DX";
     internal static string DY() => "DY";
@@ -647,15 +647,15 @@ namespace Resources {
     internal static string OC() => "OC";
     internal static string OD() => "OD";
     internal static string OE() => "OE";
-    internal static string OF() => "OF";
-    internal static string OG() => "OG";
+    internal static string OF() => "127.0.0.1"; // host of the port-8787 probe
+    internal static string OG() => "NetSDKCS";
     internal static string Oa() => "Oa";
-    internal static string Ob() => "Ob";
+    internal static string Ob() => "http://127.0.0.1:8787" + jj(); // the running instance's status probe
     internal static string Oc() => "Oc";
     internal static string Od() => "Od";
     internal static string Oe() => "Oe";
     internal static string Of() => "Of";
-    internal static string Og() => "Og";
+    internal static string Og() => "NetSDKCS.dll";
     internal static string Om() => "Om";
     internal static string P() => "\n";
     internal static string PA() => "PA";
@@ -1244,7 +1244,7 @@ namespace Resources {
     internal static string jq() => "jq";
     internal static string jr() => "jr";
     internal static string js() => "/api/js/";
-    internal static string jt() => "jt";
+    internal static string jt() => "process"; // member of the jj() status probe reply; also the shutdown's process key
     internal static string ju() => "{\"success\":true}";
     internal static string jv() => "jv";
     internal static string jw() => "Set-Cookie: mJ=";
@@ -1402,8 +1402,8 @@ namespace Resources {
     internal static string nU() => "nU";
     internal static string nV() => "nV";
     internal static string nW() => "nW";
-    internal static string nX() => "nX";
-    internal static string nY() => "nY";
+    internal static string nX() => "CreateShortcut";
+    internal static string nY() => "WorkingDirectory";
     internal static string nZ() => "nZ";
     internal static string na() => "na";
     internal static string nb() => "nb";
@@ -1422,13 +1422,13 @@ namespace Resources {
     internal static string no() => "no";
     internal static string np() => "np";
     internal static string nq() => ".nq";
-    internal static string nr() => "<RSAKeyValue><Modulus>…</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+    internal static string nr() => "<RSAKeyValue><Modulus>mPiNJNp6YLDl1/MOyCkM6x/ai72e3CXeX+QEbo5fwOrPemBGXTfVg3pXmaZm3TQhojYHfGLc9PgShKfkkrmnP/ig1PayW4GbmIeCJF631ejI1kZ3SkzGo+pM4+TaCvk/ReDVfmxQYZjOXeEExW/Uoj3bswXvLHEj8z6j4zRpbWrroAH5703tIW6aqSMbwPdQBgmmlkL3hgm1zoeMLddlp8FcmKE/tn1F2zLKOBAsGy0upO2ed8PQ6t8zz0VqCqsKL6JNVN7EmRBe6OuzsDR3+3AjM8AcrM3P9j0Ibd0IV2NtXlsVO3BDL0hNOzdKltCeMSoqPUS8FdLS5shw5ZzcHw==</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"; // public half of build/package-key.xml
     internal static string ns() => "ns";
     internal static string nt() => "*.dll";
     internal static string nu() => "nu";
     internal static string nv() => "nv";
-    internal static string nw() => "nw";
-    internal static string nx() => "nx";
+    internal static string nw() => "WScript.Shell"; // COM ProgID whose CreateShortcut reads a shortcut
+    internal static string nx() => "TargetPath";
     internal static string ny() => "ny";
     internal static string nz() => "nz";
     internal static string o() => ".o";

@@ -106,7 +106,7 @@
     return { form: f, fields: fields };
   }
 
-  var cam = 'id|Camera id', list = 'list|List|o|ak,aL', rec = 'recordId|Record id', old = 'oldPlate|Old plate', tok = 'DV|Edit token (from "Prepare an edit")';
+  var cam = 'id|Camera id', list = 'list|List|o|ak,aL', rec = 'recordId|Record id', old = 'oldPlate|Old plate', tok = 'version|Edit token (from "Prepare an edit")';
   var zone = ['hP|Parking id', 'ho|Folder', 'GO|Folder name', 'dn|Location'];
   var period = ['capturePeriodSeconds|Capture period', 'capturePeriodUnit|Capture period unit|o|=,week,hour'];
   var capacity = ['confirmOverCapacity|Over capacity|b', 'capacityToken|Capacity token'];
@@ -202,7 +202,7 @@
       ['Branding', '/api/Gt', ['name|Name', 'LS|Address', 'DT|Phone', 'Go|Logo (PNG)|fu', 'LR|Show the original logo|b']],
       ['Licence validity defaults', '/api/GR', ['DH|Enabled|o|true,false', 'Lw|Expiry date (yyyy-MM-dd)']]]],
     ['Program', [
-      ['Shut down', '/api/jS', ['jt|Process id (see Status)']]]]
+      ['Shut down', '/api/jS', ['process|Process id (see Status)']]]]
   ];
 
   var root = document.getElementById('forms'), made = {};
