@@ -36,10 +36,10 @@ namespace CameraArchive.Tests
         public readonly string DataDir;
         public readonly int Port;
 
-        public TestService(bool demo = false, string dataDir = null)
+        public TestService(bool demo = false, string dataDir = null, int port = 0)
         {
             DataDir = dataDir ?? Path.Combine(Path.GetTempPath(), "ca-" + Guid.NewGuid().ToString("N"));
-            Port = FreePort();
+            Port = port == 0 ? FreePort() : port;
             Service = new ArchiveService(AppDomain.CurrentDomain.BaseDirectory, DataDir, Port, true, demo);
         }
 
