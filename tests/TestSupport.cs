@@ -84,12 +84,13 @@ namespace CameraArchive.Tests
         /// <summary>
         /// Runs a request through the dispatch that follows the licence check, as HandleClient does
         /// after RestoreFromRequest; a thrown error comes back as the 400 HandleClient would write.
+        /// The connection runs over loopback unless another local address is given.
         /// </summary>
-        public Reply Licensed(string path, object body, string cookie = null)
+        public Reply Licensed(string path, object body, string cookie = null, IPAddress via = null)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
+            var listener = new TcpListener(via ?? IPAddress.Loopback, 0);
             listener.Start();
-            using (var client = new TcpClient("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port))
+            using (var client = new TcpClient((via ?? IPAddress.Loopback).ToString(), ((IPEndPoint)listener.LocalEndpoint).Port))
             using (var server = listener.AcceptTcpClient())
             {
                 listener.Stop();
