@@ -3,20 +3,12 @@ using System.Diagnostics;
 using System.Linq;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
     public class AccountTests
     {
-        static Dictionary<string, object> D(params object[] pairs)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-            return d;
-        }
-
-        static string CookieHeader(string cookie) { return Messages.jT() + ": " + cookie; }
-
         static Dictionary<string, object> User(Reply reply, string name)
         {
             return ((System.Collections.IEnumerable)reply.Json["users"]).Cast<Dictionary<string, object>>().SingleOrDefault(u => (string)u["username"] == name);

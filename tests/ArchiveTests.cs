@@ -6,25 +6,13 @@ using System.Linq;
 using System.Threading;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
     /// <summary>Record search with shared snapshots, the plate calendar and the local archive (job 16).</summary>
     public class ArchiveTests
     {
-        static Dictionary<string, object> Body(params object[] pairs)
-        {
-            var body = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) body[(string)pairs[i]] = pairs[i + 1];
-            return body;
-        }
-
-        static Dictionary<string, object> Ok(Reply reply)
-        {
-            Assert.True(reply.Status == 200, reply.Body);
-            return reply.Json;
-        }
-
         static Dictionary<string, object> Passage(string id, string plate, DateTime time)
         {
             return new Dictionary<string, object> { { "id", id }, { "plateNumber", plate }, { "time", time.ToString("yyyy-MM-dd HH:mm:ss") } };
@@ -40,7 +28,7 @@ namespace CameraArchive.Tests
 
         static Dictionary<string, object> Search(string camera, params object[] extra)
         {
-            var body = Body(Messages.aZ(), camera, Messages.bs(), "2024-05-01 00:00:00", Messages.bT(), "2024-05-02 00:00:00");
+            var body = D(Messages.aZ(), camera, Messages.bs(), "2024-05-01 00:00:00", Messages.bT(), "2024-05-02 00:00:00");
             for (int i = 0; i < extra.Length; i += 2) body[(string)extra[i]] = extra[i + 1];
             return body;
         }
@@ -91,7 +79,7 @@ namespace CameraArchive.Tests
             // With the camera gone, a new service answers the same search from the local archive.
             using (var host = new TestService(dataDir: dataDir))
             {
-                var cookie = host.Post(Messages.HO(), Body(Messages.cU(), Messages.EQ(), Messages.aA(), "first-admin-pass")).Cookie;
+                var cookie = host.Post(Messages.HO(), D(Messages.cU(), Messages.EQ(), Messages.aA(), "first-admin-pass")).Cookie;
                 var stored = Finish(host, cookie, Search(id));
                 Assert.Equal("", stored["error"]);
                 Assert.Equal(120, stored["total"]);
@@ -125,7 +113,7 @@ namespace CameraArchive.Tests
                 string refusal = null;
                 for (int i = 0; i < 20; i++)
                 {
-                    var reset = host.Licensed(Messages.ck(), Body(Messages.aC(), Messages.KY(), Messages.Kx(), Messages.Ky()), cookie);
+                    var reset = host.Licensed(Messages.ck(), D(Messages.aC(), Messages.KY(), Messages.Kx(), Messages.Ky()), cookie);
                     refusal = reset.Status == 200 ? null : reset.Message;
                     if (refusal != Messages.Kw()) break;
                     Thread.Sleep(100);
@@ -144,7 +132,7 @@ namespace CameraArchive.Tests
             {
                 var cookie = host.SetUpAdmin();
                 var id = camera.Register(host, cookie);
-                var request = Body(Messages.aZ(), id, Messages.e(), "2024-05", Messages.Bj(), "CAL1");
+                var request = D(Messages.aZ(), id, Messages.e(), "2024-05", Messages.Bj(), "CAL1");
                 var job = Ok(host.Licensed(Messages.aW(), request, cookie));
                 for (int i = 0; i < 300 && (bool)job["busy"]; i++)
                 {

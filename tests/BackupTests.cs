@@ -7,19 +7,13 @@ using System.Reflection;
 using System.Web.Script.Serialization;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
     /// <summary>The jk() commands: per-camera backups and their restore, automatic backups, the application archive and the reset.</summary>
     public class BackupTests
     {
-        static Dictionary<string, object> D(params object[] pairs)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-            return d;
-        }
-
         /// <summary>A service whose install folder (and so its application backup folder) is a fresh temporary one.</summary>
         static TestService NewHost() { return new TestService(root: Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ca-root-" + Guid.NewGuid().ToString("N"))).FullName); }
 

@@ -9,20 +9,12 @@ using System.Security.Cryptography.X509Certificates;
 using System.Web.Script.Serialization;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
     public class CloudTests
     {
-        static Dictionary<string, object> D(params object[] pairs)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-            return d;
-        }
-
-        static string CookieHeader(string cookie) { return Messages.jT() + ": " + cookie; }
-
         [Fact]
         public void ConnectStatusOnlineUsersAndDisconnect()
         {

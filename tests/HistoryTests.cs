@@ -5,25 +5,13 @@ using System.IO;
 using System.Linq;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
     /// <summary>History, receipts, parking-id events, folders, parking-id ranges and capacity (jobs 17 and 18).</summary>
     public class HistoryTests
     {
-        static Dictionary<string, object> Body(params object[] pairs)
-        {
-            var body = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) body[(string)pairs[i]] = pairs[i + 1];
-            return body;
-        }
-
-        static Dictionary<string, object> Ok(Reply reply)
-        {
-            Assert.True(reply.Status == 200, reply.Body);
-            return reply.Json;
-        }
-
         static string Error(Reply reply)
         {
             Assert.NotEqual(200, reply.Status);
@@ -33,7 +21,7 @@ namespace CameraArchive.Tests
         /// <summary>A registration on a demo camera as the console sends it; extra pairs are added or replace fields.</summary>
         static Reply Register(TestService host, string cookie, string plate, string location, string price, string currency, params object[] extra)
         {
-            var body = Body(Messages.aZ(), Messages.IN(), Messages.Bj(), plate, Messages.z(), "Owner", Messages.DT(), "555", Messages.cc(), Messages.ak(),
+            var body = D(Messages.aZ(), Messages.IN(), Messages.Bj(), plate, Messages.z(), "Owner", Messages.DT(), "555", Messages.cc(), Messages.ak(),
                 Messages.bs(), "2026-01-01 08:00", Messages.bT(), "2027-01-01 08:00", Messages.dn(), location, "deviceId", "d1", "sample", "s1",
                 Messages.A(), price, Messages.a(), currency, Messages.aC(), Messages.Cz());
             for (int i = 0; i < extra.Length; i += 2) body[(string)extra[i]] = extra[i + 1];
@@ -42,7 +30,7 @@ namespace CameraArchive.Tests
 
         static Dictionary<string, object> History(TestService host, string cookie, params object[] filters)
         {
-            var body = Body(Messages.bs(), DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm"), Messages.bT(), DateTime.Now.AddDays(1).ToString("yyyy-MM-dd HH:mm"));
+            var body = D(Messages.bs(), DateTime.Now.AddDays(-1).ToString("yyyy-MM-dd HH:mm"), Messages.bT(), DateTime.Now.AddDays(1).ToString("yyyy-MM-dd HH:mm"));
             for (int i = 0; i < filters.Length; i += 2) body[(string)filters[i]] = filters[i + 1];
             return Ok(host.Licensed(Messages.jy(), body, cookie));
         }
@@ -65,7 +53,7 @@ namespace CameraArchive.Tests
                 var byPlate = Items(History(host, cookie, Messages.Bj(), "AB2")["pageItems"]).Cast<Dictionary<string, object>>().ToArray();
                 Assert.Equal("AB2", byPlate.Single()["plate"]);
                 Assert.Equal(5m, Convert.ToDecimal(byPlate[0]["price"]));
-                Assert.Contains(Messages.gP(), Error(host.Licensed(Messages.jy(), Body(Messages.Dv(), "other"), cookie)));
+                Assert.Contains(Messages.gP(), Error(host.Licensed(Messages.jy(), D(Messages.Dv(), "other"), cookie)));
             }
         }
 
@@ -78,20 +66,20 @@ namespace CameraArchive.Tests
                 Ok(Register(host, cookie, "AB1", "gate", "5", Messages.b()));
                 Ok(Register(host, cookie, "AB2", "gate", "2.5", Messages.C()));
                 Ok(Register(host, cookie, "AB3", "gate", "1", Messages.b()));
-                var report = Ok(host.Licensed(Messages.jZ(), Body(Messages.E(), Messages.e(), Messages.e(), DateTime.Now.ToString("yyyy-MM")), cookie));
+                var report = Ok(host.Licensed(Messages.jZ(), D(Messages.E(), Messages.e(), Messages.e(), DateTime.Now.ToString("yyyy-MM")), cookie));
                 Assert.Equal(6m, Convert.ToDecimal(report["defaultTotal"]));
                 Assert.Equal(2.5m, Convert.ToDecimal(report["alternateTotal"]));
                 Assert.Equal(3, report["count"]);
                 Assert.Equal(3, Items(report["rows"]).Length);
-                var lastMonth = Ok(host.Licensed(Messages.jZ(), Body(Messages.E(), Messages.e(), Messages.e(), DateTime.Now.AddMonths(-1).ToString("yyyy-MM")), cookie));
+                var lastMonth = Ok(host.Licensed(Messages.jZ(), D(Messages.E(), Messages.e(), Messages.e(), DateTime.Now.AddMonths(-1).ToString("yyyy-MM")), cookie));
                 Assert.Equal(0, lastMonth["count"]);
-                Assert.Contains(Messages.k(), Error(host.Licensed(Messages.jZ(), Body(Messages.e(), DateTime.Now.ToString("yyyy-MM"), Messages.K(), 20), cookie)));
+                Assert.Contains(Messages.k(), Error(host.Licensed(Messages.jZ(), D(Messages.e(), DateTime.Now.ToString("yyyy-MM"), Messages.K(), 20), cookie)));
             }
         }
 
         static Dictionary<string, object> Folder(TestService host, string cookie, string mode, params object[] pairs)
         {
-            return Ok(host.Licensed(Messages.Hr() + mode, Body(pairs), cookie));
+            return Ok(host.Licensed(Messages.Hr() + mode, D(pairs), cookie));
         }
 
         [Fact]
@@ -104,18 +92,18 @@ namespace CameraArchive.Tests
                 var index = Folder(host, cookie, Messages.HS(), Messages.z(), "South");
                 Assert.Equal(new[] { "North", "South" }, Items(index["folders"]));
                 // A second folder of the same name is refused, also when the request names that folder.
-                Assert.Contains(Messages.Hu(), Error(host.Licensed(Messages.Hr() + Messages.HS(), Body(Messages.z(), "north"), cookie)));
-                Assert.Contains(Messages.Hu(), Error(host.Licensed(Messages.Hr() + Messages.HS(), Body(Messages.z(), "North", Messages.gb(), "North"), cookie)));
+                Assert.Contains(Messages.Hu(), Error(host.Licensed(Messages.Hr() + Messages.HS(), D(Messages.z(), "north"), cookie)));
+                Assert.Contains(Messages.Hu(), Error(host.Licensed(Messages.Hr() + Messages.HS(), D(Messages.z(), "North", Messages.gb(), "North"), cookie)));
                 index = Folder(host, cookie, Messages.Ht(), Messages.gb(), "North", Messages.z(), "East");
                 Assert.Equal(new[] { "East", "South" }, Items(index["folders"]));
-                Assert.Contains(Messages.HT(), Error(host.Licensed(Messages.Hr() + Messages.dN(), Body(Messages.gb(), "East"), cookie)));
+                Assert.Contains(Messages.HT(), Error(host.Licensed(Messages.Hr() + Messages.dN(), D(Messages.gb(), "East"), cookie)));
                 index = Folder(host, cookie, Messages.dN(), Messages.gb(), "East", Messages.aC(), Messages.Cz());
                 Assert.Equal(new[] { "South" }, Items(index["folders"]));
                 Assert.Equal("East", ((Dictionary<string, object>)index["deletedNames"]).Values.Single());
                 // The freed name can be used again, and the list mode shows the same index.
                 Folder(host, cookie, Messages.HS(), Messages.z(), "East");
                 Assert.Equal(new[] { "South", "East" }, Items(Folder(host, cookie, Messages.cc())["folders"]));
-                Assert.Contains(Messages.Hs(), Error(host.Licensed(Messages.Hr() + Messages.Ht(), Body(Messages.gb(), "Nowhere", Messages.z(), "West"), cookie)));
+                Assert.Contains(Messages.Hs(), Error(host.Licensed(Messages.Hr() + Messages.Ht(), D(Messages.gb(), "Nowhere", Messages.z(), "West"), cookie)));
             }
         }
 
@@ -129,7 +117,7 @@ namespace CameraArchive.Tests
                 var folders = Enumerable.Range(0, 500).Select(i => new { key = "F" + i, name = "F" + i, deleted = i == 0 });
                 FileProtection.WriteEncryptedFile(Path.Combine(host.DataDir, Messages.u()), ArchiveService.CreateSerializer().Serialize(folders));
                 Folder(host, cookie, Messages.HS(), Messages.z(), "F500");
-                Assert.Contains(Messages.HV(), Error(host.Licensed(Messages.Hr() + Messages.HS(), Body(Messages.z(), "F501"), cookie)));
+                Assert.Contains(Messages.HV(), Error(host.Licensed(Messages.Hr() + Messages.HS(), D(Messages.z(), "F501"), cookie)));
                 Folder(host, cookie, Messages.dN(), Messages.gb(), "F1", Messages.aC(), Messages.Cz());
                 Assert.Equal(500, Items(Folder(host, cookie, Messages.HS(), Messages.z(), "F501")["folders"]).Length);
             }
@@ -141,26 +129,26 @@ namespace CameraArchive.Tests
             {
                 var cookie = host.SetUpAdmin();
                 Folder(host, cookie, Messages.HS(), Messages.z(), "North");
-                var index = Ok(host.Licensed(Messages.KG(), Body(Messages.gb(), "North", Messages.bs(), "01", Messages.bT(), "20", Messages.hy(), "P"), cookie));
+                var index = Ok(host.Licensed(Messages.KG(), D(Messages.gb(), "North", Messages.bs(), "01", Messages.bT(), "20", Messages.hy(), "P"), cookie));
                 Assert.Equal(2, ((Dictionary<string, object>)Items(index["adjusted"]).Single())["width"]);
                 // A range that shares ids with one of the same folder is refused and not stored.
-                Assert.Contains(Messages.hv(), Error(host.Licensed(Messages.KG(), Body(Messages.gb(), "North", Messages.bs(), "15", Messages.bT(), "30", Messages.hy(), "P"), cookie)));
+                Assert.Contains(Messages.hv(), Error(host.Licensed(Messages.KG(), D(Messages.gb(), "North", Messages.bs(), "15", Messages.bT(), "30", Messages.hy(), "P"), cookie)));
                 Ok(Register(host, cookie, "AB1", "North" + Messages.hO() + "P07", "5", Messages.b(), Messages.hP(), "P07", Messages.ho(), "North"));
                 Ok(Register(host, cookie, "AB2", "gate", "3", Messages.b()));
-                var events = Ok(host.Licensed(Messages.KI(), Body(Messages.gb(), "North", Messages.aZ(), "P07"), cookie));
+                var events = Ok(host.Licensed(Messages.KI(), D(Messages.gb(), "North", Messages.aZ(), "P07"), cookie));
                 Assert.Equal(1, events["total"]);
                 Assert.Equal(new[] { "AB1" }, Items(events["plates"]));
                 Assert.Equal(5m, Convert.ToDecimal(((Dictionary<string, object>)events["owners"])[Messages.b()]));
-                var payments = Ok(host.Licensed(Messages.KI(), Body(Messages.gb(), "North", Messages.aZ(), "P07", Messages.IA(), Messages.Ia()), cookie));
+                var payments = Ok(host.Licensed(Messages.KI(), D(Messages.gb(), "North", Messages.aZ(), "P07", Messages.IA(), Messages.Ia()), cookie));
                 Assert.Equal(1, payments["count"]);
                 Assert.Equal("AB1", ((Dictionary<string, object>)Items(payments["receipts"]).Single())["plate"]);
-                Assert.Contains(Messages.hz(), Error(host.Licensed(Messages.KI(), Body(Messages.gb(), "North", Messages.aZ(), "P25"), cookie)));
+                Assert.Contains(Messages.hz(), Error(host.Licensed(Messages.KI(), D(Messages.gb(), "North", Messages.aZ(), "P25"), cookie)));
             }
         }
 
         static Dictionary<string, object> Capacity(TestService host, string cookie, string action, params object[] pairs)
         {
-            return (Dictionary<string, object>)Ok(host.Licensed(Messages.tk() + action, Body(new object[] { "cameraId", Messages.IN() }.Concat(pairs).ToArray()), cookie))["settings"];
+            return (Dictionary<string, object>)Ok(host.Licensed(Messages.tk() + action, D(new object[] { "cameraId", Messages.IN() }.Concat(pairs).ToArray()), cookie))["settings"];
         }
 
         [Fact]

@@ -1,18 +1,12 @@
 using System.Collections.Generic;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
     public class RecoveryTests
     {
-        static Dictionary<string, object> D(params object[] pairs)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-            return d;
-        }
-
         /// <summary>Saves outgoing-mail settings that point at the mail sink (allowed before set-up).</summary>
         static void UseMailSink(TestService host)
         {

@@ -7,6 +7,7 @@ using System.Linq;
 using System.Threading;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 using static CameraArchive.Tests.CameraTests;
 
 namespace CameraArchive.Tests
@@ -54,11 +55,11 @@ namespace CameraArchive.Tests
             {
                 var cookie = host.SetUpAdmin();
                 var id = Register(host, cookie, camera);
-                var reply = host.Licensed(Messages.Kj(), Req(Messages.aZ(), id), cookie);
+                var reply = host.Licensed(Messages.Kj(), D(Messages.aZ(), id), cookie);
                 Assert.Equal(new[] { "AB123/ak/Owner One", "CD456/ak/Owner Two", "ZZ999/aL/Barred" }, Rows(reply));
                 Assert.Equal(Messages.Jd(), reply.Json["reader"]);
                 camera.Camera.ReplyEdit = (request, text) => text.Replace("<eQ>3</eQ>", "<eQ>2</eQ>");
-                Assert.Equal(Messages.eS(), host.Licensed(Messages.Kj(), Req(Messages.aZ(), id), cookie).Message);
+                Assert.Equal(Messages.eS(), host.Licensed(Messages.Kj(), D(Messages.aZ(), id), cookie).Message);
             }
         }
 
@@ -89,18 +90,18 @@ namespace CameraArchive.Tests
                 var cookie = host.SetUpAdmin();
                 var id = Register(host, cookie, camera);
                 // A new plate is written as a new card under that plate, then the old card is deleted.
-                var edit = Req(Messages.aZ(), id, Messages.cc(), Messages.ak(), Messages.DS(), "1", Messages.dU(), "AB123", Messages.DV(), Hash(host, cookie, id, Messages.ak(), "1", "AB123"),
+                var edit = D(Messages.aZ(), id, Messages.cc(), Messages.ak(), Messages.DS(), "1", Messages.dU(), "AB123", Messages.DV(), Hash(host, cookie, id, Messages.ak(), "1", "AB123"),
                     Messages.aC(), Messages.Cz(), Messages.Bj(), "AB124", Messages.z(), "Owner One", Messages.DT(), "555", Messages.bs(), "2024-01-01 00:00:00", Messages.bT(), "2099-12-31 23:59:59");
                 Assert.Equal(true, host.Licensed(Messages.dw(), edit, cookie).Json["success"]);
                 Assert.Null(Plate(camera, "gf", "AB123"));
                 Assert.Equal("AB124", Plate(camera, "gf", "AB124")["id"]);
                 // The same plate keeps its card when it moves to the other list.
-                var move = host.Licensed(Messages.KB(), Req(Messages.aZ(), id, Messages.cc(), Messages.ak(), Messages.DS(), "2", Messages.dU(), "CD456",
+                var move = host.Licensed(Messages.KB(), D(Messages.aZ(), id, Messages.cc(), Messages.ak(), Messages.DS(), "2", Messages.dU(), "CD456",
                     Messages.DV(), Hash(host, cookie, id, Messages.ak(), "2", "CD456"), Messages.aC(), Messages.Cz()), cookie).Json;
                 Assert.Equal(true, move["success"]);
                 Assert.Null(Plate(camera, "gf", "CD456"));
                 Assert.Equal("2", Plate(camera, "gF", "CD456")["id"].ToString());
-                var delete = host.Licensed(Messages.dX(), Req(Messages.aZ(), id, Messages.cc(), Messages.aL(), Messages.DS(), "3", Messages.dU(), "ZZ999",
+                var delete = host.Licensed(Messages.dX(), D(Messages.aZ(), id, Messages.cc(), Messages.aL(), Messages.DS(), "3", Messages.dU(), "ZZ999",
                     Messages.DV(), Hash(host, cookie, id, Messages.aL(), "3", "ZZ999"), Messages.aC(), Messages.Cz()), cookie).Json;
                 Assert.Equal(true, delete["success"]);
                 Assert.Null(Plate(camera, "gF", "ZZ999"));
@@ -119,7 +120,7 @@ namespace CameraArchive.Tests
                 var cookie = host.SetUpAdmin();
                 foreach (var id in new[] { Register(host, cookie, camera), Register(host, cookie, streaming) })
                 {
-                    var reply = host.Licensed(Messages.Kl(), Req(Messages.aZ(), id), cookie);
+                    var reply = host.Licensed(Messages.Kl(), D(Messages.aZ(), id), cookie);
                     Assert.True(reply.Status == 200, reply.Body);
                     Assert.Equal(Messages.Km(), reply.Header("Content-Type"));
                     Assert.Equal(new byte[] { 0xFF, 0xD8 }, reply.Bytes.Take(2));
@@ -135,7 +136,7 @@ namespace CameraArchive.Tests
         /// <summary>Follows a record search through bY() until it is complete or refused.</summary>
         static Reply Search(TestService host, string cookie, string camera)
         {
-            var search = Req(Messages.aZ(), camera, Messages.bs(), "2024-05-01 00:00:00", Messages.bT(), "2024-05-02 00:00:00");
+            var search = D(Messages.aZ(), camera, Messages.bs(), "2024-05-01 00:00:00", Messages.bT(), "2024-05-02 00:00:00");
             var reply = host.Licensed(Messages.av(), search, cookie);
             for (int i = 0; i < 300 && reply.Status == 200 && !(bool)reply.Json["complete"]; i++)
             {

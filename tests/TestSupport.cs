@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using Resources;
+using Xunit;
 
 namespace CameraArchive.Tests
 {
@@ -168,5 +169,26 @@ namespace CameraArchive.Tests
             }
             throw new TimeoutException("no mail for " + address);
         }
+    }
+
+    /// <summary>Request bodies and reply checks the tests share.</summary>
+    static class Api
+    {
+        /// <summary>A request body from key, value pairs.</summary>
+        public static Dictionary<string, object> D(params object[] pairs)
+        {
+            var d = new Dictionary<string, object>();
+            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
+            return d;
+        }
+
+        /// <summary>The JSON of a 200 reply; any other status fails with the reply's text.</summary>
+        public static Dictionary<string, object> Ok(Reply reply)
+        {
+            Assert.True(reply.Status == 200, reply.Body);
+            return reply.Json;
+        }
+
+        public static string CookieHeader(string cookie) { return Messages.jT() + ": " + cookie; }
     }
 }

@@ -11,18 +11,12 @@ using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
     public class UpdateTests
     {
-        static Dictionary<string, object> D(params object[] pairs)
-        {
-            var d = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) d[(string)pairs[i]] = pairs[i + 1];
-            return d;
-        }
-
         /// <summary>The updater's state once no check or download runs.</summary>
         static Dictionary<string, object> Settled(TestService host, string cookie)
         {

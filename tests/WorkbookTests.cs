@@ -7,6 +7,7 @@ using System.Text;
 using System.Threading;
 using Resources;
 using Xunit;
+using static CameraArchive.Tests.Api;
 
 namespace CameraArchive.Tests
 {
@@ -14,19 +15,6 @@ namespace CameraArchive.Tests
     public class WorkbookTests
     {
         static string Cmd(string suffix) { return Messages.cJ() + suffix.TrimStart('/'); }
-
-        static Dictionary<string, object> Body(params object[] pairs)
-        {
-            var body = new Dictionary<string, object>();
-            for (int i = 0; i < pairs.Length; i += 2) body[(string)pairs[i]] = pairs[i + 1];
-            return body;
-        }
-
-        static Dictionary<string, object> Ok(Reply reply)
-        {
-            Assert.True(reply.Status == 200, reply.Body);
-            return reply.Json;
-        }
 
         static string[] Row(string plate, string name, string phone, string camera, string location)
         {
@@ -38,8 +26,8 @@ namespace CameraArchive.Tests
         /// <summary>Previews and applies a workbook; returns the apply reply.</summary>
         static Dictionary<string, object> Import(TestService host, string cookie, string workbook)
         {
-            var preview = Ok(host.Licensed(Cmd(Messages.ln()), Body(Messages.cm(), workbook), cookie));
-            return Ok(host.Licensed(Cmd(Messages.lo()), Body(Messages.aC(), Messages.ac(), Messages.CH(), preview["planId"]), cookie));
+            var preview = Ok(host.Licensed(Cmd(Messages.ln()), D(Messages.cm(), workbook), cookie));
+            return Ok(host.Licensed(Cmd(Messages.lo()), D(Messages.aC(), Messages.ac(), Messages.CH(), preview["planId"]), cookie));
         }
 
         [Fact]
@@ -52,19 +40,19 @@ namespace CameraArchive.Tests
                 cam.Register(host, cookie);
                 var name = "gate-" + cam.Camera.HttpPort;
                 var rows = new[] { Row("NEW1", "New Owner", "0700111222", name, "LotA"), Row("AB123", "Changed Owner", "0700333444", name, "LotB") };
-                var preview = Ok(host.Licensed(Cmd(Messages.ln()), Body(Messages.cm(), Workbook(rows)), cookie));
-                var apply = Body(Messages.aC(), Messages.ac(), Messages.CH(), preview["planId"]);
+                var preview = Ok(host.Licensed(Cmd(Messages.ln()), D(Messages.cm(), Workbook(rows)), cookie));
+                var apply = D(Messages.aC(), Messages.ac(), Messages.CH(), preview["planId"]);
                 Assert.Equal(2, Ok(host.Licensed(Cmd(Messages.lo()), apply, cookie))["registered"]);
                 Assert.Equal(Messages.lP(), host.Licensed(Cmd(Messages.lo()), apply, cookie).Message);
 
-                var export = Ok(host.Licensed(Cmd(Messages.lm()), Body(), cookie));
+                var export = Ok(host.Licensed(Cmd(Messages.lm()), D(), cookie));
                 Assert.EndsWith(Messages.je(), (string)export["fileName"]);
                 var content = (string)export["content"];
                 var exported = WorkbookFile.ReadRows(Convert.FromBase64String(content));
                 Assert.Equal(rows.Select(r => string.Join("|", r)).OrderBy(r => r), exported.Select(r => string.Join("|", r)).OrderBy(r => r));
 
                 // The camera is found again from the name and IP columns the export wrote.
-                var again = Ok(host.Licensed(Cmd(Messages.ln()), Body(Messages.cm(), content), cookie));
+                var again = Ok(host.Licensed(Cmd(Messages.ln()), D(Messages.cm(), content), cookie));
                 Assert.Equal(2, again["rows"]);
                 Assert.Equal(new object[] { name }, ((System.Collections.ArrayList)again["cameras"]).ToArray());
             }
@@ -96,7 +84,7 @@ namespace CameraArchive.Tests
                 var cookie = host.SetUpAdmin();
                 cam.Register(host, cookie);
                 var good = Workbook(new[] { Row("NEW1", "New Owner", "0700111222", "gate-" + cam.Camera.HttpPort, "LotA") });
-                Func<string, Reply> preview = workbook => host.Licensed(Cmd(Messages.ln()), Body(Messages.cm(), workbook), cookie);
+                Func<string, Reply> preview = workbook => host.Licensed(Cmd(Messages.ln()), D(Messages.cm(), workbook), cookie);
                 Ok(preview(good));
 
                 var header = preview(EditSheet(good, xml => xml.Replace("<t>" + WorkbookFile.Headers[1] + "</t>", "<t>owner</t>")));
@@ -110,7 +98,7 @@ namespace CameraArchive.Tests
 
         static Dictionary<string, object> Status(TestService host, string cookie, string id)
         {
-            return Ok(host.Licensed(Cmd(Messages.lu()), Body(Messages.aZ(), id), cookie));
+            return Ok(host.Licensed(Cmd(Messages.lu()), D(Messages.aZ(), id), cookie));
         }
 
         [Fact]
@@ -126,10 +114,10 @@ namespace CameraArchive.Tests
                 // NEW1 is created, AB123 (on the camera as "Owner One") is updated, and the backtick plate is skipped.
                 Import(host, cookie, Workbook(new[] { Row("NEW1", "New Owner", "0700111222", name, "LotA"), Row("AB123", "Changed Owner", "0700333444", name, "LotB"), Row("BAD`1", "Third", "0700555666", name, "LotC") }));
 
-                var plan = Ok(host.Licensed(Cmd(Messages.lr()), Body(), cookie));
+                var plan = Ok(host.Licensed(Cmd(Messages.lr()), D(), cookie));
                 Assert.Equal(3, plan["rows"]);
                 Assert.Equal(1, plan["pending"]);
-                var start = Body(Messages.aC(), Messages.ls(), Messages.CH(), plan["planId"]);
+                var start = D(Messages.aC(), Messages.ls(), Messages.CH(), plan["planId"]);
                 var jobId = (string)Ok(host.Licensed(Cmd(Messages.eE()), start, cookie))["jobId"];
                 Assert.Equal(Messages.lT(), host.Licensed(Cmd(Messages.eE()), start, cookie).Message);
 
@@ -145,7 +133,7 @@ namespace CameraArchive.Tests
                 // After a restart the latest job is read back from its file, issues and all.
                 host.Dispose();
                 host = new TestService(dataDir: host.DataDir);
-                var signIn = host.Post(Messages.HO(), Body(Messages.cU(), Messages.EQ(), Messages.aA(), "first-admin-pass"));
+                var signIn = host.Post(Messages.HO(), D(Messages.cU(), Messages.EQ(), Messages.aA(), "first-admin-pass"));
                 var saved = Status(host, signIn.Cookie, Messages.B());
                 Assert.Equal(jobId, saved["id"]);
                 Assert.Equal(Messages.lc(), saved["state"]);
@@ -162,7 +150,7 @@ namespace CameraArchive.Tests
             {
                 var cookie = host.SetUpAdmin();
                 // The job file as the write boundary leaves it when the process stops during the second row's write.
-                FileProtection.WriteEncryptedFile(Path.Combine(host.DataDir, Messages.lB()), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(Body(
+                FileProtection.WriteEncryptedFile(Path.Combine(host.DataDir, Messages.lB()), new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(D(
                     "id", "job1", "state", Messages.lb(), "plate", "CD456", "total", 2, "processed", 1, "added", 1, "reportFormat", 2, "inFlight", true, "writeDispatched", true, "issues", new object[0])));
                 var job = Status(host, cookie, Messages.B());
                 Assert.Equal(new object[] { Messages.lC(), Messages.ld(), 2, 1, 0, true, false }, new[] { job["state"], job["error"], job["processed"], job["failed"], job["notSent"], job["mustReview"], job["inFlight"] });
