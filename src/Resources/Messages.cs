@@ -624,7 +624,8 @@ namespace Resources {
     // any stored user name: the owner's EQ() and every name md() accepts
     internal static string Mn() => "^[A-Za-z0-9][A-Za-z0-9._-]{2,31}$";
     internal static string Mo() => "Mo";
-    internal static string Mp() => "Mp";
+    // a companion of the account file: the reset collects those by name + s()
+    internal static string Mp() => ".Mp";
     internal static string Mq() => "Set-Cookie: MQ=";
     internal static string Mr() => "; Max-Age=";
     internal static string Ms() => "Ms";
@@ -1403,7 +1404,8 @@ namespace Resources {
     internal static string nT() => "nT";
     internal static string nU() => "nU";
     internal static string nV() => "nV";
-    internal static string nW() => "nW";
+    // the shell opens only .lnk/.url shortcut files
+    internal static string nW() => "nW.lnk";
     internal static string nX() => "CreateShortcut";
     internal static string nY() => "WorkingDirectory";
     internal static string nZ() => "nZ";
