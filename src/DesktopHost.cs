@@ -18,7 +18,9 @@ namespace CameraArchive {
   sealed class NativeMessageFilter : Form {
     const int Port = 8787;
     static readonly string ConsoleUrl = "http://127.0.0.1:" + Port + Resources.Messages.Jw();
-    readonly ArchiveService service;
+    readonly string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources.Messages.T(), "Data");
+    readonly bool demo = Environment.GetCommandLineArgs().Skip(1).Contains("--demo");
+    ArchiveService service;
     readonly RegisteredWaitHandle activationWait;
     readonly ListBox log = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
     readonly Label status = new Label { Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleLeft };
@@ -33,14 +35,24 @@ namespace CameraArchive {
       open.Click += delegate { OpenConsole(); };
       heartbeat.Tick += delegate { Launcher.LogHeartbeat(); };
       CustomerHostControl.Attach(this);
-      bool demo = Environment.GetCommandLineArgs().Skip(1).Contains("--demo");
-      string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources.Messages.T(), "Data");
+      StartService();
+      activationWait = ThreadPool.RegisterWaitForSingleObject(activation, delegate { OnUiThread(ComeToFront); }, null, Timeout.Infinite, false);
+      Shown += delegate { Launcher.LogHeartbeat(); heartbeat.Start(); OpenConsole(); };
+    }
+    void StartService() {
       service = new ArchiveService(AppDomain.CurrentDomain.BaseDirectory, dataDir, Port, false, demo);
       service.CreateDesktopLifetime();
-      service.ShutdownRequested = delegate { OnUiThread(Close); };
-      activationWait = ThreadPool.RegisterWaitForSingleObject(activation, delegate { OnUiThread(ComeToFront); }, null, Timeout.Infinite, false);
+      service.ShutdownRequested = delegate { OnUiThread(OnShutdownRequested); };
       Launcher.LogMessage("Service listening on port " + Port + (demo ? " in demo mode" : "") + ", data in " + dataDir);
-      Shown += delegate { Launcher.LogHeartbeat(); heartbeat.Start(); OpenConsole(); };
+    }
+    /// <summary>
+    /// After an e-mail account replacement the new profile generation waits beside the data
+    /// folder, and only a newly built service promotes it; any other shutdown closes the window.
+    /// </summary>
+    void OnShutdownRequested() {
+      service.Dispose(); service = null;
+      if (AccountProfileStore.ReadGeneration(Path.GetFullPath(dataDir).TrimEnd(Path.DirectorySeparatorChar) + Resources.Messages.MJ()) == Resources.Messages.B()) { Close(); return; }
+      try { StartService(); OpenConsole(); } catch (Exception ex) { MessageBox.Show(ex.Message, Resources.Messages.T(), MessageBoxButtons.OK, MessageBoxIcon.Error); Close(); }
     }
     /// <summary>
     /// The console page itself cannot be shown in the window, so the default browser opens the
@@ -64,7 +76,7 @@ namespace CameraArchive {
     protected override void OnHandleCreated(EventArgs e) { base.OnHandleCreated(e); ShowLines(); }
     protected override void OnFormClosed(FormClosedEventArgs e) {
       heartbeat.Stop(); activationWait.Unregister(null); CustomerHostControl.Attach(null);
-      service.Dispose();
+      if (service != null) service.Dispose();
       base.OnFormClosed(e);
     }
   }
