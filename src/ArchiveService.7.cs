@@ -326,11 +326,6 @@ namespace CameraArchive {
             } catch (FileNotFoundException) {}
             return rows;
         }
-        /// <summary>
-        /// True when any stored record matches list, id and plate; errors from loading the backup
-        /// file propagate.
-        /// </summary>
-        bool HasRecord(DeviceConfig camera, string list, string id, string plate) { return LoadBackupFile(camera.id).records.Any(new RecordKey { list = list, id = id, plate = plate }.Matches); }
         Dictionary<string, ParkingEvent> LoadLatestReceipts() {
             var latest = new Dictionary<string, ParkingEvent>();
             // History files are read in ordinal order of their key and later entries overwrite
