@@ -399,7 +399,7 @@ namespace CameraArchive
         {
             // Rejects stale edits: the projected location and the submitted name and phone must
             // equal the stored ones, with null stored values treated as "".
-            if (GetString(bl, "sample") == "" || bk.registrationLocation != ResolveFolderKey(bl, true)) throw new Exception("Zone location differs; reload data.");
+            if (GetString(bl, "sample") == "" || (bk.registrationLocation ?? "") != (ResolveFolderKey(bl, true) ?? "")) throw new Exception("Zone location differs; reload data.");
             string bm = bk.name ?? "", bn = bk.phone ?? ""; if (bm != GetString(bl, "name") || bn != GetString(bl, "phone")) throw new Exception("名称或电话有变化，请刷新后重试");
             string bo = GetString(bl, "ownerName").Trim(), bp = GetString(bl, "ownerPhone").Trim(), bq = GetString(bl, "plate").Trim();
             // The plate must be non-empty, at most 31 UTF-8 bytes and free of control characters.

@@ -215,8 +215,8 @@ namespace CameraArchive
       {
        // The license is looked up and ApplyRegistrationChange runs before the invite is redeemed.
        // If either throws, the invite stays unredeemed and the caller gets 400.
-       string username=accounts.GetInviteLicense(GetString(request,Resources.Messages.GM()));ApplyRegistrationChange(username,false);
-       string mobileCookie=(string)ExecuteLogged(Resources.Messages.go(),accounts.GetInviteUsername(GetString(request,Resources.Messages.GM())),new MobileAccountCommand{Context=new ConnectionScope{parameters=request},Client=new ApiScope{Host=this,client=client}}.Execute);WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(new{username=username}),Resources.Messages.jw()+mobileCookie+Resources.Messages.jX());return;
+       string license=accounts.GetInviteLicense(GetString(request,Resources.Messages.GM()));ApplyRegistrationChange(license,false);
+       RedeemLicensedInvite(request,stream,client);return;
       }
      }
      if(path==Resources.Messages.jx())
@@ -289,6 +289,15 @@ namespace CameraArchive
       var router=new ApiRouter{Context=new ConnectionScope{parameters=request,license=license},Request=new RequestInfo{path=path},Client=new ApiScope{Host=this,client=client},current=current};var r=ExecuteAction(path,request,current,router.Route);
       WriteJsonResponse(stream,r,id,desktopAuthenticated);
      }
+  }
+  /// <summary>
+  /// The invite redeem after its licence check: the phone gets its session cookie and the invited
+  /// user's name, read before the invite is redeemed.
+  /// </summary>
+  internal void RedeemLicensedInvite(Dictionary<string,object> request,NetworkStream stream,TcpClient client)
+  {
+   string username=accounts.GetInviteUsername(GetString(request,Resources.Messages.GM()));
+   string mobileCookie=(string)ExecuteLogged(Resources.Messages.go(),username,new MobileAccountCommand{Context=new ConnectionScope{parameters=request},Client=new ApiScope{Host=this,client=client}}.Execute);WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(new{username=username}),Resources.Messages.jw()+mobileCookie+Resources.Messages.jX());
   }
   static void WriteTextResponse(NetworkStream stream,int code,string type,string text,string cookie="")
   {
@@ -399,7 +408,7 @@ namespace CameraArchive
     // those two fields have already changed.
     a.ownerName=GetString(request,Resources.Messages.z());a.phoneNumber=GetString(request,Resources.Messages.DT());
    }
-   if(hasPlate&&request.ContainsKey(Resources.Messages.dn()))
+   if(hasPlate&&GetString(request,Resources.Messages.dn())!=Resources.Messages.B())
    {
     ValidateLocation(request);
     // The old location is saved and the change flag set before the new value is stored.

@@ -24,17 +24,18 @@ namespace CameraArchive
         private static string PlateOf(Dictionary<string, string> row) { return FirstNonEmpty(row, Messages.bC()); }
 
         /// <summary>
-        /// The camera's clock, or null when it cannot be read, so a fetch goes on without it.
-        /// </summary>
-        /// <summary>
         /// Lists the files the backup folders hold: the application backups under the install
-        /// folder and the per-camera backups under the data folder.
+        /// folder and the per-camera backups under the data folder, each named by its path
+        /// relative to its folder (a per-camera backup lies in its camera's subfolder).
         /// </summary>
         private object QueryBackups(Dictionary<string, object> request)
         {
-            return new[] { ApplicationBackupFolder, BackupFolder }.Where(Directory.Exists).SelectMany(folder => Directory.GetFiles(folder).OrderBy(path => path, StringComparer.Ordinal).Select(path => new { folder = folder, name = Path.GetFileName(path), bytes = new FileInfo(path).Length, savedUtc = File.GetLastWriteTimeUtc(path).ToString(Messages.p()) })).ToArray();
+            return new[] { ApplicationBackupFolder, BackupFolder }.Where(Directory.Exists).SelectMany(folder => Directory.GetFiles(folder, "*", SearchOption.AllDirectories).OrderBy(path => path, StringComparer.Ordinal).Select(path => new { folder = folder, name = path.Substring(folder.Length + 1), bytes = new FileInfo(path).Length, savedUtc = File.GetLastWriteTimeUtc(path).ToString(Messages.p()) })).ToArray();
         }
 
+        /// <summary>
+        /// The camera's clock, or null when it cannot be read, so a fetch goes on without it.
+        /// </summary>
         private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
 
         /// <summary>

@@ -378,7 +378,7 @@ namespace CameraArchive
             if (!delete)
             {
                 EnsureWithinCapacity(camera, request, true);
-                if (request.ContainsKey(Resources.Messages.dn())) ValidateLocation(request);
+                if (GetString(request, Resources.Messages.dn()) != Resources.Messages.B()) ValidateLocation(request);
             }
             // Same-vendor cameras, outside demo mode, go through ApplyRecordingChange and skip
             // everything below.

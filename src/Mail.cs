@@ -1,14 +1,15 @@
 /*
- * Outgoing mail for verification codes: the stored settings (j), the sender over System.Net.Mail,
+ * Outgoing mail for verification codes: the stored settings (j), the sender over MailKit,
  * and the desktop prompt (i) that shows a code to the person at this machine when no mail server
  * is set up. I is a wrong code; h a failure that is not the caller's fault, so the try is not
  * counted.
  */
 using System;
 using System.Collections.Generic;
-using System.Net;
-using System.Net.Mail;
 using System.Security.Cryptography;
+using MailKit.Net.Smtp;
+using MailKit.Security;
+using MimeKit;
 
 namespace CameraArchive
 {
@@ -26,10 +27,17 @@ namespace CameraArchive
     {
         internal static void SendMail(j settings, string to, string code)
         {
-            // SmtpClient speaks STARTTLS only; the implicit TLS of port 465 is out of its reach.
-            if (settings.port == 465) throw new NotSupportedException("Port 465 needs implicit TLS; use 587 or 2525.");
-            using (var client = new SmtpClient(settings.host, settings.port) { EnableSsl = settings.port == 587, Credentials = new NetworkCredential(settings.username, settings.password) })
-                client.Send(settings.from, to, "Verification code", "Your verification code is " + code + ". It is valid for 10 minutes.");
+            var message = new MimeMessage { Subject = "Verification code", Body = new TextPart("plain") { Text = "Your verification code is " + code + ". It is valid for 10 minutes." } };
+            message.From.Add(MailboxAddress.Parse(settings.from));
+            message.To.Add(MailboxAddress.Parse(to));
+            using (var client = new SmtpClient())
+            {
+                // Implicit TLS on 465, STARTTLS on 587, and on 2525 STARTTLS where the server offers it.
+                client.Connect(settings.host, settings.port, settings.port == 465 ? SecureSocketOptions.SslOnConnect : settings.port == 587 ? SecureSocketOptions.StartTls : SecureSocketOptions.StartTlsWhenAvailable);
+                if (!string.IsNullOrEmpty(settings.username) && client.Capabilities.HasFlag(SmtpCapabilities.Authentication)) client.Authenticate(settings.username, settings.password);
+                client.Send(message);
+                client.Disconnect(true);
+            }
         }
     }
 

@@ -49,6 +49,9 @@ namespace CameraArchive.Tests
                 Assert.Equal(400, host.Send("POST", Messages.tL(), "{}", Messages.jp() + ": " + host.Service.AccessKey, "x-a: 1", "X-A: 2").Status);
                 Assert.Equal(Messages.IE(), host.Post(Messages.tL(), D()).Message);
                 Assert.Equal(Messages.Ie(), host.Post(Messages.jx(), D(Messages.Do(), "NOT-A-CODE")).Message);
+                // A code of the licence form goes on to the checksum; one digit too many is refused by the form.
+                Assert.Equal(Messages.nC(), host.Post(Messages.jx(), D(Messages.Do(), "abc12345")).Message);
+                Assert.Equal(Messages.Ie(), host.Post(Messages.jx(), D(Messages.Do(), "ABC123456")).Message);
             }
         }
 
@@ -110,9 +113,10 @@ namespace CameraArchive.Tests
                 // Links exist only where the machine has an outside IPv4 address.
                 var invite = urls.Length > 0 ? urls[0].Substring(urls[0].IndexOf(Messages.Ue()) + Messages.Ue().Length) : host.Accounts.CreateInvite("clerk", "phone", "test-licence");
 
-                UserSession device;
-                var token = host.Accounts.RedeemInvite(invite, out device);
-                var phone = Messages.mJ() + "=" + token;
+                // The redeem that follows the jW() route's licence check answers the invited user's name.
+                var redeemed = host.Behind((request, headers, stream, client) => host.Service.RedeemLicensedInvite(request, stream, client), D(Messages.GM(), invite));
+                Assert.Equal("clerk", redeemed.Json["username"]);
+                var phone = redeemed.Cookie;
                 Assert.Equal("clerk", ((Dictionary<string, object>)host.Licensed(Messages.Hn(), D(), phone).Json["user"])["username"]);
                 var listed = (System.Collections.IEnumerable)User(host.Licensed(Messages.tL(), D(), owner), "clerk")["devices"];
                 var id = (string)listed.Cast<Dictionary<string, object>>().Single()["id"];

@@ -102,6 +102,9 @@ namespace CameraArchive.Tests
                 var cookie = host.SetUpAdmin();
                 var id = camera.Register(host, cookie);
                 host.Licensed(Messages.cn(), D("cameraId", id), cookie);
+                // The backup list shows the per-camera backup in its camera's subfolder.
+                var cameraBackup = (string)Items(host.Licensed(Messages.cL(), D(), cookie), "lastBackups").Cast<Dictionary<string, object>>().Single()["file"] + Messages.aH();
+                Assert.Contains(Path.Combine(id, cameraBackup), new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(host.Licensed(Messages.cj(), D(), cookie).Body).Select(f => (string)f["name"]));
                 host.Licensed(Messages.co(), D(Messages.Co(), "true"), cookie);
                 var key = File.ReadAllBytes(Path.Combine(host.DataDir, Messages.Im()));
 

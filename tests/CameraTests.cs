@@ -182,6 +182,22 @@ namespace CameraArchive.Tests
         }
 
         [Fact]
+        public void RegistrationChangeOfAVehicleWithoutFolderReachesTheCamera()
+        {
+            using (var host = new TestService())
+            using (var camera = new CameraStub())
+            {
+                var cookie = host.SetUpAdmin();
+                var id = camera.Register(host, cookie);
+                var change = host.Licensed(Messages.Ki(), D(Messages.aZ(), id, Messages.cc(), Messages.ak(), Messages.DS(), "1", Messages.dU(), "AB123",
+                    Messages.DV(), Hash(host, cookie, id, Messages.ak(), "1", "AB123"), Messages.aC(), Messages.Cz(), Messages.Bj(), "AB123",
+                    "name", "Owner One", "phone", "", "ownerName", "Owner Uno", "ownerPhone", "", "sample", "s1", Messages.A(), "0", Messages.a(), Messages.b()), cookie);
+                Assert.True(change.Status == 200, change.Body);
+                Assert.Equal("Owner Uno", Plate(camera, "gf", "AB123")["EL"]);
+            }
+        }
+
+        [Fact]
         public void PlateMatchesComeFromTheOtherCameras()
         {
             using (var host = new TestService())

@@ -89,6 +89,12 @@ namespace CameraArchive.Tests
         /// </summary>
         public Reply Licensed(string path, object body, string cookie = null, IPAddress via = null)
         {
+            return Behind((request, headers, stream, client) => Service.HandleLicensedRequest(path, request, headers, stream, client, false), body, cookie, via);
+        }
+
+        /// <summary>Runs one step that follows a licence check over a real connection, as Licensed does.</summary>
+        public Reply Behind(Action<Dictionary<string, object>, Dictionary<string, string>, NetworkStream, TcpClient> step, object body, string cookie = null, IPAddress via = null)
+        {
             var listener = new TcpListener(via ?? IPAddress.Loopback, 0);
             listener.Start();
             using (var client = new TcpClient((via ?? IPAddress.Loopback).ToString(), ((IPEndPoint)listener.LocalEndpoint).Port))
@@ -100,7 +106,7 @@ namespace CameraArchive.Tests
                 if (cookie != null) headers[Messages.jT()] = cookie;
                 var work = Task.Run(() =>
                 {
-                    try { Service.HandleLicensedRequest(path, request, headers, server.GetStream(), server, false); }
+                    try { step(request, headers, server.GetStream(), server); }
                     catch (Exception e) { return e.Message; }
                     finally { server.Client.Shutdown(SocketShutdown.Send); }
                     return null;

@@ -1383,7 +1383,7 @@ namespace Resources {
     internal static string mi() => "mi";
     internal static string mj() => "mj";
     internal static string n() => "n";
-    internal static string nB() => "nB";
+    internal static string nB() => "^[A-Z]{3}[0-9]{1,5}$"; // three letters, then the number Decode parses (below 100000, within Capacity)
     internal static string nC() => "nC";
     internal static string nD() => "nD";
     internal static string nE() => "nE";
