@@ -19,6 +19,9 @@ namespace CameraArchive.Tests
 
         static string BackupFolder(TestService host, string cookie) { return (string)host.Licensed(Messages.cL(), D(), cookie).Json["folder"]; }
 
+        /// <summary>The names cj() lists.</summary>
+        static IEnumerable<string> BackupNames(TestService host, string cookie) { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(host.Licensed(Messages.cj(), D(), cookie).Body).Select(f => (string)f["name"]); }
+
         static object[] Items(Reply reply, string key) { return ((ArrayList)reply.Json[key]).ToArray(); }
 
         /// <summary>The plates of the backup a reply carries.</summary>
@@ -104,7 +107,7 @@ namespace CameraArchive.Tests
                 host.Licensed(Messages.cn(), D("cameraId", id), cookie);
                 // The backup list shows the per-camera backup in its camera's subfolder.
                 var cameraBackup = (string)Items(host.Licensed(Messages.cL(), D(), cookie), "lastBackups").Cast<Dictionary<string, object>>().Single()["file"] + Messages.aH();
-                Assert.Contains(Path.Combine(id, cameraBackup), new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(host.Licensed(Messages.cj(), D(), cookie).Body).Select(f => (string)f["name"]));
+                Assert.Contains(Path.Combine(id, cameraBackup), BackupNames(host, cookie));
                 host.Licensed(Messages.co(), D(Messages.Co(), "true"), cookie);
                 var key = File.ReadAllBytes(Path.Combine(host.DataDir, Messages.Im()));
 
@@ -124,7 +127,7 @@ namespace CameraArchive.Tests
                 Assert.Equal(false, status.Json["automatic"]);
 
                 // The backup list shows the reset's backup.
-                Assert.Contains(Path.GetFileName(backup), new JavaScriptSerializer().Deserialize<Dictionary<string, object>[]>(host.Licensed(Messages.cj(), D(), cookie).Body).Select(f => (string)f["name"]));
+                Assert.Contains(Path.GetFileName(backup), BackupNames(host, cookie));
                 // A data file written twice leaves its previous copy beside it; the restore removes both.
                 host.Licensed(Messages.Gt(), D(Messages.z(), "Site one"), cookie);
                 host.Licensed(Messages.Gt(), D(Messages.z(), "Site two"), cookie);
