@@ -116,6 +116,7 @@ namespace CameraArchive
             }
             }
             if (ah && !FileProtection.EncryptedFileExists(path + Resources.Messages.Mp())) { FileProtection.WriteEncryptedFile(path + Resources.Messages.Mp(), aa); }
+            if (HashPlainPasswords(ad)) { ah = true; }
             users = ad;
             fingerprint = ab;
             LoadDesktopLogins();
@@ -194,6 +195,36 @@ namespace CameraArchive
             return af == 0;
         }
 
+        /// <summary>
+        /// The stored form of a password: a random Base64 salt and the KeyDerivation.DeriveKey key
+        /// of the password with it, after the "pbkdf2" marker, joined by ':'.
+        /// </summary>
+        private static string HashPassword(string aa)
+        {
+            byte[] ab = new byte[16];
+            using (RandomNumberGenerator ac = RandomNumberGenerator.Create()) { ac.GetBytes(ab); }
+            string ad = Convert.ToBase64String(ab);
+            return "pbkdf2:" + ad + ":" + KeyDerivation.DeriveKey(aa, ad);
+        }
+
+        /// <summary>
+        /// The marker, salt and key of a password stored by HashPassword; null for any other value.
+        /// </summary>
+        private static string[] ReadPasswordHash(string aa) { string[] ab = (aa ?? Resources.Messages.B()).Split(':'); return ab.Length == 3 && ab[0] == "pbkdf2" ? ab : null; }
+
+        private static bool VerifyPassword(string aa, string ab) { string[] ac = ReadPasswordHash(aa); return ac != null && FixedTimeEquals(ac[2], KeyDerivation.DeriveKey(ab ?? Resources.Messages.B(), ac[1])); }
+
+        /// <summary>
+        /// Hashes every password of 8 or more characters that an earlier version kept in plain
+        /// text, and tells whether any was.
+        /// </summary>
+        private static bool HashPlainPasswords(List<UserAccount> aa)
+        {
+            bool ab = false;
+            foreach (UserAccount ac in aa.Where(ad => (ad.password ?? Resources.Messages.B()).Length >= 8 && ReadPasswordHash(ad.password) == null)) { ac.password = HashPassword(ac.password); ab = true; }
+            return ab;
+        }
+
         public string SignIn(string aa, string ab, out UserSession ac) { return SignInInternal(aa, ab, out ac, false); }
 
         public string SignInInternal(string aa, string ab, out UserSession ac, bool ad)
@@ -206,7 +237,7 @@ namespace CameraArchive
             Tuple<int, DateTime> af;
             if (failures.TryGetValue(ae, out af) && af.Item1 >= 5 && af.Item2 > DateTime.UtcNow) { throw new Exception(Resources.Messages.Ms()); }
             UserAccount ag = users.Find(ah => ah.enabled && !ah.deleted && String.Equals(ah.username, ae, StringComparison.OrdinalIgnoreCase) && (ah.password ?? Resources.Messages.B()).Length >= 8);
-            if (ag == null || !FixedTimeEquals(ag.password, ab))
+            if (ag == null || !VerifyPassword(ag.password, ab))
             {
             int ai = af != null && af.Item2 > DateTime.UtcNow ? af.Item1 + 1 : 1;
             failures[ae] = Tuple.Create(ai, DateTime.UtcNow.AddMinutes(5));
@@ -327,6 +358,7 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             EnsureOwnerNotDuplicated(aa);
+            HashPlainPasswords(aa);
             List<UserAccount> ab = new List<UserAccount> { GetOwnerCopy() };
             ab.AddRange(aa);
             string ac = ArchiveService.CreateSerializer().Serialize(ab);
@@ -412,9 +444,11 @@ namespace CameraArchive
             string ag = KeyDerivation.HashToken(af.password);
             if (!ad.TryGetValue(af.username, out AccountStore.PasswordVerifier ah) || ah.fingerprint != ag)
             {
-            AccountStore.PasswordVerifier ai = new AccountStore.PasswordVerifier { fingerprint = ag, salt = Convert.ToBase64String(Guid.NewGuid().ToByteArray()) };
+            // A stored password hash already holds the salt and key the cloud verifies against.
+            string[] al = ReadPasswordHash(af.password);
+            AccountStore.PasswordVerifier ai = new AccountStore.PasswordVerifier { fingerprint = ag, salt = al != null ? al[1] : Convert.ToBase64String(Guid.NewGuid().ToByteArray()) };
             ah = ai;
-            ah.verifier = KeyDerivation.DeriveKey(af.password, ah.salt);
+            ah.verifier = al != null ? al[2] : KeyDerivation.DeriveKey(af.password, ah.salt);
             ad[af.username] = ah;
             }
             List<string> aj = FilterPermissions(af.role, af.permissions).Where(ak => new string[] { Resources.Messages.Ml(), Resources.Messages.Kk(), Resources.Messages.jz(), Resources.Messages.dg() }.Contains(ak)).ToList();
@@ -612,7 +646,7 @@ namespace CameraArchive
             if ((aa ?? Resources.Messages.B()).Length < 8 || aa.Length > 128 || aa != ab) { throw new Exception(Resources.Messages.EZ()); }
             UserAccount ac = users.Find(ad => ad.enabled && ad.role == Resources.Messages.EQ());
             if (ac == null) { throw new Exception(Resources.Messages.mB()); }
-            ac.password = aa;
+            ac.password = HashPassword(aa);
             SaveUsers();
             RemoveUserLogins(ac.username);
             failures.Clear();
@@ -688,7 +722,7 @@ namespace CameraArchive
             UserAccount ae = users.Find(af => string.Equals(af.username, Resources.Messages.EQ(), StringComparison.OrdinalIgnoreCase));
             if (ae == null) { ae = new UserAccount { username = Resources.Messages.EQ() }; users.Add(ae); }
             ae.recoveryEmail = ad;
-            ae.password = aa;
+            ae.password = HashPassword(aa);
             ae.role = Resources.Messages.EQ();
             ae.enabled = true;
             SaveUsers();
@@ -704,7 +738,7 @@ namespace CameraArchive
         {
             string ae = Path.Combine(ac, Path.GetFileName(Path.GetDirectoryName(path)), Path.GetFileName(path));
             Directory.CreateDirectory(Path.GetDirectoryName(ae));
-            FileProtection.WriteEncryptedFile(ae, ArchiveService.CreateSerializer().Serialize(new[] { new UserAccount { username = aa, recoveryEmail = ab, password = ad, role = Resources.Messages.EQ() } }));
+            FileProtection.WriteEncryptedFile(ae, ArchiveService.CreateSerializer().Serialize(new[] { new UserAccount { username = aa, recoveryEmail = ab, password = HashPassword(ad), role = Resources.Messages.EQ() } }));
         }
 
         public object GetUserDetails()
@@ -740,7 +774,7 @@ namespace CameraArchive
             if (ae != null) { string[] ai = FilterPermissions(Resources.Messages.Mk(), ae); if (ai.Length == 0) { throw new Exception(Resources.Messages.mg()); } af.permissions = ai; }
             af.role = ad;
             af.enabled = ac;
-            if (ab != Resources.Messages.B()) { af.password = ab; }
+            if (ab != Resources.Messages.B()) { af.password = HashPassword(ab); }
             if (!ac || ab != Resources.Messages.B() || ag)
             {
             LoadDevices();

@@ -130,6 +130,10 @@ namespace CameraArchive
 						continue;
 					}
 				}
+				// Configured events count towards the same 200000 limit as history rows.
+				if (mergedEvents.Count > 200000) {
+					throw new Exception(Resources.Messages.gt());
+				}
 			}
 
 			filter.plate = GetString(request, Resources.Messages.Bj());

@@ -143,7 +143,7 @@ namespace CameraArchive {
                 // record under the target list, or under the change's own list when no target is
                 // set.
                 if (change.action != Messages.CQ()) {
-                    string list = ((change.targetList != Messages.B()) ? change.targetList : change.list);
+                    string list = (!string.IsNullOrEmpty(change.targetList) ? change.targetList : change.list);
                     string listKey = list + Messages.ai() + GetString(after, Messages.bA());
                     if (registrations.TryGetValue(listKey, out var target)) {
                         // The native owner name is parsed from the after state as the camera's

@@ -128,7 +128,7 @@ namespace CameraArchive
                             {
                                 // A non-empty target list wins over the event's list, so a moved
                                 // record is stored under its new list.
-                                string saveList = change.targetList != "" ? change.targetList : change.list;
+                                string saveList = !string.IsNullOrEmpty(change.targetList) ? change.targetList : change.list;
                                 VehicleRecord row = ParseParkingRecord(ToStringDictionary(after), saveList);
                                 row.raw = after;
                                 ApplyRegistrations(camera, new List<VehicleRecord> { row });

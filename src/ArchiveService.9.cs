@@ -472,7 +472,7 @@ namespace CameraArchive
                     }
                     // An update is verified only if every key in updated reads back with the same
                     // JSON value.
-                    bool verified = delete ? back == null : back != null && updated.All(entry => { var backValues = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(back)); return CreateSerializer().Serialize(backValues[entry.Key]) == CreateSerializer().Serialize(entry.Value); });
+                    bool verified = delete ? back == null : back != null && updated.All(entry => { var backValues = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(back)); return backValues.TryGetValue(entry.Key, out var backValue) && CreateSerializer().Serialize(backValue) == CreateSerializer().Serialize(entry.Value); });
                     // A write that does not match on read-back is logged as dD with note gk, not
                     // thrown.
                     UpdateRecordStatus(record, verified ? Resources.Messages.CS() : Resources.Messages.dD(), back, verified ? Resources.Messages.B() : Resources.Messages.gk());

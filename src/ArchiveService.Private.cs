@@ -58,16 +58,18 @@ namespace CameraArchive {
                 CheckCameraAccess();
             }
             // A journal file whose phase is not the db() phase means the earlier command never
-            // reached its final write. The journal is marked with state dC() and phase db(), a
-            // matching receipt still in status CS() is moved to dD(), and the file is rewritten so
+            // reached its final write. The journal is marked with phase db() and state dC(), or
+            // ED() when it stopped in phase dJ() before the action began; after a begun action a
+            // matching receipt still in status CS() is moved to dD(). The file is rewritten so
             // this recovery runs only once.
             if (cloudJournal == null && FileProtection.EncryptedFileExists(CloudJournalFile)) {
                 cloudJournal = CreateSerializer().Deserialize<CloudJournal>(FileProtection.ReadEncryptedFile(CloudJournalFile));
                 if (cloudJournal != null && cloudJournal.phase != Resources.Messages.db()) {
-                    cloudJournal.state = Resources.Messages.dC();
+                    bool started = cloudJournal.phase != Resources.Messages.dJ();
+                    cloudJournal.state = started ? Resources.Messages.dC() : Resources.Messages.ED();
                     cloudJournal.message = Resources.Messages.dc();
                     cloudJournal.phase = Resources.Messages.db();
-                    lock (gate) {
+                    if (started) lock (gate) {
                         var snapshot = LoadLatestReceipts();
                         ParkingEvent item;
                         if (snapshot.TryGetValue(cloudJournal.id, out item) && item.status == Resources.Messages.CS()) {

@@ -187,9 +187,9 @@ namespace CameraArchive
                             q.plate = e;
                             z.receipts.Add(q);
                         }
-                        // A targetList equal to the B value means the record stays on its original
+                        // An empty or missing targetList means the record stays on its original
                         // list.
-                        var v = r.targetList == Resources.Messages.B() ? r.list : r.targetList;
+                        var v = string.IsNullOrEmpty(r.targetList) ? r.list : r.targetList;
                         // A payment change with no tracked record creates one from this event,
                         // marked with the payment action and success status, so later events can
                         // update it.
@@ -694,8 +694,8 @@ namespace CameraArchive
             if(this.QueryParkingRecords(config,plate).Any())
                 throw new Exception(Resources.Messages.FN());
             var purpose=new Dictionary<string,object>{{Resources.Messages.bA(),plate},{Resources.Messages.bC(),plate},{Resources.Messages.EL(),phone},
-                {Resources.Messages.Cy(),start.ToString(Resources.Messages.Bp())},
-                {Resources.Messages.CZ(),end.ToString(Resources.Messages.Bp())}};
+                {Resources.Messages.Cy(),start.ToString(Resources.Messages.Bp(),CultureInfo.InvariantCulture)},
+                {Resources.Messages.CZ(),end.ToString(Resources.Messages.Bp(),CultureInfo.InvariantCulture)}};
             this.PushParkingRecord(config,purpose,list,Resources.Messages.dp());
             var actual=this.FindSingleRecord(config,list,plate,plate);
             var success=MatchRecords(purpose,actual,list==Resources.Messages.aL());

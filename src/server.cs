@@ -123,11 +123,12 @@ internal partial class ArchiveService : IDisposable {
    // If the vendor parameter equals Messages.B(), the camera keeps its vendor, or gets
    // Messages.ct() if it has none. Only Messages.ct() and Messages.eg() are accepted.
    string vendor=GetString(p,Messages.Bo())==Messages.B()?t.vendor??Messages.ct():GetString(p,Messages.Bo());if(vendor!=Messages.ct()&&vendor!=Messages.eg())throw new Exception(Messages.iB());
+   string phoneField=GetString(p,Messages.ib());if(!new[]{Messages.cT(),Messages.EI(),Messages.Ei(),Messages.EJ(),Messages.Ej(),Messages.EK(),Messages.Ek(),Messages.El()}.Contains(phoneField))throw new Exception(Messages.iC());
    // Snapshots held for this camera are released and its mutation revision is raised before any of
    // its fields change.
    ReleaseSnapshots(t.id);t.vendor=vendor;IncrementMutationRevision(t);
    t.name=n;t.location=GetString(p,Messages.Dt());t.ip=ip;t.username=username;t.httpPort=http;t.sdkPort=sdk;t.channel=channel;t.reader=GetString(p,Messages.cS())==Messages.cs()?Messages.cs():Messages.cT();
-   string phoneField=GetString(p,Messages.ib());if(!new[]{Messages.cT(),Messages.EI(),Messages.Ei(),Messages.EJ(),Messages.Ej(),Messages.EK(),Messages.Ek(),Messages.El()}.Contains(phoneField))throw new Exception(Messages.iC());t.phoneField=phoneField;
+   t.phoneField=phoneField;
    // The stored secret is replaced only when a password value is supplied, otherwise the existing
    // one is kept.
    if(GetString(p,Messages.aA())!=Messages.B())t.secret=ProtectToken(GetString(p,Messages.aA()));

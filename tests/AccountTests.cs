@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Resources;
 using Xunit;
@@ -33,9 +34,17 @@ namespace CameraArchive.Tests
                 Assert.Null(host.Post(Messages.Hn(), D(), CookieHeader(signIn.Cookie)).Json["user"]);
                 Assert.NotNull(host.Post(Messages.Hn(), D(), CookieHeader(cookie)).Json["user"]);
                 host.Dispose();
+                // The account file keeps no password in plain text.
+                var accountFile = Path.Combine(host.DataDir, Messages.Iw(), Messages.IX());
+                Assert.DoesNotContain("owner-pass-1", FileProtection.ReadEncryptedFile(accountFile));
                 // A new service on the same data folder loads the stored owner.
                 using (var again = new TestService(dataDir: host.DataDir))
                     Assert.Equal(200, again.Post(Messages.HO(), D(Messages.cU(), Messages.EQ(), Messages.aA(), "owner-pass-1")).Status);
+                // An account file with a plain-text password, as an earlier version kept it, still signs in and is then kept hashed.
+                FileProtection.WriteEncryptedFile(accountFile, "[{\"username\":\"" + Messages.EQ() + "\",\"password\":\"owner-pass-9\",\"role\":\"" + Messages.EQ() + "\"}]");
+                using (var again = new TestService(dataDir: host.DataDir))
+                    Assert.Equal(200, again.Post(Messages.HO(), D(Messages.cU(), Messages.EQ(), Messages.aA(), "owner-pass-9")).Status);
+                Assert.DoesNotContain("owner-pass-9", FileProtection.ReadEncryptedFile(accountFile));
             }
         }
 

@@ -47,6 +47,9 @@ namespace CameraArchive.Tests
                 Assert.Equal(true, host.Licensed(Messages.KE(), camera.Settings(null, Set(Messages.aZ(), id), Set(Messages.aA(), "")), cookie).Json["success"]);
                 Assert.Equal(Messages.iA(), host.Licensed(Messages.GQ(), camera.Settings(null, Set(Messages.Z(), "300.1.1.1")), cookie).Json["message"]);
                 Assert.Equal(Messages.iA(), host.Licensed(Messages.GQ(), camera.Settings(null, Set(Messages.z(), "  ")), cookie).Json["message"]);
+                // An edit refused for its phone field leaves the camera as it was.
+                Assert.Equal(Messages.iC(), host.Licensed(Messages.GQ(), camera.Settings(null, Set(Messages.aZ(), id), Set(Messages.z(), "refused"), Set(Messages.ib(), "none")), cookie).Json["message"]);
+                Assert.Equal("renamed", ((Dictionary<string, object>)((ArrayList)host.Licensed(Messages.tn(), D(), cookie).Json["cameras"])[0])["name"]);
                 Assert.Empty((ArrayList)host.Licensed(Messages.Gq(), D(Messages.aZ(), id), cookie).Json["cameras"]);
                 Assert.Equal(Messages.aU(), host.Licensed(Messages.Kj(), D(Messages.aZ(), id), cookie).Json["message"]);
             }

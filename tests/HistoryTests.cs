@@ -170,6 +170,10 @@ namespace CameraArchive.Tests
                 Assert.Equal(3, Capacity(host, cookie, "check")["count"]);
                 Capacity(host, cookie, "save", "enabled", true, "allowOverCapacity", false, "limit", 3);
                 Assert.Contains("Parking capacity is full", Error(Register(host, cookie, "NEW2", "gate", "5", Messages.b())));
+                // A stored record's new plate replaces its old one in the count, so the full camera takes it.
+                var edit = D(Messages.aZ(), Messages.IN(), Messages.cc(), Messages.ak(), Messages.DS(), Messages.Gh(), Messages.dU(), Messages.IR(), Messages.DV(), CameraTests.Hash(host, cookie, Messages.IN(), Messages.ak(), Messages.Gh(), Messages.IR()),
+                    Messages.aC(), Messages.Cz(), Messages.Bj(), "NEW3", Messages.z(), Messages.Ir(), Messages.DT(), Messages.IS());
+                Assert.Equal(true, host.Licensed(Messages.dw(), edit, cookie).Json["success"]);
             }
         }
     }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -71,7 +72,12 @@ namespace CameraArchive.Tests
             {
                 var cookie = host.SetUpAdmin();
                 var id = Register(host, cookie, camera);
-                var reply = host.Licensed(Messages.dT(), Registration(id, "NEW1", "Ann"), cookie).Json;
+                // A culture with another time separator leaves the card's times in the camera's form.
+                var culture = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("fi-FI");
+                Dictionary<string, object> reply;
+                try { reply = host.Licensed(Messages.dT(), Registration(id, "NEW1", "Ann"), cookie).Json; }
+                finally { CultureInfo.CurrentCulture = culture; }
                 Assert.Equal(true, reply["success"]);
                 var card = Plate(camera, "gf", "NEW1");
                 Assert.Equal("NEW1", card["id"]);
