@@ -65,7 +65,8 @@ namespace CameraArchive
                 var tailEnd = end;
                 if (clock.HasValue && tailEnd > clock.Value) tailEnd = TruncateToSecond(clock.Value);
                 var covered = stored.coverage.Where(pair => pair.Value >= start && pair.Key <= tailEnd).Select(pair => pair.Value).ToArray();
-                var last = covered.Length == 0 || covered.Max() > tailEnd ? tailEnd : covered.Max();
+                var last = covered.Length == 0 ? tailEnd : covered.Max();
+                if (last > tailEnd) last = tailEnd;
                 var begin = last.AddMinutes(-10);
                 if (begin < start) begin = start;
                 if (tailEnd >= start) missing.Add(new KeyValuePair<DateTime, DateTime>(begin, tailEnd));
