@@ -249,7 +249,7 @@ namespace CameraArchive
             internal HashSet<string> cameraIds;
         }
 
-        private sealed class TextItemA
+        private sealed class CachedCameraJson
         {
             internal long length;
             internal long ticks;

@@ -169,7 +169,7 @@ private ExportHandle BuildApplicationSnapshot() {
             string actual = Path.GetFullPath(GetBackupFilePath(camera.id, source.file));
             var actual_file_info = new FileInfo(ResolveSnapshotPath(actual));
             FilePart part;
-            TextItemA entry;
+            CachedCameraJson entry;
             // Cached camera JSON is reused only while its length and write ticks still match the
             // file. Only the else assignment is conditional: AccumulateCharacterCount and Add on
             // the same line run for both branches.
@@ -349,12 +349,12 @@ private static string ResolveSnapshotPath(string file) {
 /// until at most 100 remain and their total text length is within 16777216.
 /// </summary>
 private void CacheCameraJson(string physicalPath, string json) {
-        if (snapshotCameraJson == null) snapshotCameraJson = new Dictionary<string, TextItemA>(StringComparer.OrdinalIgnoreCase);
+        if (snapshotCameraJson == null) snapshotCameraJson = new Dictionary<string, CachedCameraJson>(StringComparer.OrdinalIgnoreCase);
         physicalPath = Path.GetFullPath(physicalPath);
         snapshotCameraJson.Remove(physicalPath);
         if (json.Length > 16777216) return;
         var current = new FileInfo(ResolveSnapshotPath(physicalPath));
-        snapshotCameraJson[physicalPath] = new TextItemA { length = current.Length, ticks = current.LastWriteTimeUtc.Ticks, text = json };
+        snapshotCameraJson[physicalPath] = new CachedCameraJson { length = current.Length, ticks = current.LastWriteTimeUtc.Ticks, text = json };
         while (snapshotCameraJson.Count > 100) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
         while (snapshotCameraJson.Values.Sum(value => GetUfTextLength(value)) > 16777216L)
             snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
@@ -368,7 +368,7 @@ private void CacheCameraJson(string physicalPath, string json) {
 private string ReadCameraJson(string userId, StorageModels.SourceStatus source) {
         string full = Path.GetFullPath(GetBackupFilePath(userId, source.file));
         var current = new FileInfo(ResolveSnapshotPath(full));
-        TextItemA cached;
+        CachedCameraJson cached;
         if (snapshotCameraJson != null && snapshotCameraJson.TryGetValue(full, out cached)
             && current.Exists && cached.length == current.Length
             && cached.ticks == current.LastWriteTimeUtc.Ticks)

@@ -42,7 +42,7 @@ namespace CameraArchive
         private static ExportHandle importedApplicationSnapshot;
         [ThreadStatic]
         private static Exception importedApplicationSnapshotError;
-        private Dictionary<string, TextItemA> snapshotCameraJson;
+        private Dictionary<string, CachedCameraJson> snapshotCameraJson;
         private Dictionary<string, ArchiveSnapshot> snapshotArchiveJson;
         private const string DefaultCloudEndpoint = "https://cloud-service.example/test/api.php";
         private const string NewAccountPurpose = "fresh-account";
