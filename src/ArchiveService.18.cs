@@ -301,7 +301,7 @@ namespace CameraArchive
         private string DeserializeValue(string path) { return CreateSerializer().Deserialize<string>(ReadArchiveJson(path)); }
         private static string GetPairKey(KeyValuePair<string, string> pair) { return pair.Key; }
         private static string GetCacheKey(KeyValuePair<string, string> pair) { return CreateSerializer().Deserialize<string>(pair.Value); }
-        private static long GetUfTextLength(CachedCameraJson item) { return item.text.Length; }
+        private static long GetCameraJsonLength(CachedCameraJson item) { return item.text.Length; }
         private static long GetUgTextLength(ArchiveSnapshot item) { return item.text.Length; }
         /// <summary>
         /// A copy made through the serializer, so edits to the clone leave the original camera

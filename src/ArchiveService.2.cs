@@ -356,7 +356,7 @@ private void CacheCameraJson(string physicalPath, string json) {
         var current = new FileInfo(ResolveSnapshotPath(physicalPath));
         snapshotCameraJson[physicalPath] = new CachedCameraJson { length = current.Length, ticks = current.LastWriteTimeUtc.Ticks, text = json };
         while (snapshotCameraJson.Count > 100) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
-        while (snapshotCameraJson.Values.Sum(value => GetUfTextLength(value)) > 16777216L)
+        while (snapshotCameraJson.Values.Sum(value => GetCameraJsonLength(value)) > 16777216L)
             snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
     }
 
