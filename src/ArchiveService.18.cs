@@ -302,7 +302,7 @@ namespace CameraArchive
         private static string GetPairKey(KeyValuePair<string, string> pair) { return pair.Key; }
         private static string GetCacheKey(KeyValuePair<string, string> pair) { return CreateSerializer().Deserialize<string>(pair.Value); }
         private static long GetCameraJsonLength(CachedCameraJson item) { return item.text.Length; }
-        private static long GetUgTextLength(ArchiveSnapshot item) { return item.text.Length; }
+        private static long GetArchiveJsonLength(ArchiveSnapshot item) { return item.text.Length; }
         /// <summary>
         /// A copy made through the serializer, so edits to the clone leave the original camera
         /// unchanged.

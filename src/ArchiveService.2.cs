@@ -427,7 +427,7 @@ private string ReadArchiveJson(string relative) {
                     snapshotArchiveJson[path] = new ArchiveSnapshot { physical = physical, length = length,
                         ticks = ticks, created = created, text = json };
                     while (snapshotArchiveJson.Count > MaxParkingIdsPerFolder) snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
-                    while (snapshotArchiveJson.Values.Sum(value => GetUgTextLength(value)) > 16777216L)
+                    while (snapshotArchiveJson.Values.Sum(value => GetArchiveJsonLength(value)) > 16777216L)
                         snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
                 }
                 return json;
