@@ -62,19 +62,19 @@ private static bool IsNotBlank2(string bk){return bk!=Resources.Messages.B();}
 /// one bad row stops the whole query that uses this selector.
 /// </summary>
 private static DateTime ParseRowTime(Dictionary<string,string> bk){return DateTime.Parse(FirstNonEmpty(bk,new string[]{Resources.Messages.Bc()}));}
-private static DateTime GetSnapshotCreatedUtc(ArchiveSnapshot2 bk){return bk.createdUtc;}private static DateTime GetSnapshotCreatedUtc2(ArchiveSnapshot2 bk){return bk.createdUtc;}
+private static DateTime GetSnapshotCreatedUtc(ArchiveSnapshotJob bk){return bk.createdUtc;}private static DateTime GetSnapshotCreatedUtc2(ArchiveSnapshotJob bk){return bk.createdUtc;}
 private static bool IsDisallowedChar2(char bk){return char.IsControl(bk)||!(Resources.Messages.Mf().IndexOf(bk)<0);}
 /// <summary>
 /// A pending original is neither complete nor a replacement. A cached original is ready in cache
 /// and has an empty replacement id.
 /// </summary>
-private static bool IsPendingOriginal(ArchiveSnapshot2 bk){return!bk.complete&&!bk.isReplacement;}private static bool IsCachedOriginal(ArchiveSnapshot2 bk){return bk.cachedReady&&bk.replacementId==Resources.Messages.B();}
+private static bool IsPendingOriginal(ArchiveSnapshotJob bk){return!bk.complete&&!bk.isReplacement;}private static bool IsCachedOriginal(ArchiveSnapshotJob bk){return bk.cachedReady&&bk.replacementId==Resources.Messages.B();}
 /// <summary>
 /// A snapshot counts as finished and idle only when neither the remote run nor the local run is
 /// active and it is complete.
 /// </summary>
-private static DateTime GetSnapshotCreatedUtc3(ArchiveSnapshot2 bk){return bk.createdUtc;}private static bool IsFinishedIdle(ArchiveSnapshot2 bk){return!bk.running&&!bk.localRunning&&bk.complete;}
-private static DateTime GetSnapshotLastUsedUtc(ArchiveSnapshot2 bk){return bk.lastUsedUtc;}
+private static DateTime GetSnapshotCreatedUtc3(ArchiveSnapshotJob bk){return bk.createdUtc;}private static bool IsFinishedIdle(ArchiveSnapshotJob bk){return!bk.running&&!bk.localRunning&&bk.complete;}
+private static DateTime GetSnapshotLastUsedUtc(ArchiveSnapshotJob bk){return bk.lastUsedUtc;}
 private static Dictionary<string,string> CopyFields(Dictionary<string,string> bk){return new Dictionary<string,string>(bk);}
 /// <summary>
 /// Enumerable.Last keeps the final element in the group's order. When events are grouped by id, the

@@ -26,7 +26,7 @@ namespace CameraArchive
 {
     internal partial class ArchiveService : IDisposable
     {
-        private void RunLocalSnapshotJob(ArchiveSnapshot2 snapshot)
+        private void RunLocalSnapshotJob(ArchiveSnapshotJob snapshot)
         {
             CameraRangeResult result = null;
             string rowsHash = null;
@@ -85,7 +85,7 @@ namespace CameraArchive
             catch (Exception ex) { lock (ArchiveJobsGate) if (IsSnapshotCurrent(snapshot)) { snapshot.error = ex.Message; snapshot.complete = true; snapshot.finishedUtc = DateTime.UtcNow; snapshot.preparedLocal = null; } }
             finally { lock (ArchiveJobsGate) { snapshot.localRunning = false; archiveSnapshotLocalActive--; RemoveStaleSnapshots(); StartPendingSnapshots(); StartPendingJobs(); } }
         }
-        private void RunSnapshotJob(ArchiveSnapshot2 snapshot)
+        private void RunSnapshotJob(ArchiveSnapshotJob snapshot)
         {
             try
             {
@@ -126,7 +126,7 @@ namespace CameraArchive
                 // The key hashes camera identity, source, formatted bounds and plate, so identical
                 // queries map to the same snapshot. Refresh matches Messages.Bl()
                 // case-insensitively.
-                string identity = ComputeCacheKey(camera); string key = ComputeHash(new Dictionary<string, object> { { Messages.Bk(), identity }, { Messages.bw(), source }, { Messages.bs(), start.ToString(Messages.p()) }, { Messages.bT(), end.ToString(Messages.p()) }, { Messages.Bj(), plate } }); string sourceId = GetString(request, Messages.bY()); bool refresh = string.Equals(GetString(request, Messages.BL()), Messages.Bl(), StringComparison.OrdinalIgnoreCase); ArchiveSnapshot2 snapshot = null;
+                string identity = ComputeCacheKey(camera); string key = ComputeHash(new Dictionary<string, object> { { Messages.Bk(), identity }, { Messages.bw(), source }, { Messages.bs(), start.ToString(Messages.p()) }, { Messages.bT(), end.ToString(Messages.p()) }, { Messages.Bj(), plate } }); string sourceId = GetString(request, Messages.bY()); bool refresh = string.Equals(GetString(request, Messages.BL()), Messages.Bl(), StringComparison.OrdinalIgnoreCase); ArchiveSnapshotJob snapshot = null;
                 if (sourceId != Messages.B())
                 {
                     // A caller that names a snapshot must match its key exactly and cannot combine
@@ -136,11 +136,11 @@ namespace CameraArchive
                 }
                 else
                 {
-                    ArchiveSnapshot2[] matches = archiveSnapshots.Values.Where(item => item.key == key && IsSnapshotCurrent(item)).ToArray();
+                    ArchiveSnapshotJob[] matches = archiveSnapshots.Values.Where(item => item.key == key && IsSnapshotCurrent(item)).ToArray();
                     snapshot = matches.FirstOrDefault(item => item.cachedReady);
                     // The reuse candidate is the most recently finished snapshot that is complete,
                     // cold and mutable.
-                    ArchiveSnapshot2 recent = matches.Where(item => item.coldCache && item.complete && item.mutableRange).OrderByDescending(item => item.finishedUtc).FirstOrDefault();
+                    ArchiveSnapshotJob recent = matches.Where(item => item.coldCache && item.complete && item.mutableRange).OrderByDescending(item => item.finishedUtc).FirstOrDefault();
                     // A failed recent snapshot is reused only within 3 seconds and a successful
                     // one within 30 seconds. This holds back rapid retries without hiding newer
                     // data for long.
@@ -150,14 +150,14 @@ namespace CameraArchive
                         // Before creating a snapshot, the oldest running ones are cancelled and
                         // removed until at most 9 remain counted. With 11 entries, up to 2 running
                         // ones are evicted.
-                        foreach (ArchiveSnapshot2 stale in archiveSnapshots.Values.Where(item => item.running || item.localRunning).OrderBy(item => item.startedUtc).Take(Math.Max(0, archiveSnapshots.Count - 9)).ToArray()) { CancelSnapshot(stale); archiveSnapshots.Remove(stale.id); }
+                        foreach (ArchiveSnapshotJob stale in archiveSnapshots.Values.Where(item => item.running || item.localRunning).OrderBy(item => item.startedUtc).Take(Math.Max(0, archiveSnapshots.Count - 9)).ToArray()) { CancelSnapshot(stale); archiveSnapshots.Remove(stale.id); }
                         // If non-running snapshots still keep the count at 12 or more, the request
                         // is rejected instead of growing the table.
                         if (archiveSnapshots.Count >= 12) throw new Exception(Messages.bZ());
                         // The camera is copied by a serializer round trip so later edits to the
                         // caller's config do not reach the background job. The local epoch is
                         // captured at creation time.
-                        snapshot = new ArchiveSnapshot2 { id = Guid.NewGuid().ToString(Messages.af()), key = key, identity = identity, source = source, plate = plate, camera = CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera)), start = start, end = end, refresh = refresh, localEpoch = Interlocked.Read(ref archiveLocalEpoch) };
+                        snapshot = new ArchiveSnapshotJob { id = Guid.NewGuid().ToString(Messages.af()), key = key, identity = identity, source = source, plate = plate, camera = CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera)), start = start, end = end, refresh = refresh, localEpoch = Interlocked.Read(ref archiveLocalEpoch) };
                         // Seeding from the recent cold snapshot lets the first page be served at
                         // once, marked as stored-only, while the new snapshot loads.
                         if (recent != null && recent.rows != null)
@@ -177,7 +177,7 @@ namespace CameraArchive
                 // With 120 rows and offset 100, 20 rows are returned and hasMore is false.
                 var rows = !loading ? snapshot.rows.Skip(offset).Take(50).Select(row => new Dictionary<string, string>(row)).ToArray() : new Dictionary<string, string>[0];
                 int? total = !loading ? (int?)snapshot.rows.Count : null;
-                ArchiveSnapshot2 replacement = null;
+                ArchiveSnapshotJob replacement = null;
                 // A replacement is offered only when it exists, has rows ready and is still
                 // current.
                 if (snapshot.replacementId != Messages.B() && archiveSnapshots.TryGetValue(snapshot.replacementId, out replacement) && (!replacement.cachedReady || !IsSnapshotCurrent(replacement))) replacement = null;
@@ -192,7 +192,7 @@ namespace CameraArchive
             // covers the request. Plates match case-insensitively, or either side may be
             // Messages.H(). The shared rows list is returned, not a copy, and its lastUsedUtc is
             // refreshed.
-            lock (ArchiveJobsGate) { DateTime now = DateTime.UtcNow; ArchiveSnapshot2 cached = archiveSnapshots.Values.FirstOrDefault(item => item.camera.id == camera.id && item.source == Messages.Bc() && item.start <= start && item.end >= end && (string.Equals(item.plate, plate, StringComparison.OrdinalIgnoreCase) || string.Equals(item.plate, Messages.H(), StringComparison.OrdinalIgnoreCase) || string.Equals(plate, Messages.H(), StringComparison.OrdinalIgnoreCase)) && !item.coldCache); rows = null; if (cached == null) return false; cached.lastUsedUtc = now; rows = cached.rows; return true; }
+            lock (ArchiveJobsGate) { DateTime now = DateTime.UtcNow; ArchiveSnapshotJob cached = archiveSnapshots.Values.FirstOrDefault(item => item.camera.id == camera.id && item.source == Messages.Bc() && item.start <= start && item.end >= end && (string.Equals(item.plate, plate, StringComparison.OrdinalIgnoreCase) || string.Equals(item.plate, Messages.H(), StringComparison.OrdinalIgnoreCase) || string.Equals(plate, Messages.H(), StringComparison.OrdinalIgnoreCase)) && !item.coldCache); rows = null; if (cached == null) return false; cached.lastUsedUtc = now; rows = cached.rows; return true; }
         }
         private void ReleaseSnapshots(string id)
         {
@@ -200,7 +200,7 @@ namespace CameraArchive
             // left to RemoveStaleSnapshots.
             lock (ArchiveJobsGate)
             {
-                foreach (ArchiveSnapshot2 snapshot in archiveSnapshots.Values.Where(item => item.id == id))
+                foreach (ArchiveSnapshotJob snapshot in archiveSnapshots.Values.Where(item => item.id == id))
                     CancelSnapshot(snapshot);
                 foreach (ArchiveAvailabilityJob job in archiveAvailabilityJobs.Values.Where(item => item.id == id))
                     CancelAvailabilityJob(job, Messages.Cb());

@@ -428,7 +428,7 @@ namespace CameraArchive
         /// and local-pass flags, the rows with their hash, and replacement details. createdUtc and
         /// lastUsedUtc both start at construction time.
         /// </summary>
-        private sealed class ArchiveSnapshot2
+        private sealed class ArchiveSnapshotJob
         {
             internal string id, key, identity, source, plate;
             internal DeviceConfig camera;

@@ -36,7 +36,7 @@ namespace CameraArchive
         /// <summary>
         /// The camera's clock, or null when it cannot be read, so a fetch goes on without it.
         /// </summary>
-        private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
+        private DateTime? QueryCameraClock(ArchiveSnapshotJob job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
 
         /// <summary>
         /// Writes one JSON reply with the caller's session cookie; run with gate released.

@@ -228,7 +228,7 @@ internal partial class ArchiveService
     /// any row falls in the month. CreateOrFindJob replaces stale jobs when no expected id is
     /// given.
     /// </summary>
-    void MarkStaleCalendars(ArchiveSnapshot2 source, List<Dictionary<string, string>> rows)
+    void MarkStaleCalendars(ArchiveSnapshotJob source, List<Dictionary<string, string>> rows)
     {
         if (source.source != Messages.BI()) return;
         foreach (ArchiveAvailabilityJob calendar in archiveAvailabilityJobs.Values.Where(delegate(ArchiveAvailabilityJob j) { return j.camera.id == source.camera.id && IsAvailabilityJobCurrent(j); }))

@@ -237,13 +237,13 @@ namespace CameraArchive
         /// unchanged, and the camera is still archived. The job must also still be the exact object
         /// registered under its id.
         /// </summary>
-        private bool IsSnapshotCurrent(ArchiveSnapshot2 job) { return !stopped && !job.cancelled && job.localEpoch == Interlocked.Read(ref archiveLocalEpoch) && IsCameraArchived(job.camera) && archiveSnapshots.TryGetValue(job.id, out ArchiveSnapshot2 current) && ReferenceEquals(job, current); }
+        private bool IsSnapshotCurrent(ArchiveSnapshotJob job) { return !stopped && !job.cancelled && job.localEpoch == Interlocked.Read(ref archiveLocalEpoch) && IsCameraArchived(job.camera) && archiveSnapshots.TryGetValue(job.id, out ArchiveSnapshotJob current) && ReferenceEquals(job, current); }
         private bool IsSnapshotCameraBusy(string cameraId) { return archiveSnapshotBusyCameras.Contains(cameraId); }
         /// <summary>
         /// Dropping rows frees memory; workers notice the cancelled flag at their next currency
         /// check.
         /// </summary>
-        private void CancelSnapshot(ArchiveSnapshot2 job) { job.cancelled = true; job.rows = null; }
+        private void CancelSnapshot(ArchiveSnapshotJob job) { job.cancelled = true; job.rows = null; }
         // Callers must hold ArchiveJobsGate.
         private void RemoveStaleSnapshots()
         {
@@ -308,7 +308,7 @@ namespace CameraArchive
         /// Progress callbacks double as abort points: an ArchiveException here stops a fetch that
         /// is stale or has run more than five minutes.
         /// </summary>
-        private void ReportProgress(ArchiveSnapshot2 job, int scanned, int matched)
+        private void ReportProgress(ArchiveSnapshotJob job, int scanned, int matched)
         {
             lock (ArchiveJobsGate)
             {
@@ -327,7 +327,7 @@ namespace CameraArchive
         {
             using (var sha = SHA256.Create()) { foreach (var row in rows) { var bytes = Encoding.UTF8.GetBytes(CreateSerializer().Serialize(new SortedDictionary<string, string>(row))); sha.TransformBlock(bytes, 0, bytes.Length, bytes, 0); var newline = new byte[] { 10 }; sha.TransformBlock(newline, 0, 1, newline, 0); } sha.TransformFinalBlock(new byte[0], 0, 0); return Convert.ToBase64String(sha.Hash); }
         }
-        private static void CopySnapshotResult(ArchiveSnapshot2 job, FetchResult result)
+        private static void CopySnapshotResult(ArchiveSnapshotJob job, FetchResult result)
         {
             job.storedRecords = result.storedRecords; job.fetchedRanges = result.fetchedRanges; job.archiveStorage = result.storage; job.storageWarning = result.warning; job.coverageComplete = result.coverageComplete; job.storedOnly = result.storedOnly; job.mutableRange = result.mutableRange;
         }
@@ -335,16 +335,16 @@ namespace CameraArchive
         /// Each gap query becomes a temporary job with the gap bounds. Progress from every level is
         /// routed back to the real job.
         /// </summary>
-        private FetchResult RunSnapshotFetch(ArchiveSnapshot2 job)
+        private FetchResult RunSnapshotFetch(ArchiveSnapshotJob job)
         {
             ReportProgress(job, 0, 0);
             return SyncArchive(job.camera, job.source, job.start, job.end, job.plate, job.refresh, job.localEpoch, (queryStart, queryEnd) =>
             {
-                var range = new ArchiveSnapshot2 { camera = job.camera, source = job.source, plate = job.plate, start = queryStart, end = queryEnd };
+                var range = new ArchiveSnapshotJob { camera = job.camera, source = job.source, plate = job.plate, start = queryStart, end = queryEnd };
                 return LoadSnapshotRows(range, (scanned, matched) => ReportProgress(job, scanned, matched));
             }, () => QueryCameraClock(job), (text, scanned, matched) => ReportProgress(job, scanned, matched), job.preparedLocal);
         }
-        private List<Dictionary<string, string>> FetchSnapshotRows(ArchiveSnapshot2 job)
+        private List<Dictionary<string, string>> FetchSnapshotRows(ArchiveSnapshotJob job)
         {
             FetchResult result = RunSnapshotFetch(job);
             CopySnapshotResult(job, result);
@@ -355,7 +355,7 @@ namespace CameraArchive
         /// path. For any other source it tries three interfaces in turn, resetting progress between
         /// attempts. When all three fail, the combined error carries each message.
         /// </summary>
-        private List<Dictionary<string, string>> LoadSnapshotRows(ArchiveSnapshot2 job, Action<int, int> progress)
+        private List<Dictionary<string, string>> LoadSnapshotRows(ArchiveSnapshotJob job, Action<int, int> progress)
         {
             if (demo) return new List<Dictionary<string, string>>();
             if (IsSameVendor(job.camera)) return FetchAllRecords(job.camera, job.start, job.end, job.plate, 0, int.MaxValue, progress).records;
@@ -382,7 +382,7 @@ namespace CameraArchive
         /// <summary>
         /// The page value sent is a row offset, advanced by the number of rows received.
         /// </summary>
-        private List<Dictionary<string, string>> PageThroughCameraRecords(ArchiveSnapshot2 job, Action<int, int> progress)
+        private List<Dictionary<string, string>> PageThroughCameraRecords(ArchiveSnapshotJob job, Action<int, int> progress)
         {
             var records = new List<Dictionary<string, string>>();
             var seenPages = new HashSet<string>();
@@ -418,7 +418,7 @@ namespace CameraArchive
         /// replacement entry holds the new rows. It is flagged isReplacement so the schedulers skip
         /// it, and the original points to it through replacementId.
         /// </summary>
-        private void CompleteSnapshot(ArchiveSnapshot2 job, FetchResult result, string rows)
+        private void CompleteSnapshot(ArchiveSnapshotJob job, FetchResult result, string rows)
         {
             if (!IsSnapshotCurrent(job)) return;
             job.complete = true; job.finishedUtc = DateTime.UtcNow; job.lastUsedUtc = DateTime.UtcNow; job.preparedLocal = null;
@@ -435,7 +435,7 @@ namespace CameraArchive
             if (job.rowsHash == rows) { CopySnapshotResult(job, result); job.coldCache = false; job.matched = job.rows.Count; }
             else
             {
-                var replacement = new ArchiveSnapshot2 { id = Guid.NewGuid().ToString(Messages.af()), key = job.key, identity = job.identity, source = job.source, plate = job.plate, camera = job.camera, start = job.start, end = job.end, localEpoch = job.localEpoch, started = true, localStarted = true, localComplete = true, cachedReady = true, complete = true, isReplacement = true, startedUtc = job.startedUtc, finishedUtc = DateTime.UtcNow, rows = result.rows, rowsHash = rows, matched = result.rows.Count };
+                var replacement = new ArchiveSnapshotJob { id = Guid.NewGuid().ToString(Messages.af()), key = job.key, identity = job.identity, source = job.source, plate = job.plate, camera = job.camera, start = job.start, end = job.end, localEpoch = job.localEpoch, started = true, localStarted = true, localComplete = true, cachedReady = true, complete = true, isReplacement = true, startedUtc = job.startedUtc, finishedUtc = DateTime.UtcNow, rows = result.rows, rowsHash = rows, matched = result.rows.Count };
                 CopySnapshotResult(replacement, result);
                 archiveSnapshots.Add(replacement.id, replacement);
                 job.replacementId = replacement.id;
