@@ -913,7 +913,7 @@ namespace CameraArchive
             }
         }
 
-        private sealed class CameraFilter2
+        private sealed class BatchFilter
         {
             public StorageModels.CaptureBatch camera;
             public bool MatchesCamera(Dictionary<string, object> s)

@@ -472,7 +472,7 @@ namespace CameraArchive
 			}
 			foreach (StorageModels.CaptureBatch batch in backup.cameraData)
 			{
-				CameraFilter2 cameraFilter = new CameraFilter2();
+				BatchFilter cameraFilter = new BatchFilter();
 				cameraFilter.camera = batch;
 				// Each batch is serialized and parsed again so that it passes the same checks as a
 				// stored batch file.
