@@ -915,10 +915,10 @@ namespace CameraArchive
 
         private sealed class BatchFilter
         {
-            public StorageModels.CaptureBatch camera;
+            public StorageModels.CaptureBatch batch;
             public bool MatchesCamera(Dictionary<string, object> s)
             {
-                return GetString(s, Messages.aZ()) == camera.sourceId;
+                return GetString(s, Messages.aZ()) == batch.sourceId;
             }
         }
 

@@ -472,12 +472,12 @@ namespace CameraArchive
 			}
 			foreach (StorageModels.CaptureBatch batch in backup.cameraData)
 			{
-				BatchFilter cameraFilter = new BatchFilter();
-				cameraFilter.camera = batch;
+				BatchFilter batchFilter = new BatchFilter();
+				batchFilter.batch = batch;
 				// Each batch is serialized and parsed again so that it passes the same checks as a
 				// stored batch file.
-				this.ParseBackupFile(CreateSerializer().Serialize(cameraFilter.camera));
-				if (!cameraRows.Any(cameraFilter.MatchesCamera))
+				this.ParseBackupFile(CreateSerializer().Serialize(batchFilter.batch));
+				if (!cameraRows.Any(batchFilter.MatchesCamera))
 				{
 					throw new Exception(Messages.ab());
 				}
