@@ -590,7 +590,7 @@ private void CancelAvailabilityJob(ArchiveAvailabilityJob job, string message) {
 private void StartAvailabilityJobs() {
         if (stopped) return;
         foreach (var job in archiveAvailabilityJobs.Values.OrderBy(GetCreatedAt).ToArray()) {
-            var runner = new WorkItemRunnerA();
+            var runner = new AvailabilityJobRunner();
             runner.service = this;
             if (archiveAvailabilityLocalActive >= 2) return;
             if (job.localStarted || job.complete || job.cancelled) continue;

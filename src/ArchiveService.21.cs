@@ -49,7 +49,7 @@ namespace CameraArchive
             public bool Write() { WriteTextResponse(stream, 200, Messages.aw(), payload, renewal); return true; }
         }
 
-        private sealed class WorkItemRunnerA
+        private sealed class AvailabilityJobRunner
         {
             public ArchiveService service;
             public ArchiveAvailabilityJob work;
