@@ -596,7 +596,7 @@ private void StartAvailabilityJobs() {
             if (job.localStarted || job.complete || job.cancelled) continue;
             if (!IsAvailabilityJobCurrent(job)) { CancelAvailabilityJob(job, Resources.Messages.Bb()); continue; }
             job.localStarted = true; job.localRunning = true; archiveAvailabilityLocalActive++;
-            runner.work = job;
+            runner.job = job;
             ThreadPool.QueueUserWorkItem(runner.Run);
         }
     }

@@ -52,9 +52,9 @@ namespace CameraArchive
         private sealed class AvailabilityJobRunner
         {
             public ArchiveService service;
-            public ArchiveAvailabilityJob work;
+            public ArchiveAvailabilityJob job;
 
-            public void Run(object state) { service.RunDailyJob(work); }
+            public void Run(object state) { service.RunDailyJob(job); }
         }
 
         /// <summary>
