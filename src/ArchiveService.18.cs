@@ -44,7 +44,7 @@ namespace CameraArchive
                 // kept on the plan so the apply step can report it.
                 var rows = ParseParkingRows(q, out var skipped); var planId = Guid.NewGuid().ToString(Resources.Messages.af());
                 excelPlans[planId] = new ExcelPlan { actor = actor, rows = rows, skippedDuplicates = skipped, expires = DateTime.UtcNow.AddMinutes(10) };
-                foreach (var old in excelPlans.Where(GetPairKey).Select(GetCacheKey).ToArray()) excelPlans.Remove(old);
+                foreach (var old in excelPlans.Where(IsExpiredPlan).Select(GetCacheKey).ToArray()) excelPlans.Remove(old);
                 // The preview returns the plan id, the counts of accepted and skipped rows, and
                 // each target camera name once, for confirmation before applying.
                 return new SyncBatch<string, int, int, string[], string>(planId, rows.Count, skipped, rows.Select(FindCameraName).Distinct().ToArray(), Resources.Messages.lO());

@@ -118,7 +118,7 @@ namespace CameraArchive
         /// True once the plan's expiry time has passed. Because expires is compared with
         /// DateTime.UtcNow, it has to hold a UTC time for the test to give the right answer.
         /// </summary>
-        private static bool GetPairKey(KeyValuePair<string, ExcelPlan> e)
+        private static bool IsExpiredPlan(KeyValuePair<string, ExcelPlan> e)
         {
             return e.Value.expires < DateTime.UtcNow;
         }
@@ -842,7 +842,7 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// A parsed spreadsheet plan kept until expires. GetPairKey and GetCacheKey pick out
+        /// A parsed spreadsheet plan kept until expires. IsExpiredPlan and GetCacheKey pick out
         /// expired entries, and their keys, from a dictionary of these plans.
         /// </summary>
         private sealed class ExcelPlan
