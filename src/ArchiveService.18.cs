@@ -300,7 +300,7 @@ namespace CameraArchive
         private static bool IsSymlinkFile(string path) { return (File.GetAttributes(path) & FileAttributes.ReparsePoint) != 0; }
         private string DeserializeValue(string path) { return CreateSerializer().Deserialize<string>(ReadArchiveJson(path)); }
         private static string GetPairKey(KeyValuePair<string, string> pair) { return pair.Key; }
-        private static string GetCacheKey(KeyValuePair<string, string> pair) { return CreateSerializer().Deserialize<string>(pair.Value); }
+        private static string GetDeserializedValue(KeyValuePair<string, string> pair) { return CreateSerializer().Deserialize<string>(pair.Value); }
         private static long GetCameraJsonLength(CachedCameraJson item) { return item.text.Length; }
         private static long GetArchiveJsonLength(ArchiveSnapshot item) { return item.text.Length; }
         /// <summary>

@@ -266,7 +266,7 @@ private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) 
     string fingerprint = KeyDerivation.HashToken(fileStamps.ToString());
     if (fingerprint != validatedSnapshotArchiveFingerprint)
     {
-        RunSnapshot(result.ToDictionary(pair => GetPairKey(pair), pair => GetCacheKey(pair)));
+        RunSnapshot(result.ToDictionary(pair => GetPairKey(pair), pair => GetDeserializedValue(pair)));
         validatedSnapshotArchiveFingerprint = fingerprint;
     }
     return result; } }
