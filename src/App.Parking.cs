@@ -259,10 +259,10 @@ namespace CameraArchive
         private object BuildApplicationState() { return new { applicationSettings = LoadLogoSettings(), theme = LoadLicense(), fireLanguageSetting = LoadCapacityStore(), accounts = accounts.GetUserDetails(), arkerSettings = ListCameraSummaries() }; }
         /// <summary>
         /// Files are read in ordinal name order and filtered to this camera's non-imported events.
-        /// Duplicates by ContentHasher keep the first seen. The newest 5000 are kept and returned
+        /// Duplicates by HasPrice keep the first seen. The newest 5000 are kept and returned
         /// oldest first.
         /// </summary>
-        private object LoadHistoryEntries(string cameraId) { var events = new List<ParkingEvent>(); if (Directory.Exists(HistoryFolder)) foreach (var file in Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy(path => Path.GetFileName(path), StringComparer.Ordinal)) foreach (var item in LoadHistoryEntries2(file)) if (item.cameraId == cameraId && !IsImportedRecord(item)) events.Add(item); return events.GroupBy(item => ContentHasher(item)).Select(group => group.First()).OrderByDescending(item => GetTime(item)).Take(5000).Reverse().ToArray(); }
+        private object LoadHistoryEntries(string cameraId) { var events = new List<ParkingEvent>(); if (Directory.Exists(HistoryFolder)) foreach (var file in Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy(path => Path.GetFileName(path), StringComparer.Ordinal)) foreach (var item in LoadHistoryEntries2(file)) if (item.cameraId == cameraId && !IsImportedRecord(item)) events.Add(item); return events.GroupBy(item => HasPrice(item)).Select(group => group.First()).OrderByDescending(item => GetTime(item)).Take(5000).Reverse().ToArray(); }
         /// <summary>
         /// Holding gate serialises backup writes, so index reads and writes from two saves cannot
         /// interleave.

@@ -236,12 +236,12 @@ namespace CameraArchive
             var parsed = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(result)); if (!parsed.ContainsKey(Resources.Messages.EA()) || !Equals(parsed[Resources.Messages.EA()], true)) throw new Exception(Resources.Messages.MF()); return rows.Count == 0;
         }
         private static string GetTime(ParkingEvent e) { return e.time; }
-        private static bool ContentHasher(ParkingEvent e) { return e.price.HasValue; }
+        private static bool HasPrice(ParkingEvent e) { return e.price.HasValue; }
         private static bool FileStore(ParkingEvent e) { return e.status == Resources.Messages.CS(); }
         private static bool HasPriceSet(ParkingEvent e) { return e.price.HasValue; }
         private static bool IsDefaultCurrency(ParkingEvent e) { return e.currency == Resources.Messages.b(); }
         /// <summary>
-        /// Reads Value, so it throws when price is unset; filter with HasPriceSet or ContentHasher
+        /// Reads Value, so it throws when price is unset; filter with HasPriceSet or HasPrice
         /// first.
         /// </summary>
         private static decimal GetPrice(ParkingEvent e) { return e.price.Value; }

@@ -80,10 +80,10 @@ namespace CameraArchive
 			ReceiptIndex index = this.BuildReceiptIndex(this.LoadLatestReceipts().Values);
 			// Newest receipts come first, so the page at offset 0 shows the most recent ones.
 			List<ParkingEvent> receipts = index.receipts.Where(filter.InRange).OrderByDescending(GetTime).ToList();
-			// Every receipt selected by ContentHasher must use one of the two accepted currencies
+			// Every receipt selected by HasPrice must use one of the two accepted currencies
 			// and have no negative price. Any other receipt fails the whole report instead of
 			// being skipped.
-			foreach (ParkingEvent receipt in receipts.Where(ContentHasher))
+			foreach (ParkingEvent receipt in receipts.Where(HasPrice))
 			{
 				if (new string[]
 				{
