@@ -237,7 +237,7 @@ namespace CameraArchive
         }
         private static string GetTime(ParkingEvent e) { return e.time; }
         private static bool HasPrice(ParkingEvent e) { return e.price.HasValue; }
-        private static bool FileStore(ParkingEvent e) { return e.status == Resources.Messages.CS(); }
+        private static bool HasCompletedStatus(ParkingEvent e) { return e.status == Resources.Messages.CS(); }
         private static bool HasPriceSet(ParkingEvent e) { return e.price.HasValue; }
         private static bool IsDefaultCurrency(ParkingEvent e) { return e.currency == Resources.Messages.b(); }
         /// <summary>

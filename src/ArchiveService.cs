@@ -99,9 +99,9 @@ namespace CameraArchive
 				}
 				throw new Exception(Messages.L());
 			}
-			// Receipts dropped by FileStore are still counted, as receipts.Count minus
+			// Receipts dropped by HasCompletedStatus are still counted, as receipts.Count minus
 			// visible.Count, but they never appear in rows or totals.
-			List<ParkingEvent> visible = receipts.Where(FileStore).ToList();
+			List<ParkingEvent> visible = receipts.Where(HasCompletedStatus).ToList();
 			List<ParkingEvent> priced = visible.Where(HasPriceSet).ToList();
 			// The locations must be set before the lazily evaluated page rows run ToExportRow.
 			filter.locations = new LocationResolver(this.LoadFolders(), null);
