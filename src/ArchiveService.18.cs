@@ -112,7 +112,7 @@ namespace CameraArchive
                 // excelJobs is read under excelJobsGate, but the throw happens after the lock is
                 // released.
                 lock (excelJobsGate)
-                    running = excelJobs.Values.Any(IsIdle);
+                    running = excelJobs.Values.Any(IsRunning);
                 if (running) throw new Exception(Resources.Messages.lt());
                 // The plan rows are tested against the current ledger with ShouldKeep before the
                 // plan is removed, so a rejected plan can be retried. Only after that is the plan

@@ -156,10 +156,10 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// A job counts as idle while its state still equals Messages.lb(). ExcelJob uses that same
-        /// value as its initial state, so a freshly built job passes this test.
+        /// A job counts as running while its state still equals Messages.lb(). ExcelJob uses that
+        /// same value as its initial state, so a freshly built job passes this test.
         /// </summary>
-        private static bool IsIdle(ExcelJob r)
+        private static bool IsRunning(ExcelJob r)
         {
             return r.state == Messages.lb();
         }
@@ -864,7 +864,8 @@ namespace CameraArchive
         {
             /// <summary>
             /// startedUtc is stamped with the creation time in the Messages.p() format when the job
-            /// object is built. state starts at Messages.lb(), the value IsIdle treats as idle.
+            /// object is built. state starts at Messages.lb(), the value IsRunning treats as
+            /// running.
             /// </summary>
             public string id, state = Messages.lb(), error = Messages.B(), plate = Messages.B(),
                           startedUtc = DateTime.UtcNow.ToString(Messages.p()), updatedUtc = Messages.B(), finishedUtc = Messages.B(),
