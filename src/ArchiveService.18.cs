@@ -97,9 +97,9 @@ namespace CameraArchive
                 // The plan stores a hash of the serialized rows next to them, with the same
                 // ten-minute expiry as import plans.
                 excelPlans[planId] = new ExcelPlan { actor = actor, rows = rows, digest = KeyDerivation.HashToken(CreateSerializer().Serialize(rows)), expires = DateTime.UtcNow.AddMinutes(10) };
-                // The reply gives the plan id, the row count, how many rows IsNotCurrent flags,
+                // The reply gives the plan id, the row count, how many rows HasInvalidPlate flags,
                 // and each camera name once.
-                return new ValidationBatch<string, int, int, string[]>(planId, rows.Count, rows.Count(IsNotCurrent), rows.Select(ResolveCameraName).Distinct().ToArray());
+                return new ValidationBatch<string, int, int, string[]>(planId, rows.Count, rows.Count(HasInvalidPlate), rows.Select(ResolveCameraName).Distinct().ToArray());
             } else if (v.EndsWith(Resources.Messages.eE())) {
                 // Job start: the updater receives the plan through the out argument below, then
                 // the ledger, then the job, and finally runs on its own task.

@@ -145,7 +145,7 @@ namespace CameraArchive
         /// <summary>
         /// True when ValidatePlate returns anything other than Messages.B() for this row.
         /// </summary>
-        private bool IsNotCurrent(CameraInfo r)
+        private bool HasInvalidPlate(CameraInfo r)
         {
             return this.ValidatePlate(r) != Messages.B();
         }
