@@ -360,7 +360,7 @@ namespace CameraArchive
         /// record shares its list and plate, and that record's resolved name equals the row's
         /// location.
         /// </summary>
-        private void ComputeRowsHash(List<CameraInfo> rows)
+        private void UseStoredLocations(List<CameraInfo> rows)
         {
             var resolver = new LocationResolver(LoadFolders(), null);
             var index = LoadBackupIndex();

@@ -65,7 +65,7 @@ namespace CameraArchive
                 // add the rest, so the size check counts the merged result. For example, a ledger
                 // of 990 entries plus 20 rows, 5 of them already present, gives 1005; if that
                 // exceeds MaxParkingIds, the import stops before any file is written.
-                var ledger = ParkedVehicles(); ComputeRowsHash(plan.rows); foreach (var row in plan.rows) ledger[BuildPlateKey(row.cameraId, row.plate)] = row; if (ledger.Count > MaxParkingIds) throw new Exception(Resources.Messages.lQ());
+                var ledger = ParkedVehicles(); UseStoredLocations(plan.rows); foreach (var row in plan.rows) ledger[BuildPlateKey(row.cameraId, row.plate)] = row; if (ledger.Count > MaxParkingIds) throw new Exception(Resources.Messages.lQ());
                 // From here on, any exception restores the captured backup through ApplyBackup and
                 // is rethrown, and backupWriting is cleared on every exit.
                 int written = 0; try {
