@@ -538,7 +538,7 @@ namespace CameraArchive
 		}
 
 		/// <summary>
-		/// Hand-written iterator. state2 is -2 for a fresh enumerable, 0 before the first MoveNext,
+		/// Hand-written iterator. state is -2 for a fresh enumerable, 0 before the first MoveNext,
 		/// 1 while walking cameras, 2 and 3 inside a camera's registration list, 4 and 5 inside its
 		/// backup records, and -1 when finished. States 3 and 5 mean an item has just been yielded.
 		/// </summary>
@@ -546,7 +546,7 @@ namespace CameraArchive
 		{
 			private ArchiveService.CameraRecord currentEntry;
 
-			private int state2;
+			private int state;
 
 			private int initialThreadId;
 
@@ -588,9 +588,9 @@ namespace CameraArchive
 				// state -2; otherwise a new state-0 instance gets Host. In both cases
 				// LocationFilter is copied into location, so the caller sets Host and
 				// LocationFilter on the enumerable.
-				if (Environment.CurrentManagedThreadId == this.initialThreadId && this.state2 == -2)
+				if (Environment.CurrentManagedThreadId == this.initialThreadId && this.state == -2)
 				{
-					this.state2 = 0;
+					this.state = 0;
 					enumerator = this;
 				}
 				else
@@ -614,13 +614,13 @@ namespace CameraArchive
 				bool result;
 				try
 				{
-					switch (this.state2)
+					switch (this.state)
 					{
 					case 0:
 						// The delegates are cleared so they bind to the new Filters instance. The
 						// backup index is loaded only outside demo mode, and this must happen
 						// before the loop reads Index.entries.
-						this.state2 = -1;
+						this.state = -1;
 						this.registrationFilter = null;
 						this.recordFilter = null;
 						this.Filters = new ArchiveService.LocationRecordFilter();
@@ -634,15 +634,15 @@ namespace CameraArchive
 							this.Index = null;
 						}
 						this.cameraEnumerator = this.Host.cameras.GetEnumerator();
-						this.state2 = 1;
+						this.state = 1;
 						break;
 					// Resuming after a yield returns to the inner enumerator that produced the
 					// last item.
 					case 3:
-						this.state2 = 2;
+						this.state = 2;
 						break;
 					case 5:
-						this.state2 = 4;
+						this.state = 4;
 						break;
 					default:
 						finished = true;
@@ -653,7 +653,7 @@ namespace CameraArchive
 					// takes the next camera.
 					while (true)
 					{
-						if (this.state2 == 2)
+						if (this.state == 2)
 						{
 							if (this.registrationEnumerator.MoveNext())
 							{
@@ -665,7 +665,7 @@ namespace CameraArchive
 								this.registrationEntry.cameraId = this.Camera.id;
 								this.registrationEntry.list = this.CurrentRegistration.list;
 								this.currentEntry = this.registrationEntry;
-								this.state2 = 3;
+								this.state = 3;
 								result = true;
 								break;
 							}
@@ -673,7 +673,7 @@ namespace CameraArchive
 							// goes back to 1.
 							this.DisposeRegistrationEnumerator();
 						}
-						else if (this.state2 == 4)
+						else if (this.state == 4)
 						{
 							if (this.recordEnumerator.MoveNext())
 							{
@@ -685,7 +685,7 @@ namespace CameraArchive
 								this.recordEntry.cameraId = this.Camera.id;
 								this.recordEntry.list = this.CurrentRecord.list;
 								this.currentEntry = this.recordEntry;
-								this.state2 = 5;
+								this.state = 5;
 								result = true;
 								break;
 							}
@@ -710,7 +710,7 @@ namespace CameraArchive
 							// In demo mode, records come from LoadCameraRecords for every camera,
 							// filtered by the registration overload of Filters.Matches.
 							this.registrationEnumerator = this.Host.LoadCameraRecords(this.Camera).Where(this.registrationFilter).GetEnumerator();
-							this.state2 = 2;
+							this.state = 2;
 						}
 						else if (this.Index.entries.ContainsKey(this.Camera.id))
 						{
@@ -721,7 +721,7 @@ namespace CameraArchive
 							// Outside demo mode, each indexed camera's backup file is loaded and
 							// its records are filtered by the visitor-record overload.
 							this.recordEnumerator = this.Host.LoadBackupFile(this.Camera.id).records.Where(this.recordFilter).GetEnumerator();
-							this.state2 = 4;
+							this.state = 4;
 						}
 					}
 					finished = true;
@@ -759,7 +759,7 @@ namespace CameraArchive
 				// registration enumerator, and 4 and 5 a record enumerator. The finally block
 				// closes the camera enumerator even if an inner Dispose throws. States -2, 0 and
 				// -1 hold nothing.
-				switch (this.state2)
+				switch (this.state)
 				{
 				case 1:
 				case 2:
@@ -768,14 +768,14 @@ namespace CameraArchive
 				case 5:
 					try
 					{
-						switch (this.state2)
+						switch (this.state)
 						{
 						case 2:
 						case 3:
 							this.DisposeRegistrationEnumerator();
 							break;
 						}
-						switch (this.state2)
+						switch (this.state)
 						{
 						case 4:
 						case 5:
@@ -805,21 +805,21 @@ namespace CameraArchive
 			{
 				// GetEnumerator reuses an instance only when it was constructed with -2. Instances
 				// built with 0 start enumerating directly.
-				this.state2 = state;
+				this.state = state;
 				this.initialThreadId = Environment.CurrentManagedThreadId;
 			}
 
 			private void DisposeCameraEnumerator()
 			{
 				// Setting -1 first makes any later MoveNext return false.
-				this.state2 = -1;
+				this.state = -1;
 				this.cameraEnumerator.Dispose();
 			}
 
 			private void DisposeRegistrationEnumerator()
 			{
 				// Returning to state 1 lets the outer loop advance to the next camera.
-				this.state2 = 1;
+				this.state = 1;
 				if (this.registrationEnumerator != null)
 				{
 					this.registrationEnumerator.Dispose();
@@ -828,7 +828,7 @@ namespace CameraArchive
 
 			private void DisposeRecordEnumerator()
 			{
-				this.state2 = 1;
+				this.state = 1;
 				if (this.recordEnumerator != null)
 				{
 					this.recordEnumerator.Dispose();
