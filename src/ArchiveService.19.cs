@@ -80,7 +80,7 @@ namespace CameraArchive
         /// This and ToGroupList below work on GroupBy results: one selects a group's key and the
         /// other turns a group into a list.
         /// </summary>
-        private static string GetGroupKey2(IGrouping<string, StorageModels.VisitorRecord> r)
+        private static string GroupKeyOf(IGrouping<string, StorageModels.VisitorRecord> r)
         {
             return r.Key;
         }
