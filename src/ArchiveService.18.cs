@@ -23,41 +23,41 @@ namespace CameraArchive
     internal partial class ArchiveService : IDisposable
     {
         /// <summary>
-        /// Branches are tested in order against the suffix of v, and an unmatched path throws. The
+        /// Branches are tested in order against the suffix of path, and an unmatched path throws. The
         /// OwnershipFilter built here carries the query, actor and service, and every branch reuses
         /// it to limit cameras and rows to what the actor owns.
         /// </summary>
-        object HandleRequest(string v, Dictionary<string, object> q, string actor) {
-            var owner = new OwnershipFilter { Properties = q, actor = actor, Service = this };
+        object HandleRequest(string path, Dictionary<string, object> request, string actor) {
+            var owner = new OwnershipFilter { Properties = request, actor = actor, Service = this };
             // Export: each owner-matched camera that has an entry in the backup index adds its
             // stored rows as nine-column arrays. A LocationResolver over the loaded folders turns
             // each location id into a name. The result carries a timestamped file name, the
             // workbook as Base64 and the row count.
-            if (v.EndsWith(Resources.Messages.lm())) {
-                var c = new LocationResolver(LoadFolders(), null);
+            if (path.EndsWith(Resources.Messages.lm())) {
+                var locations = new LocationResolver(LoadFolders(), null);
                 var records = new List<string[]>();
                 // Cameras with no backup index entry are left out silently rather than reported.
-                foreach (var camera in cameras.Where(owner.MatchesOwner)) if (LoadBackupIndex().entries.ContainsKey(camera.id)) foreach (var row in LoadBackupFile(camera.id).records) records.Add(new[] { row.plate, row.name, row.phone, camera.name, camera.ip, c.ResolveName(row.location), row.list, row.start, row.end });
+                foreach (var camera in cameras.Where(owner.MatchesOwner)) if (LoadBackupIndex().entries.ContainsKey(camera.id)) foreach (var row in LoadBackupFile(camera.id).records) records.Add(new[] { row.plate, row.name, row.phone, camera.name, camera.ip, locations.ResolveName(row.location), row.list, row.start, row.end });
                 return new EncodedFile<string, string, int>(Resources.Messages.lN() + DateTime.Now.ToString(Resources.Messages.ae()) + Resources.Messages.je(), Convert.ToBase64String(WorkbookFile.CreateWorkbook(records)), records.Count);
-            } else if (v.EndsWith(Resources.Messages.ln())) {
+            } else if (path.EndsWith(Resources.Messages.ln())) {
                 // ParseParkingRows also reports how many duplicate rows it dropped; that count is
                 // kept on the plan so the apply step can report it.
-                var rows = ParseParkingRows(q, out var skipped); var planId = Guid.NewGuid().ToString(Resources.Messages.af());
+                var rows = ParseParkingRows(request, out var skipped); var planId = Guid.NewGuid().ToString(Resources.Messages.af());
                 excelPlans[planId] = new ExcelPlan { actor = actor, rows = rows, skippedDuplicates = skipped, expires = DateTime.UtcNow.AddMinutes(10) };
                 foreach (var old in excelPlans.Where(IsExpiredPlan).Select(GetCacheKey).ToArray()) excelPlans.Remove(old);
                 // The preview returns the plan id, the counts of accepted and skipped rows, and
                 // each target camera name once, for confirmation before applying.
                 return new SyncBatch<string, int, int, string[], string>(planId, rows.Count, skipped, rows.Select(FindCameraName).Distinct().ToArray(), Resources.Messages.lO());
-            } else if (v.EndsWith(Resources.Messages.lo())) {
+            } else if (path.EndsWith(Resources.Messages.lo())) {
                 // Apply refuses to run while any job is running, because it rewrites the same
                 // stored ledger and backup files that jobs read.
                 EnsureNoRunningJobs();
                 // The confirmation value, plan id, actor and expiry must all match; any mismatch
                 // gives the same error and leaves the plan in place.
-                if (GetString(q, Resources.Messages.aC()) != Resources.Messages.ac() || !excelPlans.TryGetValue(GetString(q, Resources.Messages.CH()), out var plan) || plan.actor != actor || plan.expires < DateTime.UtcNow) throw new Exception(Resources.Messages.lP());
+                if (GetString(request, Resources.Messages.aC()) != Resources.Messages.ac() || !excelPlans.TryGetValue(GetString(request, Resources.Messages.CH()), out var plan) || plan.actor != actor || plan.expires < DateTime.UtcNow) throw new Exception(Resources.Messages.lP());
                 // Removing the plan before any work makes it single-use, even if the import then
                 // fails.
-                excelPlans.Remove(GetString(q, Resources.Messages.CH()));
+                excelPlans.Remove(GetString(request, Resources.Messages.CH()));
                 // A full backup is captured and written encrypted into the backup folder before
                 // anything changes; the failure path restores this same snapshot.
                 var before = CaptureBackup(); FileProtection.WriteEncryptedFile(Path.Combine(ApplicationBackupFolder, Resources.Messages.lp() + DateTime.UtcNow.ToString(Resources.Messages.ae()) + Resources.Messages.aG()), CreateSerializer().Serialize(before));
@@ -88,7 +88,7 @@ namespace CameraArchive
                 // The final count re-reads the ledger, so it reflects the merged total rather than
                 // just this import.
                 return new ImportReport<int, int, int, int, string>(plan.rows.Count, plan.skippedDuplicates, written, ParkedVehicles().Count, Resources.Messages.lR());
-            } else if (v.EndsWith(Resources.Messages.lr())) {
+            } else if (path.EndsWith(Resources.Messages.lr())) {
                 // Check planning takes the owner's ledger rows and throws when there are none, so
                 // no plan is ever stored empty.
                 var rows = ParkedVehicles().Values.Where(owner.MatchesOwner).ToList();
@@ -100,14 +100,14 @@ namespace CameraArchive
                 // The reply gives the plan id, the row count, how many rows HasInvalidPlate flags,
                 // and each camera name once.
                 return new ValidationBatch<string, int, int, string[]>(planId, rows.Count, rows.Count(HasInvalidPlate), rows.Select(ResolveCameraName).Distinct().ToArray());
-            } else if (v.EndsWith(Resources.Messages.eE())) {
+            } else if (path.EndsWith(Resources.Messages.eE())) {
                 // Job start: the updater receives the plan through the out argument below, then
                 // the ledger, then the job, and finally runs on its own task.
                 var updater = new PendingVehicleUpdater { Owner = owner };
                 // This branch expects a different confirmation value from the import branch, so an
                 // import confirmation cannot start a job; the other checks are the same as in
                 // apply.
-                if (GetString(q, Resources.Messages.aC()) != Resources.Messages.ls() || !excelPlans.TryGetValue(GetString(q, Resources.Messages.CH()), out updater.plan) || updater.plan.actor != actor || updater.plan.expires < DateTime.UtcNow) throw new Exception(Resources.Messages.lT());
+                if (GetString(request, Resources.Messages.aC()) != Resources.Messages.ls() || !excelPlans.TryGetValue(GetString(request, Resources.Messages.CH()), out updater.plan) || updater.plan.actor != actor || updater.plan.expires < DateTime.UtcNow) throw new Exception(Resources.Messages.lT());
                 bool running;
                 // excelJobs is read under excelJobsGate, but the throw happens after the lock is
                 // released.
@@ -117,7 +117,7 @@ namespace CameraArchive
                 // The plan rows are tested against the current ledger with ShouldKeep before the
                 // plan is removed, so a rejected plan can be retried. Only after that is the plan
                 // consumed and a backup exported.
-                updater.pending = ParkedVehicles(); if (updater.plan.rows.Any(updater.ShouldKeep)) throw new Exception(Resources.Messages.lU()); excelPlans.Remove(GetString(q, Resources.Messages.CH())); ExportBackupJson();
+                updater.pending = ParkedVehicles(); if (updater.plan.rows.Any(updater.ShouldKeep)) throw new Exception(Resources.Messages.lU()); excelPlans.Remove(GetString(request, Resources.Messages.CH())); ExportBackupJson();
                 // The job is saved before the task starts, so a status request with the returned
                 // id finds it at once.
                 updater.job = new ExcelJob { id = Guid.NewGuid().ToString(Resources.Messages.af()), total = updater.plan.rows.Count }; PersistJob(updater.job);
@@ -125,8 +125,8 @@ namespace CameraArchive
                 // reported only through the saved job.
                 Task.Run(() => updater.Apply());
                 return new EntityKey<string>(updater.job.id);
-            } else if (v.EndsWith(Resources.Messages.lu()))
-                return GetJobById(GetString(q, Resources.Messages.aZ()));
+            } else if (path.EndsWith(Resources.Messages.lu()))
+                return GetJobById(GetString(request, Resources.Messages.aZ()));
             else
                 throw new Exception(Resources.Messages.lV());
         }
