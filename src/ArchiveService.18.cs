@@ -137,10 +137,10 @@ namespace CameraArchive
         /// example, 31 ASCII characters pass, while 16 characters that each take two bytes make 32
         /// and fail.
         /// </summary>
-        private string ValidatePlate(CameraInfo row) { var p = (row.plate ?? Resources.Messages.B()).Trim(); if (p.Length == 0) return Resources.Messages.lv(); if (p.Any(char.IsControl)) return Resources.Messages.lW(); if (p.IndexOf('`') >= 0) return Resources.Messages.lw(); if (Encoding.UTF8.GetByteCount(p) > 31) return Resources.Messages.lX(); return Resources.Messages.B(); }
+        private string ValidatePlate(CameraInfo row) { var plate = (row.plate ?? Resources.Messages.B()).Trim(); if (plate.Length == 0) return Resources.Messages.lv(); if (plate.Any(char.IsControl)) return Resources.Messages.lW(); if (plate.IndexOf('`') >= 0) return Resources.Messages.lw(); if (Encoding.UTF8.GetByteCount(plate) > 31) return Resources.Messages.lX(); return Resources.Messages.B(); }
         // Detect a transport-confirmed WebException with an HTTP response only;
         // ambiguous connection, timeout and send failures propagate as write-unknown.
-        private static bool IsRetryableError(Exception ex) { for (var cur = ex; cur != null; cur = cur.InnerException) { var web = cur as WebException; var r = web == null ? null : web.Response as HttpWebResponse; if (r != null && (r.StatusCode == HttpStatusCode.BadRequest || (int)r.StatusCode == 422)) return true; } return false; }
+        private static bool IsRetryableError(Exception ex) { for (var cur = ex; cur != null; cur = cur.InnerException) { var web = cur as WebException; var response = web == null ? null : web.Response as HttpWebResponse; if (response != null && (response.StatusCode == HttpStatusCode.BadRequest || (int)response.StatusCode == 422)) return true; } return false; }
         /// <summary>
         /// Counts the row as skipped and processed and clears the in-flight flags under
         /// excelJobsGate. The issue names the camera, or uses its id when no camera matches;
@@ -155,7 +155,7 @@ namespace CameraArchive
         /// while a stop request, a changed ledger entry or any other failure ends the whole job. At
         /// the end the state is Eb() when nothing was skipped, otherwise lc().
         /// </summary>
-        private void ProcessRows(ExcelJob job, List<CameraInfo> rows, string actor) { var context = new RowProcessingContext { actor = actor, Service = this }; bool writeDispatched = false, rowStarted = false, capturedDuringWrite = false; try { foreach (var v in rows) { var row = new RowContext { Context = context, Vehicle = v }; rowStarted = false; capturedDuringWrite = false; if (stopped) throw new Exception(Resources.Messages.ly()); writeDispatched = false; rowStarted = true; lock (excelJobsGate) job.plate = row.Vehicle.plate; string reason = ValidatePlate(row.Vehicle); if (reason != Resources.Messages.B()) { RecordSkip(job, row.Vehicle, reason, false); Thread.Sleep(20); continue; }
+        private void ProcessRows(ExcelJob job, List<CameraInfo> rows, string actor) { var context = new RowProcessingContext { actor = actor, Service = this }; bool writeDispatched = false, rowStarted = false, capturedDuringWrite = false; try { foreach (var vehicle in rows) { var row = new RowContext { Context = context, Vehicle = vehicle }; rowStarted = false; capturedDuringWrite = false; if (stopped) throw new Exception(Resources.Messages.ly()); writeDispatched = false; rowStarted = true; lock (excelJobsGate) job.plate = row.Vehicle.plate; string reason = ValidatePlate(row.Vehicle); if (reason != Resources.Messages.B()) { RecordSkip(job, row.Vehicle, reason, false); Thread.Sleep(20); continue; }
                         // Under gate, the ledger is re-read and the row must still be present and
                         // equal by DraftsMatch; otherwise the job stops, so edits made after the
                         // plan was accepted are not overwritten. The job is marked in flight and
@@ -185,10 +185,10 @@ namespace CameraArchive
         /// against the row name cut to 63 or 15 by TruncateUtf8Text. The phone is compared only
         /// when the camera record has that key.
         /// </summary>
-        private bool MatchesExistingRecord(DeviceConfig camera, CameraInfo row, VehicleRecord record, Dictionary<string, object> q) {
-            if (!string.Equals(GetString(q, Resources.Messages.bC()), row.plate, StringComparison.Ordinal)) return false; if (IsSameVendor(camera)) return GetString(q, Resources.Messages.EL()) == row.name;
-            var existing = ParseParkingRecord(ToStringDictionary(q), record.list).name; var mode = GetString(q, Resources.Messages.Em()) != Resources.Messages.B() && existing == GetString(q, Resources.Messages.Em()) ? Resources.Messages.Em() : Resources.Messages.EL();
-            return GetString(q, mode) == TruncateUtf8Text(row.name, mode == Resources.Messages.Em() ? 63 : 15) && (!q.ContainsKey(Resources.Messages.EI()) || GetString(q, Resources.Messages.EI()) == row.phone);
+        private bool MatchesExistingRecord(DeviceConfig camera, CameraInfo row, VehicleRecord record, Dictionary<string, object> details) {
+            if (!string.Equals(GetString(details, Resources.Messages.bC()), row.plate, StringComparison.Ordinal)) return false; if (IsSameVendor(camera)) return GetString(details, Resources.Messages.EL()) == row.name;
+            var existing = ParseParkingRecord(ToStringDictionary(details), record.list).name; var mode = GetString(details, Resources.Messages.Em()) != Resources.Messages.B() && existing == GetString(details, Resources.Messages.Em()) ? Resources.Messages.Em() : Resources.Messages.EL();
+            return GetString(details, mode) == TruncateUtf8Text(row.name, mode == Resources.Messages.Em() ? 63 : 15) && (!details.ContainsKey(Resources.Messages.EI()) || GetString(details, Resources.Messages.EI()) == row.phone);
         }
         /// <summary>
         /// Changes nothing on the camera: it records a history entry for the unchanged record with
@@ -208,27 +208,27 @@ namespace CameraArchive
         /// camera's reader selects, and the results are filtered by the matcher. More than one
         /// match stops the row rather than choosing one.
         /// </summary>
-        private bool ProcessVehicle(CameraInfo row, string actor) { var matcher = new PlateRecordMatcher { Vehicle = row, Service = this }; matcher.Camera = FindCameraById(matcher.Vehicle.cameraId); var c = matcher.Camera; var rows = new List<VehicleRecord>(); if (demo) rows = samples[c.id].Where(matcher.MatchesVehiclePlate).ToList(); else if (IsSameVendor(c)) rows = QueryParkingRecords(c, row.plate); else foreach (var list in new[] { Resources.Messages.ak(), Resources.Messages.aL() }) rows.AddRange((c.reader == Resources.Messages.cs() ? QueryTrafficRecords(c, list, row.plate) : ReadParkingRecords(c, list, row.plate)).Where(matcher.MatchesPlateRecord));
+        private bool ProcessVehicle(CameraInfo row, string actor) { var matcher = new PlateRecordMatcher { Vehicle = row, Service = this }; matcher.Camera = FindCameraById(matcher.Vehicle.cameraId); var camera = matcher.Camera; var rows = new List<VehicleRecord>(); if (demo) rows = samples[camera.id].Where(matcher.MatchesVehiclePlate).ToList(); else if (IsSameVendor(camera)) rows = QueryParkingRecords(camera, row.plate); else foreach (var list in new[] { Resources.Messages.ak(), Resources.Messages.aL() }) rows.AddRange((camera.reader == Resources.Messages.cs() ? QueryTrafficRecords(camera, list, row.plate) : ReadParkingRecords(camera, list, row.plate)).Where(matcher.MatchesPlateRecord));
             if (rows.Count > 1) throw new Exception(Resources.Messages.ME());
             // The request starts from the row's own values; when a record already exists, some of
             // them are replaced below.
-            var q = matcher.Properties = new Dictionary<string, object> { { Resources.Messages.aZ(), c.id }, { Resources.Messages.Bj(), row.plate }, { Resources.Messages.z(), row.name }, { Resources.Messages.DT(), row.phone }, { Resources.Messages.dn(), row.location }, { Resources.Messages.aC(), Resources.Messages.Cz() }, { Resources.Messages.dv(), Resources.Messages.B() }, { Resources.Messages.A(), Resources.Messages.B() }, { Resources.Messages.a(), Resources.Messages.b() }, { Resources.Messages.cc(), row.list }, { Resources.Messages.bs(), row.start }, { Resources.Messages.bT(), row.end } };
+            var request = matcher.Properties = new Dictionary<string, object> { { Resources.Messages.aZ(), camera.id }, { Resources.Messages.Bj(), row.plate }, { Resources.Messages.z(), row.name }, { Resources.Messages.DT(), row.phone }, { Resources.Messages.dn(), row.location }, { Resources.Messages.aC(), Resources.Messages.Cz() }, { Resources.Messages.dv(), Resources.Messages.B() }, { Resources.Messages.A(), Resources.Messages.B() }, { Resources.Messages.a(), Resources.Messages.b() }, { Resources.Messages.cc(), row.list }, { Resources.Messages.bs(), row.start }, { Resources.Messages.bT(), row.end } };
             // With no record, a create goes through ExecuteCheckedAction under a session for the
             // actor with a fixed role.
-            object result; if (rows.Count == 0) result = ExecuteCheckedAction(Resources.Messages.dT(), q, new UserSession { username = actor, role = Resources.Messages.EQ() }, matcher.LoadRecord, true);
+            object result; if (rows.Count == 0) result = ExecuteCheckedAction(Resources.Messages.dT(), request, new UserSession { username = actor, role = Resources.Messages.EQ() }, matcher.LoadRecord, true);
             else {
-                var r = rows[0]; var existing = FetchRecordDetails(c, r.list, r.id, r.plate);
+                var record = rows[0]; var existing = FetchRecordDetails(camera, record.list, record.id, record.plate);
                 // A same-vendor record on the aL() list with both times blank has no window to
                 // check. Every other existing record needs two parseable times with the end after
                 // the start, or the row stops.
-                bool noParkingWindow = IsSameVendor(c) && r.list == Resources.Messages.aL() && string.IsNullOrWhiteSpace(r.start) && string.IsNullOrWhiteSpace(r.end);
-                if (!noParkingWindow && (!DateTime.TryParse(r.start, out var start) || !DateTime.TryParse(r.end, out var end) || end <= start)) throw new Exception(Resources.Messages.Me());
+                bool noParkingWindow = IsSameVendor(camera) && record.list == Resources.Messages.aL() && string.IsNullOrWhiteSpace(record.start) && string.IsNullOrWhiteSpace(record.end);
+                if (!noParkingWindow && (!DateTime.TryParse(record.start, out var start) || !DateTime.TryParse(record.end, out var end) || end <= start)) throw new Exception(Resources.Messages.Me());
                 // The update keeps the camera's list, id, plate, start and end instead of the
                 // row's, and carries the ComputeHash value of the existing record.
-                q[Resources.Messages.cc()] = r.list; q[Resources.Messages.dV()] = r.list; q[Resources.Messages.DS()] = r.id; q[Resources.Messages.dU()] = r.plate; q[Resources.Messages.DV()] = ComputeHash(existing); q[Resources.Messages.dv()] = GetString(existing, Resources.Messages.dW()); q[Resources.Messages.bs()] = r.start; q[Resources.Messages.bT()] = r.end;
+                request[Resources.Messages.cc()] = record.list; request[Resources.Messages.dV()] = record.list; request[Resources.Messages.DS()] = record.id; request[Resources.Messages.dU()] = record.plate; request[Resources.Messages.DV()] = ComputeHash(existing); request[Resources.Messages.dv()] = GetString(existing, Resources.Messages.dW()); request[Resources.Messages.bs()] = record.start; request[Resources.Messages.bT()] = record.end;
                 // When the camera already matches, only history is written; otherwise
                 // ProcessRequest performs the update.
-                result = MatchesExistingRecord(c, row, r, existing) ? WriteCameraRecord(c, row, r, existing, q, actor) : ProcessRequest(c, q, actor, false, true);
+                result = MatchesExistingRecord(camera, row, record, existing) ? WriteCameraRecord(camera, row, record, existing, request, actor) : ProcessRequest(camera, request, actor, false, true);
             }
             // The result is round-tripped through the serializer so that any result type can be
             // checked for an EA() entry equal to true. The method returns true only when no record
