@@ -77,7 +77,7 @@ namespace CameraArchive
         /// </summary>
         private static ExcelJob CloneJob(ExcelJob job)
         {
-            ExcelJob copy = new ExcelJob
+            return new ExcelJob
             {
                 id = job.id, state = job.state, error = job.error, plate = job.plate,
                 total = job.total, processed = job.processed, added = job.added, updated = job.updated, skipped = job.skipped, failed = job.failed, notSent = job.notSent, issueCount = job.issueCount, reportFormat = job.reportFormat,
@@ -86,7 +86,6 @@ namespace CameraArchive
                 finishedUtc = job.finishedUtc, lastSuccessfulPlate = job.lastSuccessfulPlate,
                 issues = job.issues.Take(100).Select(CloneIssue).ToList()
             };
-            return copy;
         }
         /// <summary>
         /// Stamps the job, writes the snapshot, then makes it the latest job and trims the others.
