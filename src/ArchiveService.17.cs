@@ -44,7 +44,7 @@ namespace CameraArchive
                 lock (gate) lock (excelJobsGate)
                     {
                         job.inFlight = true; job.updatedUtc = DateTime.UtcNow.ToString(Resources.Messages.p());
-                        job.reportFormat = 2; job. writeDispatched = true;
+                        job.reportFormat = 2; job.writeDispatched = true;
                         // The clone is taken before PersistJob, which also registers the job in
                         // memory and trims old jobs. The file ends up holding this earlier clone.
                         ExcelJob snapshot = CloneJob(job); PersistJob(job);
