@@ -904,7 +904,7 @@ namespace CameraArchive
 							int count;
 							while ((count = responseStream.Read(buffer, 0, buffer.Length)) > 0)
 							{
-								if ((long)count + memoryStream.Length > 33554432L)
+								if (count + memoryStream.Length > 33554432L)
 								{
 									throw new Exception(Resources.Messages.tK());
 								}
