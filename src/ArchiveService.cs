@@ -91,8 +91,7 @@ namespace CameraArchive
 					Messages.C()
 				}.Contains(receipt.currency))
 				{
-					decimal? price = receipt.price;
-					if (!(price.GetValueOrDefault() < 0m && price.HasValue))
+					if (!(receipt.price < 0m))
 					{
 						continue;
 					}
