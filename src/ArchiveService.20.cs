@@ -120,7 +120,7 @@ namespace CameraArchive
 
 			public bool Matches(StorageModels.VisitorRecord record)
 			{
-				return record.id == this.row.id && record.list == this.row.list && !(record.plate != this.row.plate);
+				return record.id == this.row.id && record.list == this.row.list && record.plate == this.row.plate;
 			}
 		}
 
@@ -331,7 +331,7 @@ namespace CameraArchive
 				// True when the record differs in id, in list (request value cc()), or in plate
 				// (request value dU()). Plates on both sides go through NormalizePlate before
 				// comparison.
-				return !(record.id == this.recordId) || !(record.list == ArchiveService.GetString(this.request, Resources.Messages.cc())) || !(ArchiveService.NormalizePlate(record.plate) == ArchiveService.NormalizePlate(ArchiveService.GetString(this.request, Resources.Messages.dU())));
+				return record.id != this.recordId || record.list != ArchiveService.GetString(this.request, Resources.Messages.cc()) || ArchiveService.NormalizePlate(record.plate) != ArchiveService.NormalizePlate(ArchiveService.GetString(this.request, Resources.Messages.dU()));
 			}
 		}
 
