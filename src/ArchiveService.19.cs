@@ -33,61 +33,61 @@ namespace CameraArchive
     {
         /// <summary>
         /// Copies all six fields into a new issue. Every field is a string or a bool, so changing
-        /// the copy never changes r.
+        /// the copy never changes the given issue.
         /// </summary>
-        private static ExcelJobIssue CloneIssue(ExcelJobIssue r)
+        private static ExcelJobIssue CloneIssue(ExcelJobIssue issue)
         {
             return new ExcelJobIssue
             {
-                cameraId = r.cameraId,
-                camera = r.camera,
-                plate = r.plate,
-                reason = r.reason,
-                verifyCamera = r.verifyCamera,
-                outcome = r.outcome
+                cameraId = issue.cameraId,
+                camera = issue.camera,
+                plate = issue.plate,
+                reason = issue.reason,
+                verifyCamera = issue.verifyCamera,
+                outcome = issue.outcome
             };
         }
 
         /// <summary>
         /// Returns the stamp as a string, so any ordering by it compares text rather than dates.
         /// </summary>
-        private static string GetUpdatedUtc(ExcelJob r)
+        private static string GetUpdatedUtc(ExcelJob job)
         {
-            return r.updatedUtc;
+            return job.updatedUtc;
         }
 
         /// <summary>
         /// True for a null issue, a null reason or a reason longer than 4096 characters; a reason
-        /// of exactly 4096 characters passes. Because r == null is tested first, the member reads
+        /// of exactly 4096 characters passes. Because issue == null is tested first, the member reads
         /// never run on a null issue.
         /// </summary>
-        private static bool HasInvalidReason(ExcelJobIssue r)
+        private static bool HasInvalidReason(ExcelJobIssue issue)
         {
-            return r == null || r.reason == null || r.reason.Length > 4096;
+            return issue == null || issue.reason == null || issue.reason.Length > 4096;
         }
 
-        private static bool IsVerified(ExcelJobIssue r)
+        private static bool IsVerified(ExcelJobIssue issue)
         {
-            return r.verifyCamera;
+            return issue.verifyCamera;
         }
 
-        private static string GetPlate(StorageModels.VisitorRecord r)
+        private static string GetPlate(StorageModels.VisitorRecord record)
         {
-            return r.plate;
+            return record.plate;
         }
 
         /// <summary>
         /// This and ToGroupList below work on GroupBy results: one selects a group's key and the
         /// other turns a group into a list.
         /// </summary>
-        private static string GroupKeyOf(IGrouping<string, StorageModels.VisitorRecord> r)
+        private static string GroupKeyOf(IGrouping<string, StorageModels.VisitorRecord> group)
         {
-            return r.Key;
+            return group.Key;
         }
 
-        private static List<StorageModels.VisitorRecord> ToGroupList(IGrouping<string, StorageModels.VisitorRecord> r)
+        private static List<StorageModels.VisitorRecord> ToGroupList(IGrouping<string, StorageModels.VisitorRecord> group)
         {
-            return r.ToList();
+            return group.ToList();
         }
 
         /// <summary>
@@ -100,68 +100,68 @@ namespace CameraArchive
             return value.Any(char.IsControl);
         }
 
-        private static string GetCameraId(CameraInfo r)
+        private static string GetCameraId(CameraInfo row)
         {
-            return r.cameraId;
+            return row.cameraId;
         }
 
         /// <summary>
         /// Joins list and plate with the Messages.ai() separator, so two visitor records get the
         /// same key only when both their list and their plate agree.
         /// </summary>
-        private static string BuildKey(StorageModels.VisitorRecord r)
+        private static string BuildKey(StorageModels.VisitorRecord record)
         {
-            return r.list + Messages.ai() + r.plate;
+            return record.list + Messages.ai() + record.plate;
         }
 
         /// <summary>
         /// True once the plan's expiry time has passed. Because expires is compared with
         /// DateTime.UtcNow, it has to hold a UTC time for the test to give the right answer.
         /// </summary>
-        private static bool IsExpiredPlan(KeyValuePair<string, ExcelPlan> e)
+        private static bool IsExpiredPlan(KeyValuePair<string, ExcelPlan> entry)
         {
-            return e.Value.expires < DateTime.UtcNow;
+            return entry.Value.expires < DateTime.UtcNow;
         }
 
-        private static string GetCacheKey(KeyValuePair<string, ExcelPlan> w)
+        private static string GetCacheKey(KeyValuePair<string, ExcelPlan> entry)
         {
-            return w.Key;
+            return entry.Key;
         }
 
         /// <summary>
         /// Reads name directly off the FindCameraById result for the row's cameraId;
         /// ResolveCameraName below does exactly the same.
         /// </summary>
-        private string FindCameraName(CameraInfo r)
+        private string FindCameraName(CameraInfo row)
         {
-            return this.FindCameraById(r.cameraId).name;
+            return this.FindCameraById(row.cameraId).name;
         }
 
-        private static string CameraIdOf(CameraInfo r)
+        private static string CameraIdOf(CameraInfo row)
         {
-            return r.cameraId;
+            return row.cameraId;
         }
 
         /// <summary>
         /// True when ValidatePlate returns anything other than Messages.B() for this row.
         /// </summary>
-        private bool HasInvalidPlate(CameraInfo r)
+        private bool HasInvalidPlate(CameraInfo row)
         {
-            return this.ValidatePlate(r) != Messages.B();
+            return this.ValidatePlate(row) != Messages.B();
         }
 
-        private string ResolveCameraName(CameraInfo r)
+        private string ResolveCameraName(CameraInfo row)
         {
-            return this.FindCameraById(r.cameraId).name;
+            return this.FindCameraById(row.cameraId).name;
         }
 
         /// <summary>
         /// A job counts as running while its state still equals Messages.lb(). ExcelJob uses that
         /// same value as its initial state, so a freshly built job passes this test.
         /// </summary>
-        private static bool IsRunning(ExcelJob r)
+        private static bool IsRunning(ExcelJob job)
         {
-            return r.state == Messages.lb();
+            return job.state == Messages.lb();
         }
 
         /// <summary>
@@ -895,31 +895,31 @@ namespace CameraArchive
             /// locations must be set before this is called, because the location column is resolved
             /// through it. price stays nullable in the row.
             /// </summary>
-            public DataRecord<string, string, string, string, string, string, string, string, string, decimal?, string, string> ToExportRow(ParkingEvent s)
+            public DataRecord<string, string, string, string, string, string, string, string, string, decimal?, string, string> ToExportRow(ParkingEvent e)
             {
                 return new DataRecord<string, string, string, string, string, string, string, string, string, decimal?, string, string>(
-                    s.id, s.time, s.actor, s.camera, locations.ResolveName(s.registrationLocation), s.ownerName, s.phoneNumber,
-                    s.plate, s.list, s.price, s.currency, s.status);
+                    e.id, e.time, e.actor, e.camera, locations.ResolveName(e.registrationLocation), e.ownerName, e.phoneNumber,
+                    e.plate, e.list, e.price, e.currency, e.status);
             }
         }
 
         private sealed class ArchiveFilter
         {
             public string archive;
-            public bool MatchesArchive(Dictionary<string, object> s)
+            public bool MatchesArchive(Dictionary<string, object> row)
             {
                 // Compares the Messages.aZ() value with the second '/'-separated part of archive.
                 // archive has to contain a '/', or the [1] index throws IndexOutOfRangeException.
-                return GetString(s, Messages.aZ()) == archive.Split('/')[1];
+                return GetString(row, Messages.aZ()) == archive.Split('/')[1];
             }
         }
 
         private sealed class BatchFilter
         {
             public StorageModels.CaptureBatch batch;
-            public bool MatchesCamera(Dictionary<string, object> s)
+            public bool MatchesCamera(Dictionary<string, object> row)
             {
-                return GetString(s, Messages.aZ()) == batch.sourceId;
+                return GetString(row, Messages.aZ()) == batch.sourceId;
             }
         }
 
@@ -952,9 +952,9 @@ namespace CameraArchive
             /// <summary>
             /// True for names that are not yet a key in doc.files.
             /// </summary>
-            public bool IsNewFile(string s)
+            public bool IsNewFile(string name)
             {
-                return !doc.files.ContainsKey(s);
+                return !doc.files.ContainsKey(name);
             }
         }
 
@@ -995,11 +995,11 @@ namespace CameraArchive
         private sealed class PartReader
         {
             public FilePart part;
-            public string DecodeIfNeeded(string s)
+            public string DecodeIfNeeded(string text)
             {
                 // History text is decrypted only when the part is marked as encoded; otherwise the
                 // string is returned unchanged.
-                return part.historyEncoded ? FileProtection.DecryptString(s) : s;
+                return part.historyEncoded ? FileProtection.DecryptString(text) : text;
             }
         }
 
