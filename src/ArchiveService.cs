@@ -483,7 +483,7 @@ namespace CameraArchive
 			}
 			return backup;
 		}
-		private object RunSnapshot(Dictionary<string, object> request)
+		private object ExportEncryptedBackup(Dictionary<string, object> request)
 		{
 			SnapshotExport export = new SnapshotExport();
 			export.value = request;
