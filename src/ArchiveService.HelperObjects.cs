@@ -19,7 +19,7 @@ namespace CameraArchive
         /// <summary>
         /// Every registration and stored record of the cameras, filtered to one location.
         /// </summary>
-        private IEnumerable<CameraRecord> ReadRows(string location) { return new PlateCameraEnumerator(-2) { Host = this, LocationFilter = location }; }
+        private IEnumerable<CameraRecord> ReadRows(string location) { return new PlateCameraEnumerator(-2) { Host = this, RequestedLocation = location }; }
 
         private static string PlateOf(Dictionary<string, string> row) { return FirstNonEmpty(row, Messages.bC()); }
 

@@ -554,7 +554,7 @@ namespace CameraArchive
 
 			public string location;
 
-			public string LocationFilter;
+			public string RequestedLocation;
 
 			public StorageModels.SyncState Index;
 
@@ -586,8 +586,8 @@ namespace CameraArchive
 				ArchiveService.PlateCameraEnumerator enumerator;
 				// The instance reuses itself only on its creating thread and only while still in
 				// state -2; otherwise a new state-0 instance gets Host. In both cases
-				// LocationFilter is copied into location, so the caller sets Host and
-				// LocationFilter on the enumerable.
+				// RequestedLocation is copied into location, so the caller sets Host and
+				// RequestedLocation on the enumerable.
 				if (Environment.CurrentManagedThreadId == this.initialThreadId && this.state == -2)
 				{
 					this.state = 0;
@@ -598,7 +598,7 @@ namespace CameraArchive
 					enumerator = new ArchiveService.PlateCameraEnumerator(0);
 					enumerator.Host = this.Host;
 				}
-				enumerator.location = this.LocationFilter;
+				enumerator.location = this.RequestedLocation;
 				return enumerator;
 			}
 
