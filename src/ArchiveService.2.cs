@@ -169,7 +169,7 @@ private ExportHandle BuildApplicationSnapshot() {
             string actual = Path.GetFullPath(GetBackupFilePath(camera.id, source.file));
             var actual_file_info = new FileInfo(ResolveSnapshotPath(actual));
             FilePart part;
-            TextItemA entry;
+            CachedCameraJson entry;
             // Cached camera JSON is reused only while its length and write ticks still match the
             // file. Only the else assignment is conditional: AccumulateCharacterCount and Add on
             // the same line run for both branches.
@@ -266,7 +266,7 @@ private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) 
     string fingerprint = KeyDerivation.HashToken(fileStamps.ToString());
     if (fingerprint != validatedSnapshotArchiveFingerprint)
     {
-        RunSnapshot(result.ToDictionary(pair => GetPairKey(pair), pair => GetCacheKey(pair)));
+        RunSnapshot(result.ToDictionary(pair => GetPairKey(pair), pair => GetDeserializedValue(pair)));
         validatedSnapshotArchiveFingerprint = fingerprint;
     }
     return result; } }
@@ -349,14 +349,14 @@ private static string ResolveSnapshotPath(string file) {
 /// until at most 100 remain and their total text length is within 16777216.
 /// </summary>
 private void CacheCameraJson(string physicalPath, string json) {
-        if (snapshotCameraJson == null) snapshotCameraJson = new Dictionary<string, TextItemA>(StringComparer.OrdinalIgnoreCase);
+        if (snapshotCameraJson == null) snapshotCameraJson = new Dictionary<string, CachedCameraJson>(StringComparer.OrdinalIgnoreCase);
         physicalPath = Path.GetFullPath(physicalPath);
         snapshotCameraJson.Remove(physicalPath);
         if (json.Length > 16777216) return;
         var current = new FileInfo(ResolveSnapshotPath(physicalPath));
-        snapshotCameraJson[physicalPath] = new TextItemA { length = current.Length, ticks = current.LastWriteTimeUtc.Ticks, text = json };
+        snapshotCameraJson[physicalPath] = new CachedCameraJson { length = current.Length, ticks = current.LastWriteTimeUtc.Ticks, text = json };
         while (snapshotCameraJson.Count > 100) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
-        while (snapshotCameraJson.Values.Sum(value => GetUfTextLength(value)) > 16777216L)
+        while (snapshotCameraJson.Values.Sum(value => GetCameraJsonLength(value)) > 16777216L)
             snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
     }
 
@@ -368,7 +368,7 @@ private void CacheCameraJson(string physicalPath, string json) {
 private string ReadCameraJson(string userId, StorageModels.SourceStatus source) {
         string full = Path.GetFullPath(GetBackupFilePath(userId, source.file));
         var current = new FileInfo(ResolveSnapshotPath(full));
-        TextItemA cached;
+        CachedCameraJson cached;
         if (snapshotCameraJson != null && snapshotCameraJson.TryGetValue(full, out cached)
             && current.Exists && cached.length == current.Length
             && cached.ticks == current.LastWriteTimeUtc.Ticks)
@@ -427,7 +427,7 @@ private string ReadArchiveJson(string relative) {
                     snapshotArchiveJson[path] = new ArchiveSnapshot { physical = physical, length = length,
                         ticks = ticks, created = created, text = json };
                     while (snapshotArchiveJson.Count > MaxParkingIdsPerFolder) snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
-                    while (snapshotArchiveJson.Values.Sum(value => GetUgTextLength(value)) > 16777216L)
+                    while (snapshotArchiveJson.Values.Sum(value => GetArchiveJsonLength(value)) > 16777216L)
                         snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
                 }
                 return json;
@@ -590,13 +590,13 @@ private void CancelAvailabilityJob(ArchiveAvailabilityJob job, string message) {
 private void StartAvailabilityJobs() {
         if (stopped) return;
         foreach (var job in archiveAvailabilityJobs.Values.OrderBy(GetCreatedAt).ToArray()) {
-            var runner = new WorkItemRunnerA();
+            var runner = new AvailabilityJobRunner();
             runner.service = this;
             if (archiveAvailabilityLocalActive >= 2) return;
             if (job.localStarted || job.complete || job.cancelled) continue;
             if (!IsAvailabilityJobCurrent(job)) { CancelAvailabilityJob(job, Resources.Messages.Bb()); continue; }
             job.localStarted = true; job.localRunning = true; archiveAvailabilityLocalActive++;
-            runner.work = job;
+            runner.job = job;
             ThreadPool.QueueUserWorkItem(runner.Run);
         }
     }

@@ -80,10 +80,10 @@ namespace CameraArchive
 			ReceiptIndex index = this.BuildReceiptIndex(this.LoadLatestReceipts().Values);
 			// Newest receipts come first, so the page at offset 0 shows the most recent ones.
 			List<ParkingEvent> receipts = index.receipts.Where(filter.InRange).OrderByDescending(GetTime).ToList();
-			// Every receipt selected by ContentHasher must use one of the two accepted currencies
+			// Every receipt selected by HasPrice must use one of the two accepted currencies
 			// and have no negative price. Any other receipt fails the whole report instead of
 			// being skipped.
-			foreach (ParkingEvent receipt in receipts.Where(ContentHasher))
+			foreach (ParkingEvent receipt in receipts.Where(HasPrice))
 			{
 				if (new string[]
 				{
@@ -91,17 +91,16 @@ namespace CameraArchive
 					Messages.C()
 				}.Contains(receipt.currency))
 				{
-					decimal? price = receipt.price;
-					if (!(price.GetValueOrDefault() < 0m && price.HasValue))
+					if (!(receipt.price < 0m))
 					{
 						continue;
 					}
 				}
 				throw new Exception(Messages.L());
 			}
-			// Receipts dropped by FileStore are still counted, as receipts.Count minus
+			// Receipts dropped by HasCompletedStatus are still counted, as receipts.Count minus
 			// visible.Count, but they never appear in rows or totals.
-			List<ParkingEvent> visible = receipts.Where(FileStore).ToList();
+			List<ParkingEvent> visible = receipts.Where(HasCompletedStatus).ToList();
 			List<ParkingEvent> priced = visible.Where(HasPriceSet).ToList();
 			// The locations must be set before the lazily evaluated page rows run ToExportRow.
 			filter.locations = new LocationResolver(this.LoadFolders(), null);
@@ -472,19 +471,19 @@ namespace CameraArchive
 			}
 			foreach (StorageModels.CaptureBatch batch in backup.cameraData)
 			{
-				CameraFilter2 cameraFilter = new CameraFilter2();
-				cameraFilter.camera = batch;
+				BatchFilter batchFilter = new BatchFilter();
+				batchFilter.batch = batch;
 				// Each batch is serialized and parsed again so that it passes the same checks as a
 				// stored batch file.
-				this.ParseBackupFile(CreateSerializer().Serialize(cameraFilter.camera));
-				if (!cameraRows.Any(cameraFilter.MatchesCamera))
+				this.ParseBackupFile(CreateSerializer().Serialize(batchFilter.batch));
+				if (!cameraRows.Any(batchFilter.MatchesCamera))
 				{
 					throw new Exception(Messages.ab());
 				}
 			}
 			return backup;
 		}
-		private object RunSnapshot(Dictionary<string, object> request)
+		private object ExportEncryptedBackup(Dictionary<string, object> request)
 		{
 			SnapshotExport export = new SnapshotExport();
 			export.value = request;

@@ -44,7 +44,7 @@ namespace CameraArchive
                 lock (gate) lock (excelJobsGate)
                     {
                         job.inFlight = true; job.updatedUtc = DateTime.UtcNow.ToString(Resources.Messages.p());
-                        job.reportFormat = 2; job. writeDispatched = true;
+                        job.reportFormat = 2; job.writeDispatched = true;
                         // The clone is taken before PersistJob, which also registers the job in
                         // memory and trims old jobs. The file ends up holding this earlier clone.
                         ExcelJob snapshot = CloneJob(job); PersistJob(job);
@@ -77,7 +77,7 @@ namespace CameraArchive
         /// </summary>
         private static ExcelJob CloneJob(ExcelJob job)
         {
-            ExcelJob copy = new ExcelJob
+            return new ExcelJob
             {
                 id = job.id, state = job.state, error = job.error, plate = job.plate,
                 total = job.total, processed = job.processed, added = job.added, updated = job.updated, skipped = job.skipped, failed = job.failed, notSent = job.notSent, issueCount = job.issueCount, reportFormat = job.reportFormat,
@@ -86,7 +86,6 @@ namespace CameraArchive
                 finishedUtc = job.finishedUtc, lastSuccessfulPlate = job.lastSuccessfulPlate,
                 issues = job.issues.Take(100).Select(CloneIssue).ToList()
             };
-            return copy;
         }
         /// <summary>
         /// Stamps the job, writes the snapshot, then makes it the latest job and trims the others.
@@ -360,7 +359,7 @@ namespace CameraArchive
         /// record shares its list and plate, and that record's resolved name equals the row's
         /// location.
         /// </summary>
-        private void ComputeRowsHash(List<CameraInfo> rows)
+        private void UseStoredLocations(List<CameraInfo> rows)
         {
             var resolver = new LocationResolver(LoadFolders(), null);
             var index = LoadBackupIndex();

@@ -19,7 +19,7 @@ namespace CameraArchive
         /// <summary>
         /// Every registration and stored record of the cameras, filtered to one location.
         /// </summary>
-        private IEnumerable<CameraRecord> ReadRows(string location) { return new PlateCameraEnumerator(-2) { Host = this, LocationFilter = location }; }
+        private IEnumerable<CameraRecord> ReadRows(string location) { return new PlateCameraEnumerator(-2) { Host = this, RequestedLocation = location }; }
 
         private static string PlateOf(Dictionary<string, string> row) { return FirstNonEmpty(row, Messages.bC()); }
 
@@ -36,7 +36,7 @@ namespace CameraArchive
         /// <summary>
         /// The camera's clock, or null when it cannot be read, so a fetch goes on without it.
         /// </summary>
-        private DateTime? QueryCameraClock(ArchiveSnapshot2 job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
+        private DateTime? QueryCameraClock(ArchiveSnapshotJob job) { try { return GetDeviceTime(job.camera); } catch { return null; } }
 
         /// <summary>
         /// Writes one JSON reply with the caller's session cookie; run with gate released.
@@ -49,12 +49,12 @@ namespace CameraArchive
             public bool Write() { WriteTextResponse(stream, 200, Messages.aw(), payload, renewal); return true; }
         }
 
-        private sealed class WorkItemRunnerA
+        private sealed class AvailabilityJobRunner
         {
             public ArchiveService service;
-            public ArchiveAvailabilityJob work;
+            public ArchiveAvailabilityJob job;
 
-            public void Run(object state) { service.RunDailyJob(work); }
+            public void Run(object state) { service.RunDailyJob(job); }
         }
 
         /// <summary>

@@ -120,7 +120,7 @@ namespace CameraArchive
 
 			public bool Matches(StorageModels.VisitorRecord record)
 			{
-				return record.id == this.row.id && record.list == this.row.list && !(record.plate != this.row.plate);
+				return record.id == this.row.id && record.list == this.row.list && record.plate == this.row.plate;
 			}
 		}
 
@@ -331,7 +331,7 @@ namespace CameraArchive
 				// True when the record differs in id, in list (request value cc()), or in plate
 				// (request value dU()). Plates on both sides go through NormalizePlate before
 				// comparison.
-				return !(record.id == this.recordId) || !(record.list == ArchiveService.GetString(this.request, Resources.Messages.cc())) || !(ArchiveService.NormalizePlate(record.plate) == ArchiveService.NormalizePlate(ArchiveService.GetString(this.request, Resources.Messages.dU())));
+				return record.id != this.recordId || record.list != ArchiveService.GetString(this.request, Resources.Messages.cc()) || ArchiveService.NormalizePlate(record.plate) != ArchiveService.NormalizePlate(ArchiveService.GetString(this.request, Resources.Messages.dU()));
 			}
 		}
 
@@ -538,7 +538,7 @@ namespace CameraArchive
 		}
 
 		/// <summary>
-		/// Hand-written iterator. state2 is -2 for a fresh enumerable, 0 before the first MoveNext,
+		/// Hand-written iterator. state is -2 for a fresh enumerable, 0 before the first MoveNext,
 		/// 1 while walking cameras, 2 and 3 inside a camera's registration list, 4 and 5 inside its
 		/// backup records, and -1 when finished. States 3 and 5 mean an item has just been yielded.
 		/// </summary>
@@ -546,7 +546,7 @@ namespace CameraArchive
 		{
 			private ArchiveService.CameraRecord currentEntry;
 
-			private int state2;
+			private int state;
 
 			private int initialThreadId;
 
@@ -554,7 +554,7 @@ namespace CameraArchive
 
 			public string location;
 
-			public string LocationFilter;
+			public string RequestedLocation;
 
 			public StorageModels.SyncState Index;
 
@@ -586,11 +586,11 @@ namespace CameraArchive
 				ArchiveService.PlateCameraEnumerator enumerator;
 				// The instance reuses itself only on its creating thread and only while still in
 				// state -2; otherwise a new state-0 instance gets Host. In both cases
-				// LocationFilter is copied into location, so the caller sets Host and
-				// LocationFilter on the enumerable.
-				if (Environment.CurrentManagedThreadId == this.initialThreadId && this.state2 == -2)
+				// RequestedLocation is copied into location, so the caller sets Host and
+				// RequestedLocation on the enumerable.
+				if (Environment.CurrentManagedThreadId == this.initialThreadId && this.state == -2)
 				{
-					this.state2 = 0;
+					this.state = 0;
 					enumerator = this;
 				}
 				else
@@ -598,7 +598,7 @@ namespace CameraArchive
 					enumerator = new ArchiveService.PlateCameraEnumerator(0);
 					enumerator.Host = this.Host;
 				}
-				enumerator.location = this.LocationFilter;
+				enumerator.location = this.RequestedLocation;
 				return enumerator;
 			}
 
@@ -614,13 +614,13 @@ namespace CameraArchive
 				bool result;
 				try
 				{
-					switch (this.state2)
+					switch (this.state)
 					{
 					case 0:
 						// The delegates are cleared so they bind to the new Filters instance. The
 						// backup index is loaded only outside demo mode, and this must happen
 						// before the loop reads Index.entries.
-						this.state2 = -1;
+						this.state = -1;
 						this.registrationFilter = null;
 						this.recordFilter = null;
 						this.Filters = new ArchiveService.LocationRecordFilter();
@@ -634,15 +634,15 @@ namespace CameraArchive
 							this.Index = null;
 						}
 						this.cameraEnumerator = this.Host.cameras.GetEnumerator();
-						this.state2 = 1;
+						this.state = 1;
 						break;
 					// Resuming after a yield returns to the inner enumerator that produced the
 					// last item.
 					case 3:
-						this.state2 = 2;
+						this.state = 2;
 						break;
 					case 5:
-						this.state2 = 4;
+						this.state = 4;
 						break;
 					default:
 						finished = true;
@@ -653,7 +653,7 @@ namespace CameraArchive
 					// takes the next camera.
 					while (true)
 					{
-						if (this.state2 == 2)
+						if (this.state == 2)
 						{
 							if (this.registrationEnumerator.MoveNext())
 							{
@@ -665,7 +665,7 @@ namespace CameraArchive
 								this.registrationEntry.cameraId = this.Camera.id;
 								this.registrationEntry.list = this.CurrentRegistration.list;
 								this.currentEntry = this.registrationEntry;
-								this.state2 = 3;
+								this.state = 3;
 								result = true;
 								break;
 							}
@@ -673,7 +673,7 @@ namespace CameraArchive
 							// goes back to 1.
 							this.DisposeRegistrationEnumerator();
 						}
-						else if (this.state2 == 4)
+						else if (this.state == 4)
 						{
 							if (this.recordEnumerator.MoveNext())
 							{
@@ -685,7 +685,7 @@ namespace CameraArchive
 								this.recordEntry.cameraId = this.Camera.id;
 								this.recordEntry.list = this.CurrentRecord.list;
 								this.currentEntry = this.recordEntry;
-								this.state2 = 5;
+								this.state = 5;
 								result = true;
 								break;
 							}
@@ -710,7 +710,7 @@ namespace CameraArchive
 							// In demo mode, records come from LoadCameraRecords for every camera,
 							// filtered by the registration overload of Filters.Matches.
 							this.registrationEnumerator = this.Host.LoadCameraRecords(this.Camera).Where(this.registrationFilter).GetEnumerator();
-							this.state2 = 2;
+							this.state = 2;
 						}
 						else if (this.Index.entries.ContainsKey(this.Camera.id))
 						{
@@ -721,7 +721,7 @@ namespace CameraArchive
 							// Outside demo mode, each indexed camera's backup file is loaded and
 							// its records are filtered by the visitor-record overload.
 							this.recordEnumerator = this.Host.LoadBackupFile(this.Camera.id).records.Where(this.recordFilter).GetEnumerator();
-							this.state2 = 4;
+							this.state = 4;
 						}
 					}
 					finished = true;
@@ -759,7 +759,7 @@ namespace CameraArchive
 				// registration enumerator, and 4 and 5 a record enumerator. The finally block
 				// closes the camera enumerator even if an inner Dispose throws. States -2, 0 and
 				// -1 hold nothing.
-				switch (this.state2)
+				switch (this.state)
 				{
 				case 1:
 				case 2:
@@ -768,14 +768,14 @@ namespace CameraArchive
 				case 5:
 					try
 					{
-						switch (this.state2)
+						switch (this.state)
 						{
 						case 2:
 						case 3:
 							this.DisposeRegistrationEnumerator();
 							break;
 						}
-						switch (this.state2)
+						switch (this.state)
 						{
 						case 4:
 						case 5:
@@ -805,21 +805,21 @@ namespace CameraArchive
 			{
 				// GetEnumerator reuses an instance only when it was constructed with -2. Instances
 				// built with 0 start enumerating directly.
-				this.state2 = state;
+				this.state = state;
 				this.initialThreadId = Environment.CurrentManagedThreadId;
 			}
 
 			private void DisposeCameraEnumerator()
 			{
 				// Setting -1 first makes any later MoveNext return false.
-				this.state2 = -1;
+				this.state = -1;
 				this.cameraEnumerator.Dispose();
 			}
 
 			private void DisposeRegistrationEnumerator()
 			{
 				// Returning to state 1 lets the outer loop advance to the next camera.
-				this.state2 = 1;
+				this.state = 1;
 				if (this.registrationEnumerator != null)
 				{
 					this.registrationEnumerator.Dispose();
@@ -828,7 +828,7 @@ namespace CameraArchive
 
 			private void DisposeRecordEnumerator()
 			{
-				this.state2 = 1;
+				this.state = 1;
 				if (this.recordEnumerator != null)
 				{
 					this.recordEnumerator.Dispose();
@@ -904,7 +904,7 @@ namespace CameraArchive
 							int count;
 							while ((count = responseStream.Read(buffer, 0, buffer.Length)) > 0)
 							{
-								if ((long)count + memoryStream.Length > 33554432L)
+								if (count + memoryStream.Length > 33554432L)
 								{
 									throw new Exception(Resources.Messages.tK());
 								}
