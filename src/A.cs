@@ -49,7 +49,7 @@ private static long GetFileLength(string bk){return new System.IO.FileInfo(bk).L
 private static long EstimateTextBytes(string bk){return (long)System.Text.Encoding.UTF8.GetByteCount(bk)*2+4096;}
 private static IEnumerable<string> GetShards(ArchiveWindow bk){return bk.shards;}private static IEnumerable<string> GetShardFiles(ArchiveWindow bk){return bk.shards;}
 private static bool HasReservedPrefix(KeyValuePair<string,string> bk){return bk.Key.StartsWith(Resources.Messages.By(),StringComparison.Ordinal);}
-private static bool IsDocumentOfKind(KeyValuePair<string,ArchiveDocument> bk){return bk.Value.kind==Resources.Messages.Bt();}private static IEnumerable<string> GetShardPaths(ArchiveWindow bk){return bk.shards;}
+private static bool IsIndexDocument(KeyValuePair<string,ArchiveDocument> bk){return bk.Value.kind==Resources.Messages.Bt();}private static IEnumerable<string> GetShardPaths(ArchiveWindow bk){return bk.shards;}
 private static string SameText(string bk){return bk;}
 /// <summary>
 /// The range is valid when its end (Value) is not earlier than its start (Key), so a zero-length
@@ -183,7 +183,7 @@ private static bool IsNotBlank3(string bk){return bk!=Resources.Messages.B();}pr
 private static string NormalizedPlateOf2(StorageModels.VisitorRecord bk){return NormalizePlate(bk.plate);}private static bool IsNotBlank4(string bk){return bk!=Resources.Messages.B();}
 private static string SameText6(string bk){return bk;}private static string NormalizedPlateOf3(StorageModels.VisitorRecord bk){return NormalizePlate(bk.plate);}private static bool IsNotBlank5(string bk){return bk!=Resources.Messages.B();}
 private static string NormalizedPlateOf4(StorageModels.VisitorRecord bk){return NormalizePlate(bk.plate);}private static bool IsNotBlank6(string bk){return bk!=Resources.Messages.B();}
-private static string FolderKeyOf(FolderEntry bk){return bk.key;}private static string FolderKeyOf2(FolderEntry bk){return bk.key;}private static bool IsActiveFolder2(FolderEntry bk){return!bk.deleted;}
+private static string FolderKeyOf(FolderEntry bk){return bk.key;}private static string FolderKeyOf2(FolderEntry bk){return bk.key;}private static bool IsUndeletedFolder(FolderEntry bk){return!bk.deleted;}
 private static string FolderNameOf(FolderEntry bk){return bk.name;}private static string FolderNameOf2(FolderEntry bk){return bk.name;}private static string FolderKeyOf3(FolderEntry bk){return bk.key;}
 /// <summary>
 /// An event time that cannot be parsed becomes DateTimeOffset.MinValue, so such events sort before

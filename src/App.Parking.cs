@@ -42,7 +42,7 @@ namespace CameraArchive
                     if (!IsSnapshotCurrent(snapshot)) return;
                 result = CollectRows(snapshot.camera, snapshot.source, snapshot.start, snapshot.end, snapshot.plate);
                 rowsHash = ComputeRowsHash(result.rows);
-                covered = IsCovered(result, snapshot.start, snapshot.end, snapshot.refresh);
+                covered = NeedsCameraFetch(result, snapshot.start, snapshot.end, snapshot.refresh);
                 cameraClock = GetCameraClock(result);
                 // coverageComplete is true only when subtracting the covered windows from the
                 // second-truncated range leaves nothing. mutableRange is true when the camera
@@ -77,7 +77,7 @@ namespace CameraArchive
                         snapshot.coldCache = result.coverage.Count == 0 && result.rows.Count == 0;
                         CopySnapshotResult(snapshot, fetched);
                     }
-                    // CompleteSnapshot is called here only when IsCovered returned false;
+                    // CompleteSnapshot is called here only when NeedsCameraFetch returned false;
                     // otherwise this job leaves the snapshot incomplete.
                     if (!covered) CompleteSnapshot(snapshot, fetched, rowsHash);
                 }
@@ -262,7 +262,7 @@ namespace CameraArchive
         /// Duplicates by ContentHasher keep the first seen. The newest 5000 are kept and returned
         /// oldest first.
         /// </summary>
-        private object LoadHistoryEntries(string cameraId) { var events = new List<ParkingEvent>(); if (Directory.Exists(HistoryFolder)) foreach (var file in Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy(path => Path.GetFileName(path), StringComparer.Ordinal)) foreach (var item in LoadHistoryEntries2(file)) if (item.cameraId == cameraId && !IsImportedRecord(item)) events.Add(item); return events.GroupBy(item => ContentHasher(item)).Select(group => group.First()).OrderByDescending(item => GetTime(item)).Take(5000).Reverse().ToArray(); }
+        private object LoadHistoryEntries(string cameraId) { var events = new List<ParkingEvent>(); if (Directory.Exists(HistoryFolder)) foreach (var file in Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy(path => Path.GetFileName(path), StringComparer.Ordinal)) foreach (var item in LoadHistoryFileEvents(file)) if (item.cameraId == cameraId && !IsImportedRecord(item)) events.Add(item); return events.GroupBy(item => ContentHasher(item)).Select(group => group.First()).OrderByDescending(item => GetTime(item)).Take(5000).Reverse().ToArray(); }
         /// <summary>
         /// Holding gate serialises backup writes, so index reads and writes from two saves cannot
         /// interleave.

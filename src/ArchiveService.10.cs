@@ -82,7 +82,7 @@ namespace CameraArchive
 
 					ParkingEvent[] historical;
 					try {
-						historical = this.LoadHistoryEntries2(file);
+						historical = this.LoadHistoryFileEvents(file);
 					}
 					catch {
 						// One unreadable history file fails the whole query instead of silently
@@ -331,7 +331,7 @@ namespace CameraArchive
 				this.ApplyBackup(backup);
 				throw;
 			}
-			return new ValidationResult2<bool, bool, string>(true, true, remove ? Resources.Messages.Hc() : Resources.Messages.HC());
+			return new ChangeResult<bool, bool, string>(true, true, remove ? Resources.Messages.Hc() : Resources.Messages.HC());
 		}
 
 		/// <summary>

@@ -192,7 +192,7 @@ internal partial class ArchiveService : IDisposable {
         var adjusted = ranges.Select(projector.Project).ToList();
         var deleted = vehicles.Where(vehicle => vehicle.deleted).ToArray();
         return new FolderRanges<IEnumerable<string>, Dictionary<string, string>, List<FolderRangeQuery<string, string, bool, string, string, int, int, int>>>(
-            vehicles.Where(IsActiveFolder2).Select(FolderNameOf),
+            vehicles.Where(IsUndeletedFolder).Select(FolderNameOf),
             deleted.ToDictionary(vehicle => vehicle.key, vehicle => vehicle.name, StringComparer.Ordinal),
             adjusted);
     }

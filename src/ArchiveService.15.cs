@@ -76,7 +76,7 @@ namespace CameraArchive {
         private Dictionary<string, PlateRecord> BuildRegistrations(DeviceConfig camera, string[] files) {
             Dictionary<string, ParkingEvent> latest = new Dictionary<string, ParkingEvent>();
             foreach (string file in files) {
-                foreach (ParkingEvent entry in this.LoadHistoryEntries2(file)) {
+                foreach (ParkingEvent entry in this.LoadHistoryFileEvents(file)) {
                     if (entry.cameraId != camera.id) {
                         continue;
                     }

@@ -377,7 +377,7 @@ namespace CameraArchive
                 Dictionary<string, int> dynamicOccurrences = new Dictionary<string, int>(StringComparer.Ordinal);
                 foreach (Dictionary<string, string> record in source)
                 {
-                    string id = AsDictionary(record);
+                    string id = BuildRowKey(record);
                     int occurrence = 1;
                     if (id.StartsWith(Messages.bD(), StringComparison.Ordinal))
                     {
@@ -412,7 +412,7 @@ namespace CameraArchive
                 // ordinal comparison, so rows with equal times still come out in a fixed order.
                 // DateTime.Parse throws FormatException when that value is not a date.
                 return rows.OrderBy(r => DateTime.Parse(FirstNonEmpty(r, new[] { Messages.Bc() })))
-                    .ThenBy(r => AsDictionary(r), StringComparer.Ordinal).ToList();
+                    .ThenBy(r => BuildRowKey(r), StringComparer.Ordinal).ToList();
             }
             private readonly Dictionary<string, int> seen = new Dictionary<string, int>(StringComparer.Ordinal);
             private readonly List<Dictionary<string, string>> rows = new List<Dictionary<string, string>>();

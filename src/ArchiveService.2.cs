@@ -233,8 +233,8 @@ private void VerifySnapshotCurrent(ExportHandle snapshot) { if (Interlocked.Read
         throw new IOException(Resources.Messages.an()); }
 
 /// <summary>
-/// Holding ArchiveLocalStoreGate here means the InvokeWithLocalStoreGate call below runs
-/// DeserializeValue directly.
+/// Holding ArchiveLocalStoreGate for the whole method keeps the list from ListArchiveFiles, which
+/// reads the indexes through DeserializeValue, and the reads that follow consistent.
 /// </summary>
 private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) { lock (ArchiveLocalStoreGate) { VerifySnapshotCurrent(snapshot);
     var result = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -244,7 +244,7 @@ private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) 
     // IsSymlinkFile.
     if ((File.GetAttributes(cameraRoot) & FileAttributes.ReparsePoint) != 0
         || Directory.GetDirectories(cameraRoot).Any(IsSymlinkFile)) throw new IOException(Resources.Messages.O());
-    List<string> observed = InvokeWithLocalStoreGate(DeserializeValue);
+    List<string> observed = ListArchiveFiles(DeserializeValue);
     // The +1 counts one slot beyond the observed entries and snapshot files; reaching
     // MaxParkingIdsPerFolder throws.
     if (observed.Count + snapshot.files.Count + 1 > MaxParkingIdsPerFolder) throw new Exception(Resources.Messages.Q());
@@ -262,11 +262,11 @@ private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) 
             .Append(attributes.LastWriteTimeUtc.Ticks).Append('|')
             .Append(attributes.CreationTimeUtc.Ticks); }
     // The fingerprint covers the epoch and each entry's path, length and write and creation ticks,
-    // so RunSnapshot repeats only when one of these changes.
+    // so VerifyShardReferences repeats only when one of these changes.
     string fingerprint = KeyDerivation.HashToken(fileStamps.ToString());
     if (fingerprint != validatedSnapshotArchiveFingerprint)
     {
-        RunSnapshot(result.ToDictionary(pair => GetPairKey(pair), pair => GetCacheKey(pair)));
+        VerifyShardReferences(result.ToDictionary(pair => GetPairKey(pair), pair => GetCacheKey(pair)));
         validatedSnapshotArchiveFingerprint = fingerprint;
     }
     return result; } }
@@ -559,7 +559,7 @@ private void WriteJsonResponse(NetworkStream stream, object obj, string sid, boo
 /// Returns ComputeHash over a one-entry dictionary holding the serialized camera, not the JSON
 /// itself.
 /// </summary>
-private static string SerializeCameraJson(DeviceConfig camera)
+private static string ComputeCameraIdentity(DeviceConfig camera)
 {
     return ComputeHash(new Dictionary<string, object> { { Resources.Messages.BA(), CreateSerializer().Serialize(camera) } });
 }

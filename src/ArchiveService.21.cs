@@ -54,7 +54,7 @@ namespace CameraArchive
             public ArchiveService service;
             public ArchiveAvailabilityJob work;
 
-            public void Run(object state) { service.RunDailyJob(work); }
+            public void Run(object state) { service.RunLocalAvailabilityJob(work); }
         }
 
         /// <summary>

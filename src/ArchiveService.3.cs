@@ -1,8 +1,9 @@
 /*
  * Works out, for one camera, plate and month, which days have a matching plate record, keeping one
- * status per day in an ArchiveAvailabilityJob. A job first gets a local pass in RunDailyJob, which
- * uses cached rows or local daily availability. Once localComplete is set, StartPendingJobs may
- * hand the job to RunMonthlyJob, which asks the camera by searching runs of still-pending days.
+ * status per day in an ArchiveAvailabilityJob. A job first gets a local pass in
+ * RunLocalAvailabilityJob, which uses cached rows or local daily availability. Once localComplete
+ * is set, StartPendingJobs may hand the job to RunCameraAvailabilityJob, which asks the camera by
+ * searching runs of still-pending days.
  * Job fields, counters and the busy-camera set change only under ArchiveJobsGate, and each
  * worker's finally block frees its slot and calls StartPendingJobs again so queued work goes on.
  * The rest checks, hashes and caches encrypted archive documents on disk.
@@ -46,16 +47,18 @@ internal partial class ArchiveService
             // one camera gets at most one of these lookups.
             if (!job.localComplete || job.started || job.complete || job.cancelled || archiveAvailabilityBusyCameras.Contains(job.cameraId) || IsSnapshotCameraBusy(job.cameraId)) continue;
             if (!IsAvailabilityJobCurrent(job)) { CancelAvailabilityJob(job, Messages.Bb()); continue; }
-            // The lease is taken before the job is marked started. RunMonthlyJob's finally
-            // releases it, so each successful EnterNativeLease pairs with one ExitNativeLease.
+            // The lease is taken before the job is marked started. RunCameraAvailabilityJob's
+            // finally releases it, so each successful EnterNativeLease pairs with one
+            // ExitNativeLease.
             try { EnterNativeLease(); }
             catch (Exception ex) { CancelAvailabilityJob(job, ex.Message); continue; }
             // startedUtc starts the 90-second budget that IsJobStillValid enforces.
             job.started = true; job.startedUtc = DateTime.UtcNow;
             job.running = true;
-            // The counter and the busy-camera entry are undone in RunMonthlyJob's finally.
+            // The counter and the busy-camera entry are undone in RunCameraAvailabilityJob's
+            // finally.
             archiveAvailabilityActive++; archiveAvailabilityBusyCameras.Add(job.cameraId);
-            ThreadPool.QueueUserWorkItem(delegate { RunMonthlyJob(job); });
+            ThreadPool.QueueUserWorkItem(delegate { RunCameraAvailabilityJob(job); });
         }
     }
     /// <summary>
@@ -73,7 +76,7 @@ internal partial class ArchiveService
     /// no longer current. The finally always frees the local slot and restarts pending snapshots
     /// and jobs.
     /// </summary>
-    void RunDailyJob(ArchiveAvailabilityJob job)
+    void RunLocalAvailabilityJob(ArchiveAvailabilityJob job)
     {
         try
         {
@@ -102,7 +105,7 @@ internal partial class ArchiveService
                     if (!IsJobStillValid(job)) return;
                     DateTime writeTime = DateTime.UtcNow; string checkedAt = writeTime.ToString(Messages.p());
                     // Matched days get Messages.BE() and all others Messages.Bd(), the same
-                    // statuses RunMonthlyJob writes for found and not found.
+                    // statuses RunCameraAvailabilityJob writes for found and not found.
                     for (int day = 0; day < job.days.Length; day++) { job.days[day].status = matches.Contains(day) ? Messages.BE() : Messages.Bd(); job.days[day].checkedAt = checkedAt; }
                     job.complete = true; job.finishedUtc = DateTime.UtcNow;
                 }
@@ -128,7 +131,7 @@ internal partial class ArchiveService
     /// The camera pass. Like the local pass, it cancels on error and always frees its lease,
     /// counter and busy camera in finally.
     /// </summary>
-    void RunMonthlyJob(ArchiveAvailabilityJob job)
+    void RunCameraAvailabilityJob(ArchiveAvailabilityJob job)
     {
         try
         {
@@ -261,7 +264,7 @@ internal partial class ArchiveService
             if (!IsAvailabilityJobCurrent(expired) && !expired.complete) CancelAvailabilityJob(expired, Messages.Bb());
             if (!expired.running && !expired.localRunning && expired.complete && now - expired.finishedUtc >= TimeSpan.FromMinutes(2)) archiveAvailabilityJobs.Remove(expired.key);
         }
-        string identity = SerializeCameraJson(camera);
+        string identity = ComputeCameraIdentity(camera);
         // The key hashes camera identity, month string and trimmed plate, so a repeated request
         // finds the same job.
         string key = ComputeHash(new Dictionary<string, object> { { Messages.Bk(), identity }, { Messages.e(), GetString(request, Messages.e()) }, { Messages.Bj(), plate } });
@@ -303,7 +306,7 @@ internal partial class ArchiveService
     /// Replacing '+' and '/' and stripping trailing '=' lets the hash be used in file names and
     /// patterns.
     /// </summary>
-    static string ArchiveTextFile(string id)
+    static string ComputeFileSafeHash(string id)
     {
         Dictionary<string, object> material = new Dictionary<string, object>();
         material.Add(Messages.BO(), id);
@@ -358,9 +361,9 @@ internal partial class ArchiveService
     /// ValidateDocument recomputes this same bucket form from a document's identity, source and
     /// plate.
     /// </summary>
-    string ComputeJobHash(DeviceConfig camera, string source, string plate)
+    string ComputeBucket(DeviceConfig camera, string source, string plate)
     {
-        return ArchiveTextFile(BuildCameraKey(camera) + Messages.P() + source + Messages.P() + plate);
+        return ComputeFileSafeHash(BuildCameraKey(camera) + Messages.P() + source + Messages.P() + plate);
     }
     /// <summary>
     /// The path's second segment must equal cameraId and its third is the file name. The text may
@@ -374,7 +377,7 @@ internal partial class ArchiveService
         string[] parts = relative.Split('/');
         // The bucket must equal the hash of identity, source and plate, so a file placed under
         // another bucket fails.
-        if (doc == null || doc.product != Messages.T() || doc.format != 1 || doc.cameraId != parts[1] || string.IsNullOrEmpty(doc.identity) || doc.identity.Length > 128 || !Regex.IsMatch(doc.bucket ?? Messages.B(), Messages.BS()) || (doc.source != Messages.BI() && doc.source != Messages.Bs()) || doc.plate == null || Encoding.UTF8.GetByteCount(doc.plate) > 32 || doc.bucket != ArchiveTextFile(doc.identity + Messages.P() + doc.source + Messages.P() + doc.plate) || doc.windows == null || doc.rows == null) throw new IOException(Messages.BT());
+        if (doc == null || doc.product != Messages.T() || doc.format != 1 || doc.cameraId != parts[1] || string.IsNullOrEmpty(doc.identity) || doc.identity.Length > 128 || !Regex.IsMatch(doc.bucket ?? Messages.B(), Messages.BS()) || (doc.source != Messages.BI() && doc.source != Messages.Bs()) || doc.plate == null || Encoding.UTF8.GetByteCount(doc.plate) > 32 || doc.bucket != ComputeFileSafeHash(doc.identity + Messages.P() + doc.source + Messages.P() + doc.plate) || doc.windows == null || doc.rows == null) throw new IOException(Messages.BT());
         if (doc.kind == Messages.Bt()) {
             if (parts[2] != Messages.BU() + doc.bucket + Messages.aG() || doc.windows.Count > 4096 || doc.rows.Count != 0) throw new IOException(Messages.Bu());
             foreach (ArchiveWindow window in doc.windows) {

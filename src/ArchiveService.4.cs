@@ -2,11 +2,11 @@
  * Maintains an encrypted on-disk archive of camera rows, with index documents per camera, source
  * and plate and row shards that the windows inside each index point to. CollectRows loads the
  * matching indexes for a range and returns the overlapping rows, coverage windows and an estimated
- * camera clock. SubtractWindows and IsCovered use that coverage to find the parts of a range that
- * are still missing. WriteDailySlices splits new rows into calendar days, and WriteIndex merges
- * each day with nearby existing windows, re-shards the rows, checks the quota and writes shards
- * before the index. RunSnapshot and InvokeWithLocalStoreGate check sets of archive files for
- * broken shard references, and all disk access happens under ArchiveLocalStoreGate.
+ * camera clock. SubtractWindows and NeedsCameraFetch use that coverage to find the parts of a
+ * range that are still missing. WriteDailySlices splits new rows into calendar days, and
+ * WriteIndex merges each day with nearby existing windows, re-shards the rows, checks the quota and
+ * writes shards before the index. VerifyShardReferences and ListArchiveFiles check sets of archive
+ * files for broken shard references, and all disk access happens under ArchiveLocalStoreGate.
  */
 using System;
 using System.Collections.Generic;
@@ -96,7 +96,7 @@ namespace CameraArchive
         /// is present, otherwise a prefixed serialization of the filtered fields. DateTime.Parse
         /// throws when the time field cannot be parsed.
         /// </summary>
-        private static string AsDictionary(Dictionary<string, string> row)
+        private static string BuildRowKey(Dictionary<string, string> row)
         {
             var plate = FirstNonEmpty(row, new[] {
                 Messages.bA(), Messages.ba(), Messages.aZ(),
@@ -110,7 +110,7 @@ namespace CameraArchive
             var serializer = CreateSerializer();
             // SortedDictionary fixes the key order, so two rows with equal fields serialize to the
             // same text regardless of insertion order.
-            return prefix + ArchiveTextFile(serializer.Serialize(new SortedDictionary<string, string>(
+            return prefix + ComputeFileSafeHash(serializer.Serialize(new SortedDictionary<string, string>(
                 row.Where(IsNotExcludedKey)
                     .ToDictionary(p => p.Key, p => p.Value))));
         }
@@ -119,7 +119,7 @@ namespace CameraArchive
         /// Returns Messages.B() when no plate field has a value, otherwise one of two codes
         /// depending on whether the plate parses as a long.
         /// </summary>
-        private static string BuildReceiptReport(Dictionary<string, string> value)
+        private static string RecordIdKind(Dictionary<string, string> value)
         {
             var plate = FirstNonEmpty(value, new[] {
                 Messages.bA(), Messages.ba(), Messages.aZ(),
@@ -133,7 +133,7 @@ namespace CameraArchive
         /// Combines several row lists through one RowBuffer, so the result follows RowBuffer's
         /// ordering across all inputs.
         /// </summary>
-        private static List<Dictionary<string, string>> BuildReceiptIndex(
+        private static List<Dictionary<string, string>> MergeRowLists(
             IEnumerable<List<Dictionary<string, string>>> snapshots)
         {
             var rows = new RowBuffer();
@@ -146,7 +146,7 @@ namespace CameraArchive
         /// the previous end; [10:00:00,10:00:09] and [10:00:10,10:00:20] become
         /// [10:00:00,10:00:20], while a start of 10:00:11 opens a new interval.
         /// </summary>
-        private static List<KeyValuePair<DateTime, DateTime>> BuildReceiptIndex(
+        private static List<KeyValuePair<DateTime, DateTime>> MergeWindows(
             IEnumerable<KeyValuePair<DateTime, DateTime>> values)
         {
             var merged = new List<KeyValuePair<DateTime, DateTime>>();
@@ -174,7 +174,7 @@ namespace CameraArchive
         {
             var holes = new List<KeyValuePair<DateTime, DateTime>>();
             var cursor = begin;
-            foreach (var value in BuildReceiptIndex(values))
+            foreach (var value in MergeWindows(values))
             {
                 // Intervals ending before the cursor or starting after finish cannot affect the
                 // result.
@@ -233,7 +233,7 @@ namespace CameraArchive
                 if (Interlocked.Read(ref archiveLocalEpoch) != epoch)
                     throw new ArchiveException(Messages.be());
                 var directory = GetCameraDirectory(camera);
-                var bucket = ComputeJobHash(camera, source, plate);
+                var bucket = ComputeBucket(camera, source, plate);
                 var file = Messages.BU() + bucket + Messages.aG();
                 var bytes = BuildCameraKey(camera);
                 Directory.CreateDirectory(directory);
@@ -383,7 +383,7 @@ namespace CameraArchive
         /// key, source, plate and bucket, and rows within its window. The first mismatch throws
         /// IOException.
         /// </summary>
-        private void RunSnapshot(Dictionary<string, string> files)
+        private void VerifyShardReferences(Dictionary<string, string> files)
         {
             var caches = new Dictionary<string, ArchiveDocument>(StringComparer.Ordinal);
             foreach (var entry in files.Where(HasReservedPrefix))
@@ -394,7 +394,7 @@ namespace CameraArchive
             ArchiveDocument content;
             string shardKey;
             ArchiveDocument source;
-            foreach (var entry in caches.Where(pair => IsDocumentOfKind(pair)))
+            foreach (var entry in caches.Where(pair => IsIndexDocument(pair)))
             {
                 source = entry.Value;
                 foreach (var window in source.windows)
@@ -422,7 +422,7 @@ namespace CameraArchive
         /// one; text comes from opener when given, otherwise from the encrypted file on disk. The
         /// result is sorted by ordinal comparison so the order is stable.
         /// </summary>
-        private List<string> InvokeWithLocalStoreGate(Func<string, string> opener)
+        private List<string> ListArchiveFiles(Func<string, string> opener)
         {
             lock (ArchiveLocalStoreGate)
             {
@@ -478,7 +478,7 @@ namespace CameraArchive
         /// second-truncated range, or when finish is no more than ten minutes before the estimated
         /// camera clock; with the clock at 12:00, a finish of 11:55 returns true.
         /// </summary>
-        private static bool IsCovered(CameraRangeResult clock, DateTime begin,
+        private static bool NeedsCameraFetch(CameraRangeResult clock, DateTime begin,
             DateTime finish, bool retired)
         {
             var exact = GetCameraClock(clock);

@@ -72,7 +72,7 @@ namespace CameraArchive
                 if (tailEnd >= start) missing.Add(new KeyValuePair<DateTime, DateTime>(begin, tailEnd));
             }
             // Merging prevents the tail range and an overlapping gap from being queried twice.
-            missing = BuildReceiptIndex(missing);
+            missing = MergeWindows(missing);
             // Ranges are clipped to the clock, and ranges that begin after it are dropped.
             if (clock.HasValue) missing = missing.Select(pair => new KeyValuePair<DateTime, DateTime>(pair.Key, pair.Value > clock.Value ? TruncateToSecond(clock.Value) : pair.Value)).Where(pair => pair.Key <= pair.Value).ToList();
             // Seeding the buffer with stored rows lets queried rows merge with them into one

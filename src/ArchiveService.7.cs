@@ -332,7 +332,7 @@ namespace CameraArchive {
             // earlier ones with the same id, so the last entry wins; each is cloned before being
             // stored.
             if (Directory.Exists(HistoryFolder)) foreach (var file in Directory.GetFiles(HistoryFolder, Messages.N()).OrderBy(GetFileNameOnly, StringComparer.Ordinal))
-                foreach (var entry in LoadHistoryEntries2(file)) latest[entry.id] = entry.Clone();
+                foreach (var entry in LoadHistoryFileEvents(file)) latest[entry.id] = entry.Clone();
             return latest;
         }
         void RefreshCloudMetadata(string license) {

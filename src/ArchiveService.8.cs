@@ -127,14 +127,14 @@ private object ParseRecordPage(DeviceConfig bk, Dictionary<string, object> bl, D
 private List<Dictionary<string, string>> ParseRecords(DeviceConfig bk, Dictionary<string, object> bl, DateTime bm, DateTime bn, string bo, int bp, out int bq, out int br) { string bs = GetString(bl, Resources.Messages.Gc()); if (bs != Resources.Messages.fH() && bs != Resources.Messages.fh() && bs != Resources.Messages.fI()) throw new Exception(Resources.Messages.GD()); bq = GetInt(bl, Resources.Messages.ep(), -1); int bt = GetInt(bl, Resources.Messages.eQ(), -1); if (bq < 0 || bt < 0 || bt > 50 || bp < 0) throw new Exception(Resources.Messages.Gd()); object[] bu = bl.ContainsKey(Resources.Messages.GB()) && bl[Resources.Messages.GB()] is IEnumerable ? ((IEnumerable)bl[Resources.Messages.GB()]).Cast<object>().ToArray() : new object[0]; br = bu.Length; bool bv = bt == 50 && br < 50 && (bp + br == bq || br == 0 && bp >= bq); if (br > 50 || br > bt || br > 0 && bp + br > bq || bp < bq && br == 0 || bt != br && !bv) throw new Exception(Resources.Messages.GE()); List<Dictionary<string, string>> bw = new List<Dictionary<string, string>>();
 // Items that are not objects, or whose timestamp does not parse, throw. Unlike the XML path, rows
 // outside the window or not matching the plate are skipped silently.
-foreach (object bx in bu) { Dictionary<string, object> by = bx as Dictionary<string, object>; if (by == null) throw new Exception(Resources.Messages.Ge()); Dictionary<string, string> bz = ToStringDictionary(by); string ca = NormalizeTimestamp(GetString(by, Resources.Messages.fm())), cb = GetString(by, Resources.Messages.fL()); DateTime ce; if (!DateTime.TryParse(ca, out ce)) throw new Exception(Resources.Messages.GF()); if (ce < bm || ce > bn || (bo != Resources.Messages.B() && cb.IndexOf(bo, StringComparison.OrdinalIgnoreCase) < 0)) continue; bz[Resources.Messages.bC()] = cb; bz[Resources.Messages.Bc()] = ca; bz[Resources.Messages.bA()] = GetString(by, Resources.Messages.Gf()); bz[Resources.Messages.fp()] = bk.name; bz[Resources.Messages.fq()] = FirstNonEmpty(bz, Resources.Messages.fS(), Resources.Messages.fR(), Resources.Messages.fr()); bz[Resources.Messages.fs()] = FirstNonEmpty(bz, Resources.Messages.fT(), Resources.Messages.ft()); bz[Resources.Messages.fu()] = FirstNonEmpty(bz, Resources.Messages.fV(), Resources.Messages.GG()); bz[Resources.Messages.ak()] = FirstNonEmpty(by, Resources.Messages.FH(), Resources.Messages.eT(), Resources.Messages.Gg()); bz[Resources.Messages.aL()] = FirstNonEmpty(by, Resources.Messages.Fg(), Resources.Messages.et(), Resources.Messages.GH()); bw.Add(bz); }
+foreach (object bx in bu) { Dictionary<string, object> by = bx as Dictionary<string, object>; if (by == null) throw new Exception(Resources.Messages.Ge()); Dictionary<string, string> bz = ToStringDictionary(by); string ca = NormalizeTimestamp(GetString(by, Resources.Messages.fm())), cb = GetString(by, Resources.Messages.fL()); DateTime ce; if (!DateTime.TryParse(ca, out ce)) throw new Exception(Resources.Messages.GF()); if (ce < bm || ce > bn || (bo != Resources.Messages.B() && cb.IndexOf(bo, StringComparison.OrdinalIgnoreCase) < 0)) continue; bz[Resources.Messages.bC()] = cb; bz[Resources.Messages.Bc()] = ca; bz[Resources.Messages.bA()] = GetString(by, Resources.Messages.Gf()); bz[Resources.Messages.fp()] = bk.name; bz[Resources.Messages.fq()] = FirstNonEmpty(bz, Resources.Messages.fS(), Resources.Messages.fR(), Resources.Messages.fr()); bz[Resources.Messages.fs()] = FirstNonEmpty(bz, Resources.Messages.fT(), Resources.Messages.ft()); bz[Resources.Messages.fu()] = FirstNonEmpty(bz, Resources.Messages.fV(), Resources.Messages.GG()); bz[Resources.Messages.ak()] = ReadListFlagLabel(by, Resources.Messages.FH(), Resources.Messages.eT(), Resources.Messages.Gg()); bz[Resources.Messages.aL()] = ReadListFlagLabel(by, Resources.Messages.Fg(), Resources.Messages.et(), Resources.Messages.GH()); bw.Add(bz); }
 return bw; }
 /// <summary>
 /// For the first present key, it returns one of two fixed values if the key's value matches that
 /// value's token (exactly or ignoring case). A present key matching neither token is passed over.
 /// When no key decides, a third fixed value is returned.
 /// </summary>
-private static string FirstNonEmpty(Dictionary<string, object> bk, params string[] keys) { foreach (string bl in keys) { if (!bk.ContainsKey(bl)) continue; string bm = Convert.ToString(bk[bl]); if (bm == Resources.Messages.Gh() || bm.Equals(Resources.Messages.Bl(), StringComparison.OrdinalIgnoreCase)) return Resources.Messages.GI(); if (bm == Resources.Messages.Gi() || bm.Equals(Resources.Messages.Dh(), StringComparison.OrdinalIgnoreCase)) return Resources.Messages.GJ(); } return Resources.Messages.Gj(); }
+private static string ReadListFlagLabel(Dictionary<string, object> bk, params string[] keys) { foreach (string bl in keys) { if (!bk.ContainsKey(bl)) continue; string bm = Convert.ToString(bk[bl]); if (bm == Resources.Messages.Gh() || bm.Equals(Resources.Messages.Bl(), StringComparison.OrdinalIgnoreCase)) return Resources.Messages.GI(); if (bm == Resources.Messages.Gi() || bm.Equals(Resources.Messages.Dh(), StringComparison.OrdinalIgnoreCase)) return Resources.Messages.GJ(); } return Resources.Messages.Gj(); }
 /// <summary>
 /// Interlocked.CompareExchange makes sure threads racing on first use all end up locking the same
 /// object.
@@ -184,7 +184,7 @@ return bq.ToArray();
 throw new IOException(Resources.Messages.GK());
 }
 }
-private ParkingEvent[] LoadHistoryEntries2(string bk)
+private ParkingEvent[] LoadHistoryFileEvents(string bk)
 {
 bk = Path.GetFullPath(bk);
 lock (DecodedHistoryGate)
@@ -203,7 +203,7 @@ return bm.entries.ToArray();
 return bl.Select(ParseEvent).ToArray();
 }
 }
-private string SerializeSnapshot(string bk)
+private string ReadHistoryFileJson(string bk)
 {
 bk = Path.GetFullPath(bk);
 lock (DecodedHistoryGate)

@@ -163,7 +163,7 @@ namespace CameraArchive
 				{
 					throw new IOException(Messages.O());
 				}
-				files.AddRange(this.InvokeWithLocalStoreGate(new Func<string, string>(this.DeserializeText)));
+				files.AddRange(this.ListArchiveFiles(new Func<string, string>(this.DeserializeText)));
 			}
 			return files.Distinct(StringComparer.Ordinal).ToList();
 		}
@@ -441,7 +441,7 @@ namespace CameraArchive
 					CreateSerializer().DeserializeObject(entry.Value);
 				}
 			}
-			this.RunSnapshot(backup.files);
+			this.VerifyShardReferences(backup.files);
 			List<Dictionary<string, object>> cameraRows = CreateSerializer().Deserialize<List<Dictionary<string, object>>>(backup.files[Messages.R()]);
 			// At most 100 camera rows are allowed, each with a valid id and no repeated ids.
 			if (cameraRows == null || cameraRows.Count > 100 || cameraRows.Any(IsInvalidId) || cameraRows.Select(GetIdValue).Distinct().Count() != cameraRows.Count)

@@ -504,9 +504,9 @@ namespace App.Snapshots
         public TPermissions permissions { get; }
     }
 
-    internal sealed class ValidationResult2<TSuccess,TChanged,TMessage>
+    internal sealed class ChangeResult<TSuccess,TChanged,TMessage>
     {
-        public ValidationResult2(TSuccess success, TChanged changed, TMessage message)
+        public ChangeResult(TSuccess success, TChanged changed, TMessage message)
         {
             this.success = success;
             this.changed = changed;
