@@ -30,7 +30,7 @@ namespace CameraArchive
         {
             CameraRangeResult result = null;
             string rowsHash = null;
-            bool covered = false;
+            bool needsFetch = false;
             DateTime? cameraClock = null;
             FetchResult fetched = null;
             try
@@ -42,7 +42,7 @@ namespace CameraArchive
                     if (!IsSnapshotCurrent(snapshot)) return;
                 result = CollectRows(snapshot.camera, snapshot.source, snapshot.start, snapshot.end, snapshot.plate);
                 rowsHash = ComputeRowsHash(result.rows);
-                covered = NeedsCameraFetch(result, snapshot.start, snapshot.end, snapshot.refresh);
+                needsFetch = NeedsCameraFetch(result, snapshot.start, snapshot.end, snapshot.refresh);
                 cameraClock = GetCameraClock(result);
                 // coverageComplete is true only when subtracting the covered windows from the
                 // second-truncated range leaves nothing. mutableRange is true when the camera
@@ -55,7 +55,7 @@ namespace CameraArchive
                     storedRecords = result.rows.Count,
                     coverageComplete = SubtractWindows(TruncateToSecond(snapshot.start), TruncateToSecond(snapshot.end), result.coverage).Count == 0,
                     mutableRange = !cameraClock.HasValue || snapshot.end >= cameraClock.Value.AddMinutes(-10),
-                    storedOnly = covered
+                    storedOnly = needsFetch
                 };
                 lock (ArchiveJobsGate)
                 {
@@ -79,7 +79,7 @@ namespace CameraArchive
                     }
                     // CompleteSnapshot is called here only when NeedsCameraFetch returned false;
                     // otherwise this job leaves the snapshot incomplete.
-                    if (!covered) CompleteSnapshot(snapshot, fetched, rowsHash);
+                    if (!needsFetch) CompleteSnapshot(snapshot, fetched, rowsHash);
                 }
             }
             catch (Exception ex) { lock (ArchiveJobsGate) if (IsSnapshotCurrent(snapshot)) { snapshot.error = ex.Message; snapshot.complete = true; snapshot.finishedUtc = DateTime.UtcNow; snapshot.preparedLocal = null; } }

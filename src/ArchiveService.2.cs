@@ -167,15 +167,15 @@ private ExportHandle BuildApplicationSnapshot() {
             // Cameras without a manifest entry contribute no data.
             if (!manifest.entries.TryGetValue(camera.id, out source)) continue;
             string actual = Path.GetFullPath(GetBackupFilePath(camera.id, source.file));
-            var actual_file_info = new FileInfo(ResolveSnapshotPath(actual));
+            var actualInfo = new FileInfo(ResolveSnapshotPath(actual));
             FilePart part;
             TextItemA entry;
             // Cached camera JSON is reused only while its length and write ticks still match the
             // file. Only the else assignment is conditional: AccumulateCharacterCount and Add on
             // the same line run for both branches.
             if (snapshotCameraJson != null && snapshotCameraJson.TryGetValue(actual, out entry)
-                && actual_file_info.Exists && entry.length == actual_file_info.Length
-                && entry.ticks == actual_file_info.LastWriteTimeUtc.Ticks)
+                && actualInfo.Exists && entry.length == actualInfo.Length
+                && entry.ticks == actualInfo.LastWriteTimeUtc.Ticks)
                 part = new FilePart { plain = entry.text, camera = true };
             else part = ReadVerifiedFile(actual, true); AccumulateCharacterCount(snapshot, part); snapshot.cameraData.Add(part);
         }
@@ -365,8 +365,8 @@ private void CacheCameraJson(string physicalPath, string json) {
 /// most twice, with its stamp compared before and after each read; text that stayed stable is
 /// cached and returned, and two unstable reads throw.
 /// </summary>
-private string ReadCameraJson(string userId, StorageModels.SourceStatus source) {
-        string full = Path.GetFullPath(GetBackupFilePath(userId, source.file));
+private string ReadCameraJson(string cameraId, StorageModels.SourceStatus source) {
+        string full = Path.GetFullPath(GetBackupFilePath(cameraId, source.file));
         var current = new FileInfo(ResolveSnapshotPath(full));
         TextItemA cached;
         if (snapshotCameraJson != null && snapshotCameraJson.TryGetValue(full, out cached)

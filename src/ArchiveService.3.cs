@@ -316,15 +316,15 @@ internal partial class ArchiveService
     /// Any change to id, vendor, address, ports or channel gives a different key and so a different
     /// bucket.
     /// </summary>
-    string BuildCameraKey(DeviceConfig c)
+    string BuildCameraKey(DeviceConfig camera)
     {
         return ComputeHash(new Dictionary<string, object> {
-            { Messages.aZ(), c.id },
-            { Messages.Bo(), c.vendor },
-            { Messages.Z(), c.ip },
-            { Messages.aa(), c.httpPort },
-            { Messages.aB(), c.sdkPort },
-            { Messages.BP(), c.channel }
+            { Messages.aZ(), camera.id },
+            { Messages.Bo(), camera.vendor },
+            { Messages.Z(), camera.ip },
+            { Messages.aa(), camera.httpPort },
+            { Messages.aB(), camera.sdkPort },
+            { Messages.BP(), camera.channel }
         });
     }
     /// <summary>
@@ -405,22 +405,22 @@ internal partial class ArchiveService
     /// </summary>
     ArchiveDocument LoadCachedDocument(string cameraId, string relative)
     {
-        string display = Messages.By() + cameraId + Messages.BZ() + relative;
-        string active = Path.Combine(dataDir, display.Replace('/', Path.DirectorySeparatorChar));
-        string actualPath = ResolveExistingPath(active);
+        string archiveName = Messages.By() + cameraId + Messages.BZ() + relative;
+        string fullPath = Path.Combine(dataDir, archiveName.Replace('/', Path.DirectorySeparatorChar));
+        string actualPath = ResolveExistingPath(fullPath);
         FileInfo existing = new FileInfo(actualPath);
         bool existed = existing.Exists;
         long priorLength = existed ? existing.Length : 0, priorWrite = existed ? existing.LastWriteTimeUtc.Ticks : 0, priorCreate = existed ? existing.CreationTimeUtc.Ticks : 0;
         CacheFile cached;
-        if (archiveLocalDecoded != null && archiveLocalDecoded.TryGetValue(active, out cached) && existing.Exists && cached.length == existing.Length && cached.ticks == existing.LastWriteTimeUtc.Ticks && cached.created == existing.CreationTimeUtc.Ticks) return cached.document;
-        if (archiveLocalDecoded != null) archiveLocalDecoded.Remove(active);
-        string json = FileProtection.ReadEncryptedFile(active); ValidateDocument(display, json);
+        if (archiveLocalDecoded != null && archiveLocalDecoded.TryGetValue(fullPath, out cached) && existing.Exists && cached.length == existing.Length && cached.ticks == existing.LastWriteTimeUtc.Ticks && cached.created == existing.CreationTimeUtc.Ticks) return cached.document;
+        if (archiveLocalDecoded != null) archiveLocalDecoded.Remove(fullPath);
+        string json = FileProtection.ReadEncryptedFile(fullPath); ValidateDocument(archiveName, json);
         ArchiveDocument result = CreateSerializer().Deserialize<ArchiveDocument>(json);
-        FileInfo completed = new FileInfo(ResolveExistingPath(active));
+        FileInfo completed = new FileInfo(ResolveExistingPath(fullPath));
         int bytes = Encoding.UTF8.GetByteCount(json);
         if (existed && completed.Exists && priorLength == completed.Length && priorWrite == completed.LastWriteTimeUtc.Ticks && priorCreate == completed.CreationTimeUtc.Ticks && bytes <= 4 * 1024 * 1024) {
             if (archiveLocalDecoded == null) archiveLocalDecoded = new Dictionary<string, CacheFile>(StringComparer.OrdinalIgnoreCase);
-            archiveLocalDecoded[active] = new CacheFile { length = completed.Length, ticks = completed.LastWriteTimeUtc.Ticks, created = completed.CreationTimeUtc.Ticks, bytes = bytes, document = result };
+            archiveLocalDecoded[fullPath] = new CacheFile { length = completed.Length, ticks = completed.LastWriteTimeUtc.Ticks, created = completed.CreationTimeUtc.Ticks, bytes = bytes, document = result };
             while (archiveLocalDecoded.Count > 8) archiveLocalDecoded.Remove(archiveLocalDecoded.Keys.First());
             while (archiveLocalDecoded.Values.Sum(item => (long)item.bytes) > 16 * 1024 * 1024) archiveLocalDecoded.Remove(archiveLocalDecoded.Keys.First());
         }
@@ -436,10 +436,10 @@ internal partial class ArchiveService
     /// <summary>
     /// Only hands the parameters to an ArchiveRowEnumerator; no rows are read in this method.
     /// </summary>
-    IEnumerable<Dictionary<string, string>> ReadArchiveRows(DeviceConfig c, ArchiveDocument local, ArchiveWindow window, DateTime start, DateTime end, string plate)
+    IEnumerable<Dictionary<string, string>> ReadArchiveRows(DeviceConfig camera, ArchiveDocument local, ArchiveWindow window, DateTime start, DateTime end, string plate)
     {
         return new ArchiveRowEnumerator(-2) {
-            owner = this, camera = c, local = local, window = window, start = start, end = end, plate = plate
+            owner = this, camera = camera, local = local, window = window, start = start, end = end, plate = plate
         };
     }
 }

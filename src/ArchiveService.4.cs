@@ -32,12 +32,12 @@ namespace CameraArchive
         {
             lock (ArchiveLocalStoreGate)
             {
-                var snapshot = new CameraRangeResult();
+                var result = new CameraRangeResult();
                 var rows = new RowBuffer();
                 var directory = GetCameraDirectory(camera);
                 var identity = BuildCameraKey(camera);
                 if (!Directory.Exists(directory))
-                    return snapshot;
+                    return result;
                 // Duplicate names are removed with ordinal comparison, so each index is loaded and
                 // counted only once.
                 var files = Directory.GetFiles(directory, Messages.Bz())
@@ -46,14 +46,14 @@ namespace CameraArchive
                     .Select(GetFileNameOnly)
                     .Distinct(StringComparer.Ordinal)
                     .ToArray();
-                foreach (var bucket in files)
+                foreach (var file in files)
                 {
-                    var index = LoadCachedDocument(camera.id, bucket);
+                    var index = LoadCachedDocument(camera.id, file);
                     // Documents of another kind, another camera key or another source are skipped
                     // entirely and add nothing to indexes, rows or coverage.
                     if (index.kind != Messages.Bt() || index.identity != identity ||
                         index.source != source) continue;
-                    snapshot.indexes.Add(index);
+                    result.indexes.Add(index);
                     // Coverage is recorded only for indexes whose plate equals Messages.B() or
                     // appears case-insensitively inside wanted; rows are still read for the other
                     // indexes.
@@ -68,9 +68,9 @@ namespace CameraArchive
                         // Projects the stored camera time forward by the time elapsed since it was
                         // checked, e.g. camera 10:00:00 checked five minutes ago gives 10:05:00;
                         // the latest projection across all indexes wins.
-                        var exact = cameraMoment.Add(DateTime.UtcNow - checkedUtc.ToUniversalTime());
-                        if (!snapshot.clock.HasValue || exact > snapshot.clock.Value)
-                            snapshot.clock = exact;
+                        var projected = cameraMoment.Add(DateTime.UtcNow - checkedUtc.ToUniversalTime());
+                        if (!result.clock.HasValue || projected > result.clock.Value)
+                            result.clock = projected;
                     }
                     foreach (var window in index.windows)
                     {
@@ -83,29 +83,29 @@ namespace CameraArchive
                         rows.AddRows(ReadArchiveRows(camera, index, window, begin, finish, wanted));
                         // Coverage keeps the window's full stored bounds, not bounds clipped to
                         // begin/finish.
-                        if (match) snapshot.coverage.Add(new KeyValuePair<DateTime, DateTime>(first, last));
+                        if (match) result.coverage.Add(new KeyValuePair<DateTime, DateTime>(first, last));
                     }
                 }
-                snapshot.rows = rows.GetOrderedRows();
-                return snapshot;
+                result.rows = rows.GetOrderedRows();
+                return result;
             }
         }
 
         /// <summary>
-        /// Builds a comparison key for a row: plate, time in ticks and direction when a plate field
-        /// is present, otherwise a prefixed serialization of the filtered fields. DateTime.Parse
+        /// Builds a comparison key for a row: record id, time in ticks and plate when a record id
+        /// field is present, otherwise a prefixed serialization of the filtered fields. DateTime.Parse
         /// throws when the time field cannot be parsed.
         /// </summary>
         private static string BuildRowKey(Dictionary<string, string> row)
         {
-            var plate = FirstNonEmpty(row, new[] {
+            var recordId = FirstNonEmpty(row, new[] {
                 Messages.bA(), Messages.ba(), Messages.aZ(),
                 Messages.bB(), Messages.bb() });
             var time = DateTime.Parse(FirstNonEmpty(row, new[] { Messages.Bc() }))
                 .Ticks.ToString(CultureInfo.InvariantCulture);
-            var direction = FirstNonEmpty(row, new[] { Messages.bC() });
-            if (plate != Messages.B())
-                return Messages.bc() + plate + Messages.ai() + time + Messages.ai() + direction;
+            var plate = FirstNonEmpty(row, new[] { Messages.bC() });
+            if (recordId != Messages.B())
+                return Messages.bc() + recordId + Messages.ai() + time + Messages.ai() + plate;
             var prefix = Messages.bD();
             var serializer = CreateSerializer();
             // SortedDictionary fixes the key order, so two rows with equal fields serialize to the
@@ -116,17 +116,17 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// Returns Messages.B() when no plate field has a value, otherwise one of two codes
-        /// depending on whether the plate parses as a long.
+        /// Returns Messages.B() when no record id field has a value, otherwise one of two codes
+        /// depending on whether the id parses as a long.
         /// </summary>
-        private static string RecordIdKind(Dictionary<string, string> value)
+        private static string RecordIdKind(Dictionary<string, string> row)
         {
-            var plate = FirstNonEmpty(value, new[] {
+            var recordId = FirstNonEmpty(row, new[] {
                 Messages.bA(), Messages.ba(), Messages.aZ(),
                 Messages.bB(), Messages.bb() });
-            if (plate == Messages.B()) return Messages.B();
+            if (recordId == Messages.B()) return Messages.B();
             long number;
-            return long.TryParse(plate, out number) ? Messages.bE() : Messages.bd();
+            return long.TryParse(recordId, out number) ? Messages.bE() : Messages.bd();
         }
 
         /// <summary>
@@ -134,10 +134,10 @@ namespace CameraArchive
         /// ordering across all inputs.
         /// </summary>
         private static List<Dictionary<string, string>> MergeRowLists(
-            IEnumerable<List<Dictionary<string, string>>> snapshots)
+            IEnumerable<List<Dictionary<string, string>>> rowLists)
         {
             var rows = new RowBuffer();
-            foreach (var snapshot in snapshots) rows.AddRows(snapshot);
+            foreach (var list in rowLists) rows.AddRows(list);
             return rows.GetOrderedRows();
         }
 
@@ -147,10 +147,10 @@ namespace CameraArchive
         /// [10:00:00,10:00:20], while a start of 10:00:11 opens a new interval.
         /// </summary>
         private static List<KeyValuePair<DateTime, DateTime>> MergeWindows(
-            IEnumerable<KeyValuePair<DateTime, DateTime>> values)
+            IEnumerable<KeyValuePair<DateTime, DateTime>> windows)
         {
             var merged = new List<KeyValuePair<DateTime, DateTime>>();
-            foreach (var value in values.OrderBy(x => x.Key))
+            foreach (var value in windows.OrderBy(x => x.Key))
             {
                 if (merged.Count == 0 || value.Key > merged[merged.Count - 1].Value.AddSeconds(1))
                 {
@@ -165,16 +165,16 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// Returns the one-second-granular gaps of [begin,finish] not covered by values; coverage
+        /// Returns the one-second-granular gaps of [begin,finish] not covered by coverage; coverage
         /// [10:10:00,10:20:00] over 10:00:00–10:59:59 yields [10:00:00,10:09:59] and
         /// [10:20:01,10:59:59], and empty coverage yields the whole range.
         /// </summary>
         private static List<KeyValuePair<DateTime, DateTime>> SubtractWindows(
-            DateTime begin, DateTime finish, IEnumerable<KeyValuePair<DateTime, DateTime>> values)
+            DateTime begin, DateTime finish, IEnumerable<KeyValuePair<DateTime, DateTime>> coverage)
         {
             var holes = new List<KeyValuePair<DateTime, DateTime>>();
             var cursor = begin;
-            foreach (var value in MergeWindows(values))
+            foreach (var value in MergeWindows(coverage))
             {
                 // Intervals ending before the cursor or starting after finish cannot affect the
                 // result.
@@ -235,17 +235,17 @@ namespace CameraArchive
                 var directory = GetCameraDirectory(camera);
                 var bucket = ComputeBucket(camera, source, plate);
                 var file = Messages.BU() + bucket + Messages.aG();
-                var bytes = BuildCameraKey(camera);
+                var identity = BuildCameraKey(camera);
                 Directory.CreateDirectory(directory);
                 var index = FileProtection.EncryptedFileExists(Path.Combine(directory, file)) ?
                     CloneDocumentHeader(LoadCachedDocument(camera.id, file)) :
                     new ArchiveDocument { kind = Messages.Bt(), cameraId = camera.id,
-                        identity = bytes, source = source, plate = plate, bucket = bucket };
+                        identity = identity, source = source, plate = plate, bucket = bucket };
                 // The bucket hash is used as a file name, so an existing index with a different
                 // camera key, plate or source at that name is rejected rather than overwritten.
-                if (index.identity != bytes || index.plate != plate || index.source != source)
+                if (index.identity != identity || index.plate != plate || index.source != source)
                     throw new IOException(Messages.bF());
-                var was = new List<ArchiveWindow>();
+                var absorbed = new List<ArchiveWindow>();
                 bool changed;
                 // Repeats the scan until no new window is absorbed, because each absorbed window
                 // can widen begin/finish enough to reach another one; windows from 10:00–10:30 and
@@ -253,13 +253,13 @@ namespace CameraArchive
                 do
                 {
                     changed = false;
-                    foreach (var window in index.windows.Except(was))
+                    foreach (var window in index.windows.Except(absorbed))
                     {
                         var first = ParseArchiveTime(window.start);
                         var last = ParseArchiveTime(window.end);
                         if (first.Date != begin.Date || last < begin.AddSeconds(-1) ||
                             first > finish.AddSeconds(1)) continue;
-                        was.Add(window);
+                        absorbed.Add(window);
                         if (first < begin) begin = first;
                         if (last > finish) finish = last;
                         changed = true;
@@ -271,7 +271,7 @@ namespace CameraArchive
                 var preserved = new RowBuffer();
                 try
                 {
-                    foreach (var window in was)
+                    foreach (var window in absorbed)
                         preserved.AddRows(ReadArchiveRows(camera, index, window, begin, finish, plate));
                     preserved.AddRows(rows);
                     rows = preserved.GetOrderedRows();
@@ -280,20 +280,20 @@ namespace CameraArchive
                 {
                     throw new IOException(Messages.bf() + error.Message);
                 }
-                var keep = index.windows.Except(was).ToList();
+                var keep = index.windows.Except(absorbed).ToList();
                 if (keep.Count >= 4096)
                     throw new IOException(Messages.bG());
                 // This single window replaces every absorbed window and spans the widened
                 // begin/finish.
-                var touched = new ArchiveWindow
+                var newWindow = new ArchiveWindow
                 {
                     start = FormatArchiveTime(begin),
                     end = FormatArchiveTime(finish),
                     checkedUtc = DateTime.UtcNow.ToString(Messages.p())
                 };
                 var plan = new Dictionary<string, string>();
-                var content = new ArchiveDocument { kind = Messages.Bv(), cameraId = camera.id,
-                    identity = bytes, source = source, plate = plate, bucket = bucket };
+                var shardDoc = new ArchiveDocument { kind = Messages.Bv(), cameraId = camera.id,
+                    identity = identity, source = source, plate = plate, bucket = bucket };
                 var size = 0;
                 var shard = 0;
                 // A random salt per write gives the new shards names that differ from those of the
@@ -309,30 +309,30 @@ namespace CameraArchive
                     var encoded = Encoding.UTF8.GetByteCount(CreateSerializer().Serialize(row));
                     if (encoded > 4 * 1024 * 1024)
                         throw new IOException(Messages.bH());
-                    if (size + encoded > 1024 * 1024 && content.rows.Count > 0)
+                    if (size + encoded > 1024 * 1024 && shardDoc.rows.Count > 0)
                     {
                         var name = Messages.bh() + bucket + Messages.bI()
                             + salt + Messages.bI() + (shard++).ToString(Messages.bi())
                             + Messages.aG();
-                        plan[name] = CreateSerializer().Serialize(content);
-                        touched.shards.Add(name);
-                        content.rows.Clear();
+                        plan[name] = CreateSerializer().Serialize(shardDoc);
+                        newWindow.shards.Add(name);
+                        shardDoc.rows.Clear();
                         size = 0;
                     }
-                    content.rows.Add(new Dictionary<string, string>(row));
+                    shardDoc.rows.Add(new Dictionary<string, string>(row));
                     size += encoded;
                 }
                 // Flushes the final partial shard; with no rows the window is stored with no
                 // shards.
-                if (content.rows.Count > 0)
+                if (shardDoc.rows.Count > 0)
                 {
                     var name = Messages.bh() + bucket + Messages.bI()
                         + salt + Messages.bI() + (shard++).ToString(Messages.bi())
                         + Messages.aG();
-                    plan[name] = CreateSerializer().Serialize(content);
-                    touched.shards.Add(name);
+                    plan[name] = CreateSerializer().Serialize(shardDoc);
+                    newWindow.shards.Add(name);
                 }
-                keep.Add(touched);
+                keep.Add(newWindow);
                 index.windows = keep;
                 // The stored camera clock is updated only when the caller supplied one, so an
                 // existing value is otherwise kept.
@@ -362,7 +362,7 @@ namespace CameraArchive
                 // with each suffix variant; a failed delete is ignored and the file is left on
                 // disk.
                 var used = new HashSet<string>(index.windows.SelectMany(window => window.shards), StringComparer.Ordinal);
-                foreach (var retired in was.SelectMany(window => window.shards)
+                foreach (var retired in absorbed.SelectMany(window => window.shards)
                     .Where(candidate => !used.Contains(candidate)).Distinct())
                 {
                     foreach (var extension in new[] {
@@ -385,32 +385,32 @@ namespace CameraArchive
         /// </summary>
         private void VerifyShardReferences(Dictionary<string, string> files)
         {
-            var caches = new Dictionary<string, ArchiveDocument>(StringComparer.Ordinal);
+            var documents = new Dictionary<string, ArchiveDocument>(StringComparer.Ordinal);
             foreach (var entry in files.Where(HasReservedPrefix))
             {
                 this.ValidateDocument(entry.Key, entry.Value);
-                caches[entry.Key] = CreateSerializer().Deserialize<ArchiveDocument>(entry.Value);
+                documents[entry.Key] = CreateSerializer().Deserialize<ArchiveDocument>(entry.Value);
             }
-            ArchiveDocument content;
+            ArchiveDocument shardDoc;
             string shardKey;
-            ArchiveDocument source;
-            foreach (var entry in caches.Where(pair => IsIndexDocument(pair)))
+            ArchiveDocument index;
+            foreach (var entry in documents.Where(pair => IsIndexDocument(pair)))
             {
-                source = entry.Value;
-                foreach (var window in source.windows)
+                index = entry.Value;
+                foreach (var window in index.windows)
                 {
                     foreach (var shard in window.shards)
                     {
-                        shardKey = Messages.By() + source.cameraId +
+                        shardKey = Messages.By() + index.cameraId +
                             Messages.BZ() + shard;
-                        if (!caches.TryGetValue(shardKey, out content) ||
-                            content.kind != Messages.Bv() ||
-                            content.identity != source.identity ||
-                            content.source != source.source ||
-                            content.plate != source.plate ||
-                            content.bucket != source.bucket ||
-                            content.rows.Any(row => !IsWithinFilter(row,
-                                ParseArchiveTime(window.start), ParseArchiveTime(window.end), source.plate)))
+                        if (!documents.TryGetValue(shardKey, out shardDoc) ||
+                            shardDoc.kind != Messages.Bv() ||
+                            shardDoc.identity != index.identity ||
+                            shardDoc.source != index.source ||
+                            shardDoc.plate != index.plate ||
+                            shardDoc.bucket != index.bucket ||
+                            shardDoc.rows.Any(row => !IsWithinFilter(row,
+                                ParseArchiveTime(window.start), ParseArchiveTime(window.end), index.plate)))
                             throw new IOException(Messages.bK());
                     }
                 }
@@ -449,14 +449,14 @@ namespace CameraArchive
                     foreach (var shard in index.windows.SelectMany(window =>
                         window.shards))
                     {
-                        var content = Messages.By() + index.cameraId +
+                        var shardName = Messages.By() + index.cameraId +
                             Messages.BZ() + shard;
                         // Shard presence is always checked on disk, even when opener supplies the
                         // index text.
                         if (!FileProtection.EncryptedFileExists(Path.Combine(dataDir,
-                            content.Replace('/', Path.DirectorySeparatorChar))))
+                            shardName.Replace('/', Path.DirectorySeparatorChar))))
                             throw new IOException(Messages.bL());
-                        names.Add(content);
+                        names.Add(shardName);
                     }
                 }
                 return names.OrderBy(value => value, StringComparer.Ordinal).ToList();
@@ -467,23 +467,23 @@ namespace CameraArchive
         /// Advances the stored clock estimate by the time elapsed since the result was loaded;
         /// returns null when no index carried a usable clock.
         /// </summary>
-        private static DateTime? GetCameraClock(CameraRangeResult clock)
+        private static DateTime? GetCameraClock(CameraRangeResult result)
         {
-            if (!clock.clock.HasValue) return null;
-            return clock.clock.Value.Add(DateTime.UtcNow - clock.loadedUtc);
+            if (!result.clock.HasValue) return null;
+            return result.clock.Value.Add(DateTime.UtcNow - result.loadedUtc);
         }
 
         /// <summary>
-        /// Returns true when retired is set, when SubtractWindows finds any gap in the
+        /// Returns true when refresh is set, when SubtractWindows finds any gap in the
         /// second-truncated range, or when finish is no more than ten minutes before the estimated
         /// camera clock; with the clock at 12:00, a finish of 11:55 returns true.
         /// </summary>
-        private static bool NeedsCameraFetch(CameraRangeResult clock, DateTime begin,
-            DateTime finish, bool retired)
+        private static bool NeedsCameraFetch(CameraRangeResult result, DateTime begin,
+            DateTime finish, bool refresh)
         {
-            var exact = GetCameraClock(clock);
-            return retired || SubtractWindows(TruncateToSecond(begin), TruncateToSecond(finish), clock.coverage).Count > 0 ||
-                (exact.HasValue && finish >= exact.Value.AddMinutes(-10));
+            var clock = GetCameraClock(result);
+            return refresh || SubtractWindows(TruncateToSecond(begin), TruncateToSecond(finish), result.coverage).Count > 0 ||
+                (clock.HasValue && finish >= clock.Value.AddMinutes(-10));
         }
     }
 }

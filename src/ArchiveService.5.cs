@@ -37,7 +37,7 @@ namespace CameraArchive
             var result = new FetchResult { rows = stored.rows, storedRecords = stored.rows.Count };
             // These are the uncovered gaps; an empty list means stored coverage spans the whole
             // window.
-            var coverage = SubtractWindows(start, end, stored.coverage);
+            var gaps = SubtractWindows(start, end, stored.coverage);
             var clock = GetCameraClock(stored);
             // The tail is treated as still changing when end falls within ten minutes of the
             // camera clock. For example, with clock 12:00:00 and end 11:55:00, 11:55 >= 11:50, so
@@ -47,8 +47,8 @@ namespace CameraArchive
             result.mutableRange = tail || !clock.HasValue;
             // Fully covered, not forced and not near the clock: return stored rows without
             // contacting the device.
-            if (coverage.Count == 0 && !refresh && !tail) return result;
-            if (coverage.Count > 0)
+            if (gaps.Count == 0 && !refresh && !tail) return result;
+            if (gaps.Count > 0)
             {
                 // The server clock is queried only when a device call will happen anyway, and it
                 // replaces the stored clock.
@@ -56,7 +56,7 @@ namespace CameraArchive
                 if (server != null) clock = server;
             }
             result.mutableRange = !clock.HasValue || end >= clock.Value.AddMinutes(-10);
-            var missing = new List<KeyValuePair<DateTime, DateTime>>(coverage);
+            var missing = new List<KeyValuePair<DateTime, DateTime>>(gaps);
             // The tail query restarts ten minutes before the latest stored coverage end inside the
             // window. For example, coverage ending at 11:40 with tailEnd 11:55 gives the range
             // 11:30–11:55, clamped to start.
@@ -77,8 +77,8 @@ namespace CameraArchive
             if (clock.HasValue) missing = missing.Select(pair => new KeyValuePair<DateTime, DateTime>(pair.Key, pair.Value > clock.Value ? TruncateToSecond(clock.Value) : pair.Value)).Where(pair => pair.Key <= pair.Value).ToList();
             // Seeding the buffer with stored rows lets queried rows merge with them into one
             // ordered list.
-            var decoded = new RowBuffer();
-            decoded.AddRows(stored.rows);
+            var merged = new RowBuffer();
+            merged.AddRows(stored.rows);
             var queried = new List<string[]>();
             try
             {
@@ -90,7 +90,7 @@ namespace CameraArchive
                     // A null answer, or any row earlier than the requested start, means the device
                     // ignored the filter. The IOException sends control to the fallback below.
                     if (fetched == null || fetched.Any(row => DateTime.Parse(FirstNonEmpty(row, new[] { Messages.Bc() })) < range.Key)) throw new IOException(Messages.bM());
-                    decoded.AddRows(fetched);
+                    merged.AddRows(fetched);
                     // Plate sets are stored in the same order as missing, so the check after the
                     // loop can index both by i.
                     queried.Add(fetched.Select(row => PlateOf(row)).Where(text => text.Length > 0).Distinct().ToArray());
@@ -102,7 +102,7 @@ namespace CameraArchive
             {
                 // With nothing stored there is no fallback result, so the failure propagates.
                 if (stored.coverage.Count == 0) throw;
-                result.coverageComplete = coverage.Count == 0;
+                result.coverageComplete = gaps.Count == 0;
                 result.storedOnly = true;
                 result.warning = Messages.bm() + ex.Message;
                 return result;
@@ -123,7 +123,7 @@ namespace CameraArchive
                 if (expected.Length > 0 && actualPlates.Length > 0 && !expected.Intersect(actualPlates).Any()) throw new IOException(Messages.bN());
             }
 
-            var queriedRows = decoded.GetOrderedRows();
+            var queriedRows = merged.GetOrderedRows();
             var coverageRanges = new List<KeyValuePair<DateTime, DateTime>>(stored.coverage);
             // The storage label records whether anything was fetched and saved.
             result.storage = missing.Count == 0 ? Messages.bO() : Messages.bn();
@@ -136,14 +136,14 @@ namespace CameraArchive
                     // saved unless rows exist, and it then grows to the latest row. For example,
                     // range 10:00–11:00, no clock, latest row 10:42 saves 10:00–10:42.
                     var saveEnd = range.Value;
-                    var newer = queriedRows.Where(row =>
+                    var rowTimes = queriedRows.Where(row =>
                     {
                         var time = DateTime.Parse(FirstNonEmpty(row, new[] { Messages.Bc() }));
                         return time >= range.Key && time <= range.Value;
                     }).Select(row => DateTime.Parse(FirstNonEmpty(row, new[] { Messages.Bc() }))).ToArray();
                     if (clock.HasValue && saveEnd > clock.Value) saveEnd = TruncateToSecond(clock.Value);
                     else if (!clock.HasValue) saveEnd = range.Key.AddSeconds(-1);
-                    if (newer.Length > 0 && newer.Max() > saveEnd) saveEnd = newer.Max();
+                    if (rowTimes.Length > 0 && rowTimes.Max() > saveEnd) saveEnd = rowTimes.Max();
                     // A saveEnd below the range start means no saveable data, so no slice or
                     // coverage is written.
                     if (saveEnd >= range.Key)
@@ -418,7 +418,7 @@ namespace CameraArchive
         /// replacement entry holds the new rows. It is flagged isReplacement so the schedulers skip
         /// it, and the original points to it through replacementId.
         /// </summary>
-        private void CompleteSnapshot(ArchiveSnapshot2 job, FetchResult result, string rows)
+        private void CompleteSnapshot(ArchiveSnapshot2 job, FetchResult result, string rowsHash)
         {
             if (!IsSnapshotCurrent(job)) return;
             job.complete = true; job.finishedUtc = DateTime.UtcNow; job.lastUsedUtc = DateTime.UtcNow; job.preparedLocal = null;
@@ -432,10 +432,10 @@ namespace CameraArchive
             job.error = Messages.B();
             // Calendars are marked stale only when something was actually fetched.
             if (result.fetchedRanges > 0) MarkStaleCalendars(job, result.rows);
-            if (job.rowsHash == rows) { CopySnapshotResult(job, result); job.coldCache = false; job.matched = job.rows.Count; }
+            if (job.rowsHash == rowsHash) { CopySnapshotResult(job, result); job.coldCache = false; job.matched = job.rows.Count; }
             else
             {
-                var replacement = new ArchiveSnapshot2 { id = Guid.NewGuid().ToString(Messages.af()), key = job.key, identity = job.identity, source = job.source, plate = job.plate, camera = job.camera, start = job.start, end = job.end, localEpoch = job.localEpoch, started = true, localStarted = true, localComplete = true, cachedReady = true, complete = true, isReplacement = true, startedUtc = job.startedUtc, finishedUtc = DateTime.UtcNow, rows = result.rows, rowsHash = rows, matched = result.rows.Count };
+                var replacement = new ArchiveSnapshot2 { id = Guid.NewGuid().ToString(Messages.af()), key = job.key, identity = job.identity, source = job.source, plate = job.plate, camera = job.camera, start = job.start, end = job.end, localEpoch = job.localEpoch, started = true, localStarted = true, localComplete = true, cachedReady = true, complete = true, isReplacement = true, startedUtc = job.startedUtc, finishedUtc = DateTime.UtcNow, rows = result.rows, rowsHash = rowsHash, matched = result.rows.Count };
                 CopySnapshotResult(replacement, result);
                 archiveSnapshots.Add(replacement.id, replacement);
                 job.replacementId = replacement.id;
