@@ -19,73 +19,74 @@ using App.Snapshots;
 namespace CameraArchive {
     internal partial class ArchiveService : System.IDisposable {
         /// <summary>
-        /// Web API route: bo is the number of matching rows to skip, bp the most rows to return and
-        /// bq an optional progress callback. The returned total is the full match count, filled
-        /// only when every device row was scanned.
+        /// Web API route: offset is the number of matching rows to skip, limit the most rows to
+        /// return and progress an optional progress callback. The returned total is the full match
+        /// count, filled only when every device row was scanned.
         /// </summary>
-        private QueryResult FetchRecordPage(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo, int bp, Action<int,int> bq) {
-            using(var camera = new ApiClient(bk, DecryptSecret(bk))) {
-                // bt is the Unix epoch; the window and each row's timestamp are converted as
+        private QueryResult FetchRecordPage(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset, int limit, Action<int,int> progress) {
+            using(var client = new ApiClient(camera, DecryptSecret(camera))) {
+                // epoch is the Unix epoch; the window and each row's timestamp are converted as
                 // seconds from it, with the DateTime Kind ignored.
-                object bs = camera.CreateObject(Messages.kh(),Messages.kI()); var bt=new DateTime(1970,1,1);
-                var bu=new System.Collections.Generic.Dictionary<string, object>{[Messages.JL()]=new object[]{Messages.JJ(),(long)(bl-bt).TotalSeconds,(long)(bm-bt).TotalSeconds}};
+                object handle = client.CreateObject(Messages.kh(),Messages.kI()); var epoch=new DateTime(1970,1,1);
+                var filter=new System.Collections.Generic.Dictionary<string, object>{[Messages.JL()]=new object[]{Messages.JJ(),(long)(start-epoch).TotalSeconds,(long)(end-epoch).TotalSeconds}};
                 // The plate text goes to the device only when it differs from Messages.B(), and
                 // IsWithinFilter checks it again locally.
-                if(bn!=Messages.B())bu[Messages.bC()]=Messages.bJ()+bn+Messages.bJ();
-                camera.Call(Messages.ki(),new FilterCondition<System.Collections.Generic.Dictionary<string, object>>(bu),bs);
-                var bv=(System.Collections.Generic.Dictionary<string, object>)camera.Call(Messages.kJ(),null,bs)[Messages.kj()];
-                // bw is the number of rows the device reports for the filter; it bounds the offset
-                // and is used to check each page.
-                int bw=Convert.ToInt32(bv[Messages.hm()]);if(bw<0)throw new Exception(Messages.kK());
-                // bx is the page size asked of the device, by the device-side offset, bz the count
-                // of matching rows seen so far, and ca the page counter for single-row lookups.
-                int bx=51,by=0,bz=0,ca=0;
-                var cb=new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>();
+                if(plate!=Messages.B())filter[Messages.bC()]=Messages.bJ()+plate+Messages.bJ();
+                client.Call(Messages.ki(),new FilterCondition<System.Collections.Generic.Dictionary<string, object>>(filter),handle);
+                var info=(System.Collections.Generic.Dictionary<string, object>)client.Call(Messages.kJ(),null,handle)[Messages.kj()];
+                // deviceCount is the number of rows the device reports for the filter; it bounds
+                // the offset and is used to check each page.
+                int deviceCount=Convert.ToInt32(info[Messages.hm()]);if(deviceCount<0)throw new Exception(Messages.kK());
+                // pageSize is the page size asked of the device, position the device-side offset,
+                // matched the count of matching rows seen so far, and pages the page counter for
+                // single-row lookups.
+                int pageSize=51,position=0,matched=0,pages=0;
+                var records=new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>();
                 // Holds a hash of every page received, so a device that keeps returning the same
                 // page fails instead of looping forever.
-                var cc=new System.Collections.Generic.HashSet<string>();
-                var cd=new FetchProgressReporter(bp==int.MaxValue,bq);cd.ReportProgress(0,0);
+                var pageHashes=new System.Collections.Generic.HashSet<string>();
+                var reporter=new FetchProgressReporter(limit==int.MaxValue,progress);reporter.ReportProgress(0,0);
                 // Stops when the offset reaches the device count or enough rows are collected. The
                 // inner break only leaves the foreach, and this condition then ends the loop.
-                while(by<bw&&cb.Count<bp){
+                while(position<deviceCount&&records.Count<limit){
                     // A one-row lookup gives up after 16 pages (at most 816 device rows at 51 per
                     // page).
-                    if(bp==1&&++ca>16)throw new Exception(Messages.fZ());
-                    var ce=(System.Collections.Generic.Dictionary<string,object>)camera.Call(Messages.kk(),new PageWindow<int,int>(by,bx),bs)[Messages.kj()];
-                    var cf=ce[Messages.Bg()] as System.Collections.ArrayList;
+                    if(limit==1&&++pages>16)throw new Exception(Messages.fZ());
+                    var page=(System.Collections.Generic.Dictionary<string,object>)client.Call(Messages.kk(),new PageWindow<int,int>(position,pageSize),handle)[Messages.kj()];
+                    var items=page[Messages.Bg()] as System.Collections.ArrayList;
                     // A page must be a list no longer than requested and must not run past the
                     // reported count; an empty page before the end is also an error.
-                    if(cf==null||cf.Count>bx||by+cf.Count>bw)throw new Exception(Messages.kL());
-                    if(cf.Count==0)throw new Exception(Messages.kl());
-                    if(!cc.Add(ComputeHash(new System.Collections.Generic.Dictionary<string,object>{[Messages.bu()]=cf})))throw new Exception(Messages.kM());
-                    foreach(object cg in cf){
-                        var ch=cg as System.Collections.Generic.Dictionary<string,object>;
-                        if(ch==null)throw new Exception(Messages.km());
-                        var ci=ToStringDictionary(ch);long cj;
-                        if(!long.TryParse(FirstNonEmpty(ci,Messages.JL()),out cj))throw new Exception(Messages.kN());
+                    if(items==null||items.Count>pageSize||position+items.Count>deviceCount)throw new Exception(Messages.kL());
+                    if(items.Count==0)throw new Exception(Messages.kl());
+                    if(!pageHashes.Add(ComputeHash(new System.Collections.Generic.Dictionary<string,object>{[Messages.bu()]=items})))throw new Exception(Messages.kM());
+                    foreach(object item in items){
+                        var fields=item as System.Collections.Generic.Dictionary<string,object>;
+                        if(fields==null)throw new Exception(Messages.km());
+                        var row=ToStringDictionary(fields);long seconds;
+                        if(!long.TryParse(FirstNonEmpty(row,Messages.JL()),out seconds))throw new Exception(Messages.kN());
                         // The raw seconds become a formatted time under Messages.Bc(), which
                         // IsWithinFilter parses back; an out-of-range value is reported as the
                         // same parse error.
-                        try{ci[Messages.Bc()]=bt.AddSeconds((double)cj).ToString(Messages.Bp());}catch{throw new Exception(Messages.kN());}
-                        ci[Messages.kn()]=FirstNonEmpty(ci,Messages.kO());
+                        try{row[Messages.Bc()]=epoch.AddSeconds((double)seconds).ToString(Messages.Bp());}catch{throw new Exception(Messages.kN());}
+                        row[Messages.kn()]=FirstNonEmpty(row,Messages.kO());
                         // Two known raw codes are mapped to fixed labels, and any other value is
                         // copied unchanged.
-                        ci[Messages.fQ()]=FirstNonEmpty(ci,Messages.kO())==Messages.ko()?Messages.kQ():FirstNonEmpty(ci,Messages.kO())==Messages.kP()?Messages.kp():FirstNonEmpty(ci,Messages.kO());
-                        var ck=FirstNonEmpty(ci,Messages.kq());ci[Messages.kR()]=ck==Messages.Gi()?Messages.kS():ck==Messages.Gh()?Messages.kr():Messages.iM();
+                        row[Messages.fQ()]=FirstNonEmpty(row,Messages.kO())==Messages.ko()?Messages.kQ():FirstNonEmpty(row,Messages.kO())==Messages.kP()?Messages.kp():FirstNonEmpty(row,Messages.kO());
+                        var direction=FirstNonEmpty(row,Messages.kq());row[Messages.kR()]=direction==Messages.Gi()?Messages.kS():direction==Messages.Gh()?Messages.kr():Messages.iM();
                         // Each flag becomes one of two labels when it matches Messages.Gh() or
                         // Messages.Gi(), else a fallback label.
-                        ci[Messages.ak()]=FirstNonEmpty(ci,Messages.ks())==Messages.Gh()?Messages.GI():FirstNonEmpty(ci,Messages.ks())==Messages.Gi()?Messages.GJ():Messages.iM();
-                        ci[Messages.aL()]=FirstNonEmpty(ci,Messages.kT())==Messages.Gh()?Messages.GI():FirstNonEmpty(ci,Messages.kT())==Messages.Gi()?Messages.GJ():Messages.iM();
-                        ci[Messages.fu()]=FirstNonEmpty(ci,Messages.kt());ci[Messages.fp()]=bk.name;
-                        // Only matching rows count toward the skip. With bo=100 and bp=51, matches
-                        // 0 to 99 are passed over and matches 100 to 150 are kept.
-                        if(IsWithinFilter(ci,bl,bm,bn))if(bz++>=bo){cb.Add(ci);cd.ChargeRow(ci, cb.Count);if(cb.Count == bp){break;}}
+                        row[Messages.ak()]=FirstNonEmpty(row,Messages.ks())==Messages.Gh()?Messages.GI():FirstNonEmpty(row,Messages.ks())==Messages.Gi()?Messages.GJ():Messages.iM();
+                        row[Messages.aL()]=FirstNonEmpty(row,Messages.kT())==Messages.Gh()?Messages.GI():FirstNonEmpty(row,Messages.kT())==Messages.Gi()?Messages.GJ():Messages.iM();
+                        row[Messages.fu()]=FirstNonEmpty(row,Messages.kt());row[Messages.fp()]=camera.name;
+                        // Only matching rows count toward the skip. With offset=100 and limit=51,
+                        // matches 0 to 99 are passed over and matches 100 to 150 are kept.
+                        if(IsWithinFilter(row,start,end,plate))if(matched++>=offset){records.Add(row);reporter.ChargeRow(row, records.Count);if(records.Count == limit){break;}}
                     }
-                    by+=cf.Count;cd.ReportProgress(by,bz);
+                    position+=items.Count;reporter.ReportProgress(position,matched);
                 }
-                // The total is null when the scan stopped early, because bz then undercounts the
-                // matches.
-                return new QueryResult{records=cb,source=Messages.kU(),total=by<bw||cb.Count>=bp?(int?)null:bz};
+                // The total is null when the scan stopped early, because matched then undercounts
+                // the matches.
+                return new QueryResult{records=records,source=Messages.kU(),total=position<deviceCount||records.Count>=limit?(int?)null:matched};
             }
         }
         /// <summary>
@@ -93,211 +94,211 @@ namespace CameraArchive {
         /// are ignored, a trailing '\r' is removed, and a later duplicate key overwrites an earlier
         /// one. Example: "a = b=c\r" gives key "a", value " b=c".
         /// </summary>
-        private System.Collections.Generic.Dictionary<string,string> ParseKeyValueLines(string bk) {
-            var bl=new System.Collections.Generic.Dictionary<string,string>();
-            foreach(string bm in bk.Split('\n')) {int bn=bm.IndexOf('=');if(bn>0)bl[bm.Substring(0,bn).Trim()]=bm.Substring(bn+1).TrimEnd('\r');}
-            return bl;
+        private System.Collections.Generic.Dictionary<string,string> ParseKeyValueLines(string text) {
+            var values=new System.Collections.Generic.Dictionary<string,string>();
+            foreach(string line in text.Split('\n')) {int separator=line.IndexOf('=');if(separator>0)values[line.Substring(0,separator).Trim()]=line.Substring(separator+1).TrimEnd('\r');}
+            return values;
         }
         /// <summary>
         /// Callers ask for 51 rows, so a 51st row only sets the has-more flag and at most 50 rows
         /// are sent back.
         /// </summary>
-        private object BuildPageResult(DeviceConfig bk, System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>> bl, int bm, string bn, int? bo=null) { return new RecordPage<int?,System.Collections.Generic.Dictionary<string,string>[],int,bool,string,string,string,string>(bo,bl.Take(50).ToArray(),bm,bl.Count>50,bk.name,bk.location,bn,Messages.CB()); }
+        private object BuildPageResult(DeviceConfig camera, System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>> rows, int offset, string source, int? total=null) { return new RecordPage<int?,System.Collections.Generic.Dictionary<string,string>[],int,bool,string,string,string,string>(total,rows.Take(50).ToArray(),offset,rows.Count>50,camera.name,camera.location,source,Messages.CB()); }
         /// <summary>
         /// Parses the row time with the current culture and throws if it fails. The window is
         /// inclusive at both ends, and the plate test is a case-insensitive substring match unless
-        /// bn equals Messages.B().
+        /// plate equals Messages.B().
         /// </summary>
-        private bool IsWithinFilter(System.Collections.Generic.Dictionary<string, string> bk, DateTime bl, DateTime bm, string bn) {
-            DateTime bo;
-            if(!DateTime.TryParse(FirstNonEmpty(bk,Messages.Bc()),out bo))
+        private bool IsWithinFilter(System.Collections.Generic.Dictionary<string, string> row, DateTime start, DateTime end, string plate) {
+            DateTime seen;
+            if(!DateTime.TryParse(FirstNonEmpty(row,Messages.Bc()),out seen))
                 throw new Exception(Messages.ku());
-            if(bo>=bl&&bo<=bm)
-                return bn==Messages.B()||FirstNonEmpty(bk,Messages.bC()).IndexOf(bn,System.StringComparison.OrdinalIgnoreCase)>=0;
+            if(seen>=start&&seen<=end)
+                return plate==Messages.B()||FirstNonEmpty(row,Messages.bC()).IndexOf(plate,System.StringComparison.OrdinalIgnoreCase)>=0;
             return false;
         }
         /// <summary>
         /// Fetches one screen of rows from the CGI route, using the 51-row limit that
         /// BuildPageResult relies on.
         /// </summary>
-        private object FetchDefaultPage(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo) {
-            return BuildRecordResponse(bk, bl, bm, bn, bo, 51);
+        private object FetchDefaultPage(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset) {
+            return BuildRecordResponse(camera, start, end, plate, offset, 51);
         }
-        private object BuildRecordResponse(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo, int bp) {
-            QueryResult bq=FetchRecordsFromWeb(bk, bl, bm, bn, bo, bp, null);
-            return BuildPageResult(bk, bq.records, bo, bq.source, bq.total);
+        private object BuildRecordResponse(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset, int limit) {
+            QueryResult result=FetchRecordsFromWeb(camera, start, end, plate, offset, limit, null);
+            return BuildPageResult(camera, result.records, offset, result.source, result.total);
         }
         /// <summary>
         /// CGI route: opens a search session with a token, pages through it 50 records at a time,
         /// and in the finally block ends the session whenever a valid token was obtained, even
         /// after errors.
         /// </summary>
-        private QueryResult FetchRecordsFromWeb(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo, int bp, Action<int,int> bq) {
-            const int bt = 50; int bs=0; string bu=Messages.B();
-            System.Collections.Generic.Dictionary<string,string> bv;
+        private QueryResult FetchRecordsFromWeb(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset, int limit, Action<int,int> progress) {
+            const int pageSize = 50; int pages=0; string token=Messages.B();
+            System.Collections.Generic.Dictionary<string,string> reply;
             try {
             // The first request returns key=value text whose token field identifies the session
             // used by every later call.
-            bv = ParseKeyValueLines(System.Text.Encoding.UTF8.GetString(FetchCameraFile(bk, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{[Messages.Dv()]=Messages.kv()})));
-            bu = FirstNonEmpty(bv,Messages.dk());
+            reply = ParseKeyValueLines(System.Text.Encoding.UTF8.GetString(FetchCameraFile(camera, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{[Messages.Dv()]=Messages.kv()})));
+            token = FirstNonEmpty(reply,Messages.dk());
             // The token must match a pattern before it is placed in any further request, and the
             // cleanup in finally checks the same pattern.
-            if(!System.Text.RegularExpressions.Regex.IsMatch(bu,Messages.kW()))
+            if(!System.Text.RegularExpressions.Regex.IsMatch(token,Messages.kW()))
                 throw new Exception(Messages.kw());
-            var bw = new System.Collections.Generic.Dictionary<string,string>{
-                [Messages.Dv()] = Messages.kX(),[Messages.kx()] = bu,[Messages.kY()] = ((bk.channel-1).ToString()),
-                [Messages.ky()] = bl.ToString(Messages.Bp()),[Messages.kZ()] = bm.ToString(Messages.Bp()),[Messages.kz()] = Messages.LA()
+            var startRequest = new System.Collections.Generic.Dictionary<string,string>{
+                [Messages.Dv()] = Messages.kX(),[Messages.kx()] = token,[Messages.kY()] = ((camera.channel-1).ToString()),
+                [Messages.ky()] = start.ToString(Messages.Bp()),[Messages.kZ()] = end.ToString(Messages.Bp()),[Messages.kz()] = Messages.LA()
             };
-            string bx = System.Text.Encoding.UTF8.GetString(FetchCameraFile(bk, Messages.kV(), bw)).Trim();
+            string startReply = System.Text.Encoding.UTF8.GetString(FetchCameraFile(camera, Messages.kV(), startRequest)).Trim();
             // The start reply must be one of two accepted values, or the search is abandoned.
-            if(bx!=Messages.fH() && bx!=Messages.La())
+            if(startReply!=Messages.fH() && startReply!=Messages.La())
                 throw new Exception(Messages.LB());
-            var by = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>();
-            int bz=0, ca=0; bool cb=false;
-            var cc = new System.Collections.Generic.HashSet<string>();
-            var cd = new FetchProgressReporter(bp==int.MaxValue,bq);cd.ReportProgress(0,0);
-            while(by.Count < bp) {
-                if(bp==1 && ++bs>16)
+            var records = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>();
+            int position=0, matched=0; bool complete=false;
+            var pageHashes = new System.Collections.Generic.HashSet<string>();
+            var reporter = new FetchProgressReporter(limit==int.MaxValue,progress);reporter.ReportProgress(0,0);
+            while(records.Count < limit) {
+                if(limit==1 && ++pages>16)
                     throw new Exception(Messages.fZ());
-                var ce = ParseKeyValueLines(System.Text.Encoding.UTF8.GetString(FetchCameraFile(bk, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{
-                    [Messages.Dv()] = Messages.Lb(),[Messages.kx()] = bu,[Messages.hm()] = bt.ToString()
+                var page = ParseKeyValueLines(System.Text.Encoding.UTF8.GetString(FetchCameraFile(camera, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{
+                    [Messages.Dv()] = Messages.Lb(),[Messages.kx()] = token,[Messages.hm()] = pageSize.ToString()
                 })));
-                int cf;
+                int found;
                 // The reported found count must lie between 0 and the 50 requested.
-                if(!int.TryParse(FirstNonEmpty(ce,Messages.iZ()),out cf) || cf<0 || cf>bt)
+                if(!int.TryParse(FirstNonEmpty(page,Messages.iZ()),out found) || found<0 || found>pageSize)
                     throw new Exception(Messages.LC());
-                var cg = new System.Collections.Generic.SortedDictionary<int,System.Collections.Generic.Dictionary<string,string>>();
-                foreach(System.Collections.Generic.KeyValuePair<string,string> ch in ce) {
+                var entries = new System.Collections.Generic.SortedDictionary<int,System.Collections.Generic.Dictionary<string,string>>();
+                foreach(System.Collections.Generic.KeyValuePair<string,string> pair in page) {
                     // Keys carrying a record index and a field name are grouped per record. The
                     // SortedDictionary keeps the records in index order, so the page hash and row
                     // order stay stable.
-                    var ci = System.Text.RegularExpressions.Regex.Match(ch.Key,Messages.Lc());
-                    if(ci.Success) {
-                        int idx=int.Parse(ci.Groups[1].Value);
-                        if(!cg.ContainsKey(idx)) cg[idx]=new System.Collections.Generic.Dictionary<string,string>();
-                        cg[idx][ci.Groups[2].Value]=ch.Value;
+                    var match = System.Text.RegularExpressions.Regex.Match(pair.Key,Messages.Lc());
+                    if(match.Success) {
+                        int idx=int.Parse(match.Groups[1].Value);
+                        if(!entries.ContainsKey(idx)) entries[idx]=new System.Collections.Generic.Dictionary<string,string>();
+                        entries[idx][match.Groups[2].Value]=pair.Value;
                     }
                 }
                 // The number of distinct indexes must equal the reported count, which catches
                 // truncated or inconsistent replies.
-                if(cg.Count != cf) throw new Exception(Messages.LD());
-                if(cf>0){if(!cc.Add(ComputeHash(new System.Collections.Generic.Dictionary<string,object>{[Messages.bu()]=cg.Values.ToArray()})))throw new Exception(Messages.Ld());}
-                foreach(System.Collections.Generic.Dictionary<string,string> ck in cg.Values) {
-                    var cl = new System.Collections.Generic.Dictionary<string,string>(ck);
-                    foreach(System.Collections.Generic.KeyValuePair<string,string> cm in ck) {
+                if(entries.Count != found) throw new Exception(Messages.LD());
+                if(found>0){if(!pageHashes.Add(ComputeHash(new System.Collections.Generic.Dictionary<string,object>{[Messages.bu()]=entries.Values.ToArray()})))throw new Exception(Messages.Ld());}
+                foreach(System.Collections.Generic.Dictionary<string,string> entry in entries.Values) {
+                    var row = new System.Collections.Generic.Dictionary<string,string>(entry);
+                    foreach(System.Collections.Generic.KeyValuePair<string,string> field in entry) {
                         // Each prefixed field is also stored under its name without the prefix,
                         // and the prefixed key is kept.
-                        if(cm.Key.StartsWith(Messages.LE()))
-                            cl[cm.Key.Substring(Messages.LE().Length)] = cm.Value;
+                        if(field.Key.StartsWith(Messages.LE()))
+                            row[field.Key.Substring(Messages.LE().Length)] = field.Value;
                     }
                     // Records without a plate field are skipped before filtering and do not count
                     // toward the skip.
-                    if(!cl.ContainsKey(Messages.bC())) continue;
+                    if(!row.ContainsKey(Messages.bC())) continue;
                     // Time, type and path take the first non-empty value among two possible source
                     // fields.
-                    cl[Messages.Bc()]=FirstNonEmpty(cl,Messages.iL(),Messages.Le());
-                    cl[Messages.fQ()]=FirstNonEmpty(cl,Messages.kO(),Messages.LF());
-                    cl[Messages.bA()]=FirstNonEmpty(cl,Messages.bA(),Messages.ba());
-                    cl[Messages.fp()]=bk.name;
-                    if(IsWithinFilter(cl,bl,bm,bn))if(ca++>=bo){by.Add(cl);cd.ChargeRow(cl, by.Count);if(by.Count == bp){break;}}
+                    row[Messages.Bc()]=FirstNonEmpty(row,Messages.iL(),Messages.Le());
+                    row[Messages.fQ()]=FirstNonEmpty(row,Messages.kO(),Messages.LF());
+                    row[Messages.bA()]=FirstNonEmpty(row,Messages.bA(),Messages.ba());
+                    row[Messages.fp()]=camera.name;
+                    if(IsWithinFilter(row,start,end,plate))if(matched++>=offset){records.Add(row);reporter.ChargeRow(row, records.Count);if(records.Count == limit){break;}}
                 }
                 // A short page (fewer than 50) is the last one. The scan counts as complete only
                 // if the limit was not reached, and only then is the total reported.
-                bz += cf; cd.ReportProgress(bz,ca); if(cf<bt) { cb = by.Count < bp; break; }
+                position += found; reporter.ReportProgress(position,matched); if(found<pageSize) { complete = records.Count < limit; break; }
             }
-            return new QueryResult{records=by,source=Messages.Lf(),total=cb?(int?)ca:null};
+            return new QueryResult{records=records,source=Messages.Lf(),total=complete?(int?)matched:null};
             } finally {
-                if(bu != Messages.B() && System.Text.RegularExpressions.Regex.IsMatch(bu,Messages.kW())) {
+                if(token != Messages.B() && System.Text.RegularExpressions.Regex.IsMatch(token,Messages.kW())) {
                     // Two cleanup calls end the session; their failures are ignored so they cannot
                     // hide the result or the original error.
-                    try { FetchCameraFile(bk, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{[Messages.Dv()]=Messages.jn(),[Messages.kx()]=bu}); } catch {}
-                    try { FetchCameraFile(bk, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{[Messages.Dv()]=Messages.LG(),[Messages.kx()]=bu}); } catch {}
+                    try { FetchCameraFile(camera, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{[Messages.Dv()]=Messages.jn(),[Messages.kx()]=token}); } catch {}
+                    try { FetchCameraFile(camera, Messages.kV(), new System.Collections.Generic.Dictionary<string,string>{[Messages.Dv()]=Messages.LG(),[Messages.kx()]=token}); } catch {}
                 }
             }
         }
         /// <summary>
         /// Copies fields down to whole seconds; milliseconds and the DateTime Kind are dropped.
         /// </summary>
-        private static NetSDKCS.NET_TIME ToNetTime(DateTime bk) { return new NetSDKCS.NET_TIME { dwYear=(uint)bk.Year, dwMonth=(uint)bk.Month, dwDay=(uint)bk.Day, dwHour=(uint)bk.Hour, dwMinute=(uint)bk.Minute, dwSecond=(uint)bk.Second }; }
+        private static NetSDKCS.NET_TIME ToNetTime(DateTime time) { return new NetSDKCS.NET_TIME { dwYear=(uint)time.Year, dwMonth=(uint)time.Month, dwDay=(uint)time.Day, dwHour=(uint)time.Hour, dwMinute=(uint)time.Minute, dwSecond=(uint)time.Second }; }
         /// <summary>
         /// Asks the SDK for traffic records on the zero-based channel within the window. The plate
-        /// filter bn is not passed here, so plate matching happens only in IsWithinFilter.
+        /// filter is not passed here, so plate matching happens only in IsWithinFilter.
         /// </summary>
-        private static NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM BuildTrafficQuery(DeviceConfig bk, DateTime bl, DateTime bm) { return new NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM { nChannelID=bk.channel-1, StartTime=ToNetTime(bl), EndTime=ToNetTime(bm), nMediaType=1, szPlateNumber=Messages.B(), nGroupID=-1, byLane=-1, nDirection=-1, bReserved=new int[4] }; }
+        private static NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM BuildTrafficQuery(DeviceConfig camera, DateTime start, DateTime end) { return new NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM { nChannelID=camera.channel-1, StartTime=ToNetTime(start), EndTime=ToNetTime(end), nMediaType=1, szPlateNumber=Messages.B(), nGroupID=-1, byLane=-1, nDirection=-1, bReserved=new int[4] }; }
         /// <summary>
         /// C# locks are re-entrant, so taking the gate here and again in FindRecordsInSdk on the
         /// same thread does not block.
         /// </summary>
-        private object QueryRecordsLocked(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo) { lock(dahuaSdkLifecycleGate) return QueryRecordsDefault(bk, bl, bm, bn, bo); }
+        private object QueryRecordsLocked(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset) { lock(dahuaSdkLifecycleGate) return QueryRecordsDefault(camera, start, end, plate, offset); }
 
         /// <summary>
         /// Treats four known SDK error texts, compared after trimming, as "no records" rather than
         /// failure; a null error is read as Messages.B().
         /// </summary>
-        private static bool IsNoDataError(string bk) {
-            var bl= new[] { Messages.Lg(), Messages.LH(), Messages.Lh(), Messages.LI() };
-            return bl.Contains((bk ?? Messages.B()).Trim());
+        private static bool IsNoDataError(string error) {
+            var known= new[] { Messages.Lg(), Messages.LH(), Messages.Lh(), Messages.LI() };
+            return known.Contains((error ?? Messages.B()).Trim());
         }
 
-        private object QueryRecordsSynchronized(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo, int bp) { lock(dahuaSdkLifecycleGate) return BuildSdkResponse(bk, bl, bm, bn, bo, bp); }
-        private object QueryRecordsDefault(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo) { return BuildSdkResponse(bk, bl, bm, bn, bo, 51); }
-        private object BuildSdkResponse(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo, int bp) { QueryResult bq=FindRecordsInSdk(bk, bl, bm, bn, bo, bp, null); return BuildPageResult(bk, bq.records, bo, bq.source, bq.total); }
+        private object QueryRecordsSynchronized(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset, int limit) { lock(dahuaSdkLifecycleGate) return BuildSdkResponse(camera, start, end, plate, offset, limit); }
+        private object QueryRecordsDefault(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset) { return BuildSdkResponse(camera, start, end, plate, offset, 51); }
+        private object BuildSdkResponse(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset, int limit) { QueryResult result=FindRecordsInSdk(camera, start, end, plate, offset, limit, null); return BuildPageResult(camera, result.records, offset, result.source, result.total); }
         /// <summary>
         /// SDK route: logs in, opens a traffic-record search, reads it 50 records at a time and, in
         /// finally, closes the search if it opened and always logs out. The whole run holds the SDK
         /// lock, which also guards the stopped and sdkReady checks.
         /// </summary>
-        private QueryResult FindRecordsInSdk(DeviceConfig bk, DateTime bl, DateTime bm, string bn, int bo, int bp, Action<int,int> bq) { lock(dahuaSdkLifecycleGate) {
-            const int bt = 50; int bs=0;
+        private QueryResult FindRecordsInSdk(DeviceConfig camera, DateTime start, DateTime end, string plate, int offset, int limit, Action<int,int> progress) { lock(dahuaSdkLifecycleGate) {
+            const int pageSize = 50; int pages=0;
             if(stopped || !sdkReady) throw new Exception(Messages.Li());
-            NetSDKCS.NET_DEVICEINFO_Ex bu = default(NetSDKCS.NET_DEVICEINFO_Ex);
+            NetSDKCS.NET_DEVICEINFO_Ex deviceInfo = default(NetSDKCS.NET_DEVICEINFO_Ex);
             // The secret is decrypted per call and passed straight to the login; a zero handle
             // means failure and carries the SDK's last error.
-            IntPtr bv = NetSDKCS.NETClient.LoginWithHighLevelSecurity(bk.ip, (ushort)bk.sdkPort, bk.username, DecryptSecret(bk), NetSDKCS.EM_LOGIN_SPAC_CAP_TYPE.TCP, IntPtr.Zero, ref bu);
-            if(bv == IntPtr.Zero) throw new Exception(NetSDKCS.NETClient.GetLastError());
-            IntPtr bw = IntPtr.Zero;
+            IntPtr login = NetSDKCS.NETClient.LoginWithHighLevelSecurity(camera.ip, (ushort)camera.sdkPort, camera.username, DecryptSecret(camera), NetSDKCS.EM_LOGIN_SPAC_CAP_TYPE.TCP, IntPtr.Zero, ref deviceInfo);
+            if(login == IntPtr.Zero) throw new Exception(NetSDKCS.NETClient.GetLastError());
+            IntPtr find = IntPtr.Zero;
             try {
-                NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM bx = BuildTrafficQuery(bk, bl, bm);
-                bw = NetSDKCS.NETClient.FindFile(bv, NetSDKCS.EM_FILE_QUERY_TYPE.TRAFFICCAR, bx, typeof(NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM), 30000);
+                NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM query = BuildTrafficQuery(camera, start, end);
+                find = NetSDKCS.NETClient.FindFile(login, NetSDKCS.EM_FILE_QUERY_TYPE.TRAFFICCAR, query, typeof(NetSDKCS.MEDIA_QUERY_TRAFFICCAR_PARAM), 30000);
                 // A failed search that reports "no data" becomes an empty result with total 0; any
                 // other error is thrown.
-                if(bw == IntPtr.Zero) { string bz0= NetSDKCS.NETClient.GetLastError(); if(IsNoDataError(bz0)) return new QueryResult { records = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>(), source = Messages.LJ(), total = 0 }; throw new Exception(bz0); }
-                var by = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>();
-                int bz=0, ca=0; bool cb=false;
-                var cc = new System.Collections.Generic.HashSet<string>();
-                var cd = new FetchProgressReporter(bp==int.MaxValue,bq);cd.ReportProgress(0,0);
-                while(by.Count < bp) {
-                    if(bp==1 && ++bs>16) throw new Exception(Messages.fZ());
-                    var ce = new System.Collections.Generic.List<object>();
+                if(find == IntPtr.Zero) { string findError= NetSDKCS.NETClient.GetLastError(); if(IsNoDataError(findError)) return new QueryResult { records = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>(), source = Messages.LJ(), total = 0 }; throw new Exception(findError); }
+                var records = new System.Collections.Generic.List<System.Collections.Generic.Dictionary<string,string>>();
+                int position=0, matched=0; bool complete=false;
+                var pageHashes = new System.Collections.Generic.HashSet<string>();
+                var reporter = new FetchProgressReporter(limit==int.MaxValue,progress);reporter.ReportProgress(0,0);
+                while(records.Count < limit) {
+                    if(limit==1 && ++pages>16) throw new Exception(Messages.fZ());
+                    var slots = new System.Collections.Generic.List<object>();
                     // Each of the 50 slots is pre-filled with its fixed-length arrays before the
                     // SDK writes records into the list.
-                    for(int cf=0; cf<bt; cf++) ce.Add(new NetSDKCS.MEDIAFILE_TRAFFICCAR_INFO { bReserved=new byte[1], bReserved1=new byte[21], nEvents=new int[32] });
-                    int cg=NetSDKCS.NETClient.FindNextFile(bw, bt, ce, typeof(NetSDKCS.MEDIAFILE_TRAFFICCAR_INFO), 30000);
+                    for(int slot=0; slot<pageSize; slot++) slots.Add(new NetSDKCS.MEDIAFILE_TRAFFICCAR_INFO { bReserved=new byte[1], bReserved1=new byte[21], nEvents=new int[32] });
+                    int count=NetSDKCS.NETClient.FindNextFile(find, pageSize, slots, typeof(NetSDKCS.MEDIAFILE_TRAFFICCAR_INFO), 30000);
                     // A negative count with a "no data" error marks the end of a complete scan, so
                     // the total is reported.
-                    if(cg<0) { string ch0=NetSDKCS.NETClient.GetLastError(); if(IsNoDataError(ch0)) { cb=true; break; } throw new Exception(Messages.Lj()+ch0); }
-                    if(cg>bt) throw new Exception(Messages.Lj()+NetSDKCS.NETClient.GetLastError());
-                    // Only the cg slots actually filled are hashed and read, and the rest of the
+                    if(count<0) { string nextError=NetSDKCS.NETClient.GetLastError(); if(IsNoDataError(nextError)) { complete=true; break; } throw new Exception(Messages.Lj()+nextError); }
+                    if(count>pageSize) throw new Exception(Messages.Lj()+NetSDKCS.NETClient.GetLastError());
+                    // Only the count slots actually filled are hashed and read, and the rest of the
                     // 50 are ignored.
-                    if(cg>0){if(!cc.Add(ComputeHash(new System.Collections.Generic.Dictionary<string,object>{[Messages.bu()]=ce.Take(cg).ToArray()})))throw new Exception(Messages.LK());}
-                    foreach(object ci in ce.Take(cg)) {
-                        var cj = (NetSDKCS.MEDIAFILE_TRAFFICCAR_INFO) ci; string ck = cj.szPlateNumber??Messages.B();
+                    if(count>0){if(!pageHashes.Add(ComputeHash(new System.Collections.Generic.Dictionary<string,object>{[Messages.bu()]=slots.Take(count).ToArray()})))throw new Exception(Messages.LK());}
+                    foreach(object item in slots.Take(count)) {
+                        var info = (NetSDKCS.MEDIAFILE_TRAFFICCAR_INFO) item; string plateNumber = info.szPlateNumber??Messages.B();
                         // SDK fields become the same string keys the other routes use; null
                         // strings fall back to Messages.B(), and a record with no events gets a
                         // fixed event label.
-                        var cl = new System.Collections.Generic.Dictionary<string,string> {
-                            [Messages.bC()]=ck, [Messages.Bc()]=cj.starttime.ToString(), [Messages.bA()]=cj.szFilePath??Messages.B(),
-                            [Messages.iv()]=cj.szPlateType??Messages.B(), [Messages.fU()]=cj.szPlateColor??Messages.B(), [Messages.fs()]=cj.szVehicleColor??Messages.B(),
-                            [Messages.fu()]=cj.szVehicleSize??Messages.B(), [Messages.kR()]=cj.nDirection.ToString(), [Messages.fp()]=bk.name,
-                            [Messages.fQ()]=cj.nEventsNum>0?cj.nEvents[0].ToString():Messages.Lk()
+                        var row = new System.Collections.Generic.Dictionary<string,string> {
+                            [Messages.bC()]=plateNumber, [Messages.Bc()]=info.starttime.ToString(), [Messages.bA()]=info.szFilePath??Messages.B(),
+                            [Messages.iv()]=info.szPlateType??Messages.B(), [Messages.fU()]=info.szPlateColor??Messages.B(), [Messages.fs()]=info.szVehicleColor??Messages.B(),
+                            [Messages.fu()]=info.szVehicleSize??Messages.B(), [Messages.kR()]=info.nDirection.ToString(), [Messages.fp()]=camera.name,
+                            [Messages.fQ()]=info.nEventsNum>0?info.nEvents[0].ToString():Messages.Lk()
                         };
-                        if(IsWithinFilter(cl,bl,bm,bn))if(ca++>=bo){by.Add(cl);cd.ChargeRow(cl, by.Count);if(by.Count == bp){break;}}
+                        if(IsWithinFilter(row,start,end,plate))if(matched++>=offset){records.Add(row);reporter.ChargeRow(row, records.Count);if(records.Count == limit){break;}}
                     }
                     // A page shorter than 50 ends the search, as in the CGI route.
-                    bz+=cg; cd.ReportProgress(bz,ca); if(cg<bt) { cb=by.Count < bp; break; }
+                    position+=count; reporter.ReportProgress(position,matched); if(count<pageSize) { complete=records.Count < limit; break; }
                 }
-                return new QueryResult{records=by,source=Messages.LJ(),total=cb ? (int?)ca : null};
-            } finally { if(bw != IntPtr.Zero) NetSDKCS.NETClient.FindClose(bw); NetSDKCS.NETClient.Logout(bv); }
+                return new QueryResult{records=records,source=Messages.LJ(),total=complete ? (int?)matched : null};
+            } finally { if(find != IntPtr.Zero) NetSDKCS.NETClient.FindClose(find); NetSDKCS.NETClient.Logout(login); }
         } }
 
         /// <summary>
@@ -305,25 +306,25 @@ namespace CameraArchive {
         /// status field is always overwritten after loading.
         /// </summary>
         private AutomaticStatus LoadUpdateState() {
-            string bk=System.IO.Path.Combine(dataDir,Messages.LL());
-            if(!FileProtection.EncryptedFileExists(bk))return new AutomaticStatus();
-            var bl=CreateSerializer().Deserialize<AutomaticStatus>(FileProtection.ReadEncryptedFile(bk));
-            if(bl==null)throw new Exception(Messages.Ll());
-            bl.status=Messages.LM();
-            return bl;
+            string path=System.IO.Path.Combine(dataDir,Messages.LL());
+            if(!FileProtection.EncryptedFileExists(path))return new AutomaticStatus();
+            var state=CreateSerializer().Deserialize<AutomaticStatus>(FileProtection.ReadEncryptedFile(path));
+            if(state==null)throw new Exception(Messages.Ll());
+            state.status=Messages.LM();
+            return state;
         }
-        private object SetUpdateMode(System.Collections.Generic.Dictionary<string,object> bk) {
+        private object SetUpdateMode(System.Collections.Generic.Dictionary<string,object> request) {
             // The mode is matched after lowercasing and must be one of two values; automatic is
             // true only for Messages.Bl().
-            string bl=GetString(bk,Messages.Co()).ToLowerInvariant();
-            if(bl!=Messages.Bl()&&bl!=Messages.Dh())throw new Exception(Messages.Lm());
-            var bm=new AutomaticStatus{automatic=bl==Messages.Bl()};
+            string mode=GetString(request,Messages.Co()).ToLowerInvariant();
+            if(mode!=Messages.Bl()&&mode!=Messages.Dh())throw new Exception(Messages.Lm());
+            var state=new AutomaticStatus{automatic=mode==Messages.Bl()};
             // The choice is saved before any update check, so a failing check still leaves the new
             // mode stored.
-            FileProtection.WriteEncryptedFile(System.IO.Path.Combine(dataDir,Messages.LL()),CreateSerializer().Serialize(bm));
+            FileProtection.WriteEncryptedFile(System.IO.Path.Combine(dataDir,Messages.LL()),CreateSerializer().Serialize(state));
             // Turning on automatic mode starts an update step at once, except in demo mode.
-            if(bm.automatic&&!demo)Updates.A(true);
-            return new UpdatePreferencesRequest<AutomaticStatus>(bm);
+            if(state.automatic&&!demo)Updates.A(true);
+            return new UpdatePreferencesRequest<AutomaticStatus>(state);
         }
         private DesktopUpdater Updates {
             // The updater is built on first use from the data directory, an embedded resource
@@ -333,59 +334,59 @@ namespace CameraArchive {
         }
         private void CheckForUpdates() { if(!demo)Updates.A();}
         /// <summary>
-        /// Sends one of four update commands to the updater; bm is passed only to the last one, and
-        /// any other command throws.
+        /// Sends one of four update commands to the updater; loopback is passed only to the last
+        /// one, and any other command throws.
         /// </summary>
-        private object HandleUpdateCommand(string bk,System.Collections.Generic.Dictionary<string,object> bl,bool bm) {
-            if(bk==Messages.Ln())return Updates.a();
+        private object HandleUpdateCommand(string command,System.Collections.Generic.Dictionary<string,object> request,bool loopback) {
+            if(command==Messages.Ln())return Updates.a();
             // Applies the stored mode to the updater before returning its state.
-            if(bk==Messages.LO()){Updates.A(LoadUpdateState().automatic);return Updates.a();}
-            if(bk==Messages.Lo()){Updates.B();return Updates.a();}
-            if(bk==Messages.LP())return Updates.A(GetString(bl,Messages.aC())==Messages.Cz(),bm);
+            if(command==Messages.LO()){Updates.A(LoadUpdateState().automatic);return Updates.a();}
+            if(command==Messages.Lo()){Updates.B();return Updates.a();}
+            if(command==Messages.LP())return Updates.A(GetString(request,Messages.aC())==Messages.Cz(),loopback);
             throw new Exception(Messages.Lp());
         }
         private CameraList LoadLogoSettings() {
-            string bk=System.IO.Path.Combine(dataDir,Messages.LQ());
-            if(!FileProtection.EncryptedFileExists(bk))return new CameraList();
+            string path=System.IO.Path.Combine(dataDir,Messages.LQ());
+            if(!FileProtection.EncryptedFileExists(path))return new CameraList();
             // A file that reads as null gives defaults. Any read or parse failure is replaced by
             // one fixed error, and the original exception is discarded.
-            try{return CreateSerializer().Deserialize<CameraList>(FileProtection.ReadEncryptedFile(bk))??new CameraList();}
+            try{return CreateSerializer().Deserialize<CameraList>(FileProtection.ReadEncryptedFile(path))??new CameraList();}
             catch{throw new Exception(Messages.Lq());}
         }
         /// <summary>
         /// An absent key keeps the stored logo flag, so an older client that never sends it cannot
         /// change it; a present value must be a JSON boolean.
         /// </summary>
-        private bool ReadShowBraranixLogo(System.Collections.Generic.Dictionary<string, object> bk) {
-            object bl;
-            if(!bk.TryGetValue(Messages.LR(),out bl)) return LoadLogoSettings().showBraranixLogo;
-            if(!(bl is bool)) throw new Exception(Messages.Lr());
-            return (bool)bl;
+        private bool ReadShowBraranixLogo(System.Collections.Generic.Dictionary<string, object> request) {
+            object value;
+            if(!request.TryGetValue(Messages.LR(),out value)) return LoadLogoSettings().showBraranixLogo;
+            if(!(value is bool)) throw new Exception(Messages.Lr());
+            return (bool)value;
         }
-        private object SaveLogoSettings(System.Collections.Generic.Dictionary<string, object> bk) {
+        private object SaveLogoSettings(System.Collections.Generic.Dictionary<string, object> request) {
             // Name, address and phone are trimmed before the length checks, and the logo text is
             // not.
-            var bl=new CameraList{name=GetString(bk,Messages.z()).Trim(),address=GetString(bk,Messages.LS()).Trim(),phone=GetString(bk,Messages.DT()).Trim(),logo=GetString(bk,Messages.Go()),showBraranixLogo=ReadShowBraranixLogo(bk)};
+            var settings=new CameraList{name=GetString(request,Messages.z()).Trim(),address=GetString(request,Messages.LS()).Trim(),phone=GetString(request,Messages.DT()).Trim(),logo=GetString(request,Messages.Go()),showBraranixLogo=ReadShowBraranixLogo(request)};
             // Limits: name 1 to 100 characters, address at most 300, phone at most 80.
-            if(bl.name.Length<1||bl.name.Length>100||bl.address.Length>300||bl.phone.Length>80)throw new Exception(Messages.Ls());
+            if(settings.name.Length<1||settings.name.Length>100||settings.address.Length>300||settings.phone.Length>80)throw new Exception(Messages.Ls());
             // Control characters are rejected except line breaks, so multi-line addresses are
             // allowed.
-            foreach(string bm in new[]{bl.name,bl.address,bl.phone})foreach(char bn in bm)if(char.IsControl(bn)&&bn!='\n'&&bn!='\r')throw new Exception(Messages.LT());
-            if(bl.logo!=Messages.B()){
+            foreach(string text in new[]{settings.name,settings.address,settings.phone})foreach(char c in text)if(char.IsControl(c)&&c!='\n'&&c!='\r')throw new Exception(Messages.LT());
+            if(settings.logo!=Messages.B()){
                 // The logo must carry the expected prefix and be at most 500,000 characters, which
                 // is about 375,000 bytes once decoded.
-                if(!bl.logo.StartsWith(Messages.Lt())||bl.logo.Length>500000)throw new Exception(Messages.LU());
+                if(!settings.logo.StartsWith(Messages.Lt())||settings.logo.Length>500000)throw new Exception(Messages.LU());
                 try{
                     // Bad base64, an unreadable image, a non-PNG format or a side over 1200 pixels
                     // all end in the same logo error. For example, a 1300x800 PNG is refused.
-                    byte[] bo=global::System.Convert.FromBase64String(bl.logo.Substring(Messages.Lt().Length));
-                    using(var bp=new global::System.IO.MemoryStream(bo))using(var bq=global::System.Drawing.Image.FromStream(bp))
-                        if(bq.Width>1200||bq.Height>1200||bq.RawFormat.Guid!=System.Drawing.Imaging.ImageFormat.Png.Guid)throw new Exception();
+                    byte[] bytes=global::System.Convert.FromBase64String(settings.logo.Substring(Messages.Lt().Length));
+                    using(var stream=new global::System.IO.MemoryStream(bytes))using(var image=global::System.Drawing.Image.FromStream(stream))
+                        if(image.Width>1200||image.Height>1200||image.RawFormat.Guid!=System.Drawing.Imaging.ImageFormat.Png.Guid)throw new Exception();
                 }catch{throw new Exception(Messages.Lu());}
             }
             // The branding is written only after every check passes, so a refused request leaves
             // the saved file unchanged.
-            FileProtection.WriteEncryptedFile(System.IO.Path.Combine(dataDir,Messages.LQ()),CreateSerializer().Serialize(bl));return new LocationParametersHolder<CameraList>(bl);
+            FileProtection.WriteEncryptedFile(System.IO.Path.Combine(dataDir,Messages.LQ()),CreateSerializer().Serialize(settings));return new LocationParametersHolder<CameraList>(settings);
         }
         private LicenseInfo LoadLicense() {
             string bk=System.IO.Path.Combine(dataDir,Messages.LV());
