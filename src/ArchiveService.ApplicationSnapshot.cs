@@ -198,7 +198,7 @@ private string ReadSnapshotPartText(FilePart part) {
         // total is at most 16777216 characters.
         if (part.historyEncoded && part.historyPath != null) {
             long cachedChars = value.Sum(line => GetLength(line));
-            if (cachedChars <= 16777216L) lock (DecodedHistoryGate) {
+            if (cachedChars <= DecodedHistoryCharacterLimit) lock (DecodedHistoryGate) {
                 var current = new FileInfo(part.historyPath);
                 // The file must still match the stamp taken when it was read; otherwise the
                 // decoded lines are returned but not cached.
@@ -352,11 +352,11 @@ private void CacheCameraJson(string physicalPath, string json) {
         if (snapshotCameraJson == null) snapshotCameraJson = new Dictionary<string, TextItemA>(StringComparer.OrdinalIgnoreCase);
         physicalPath = Path.GetFullPath(physicalPath);
         snapshotCameraJson.Remove(physicalPath);
-        if (json.Length > 16777216) return;
+        if (json.Length > SnapshotCameraCharacterLimit) return;
         var current = new FileInfo(ResolveSnapshotPath(physicalPath));
         snapshotCameraJson[physicalPath] = new TextItemA { length = current.Length, ticks = current.LastWriteTimeUtc.Ticks, text = json };
         while (snapshotCameraJson.Count > 100) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
-        while (snapshotCameraJson.Values.Sum(value => GetUfTextLength(value)) > 16777216L)
+        while (snapshotCameraJson.Values.Sum(value => GetUfTextLength(value)) > SnapshotCameraCharacterLimit)
             snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
     }
 
@@ -423,11 +423,11 @@ private string ReadArchiveJson(string relative) {
                 && after.CreationTimeUtc.Ticks == created) {
                 // Oversized text is returned but not cached. Eviction limits the cache to
                 // MaxParkingIdsPerFolder entries and 16777216 characters in total.
-                if (json.Length <= 16777216) {
+                if (json.Length <= SnapshotArchiveCharacterLimit) {
                     snapshotArchiveJson[path] = new ArchiveSnapshot { physical = physical, length = length,
                         ticks = ticks, created = created, text = json };
                     while (snapshotArchiveJson.Count > MaxParkingIdsPerFolder) snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
-                    while (snapshotArchiveJson.Values.Sum(value => GetUgTextLength(value)) > 16777216L)
+                    while (snapshotArchiveJson.Values.Sum(value => GetUgTextLength(value)) > SnapshotArchiveCharacterLimit)
                         snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
                 }
                 return json;

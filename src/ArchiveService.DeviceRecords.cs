@@ -176,7 +176,7 @@ if (after.Length == length && after.LastWriteTimeUtc.Ticks == ticks)
 {
 // Files that decode to more than 16,777,216 characters are returned but not cached. Trimming right
 // after insert can evict the new entry.
-if (characters <= 16777216) { decodedHistoryFiles[path] = new DecodedFileEntry { length = length, ticks = ticks, characters = (int)characters, lines = lines }; TrimDecodedHistoryCache(); }
+if (characters <= DecodedHistoryCharacterLimit) { decodedHistoryFiles[path] = new DecodedFileEntry { length = length, ticks = ticks, characters = (int)characters, lines = lines }; TrimDecodedHistoryCache(); }
 return lines.ToArray();
 }
 }
