@@ -538,7 +538,7 @@ private bool HandleCameraRequest(string action, Dictionary<string, object> param
     UserSession s = accounts.ResolveSession(sid, secure);
     if (s == null) { WriteTextResponse(stream, 401, Resources.Messages.aw(), Resources.Messages.ax(), Resources.Messages.B()); return true; }
     if (!AccountStore.HasPermission(s, Resources.Messages.aY())) { WriteTextResponse(stream, 403, Resources.Messages.aw(), Resources.Messages.ay(), Resources.Messages.B()); return true; }
-    var body = action == Resources.Messages.av() ? (object)BuildSnapshotView(FindArchiveCamera(GetString(parameters, Resources.Messages.aZ())), parameters) : CreateOrFindJob(parameters);
+    var body = action == Resources.Messages.av() ? BuildSnapshotView(FindArchiveCamera(GetString(parameters, Resources.Messages.aZ())), parameters) : CreateOrFindJob(parameters);
     WriteTextResponse(stream, 200, Resources.Messages.az(), CreateSerializer().Serialize(body), accounts.GetSessionCookieValue(sid, secure));
     return true;
 }

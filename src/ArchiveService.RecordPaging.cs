@@ -67,7 +67,7 @@ namespace CameraArchive {
                         // The raw seconds become a formatted time under Messages.Bc(), which
                         // IsWithinFilter parses back; an out-of-range value is reported as the
                         // same parse error.
-                        try{row[Messages.Bc()]=epoch.AddSeconds((double)seconds).ToString(Messages.Bp());}catch{throw new Exception(Messages.kN());}
+                        try{row[Messages.Bc()]=epoch.AddSeconds(seconds).ToString(Messages.Bp());}catch{throw new Exception(Messages.kN());}
                         row[Messages.kn()]=FirstNonEmpty(row,Messages.kO());
                         // Two known raw codes are mapped to fixed labels, and any other value is
                         // copied unchanged.

@@ -87,7 +87,7 @@ private static SavedFileInfo<string,string,string,string,int,string,string,bool,
 private static ClientRecord<string,string,string> ToClientRecord(DeviceConfig camera){return new ClientRecord<string,string,string>(camera.id,camera.name,camera.ip);}
 private static bool HasSourceError2(StorageModels.SourceStatus source){return source.error!=Resources.Messages.B();}private static string FormatSourceError2(StorageModels.SourceStatus source){return source.name+Resources.Messages.CT()+source.error;}
 private static string VisitorListOf(StorageModels.VisitorRecord visitor){return visitor.list;}private static string VisitorPlateOf(StorageModels.VisitorRecord visitor){return visitor.plate;}
-private RegistrationRecord<string,string,string,string,string,string,string,string,string,object> ToRegistrationRecord(StorageModels.VisitorRecord visitor){return new RegistrationRecord<string,string,string,string,string,string,string,string,string,object>(visitor.id,visitor.list,visitor.plate,visitor.name,visitor.phone,visitor.location,visitor.start,visitor.end,visitor.registeredAt,NormalizeJson((object)visitor.raw));}
+private RegistrationRecord<string,string,string,string,string,string,string,string,string,object> ToRegistrationRecord(StorageModels.VisitorRecord visitor){return new RegistrationRecord<string,string,string,string,string,string,string,string,string,object>(visitor.id,visitor.list,visitor.plate,visitor.name,visitor.phone,visitor.location,visitor.start,visitor.end,visitor.registeredAt,NormalizeJson(visitor.raw));}
 private static string VisitorPlateOf2(StorageModels.VisitorRecord visitor){return visitor.plate;}private static bool HasDuplicates(IGrouping<string,StorageModels.VisitorRecord> group){return System.Linq.Enumerable.Count(group)>1;}private static string DuplicateKeyOf(IGrouping<string,StorageModels.VisitorRecord> group){return group.Key;}
 private static string VisitorPlateOf3(StorageModels.VisitorRecord visitor){return visitor.plate;}
 private static bool IsExpired(KeyValuePair<string,BackupPlan> entry){return entry.Value.expires<DateTime.UtcNow;}private static string GetCacheKey(KeyValuePair<string,BackupPlan> entry){return entry.Key;}
@@ -268,5 +268,5 @@ private static bool HasJobState(ExcelJob job){return job.state==Resources.Messag
 /// <summary>
 /// Loads the update state again on each call instead of caching it.
 /// </summary>
-private bool IsAutomatic(){var state=LoadUpdateState();return state.automatic;}
+private bool IsAutomatic(){return LoadUpdateState().automatic;}
 private static bool HasJobState2(ExcelJob job){return job.state==Resources.Messages.lb();}}}

@@ -388,24 +388,24 @@ namespace CameraArchive
             var seenPages = new HashSet<string>();
             var reporter = new FetchProgressReporter(true, progress);
             var page = 0;
-            object query;
+            Dictionary<string, object> response;
             while (true)
             {
                 // A serializer round trip turns the parsed response into plain dictionaries and
                 // lists.
-                query = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(ParseRecords(job.camera, new Dictionary<string, object> { { Messages.bs(), job.start.ToString(Messages.Bp()) }, { Messages.bT(), job.end.ToString(Messages.Bp()) }, { Messages.Bj(), job.plate }, { Messages.K(), page } })));
-                var list = ((Dictionary<string, object>)query)[Messages.Bg()] as IEnumerable;
+                response = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(ParseRecords(job.camera, new Dictionary<string, object> { { Messages.bs(), job.start.ToString(Messages.Bp()) }, { Messages.bT(), job.end.ToString(Messages.Bp()) }, { Messages.Bj(), job.plate }, { Messages.K(), page } })));
+                var list = response[Messages.Bg()] as IEnumerable;
                 if (list == null) throw new Exception(Messages.bt());
                 var pageCount = 0;
                 foreach (var item in list) { var row = CreateSerializer().Deserialize<Dictionary<string, string>>(CreateSerializer().Serialize(item)); records.Add(row); reporter.ChargeRow(row, records.Count); pageCount++; }
-                var hasNext = string.Equals(GetString((Dictionary<string, object>)query, Messages.BH()), Messages.Bl(), StringComparison.OrdinalIgnoreCase);
+                var hasNext = string.Equals(GetString(response, Messages.BH()), Messages.Bl(), StringComparison.OrdinalIgnoreCase);
                 // Pages hold at most 50 rows. A next flag on a page shorter than 50 is rejected.
                 // For example, 50 rows with next continues at offset 50, while 30 rows with next
                 // throws.
                 if (pageCount > 50 || (hasNext && pageCount != 50)) throw new Exception(Messages.bU());
                 // A repeated page hash means the device is serving the same page again, which
                 // would otherwise loop forever.
-                if (pageCount > 0 && !seenPages.Add(ComputeHash(new Dictionary<string, object> { { Messages.bu(), ((Dictionary<string, object>)query)[Messages.Bg()] } }))) throw new Exception(Messages.bV());
+                if (pageCount > 0 && !seenPages.Add(ComputeHash(new Dictionary<string, object> { { Messages.bu(), response[Messages.Bg()] } }))) throw new Exception(Messages.bV());
                 page += pageCount;
                 reporter.ReportProgress(page, records.Count);
                 if (!hasNext) break;
