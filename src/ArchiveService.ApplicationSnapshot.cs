@@ -535,9 +535,9 @@ internal T RunReleasingGate<T>(Func<T> action) {
 private bool HandleCameraRequest(string action, Dictionary<string, object> parameters, string sid, NetworkStream stream, bool secure) {
     if (action != Resources.Messages.av() && action != Resources.Messages.aW()) return false;
     if (stopped) { WriteTextResponse(stream, 503, Resources.Messages.aw(), Resources.Messages.aX(), Resources.Messages.B()); return true; }
-    UserSession s = accounts.ResolveSession(sid, secure);
-    if (s == null) { WriteTextResponse(stream, 401, Resources.Messages.aw(), Resources.Messages.ax(), Resources.Messages.B()); return true; }
-    if (!AccountStore.HasPermission(s, Resources.Messages.aY())) { WriteTextResponse(stream, 403, Resources.Messages.aw(), Resources.Messages.ay(), Resources.Messages.B()); return true; }
+    UserSession session = accounts.ResolveSession(sid, secure);
+    if (session == null) { WriteTextResponse(stream, 401, Resources.Messages.aw(), Resources.Messages.ax(), Resources.Messages.B()); return true; }
+    if (!AccountStore.HasPermission(session, Resources.Messages.aY())) { WriteTextResponse(stream, 403, Resources.Messages.aw(), Resources.Messages.ay(), Resources.Messages.B()); return true; }
     var body = action == Resources.Messages.av() ? BuildSnapshotView(FindArchiveCamera(GetString(parameters, Resources.Messages.aZ())), parameters) : CreateOrFindJob(parameters);
     WriteTextResponse(stream, 200, Resources.Messages.az(), CreateSerializer().Serialize(body), accounts.GetSessionCookieValue(sid, secure));
     return true;
@@ -547,10 +547,10 @@ private bool HandleCameraRequest(string action, Dictionary<string, object> param
 /// Serialization and the cookie value are computed first; only the write itself runs with gate
 /// released.
 /// </summary>
-private void WriteJsonResponse(NetworkStream stream, object obj, string sid, bool secure) {
+private void WriteJsonResponse(NetworkStream stream, object body, string sid, bool secure) {
     var job = new AgentWriteJob();
     job.stream = stream;
-    job.payload = CreateSerializer().Serialize(obj);
+    job.payload = CreateSerializer().Serialize(body);
     job.renewal = accounts.GetSessionCookieValue(sid, secure);
     RunReleasingGate<bool>(job.Write);
 }
