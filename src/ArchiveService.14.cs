@@ -315,7 +315,7 @@ namespace CameraArchive
   /// stopped is set first so that handlers waiting on gate answer 503. The two SDK calls each get
   /// at most 2500 ms, so disposal cannot hang on them.
   /// </summary>
-  public void Dispose(){stopped=true;if(cloudStop!=null)cloudStop.Cancel();if(desktopUpdater!=null)desktopUpdater.Dispose();listener.Stop();TimedRunner.RunWithTimeout(InitSdk,2500);TimedRunner.RunWithTimeout(ReleaseSdk,2500);}
+  public void Dispose(){stopped=true;if(cloudStop!=null)cloudStop.Cancel();if(desktopUpdater!=null)desktopUpdater.Dispose();listener.Stop();TimedRunner.RunWithTimeout(ShutdownNativeBridge,2500);TimedRunner.RunWithTimeout(ReleaseSdk,2500);}
   ConfirmationInfo BuildProjection(Dictionary<string,object> c,bool confirm)
   {
    // Returns null when a required field is empty, when the camera has no known plates, or when the

@@ -241,7 +241,7 @@ private global::App.Snapshots.CameraConfig<int,string,string,string,string,strin
 /// key or value makes EscapeDataString throw.
 /// </summary>
 private static string EncodeQueryPair(KeyValuePair<string,string> pair){return Uri.EscapeDataString(pair.Key)+Resources.Messages.MH()+Uri.EscapeDataString(pair.Value);}
-private static void InitSdk(){NativeBridge.Shutdown();}
+private static void ShutdownNativeBridge(){NativeBridge.Shutdown();}
 /// <summary>
 /// The flag is cleared before Cleanup, under the lock, so repeated or concurrent calls run Cleanup
 /// at most once for each time the SDK is set up.
