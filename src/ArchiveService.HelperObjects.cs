@@ -54,7 +54,7 @@ namespace CameraArchive
             public ArchiveService service;
             public ArchiveAvailabilityJob job;
 
-            public void Run(object state) { service.RunDailyJob(job); }
+            public void Run(object state) { service.RunLocalAvailabilityJob(job); }
         }
 
         /// <summary>

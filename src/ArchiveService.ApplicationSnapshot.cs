@@ -167,15 +167,15 @@ private ExportHandle BuildApplicationSnapshot() {
             // Cameras without a manifest entry contribute no data.
             if (!manifest.entries.TryGetValue(camera.id, out source)) continue;
             string actual = Path.GetFullPath(GetBackupFilePath(camera.id, source.file));
-            var actual_file_info = new FileInfo(ResolveSnapshotPath(actual));
+            var actualInfo = new FileInfo(ResolveSnapshotPath(actual));
             FilePart part;
             CachedCameraJson entry;
             // Cached camera JSON is reused only while its length and write ticks still match the
             // file. Only the else assignment is conditional: AccumulateCharacterCount and Add on
             // the same line run for both branches.
             if (snapshotCameraJson != null && snapshotCameraJson.TryGetValue(actual, out entry)
-                && actual_file_info.Exists && entry.length == actual_file_info.Length
-                && entry.ticks == actual_file_info.LastWriteTimeUtc.Ticks)
+                && actualInfo.Exists && entry.length == actualInfo.Length
+                && entry.ticks == actualInfo.LastWriteTimeUtc.Ticks)
                 part = new FilePart { plain = entry.text, camera = true };
             else part = ReadVerifiedFile(actual, true); AccumulateCharacterCount(snapshot, part); snapshot.cameraData.Add(part);
         }
@@ -198,7 +198,7 @@ private string ReadSnapshotPartText(FilePart part) {
         // total is at most 16777216 characters.
         if (part.historyEncoded && part.historyPath != null) {
             long cachedChars = value.Sum(line => GetLength(line));
-            if (cachedChars <= 16777216L) lock (DecodedHistoryGate) {
+            if (cachedChars <= DecodedHistoryCharacterLimit) lock (DecodedHistoryGate) {
                 var current = new FileInfo(part.historyPath);
                 // The file must still match the stamp taken when it was read; otherwise the
                 // decoded lines are returned but not cached.
@@ -233,8 +233,8 @@ private void VerifySnapshotCurrent(ExportHandle snapshot) { if (Interlocked.Read
         throw new IOException(Resources.Messages.an()); }
 
 /// <summary>
-/// Holding ArchiveLocalStoreGate here means the InvokeWithLocalStoreGate call below runs
-/// DeserializeValue directly.
+/// Holding ArchiveLocalStoreGate for the whole method keeps the list from ListArchiveFiles, which
+/// reads the indexes through DeserializeValue, and the reads that follow consistent.
 /// </summary>
 private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) { lock (ArchiveLocalStoreGate) { VerifySnapshotCurrent(snapshot);
     var result = new Dictionary<string, string>(StringComparer.Ordinal);
@@ -244,7 +244,7 @@ private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) 
     // IsSymlinkFile.
     if ((File.GetAttributes(cameraRoot) & FileAttributes.ReparsePoint) != 0
         || Directory.GetDirectories(cameraRoot).Any(IsSymlinkFile)) throw new IOException(Resources.Messages.O());
-    List<string> observed = InvokeWithLocalStoreGate(DeserializeValue);
+    List<string> observed = ListArchiveFiles(DeserializeValue);
     // The +1 counts one slot beyond the observed entries and snapshot files; reaching
     // MaxParkingIdsPerFolder throws.
     if (observed.Count + snapshot.files.Count + 1 > MaxParkingIdsPerFolder) throw new Exception(Resources.Messages.Q());
@@ -262,11 +262,11 @@ private Dictionary<string, string> CollectArchiveEntries(ExportHandle snapshot) 
             .Append(attributes.LastWriteTimeUtc.Ticks).Append('|')
             .Append(attributes.CreationTimeUtc.Ticks); }
     // The fingerprint covers the epoch and each entry's path, length and write and creation ticks,
-    // so RunSnapshot repeats only when one of these changes.
+    // so VerifyShardReferences repeats only when one of these changes.
     string fingerprint = KeyDerivation.HashToken(fileStamps.ToString());
     if (fingerprint != validatedSnapshotArchiveFingerprint)
     {
-        RunSnapshot(result.ToDictionary(pair => GetPairKey(pair), pair => GetDeserializedValue(pair)));
+        VerifyShardReferences(result.ToDictionary(pair => GetPairKey(pair), pair => GetDeserializedValue(pair)));
         validatedSnapshotArchiveFingerprint = fingerprint;
     }
     return result; } }
@@ -352,11 +352,11 @@ private void CacheCameraJson(string physicalPath, string json) {
         if (snapshotCameraJson == null) snapshotCameraJson = new Dictionary<string, CachedCameraJson>(StringComparer.OrdinalIgnoreCase);
         physicalPath = Path.GetFullPath(physicalPath);
         snapshotCameraJson.Remove(physicalPath);
-        if (json.Length > 16777216) return;
+        if (json.Length > SnapshotCameraCharacterLimit) return;
         var current = new FileInfo(ResolveSnapshotPath(physicalPath));
         snapshotCameraJson[physicalPath] = new CachedCameraJson { length = current.Length, ticks = current.LastWriteTimeUtc.Ticks, text = json };
         while (snapshotCameraJson.Count > 100) snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
-        while (snapshotCameraJson.Values.Sum(value => GetCameraJsonLength(value)) > 16777216L)
+        while (snapshotCameraJson.Values.Sum(value => GetCameraJsonLength(value)) > SnapshotCameraCharacterLimit)
             snapshotCameraJson.Remove(snapshotCameraJson.Keys.First());
     }
 
@@ -365,8 +365,8 @@ private void CacheCameraJson(string physicalPath, string json) {
 /// most twice, with its stamp compared before and after each read; text that stayed stable is
 /// cached and returned, and two unstable reads throw.
 /// </summary>
-private string ReadCameraJson(string userId, StorageModels.SourceStatus source) {
-        string full = Path.GetFullPath(GetBackupFilePath(userId, source.file));
+private string ReadCameraJson(string cameraId, StorageModels.SourceStatus source) {
+        string full = Path.GetFullPath(GetBackupFilePath(cameraId, source.file));
         var current = new FileInfo(ResolveSnapshotPath(full));
         CachedCameraJson cached;
         if (snapshotCameraJson != null && snapshotCameraJson.TryGetValue(full, out cached)
@@ -423,11 +423,11 @@ private string ReadArchiveJson(string relative) {
                 && after.CreationTimeUtc.Ticks == created) {
                 // Oversized text is returned but not cached. Eviction limits the cache to
                 // MaxParkingIdsPerFolder entries and 16777216 characters in total.
-                if (json.Length <= 16777216) {
+                if (json.Length <= SnapshotArchiveCharacterLimit) {
                     snapshotArchiveJson[path] = new ArchiveSnapshot { physical = physical, length = length,
                         ticks = ticks, created = created, text = json };
                     while (snapshotArchiveJson.Count > MaxParkingIdsPerFolder) snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
-                    while (snapshotArchiveJson.Values.Sum(value => GetArchiveJsonLength(value)) > 16777216L)
+                    while (snapshotArchiveJson.Values.Sum(value => GetArchiveJsonLength(value)) > SnapshotArchiveCharacterLimit)
                         snapshotArchiveJson.Remove(snapshotArchiveJson.Keys.First());
                 }
                 return json;
@@ -535,10 +535,10 @@ internal T RunReleasingGate<T>(Func<T> action) {
 private bool HandleCameraRequest(string action, Dictionary<string, object> parameters, string sid, NetworkStream stream, bool secure) {
     if (action != Resources.Messages.av() && action != Resources.Messages.aW()) return false;
     if (stopped) { WriteTextResponse(stream, 503, Resources.Messages.aw(), Resources.Messages.aX(), Resources.Messages.B()); return true; }
-    UserSession s = accounts.ResolveSession(sid, secure);
-    if (s == null) { WriteTextResponse(stream, 401, Resources.Messages.aw(), Resources.Messages.ax(), Resources.Messages.B()); return true; }
-    if (!AccountStore.HasPermission(s, Resources.Messages.aY())) { WriteTextResponse(stream, 403, Resources.Messages.aw(), Resources.Messages.ay(), Resources.Messages.B()); return true; }
-    var body = action == Resources.Messages.av() ? (object)BuildSnapshotView(FindArchiveCamera(GetString(parameters, Resources.Messages.aZ())), parameters) : CreateOrFindJob(parameters);
+    UserSession session = accounts.ResolveSession(sid, secure);
+    if (session == null) { WriteTextResponse(stream, 401, Resources.Messages.aw(), Resources.Messages.ax(), Resources.Messages.B()); return true; }
+    if (!AccountStore.HasPermission(session, Resources.Messages.aY())) { WriteTextResponse(stream, 403, Resources.Messages.aw(), Resources.Messages.ay(), Resources.Messages.B()); return true; }
+    var body = action == Resources.Messages.av() ? BuildSnapshotView(FindArchiveCamera(GetString(parameters, Resources.Messages.aZ())), parameters) : CreateOrFindJob(parameters);
     WriteTextResponse(stream, 200, Resources.Messages.az(), CreateSerializer().Serialize(body), accounts.GetSessionCookieValue(sid, secure));
     return true;
 }
@@ -547,10 +547,10 @@ private bool HandleCameraRequest(string action, Dictionary<string, object> param
 /// Serialization and the cookie value are computed first; only the write itself runs with gate
 /// released.
 /// </summary>
-private void WriteJsonResponse(NetworkStream stream, object obj, string sid, bool secure) {
+private void WriteJsonResponse(NetworkStream stream, object body, string sid, bool secure) {
     var job = new AgentWriteJob();
     job.stream = stream;
-    job.payload = CreateSerializer().Serialize(obj);
+    job.payload = CreateSerializer().Serialize(body);
     job.renewal = accounts.GetSessionCookieValue(sid, secure);
     RunReleasingGate<bool>(job.Write);
 }
@@ -559,7 +559,7 @@ private void WriteJsonResponse(NetworkStream stream, object obj, string sid, boo
 /// Returns ComputeHash over a one-entry dictionary holding the serialized camera, not the JSON
 /// itself.
 /// </summary>
-private static string SerializeCameraJson(DeviceConfig camera)
+private static string ComputeCameraIdentity(DeviceConfig camera)
 {
     return ComputeHash(new Dictionary<string, object> { { Resources.Messages.BA(), CreateSerializer().Serialize(camera) } });
 }
