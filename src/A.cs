@@ -200,7 +200,7 @@ private static DateTimeOffset EventTimestampOf2(ParkingEvent bk){return ParseDat
 private static string EventIdOf5(ParkingEvent bk){return bk.id;}private static bool IsCompleted(ParkingEvent bk){return bk.status==Resources.Messages.CS();}
 private static string SameText7(string bk){return bk;}
 private static bool IsPlateRegistration(ParkingEvent bk){return(bk.action==Resources.Messages.CP()||bk.action==Resources.Messages.CR())&&bk.status==Resources.Messages.CS()&&!string.IsNullOrWhiteSpace(bk.plate);}
-private static string NormalizedEventPlateOf(ParkingEvent bk){return NormalizePlate2(bk.plate);}
+private static string NormalizedEventPlateOf(ParkingEvent bk){return TrimUpperPlate(bk.plate);}
 private static string GroupKeyOf(IGrouping<string,ParkingEvent> bk){return bk.Key;}
 /// <summary>
 /// Each event's registration text is ordered by its parsed time, and the earliest text is returned
@@ -212,7 +212,7 @@ private static string EarliestRegistration(IGrouping<string,ParkingEvent> bk){re
 /// A payment time that cannot be parsed becomes DateTimeOffset.MaxValue, so undated payments sort
 /// after all dated ones, the opposite of event times.
 /// </summary>
-private static string CameraRecordPlateOf(CameraRecord bk){return NormalizePlate2(bk.plate);}private static DateTimeOffset PaymentRegisteredAtOf(PaymentRecord bk){return ParseDateOr(bk.registeredAt,DateTimeOffset.MaxValue);}
+private static string CameraRecordPlateOf(CameraRecord bk){return TrimUpperPlate(bk.plate);}private static DateTimeOffset PaymentRegisteredAtOf(PaymentRecord bk){return ParseDateOr(bk.registeredAt,DateTimeOffset.MaxValue);}
 private static string PaymentPlateOf(PaymentRecord bk){return bk.plate;}
 /// <summary>
 /// Uses the original registration time when present and falls back to the event's own time when

@@ -321,7 +321,7 @@ namespace CameraArchive
    // Returns null when a required field is empty, when the camera has no known plates, or when the
    // plate is already among them. In those cases nothing needs confirming.
    if(GetString(c,Resources.Messages.hP())==Resources.Messages.B())return null;
-   var camera=GetString(c,Resources.Messages.dn());var plate=NormalizePlate2(GetString(c,Resources.Messages.Bj()));var existing=BuildPlateLookup(camera);if(existing==null||existing.Count==0||existing.ContainsKey(plate))return null;
+   var camera=GetString(c,Resources.Messages.dn());var plate=TrimUpperPlate(GetString(c,Resources.Messages.Bj()));var existing=BuildPlateLookup(camera);if(existing==null||existing.Count==0||existing.ContainsKey(plate))return null;
    // The token hashes the camera, the uppercased plate, the id and the uppercased plates sorted
    // ordinally ignoring case. Any change to that set yields a different token.
    var plates=existing.Keys.OrderBy(v=>v,StringComparer.OrdinalIgnoreCase).ToArray();var token=ComputeSha256Base64(CreateSerializer().Serialize(new{camera,plate=plate.ToUpperInvariant(),id=GetString(c,Resources.Messages.aZ()),plates=plates.Select(v=>v.ToUpperInvariant()).ToArray()}));
@@ -373,7 +373,7 @@ namespace CameraArchive
     if(demo)l=samples[a.id];else if(a.reader==Resources.Messages.cs())l=QueryArchivedRecords(a,list,plate);else{try{l=ReadParkingRecords(a,list,plate);}catch(Exception ex){try{l=QueryArchivedRecords(a,list,plate);}catch(Exception ex2){throw new Exception(Resources.Messages.KR()+ex.Message+Resources.Messages.Eh()+ex2.Message);}}}
     // A match needs the record's list to equal the list being scanned and the normalized plates to
     // be equal.
-    if(l.Any(v=>v.list==list&&NormalizePlate2(v.plate)==NormalizePlate2(plate)))return true;
+    if(l.Any(v=>v.list==list&&TrimUpperPlate(v.plate)==TrimUpperPlate(plate)))return true;
    }
    return false;
   }
@@ -384,7 +384,7 @@ namespace CameraArchive
    var camera=FindCameraById(GetString(c,Resources.Messages.aZ()));var plate=GetString(c,Resources.Messages.Bj()).Trim();if(plate==Resources.Messages.B())throw new Exception(Resources.Messages.Kr());if(IsSameVendor(camera))RejectBacktick(plate);ValidateLocation(c);var unavailable=HasValidSettings(c);try{if(HasPlate(camera,plate))throw new Exception(Resources.Messages.KS());}catch(Exception ex){throw new Exception(Resources.Messages.Ks()+camera.name+Resources.Messages.CT()+ex.Message);}
    // When HasValidSettings returns true, the cross-camera scan is skipped and only the projection
    // is returned. Otherwise every camera's records are searched for the normalized plate.
-   var other=new List<object>();if(unavailable)return new{cameras=other,failures=Resources.Messages.B(),disclosure=BuildProjection(c,confirm)};foreach(var a in cameras){var cons=LoadCameraRecords(a);foreach(var rec in cons.Where(v=>NormalizePlate2(v.plate)==NormalizePlate2(plate)))other.Add(new{id=a.id,name=a.name,list=rec.list,recordId=rec.id,localPlate=rec.plate,registrationLocation=rec.registrationLocation});}
+   var other=new List<object>();if(unavailable)return new{cameras=other,failures=Resources.Messages.B(),disclosure=BuildProjection(c,confirm)};foreach(var a in cameras){var cons=LoadCameraRecords(a);foreach(var rec in cons.Where(v=>TrimUpperPlate(v.plate)==TrimUpperPlate(plate)))other.Add(new{id=a.id,name=a.name,list=rec.list,recordId=rec.id,localPlate=rec.plate,registrationLocation=rec.registrationLocation});}
    // Matches are sorted by their own serialized text, so the token stays the same whatever order
    // the cameras are enumerated in.
    var serializer=CreateSerializer();var order=serializer.Serialize(other.OrderBy(v=>CreateSerializer().Serialize(v),StringComparer.Ordinal).ToArray());var token=ComputeSha256Base64(order);

@@ -430,7 +430,7 @@ internal partial class ArchiveService : IDisposable {
         try {
             var exact = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             foreach (var receipt in ReadRows(folder)) {
-                string key = NormalizePlate2(receipt.plate);
+                string key = TrimUpperPlate(receipt.plate);
                 if (!exact.ContainsKey(key)) exact.Add(key, receipt.plate.Trim());
             }
             return exact;
@@ -441,7 +441,7 @@ internal partial class ArchiveService : IDisposable {
     /// <summary>
     /// Trims and upper-cases with invariant rules, so " ab1 " and "AB1" share a key.
     /// </summary>
-    private static string NormalizePlate2(string plate) {
+    private static string TrimUpperPlate(string plate) {
         string trimmed = plate.Trim();
         return new string(trimmed.Select(char.ToUpperInvariant).ToArray());
     }
