@@ -106,7 +106,7 @@ private static string DuplicateKeyOf2(IGrouping<string,StorageModels.VisitorReco
 /// its code to one of three online states. A camera access check then runs, and its own errors are
 /// swallowed so the loop keeps going.
 /// </summary>
-private void RunCloudSyncLoop(){while(!stopped&&!cloudStop.IsCancellationRequested){try{RunCloudCycle();}catch(Exception bk){lock(cloudStateGate){if(cloudOptions!=null){cloudOptions.lastError=bk.Message;ApiException bl=bk as ApiException;if(bl!=null){cloudOptions.enabled=false;cloudOptions.onlineState=bl.Code==Resources.Messages.Di()?Resources.Messages.Dk():bl.Code==Resources.Messages.DJ()?Resources.Messages.DK():Resources.Messages.Dj();}try{CheckCameraAccess();}catch{}}}}if(cloudStop.Token.WaitHandle.WaitOne(6000))return;}}
+private void RunCloudSyncLoop(){while(!stopped&&!cloudStop.IsCancellationRequested){try{RunCloudCycle();}catch(Exception bk){lock(cloudStateGate){if(cloudOptions!=null){cloudOptions.lastError=bk.Message;ApiException bl=bk as ApiException;if(bl!=null){cloudOptions.enabled=false;cloudOptions.onlineState=bl.Code==Resources.Messages.Di()?Resources.Messages.Dk():bl.Code==Resources.Messages.DJ()?Resources.Messages.DK():Resources.Messages.Dj();}try{SaveCloudOptions();}catch{}}}}if(cloudStop.Token.WaitHandle.WaitOne(6000))return;}}
 /// <summary>
 /// Reads the byte at the given index from the hex device key by taking two characters at offset
 /// index*2. With a key "0a1f", index 1 takes "1f", which gives 31. An index past the key's end

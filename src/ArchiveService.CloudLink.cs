@@ -142,7 +142,7 @@ namespace CameraArchive {
         /// Serializes the current cloudOptions to the encrypted options file; callers already
         /// holding cloudStateGate can call it because Monitor locks are re-entrant.
         /// </summary>
-        void CheckCameraAccess() {
+        void SaveCloudOptions() {
             lock (cloudStateGate) { FileProtection.WriteEncryptedFile(CloudOptionsFile, CreateSerializer().Serialize(cloudOptions)); }
         }
         /// <summary>
@@ -200,13 +200,13 @@ namespace CameraArchive {
                         cloudOptions.enabled = false;
                         cloudOptions.lastError = error.Message;
                         cloudOptions.onlineState = error.Code == Messages.Di() ? Messages.Dk() : error.Code == Messages.DJ() ? Messages.DK() : Messages.Dj();
-                        CheckCameraAccess();
+                        SaveCloudOptions();
                         throw;
                     }
                 }
                 // Disabling also clears the stored license and any previous error.
                 cloudOptions.enabled = mode == Messages.Bl(); cloudOptions.license = cloudOptions.enabled ? license : Messages.B(); cloudOptions.lastError = Messages.B();
-                CheckCameraAccess();
+                SaveCloudOptions();
             }
             // Runs for both modes; StartCloudWorker returns at once when a worker already exists.
             StartCloudWorker();

@@ -55,7 +55,7 @@ namespace CameraArchive {
             // the cloudMetadataNext time has passed.
             if (cloudOptions.deviceKey == Resources.Messages.B() || DateTime.UtcNow >= cloudMetadataNext) {
                 RefreshCloudMetadata(cloudOptions.license);
-                CheckCameraAccess();
+                SaveCloudOptions();
             }
             // A journal file whose phase is not the db() phase means the earlier command never
             // reached its final write. The journal is marked with phase db() and state dC(), or
@@ -157,10 +157,10 @@ namespace CameraArchive {
                         cloudOptions.usersHash = usersHash;
                     }
                     // Every successful batch updates lastContact, resets lastError to the B()
-                    // value and re-runs CheckCameraAccess.
+                    // value and re-runs SaveCloudOptions.
                     cloudOptions.lastContact = DateTime.UtcNow.ToString(Resources.Messages.p());
                     cloudOptions.lastError = Resources.Messages.B();
-                    CheckCameraAccess();
+                    SaveCloudOptions();
                 }
             }
             // Stops before taking a command if the service was stopped or the cloud was disabled
@@ -198,7 +198,7 @@ namespace CameraArchive {
             var response = PostCloudRequest(new Dictionary<string, object>{{ Resources.Messages.Dv(), Resources.Messages.dj() }, { Resources.Messages.aZ(), cloudJournal.id }, { Resources.Messages.di(), cloudJournal.lease }, { Resources.Messages.dK(), cloudJournal.state }, { Resources.Messages.dk(), cloudJournal.message }}, true);
             if (response.ContainsKey(Resources.Messages.dL())) {
                 cloudOptions.lastError = GetString(response, Resources.Messages.dL());
-                CheckCameraAccess();
+                SaveCloudOptions();
             }
             cloudJournal = null;
             FileProtection.WriteEncryptedFile(CloudJournalFile, Resources.Messages.dl());
