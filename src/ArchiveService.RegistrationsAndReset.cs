@@ -585,7 +585,7 @@ namespace CameraArchive {
         }
 
         /// <summary>
-        /// Same-vendor cameras outside demo mode go to AddRecord, and a Messages.Bs() type goes to
+        /// Same-vendor cameras outside demo mode go to SearchRecords, and a Messages.Bs() type goes to
         /// ParseRecords. Other requests need a valid date range, a plate and an offset from 0 to
         /// MaxParkingIds.
         /// </summary>
