@@ -309,7 +309,7 @@ namespace CameraArchive {
         /// Builds one row per stored vehicle for every camera listed in the backup index, pairing
         /// each with a receipt from the given map or, by default, the latest history receipts.
         /// </summary>
-        List<object> AsDictionary(Dictionary<string, ParkingEvent> receipts = null) {
+        List<object> BuildReceiptRecords(Dictionary<string, ParkingEvent> receipts = null) {
             var rows = new List<object>();
             var resolver = new LocationResolver(LoadFolders(), null);
             var index = BuildReceiptIndex((receipts ?? LoadLatestReceipts()).Values); var state = LoadBackupIndex();

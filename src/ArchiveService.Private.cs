@@ -97,7 +97,7 @@ namespace CameraArchive {
             lock (gate) {
                 projector.locations = new LocationResolver(LoadFolders(), null);
                 queue = LoadLatestReceipts();
-                queueRows = AsDictionary(queue);
+                queueRows = BuildReceiptRecords(queue);
                 users = accounts.BuildCloudCache();
                 vehicle = LoadLicense();
                 privacy = LoadLogoSettings();
