@@ -646,7 +646,7 @@ namespace CameraArchive
 		{
 			FolderHolder holder = new FolderHolder();
 			List<FolderEntry> folders = this.LoadFolders();
-			List<FolderRange> active = this.ComputeRowsHash(folders);
+			List<FolderRange> active = this.LoadIdRanges(folders);
 			// The mode is the route text after the Hr() prefix, so the route must start with that
 			// prefix, or Substring throws when the route is shorter.
 			string mode = route.Substring(Resources.Messages.Hr().Length);
@@ -756,7 +756,7 @@ namespace CameraArchive
 			List<FolderEntry> folders = this.LoadFolders();
 			// Ranges are computed from the same folder list that is passed to the resolver, so
 			// both reflect one read of the file.
-			return new LocationResolver(folders, this.ComputeRowsHash(folders));
+			return new LocationResolver(folders, this.LoadIdRanges(folders));
 		}
 
 		private bool HasValidSettings(Dictionary<string, object> settings)

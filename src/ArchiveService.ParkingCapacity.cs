@@ -387,7 +387,7 @@ namespace CameraArchive
             // Splits at the last dot; a null value, or one with nothing before the dot, gives
             // false.
             int bl = (bk ?? "").LastIndexOf(".", StringComparison.Ordinal);
-            return bl > 0 && IsIdInFolder(ComputeRowsHash(LoadFolders()), bk.Substring(0, bl), bk.Substring(bl + 1));
+            return bl > 0 && IsIdInFolder(LoadIdRanges(LoadFolders()), bk.Substring(0, bl), bk.Substring(bl + 1));
         }
         void ValidateOwnerRequest(Dictionary<string, object> bk)
         {

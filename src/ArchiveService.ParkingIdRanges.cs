@@ -107,7 +107,7 @@ internal partial class ArchiveService : IDisposable {
     /// Loads the stored ranges, or an empty list when the file does not exist yet; stored data is
     /// re-validated but not checked for overlap.
     /// </summary>
-    private List<FolderRange> ComputeRowsHash(List<FolderEntry> vehicles) {
+    private List<FolderRange> LoadIdRanges(List<FolderEntry> vehicles) {
         string path = Path.Combine(dataDir, Messages.V());
         if (!FileProtection.EncryptedFileExists(path))
             return new List<FolderRange>();
@@ -207,7 +207,7 @@ internal partial class ArchiveService : IDisposable {
         // Both bounds must match the Messages.hx() pattern before int.Parse is reached.
         if (!Regex.IsMatch(start, Messages.hx()) || !Regex.IsMatch(end, Messages.hx()))
             throw new Exception(Messages.hY());
-        List<FolderRange> ranges = ComputeRowsHash(vehicles);
+        List<FolderRange> ranges = LoadIdRanges(vehicles);
         // The width is the longer of the two bounds when that bound starts with Messages.Gi(),
         // otherwise 1.
         ranges.Add(new FolderRange { folder = vehicle.key, prefix = GetString(config, Messages.hy()).TrimStart(), suffix = GetString(config, Messages.hZ()).TrimEnd(), start = int.Parse(start, CultureInfo.InvariantCulture), end = int.Parse(end, CultureInfo.InvariantCulture), width = Math.Max(start.StartsWith(Messages.Gi(), StringComparison.Ordinal) ? start.Length : 1, end.StartsWith(Messages.Gi(), StringComparison.Ordinal) ? end.Length : 1) });
@@ -225,7 +225,7 @@ internal partial class ArchiveService : IDisposable {
         match.folder = folder;
         var vehicles = LoadFolders();
         var vehicle = vehicles.Find(match.Matches);
-        return vehicle != null && IsIdInFolder(ComputeRowsHash(vehicles), vehicle.key, plate);
+        return vehicle != null && IsIdInFolder(LoadIdRanges(vehicles), vehicle.key, plate);
     }
     /// <summary>
     /// Only ranges whose folder key matches exactly are considered; a null or empty folder never
@@ -281,7 +281,7 @@ internal partial class ArchiveService : IDisposable {
         string location = GetString(config, Messages.dn());
         // A missing folder, a location matching neither form, or an id outside the folder's ranges
         // all throw the same error.
-        if (vehicle == null || (location != folder && location != plate || prefix != Messages.B() && !IsIdInFolder(ComputeRowsHash(vehicles), vehicle.key, prefix)))
+        if (vehicle == null || (location != folder && location != plate || prefix != Messages.B() && !IsIdInFolder(LoadIdRanges(vehicles), vehicle.key, prefix)))
             throw new Exception(Messages.hz());
         return folder;
     }
@@ -294,7 +294,7 @@ internal partial class ArchiveService : IDisposable {
         var vehicles = LoadFolders();
         var vehicle = FindFolder(vehicles, GetString(config, Messages.gb()), GetString(config, Messages.GO()), true);
         string id = GetString(config, Messages.aZ());
-        if (vehicle == null || !IsIdInFolder(ComputeRowsHash(vehicles), vehicle.key, id))
+        if (vehicle == null || !IsIdInFolder(LoadIdRanges(vehicles), vehicle.key, id))
             throw new Exception(Messages.hz());
         settings.location = JoinKey(vehicle.key, id);
         settings.locations = new LocationResolver(vehicles, null);
