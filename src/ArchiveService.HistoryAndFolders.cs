@@ -652,7 +652,7 @@ namespace CameraArchive
 			string mode = route.Substring(Resources.Messages.Hr().Length);
 			if (mode == Resources.Messages.cc()) {
 				// The list mode returns before any lookup and leaves the file unchanged.
-				return BuildFolderIndex(folders, active);
+				return BuildFolderListing(folders, active);
 			}
 
 			// The lookup never returns deleted folders, so a folder can't be deleted twice or
@@ -718,7 +718,7 @@ namespace CameraArchive
 			// The whole list is written back, and the index is built from ranges computed before
 			// the change rather than computed again.
 			FileProtection.WriteEncryptedFile(Path.Combine(dataDir, Resources.Messages.u()), CreateSerializer().Serialize(folders));
-			return BuildFolderIndex(folders, active);
+			return BuildFolderListing(folders, active);
 		}
 
 		/// <summary>

@@ -186,7 +186,7 @@ internal partial class ArchiveService : IDisposable {
     /// Returns the ranges, projected with a folder-key lookup, together with the names of active
     /// folders and the keys and names of deleted folders.
     /// </summary>
-    private static object BuildFolderIndex(List<FolderEntry> vehicles, List<FolderRange> ranges) {
+    private static object BuildFolderListing(List<FolderEntry> vehicles, List<FolderRange> ranges) {
         var projector = new FolderRangeProjector();
         projector.byKey = vehicles.ToDictionary(vehicle => vehicle.key, StringComparer.Ordinal);
         var adjusted = ranges.Select(projector.Project).ToList();
@@ -214,7 +214,7 @@ internal partial class ArchiveService : IDisposable {
         string json = CreateSerializer().Serialize(ranges);
         ParseIdRanges(json, vehicles);
         FileProtection.WriteEncryptedFile(Path.Combine(dataDir, Messages.V()), json);
-        return BuildFolderIndex(vehicles, ranges);
+        return BuildFolderListing(vehicles, ranges);
     }
     /// <summary>
     /// Looks up an active folder by name and reports whether the plate is one of its range ids; an
