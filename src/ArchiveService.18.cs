@@ -227,8 +227,8 @@ namespace CameraArchive
                 // row's, and carries the ComputeHash value of the existing record.
                 q[Resources.Messages.cc()] = r.list; q[Resources.Messages.dV()] = r.list; q[Resources.Messages.DS()] = r.id; q[Resources.Messages.dU()] = r.plate; q[Resources.Messages.DV()] = ComputeHash(existing); q[Resources.Messages.dv()] = GetString(existing, Resources.Messages.dW()); q[Resources.Messages.bs()] = r.start; q[Resources.Messages.bT()] = r.end;
                 // When the camera already matches, only history is written; otherwise
-                // ProcessRequest performs the update.
-                result = MatchesExistingRecord(c, row, r, existing) ? WriteCameraRecord(c, row, r, existing, q, actor) : ProcessRequest(c, q, actor, false, true);
+                // PrepareAndSubmitRecord performs the update.
+                result = MatchesExistingRecord(c, row, r, existing) ? WriteCameraRecord(c, row, r, existing, q, actor) : PrepareAndSubmitRecord(c, q, actor, false, true);
             }
             // The result is round-tripped through the serializer so that any result type can be
             // checked for an EA() entry equal to true. The method returns true only when no record

@@ -1175,7 +1175,7 @@ namespace CameraArchive
 				}
 				else if (this.Request.path == Resources.Messages.dw() || this.Request.path == Resources.Messages.dX())
 				{
-					result = this.Client.Host.ProcessRequest(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username, this.Request.path == Resources.Messages.dX(), false);
+					result = this.Client.Host.PrepareAndSubmitRecord(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username, this.Request.path == Resources.Messages.dX(), false);
 				}
 				else if (this.Request.path == Resources.Messages.tL())
 				{

@@ -130,7 +130,7 @@ namespace CameraArchive
 
             public object RunImport() { return owner.CreateReservation(camera, request, false); }
 
-            public object RunChange() { return owner.ProcessRequest(camera, request, user.username, operation == Messages.dN(), false); }
+            public object RunChange() { return owner.PrepareAndSubmitRecord(camera, request, user.username, operation == Messages.dN(), false); }
 
             public bool MatchesRecord(StorageModels.VisitorRecord record) { return record.list == (GetString(request, Messages.dV()) == Messages.B() ? GetString(request, Messages.cc()) : GetString(request, Messages.dV())) && NormalizePlate(record.plate) == NormalizePlate(GetString(request, Messages.Bj())); }
         }

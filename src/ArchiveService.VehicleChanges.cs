@@ -3,7 +3,7 @@
  * line in a history file chosen from the record's time. ExecuteCheckedAction and ExecuteLogged
  * wrap an operation the same way: CreateHistoryRecord writes a first line before the work runs,
  * then UpdateRecordStatus appends a second line with the final status and calls HandleChange.
- * ProcessRequest and SubmitRecord edit a camera record only when a fresh read hashes, through
+ * PrepareAndSubmitRecord and SubmitRecord edit a camera record only when a fresh read hashes, through
  * ComputeHash, to the DV value the caller sent. After writing, they read the record back to
  * confirm it. Shared state includes importedTransferJobId, set for a call by RunWithImportedJob,
  * cloudCurrentRequestId, the decodedHistoryFiles cache guarded by DecodedHistoryGate, and the demo
@@ -314,7 +314,7 @@ namespace CameraArchive
         /// Completes an edit request before SubmitRecord runs. Deletes, and callers passing true
         /// for the last parameter, skip this step.
         /// </summary>
-        private object ProcessRequest(DeviceConfig camera, Dictionary<string, object> request, string actor, bool delete, bool trusted = false)
+        private object PrepareAndSubmitRecord(DeviceConfig camera, Dictionary<string, object> request, string actor, bool delete, bool trusted = false)
         {
             if (!trusted && !delete)
             {
@@ -389,7 +389,7 @@ namespace CameraArchive
             if (GetString(request, Resources.Messages.aC()) != Resources.Messages.Cz()) throw new Exception(Resources.Messages.Fp());
             var fetched = FetchRecordDetails(camera, list, id, previousPlate);
             // The hash is checked again here because SubmitRecord can be called without
-            // ProcessRequest.
+            // PrepareAndSubmitRecord.
             if (GetString(request, Resources.Messages.DV()) != ComputeHash(fetched)) throw new Exception(Resources.Messages.gh());
             // Edits go onto a copy of the fetched record, so fields the request does not mention
             // are written back unchanged.
