@@ -1147,7 +1147,7 @@ namespace CameraArchive
 				}
 				else if (this.Request.path == Resources.Messages.KE())
 				{
-					result = this.Client.Host.RememberDevice(this.Context.parameters);
+					result = this.Client.Host.ProbeCamera(this.Context.parameters);
 				}
 				else if (this.Request.path == Resources.Messages.jZ())
 				{

@@ -30,7 +30,7 @@ namespace CameraArchive {
         /// value equals Messages.B(), or uses Messages.ct() for a new camera. It then validates and
         /// probes the device, returning success, a message and elapsed milliseconds.
         /// </summary>
-        object RememberDevice(Dictionary<string, object> request) {
+        object ProbeCamera(Dictionary<string, object> request) {
             var lookup = new CameraIdMatcher { id = GetString(request, Messages.aZ()) };
             var existing = cameras.Find(lookup.Matches);
             var device = new DeviceConfig {
