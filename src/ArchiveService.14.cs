@@ -381,8 +381,8 @@ namespace CameraArchive
   {
    // Rejects an empty plate and validates the location. If the plate already exists on the target
    // camera, that error is wrapped with the camera name, like any other lookup error.
-   var camera=FindCameraById(GetString(c,Resources.Messages.aZ()));var plate=GetString(c,Resources.Messages.Bj()).Trim();if(plate==Resources.Messages.B())throw new Exception(Resources.Messages.Kr());if(IsSameVendor(camera))RejectBacktick(plate);ValidateLocation(c);var unavailable=HasValidSettings(c);try{if(HasPlate(camera,plate))throw new Exception(Resources.Messages.KS());}catch(Exception ex){throw new Exception(Resources.Messages.Ks()+camera.name+Resources.Messages.CT()+ex.Message);}
-   // When HasValidSettings returns true, the cross-camera scan is skipped and only the projection
+   var camera=FindCameraById(GetString(c,Resources.Messages.aZ()));var plate=GetString(c,Resources.Messages.Bj()).Trim();if(plate==Resources.Messages.B())throw new Exception(Resources.Messages.Kr());if(IsSameVendor(camera))RejectBacktick(plate);ValidateLocation(c);var unavailable=TryResolveFolderLocation(c);try{if(HasPlate(camera,plate))throw new Exception(Resources.Messages.KS());}catch(Exception ex){throw new Exception(Resources.Messages.Ks()+camera.name+Resources.Messages.CT()+ex.Message);}
+   // When TryResolveFolderLocation returns true, the cross-camera scan is skipped and only the projection
    // is returned. Otherwise every camera's records are searched for the normalized plate.
    var other=new List<object>();if(unavailable)return new{cameras=other,failures=Resources.Messages.B(),disclosure=BuildProjection(c,confirm)};foreach(var a in cameras){var cons=LoadCameraRecords(a);foreach(var rec in cons.Where(v=>TrimUpperPlate(v.plate)==TrimUpperPlate(plate)))other.Add(new{id=a.id,name=a.name,list=rec.list,recordId=rec.id,localPlate=rec.plate,registrationLocation=rec.registrationLocation});}
    // Matches are sorted by their own serialized text, so the token stays the same whatever order

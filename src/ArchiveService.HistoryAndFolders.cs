@@ -759,7 +759,7 @@ namespace CameraArchive
 			return new LocationResolver(folders, this.LoadIdRanges(folders));
 		}
 
-		private bool HasValidSettings(Dictionary<string, object> settings)
+		private bool TryResolveFolderLocation(Dictionary<string, object> settings)
 		{
 			return this.TryUpdateLocation(settings);
 		}
