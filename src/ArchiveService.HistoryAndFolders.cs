@@ -194,7 +194,7 @@ namespace CameraArchive
 		/// <summary>
 		/// Computes the hash over the values of one stored record and its registration.
 		/// </summary>
-		private string ToRawRecord(DeviceConfig camera, StorageModels.VisitorRecord record, CameraInfo registration)
+		private string ComputeRegistrationHash(DeviceConfig camera, StorageModels.VisitorRecord record, CameraInfo registration)
 		{
 			// The stored record supplies the camera, id and list, while the registration supplies
 			// the remaining fields. A change to any of them changes the hash that GetRecordDetails
@@ -214,9 +214,9 @@ namespace CameraArchive
 			// the last four fields of the response.
 			bool fileUnavailable = record.id.StartsWith(Resources.Messages.gg(), StringComparison.Ordinal);
 			ParkingEvent plan = this.FindCurrentRecord(camera.id, record.list, record.plate);
-			// The price stays null when no current record is found. The hash built by ToRawRecord
+			// The price stays null when no current record is found. The hash built by ComputeRegistrationHash
 			// is returned so that a later save can prove the client saw these exact values.
-			return new FullListingRecord<decimal?, string, VehicleRecord, string, bool, bool, bool, string, int, bool, bool, bool, bool>(plan == null ? (decimal?)null : plan.price, plan == null || plan.currency == Resources.Messages.B() ? Resources.Messages.b() : plan.currency, new LocationResolver(this.LoadFolders(), null).ApplyLocation(new VehicleRecord { id = record.id, plate = record.plate, list = record.list, name = registration.name, phone = registration.phone, registrationLocation = registration.location, start = record.start, end = record.end, status = Resources.Messages.gY(), raw = record.raw }), this.ToRawRecord(camera, record, registration), true, true, false, Resources.Messages.B(), 512, fileUnavailable, fileUnavailable, fileUnavailable, fileUnavailable);
+			return new FullListingRecord<decimal?, string, VehicleRecord, string, bool, bool, bool, string, int, bool, bool, bool, bool>(plan == null ? (decimal?)null : plan.price, plan == null || plan.currency == Resources.Messages.B() ? Resources.Messages.b() : plan.currency, new LocationResolver(this.LoadFolders(), null).ApplyLocation(new VehicleRecord { id = record.id, plate = record.plate, list = record.list, name = registration.name, phone = registration.phone, registrationLocation = registration.location, start = record.start, end = record.end, status = Resources.Messages.gY(), raw = record.raw }), this.ComputeRegistrationHash(camera, record, registration), true, true, false, Resources.Messages.B(), 512, fileUnavailable, fileUnavailable, fileUnavailable, fileUnavailable);
 		}
 
 		/// <summary>
@@ -234,7 +234,7 @@ namespace CameraArchive
 			// The save needs the confirmation value and a hash that still equals the hash of the
 			// current values. Any edit made since the details were read changes the hash and
 			// rejects this request.
-			if (GetString(request, Resources.Messages.aC()) != Resources.Messages.Cz() || this.ToRawRecord(camera, rowMatcher.row, current) != GetString(request, Resources.Messages.DV())) {
+			if (GetString(request, Resources.Messages.aC()) != Resources.Messages.Cz() || this.ComputeRegistrationHash(camera, rowMatcher.row, current) != GetString(request, Resources.Messages.DV())) {
 				throw new Exception(Resources.Messages.gy());
 			}
 

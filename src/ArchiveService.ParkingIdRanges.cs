@@ -41,7 +41,7 @@ internal partial class ArchiveService : IDisposable {
         if (active != null) {
             CameraInfo vehicle = ParkedVehicles()[BuildPlateKey(device.id, active.plate)];
             info = new VehicleRecord { plate = active.plate, name = vehicle.name, phone = vehicle.phone, registrationLocation = vehicle.location, start = active.start, end = active.end };
-            previousLocation = ToRawRecord(device, active, vehicle);
+            previousLocation = ComputeRegistrationHash(device, active, vehicle);
         } else {
             // New visitor: phones with the Messages.gg() prefix are refused before any details are
             // fetched.
