@@ -520,7 +520,7 @@ namespace CameraArchive
             if (action.StartsWith(Resources.Messages.cJ())) return HandleRequest(action, body, sessionSecret);
             if (action == Resources.Messages.cj()) return QueryBackups(body);
             if (action == Resources.Messages.cK()) return RestoreFromRequest(body);
-            if (action == Resources.Messages.ck()) return RestoreFromBackup(body);
+            if (action == Resources.Messages.ck()) return ResetApplication(body);
             if (action == Resources.Messages.cL()) return BuildBackupStatus();
             if (action == Resources.Messages.cl())
             {

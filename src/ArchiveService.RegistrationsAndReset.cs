@@ -4,7 +4,7 @@
  * LoadRegistrations takes the gate lock and lists the history files in order. It returns a cached
  * view whose identity still matches that list; otherwise it replays the history through
  * BuildRegistrations. FindPreservedRecord and ApplyRegistrations both read through
- * LoadRegistrations. RestoreFromBackup takes gate, the native archive pause, ArchiveLocalStoreGate
+ * LoadRegistrations. ResetApplication takes gate, the native archive pause, ArchiveLocalStoreGate
  * and cloudCycleGate in that order, stages existing entries aside, writes fresh account and cloud
  * option files, and moves everything back if a step fails before commit.
  */
@@ -311,7 +311,7 @@ namespace CameraArchive {
         /// Messages.aC() and a mode of Messages.Ky() or Messages.KZ(). Only Messages.KZ() writes an
         /// encrypted backup, and its password must be 8 to 128 characters.
         /// </summary>
-        private object RestoreFromBackup(Dictionary<string, object> request) {
+        private object ResetApplication(Dictionary<string, object> request) {
             string mode = GetString(request, Messages.Kx());
             if (GetString(request, Messages.aC()) != Messages.KY() || (mode != Messages.Ky() && mode != Messages.KZ())) {
                 throw new Exception(Messages.Kz());
