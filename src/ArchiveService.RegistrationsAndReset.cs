@@ -278,7 +278,7 @@ namespace CameraArchive {
         /// Deletes recursively only a folder under root whose name starts with Messages.Kv(), the
         /// prefix given to staging folders when they are created.
         /// </summary>
-        private static void DeleteBackupFolder(string folder, string root) {
+        private static void DeleteStagingFolder(string folder, string root) {
             if (!IsPathWithin(folder, root) || !Path.GetFileName(folder).StartsWith(Messages.Kv(), StringComparison.Ordinal)) {
                 throw new IOException(Messages.KW());
             }
@@ -408,7 +408,7 @@ namespace CameraArchive {
                     }
 
                     // The staging folder sits inside the data root and carries the Messages.Kv()
-                    // prefix, so DeleteBackupFolder will accept it.
+                    // prefix, so DeleteStagingFolder will accept it.
                     stagingFolder = Path.Combine(dataRoot, Messages.Kv() + Guid.NewGuid().ToString(Messages.af()));
                     Directory.CreateDirectory(stagingFolder);
                     string backupFile = Path.Combine(stagingFolder, Messages.kc());
@@ -505,9 +505,9 @@ namespace CameraArchive {
                     // back, and a failed cleanup still reports success.
                     committed = true;
                     try {
-                        DeleteBackupFolder(stagingFolder, dataRoot);
+                        DeleteStagingFolder(stagingFolder, dataRoot);
                         if (backupStagingFolder != Messages.B()) {
-                            DeleteBackupFolder(backupStagingFolder, ApplicationBackupFolder);
+                            DeleteStagingFolder(backupStagingFolder, ApplicationBackupFolder);
                         }
                     }
                     catch {
@@ -547,11 +547,11 @@ namespace CameraArchive {
                         }
 
                         if (Directory.Exists(stagingFolder)) {
-                            DeleteBackupFolder(stagingFolder, dataDir);
+                            DeleteStagingFolder(stagingFolder, dataDir);
                         }
 
                         if (backupStagingFolder != Messages.B() && Directory.Exists(backupStagingFolder)) {
-                            DeleteBackupFolder(backupStagingFolder, ApplicationBackupFolder);
+                            DeleteStagingFolder(backupStagingFolder, ApplicationBackupFolder);
                         }
                     }
 
