@@ -214,7 +214,7 @@ namespace CameraArchive
         /// Hashes one record dictionary after NormalizeJson. ConfirmRestore compares two
         /// dictionaries by these hashes rather than key by key.
         /// </summary>
-        string EncodeDictionary(Dictionary<string, object> values)
+        string ComputeRecordHash(Dictionary<string, object> values)
         {
             return ComputeHash(new Dictionary<string, object> { { Resources.Messages.Cv(), NormalizeJson((object)values) } });
         }
@@ -393,7 +393,7 @@ namespace CameraArchive
                                     // A new plate must still be absent. An existing one must still
                                     // hash the same as the stored snapshot, so edits made after
                                     // the export abort the row.
-                                    if (existing != null && (found == null || EncodeDictionary(found) != EncodeDictionary(existing.raw))) throw new Exception(Resources.Messages.cE());
+                                    if (existing != null && (found == null || ComputeRecordHash(found) != ComputeRecordHash(existing.raw))) throw new Exception(Resources.Messages.cE());
                                     object startVersion;
                                     if (!listCounts.TryGetValue(row.list, out startVersion))
                                     {
