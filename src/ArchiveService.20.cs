@@ -1171,7 +1171,7 @@ namespace CameraArchive
 				}
 				else if (this.Request.path == Resources.Messages.Ka())
 				{
-					result = this.Client.Host.AddRecord(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters);
+					result = this.Client.Host.GetRecordForEdit(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters);
 				}
 				else if (this.Request.path == Resources.Messages.dw() || this.Request.path == Resources.Messages.dX())
 				{

@@ -289,7 +289,7 @@ namespace CameraArchive
         /// Prepares a record for editing and returns the current details with the hash the client
         /// must send back.
         /// </summary>
-        private object AddRecord(DeviceConfig camera, Dictionary<string, object> request)
+        private object GetRecordForEdit(DeviceConfig camera, Dictionary<string, object> request)
         {
             // ResolveListKey is called only to reject an unknown list early.
             string list = GetString(request, Resources.Messages.cc()); ResolveListKey(list);
