@@ -1117,7 +1117,7 @@ namespace CameraArchive
 				{
 					// The camera comes from FindCameraById using the aZ() parameter and is passed
 					// on as returned.
-					result = this.Client.Host.CreateRegistration(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username);
+					result = this.Client.Host.SubmitOwnerChange(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username);
 				}
 				else if (this.Request.path.StartsWith(Resources.Messages.tk()))
 				{

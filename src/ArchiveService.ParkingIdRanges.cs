@@ -27,7 +27,7 @@ internal partial class ArchiveService : IDisposable {
     /// built refuses the change unless the caller sends back the same previous-state value computed
     /// here.
     /// </summary>
-    private object CreateRegistration(DeviceConfig device, Dictionary<string, object> config, string reader) {
+    private object SubmitOwnerChange(DeviceConfig device, Dictionary<string, object> config, string reader) {
         string plate = GetString(config, Messages.cc());
         string phone = GetString(config, Messages.DS());
         string name = GetString(config, Messages.dU());
