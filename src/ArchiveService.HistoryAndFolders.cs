@@ -295,7 +295,7 @@ namespace CameraArchive
 			this.UpdateOwnerDetails(stateTarget, request, !remove);
 			stateTarget.localPhone = !remove;
 			stateTarget.phoneNumber = replacement == null ? Resources.Messages.B() : replacement.phone;
-			ApplyPayment(stateTarget, options);
+			ApplyChangeOptions(stateTarget, options);
 			try {
 				// The old key is removed before the new one is added, so changing the plate moves
 				// the registration instead of leaving a copy under the old plate.

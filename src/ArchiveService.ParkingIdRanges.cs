@@ -90,7 +90,7 @@ internal partial class ArchiveService : IDisposable {
     /// Copies change and payment details onto an event log; a null payment leaves the log
     /// untouched.
     /// </summary>
-    private static void ApplyPayment(ParkingEvent log, ChangeOptions payment) {
+    private static void ApplyChangeOptions(ParkingEvent log, ChangeOptions payment) {
         if (payment == null)
             return;
         log.registrationLocation = payment.location;

@@ -442,7 +442,7 @@ namespace CameraArchive
                 // record.
                 record.localPhone = !delete && !fetched.ContainsKey(Resources.Messages.EI());
                 if (record.localPhone) record.phoneNumber = phone;
-                ApplyPayment(record, options);
+                ApplyChangeOptions(record, options);
                 try
                 {
                     Dictionary<string, object> back = null;
