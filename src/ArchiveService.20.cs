@@ -1298,7 +1298,7 @@ namespace CameraArchive
 					// Snapshots and the stored camera are released by id before the object leaves
 					// the in-memory list.
 					this.Client.Host.ReleaseSnapshots(removed.id);
-					this.Client.Host.RemoveCamera(removed.id);
+					this.Client.Host.RemoveCameraCapacity(removed.id);
 					this.Client.Host.cameras.Remove(removed);
 					// Outside demo mode the shortened list is saved; in demo mode the archive
 					// camera configuration is refreshed instead. Both branches return the updated

@@ -381,7 +381,7 @@ namespace CameraArchive
         /// <summary>
         /// The file is rewritten only when the camera actually had an entry.
         /// </summary>
-        void RemoveCamera(string bk) { var bl = LoadCapacityStore(); if (bl.cameras.Remove(bk)) FileProtection.WriteEncryptedFile(ParkingCapacityFile, CreateSerializer().Serialize(bl)); }
+        void RemoveCameraCapacity(string bk) { var bl = LoadCapacityStore(); if (bl.cameras.Remove(bk)) FileProtection.WriteEncryptedFile(ParkingCapacityFile, CreateSerializer().Serialize(bl)); }
         bool IsConfirmedToken(string bk)
         {
             // Splits at the last dot; a null value, or one with nothing before the dot, gives
