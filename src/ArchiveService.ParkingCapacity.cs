@@ -382,7 +382,7 @@ namespace CameraArchive
         /// The file is rewritten only when the camera actually had an entry.
         /// </summary>
         void RemoveCameraCapacity(string bk) { var bl = LoadCapacityStore(); if (bl.cameras.Remove(bk)) FileProtection.WriteEncryptedFile(ParkingCapacityFile, CreateSerializer().Serialize(bl)); }
-        bool IsConfirmedToken(string bk)
+        bool IsParkingIdLocation(string bk)
         {
             // Splits at the last dot; a null value, or one with nothing before the dot, gives
             // false.

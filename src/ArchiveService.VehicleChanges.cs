@@ -323,9 +323,9 @@ namespace CameraArchive
                 if (visitor != null)
                 {
                     CameraInfo parked = ParkedVehicles()[BuildPlateKey(camera.id, visitor.plate)];
-                    // A record whose parked location is a confirmed token cannot be edited this
-                    // way.
-                    if (IsConfirmedToken(parked.location)) throw new Exception(Resources.Messages.Ep());
+                    // A record whose parked location is a parking id of a folder cannot be edited
+                    // this way.
+                    if (IsParkingIdLocation(parked.location)) throw new Exception(Resources.Messages.Ep());
                     // The request is copied before its fields are overwritten, so the caller's
                     // dictionary stays unchanged.
                     request = new Dictionary<string, object>(request);

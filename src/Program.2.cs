@@ -85,7 +85,7 @@ namespace CameraArchive
             // The record is wrapped in a one-element list because ApplyRegistrations takes a list.
             // The check and the field copies below read p after this call.
             this.ApplyRegistrations(q, n);
-            if (IsConfirmedToken(p.registrationLocation))
+            if (IsParkingIdLocation(p.registrationLocation))
                 throw new Exception(Resources.Messages.Ep());
 
             l[Resources.Messages.z()] = p.name;
