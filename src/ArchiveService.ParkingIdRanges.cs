@@ -27,117 +27,117 @@ internal partial class ArchiveService : IDisposable {
     /// built refuses the change unless the caller sends back the same previous-state value computed
     /// here.
     /// </summary>
-    private object SubmitOwnerChange(DeviceConfig device, Dictionary<string, object> config, string reader) {
-        string plate = GetString(config, Messages.cc());
-        string phone = GetString(config, Messages.DS());
-        string name = GetString(config, Messages.dU());
-        ResolveListKey(plate);
-        StorageModels.VisitorRecord active = FindRecord(device, plate, phone, name);
-        VehicleRecord info;
-        string previousLocation;
-        string location = Messages.B();
+    private object SubmitOwnerChange(DeviceConfig device, Dictionary<string, object> request, string actor) {
+        string list = GetString(request, Messages.cc());
+        string id = GetString(request, Messages.DS());
+        string previousPlate = GetString(request, Messages.dU());
+        ResolveListKey(list);
+        StorageModels.VisitorRecord visitor = FindRecord(device, list, id, previousPlate);
+        VehicleRecord vehicle;
+        string hash;
+        string remark = Messages.B();
         // Known visitor: current name, phone and location come from the parked-vehicle entry keyed
-        // by device id and the record's plate, and location keeps the Messages.B() value.
-        if (active != null) {
-            CameraInfo vehicle = ParkedVehicles()[BuildPlateKey(device.id, active.plate)];
-            info = new VehicleRecord { plate = active.plate, name = vehicle.name, phone = vehicle.phone, registrationLocation = vehicle.location, start = active.start, end = active.end };
-            previousLocation = ComputeRegistrationHash(device, active, vehicle);
+        // by device id and the record's plate, and remark keeps the Messages.B() value.
+        if (visitor != null) {
+            CameraInfo parked = ParkedVehicles()[BuildPlateKey(device.id, visitor.plate)];
+            vehicle = new VehicleRecord { plate = visitor.plate, name = parked.name, phone = parked.phone, registrationLocation = parked.location, start = visitor.start, end = visitor.end };
+            hash = ComputeRegistrationHash(device, visitor, parked);
         } else {
-            // New visitor: phones with the Messages.gg() prefix are refused before any details are
+            // New visitor: ids with the Messages.gg() prefix are refused before any details are
             // fetched.
-            if (phone.StartsWith(Messages.gg(), StringComparison.Ordinal))
+            if (id.StartsWith(Messages.gg(), StringComparison.Ordinal))
                 throw new Exception(Messages.gy());
-            Dictionary<string, object> details = FetchRecordDetails(device, plate, phone, name);
-            info = ParseParkingRecord(ToStringDictionary(details), plate);
+            Dictionary<string, object> details = FetchRecordDetails(device, list, id, previousPlate);
+            vehicle = ParseParkingRecord(ToStringDictionary(details), list);
             // The fetched registration is applied before the change is checked, so the stored
             // state is updated even if the echo check below throws.
-            ApplyRegistrations(device, new List<VehicleRecord> { info });
-            previousLocation = ComputeHash(details);
-            location = GetString(details, Messages.dW());
+            ApplyRegistrations(device, new List<VehicleRecord> { vehicle });
+            hash = ComputeHash(details);
+            remark = GetString(details, Messages.dW());
         }
         // Both the echoed previous-state value and the Messages.aC() confirmation flag must match,
         // otherwise nothing is submitted.
-        if (previousLocation != GetString(config, Messages.DV()) || GetString(config, Messages.aC()) != Messages.Cz())
+        if (hash != GetString(request, Messages.DV()) || GetString(request, Messages.aC()) != Messages.Cz())
             throw new Exception(Messages.gh());
         // BuildOwnerChange decides which fields really changed; unchanged owner or phone fields
         // fall back to the current values instead of the submitted text.
-        ChangeOptions payment = BuildOwnerChange(info, config);
+        ChangeOptions options = BuildOwnerChange(vehicle, request);
         var record = new Dictionary<string, object> {
             { Messages.aZ(), device.id },
-            { Messages.cc(), plate },
-            { Messages.dV(), plate },
-            { Messages.DS(), phone },
-            { Messages.dU(), name },
-            { Messages.DV(), previousLocation },
+            { Messages.cc(), list },
+            { Messages.dV(), list },
+            { Messages.DS(), id },
+            { Messages.dU(), previousPlate },
+            { Messages.DV(), hash },
             { Messages.aC(), Messages.Cz() },
-            { Messages.Bj(), GetString(config, Messages.Bj()).Trim() },
-            { Messages.z(), payment.ownerChanged ? GetString(config, "ownerName").Trim() : info.name ?? Messages.B() },
-            { Messages.DT(), payment.phoneChanged ? GetString(config, "ownerPhone").Trim() : info.phone ?? Messages.B() },
-            { Messages.dn(), info.registrationLocation },
-            { Messages.dv(), location },
-            { Messages.bs(), info.start ?? Messages.B() },
-            { Messages.bT(), info.end ?? Messages.B() },
+            { Messages.Bj(), GetString(request, Messages.Bj()).Trim() },
+            { Messages.z(), options.ownerChanged ? GetString(request, "ownerName").Trim() : vehicle.name ?? Messages.B() },
+            { Messages.DT(), options.phoneChanged ? GetString(request, "ownerPhone").Trim() : vehicle.phone ?? Messages.B() },
+            { Messages.dn(), vehicle.registrationLocation },
+            { Messages.dv(), remark },
+            { Messages.bs(), vehicle.start ?? Messages.B() },
+            { Messages.bT(), vehicle.end ?? Messages.B() },
         };
         // These two optional fields are copied only when the caller sent them, so absent keys stay
         // absent in the submitted record.
-        if (config.ContainsKey(Messages.Gn()))
-            record[Messages.Gn()] = config[Messages.Gn()];
-        if (config.ContainsKey(Messages.GN()))
-            record[Messages.GN()] = config[Messages.GN()];
-        return SubmitRecord(device, record, reader, false, false, payment);
+        if (request.ContainsKey(Messages.Gn()))
+            record[Messages.Gn()] = request[Messages.Gn()];
+        if (request.ContainsKey(Messages.GN()))
+            record[Messages.GN()] = request[Messages.GN()];
+        return SubmitRecord(device, record, actor, false, false, options);
     }
     /// <summary>
-    /// Copies change and payment details onto an event log; a null payment leaves the log
+    /// Copies change and payment details onto an event log; null options leave the log
     /// untouched.
     /// </summary>
-    private static void ApplyChangeOptions(ParkingEvent log, ChangeOptions payment) {
-        if (payment == null)
+    private static void ApplyChangeOptions(ParkingEvent log, ChangeOptions options) {
+        if (options == null)
             return;
-        log.registrationLocation = payment.location;
-        log.previousRegistrationLocation = payment.location;
-        log.previousOwnerName = payment.previousName;
-        log.previousPhoneNumber = payment.previousPhone;
-        log.price = payment.payment;
-        log.currency = payment.currency;
+        log.registrationLocation = options.location;
+        log.previousRegistrationLocation = options.location;
+        log.previousOwnerName = options.previousName;
+        log.previousPhoneNumber = options.previousPhone;
+        log.price = options.payment;
+        log.currency = options.currency;
         // The extra-payment flag is true only when a payment amount is present.
-        log.additionalIdPayment = payment.payment != null;
+        log.additionalIdPayment = options.payment != null;
     }
 
     /// <summary>
     /// Loads the stored ranges, or an empty list when the file does not exist yet; stored data is
     /// re-validated but not checked for overlap.
     /// </summary>
-    private List<FolderRange> LoadIdRanges(List<FolderEntry> vehicles) {
+    private List<FolderRange> LoadIdRanges(List<FolderEntry> folders) {
         string path = Path.Combine(dataDir, Messages.V());
         if (!FileProtection.EncryptedFileExists(path))
             return new List<FolderRange>();
-        return ParseIdRanges(FileProtection.ReadEncryptedFile(path), vehicles, false);
+        return ParseIdRanges(FileProtection.ReadEncryptedFile(path), folders, false);
     }
 
     /// <summary>
     /// Validates every range and the id budgets, throwing on the first bad one; a null
     /// deserialization result is also an error.
     /// </summary>
-    private static List<FolderRange> ParseIdRanges(string json, List<FolderEntry> vehicles, bool checkOverlap = true) {
+    private static List<FolderRange> ParseIdRanges(string json, List<FolderEntry> folders, bool checkOverlap = true) {
         var ranges = CreateSerializer().Deserialize<List<FolderRange>>(json);
         if (ranges == null)
             throw new Exception(Messages.hU());
-        var folders = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
+        var idsByFolder = new Dictionary<string, HashSet<string>>(StringComparer.Ordinal);
         var assigned = new Dictionary<string, int>(StringComparer.Ordinal);
-        var vehicleByKey = vehicles.ToDictionary(vehicle => vehicle.key, StringComparer.Ordinal);
+        var folderByKey = folders.ToDictionary(folder => folder.key, StringComparer.Ordinal);
         int totalIds = 0;
         foreach (var range in ranges) {
             // Each range must name a known folder, use short control-free prefix and suffix text
             // with no leading or trailing padding on the outer edges, and keep 0 <= start <= end
             // <= 999999 and width 1..6. Its longest formatted id, joined to the folder key or
             // name, must fit in 160 characters.
-            if (range == null || range.folder == null || !vehicleByKey.TryGetValue(range.folder, out var vehicle) ||
+            if (range == null || range.folder == null || !folderByKey.TryGetValue(range.folder, out var folder) ||
                 !IsSafeText(range.prefix) || !IsSafeText(range.suffix) ||
                 range.prefix != range.prefix.TrimStart() || range.suffix != range.suffix.TrimEnd() ||
                 range.start < 0 || range.end < range.start || range.end > 999999 ||
                 range.width < 1 || range.width > 6 ||
                 JoinKey(range.folder, FormatId(range, range.end)).Length > 160 ||
-                JoinKey(vehicle.name, FormatId(range, range.end)).Length > 160)
+                JoinKey(folder.name, FormatId(range, range.end)).Length > 160)
                 throw new Exception(Messages.hu());
             // Range 10..19 gives 10 ids; end is at most 999999, so this cannot overflow.
             int rangeIds = range.end - range.start + 1;
@@ -146,20 +146,20 @@ internal partial class ArchiveService : IDisposable {
             // overflow; deleted folders count against their own folder limit but not the overall
             // MaxParkingIds total.
             if (rangeIds > MaxParkingIdsPerFolder - folderIds ||
-                (!vehicle.deleted && rangeIds > MaxParkingIds - totalIds))
+                (!folder.deleted && rangeIds > MaxParkingIds - totalIds))
                 throw new Exception(Messages.hV());
             // Overlap is checked per folder on normalized formatted ids, so two ranges that
             // produce the same id after normalization are rejected even if their numbers differ.
             if (checkOverlap) {
-                if (!folders.TryGetValue(range.folder, out var plates))
-                    folders[range.folder] = plates = new HashSet<string>(StringComparer.Ordinal);
+                if (!idsByFolder.TryGetValue(range.folder, out var ids))
+                    idsByFolder[range.folder] = ids = new HashSet<string>(StringComparer.Ordinal);
                 for (int id = range.start; id <= range.end; id++) {
-                    if (!plates.Add(NormalizePlate3(FormatId(range, id))))
+                    if (!ids.Add(NormalizePlate3(FormatId(range, id))))
                         throw new Exception(Messages.hv());
                 }
             }
             assigned[range.folder] = folderIds + rangeIds;
-            if (!vehicle.deleted)
+            if (!folder.deleted)
                 totalIds += rangeIds;
         }
         return ranges;
@@ -179,77 +179,77 @@ internal partial class ArchiveService : IDisposable {
     private static string FormatId(FolderRange range, int id) {
         return (range.prefix + id.ToString(Messages.hw() + range.width, CultureInfo.InvariantCulture) + range.suffix).Trim();
     }
-    private static string JoinKey(string folder, string plate) {
-        return folder + Messages.hO() + plate;
+    private static string JoinKey(string folder, string id) {
+        return folder + Messages.hO() + id;
     }
     /// <summary>
     /// Returns the ranges, projected with a folder-key lookup, together with the names of active
     /// folders and the keys and names of deleted folders.
     /// </summary>
-    private static object BuildFolderListing(List<FolderEntry> vehicles, List<FolderRange> ranges) {
+    private static object BuildFolderListing(List<FolderEntry> folders, List<FolderRange> ranges) {
         var projector = new FolderRangeProjector();
-        projector.byKey = vehicles.ToDictionary(vehicle => vehicle.key, StringComparer.Ordinal);
+        projector.byKey = folders.ToDictionary(folder => folder.key, StringComparer.Ordinal);
         var adjusted = ranges.Select(projector.Project).ToList();
-        var deleted = vehicles.Where(vehicle => vehicle.deleted).ToArray();
+        var deleted = folders.Where(folder => folder.deleted).ToArray();
         return new FolderRanges<IEnumerable<string>, Dictionary<string, string>, List<FolderRangeQuery<string, string, bool, string, string, int, int, int>>>(
-            vehicles.Where(IsActiveFolder2).Select(FolderNameOf),
-            deleted.ToDictionary(vehicle => vehicle.key, vehicle => vehicle.name, StringComparer.Ordinal),
+            folders.Where(IsActiveFolder2).Select(FolderNameOf),
+            deleted.ToDictionary(folder => folder.key, folder => folder.name, StringComparer.Ordinal),
             adjusted);
     }
     /// <summary>
     /// Appends one range to a folder and persists it; the new list is fully validated with overlap
     /// checks before it is written, so a rejected range never reaches the file.
     /// </summary>
-    private object AddIdRange(Dictionary<string, object> config) {
-        var vehicles = LoadFolders();
-        FolderEntry vehicle = FindFolder(vehicles, GetString(config, Messages.gb()), GetString(config, Messages.GO()), false) ?? throw new Exception(Messages.hX());
-        string start = GetString(config, Messages.bs()).Trim(), end = GetString(config, Messages.bT()).Trim();
+    private object AddIdRange(Dictionary<string, object> request) {
+        var folders = LoadFolders();
+        FolderEntry folder = FindFolder(folders, GetString(request, Messages.gb()), GetString(request, Messages.GO()), false) ?? throw new Exception(Messages.hX());
+        string start = GetString(request, Messages.bs()).Trim(), end = GetString(request, Messages.bT()).Trim();
         // Both bounds must match the Messages.hx() pattern before int.Parse is reached.
         if (!Regex.IsMatch(start, Messages.hx()) || !Regex.IsMatch(end, Messages.hx()))
             throw new Exception(Messages.hY());
-        List<FolderRange> ranges = LoadIdRanges(vehicles);
+        List<FolderRange> ranges = LoadIdRanges(folders);
         // The width is the longer of the two bounds when that bound starts with Messages.Gi(),
         // otherwise 1.
-        ranges.Add(new FolderRange { folder = vehicle.key, prefix = GetString(config, Messages.hy()).TrimStart(), suffix = GetString(config, Messages.hZ()).TrimEnd(), start = int.Parse(start, CultureInfo.InvariantCulture), end = int.Parse(end, CultureInfo.InvariantCulture), width = Math.Max(start.StartsWith(Messages.Gi(), StringComparison.Ordinal) ? start.Length : 1, end.StartsWith(Messages.Gi(), StringComparison.Ordinal) ? end.Length : 1) });
+        ranges.Add(new FolderRange { folder = folder.key, prefix = GetString(request, Messages.hy()).TrimStart(), suffix = GetString(request, Messages.hZ()).TrimEnd(), start = int.Parse(start, CultureInfo.InvariantCulture), end = int.Parse(end, CultureInfo.InvariantCulture), width = Math.Max(start.StartsWith(Messages.Gi(), StringComparison.Ordinal) ? start.Length : 1, end.StartsWith(Messages.Gi(), StringComparison.Ordinal) ? end.Length : 1) });
         string json = CreateSerializer().Serialize(ranges);
-        ParseIdRanges(json, vehicles);
+        ParseIdRanges(json, folders);
         FileProtection.WriteEncryptedFile(Path.Combine(dataDir, Messages.V()), json);
-        return BuildFolderListing(vehicles, ranges);
+        return BuildFolderListing(folders, ranges);
     }
     /// <summary>
-    /// Looks up an active folder by name and reports whether the plate is one of its range ids; an
+    /// Looks up an active folder by name and reports whether the id is one of its range ids; an
     /// unknown folder gives false.
     /// </summary>
-    private bool HasFolderId(string folder, string plate) {
+    private bool HasFolderId(string name, string id) {
         var match = new ActiveFolderByName();
-        match.folder = folder;
-        var vehicles = LoadFolders();
-        var vehicle = vehicles.Find(match.Matches);
-        return vehicle != null && IsIdInFolder(LoadIdRanges(vehicles), vehicle.key, plate);
+        match.folder = name;
+        var folders = LoadFolders();
+        var folder = folders.Find(match.Matches);
+        return folder != null && IsIdInFolder(LoadIdRanges(folders), folder.key, id);
     }
     /// <summary>
     /// Only ranges whose folder key matches exactly are considered; a null or empty folder never
     /// matches.
     /// </summary>
-    private static bool IsIdInFolder(List<FolderRange> ranges, string folder, string plate) {
-        return !string.IsNullOrEmpty(folder) && MatchesAnyRange(ranges.Where(range => range.folder == folder), plate);
+    private static bool IsIdInFolder(List<FolderRange> ranges, string folder, string parkingId) {
+        return !string.IsNullOrEmpty(folder) && MatchesAnyRange(ranges.Where(range => range.folder == folder), parkingId);
     }
     /// <summary>
-    /// A plate matches when it carries the range's prefix and suffix with something between them.
+    /// A parking id matches when it carries the range's prefix and suffix with something between them.
     /// The middle must be plain digits within start..end, and re-formatting that number must
-    /// reproduce the plate exactly, so differently padded numbers are rejected.
+    /// reproduce the id exactly, so differently padded numbers are rejected.
     /// </summary>
-    private static bool MatchesAnyRange(IEnumerable<FolderRange> ranges, string plate) {
-        if (string.IsNullOrEmpty(plate))
+    private static bool MatchesAnyRange(IEnumerable<FolderRange> ranges, string parkingId) {
+        if (string.IsNullOrEmpty(parkingId))
             return false;
         foreach (var range in ranges) {
             string prefix = range.prefix, suffix = range.suffix;
-            if (plate.Length <= prefix.Length + suffix.Length || !plate.StartsWith(prefix, StringComparison.Ordinal) || !plate.EndsWith(suffix, StringComparison.Ordinal))
+            if (parkingId.Length <= prefix.Length + suffix.Length || !parkingId.StartsWith(prefix, StringComparison.Ordinal) || !parkingId.EndsWith(suffix, StringComparison.Ordinal))
                 continue;
-            string number = plate.Substring(prefix.Length, plate.Length - prefix.Length - suffix.Length);
+            string number = parkingId.Substring(prefix.Length, parkingId.Length - prefix.Length - suffix.Length);
             // NumberStyles.None accepts digits only, so signs, spaces and separators fail the
             // parse.
-            if (int.TryParse(number, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id >= range.start && id <= range.end && FormatId(range, id) == plate)
+            if (int.TryParse(number, NumberStyles.None, CultureInfo.InvariantCulture, out var id) && id >= range.start && id <= range.end && FormatId(range, id) == parkingId)
                 return true;
         }
         return false;
@@ -258,84 +258,84 @@ internal partial class ArchiveService : IDisposable {
     /// Rewrites the request's location to the key-based folder form; returns false when the request
     /// names no folder.
     /// </summary>
-    private bool TryUpdateLocation(Dictionary<string, object> config) {
-        string location = ResolveFolderKey(config, false);
+    private bool TryUpdateLocation(Dictionary<string, object> request) {
+        string location = ResolveFolderKey(request, false);
         if (location == null)
             return false;
-        config[Messages.dn()] = location;
+        request[Messages.dn()] = location;
         return true;
     }
     /// <summary>
-    /// Resolves the folder named by the suffix field, optionally joined with an id from the prefix
+    /// Resolves the folder named by the folder-name field, optionally joined with an id from the id
     /// field. The request's location must equal either the key form or the name form, and any id
     /// must lie in the folder's ranges.
     /// </summary>
-    private string ResolveFolderKey(Dictionary<string, object> config, bool allowGeneral) {
-        string prefix = GetString(config, Messages.hP()), suffix = GetString(config, Messages.ho());
-        if (prefix == Messages.B() && suffix == Messages.B())
+    private string ResolveFolderKey(Dictionary<string, object> request, bool allowGeneral) {
+        string id = GetString(request, Messages.hP()), folderName = GetString(request, Messages.ho());
+        if (id == Messages.B() && folderName == Messages.B())
             return null;
-        var vehicles = LoadFolders();
-        var vehicle = FindFolder(vehicles, suffix, GetString(config, Messages.GO()), allowGeneral);
-        string folder = vehicle == null ? Messages.B() : prefix == Messages.B() ? vehicle.key : JoinKey(vehicle.key, prefix);
-        string plate = prefix == Messages.B() ? suffix : JoinKey(suffix, prefix);
-        string location = GetString(config, Messages.dn());
+        var folders = LoadFolders();
+        var folder = FindFolder(folders, folderName, GetString(request, Messages.GO()), allowGeneral);
+        string keyForm = folder == null ? Messages.B() : id == Messages.B() ? folder.key : JoinKey(folder.key, id);
+        string nameForm = id == Messages.B() ? folderName : JoinKey(folderName, id);
+        string location = GetString(request, Messages.dn());
         // A missing folder, a location matching neither form, or an id outside the folder's ranges
         // all throw the same error.
-        if (vehicle == null || (location != folder && location != plate || prefix != Messages.B() && !IsIdInFolder(LoadIdRanges(vehicles), vehicle.key, prefix)))
+        if (folder == null || (location != keyForm && location != nameForm || id != Messages.B() && !IsIdInFolder(LoadIdRanges(folders), folder.key, id)))
             throw new Exception(Messages.hz());
-        return folder;
+        return keyForm;
     }
     /// <summary>
     /// Answers history, payment and receipt queries for one folder id; the folder id must lie in
     /// the folder's ranges and the mode must be one of four values.
     /// </summary>
-    private object QueryEvents(Dictionary<string, object> config) {
-        var settings = new LocationFilter();
-        var vehicles = LoadFolders();
-        var vehicle = FindFolder(vehicles, GetString(config, Messages.gb()), GetString(config, Messages.GO()), true);
-        string id = GetString(config, Messages.aZ());
-        if (vehicle == null || !IsIdInFolder(LoadIdRanges(vehicles), vehicle.key, id))
+    private object QueryEvents(Dictionary<string, object> request) {
+        var filter = new LocationFilter();
+        var folders = LoadFolders();
+        var folder = FindFolder(folders, GetString(request, Messages.gb()), GetString(request, Messages.GO()), true);
+        string id = GetString(request, Messages.aZ());
+        if (folder == null || !IsIdInFolder(LoadIdRanges(folders), folder.key, id))
             throw new Exception(Messages.hz());
-        settings.location = JoinKey(vehicle.key, id);
-        settings.locations = new LocationResolver(vehicles, null);
-        string mode = GetString(config, Messages.IA());
+        filter.location = JoinKey(folder.key, id);
+        filter.locations = new LocationResolver(folders, null);
+        string mode = GetString(request, Messages.IA());
         if (mode != Messages.B() && mode != Messages.Ia() && mode != Messages.IB() && mode != Messages.Ib())
             throw new Exception(Messages.IC());
-        bool licenseQuery = GetString(config, Messages.Ic()) == Messages.Cz();
+        bool fullList = GetString(request, Messages.Ic()) == Messages.Cz();
         // The Messages.Ic() full-list flag is allowed only in the two action modes.
-        if (licenseQuery && mode != Messages.IB() && mode != Messages.Ib())
+        if (fullList && mode != Messages.IB() && mode != Messages.Ib())
             throw new Exception(Messages.IC());
         // Every mode starts from the latest receipts restricted to this folder-and-id location.
-        List<ParkingEvent> all = LoadLatestReceipts().Values.Where(settings.Matches).ToList();
+        List<ParkingEvent> all = LoadLatestReceipts().Values.Where(filter.Matches).ToList();
         if (mode == Messages.IB() || mode == Messages.Ib()) {
             var actions = new ActionFilter();
-            actions.Parent = settings;
+            actions.Parent = filter;
             actions.action = mode == Messages.IB() ? Messages.Cp() : Messages.CQ();
             // Newest first; times that fail to parse sort as DateTimeOffset.MinValue and end up
             // last, and ties fall back to plate in descending ordinal order.
             var selected = all.Where(actions.Matches).OrderByDescending(log => ParseDateOr(log.time, DateTimeOffset.MinValue)).ThenByDescending(log => log.plate, StringComparer.Ordinal).ToList();
             // A full-list request returns every row from offset 0 but is refused once it exceeds
             // MaxParkingIds; otherwise a normal 50-row page is returned.
-            if (licenseQuery && selected.Count > MaxParkingIds)
+            if (fullList && selected.Count > MaxParkingIds)
                 throw new Exception(Messages.ID());
-            int start = licenseQuery ? 0 : PageStart(GetInt(config, Messages.K(), 0), selected.Count);
-            var page = selected.Skip(start).Take(licenseQuery ? selected.Count : 50);
-            return new PageWindow<object[], int, int>(page.Select(settings.ResolveRegistration).ToArray(), start, selected.Count);
+            int start = fullList ? 0 : PageStart(GetInt(request, Messages.K(), 0), selected.Count);
+            var page = selected.Skip(start).Take(fullList ? selected.Count : 50);
+            return new PageWindow<object[], int, int>(page.Select(filter.ResolveRegistration).ToArray(), start, selected.Count);
         }
         // Sums prices per currency over events that carry a price.
-        var owners = new Dictionary<string, decimal>(StringComparer.Ordinal);
+        var totals = new Dictionary<string, decimal>(StringComparer.Ordinal);
         foreach (var item in all.Where(log => log.price != null)) {
-            owners.TryGetValue(item.currency, out var total);
-            owners[item.currency] = total + item.price.Value;
+            totals.TryGetValue(item.currency, out var total);
+            totals[item.currency] = total + item.price.Value;
         }
-        var receipts = BuildReceipts(settings.location, all);
+        var receipts = BuildReceipts(filter.location, all);
         // A null receipt list means reading failed; the count becomes 0 and the response reports
         // receipts as unavailable and returns a null total.
         int count = receipts == null ? 0 : receipts.Count;
         if (mode == Messages.Ia()) {
-            int receiptStart = PageStart(GetInt(config, Messages.K(), 0), count);
+            int receiptStart = PageStart(GetInt(request, Messages.K(), 0), count);
             return new PaymentSummary<Dictionary<string, decimal>, bool, int, int, PaymentRecord[], int?>(
-                owners,
+                totals,
                 receipts != null,
                 receiptStart,
                 count,
@@ -343,24 +343,24 @@ internal partial class ArchiveService : IDisposable {
                 receipts != null ? count : (int?)null);
         }
         // Default mode: a history page plus every plate seen in written registrations.
-        var owner = all.OrderByDescending(log => ParseDateOr(log.time, DateTimeOffset.MinValue)).ThenByDescending(log => log.plate, StringComparer.Ordinal).ToList();
+        var ordered = all.OrderByDescending(log => ParseDateOr(log.time, DateTimeOffset.MinValue)).ThenByDescending(log => log.plate, StringComparer.Ordinal).ToList();
         // Case-insensitive, so plates differing only in case are listed once, in the form seen
         // first in newest-first order.
-        var known = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        foreach (var log in owner.Where(log => IsPlateRegistration(log))) {
+        var plates = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var log in ordered.Where(log => IsPlateRegistration(log))) {
             foreach (var item in new[] { log.plate, GetString(AsDictionary(log.before), Messages.bC()), GetNewPlate(log) }) {
                 if (!string.IsNullOrWhiteSpace(item))
-                    known.Add(item.Trim());
+                    plates.Add(item.Trim());
             }
         }
-        int skip = PageStart(GetInt(config, Messages.K(), 0), all.Count);
-        var value = owner.Skip(skip).Take(50).Select(settings.ResolvePrevious).ToArray();
+        int skip = PageStart(GetInt(request, Messages.K(), 0), all.Count);
+        var rows = ordered.Skip(skip).Take(50).Select(filter.ResolvePrevious).ToArray();
         return new PaymentBatch<object[], int, int, string[], Dictionary<string, decimal>, int?>(
-            value,
+            rows,
             skip,
             all.Count,
-            known.OrderBy(item => item, StringComparer.Ordinal).ToArray(),
-            owners,
+            plates.OrderBy(item => item, StringComparer.Ordinal).ToArray(),
+            totals,
             receipts != null ? count : (int?)null);
     }
     /// <summary>
@@ -412,12 +412,12 @@ internal partial class ArchiveService : IDisposable {
     /// </summary>
     private List<PaymentRecord> BuildReceipts(string location, List<ParkingEvent> logs) {
         try {
-            var dates = new ReceiptBuilder();
-            dates.receipts = BuildReceiptIndex(logs).current;
+            var builder = new ReceiptBuilder();
+            builder.receipts = BuildReceiptIndex(logs).current;
             // For each plate, matched case-insensitively, the earliest priced event time is chosen
             // by comparing the time strings as text, not as parsed dates.
-            dates.originalDates = logs.Where(log => log.price != null).GroupBy(log => log.plate, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.Min(item => item.time), StringComparer.OrdinalIgnoreCase);
-            return ReadRows(location).GroupBy(record => record.plate, StringComparer.OrdinalIgnoreCase).Select(dates.Summarize).OrderBy(receipt => ParseDateOr(receipt.registeredAt, DateTimeOffset.MinValue)).ThenBy(receipt => receipt.plate, StringComparer.OrdinalIgnoreCase).ToList();
+            builder.originalDates = logs.Where(log => log.price != null).GroupBy(log => log.plate, StringComparer.OrdinalIgnoreCase).ToDictionary(group => group.Key, group => group.Min(item => item.time), StringComparer.OrdinalIgnoreCase);
+            return ReadRows(location).GroupBy(record => record.plate, StringComparer.OrdinalIgnoreCase).Select(builder.Summarize).OrderBy(receipt => ParseDateOr(receipt.registeredAt, DateTimeOffset.MinValue)).ThenBy(receipt => receipt.plate, StringComparer.OrdinalIgnoreCase).ToList();
         } catch (Exception) {
             return null;
         }
@@ -426,14 +426,14 @@ internal partial class ArchiveService : IDisposable {
     /// Maps each normalized plate to the trimmed spelling of its first row; later duplicates are
     /// ignored, and any failure returns null.
     /// </summary>
-    private Dictionary<string, string> BuildPlateLookup(string folder) {
+    private Dictionary<string, string> BuildPlateLookup(string location) {
         try {
-            var exact = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var receipt in ReadRows(folder)) {
+            var lookup = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (var receipt in ReadRows(location)) {
                 string key = TrimUpperPlate(receipt.plate);
-                if (!exact.ContainsKey(key)) exact.Add(key, receipt.plate.Trim());
+                if (!lookup.ContainsKey(key)) lookup.Add(key, receipt.plate.Trim());
             }
-            return exact;
+            return lookup;
         } catch (Exception) {
             return null;
         }
