@@ -213,10 +213,10 @@ namespace CameraArchive
 			// Records whose id starts with the gg() prefix are flagged here, and this flag fills
 			// the last four fields of the response.
 			bool fileUnavailable = record.id.StartsWith(Resources.Messages.gg(), StringComparison.Ordinal);
-			ParkingEvent plan = this.FindCurrentRecord(camera.id, record.list, record.plate);
+			ParkingEvent current = this.FindCurrentRecord(camera.id, record.list, record.plate);
 			// The price stays null when no current record is found. The hash built by ComputeRegistrationHash
 			// is returned so that a later save can prove the client saw these exact values.
-			return new FullListingRecord<decimal?, string, VehicleRecord, string, bool, bool, bool, string, int, bool, bool, bool, bool>(plan == null ? (decimal?)null : plan.price, plan == null || plan.currency == Resources.Messages.B() ? Resources.Messages.b() : plan.currency, new LocationResolver(this.LoadFolders(), null).ApplyLocation(new VehicleRecord { id = record.id, plate = record.plate, list = record.list, name = registration.name, phone = registration.phone, registrationLocation = registration.location, start = record.start, end = record.end, status = Resources.Messages.gY(), raw = record.raw }), this.ComputeRegistrationHash(camera, record, registration), true, true, false, Resources.Messages.B(), 512, fileUnavailable, fileUnavailable, fileUnavailable, fileUnavailable);
+			return new FullListingRecord<decimal?, string, VehicleRecord, string, bool, bool, bool, string, int, bool, bool, bool, bool>(current == null ? (decimal?)null : current.price, current == null || current.currency == Resources.Messages.B() ? Resources.Messages.b() : current.currency, new LocationResolver(this.LoadFolders(), null).ApplyLocation(new VehicleRecord { id = record.id, plate = record.plate, list = record.list, name = registration.name, phone = registration.phone, registrationLocation = registration.location, start = record.start, end = record.end, status = Resources.Messages.gY(), raw = record.raw }), this.ComputeRegistrationHash(camera, record, registration), true, true, false, Resources.Messages.B(), 512, fileUnavailable, fileUnavailable, fileUnavailable, fileUnavailable);
 		}
 
 		/// <summary>
@@ -245,10 +245,10 @@ namespace CameraArchive
 				throw new Exception(Resources.Messages.gZ());
 			}
 
-			StorageModels.CaptureBatch history = this.LoadBackupFile(camera.id);
+			StorageModels.CaptureBatch snapshot = this.LoadBackupFile(camera.id);
 			// Single throws unless exactly one backup row matches, which stops the method before
 			// anything is changed.
-			rowMatcher.target = history.records.Single((item) => rowMatcher.Matches(item));
+			rowMatcher.target = snapshot.records.Single((item) => rowMatcher.Matches(item));
 			CameraInfo replacement = null;
 			if (!remove) {
 				OtherRecordOnPlate plateCheck = new OtherRecordOnPlate();
@@ -258,8 +258,8 @@ namespace CameraArchive
 				string phone = GetString(request, Resources.Messages.DT()).Trim();
 				string location = GetString(request, Resources.Messages.dn()).Trim();
 				// When no target list is given, the record stays on its current list.
-				string details = GetString(request, Resources.Messages.dV()) == Resources.Messages.B() ? rowMatcher.row.list : GetString(request, Resources.Messages.dV());
-				ResolveListKey(details);
+				string targetList = GetString(request, Resources.Messages.dV()) == Resources.Messages.B() ? rowMatcher.row.list : GetString(request, Resources.Messages.dV());
+				ResolveListKey(targetList);
 				DateTime start;
 				DateTime end;
 				// The plate must be non-empty and at most 31 UTF-8 bytes, and so must the phone.
@@ -272,35 +272,35 @@ namespace CameraArchive
 
 				// Records without the prefix keep their plate, list, start and end, formatted with
 				// the same pattern used for storage; only name, phone and location may change.
-				if (!unavailable && (plateCheck.plate != rowMatcher.row.plate || details != rowMatcher.row.list || start.ToString(Resources.Messages.Bp()) != rowMatcher.row.start || end.ToString(Resources.Messages.Bp()) != rowMatcher.row.end)) {
+				if (!unavailable && (plateCheck.plate != rowMatcher.row.plate || targetList != rowMatcher.row.list || start.ToString(Resources.Messages.Bp()) != rowMatcher.row.start || end.ToString(Resources.Messages.Bp()) != rowMatcher.row.end)) {
 					throw new Exception(Resources.Messages.HA());
 				}
 
 				// A conflict is another backup row matched by OtherRecordOnPlate, or a new plate
 				// already registered. A change of letter case alone skips the registry check,
 				// because the comparison ignores case.
-				if (history.records.Any((item) => plateCheck.Matches(item)) || (!string.Equals(plateCheck.plate, rowMatcher.row.plate, StringComparison.OrdinalIgnoreCase) && vehicles.ContainsKey(BuildPlateKey(camera.id, plateCheck.plate)))) {
+				if (snapshot.records.Any((item) => plateCheck.Matches(item)) || (!string.Equals(plateCheck.plate, rowMatcher.row.plate, StringComparison.OrdinalIgnoreCase) && vehicles.ContainsKey(BuildPlateKey(camera.id, plateCheck.plate)))) {
 					throw new Exception(Resources.Messages.Ha());
 				}
 
-				replacement = new CameraInfo { cameraId = camera.id, plate = plateCheck.plate, name = name, phone = phone, location = location, list = details, start = start.ToString(Resources.Messages.Bp()), end = end.ToString(Resources.Messages.Bp()) };
+				replacement = new CameraInfo { cameraId = camera.id, plate = plateCheck.plate, name = name, phone = phone, location = location, list = targetList, start = start.ToString(Resources.Messages.Bp()), end = end.ToString(Resources.Messages.Bp()) };
 			}
 
 			// The backup is taken before any state changes, so the catch block below can restore
 			// the vehicles and the backup file together.
 			BackupArchive backup = this.CaptureBackup();
-			ParkingEvent stateTarget = this.CreateHistoryRecord(actor, remove ? Resources.Messages.CQ() : Resources.Messages.Cp(), camera, rowMatcher.row.plate, rowMatcher.row.list, current, replacement, (decimal?)null, Resources.Messages.B(), Resources.Messages.B());
-			stateTarget.applicationOnly = true;
-			stateTarget.targetList = replacement == null ? Resources.Messages.B() : replacement.list;
-			this.UpdateOwnerDetails(stateTarget, request, !remove);
-			stateTarget.localPhone = !remove;
-			stateTarget.phoneNumber = replacement == null ? Resources.Messages.B() : replacement.phone;
-			ApplyChangeOptions(stateTarget, options);
+			ParkingEvent historyRecord = this.CreateHistoryRecord(actor, remove ? Resources.Messages.CQ() : Resources.Messages.Cp(), camera, rowMatcher.row.plate, rowMatcher.row.list, current, replacement, (decimal?)null, Resources.Messages.B(), Resources.Messages.B());
+			historyRecord.applicationOnly = true;
+			historyRecord.targetList = replacement == null ? Resources.Messages.B() : replacement.list;
+			this.UpdateOwnerDetails(historyRecord, request, !remove);
+			historyRecord.localPhone = !remove;
+			historyRecord.phoneNumber = replacement == null ? Resources.Messages.B() : replacement.phone;
+			ApplyChangeOptions(historyRecord, options);
 			try {
 				// The old key is removed before the new one is added, so changing the plate moves
 				// the registration instead of leaving a copy under the old plate.
 				vehicles.Remove(vehicleKey);
-				history.records.Remove(rowMatcher.target);
+				snapshot.records.Remove(rowMatcher.target);
 				if (!remove) {
 					vehicles[BuildPlateKey(camera.id, replacement.plate)] = replacement;
 					rowMatcher.target.plate = replacement.plate;
@@ -318,14 +318,14 @@ namespace CameraArchive
 					}
 					// The edited row is added again at the end of the list, so its position
 					// changes in the saved backup.
-					history.records.Add(rowMatcher.target);
+					snapshot.records.Add(rowMatcher.target);
 				}
 				// The vehicles file is written first and the backup file second; if either write
 				// or the status update fails, both are restored from the backup and the exception
 				// is passed on.
 				FileProtection.WriteEncryptedFile(ExcelStateFile, CreateSerializer().Serialize(vehicles));
-				this.SaveBackupFileLocked(history);
-				this.UpdateRecordStatus(stateTarget, Resources.Messages.CS(), replacement, Resources.Messages.Hb());
+				this.SaveBackupFileLocked(snapshot);
+				this.UpdateRecordStatus(historyRecord, Resources.Messages.CS(), replacement, Resources.Messages.Hb());
 			}
 			catch {
 				this.ApplyBackup(backup);
@@ -420,12 +420,12 @@ namespace CameraArchive
 			}
 
 			Dictionary<string, object> merged = replacementRecord == null ? new Dictionary<string, object>(before) : new Dictionary<string, object>(replacementRecord);
-			Dictionary<string, object> sibling = this.FindPreservedRecord(camera, sourceEntry.source, sourceEntry.id, plate);
-			if (sibling != null) {
+			Dictionary<string, object> preserved = this.FindPreservedRecord(camera, sourceEntry.source, sourceEntry.id, plate);
+			if (preserved != null) {
 				// Fields of the preserved record fill only the keys the merged record lacks, and
 				// the bA() and CY() keys are never copied; both are also stripped before the
 				// record is inserted.
-				foreach (KeyValuePair<string, object> item in sibling.Where(entry => entry.Key != Resources.Messages.bA() && entry.Key != Resources.Messages.CY() && !merged.ContainsKey(entry.Key))) {
+				foreach (KeyValuePair<string, object> item in preserved.Where(entry => entry.Key != Resources.Messages.bA() && entry.Key != Resources.Messages.CY() && !merged.ContainsKey(entry.Key))) {
 					merged[item.Key] = item.Value;
 				}
 			}
@@ -440,28 +440,28 @@ namespace CameraArchive
 				throw new Exception(Resources.Messages.HF());
 			}
 
-			ParkingEvent applicationState = this.CreateHistoryRecord(actor, direct ? Resources.Messages.Cq() : Resources.Messages.Cp(), camera, plate, sourceEntry.source, before, merged, (decimal?)null, Resources.Messages.B(), Resources.Messages.B());
+			ParkingEvent historyRecord = this.CreateHistoryRecord(actor, direct ? Resources.Messages.Cq() : Resources.Messages.Cp(), camera, plate, sourceEntry.source, before, merged, (decimal?)null, Resources.Messages.B(), Resources.Messages.B());
 			if (!direct && replacementRecord != null && !before.ContainsKey(Resources.Messages.EI())) {
-				applicationState.localPhone = true;
-				applicationState.phoneNumber = GetString(request, Resources.Messages.DT());
+				historyRecord.localPhone = true;
+				historyRecord.phoneNumber = GetString(request, Resources.Messages.DT());
 			}
 
-			this.UpdateOwnerDetails(applicationState, request, !direct);
-			applicationState.targetList = target;
-			applicationState.preservedRecord = merged;
+			this.UpdateOwnerDetails(historyRecord, request, !direct);
+			historyRecord.targetList = target;
+			historyRecord.preservedRecord = merged;
 			// The history record is written before execution, so an interrupted move still leaves
 			// a pending entry whose status is updated below.
-			this.WriteHistoryRecord(applicationState);
+			this.WriteHistoryRecord(historyRecord);
 			Dictionary<string, object> after = null;
 			bool executionStarted = false;
 			try {
 				if (demo) {
-					var sampleBefore = new Dictionary<string, object>(merged);
+					var sampleRaw = new Dictionary<string, object>(merged);
 					// Demo samples get a new GUID id and lose CY(), mirroring the two keys that
 					// are stripped before a real camera insert.
-					sampleBefore[Resources.Messages.bA()] = Guid.NewGuid().ToString(Resources.Messages.af());
-					sampleBefore.Remove(Resources.Messages.CY());
-					VehicleRecord sample = ParseParkingRecord(ToStringDictionary(sampleBefore), target);
+					sampleRaw[Resources.Messages.bA()] = Guid.NewGuid().ToString(Resources.Messages.af());
+					sampleRaw.Remove(Resources.Messages.CY());
+					VehicleRecord sample = ParseParkingRecord(ToStringDictionary(sampleRaw), target);
 					samples[camera.id].Add(sample);
 					after = this.FetchRecordDetails(camera, target, sample.id, mergedPlate);
 					if (!this.ContainsAllFields(merged, after, target)) {
@@ -529,14 +529,14 @@ namespace CameraArchive
 				}
 				// When the target is aL() and a merged EI() field is missing after the write, an
 				// extra note is added to the status and to the message.
-				this.UpdateRecordStatus(applicationState, Resources.Messages.CS(), after, (target == Resources.Messages.aL() && !after.ContainsKey(Resources.Messages.EI()) && merged.ContainsKey(Resources.Messages.EI())) ? Resources.Messages.HJ() : Resources.Messages.B());
+				this.UpdateRecordStatus(historyRecord, Resources.Messages.CS(), after, (target == Resources.Messages.aL() && !after.ContainsKey(Resources.Messages.EI()) && merged.ContainsKey(Resources.Messages.EI())) ? Resources.Messages.HJ() : Resources.Messages.B());
 				return new BulkValidationResult<bool, string, string[], string, string>(true, (direct ? Resources.Messages.Hk() : (Resources.Messages.Hj() + target + Resources.Messages.HK())) + ((target == Resources.Messages.aL() && !after.ContainsKey(Resources.Messages.EI()) && merged.ContainsKey(Resources.Messages.EI())) ? Resources.Messages.HL() : Resources.Messages.B()), new string[0], target, GetString(after, Resources.Messages.bA()));
 			}
 			catch (Exception ex) {
 				// Failures are recorded with a prefix that depends on whether the source deletion
 				// stage was reached. The rethrown exception keeps only the message, not the
 				// original type.
-				this.UpdateRecordStatus(applicationState, Resources.Messages.Hl(), after, (executionStarted ? Resources.Messages.Hm() : Resources.Messages.HM()) + ex.Message);
+				this.UpdateRecordStatus(historyRecord, Resources.Messages.Hl(), after, (executionStarted ? Resources.Messages.Hm() : Resources.Messages.HM()) + ex.Message);
 				throw new Exception(Resources.Messages.HN() + ex.Message);
 			}
 		}
@@ -646,13 +646,13 @@ namespace CameraArchive
 		{
 			FolderHolder holder = new FolderHolder();
 			List<FolderEntry> folders = this.LoadFolders();
-			List<FolderRange> active = this.LoadIdRanges(folders);
+			List<FolderRange> ranges = this.LoadIdRanges(folders);
 			// The mode is the route text after the Hr() prefix, so the route must start with that
 			// prefix, or Substring throws when the route is shorter.
 			string mode = route.Substring(Resources.Messages.Hr().Length);
 			if (mode == Resources.Messages.cc()) {
 				// The list mode returns before any lookup and leaves the file unchanged.
-				return BuildFolderListing(folders, active);
+				return BuildFolderListing(folders, ranges);
 			}
 
 			// The lookup never returns deleted folders, so a folder can't be deleted twice or
@@ -703,9 +703,9 @@ namespace CameraArchive
 
 					folders.Add(new FolderEntry { key = creation.key, name = nameCheck.name });
 				} else {
-					// Renaming is refused when any of the active ranges computed before this
+					// Renaming is refused when any of the ranges computed before this
 					// change satisfies IsLongEnough for the new name.
-					if (active.Any((range) => nameCheck.IsLongEnough(range))) {
+					if (ranges.Any((range) => nameCheck.IsLongEnough(range))) {
 						throw new Exception(Resources.Messages.HW());
 					}
 
@@ -718,7 +718,7 @@ namespace CameraArchive
 			// The whole list is written back, and the index is built from ranges computed before
 			// the change rather than computed again.
 			FileProtection.WriteEncryptedFile(Path.Combine(dataDir, Resources.Messages.u()), CreateSerializer().Serialize(folders));
-			return BuildFolderListing(folders, active);
+			return BuildFolderListing(folders, ranges);
 		}
 
 		/// <summary>
@@ -737,15 +737,15 @@ namespace CameraArchive
 
 			// Without a key, the first active folder with the name is returned; deleted folders
 			// are searched only when no active match exists and they are allowed.
-			FolderEntry unique = folders.Find((folder) => lookup.IsActive(folder));
-			if (unique != null || !lookup.allowDeleted) {
-				return unique;
+			FolderEntry match = folders.Find((folder) => lookup.IsActive(folder));
+			if (match != null || !lookup.allowDeleted) {
+				return match;
 			}
 
 			// Up to two deleted matches are taken, so two or more deleted folders with the same
 			// name return null instead of guessing.
-			var duplicates = folders.Where((folder) => lookup.IsDeleted(folder)).Take(2).ToArray();
-			return duplicates.Length == 1 ? duplicates[0] : null;
+			var deletedMatches = folders.Where((folder) => lookup.IsDeleted(folder)).Take(2).ToArray();
+			return deletedMatches.Length == 1 ? deletedMatches[0] : null;
 		}
 
 		/// <summary>
@@ -759,9 +759,9 @@ namespace CameraArchive
 			return new LocationResolver(folders, this.LoadIdRanges(folders));
 		}
 
-		private bool TryResolveFolderLocation(Dictionary<string, object> settings)
+		private bool TryResolveFolderLocation(Dictionary<string, object> request)
 		{
-			return this.TryUpdateLocation(settings);
+			return this.TryUpdateLocation(request);
 		}
 	}
 }
