@@ -318,7 +318,7 @@ namespace CameraArchive
             // initialExisting reflects the state before the restore and stays fixed. current is
             // edited row by row below. Rows are classified against the state that was previewed.
             ILookup<string, StorageModels.VisitorRecord> initialExisting = current.records.ToLookup(r => r.plate, StringComparer.OrdinalIgnoreCase);
-            int imported = 0, updated = 0, skipped = 0; string error = "", last = "";
+            int imported = 0, updated = 0, skipped = 0; string failedPlate = "", lastError = "";
             // Set before any write so ApplyChange ignores events raised during the restore. It is
             // cleared in the outer finally.
             backupWriting = true;
@@ -348,15 +348,15 @@ namespace CameraArchive
                                 continue;
                             }
                             Dictionary<string, object> importPayload = BuildRecordData(row, plan.source.nativeFields);
-                            Dictionary<string, object> rollbackRaw = null;
+                            Dictionary<string, object> writtenRaw = null;
                             Dictionary<string, object> existingRaw = existing == null ? null : existing.raw;
                             // One history record per imported row carries the backup's owner name,
                             // phone and registration time.
-                            ParkingEvent op = CreateHistoryRecord(actor, Resources.Messages.CR(), destination, row.plate, row.list, existingRaw, importPayload, null, "", row.location);
-                            op.phoneNumber = row.phone;
-                            op.ownerName = row.name;
-                            op.localPhone = true;
-                            op.originRegisteredAt = row.registeredAt;
+                            ParkingEvent historyRecord = CreateHistoryRecord(actor, Resources.Messages.CR(), destination, row.plate, row.list, existingRaw, importPayload, null, "", row.location);
+                            historyRecord.phoneNumber = row.phone;
+                            historyRecord.ownerName = row.name;
+                            historyRecord.localPhone = true;
+                            historyRecord.originRegisteredAt = row.registeredAt;
                             try
                             {
                                 if (demo)
@@ -380,7 +380,7 @@ namespace CameraArchive
                                     VehicleRecord sample = ParseParkingRecord(ToStringDictionary(raw), row.list);
                                     sample.raw = raw;
                                     samples[destination.id].Add(sample);
-                                    rollbackRaw = raw;
+                                    writtenRaw = raw;
                                 }
                                 else
                                 {
@@ -424,24 +424,24 @@ namespace CameraArchive
                                     }
                                     // The record is read back, and the row fails unless every
                                     // payload field is present as written.
-                                    rollbackRaw = ReadSessionRecord(native, row.list, "", row.plate);
-                                    if (!ContainsAllFields(importPayload, rollbackRaw, row.list)) throw new Exception(Resources.Messages.cG());
+                                    writtenRaw = ReadSessionRecord(native, row.list, "", row.plate);
+                                    if (!ContainsAllFields(importPayload, writtenRaw, row.list)) throw new Exception(Resources.Messages.cG());
                                 }
-                                UpdateRecordStatus(op, Resources.Messages.CS(), rollbackRaw, "");
+                                UpdateRecordStatus(historyRecord, Resources.Messages.CS(), writtenRaw, "");
                                 // Any record with this plate in any list, matched
                                 // case-insensitively, is replaced. The snapshot is saved after
                                 // each row, so the backup reflects progress even if a later row
                                 // fails.
                                 current.records.RemoveAll(r => string.Equals(r.plate, row.plate, StringComparison.OrdinalIgnoreCase));
-                                VehicleRecord signature = ParseParkingRecord(ToStringDictionary(rollbackRaw), row.list);
-                                signature.raw = rollbackRaw;
+                                VehicleRecord restored = ParseParkingRecord(ToStringDictionary(writtenRaw), row.list);
+                                restored.raw = writtenRaw;
                                 // Owner details and registration time come from the backup row,
                                 // not from the camera's reply.
-                                signature.name = row.name;
-                                signature.phone = row.phone;
-                                signature.registrationLocation = row.location;
-                                signature.registeredAt = row.registeredAt;
-                                current.records.Add(ToBackupRecord(signature));
+                                restored.name = row.name;
+                                restored.phone = row.phone;
+                                restored.registrationLocation = row.location;
+                                restored.registeredAt = row.registeredAt;
+                                current.records.Add(ToBackupRecord(restored));
                                 SaveBackupFileLocked(current);
                                 if (existing == null) imported++; else updated++;
                             }
@@ -450,11 +450,11 @@ namespace CameraArchive
                                 // Marks the history record as failed with the message, then
                                 // rethrows. The outer catch records the plate and stops the loop,
                                 // so later rows are not attempted.
-                                UpdateRecordStatus(op, Resources.Messages.cg(), rollbackRaw, exception.Message);
+                                UpdateRecordStatus(historyRecord, Resources.Messages.cg(), writtenRaw, exception.Message);
                                 throw;
                             }
                         }
-                        catch (Exception exception) { error = row.plate; last = exception.Message; break; }
+                        catch (Exception exception) { failedPlate = row.plate; lastError = exception.Message; break; }
                     }
                 }
                 finally { if (native != null) ((IDisposable)native).Dispose(); }
@@ -465,7 +465,7 @@ namespace CameraArchive
                 // After a failure, the throw sends control to the catch, which marks the
                 // destination for a refresh. After success, the camera is exported again and
                 // saved; if that fails, the same marking happens.
-                try { if (last != "") throw new Exception(Resources.Messages.cH() + error + Resources.Messages.ch()); SaveBackupFileLocked(ExportCameraRecords(destination)); }
+                try { if (lastError != "") throw new Exception(Resources.Messages.cH() + failedPlate + Resources.Messages.ch()); SaveBackupFileLocked(ExportCameraRecords(destination)); }
                 catch (Exception exception)
                 {
                     StorageModels.SyncState index = LoadBackupIndex();
@@ -481,7 +481,7 @@ namespace CameraArchive
             }
             // success is true only when no row failed. skipped counts duplicates, cross-list
             // conflicts and existing rows left alone without merge mode.
-            return new { imported = imported, updated = updated, skipped = skipped, failedPlate = error, lastError = last, success = last == "", backupBefore = destinationBackup, backupAfter = sourceBackup, cameraRefresh = BuildBackupStatus() };
+            return new { imported = imported, updated = updated, skipped = skipped, failedPlate = failedPlate, lastError = lastError, success = lastError == "", backupBefore = destinationBackup, backupAfter = sourceBackup, cameraRefresh = BuildBackupStatus() };
         }
 
         /// <summary>
