@@ -243,9 +243,9 @@ namespace CameraArchive {
         /// </summary>
         private static void WriteFileExclusive(string path, string text) {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            byte[] value = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(text);
+            byte[] bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(text);
             using (FileStream fileStream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-                fileStream.Write(value, 0, value.Length);
+                fileStream.Write(bytes, 0, bytes.Length);
                 fileStream.Flush(flushToDisk: true);
             }
         }
@@ -253,8 +253,8 @@ namespace CameraArchive {
         private static bool IsPathWithin(string path, string folder) {
             // The trailing separator stops a sibling such as "data2" from matching folder "data".
             // The folder itself is not counted as within itself.
-            string value = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(path).StartsWith(value, StringComparison.OrdinalIgnoreCase);
+            string prefix = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
