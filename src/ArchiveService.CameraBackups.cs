@@ -216,7 +216,7 @@ namespace CameraArchive
         /// </summary>
         string ComputeRecordHash(Dictionary<string, object> values)
         {
-            return ComputeHash(new Dictionary<string, object> { { Resources.Messages.Cv(), NormalizeJson((object)values) } });
+            return ComputeHash(new Dictionary<string, object> { { Resources.Messages.Cv(), NormalizeJson(values) } });
         }
 
         /// <summary>
@@ -457,7 +457,7 @@ namespace CameraArchive
                         catch (Exception exception) { failedPlate = row.plate; lastError = exception.Message; break; }
                     }
                 }
-                finally { if (native != null) ((IDisposable)native).Dispose(); }
+                finally { if (native != null) native.Dispose(); }
             }
             finally
             {

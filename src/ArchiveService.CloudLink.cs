@@ -297,7 +297,7 @@ namespace CameraArchive {
                 { Messages.Dr(), camera.location }, { Messages.DS(), vehicle.id }, { Messages.Bj(), vehicle.plate }, { Messages.Ds(), vehicle.name },
                 { Messages.DT(), vehicle.phone }, { Messages.Dt(), resolver.ResolveName(vehicle.registrationLocation) ?? Messages.B() }, { Messages.cc(), vehicle.list },
                 { Messages.bs(), vehicle.start }, { Messages.bT(), vehicle.end }, { Messages.DU(), vehicle.registeredAt ?? Messages.B() }, { Messages.Du(), sample },
-                { Messages.A(), receipt == null ? (decimal?)null : receipt.price },
+                { Messages.A(), receipt == null ? null : receipt.price },
                 { Messages.a(), receipt == null || receipt.currency == Messages.B() ? Messages.b() : receipt.currency }
             };
             // The content hash is taken over a key-sorted copy, so insertion order does not change

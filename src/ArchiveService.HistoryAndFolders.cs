@@ -216,7 +216,7 @@ namespace CameraArchive
 			ParkingEvent current = this.FindCurrentRecord(camera.id, record.list, record.plate);
 			// The price stays null when no current record is found. The hash built by ComputeRegistrationHash
 			// is returned so that a later save can prove the client saw these exact values.
-			return new FullListingRecord<decimal?, string, VehicleRecord, string, bool, bool, bool, string, int, bool, bool, bool, bool>(current == null ? (decimal?)null : current.price, current == null || current.currency == Resources.Messages.B() ? Resources.Messages.b() : current.currency, new LocationResolver(this.LoadFolders(), null).ApplyLocation(new VehicleRecord { id = record.id, plate = record.plate, list = record.list, name = registration.name, phone = registration.phone, registrationLocation = registration.location, start = record.start, end = record.end, status = Resources.Messages.gY(), raw = record.raw }), this.ComputeRegistrationHash(camera, record, registration), true, true, false, Resources.Messages.B(), 512, fileUnavailable, fileUnavailable, fileUnavailable, fileUnavailable);
+			return new FullListingRecord<decimal?, string, VehicleRecord, string, bool, bool, bool, string, int, bool, bool, bool, bool>(current == null ? null : current.price, current == null || current.currency == Resources.Messages.B() ? Resources.Messages.b() : current.currency, new LocationResolver(this.LoadFolders(), null).ApplyLocation(new VehicleRecord { id = record.id, plate = record.plate, list = record.list, name = registration.name, phone = registration.phone, registrationLocation = registration.location, start = record.start, end = record.end, status = Resources.Messages.gY(), raw = record.raw }), this.ComputeRegistrationHash(camera, record, registration), true, true, false, Resources.Messages.B(), 512, fileUnavailable, fileUnavailable, fileUnavailable, fileUnavailable);
 		}
 
 		/// <summary>
@@ -289,7 +289,7 @@ namespace CameraArchive
 			// The backup is taken before any state changes, so the catch block below can restore
 			// the vehicles and the backup file together.
 			BackupArchive backup = this.CaptureBackup();
-			ParkingEvent historyRecord = this.CreateHistoryRecord(actor, remove ? Resources.Messages.CQ() : Resources.Messages.Cp(), camera, rowMatcher.row.plate, rowMatcher.row.list, current, replacement, (decimal?)null, Resources.Messages.B(), Resources.Messages.B());
+			ParkingEvent historyRecord = this.CreateHistoryRecord(actor, remove ? Resources.Messages.CQ() : Resources.Messages.Cp(), camera, rowMatcher.row.plate, rowMatcher.row.list, current, replacement, null, Resources.Messages.B(), Resources.Messages.B());
 			historyRecord.applicationOnly = true;
 			historyRecord.targetList = replacement == null ? Resources.Messages.B() : replacement.list;
 			this.UpdateOwnerDetails(historyRecord, request, !remove);
@@ -440,7 +440,7 @@ namespace CameraArchive
 				throw new Exception(Resources.Messages.HF());
 			}
 
-			ParkingEvent historyRecord = this.CreateHistoryRecord(actor, direct ? Resources.Messages.Cq() : Resources.Messages.Cp(), camera, plate, sourceEntry.source, before, merged, (decimal?)null, Resources.Messages.B(), Resources.Messages.B());
+			ParkingEvent historyRecord = this.CreateHistoryRecord(actor, direct ? Resources.Messages.Cq() : Resources.Messages.Cp(), camera, plate, sourceEntry.source, before, merged, null, Resources.Messages.B(), Resources.Messages.B());
 			if (!direct && replacementRecord != null && !before.ContainsKey(Resources.Messages.EI())) {
 				historyRecord.localPhone = true;
 				historyRecord.phoneNumber = GetString(request, Resources.Messages.DT());
@@ -525,7 +525,7 @@ namespace CameraArchive
 							throw new Exception(Resources.Messages.Hi());
 						}
 
-					} finally { if (client != null) ((IDisposable)client).Dispose(); }
+					} finally { if (client != null) client.Dispose(); }
 				}
 				// When the target is aL() and a merged EI() field is missing after the write, an
 				// extra note is added to the status and to the message.

@@ -51,7 +51,7 @@ namespace CameraArchive
         /// </summary>
         string SerializeCameras()
         {
-            return CreateSerializer().Serialize(cameras.Select(camera => new { ip = camera.ip, httpPort = camera.httpPort, sdkPort = camera.sdkPort, channel = camera.channel, vendor = camera.vendor }).OrderBy(camera => (string)camera.ip + ":" + camera.httpPort + ":" + camera.sdkPort + ":" + camera.channel));
+            return CreateSerializer().Serialize(cameras.Select(camera => new { ip = camera.ip, httpPort = camera.httpPort, sdkPort = camera.sdkPort, channel = camera.channel, vendor = camera.vendor }).OrderBy(camera => camera.ip + ":" + camera.httpPort + ":" + camera.sdkPort + ":" + camera.channel));
         }
         /// <summary>
         /// Makes a new state when the existing one is missing, expired, or was built for a

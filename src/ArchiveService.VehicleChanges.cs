@@ -90,7 +90,7 @@ namespace CameraArchive
             Directory.CreateDirectory(HistoryFolder);
             // The file is picked from the record's own stored time, which UpdateRecordStatus never
             // changes, so the status line always lands in the same file as the first line.
-            AppendHistoryLine(Path.Combine(HistoryFolder, DateTimeOffset.Parse(record.time).ToString(Resources.Messages.I()) + Resources.Messages.o()), CreateSerializer().Serialize((object)record));
+            AppendHistoryLine(Path.Combine(HistoryFolder, DateTimeOffset.Parse(record.time).ToString(Resources.Messages.I()) + Resources.Messages.o()), CreateSerializer().Serialize(record));
         }
         /// <summary>
         /// Builds the event, writes its first history line at status Gl() and returns it, so the
@@ -464,8 +464,8 @@ namespace CameraArchive
                             var metadataList = client.CreateObject(Resources.Messages.ce(), listKey);
                             // The id must parse as an integer, or int.Parse throws and the catch
                             // logs the failure.
-                            if (delete) client.Call(Resources.Messages.gK(), (object)new { id = int.Parse(id) }, metadataList);
-                            else client.Call(Resources.Messages.cf(), (object)new { id = int.Parse(id), record = updated }, metadataList);
+                            if (delete) client.Call(Resources.Messages.gK(), new { id = int.Parse(id) }, metadataList);
+                            else client.Call(Resources.Messages.cf(), new { id = int.Parse(id), record = updated }, metadataList);
                             // The read-back uses the new plate, or the old one after a delete.
                             back = client.FindItem(listKey, id, delete ? previousPlate : plate);
                         }
