@@ -1163,7 +1163,7 @@ namespace CameraArchive
 				}
 				else if (this.Request.path == Resources.Messages.jy())
 				{
-					result = this.Client.Host.QueryRecords(this.Context.parameters);
+					result = this.Client.Host.QueryHistory(this.Context.parameters);
 				}
 				else if (this.Request.path == Resources.Messages.KB())
 				{

@@ -25,7 +25,7 @@ namespace CameraArchive
 		/// <summary>
 		/// Returns one page of history events merged from the daily history files and the configured event file, filtered by the request.
 		/// </summary>
-		private object QueryRecords(Dictionary<string, object> request)
+		private object QueryHistory(Dictionary<string, object> request)
 		{
 			ActionLogFilter filter = new ActionLogFilter();
 			filter.Host = this;
