@@ -354,9 +354,9 @@ namespace CameraArchive
 				throw new Exception(Resources.Messages.HD());
 			}
 
-			// A new request is built with only the fields ApplyRecordChange reads, with direct set
+			// A new request is built with only the fields MoveRecord reads, with direct set
 			// to true, so the target list is fixed to aL().
-			return this.ApplyRecordChange(camera, new Dictionary<string, object> { { Resources.Messages.aZ(), camera.id }, { Resources.Messages.cc(), Resources.Messages.ak() }, { Resources.Messages.dV(), Resources.Messages.aL() }, { Resources.Messages.DS(), GetString(request, Resources.Messages.DS()) }, { Resources.Messages.dU(), GetString(request, Resources.Messages.dU()) }, { Resources.Messages.DV(), GetString(request, Resources.Messages.DV()) }, { Resources.Messages.aC(), GetString(request, Resources.Messages.aC()) } }, actor, null, true);
+			return this.MoveRecord(camera, new Dictionary<string, object> { { Resources.Messages.aZ(), camera.id }, { Resources.Messages.cc(), Resources.Messages.ak() }, { Resources.Messages.dV(), Resources.Messages.aL() }, { Resources.Messages.DS(), GetString(request, Resources.Messages.DS()) }, { Resources.Messages.dU(), GetString(request, Resources.Messages.dU()) }, { Resources.Messages.DV(), GetString(request, Resources.Messages.DV()) }, { Resources.Messages.aC(), GetString(request, Resources.Messages.aC()) } }, actor, null, true);
 		}
 
 		/// <summary>
@@ -397,7 +397,7 @@ namespace CameraArchive
 		/// </summary>
 		/// <param name="direct">Indicates whether the record goes straight to the default list.</param>
 		/// <returns>Returns the result of the operation with a user-visible message.</returns>
-		private object ApplyRecordChange(DeviceConfig camera, Dictionary<string, object> request, string actor, Dictionary<string, object> replacementRecord, bool direct)
+		private object MoveRecord(DeviceConfig camera, Dictionary<string, object> request, string actor, Dictionary<string, object> replacementRecord, bool direct)
 		{
 			ListEntryMatcher sourceEntry = new ListEntryMatcher();
 			sourceEntry.source = GetString(request, Resources.Messages.cc());

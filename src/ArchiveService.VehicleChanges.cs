@@ -429,9 +429,9 @@ namespace CameraArchive
                 if (updated.ContainsKey(Resources.Messages.EI())) updated[Resources.Messages.EI()] = phone;
                 if (updated.ContainsKey(Resources.Messages.dW())) updated[Resources.Messages.dW()] = remark;
             }
-            // If dV names a different list, the change goes to ApplyRecordChange instead of the
+            // If dV names a different list, the change goes to MoveRecord instead of the
             // update below.
-            if (!delete && GetString(request, Resources.Messages.dV()) != Resources.Messages.B() && GetString(request, Resources.Messages.dV()) != list) return ApplyRecordChange(camera, request, actor, updated, false);
+            if (!delete && GetString(request, Resources.Messages.dV()) != Resources.Messages.B() && GetString(request, Resources.Messages.dV()) != list) return MoveRecord(camera, request, actor, updated, false);
             {
                 // History keeps the full fetched record as before, and null as after for a delete.
                 var record = CreateHistoryRecord(actor, delete ? Resources.Messages.CQ() : Resources.Messages.Cp(), camera, previousPlate, list, fetched, delete ? null : updated);
