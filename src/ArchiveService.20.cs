@@ -82,11 +82,11 @@ namespace CameraArchive
 				ArchiveService.ParkingEvent copy = entry.Clone();
 				// The current location is resolved from the whole entry, while the previous one
 				// goes through ResolveName on the stored value alone. before and after are both
-				// passed through StripOwnerFields with the same resolver.
+				// passed through ResolveLocationFields with the same resolver.
 				copy.registrationLocation = this.locations.GetRegistrationLocation(entry);
 				copy.previousRegistrationLocation = this.locations.ResolveName(entry.previousRegistrationLocation);
-				copy.before = ArchiveService.StripOwnerFields(entry.before, this.locations);
-				copy.after = ArchiveService.StripOwnerFields(entry.after, this.locations);
+				copy.before = ArchiveService.ResolveLocationFields(entry.before, this.locations);
+				copy.after = ArchiveService.ResolveLocationFields(entry.after, this.locations);
 				return copy;
 			}
 		}

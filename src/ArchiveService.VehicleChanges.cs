@@ -515,7 +515,7 @@ namespace CameraArchive
         /// Returns the input unchanged unless it is a dictionary with GO or dn. Otherwise it
         /// returns a copy, so the stored event is never altered.
         /// </summary>
-        private static object StripOwnerFields(object value, LocationResolver resolver)
+        private static object ResolveLocationFields(object value, LocationResolver resolver)
         {
             if (!(value is Dictionary<string, object> details) || (!details.ContainsKey(Resources.Messages.GO()) && !details.ContainsKey(Resources.Messages.dn()))) return value;
             var stripped = new Dictionary<string, object>(details); stripped.Remove(Resources.Messages.GO());
