@@ -154,7 +154,7 @@ namespace CameraArchive
             bool locked = false; try { Monitor.Enter(gate, ref locked); return GetMutationRevision(camera) == revision && cameras.Any(c => string.Equals(c.id, camera.id, StringComparison.Ordinal)); }
             finally { if (locked) Monitor.Exit(gate); }
         }
-        void SyncCameraSamples(DeviceConfig camera, List<VehicleRecord> vehicles, long revision)
+        void SaveCameraRecordsIfCurrent(DeviceConfig camera, List<VehicleRecord> vehicles, long revision)
         {
             // The caller reads the revision beforehand; any increment in between makes this throw
             // before registrations are applied.
