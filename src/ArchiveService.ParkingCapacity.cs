@@ -343,8 +343,7 @@ namespace CameraArchive
             // An edit that does not raise the count passes even above the limit; with count 10,
             // projection 10 and limit 8 it is allowed.
             if (edit && status.projectedCount <= status.count) return;
-            bool withinLimit = status.projectedCount <= quota.limit;
-            if (withinLimit) return;
+            if (status.projectedCount <= quota.limit) return;
             if (!quota.allowOverCapacity) throw new Exception("Parking capacity is full");
             object confirm;
             // Needs an actual bool true in confirmOverCapacity plus a token that verifies against
@@ -364,8 +363,7 @@ namespace CameraArchive
             PendingRows snapshot = this.BuildCapacitySnapshot(camera);
             if (!snapshot.known) throw new Exception("Parking capacity has not finished loading. Retry shortly");
             QuotaStatus status = this.BuildCapacityStatus(camera, cleaned, quota, snapshot);
-            bool withinLimit = (edit && status.projectedCount <= status.count) || status.projectedCount <= quota.limit;
-            if (withinLimit) return cleaned;
+            if ((edit && status.projectedCount <= status.count) || status.projectedCount <= quota.limit) return cleaned;
             if (!quota.allowOverCapacity) throw new Exception("Parking capacity is full");
             object confirm, count, limit, projected;
             // The echo must match the freshly computed confirmationContext, camera, plate,
