@@ -227,8 +227,8 @@ namespace CameraArchive
                 // row's, and carries the ComputeHash value of the existing record.
                 request[Resources.Messages.cc()] = record.list; request[Resources.Messages.dV()] = record.list; request[Resources.Messages.DS()] = record.id; request[Resources.Messages.dU()] = record.plate; request[Resources.Messages.DV()] = ComputeHash(existing); request[Resources.Messages.dv()] = GetString(existing, Resources.Messages.dW()); request[Resources.Messages.bs()] = record.start; request[Resources.Messages.bT()] = record.end;
                 // When the camera already matches, only history is written; otherwise
-                // ProcessRequest performs the update.
-                result = MatchesExistingRecord(camera, row, record, existing) ? WriteCameraRecord(camera, row, record, existing, request, actor) : ProcessRequest(camera, request, actor, false, true);
+                // PrepareAndSubmitRecord performs the update.
+                result = MatchesExistingRecord(camera, row, record, existing) ? WriteCameraRecord(camera, row, record, existing, request, actor) : PrepareAndSubmitRecord(camera, request, actor, false, true);
             }
             // The result is round-tripped through the serializer so that any result type can be
             // checked for an EA() entry equal to true. The method returns true only when no record

@@ -82,11 +82,11 @@ namespace CameraArchive
 				ArchiveService.ParkingEvent copy = entry.Clone();
 				// The current location is resolved from the whole entry, while the previous one
 				// goes through ResolveName on the stored value alone. before and after are both
-				// passed through StripOwnerFields with the same resolver.
+				// passed through ResolveLocationFields with the same resolver.
 				copy.registrationLocation = this.locations.GetRegistrationLocation(entry);
 				copy.previousRegistrationLocation = this.locations.ResolveName(entry.previousRegistrationLocation);
-				copy.before = ArchiveService.StripOwnerFields(entry.before, this.locations);
-				copy.after = ArchiveService.StripOwnerFields(entry.after, this.locations);
+				copy.before = ArchiveService.ResolveLocationFields(entry.before, this.locations);
+				copy.after = ArchiveService.ResolveLocationFields(entry.after, this.locations);
 				return copy;
 			}
 		}
@@ -1117,7 +1117,7 @@ namespace CameraArchive
 				{
 					// The camera comes from FindCameraById using the aZ() parameter and is passed
 					// on as returned.
-					result = this.Client.Host.CreateRegistration(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username);
+					result = this.Client.Host.SubmitOwnerChange(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username);
 				}
 				else if (this.Request.path.StartsWith(Resources.Messages.tk()))
 				{
@@ -1147,7 +1147,7 @@ namespace CameraArchive
 				}
 				else if (this.Request.path == Resources.Messages.KE())
 				{
-					result = this.Client.Host.RememberDevice(this.Context.parameters);
+					result = this.Client.Host.ProbeCamera(this.Context.parameters);
 				}
 				else if (this.Request.path == Resources.Messages.jZ())
 				{
@@ -1163,7 +1163,7 @@ namespace CameraArchive
 				}
 				else if (this.Request.path == Resources.Messages.jy())
 				{
-					result = this.Client.Host.QueryRecords(this.Context.parameters);
+					result = this.Client.Host.QueryHistory(this.Context.parameters);
 				}
 				else if (this.Request.path == Resources.Messages.KB())
 				{
@@ -1171,11 +1171,11 @@ namespace CameraArchive
 				}
 				else if (this.Request.path == Resources.Messages.Ka())
 				{
-					result = this.Client.Host.AddRecord(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters);
+					result = this.Client.Host.GetRecordForEdit(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters);
 				}
 				else if (this.Request.path == Resources.Messages.dw() || this.Request.path == Resources.Messages.dX())
 				{
-					result = this.Client.Host.ProcessRequest(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username, this.Request.path == Resources.Messages.dX(), false);
+					result = this.Client.Host.PrepareAndSubmitRecord(this.Client.Host.FindCameraById(ArchiveService.GetString(this.Context.parameters, Resources.Messages.aZ())), this.Context.parameters, this.current.username, this.Request.path == Resources.Messages.dX(), false);
 				}
 				else if (this.Request.path == Resources.Messages.tL())
 				{
@@ -1298,7 +1298,7 @@ namespace CameraArchive
 					// Snapshots and the stored camera are released by id before the object leaves
 					// the in-memory list.
 					this.Client.Host.ReleaseSnapshots(removed.id);
-					this.Client.Host.RemoveCamera(removed.id);
+					this.Client.Host.RemoveCameraCapacity(removed.id);
 					this.Client.Host.cameras.Remove(removed);
 					// Outside demo mode the shortened list is saved; in demo mode the archive
 					// camera configuration is refreshed instead. Both branches return the updated

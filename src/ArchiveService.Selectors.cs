@@ -106,7 +106,7 @@ private static string DuplicateKeyOf2(IGrouping<string,StorageModels.VisitorReco
 /// its code to one of three online states. A camera access check then runs, and its own errors are
 /// swallowed so the loop keeps going.
 /// </summary>
-private void RunCloudSyncLoop(){while(!stopped&&!cloudStop.IsCancellationRequested){try{RunCloudCycle();}catch(Exception ex){lock(cloudStateGate){if(cloudOptions!=null){cloudOptions.lastError=ex.Message;ApiException apiError=ex as ApiException;if(apiError!=null){cloudOptions.enabled=false;cloudOptions.onlineState=apiError.Code==Resources.Messages.Di()?Resources.Messages.Dk():apiError.Code==Resources.Messages.DJ()?Resources.Messages.DK():Resources.Messages.Dj();}try{CheckCameraAccess();}catch{}}}}if(cloudStop.Token.WaitHandle.WaitOne(6000))return;}}
+private void RunCloudSyncLoop(){while(!stopped&&!cloudStop.IsCancellationRequested){try{RunCloudCycle();}catch(Exception ex){lock(cloudStateGate){if(cloudOptions!=null){cloudOptions.lastError=ex.Message;ApiException apiError=ex as ApiException;if(apiError!=null){cloudOptions.enabled=false;cloudOptions.onlineState=apiError.Code==Resources.Messages.Di()?Resources.Messages.Dk():apiError.Code==Resources.Messages.DJ()?Resources.Messages.DK():Resources.Messages.Dj();}try{SaveCloudOptions();}catch{}}}}if(cloudStop.Token.WaitHandle.WaitOne(6000))return;}}
 /// <summary>
 /// Reads the byte at the given index from the hex device key by taking two characters at offset
 /// index*2. With a key "0a1f", index 1 takes "1f", which gives 31. An index past the key's end
@@ -200,7 +200,7 @@ private static DateTimeOffset EventTimestampOf2(ParkingEvent record){return Pars
 private static string EventIdOf5(ParkingEvent record){return record.id;}private static bool IsCompleted(ParkingEvent record){return record.status==Resources.Messages.CS();}
 private static string SameText7(string text){return text;}
 private static bool IsPlateRegistration(ParkingEvent record){return(record.action==Resources.Messages.CP()||record.action==Resources.Messages.CR())&&record.status==Resources.Messages.CS()&&!string.IsNullOrWhiteSpace(record.plate);}
-private static string NormalizedEventPlateOf(ParkingEvent record){return NormalizePlate2(record.plate);}
+private static string NormalizedEventPlateOf(ParkingEvent record){return TrimUpperPlate(record.plate);}
 private static string GroupKeyOf(IGrouping<string,ParkingEvent> group){return group.Key;}
 /// <summary>
 /// Each event's registration text is ordered by its parsed time, and the earliest text is returned
@@ -212,7 +212,7 @@ private static string EarliestRegistration(IGrouping<string,ParkingEvent> group)
 /// A payment time that cannot be parsed becomes DateTimeOffset.MaxValue, so undated payments sort
 /// after all dated ones, the opposite of event times.
 /// </summary>
-private static string CameraRecordPlateOf(CameraRecord record){return NormalizePlate2(record.plate);}private static DateTimeOffset PaymentRegisteredAtOf(PaymentRecord payment){return ParseDateOr(payment.registeredAt,DateTimeOffset.MaxValue);}
+private static string CameraRecordPlateOf(CameraRecord record){return TrimUpperPlate(record.plate);}private static DateTimeOffset PaymentRegisteredAtOf(PaymentRecord payment){return ParseDateOr(payment.registeredAt,DateTimeOffset.MaxValue);}
 private static string PaymentPlateOf(PaymentRecord payment){return payment.plate;}
 /// <summary>
 /// Uses the original registration time when present and falls back to the event's own time when

@@ -4,7 +4,7 @@
  * LoadRegistrations takes the gate lock and lists the history files in order. It returns a cached
  * view whose identity still matches that list; otherwise it replays the history through
  * BuildRegistrations. FindPreservedRecord and ApplyRegistrations both read through
- * LoadRegistrations. RestoreFromBackup takes gate, the native archive pause, ArchiveLocalStoreGate
+ * LoadRegistrations. ResetApplication takes gate, the native archive pause, ArchiveLocalStoreGate
  * and cloudCycleGate in that order, stages existing entries aside, writes fresh account and cloud
  * option files, and moves everything back if a step fails before commit.
  */
@@ -243,9 +243,9 @@ namespace CameraArchive {
         /// </summary>
         private static void WriteFileExclusive(string path, string text) {
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            byte[] value = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(text);
+            byte[] bytes = new UTF8Encoding(encoderShouldEmitUTF8Identifier: false).GetBytes(text);
             using (FileStream fileStream = new FileStream(path, FileMode.CreateNew, FileAccess.Write, FileShare.None)) {
-                fileStream.Write(value, 0, value.Length);
+                fileStream.Write(bytes, 0, bytes.Length);
                 fileStream.Flush(flushToDisk: true);
             }
         }
@@ -253,8 +253,8 @@ namespace CameraArchive {
         private static bool IsPathWithin(string path, string folder) {
             // The trailing separator stops a sibling such as "data2" from matching folder "data".
             // The folder itself is not counted as within itself.
-            string value = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
-            return Path.GetFullPath(path).StartsWith(value, StringComparison.OrdinalIgnoreCase);
+            string prefix = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            return Path.GetFullPath(path).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
@@ -278,7 +278,7 @@ namespace CameraArchive {
         /// Deletes recursively only a folder under root whose name starts with Messages.Kv(), the
         /// prefix given to staging folders when they are created.
         /// </summary>
-        private static void DeleteBackupFolder(string folder, string root) {
+        private static void DeleteStagingFolder(string folder, string root) {
             if (!IsPathWithin(folder, root) || !Path.GetFileName(folder).StartsWith(Messages.Kv(), StringComparison.Ordinal)) {
                 throw new IOException(Messages.KW());
             }
@@ -311,7 +311,7 @@ namespace CameraArchive {
         /// Messages.aC() and a mode of Messages.Ky() or Messages.KZ(). Only Messages.KZ() writes an
         /// encrypted backup, and its password must be 8 to 128 characters.
         /// </summary>
-        private object RestoreFromBackup(Dictionary<string, object> request) {
+        private object ResetApplication(Dictionary<string, object> request) {
             string mode = GetString(request, Messages.Kx());
             if (GetString(request, Messages.aC()) != Messages.KY() || (mode != Messages.Ky() && mode != Messages.KZ())) {
                 throw new Exception(Messages.Kz());
@@ -408,7 +408,7 @@ namespace CameraArchive {
                     }
 
                     // The staging folder sits inside the data root and carries the Messages.Kv()
-                    // prefix, so DeleteBackupFolder will accept it.
+                    // prefix, so DeleteStagingFolder will accept it.
                     stagingFolder = Path.Combine(dataRoot, Messages.Kv() + Guid.NewGuid().ToString(Messages.af()));
                     Directory.CreateDirectory(stagingFolder);
                     string backupFile = Path.Combine(stagingFolder, Messages.kc());
@@ -505,9 +505,9 @@ namespace CameraArchive {
                     // back, and a failed cleanup still reports success.
                     committed = true;
                     try {
-                        DeleteBackupFolder(stagingFolder, dataRoot);
+                        DeleteStagingFolder(stagingFolder, dataRoot);
                         if (backupStagingFolder != Messages.B()) {
-                            DeleteBackupFolder(backupStagingFolder, ApplicationBackupFolder);
+                            DeleteStagingFolder(backupStagingFolder, ApplicationBackupFolder);
                         }
                     }
                     catch {
@@ -547,11 +547,11 @@ namespace CameraArchive {
                         }
 
                         if (Directory.Exists(stagingFolder)) {
-                            DeleteBackupFolder(stagingFolder, dataDir);
+                            DeleteStagingFolder(stagingFolder, dataDir);
                         }
 
                         if (backupStagingFolder != Messages.B() && Directory.Exists(backupStagingFolder)) {
-                            DeleteBackupFolder(backupStagingFolder, ApplicationBackupFolder);
+                            DeleteStagingFolder(backupStagingFolder, ApplicationBackupFolder);
                         }
                     }
 
@@ -585,7 +585,7 @@ namespace CameraArchive {
         }
 
         /// <summary>
-        /// Same-vendor cameras outside demo mode go to AddRecord, and a Messages.Bs() type goes to
+        /// Same-vendor cameras outside demo mode go to SearchRecords, and a Messages.Bs() type goes to
         /// ParseRecords. Other requests need a valid date range, a plate and an offset from 0 to
         /// MaxParkingIds.
         /// </summary>

@@ -3,7 +3,7 @@
  * line in a history file chosen from the record's time. ExecuteCheckedAction and ExecuteLogged
  * wrap an operation the same way: CreateHistoryRecord writes a first line before the work runs,
  * then UpdateRecordStatus appends a second line with the final status and calls HandleChange.
- * ProcessRequest and SubmitRecord edit a camera record only when a fresh read hashes, through
+ * PrepareAndSubmitRecord and SubmitRecord edit a camera record only when a fresh read hashes, through
  * ComputeHash, to the DV value the caller sent. After writing, they read the record back to
  * confirm it. Shared state includes importedTransferJobId, set for a call by RunWithImportedJob,
  * cloudCurrentRequestId, the decodedHistoryFiles cache guarded by DecodedHistoryGate, and the demo
@@ -90,7 +90,7 @@ namespace CameraArchive
             Directory.CreateDirectory(HistoryFolder);
             // The file is picked from the record's own stored time, which UpdateRecordStatus never
             // changes, so the status line always lands in the same file as the first line.
-            AppendHistoryLine(Path.Combine(HistoryFolder, DateTimeOffset.Parse(record.time).ToString(Resources.Messages.I()) + Resources.Messages.o()), CreateSerializer().Serialize((object)record));
+            AppendHistoryLine(Path.Combine(HistoryFolder, DateTimeOffset.Parse(record.time).ToString(Resources.Messages.I()) + Resources.Messages.o()), CreateSerializer().Serialize(record));
         }
         /// <summary>
         /// Builds the event, writes its first history line at status Gl() and returns it, so the
@@ -289,7 +289,7 @@ namespace CameraArchive
         /// Prepares a record for editing and returns the current details with the hash the client
         /// must send back.
         /// </summary>
-        private object AddRecord(DeviceConfig camera, Dictionary<string, object> request)
+        private object GetRecordForEdit(DeviceConfig camera, Dictionary<string, object> request)
         {
             // ResolveListKey is called only to reject an unknown list early.
             string list = GetString(request, Resources.Messages.cc()); ResolveListKey(list);
@@ -314,7 +314,7 @@ namespace CameraArchive
         /// Completes an edit request before SubmitRecord runs. Deletes, and callers passing true
         /// for the last parameter, skip this step.
         /// </summary>
-        private object ProcessRequest(DeviceConfig camera, Dictionary<string, object> request, string actor, bool delete, bool trusted = false)
+        private object PrepareAndSubmitRecord(DeviceConfig camera, Dictionary<string, object> request, string actor, bool delete, bool trusted = false)
         {
             if (!trusted && !delete)
             {
@@ -323,9 +323,9 @@ namespace CameraArchive
                 if (visitor != null)
                 {
                     CameraInfo parked = ParkedVehicles()[BuildPlateKey(camera.id, visitor.plate)];
-                    // A record whose parked location is a confirmed token cannot be edited this
-                    // way.
-                    if (IsConfirmedToken(parked.location)) throw new Exception(Resources.Messages.Ep());
+                    // A record whose parked location is a parking id of a folder cannot be edited
+                    // this way.
+                    if (IsParkingIdLocation(parked.location)) throw new Exception(Resources.Messages.Ep());
                     // The request is copied before its fields are overwritten, so the caller's
                     // dictionary stays unchanged.
                     request = new Dictionary<string, object>(request);
@@ -389,7 +389,7 @@ namespace CameraArchive
             if (GetString(request, Resources.Messages.aC()) != Resources.Messages.Cz()) throw new Exception(Resources.Messages.Fp());
             var fetched = FetchRecordDetails(camera, list, id, previousPlate);
             // The hash is checked again here because SubmitRecord can be called without
-            // ProcessRequest.
+            // PrepareAndSubmitRecord.
             if (GetString(request, Resources.Messages.DV()) != ComputeHash(fetched)) throw new Exception(Resources.Messages.gh());
             // Edits go onto a copy of the fetched record, so fields the request does not mention
             // are written back unchanged.
@@ -429,9 +429,9 @@ namespace CameraArchive
                 if (updated.ContainsKey(Resources.Messages.EI())) updated[Resources.Messages.EI()] = phone;
                 if (updated.ContainsKey(Resources.Messages.dW())) updated[Resources.Messages.dW()] = remark;
             }
-            // If dV names a different list, the change goes to ApplyRecordChange instead of the
+            // If dV names a different list, the change goes to MoveRecord instead of the
             // update below.
-            if (!delete && GetString(request, Resources.Messages.dV()) != Resources.Messages.B() && GetString(request, Resources.Messages.dV()) != list) return ApplyRecordChange(camera, request, actor, updated, false);
+            if (!delete && GetString(request, Resources.Messages.dV()) != Resources.Messages.B() && GetString(request, Resources.Messages.dV()) != list) return MoveRecord(camera, request, actor, updated, false);
             {
                 // History keeps the full fetched record as before, and null as after for a delete.
                 var record = CreateHistoryRecord(actor, delete ? Resources.Messages.CQ() : Resources.Messages.Cp(), camera, previousPlate, list, fetched, delete ? null : updated);
@@ -442,7 +442,7 @@ namespace CameraArchive
                 // record.
                 record.localPhone = !delete && !fetched.ContainsKey(Resources.Messages.EI());
                 if (record.localPhone) record.phoneNumber = phone;
-                ApplyPayment(record, options);
+                ApplyChangeOptions(record, options);
                 try
                 {
                     Dictionary<string, object> back = null;
@@ -464,8 +464,8 @@ namespace CameraArchive
                             var metadataList = client.CreateObject(Resources.Messages.ce(), listKey);
                             // The id must parse as an integer, or int.Parse throws and the catch
                             // logs the failure.
-                            if (delete) client.Call(Resources.Messages.gK(), (object)new { id = int.Parse(id) }, metadataList);
-                            else client.Call(Resources.Messages.cf(), (object)new { id = int.Parse(id), record = updated }, metadataList);
+                            if (delete) client.Call(Resources.Messages.gK(), new { id = int.Parse(id) }, metadataList);
+                            else client.Call(Resources.Messages.cf(), new { id = int.Parse(id), record = updated }, metadataList);
                             // The read-back uses the new plate, or the old one after a delete.
                             back = client.FindItem(listKey, id, delete ? previousPlate : plate);
                         }
@@ -515,7 +515,7 @@ namespace CameraArchive
         /// Returns the input unchanged unless it is a dictionary with GO or dn. Otherwise it
         /// returns a copy, so the stored event is never altered.
         /// </summary>
-        private static object StripOwnerFields(object value, LocationResolver resolver)
+        private static object ResolveLocationFields(object value, LocationResolver resolver)
         {
             if (!(value is Dictionary<string, object> details) || (!details.ContainsKey(Resources.Messages.GO()) && !details.ContainsKey(Resources.Messages.dn()))) return value;
             var stripped = new Dictionary<string, object>(details); stripped.Remove(Resources.Messages.GO());

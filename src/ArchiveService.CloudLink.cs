@@ -30,7 +30,7 @@ namespace CameraArchive {
         /// value equals Messages.B(), or uses Messages.ct() for a new camera. It then validates and
         /// probes the device, returning success, a message and elapsed milliseconds.
         /// </summary>
-        object RememberDevice(Dictionary<string, object> request) {
+        object ProbeCamera(Dictionary<string, object> request) {
             var lookup = new CameraIdMatcher { id = GetString(request, Messages.aZ()) };
             var existing = cameras.Find(lookup.Matches);
             var device = new DeviceConfig {
@@ -142,7 +142,7 @@ namespace CameraArchive {
         /// Serializes the current cloudOptions to the encrypted options file; callers already
         /// holding cloudStateGate can call it because Monitor locks are re-entrant.
         /// </summary>
-        void CheckCameraAccess() {
+        void SaveCloudOptions() {
             lock (cloudStateGate) { FileProtection.WriteEncryptedFile(CloudOptionsFile, CreateSerializer().Serialize(cloudOptions)); }
         }
         /// <summary>
@@ -200,13 +200,13 @@ namespace CameraArchive {
                         cloudOptions.enabled = false;
                         cloudOptions.lastError = error.Message;
                         cloudOptions.onlineState = error.Code == Messages.Di() ? Messages.Dk() : error.Code == Messages.DJ() ? Messages.DK() : Messages.Dj();
-                        CheckCameraAccess();
+                        SaveCloudOptions();
                         throw;
                     }
                 }
                 // Disabling also clears the stored license and any previous error.
                 cloudOptions.enabled = mode == Messages.Bl(); cloudOptions.license = cloudOptions.enabled ? license : Messages.B(); cloudOptions.lastError = Messages.B();
-                CheckCameraAccess();
+                SaveCloudOptions();
             }
             // Runs for both modes; StartCloudWorker returns at once when a worker already exists.
             StartCloudWorker();
@@ -297,7 +297,7 @@ namespace CameraArchive {
                 { Messages.Dr(), camera.location }, { Messages.DS(), vehicle.id }, { Messages.Bj(), vehicle.plate }, { Messages.Ds(), vehicle.name },
                 { Messages.DT(), vehicle.phone }, { Messages.Dt(), resolver.ResolveName(vehicle.registrationLocation) ?? Messages.B() }, { Messages.cc(), vehicle.list },
                 { Messages.bs(), vehicle.start }, { Messages.bT(), vehicle.end }, { Messages.DU(), vehicle.registeredAt ?? Messages.B() }, { Messages.Du(), sample },
-                { Messages.A(), receipt == null ? (decimal?)null : receipt.price },
+                { Messages.A(), receipt == null ? null : receipt.price },
                 { Messages.a(), receipt == null || receipt.currency == Messages.B() ? Messages.b() : receipt.currency }
             };
             // The content hash is taken over a key-sorted copy, so insertion order does not change
@@ -309,7 +309,7 @@ namespace CameraArchive {
         /// Builds one row per stored vehicle for every camera listed in the backup index, pairing
         /// each with a receipt from the given map or, by default, the latest history receipts.
         /// </summary>
-        List<object> AsDictionary(Dictionary<string, ParkingEvent> receipts = null) {
+        List<object> BuildReceiptRecords(Dictionary<string, ParkingEvent> receipts = null) {
             var rows = new List<object>();
             var resolver = new LocationResolver(LoadFolders(), null);
             var index = BuildReceiptIndex((receipts ?? LoadLatestReceipts()).Values); var state = LoadBackupIndex();
