@@ -133,9 +133,9 @@ namespace CameraArchive
      {
       var message=CreateSerializer().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(payload));
       var type=GetString(message,Resources.Messages.Dv());
-      // Only two message types are accepted. The reply is 200 only when desktopLifetime.A returns
+      // Only two message types are accepted. The reply is 200 only when desktopLifetime.Accept returns
       // true, and any parse or lookup exception gives 400.
-      if((type==Resources.Messages.jN()||type==Resources.Messages.jn())&&desktopLifetime.A(GetString(message,Resources.Messages.CH()),GetString(message,Resources.Messages.jO()),type==Resources.Messages.jn(),DateTime.UtcNow))WriteTextResponse(stream,200,Resources.Messages.aw(),Resources.Messages.HQ(),Resources.Messages.B());
+      if((type==Resources.Messages.jN()||type==Resources.Messages.jn())&&desktopLifetime.Accept(GetString(message,Resources.Messages.CH()),GetString(message,Resources.Messages.jO()),type==Resources.Messages.jn(),DateTime.UtcNow))WriteTextResponse(stream,200,Resources.Messages.aw(),Resources.Messages.HQ(),Resources.Messages.B());
       else WriteTextResponse(stream,403,Resources.Messages.JT(),Resources.Messages.jo(),Resources.Messages.B());
      }catch{WriteTextResponse(stream,400,Resources.Messages.JT(),Resources.Messages.jP(),Resources.Messages.B());}
      return;

@@ -25,7 +25,7 @@ namespace CameraArchive
         /// Accepts a message only with this token and a page id; a page that said it closed is not
         /// heard again.
         /// </summary>
-        public bool A(string token, string page, bool final, DateTime now)
+        public bool Accept(string token, string page, bool final, DateTime now)
         {
             lock (closed)
             {
