@@ -344,10 +344,10 @@ namespace CameraArchive {
                     EnsureNoReparsePoints(accountRoot);
                     if (Directory.Exists(ApplicationBackupFolder)) { EnsureNoReparsePoints(ApplicationBackupFolder); }
                     EnsureNoActiveWork();
-                    // updaterPaused is set only after b() returns true, so C() in the finally runs
-                    // only after a successful b().
+                    // updaterPaused is set only after Pause() returns true, so Resume() in the finally runs
+                    // only after a successful Pause().
                     if (desktopUpdater != null) {
-                        if (!desktopUpdater.b()) {
+                        if (!desktopUpdater.Pause()) {
                             throw new Exception(Messages.ka());
                         }
 
@@ -498,7 +498,7 @@ namespace CameraArchive {
                     }
 
                     if (desktopUpdater != null) {
-                        desktopUpdater.c();
+                        desktopUpdater.Forget();
                     }
 
                     // Past this point the reset counts as done. The outer catch no longer rolls
@@ -560,7 +560,7 @@ namespace CameraArchive {
                 }
                 finally {
                     if (updaterPaused) {
-                        desktopUpdater.C();
+                        desktopUpdater.Resume();
                     }
 
                     // Released on every path after a successful TryEnter, including rollback

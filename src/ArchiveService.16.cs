@@ -322,7 +322,7 @@ namespace CameraArchive {
             // mode stored.
             FileProtection.WriteEncryptedFile(System.IO.Path.Combine(dataDir,Messages.LL()),CreateSerializer().Serialize(bm));
             // Turning on automatic mode starts an update step at once, except in demo mode.
-            if(bm.automatic&&!demo)Updates.A(true);
+            if(bm.automatic&&!demo)Updates.CheckFeed(true);
             return new UpdatePreferencesRequest<AutomaticStatus>(bm);
         }
         private DesktopUpdater Updates {
@@ -331,17 +331,17 @@ namespace CameraArchive {
             // that.
             get{ return desktopUpdater??(desktopUpdater=new DesktopUpdater(dataDir,System.Text.Encoding.UTF8.GetString(LoadEmbeddedResource(Messages.LN())),System.Reflection.Assembly.GetExecutingAssembly().GetName().Version,new Func<bool>(IsAutomatic))); }
         }
-        private void CheckForUpdates() { if(!demo)Updates.A();}
+        private void CheckForUpdates() { if(!demo)Updates.CheckFeed();}
         /// <summary>
         /// Sends one of four update commands to the updater; bm is passed only to the last one, and
         /// any other command throws.
         /// </summary>
         private object HandleUpdateCommand(string bk,System.Collections.Generic.Dictionary<string,object> bl,bool bm) {
-            if(bk==Messages.Ln())return Updates.a();
+            if(bk==Messages.Ln())return Updates.GetState();
             // Applies the stored mode to the updater before returning its state.
-            if(bk==Messages.LO()){Updates.A(LoadUpdateState().automatic);return Updates.a();}
-            if(bk==Messages.Lo()){Updates.B();return Updates.a();}
-            if(bk==Messages.LP())return Updates.A(GetString(bl,Messages.aC())==Messages.Cz(),bm);
+            if(bk==Messages.LO()){Updates.CheckFeed(LoadUpdateState().automatic);return Updates.GetState();}
+            if(bk==Messages.Lo()){Updates.StartDownload();return Updates.GetState();}
+            if(bk==Messages.LP())return Updates.Install(GetString(bl,Messages.aC())==Messages.Cz(),bm);
             throw new Exception(Messages.Lp());
         }
         private CameraList LoadLogoSettings() {

@@ -45,13 +45,13 @@ namespace CameraArchive
         }
 
         /// <summary>Checks the feed in the stored update mode (the check at start).</summary>
-        public void A() { A(automatic()); }
+        public void CheckFeed() { CheckFeed(automatic()); }
 
         /// <summary>
         /// Starts a check of the feed in the background unless one is running; in automatic mode a
         /// newer package is downloaded and verified right after.
         /// </summary>
-        public void A(bool automatic)
+        public void CheckFeed(bool automatic)
         {
             lock (gate)
             {
@@ -63,7 +63,7 @@ namespace CameraArchive
         }
 
         /// <summary>Installs the verified package; only when confirmed and asked from this computer.</summary>
-        public object A(bool confirmed, bool loopback)
+        public object Install(bool confirmed, bool loopback)
         {
             if (!loopback) throw new Exception("Updates can only be installed from this computer.");
             if (!confirmed) throw new Exception("Confirm the installation first.");
@@ -81,18 +81,18 @@ namespace CameraArchive
                         using (var source = entry.Open()) using (var output = File.Create(path)) source.CopyTo(output);
                     }
                 state = "installed";
-                return a();
+                return GetState();
             }
         }
 
         /// <summary>The updater's state as the update commands return it.</summary>
-        public object a()
+        public object GetState()
         {
             lock (gate) return new { state, current = current.ToString(), available = available == null ? null : available.ToString(), error, installFolder = state == "installed" ? Path.Combine(folder, available.ToString()) : null };
         }
 
         /// <summary>Downloads and verifies the newer version a check found.</summary>
-        public void B()
+        public void StartDownload()
         {
             lock (gate)
             {
@@ -103,7 +103,7 @@ namespace CameraArchive
         }
 
         /// <summary>Pauses the updater before a reset; false while a check or download is running.</summary>
-        public bool b()
+        public bool Pause()
         {
             Thread running;
             lock (gate) { paused = true; running = worker; }
@@ -113,13 +113,13 @@ namespace CameraArchive
         }
 
         /// <summary>After a reset emptied the data folder: forgets what was found and downloaded.</summary>
-        public void c()
+        public void Forget()
         {
             lock (gate) { state = "idle"; error = ""; available = null; package = null; sha256 = null; file = null; }
         }
 
         /// <summary>Resumes the updater after a reset.</summary>
-        public void C()
+        public void Resume()
         {
             lock (gate) paused = false;
         }
