@@ -409,9 +409,9 @@ namespace CameraArchive
             if (bs) { if (bp == "" || Encoding.UTF8.GetByteCount(bp) > 31 || bp.Any(char.IsControl)) throw new Exception("手机号码无效"); }
             // At least one of name, phone or plate must differ from the stored (trimmed) value.
             if (!br && !bs && bq == (bk.plate ?? "").Trim()) throw new Exception("请至少修改一个车主信息");
-            // AsDictionary yields a nullable amount; name or phone changes are refused when it has
+            // ParseCapturePeriod yields a nullable amount; name or phone changes are refused when it has
             // no value, and currency is read only when an amount exists.
-            decimal? bt = AsDictionary(bl); if (br || bs) { if (!bt.HasValue) throw new Exception("当前事件没有支付金额；请先在金额为零的进入或离开事件上修改车主或手机号码。"); }
+            decimal? bt = ParseCapturePeriod(bl); if (br || bs) { if (!bt.HasValue) throw new Exception("当前事件没有支付金额；请先在金额为零的进入或离开事件上修改车主或手机号码。"); }
             return new ChangeOptions { ownerChanged = br, phoneChanged = bs, previousName = bm, previousPhone = bn, location = bk.registrationLocation, payment = bt, currency = bt.HasValue ? GetString(bl, "currency") : "" };
         }
     }

@@ -282,7 +282,7 @@ namespace CameraArchive
        // run outside the lock on a detached copy. The content type depends on demo.
        var camera=FindCameraById(GetString(request,Resources.Messages.aZ()));var fetcher=new CameraImageFetcher{Api=new ApiScope{Host=this,client=client},cameraCopy=CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera))};var all=RunWithoutLock<byte[]>(fetcher.FetchImage);WriteBinaryResponse(stream,200,demo?Resources.Messages.jH():Resources.Messages.Km(),all,accounts.GetSessionCookieValue(id,desktopAuthenticated));return;
       }
-      if(path==Resources.Messages.dT()||path==Resources.Messages.KH()){ValidateOwnerRequest(request);if(!AsDictionary(request).HasValue)throw new Exception(Resources.Messages.KN());}
+      if(path==Resources.Messages.dT()||path==Resources.Messages.KH()){ValidateOwnerRequest(request);if(!ParseCapturePeriod(request).HasValue)throw new Exception(Resources.Messages.KN());}
       if(path==Resources.Messages.dw())TryUpdateLocation(request);
       // Commands that passed every gate run through ExecuteAction. The result is written with the
       // caller's session cookie.

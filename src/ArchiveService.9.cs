@@ -204,7 +204,7 @@ namespace CameraArchive
             // These checks run before CreateHistoryRecord, so a rejected dT request leaves no
             // history line.
             if (action == Resources.Messages.dT()) { ValidateLocation(details); if (!privileged) { EnsureWithinCapacity(camera, details, false); CollectPlateMatches(details, true); } }
-            decimal? price = action == Resources.Messages.dT() ? AsDictionary(details) : null;
+            decimal? price = action == Resources.Messages.dT() ? ParseCapturePeriod(details) : null;
             // Currency is logged only when a price is present. The location comes from dn for dT,
             // from gb for Gr, and is B() otherwise.
             var record = CreateHistoryRecord(session.username, historyAction, camera, GetString(details, Resources.Messages.Bj()), GetString(details, Resources.Messages.cc()), before, SanitizeDetails(details), price, price.HasValue ? GetString(details, Resources.Messages.a()) : Resources.Messages.B(), action == Resources.Messages.dT() ? GetString(details, Resources.Messages.dn()) : action == Resources.Messages.Gr() ? GetString(details, Resources.Messages.gb()) : Resources.Messages.B());
@@ -340,7 +340,7 @@ namespace CameraArchive
                     if (request.ContainsKey(Resources.Messages.A()))
                     {
                         request[Resources.Messages.A()] = current == null || current.price == null ? Resources.Messages.B() : current.price.Value.ToString(CultureInfo.InvariantCulture);
-                        AsDictionary(request);
+                        ParseCapturePeriod(request);
                     }
                 }
                 else

@@ -105,7 +105,7 @@ namespace CameraArchive
                 l[Resources.Messages.A()] = d == null || !d.price.HasValue
                     ? Resources.Messages.B()
                     : d.price.Value.ToString(CultureInfo.InvariantCulture);
-                AsDictionary(l);
+                ParseCapturePeriod(l);
             }
 
             return l;

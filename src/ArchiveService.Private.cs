@@ -251,7 +251,7 @@ namespace CameraArchive {
                     if (context.operation == Resources.Messages.dp()) {
                         context.request = ApplyConfirmation(context.camera, context.request, AsDictionary(header.ContainsKey(Resources.Messages.dQ()) ? header[Resources.Messages.dQ()] : null), false);
                         ValidateLocation(context.request);
-                        AsDictionary(context.request);
+                        ParseCapturePeriod(context.request);
                         // Serializing and deserializing turns the match result into plain
                         // dictionaries that can be read by key.
                         var raw = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(CollectPlateMatches(context.request, false))));

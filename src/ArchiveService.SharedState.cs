@@ -109,7 +109,7 @@ namespace CameraArchive
         /// Returns null for a blank period, or else the parsed number as written in the chosen
         /// unit. No conversion to seconds happens here, whatever the key name says.
         /// </summary>
-        private decimal? AsDictionary(Dictionary<string, object> body)
+        private decimal? ParseCapturePeriod(Dictionary<string, object> body)
         {
             string raw = GetString(body, "capturePeriodSeconds").Trim();
             string unit = GetString(body, "capturePeriodUnit");
