@@ -343,7 +343,7 @@ namespace CameraArchive
         /// Returns a new dictionary with the same keys and the same CameraInfo objects, so adding
         /// or removing keys does not affect the cached dictionary.
         /// </summary>
-        private static Dictionary<string, CameraInfo> AsDictionary(Dictionary<string, CameraInfo> o){
+        private static Dictionary<string, CameraInfo> CopyImportRows(Dictionary<string, CameraInfo> o){
             return o.ToDictionary(p => p.Key, p => p.Value);
         }
 
@@ -363,7 +363,7 @@ namespace CameraArchive
             this.cachedExcelImports = new ExcelImportCache {
                 length = state.Length,
                 ticks = state.LastWriteTimeUtc.Ticks,
-                rows = AsDictionary(rows)
+                rows = CopyImportRows(rows)
             };
             }
         }
@@ -386,7 +386,7 @@ namespace CameraArchive
             if (this.cachedExcelImports != null && metadataState.Exists &&
                 this.cachedExcelImports.length == metadataState.Length &&
                 this.cachedExcelImports.ticks == metadataState.LastWriteTimeUtc.Ticks)
-                    return AsDictionary(this.cachedExcelImports.rows);
+                    return CopyImportRows(this.cachedExcelImports.rows);
             this.cachedExcelImports = null;
 
             for(int i=0;i<2;i++){
