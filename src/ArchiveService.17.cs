@@ -305,7 +305,7 @@ namespace CameraArchive
             if (after != null) removed = imported.Remove(BuildPlateKey(change.cameraId, GetString(after, Resources.Messages.bC()))) || removed;
             // The state file and the receipt report are rebuilt only when something was actually
             // removed.
-            if (removed) { FileProtection.WriteEncryptedFile(ExcelStateFile, CreateSerializer().Serialize(imported)); BuildReceiptReport(imported); }
+            if (removed) { FileProtection.WriteEncryptedFile(ExcelStateFile, CreateSerializer().Serialize(imported)); CacheExcelImports(imported); }
         }
 
         /// <summary>

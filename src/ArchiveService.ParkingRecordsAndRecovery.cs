@@ -354,7 +354,7 @@ namespace CameraArchive
         /// and last write time. It is called from LoadExcelImports while the gate is held, and
         /// Monitor allows the same thread to enter again.
         /// </summary>
-        private void BuildReceiptReport(Dictionary<string, CameraInfo> rows){
+        private void CacheExcelImports(Dictionary<string, CameraInfo> rows){
             lock (this.gate) {
             this.cachedExcelImports = null;
             var state = new FileInfo(ResolveSnapshotPath(this.ExcelStateFile));
@@ -399,7 +399,7 @@ namespace CameraArchive
                     throw new Exception(Resources.Messages.eC());
                 var after=new FileInfo(ResolveSnapshotPath(this.ExcelStateFile));
                 if(after.Length==length && after.LastWriteTimeUtc.Ticks==ticks){
-                    this.BuildReceiptReport(result);
+                    this.CacheExcelImports(result);
                     return result;
                 }
             }
