@@ -99,7 +99,7 @@ namespace CameraArchive
         private volatile bool stopped;
         private volatile bool sdkReady;
         private fDisConnectCallBack disconnectCallback;
-        private fHaveReConnectCallBack ReconnectCallback;
+        private fHaveReConnectCallBack reconnectCallback;
         internal Action ShutdownRequested;
         private Dictionary<string, BatchRecord> localRegistrationViews;
         private int activeCameraReads;

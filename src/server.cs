@@ -55,7 +55,7 @@ internal partial class ArchiveService : IDisposable {
   // The callbacks are kept in fields so they stay referenced while the native library may call
   // them. A failed or throwing Init leaves sdkReady false, and QueryTrafficRecords then refuses to
   // run.
-  disconnectCallback=OnDeviceDisconnected;ReconnectCallback=OnDeviceReconnected;try{sdkReady=NETClient.Init(disconnectCallback,IntPtr.Zero,null);if(sdkReady)NETClient.SetAutoReconnect(ReconnectCallback,IntPtr.Zero);}catch{sdkReady=false;}
+  disconnectCallback=OnDeviceDisconnected;reconnectCallback=OnDeviceReconnected;try{sdkReady=NETClient.Init(disconnectCallback,IntPtr.Zero,null);if(sdkReady)NETClient.SetAutoReconnect(reconnectCallback,IntPtr.Zero);}catch{sdkReady=false;}
   // The account file is seeded with default content only when no encrypted file exists. The camera
   // configuration is refreshed once accounts are loaded.
   string account=Path.Combine(dataDir,Messages.Iw(),Messages.IX());if(!FileProtection.EncryptedFileExists(account))FileProtection.WriteEncryptedFile(account,Messages.Ix());accounts=new AccountStore(account);RefreshArchiveCameraConfiguration();
