@@ -15,7 +15,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
 namespace CameraArchive {
-  sealed class NativeMessageFilter : Form {
+  sealed class DashboardWindow : Form {
     const int Port = 8787;
     static readonly string ConsoleUrl = "http://127.0.0.1:" + Port + Resources.Messages.Jw();
     readonly string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources.Messages.T(), "Data");
@@ -25,7 +25,7 @@ namespace CameraArchive {
     readonly ListBox log = new ListBox { Dock = DockStyle.Fill, IntegralHeight = false, HorizontalScrollbar = true };
     readonly Label status = new Label { Dock = DockStyle.Bottom, Height = 24, TextAlign = ContentAlignment.MiddleLeft };
     readonly System.Windows.Forms.Timer heartbeat = new System.Windows.Forms.Timer { Interval = 30000 };
-    public NativeMessageFilter(EventWaitHandle activation) {
+    public DashboardWindow(EventWaitHandle activation) {
       Text = "Camera archive"; ClientSize = new Size(720, 420); StartPosition = FormStartPosition.CenterScreen;
       var open = new Button { Text = "Open console", AutoSize = true, Dock = DockStyle.Left };
       var top = new Panel { Dock = DockStyle.Top, Height = 34, Padding = new Padding(4) };
@@ -92,7 +92,7 @@ namespace CameraArchive {
     [DllImport("user32.dll")]
     static extern bool SetForegroundWindow(IntPtr window);
     static readonly List<string> lines = new List<string>();
-    static NativeMessageFilter window;
+    static DashboardWindow window;
     readonly int processId;
     public CustomerHostControl() { processId = Process.GetCurrentProcess().Id; }
     public CustomerHostControl(int processId) { this.processId = processId; }
@@ -104,10 +104,10 @@ namespace CameraArchive {
     /// Restores the window (SW_RESTORE) and makes it the foreground window.
     /// </summary>
     public bool ShowWindow(IntPtr handle) { ShowNativeWindow(handle, 9); return SetForegroundWindow(handle); }
-    internal static void Attach(NativeMessageFilter dashboard) { lock (lines) window = dashboard; }
+    internal static void Attach(DashboardWindow dashboard) { lock (lines) window = dashboard; }
     internal static string[] LinesFrom(int index) { lock (lines) return lines.Skip(index).ToArray(); }
     internal void Say(string line) {
-      NativeMessageFilter dashboard;
+      DashboardWindow dashboard;
       lock (lines) { lines.Add(line); dashboard = window; }
       if (dashboard != null) dashboard.ShowLines();
     }

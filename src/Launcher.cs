@@ -106,7 +106,7 @@ namespace CameraArchive {
     /// </summary>
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     static void RunFilteredApplication() {
-      Application.Run(new NativeMessageFilter(activationEvent));
+      Application.Run(new DashboardWindow(activationEvent));
     }
     public static void Start() {
       try {
