@@ -1,7 +1,7 @@
 /*
  * Starts the desktop host. It first checks the package, points native DLL and assembly loading at
  * the install folder, and takes a named mutex so only one instance runs. A second launch asks a
- * local worker endpoint for its version and port, then tries to wake the running instance or show
+ * local worker endpoint for its version and process id, then tries to wake the running instance or show
  * its window, and exits. The first instance creates the auto-reset activation event, stops if
  * something already accepts connections on port 8787, moves a matching desktop shortcut aside and
  * runs the message loop.
@@ -27,9 +27,9 @@ namespace CameraArchive {
     static System.Threading.Mutex instance;
     static System.Threading.EventWaitHandle activationEvent;
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError=true)]
-    static extern bool SetDllDirectory(string v);
+    static extern bool SetDllDirectory(string folder);
     [DllImport("user32.dll")]
-    static extern bool AllowSetForegroundWindow(int p);
+    static extern bool AllowSetForegroundWindow(int processId);
     /// <summary>
     /// A path passes only when its file name equals one of two fixed names, ignoring case, and its
     /// directory matches a pattern; a null directory is matched as the B() string.
@@ -67,7 +67,7 @@ namespace CameraArchive {
     /// <summary>
     /// The callback hands the number it receives to AllowSetForegroundWindow.
     /// </summary>
-    internal static bool TryActivateExisting(int port) { return HostActivation.Request(Resources.Messages.OB(), port, delegate (int requestedPort) { AllowForeground(requestedPort); }); }
+    internal static bool TryActivateExisting(int processId) { return HostActivation.Request(Resources.Messages.OB(), processId, delegate (int allowedId) { AllowForeground(allowedId); }); }
     /// <summary>
     /// An unparseable version string yields false instead of throwing.
     /// </summary>
@@ -75,11 +75,11 @@ namespace CameraArchive {
 
     /// <summary>
     /// Returns true only when the worker reports this assembly's version; a missing or unparseable
-    /// port then stays 0 while still returning true. A mismatch or any failure, including the
+    /// process id then stays 0 while still returning true. A mismatch or any failure, including the
     /// 2.5-second timeout, shows a message and returns false.
     /// </summary>
-    static bool TryGetWorkerPort(out int port) {
-      port = 0;
+    static bool TryGetWorkerPort(out int processId) {
+      processId = 0;
       try {
         var request = (HttpWebRequest)WebRequest.Create(Resources.Messages.Ob());
         request.Proxy = null; request.Timeout = 2500;
@@ -88,7 +88,7 @@ namespace CameraArchive {
           var payload = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(reader.ReadToEnd());
           string version = payload.ContainsKey(Resources.Messages.DV()) ? Convert.ToString(payload[Resources.Messages.DV()]) : Resources.Messages.BB();
           if (IsSameVersion(version)) {
-            if (payload.ContainsKey(Resources.Messages.jt())) int.TryParse(Convert.ToString(payload[Resources.Messages.jt()]), out port);
+            if (payload.ContainsKey(Resources.Messages.jt())) int.TryParse(Convert.ToString(payload[Resources.Messages.jt()]), out processId);
             return true;
           }
           MessageBox.Show(Resources.Messages.OC() + version + Resources.Messages.Oc(), Resources.Messages.OD(), MessageBoxButtons.OK, MessageBoxIcon.Information);
@@ -120,11 +120,11 @@ namespace CameraArchive {
         // it first.
         instance = new System.Threading.Mutex(true, Resources.Messages.OE(), out newInstance);
         if (!newInstance) {
-          int port; if (!TryGetWorkerPort(out port)) return;
-          if (!TryActivateExisting(port)) {
-            var handoff = new CustomerHostControl(port);
-            IntPtr dashboard = handoff.Find();
-            if (dashboard != IntPtr.Zero) handoff.ShowWindow(dashboard);
+          int processId; if (!TryGetWorkerPort(out processId)) return;
+          if (!TryActivateExisting(processId)) {
+            var handoff = new CustomerHostControl(processId);
+            IntPtr window = handoff.Find();
+            if (window != IntPtr.Zero) handoff.ShowWindow(window);
             else MessageBox.Show(Resources.Messages.Oe(), Resources.Messages.T());
           }
           return;
