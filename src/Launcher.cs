@@ -81,7 +81,7 @@ namespace CameraArchive {
     static bool TryGetWorkerPort(out int processId) {
       processId = 0;
       try {
-        var request = (HttpWebRequest)WebRequest.Create(Resources.Messages.Ob());
+        var request = WebRequest.Create(Resources.Messages.Ob());
         request.Proxy = null; request.Timeout = 2500;
         using (var response = request.GetResponse())
         using (var reader = new StreamReader(response.GetResponseStream())) {

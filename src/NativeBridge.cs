@@ -363,7 +363,7 @@ namespace CameraArchive
                         return Encoding.UTF8.GetString(statusBytes).TrimEnd('\0');
                     }
 
-                    byte[] data = new byte[(long)result.returned];
+                    byte[] data = new byte[result.returned];
                     Marshal.Copy(response, data, 0, data.Length);
                     return Encoding.UTF8.GetString(data).TrimEnd('\0');
                 }
@@ -579,7 +579,7 @@ namespace CameraArchive
 
                     if (returned >= 128 && returned <= 16777216)
                     {
-                        byte[] image = new byte[(long)returned];
+                        byte[] image = new byte[returned];
                         Marshal.Copy(frame, image, 0, image.Length);
                         if (image[0] == 255 && image[1] == 216)
                         {
@@ -799,7 +799,7 @@ namespace CameraArchive
                     {
                         if (opened && DateTime.UtcNow - received < TimeSpan.FromSeconds(5) && GetPlayerExport<ReadFrameDelegate>(Messages.UB()).Invoke(port, buffer, capacity, out uint length) && length >= 128 && length <= capacity)
                         {
-                            byte[] image = new byte[(long)length];
+                            byte[] image = new byte[length];
                             Marshal.Copy(buffer, image, 0, image.Length);
                             if (image[0] == 255 && image[1] == 216)
                             {
