@@ -918,7 +918,7 @@ namespace CameraArchive
         /// Shared by logout, subscription close and the three player close exports.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool CloseDelegate(int p0);
+        private delegate bool CloseDelegate(int handle);
 
         /// <summary>
         /// Field order and types define the marshalled layout the request export reads. `size`
@@ -952,28 +952,28 @@ namespace CameraArchive
         }
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate void FrameCallback(int p0, uint p1, nint p2, uint p3, nint p4);
+        private delegate void FrameCallback(int streamHandle, uint dataType, nint buffer, uint size, nint user);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool OpenPortDelegate(ref int p0);
+        private delegate bool OpenPortDelegate(ref int port);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool SetBufferDelegate(int p0, nint p1, uint p2, uint p3);
+        private delegate bool SetBufferDelegate(int port, nint header, uint size, uint limit);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool FeedDelegate(int p0, nint p1, uint p2);
+        private delegate bool FeedDelegate(int port, nint data, uint size);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool RegisterPathDelegate(uint p0, nint p1);
+        private delegate bool RegisterPathDelegate(uint key, nint path);
 
         /// <summary>
         /// Strings are marshalled as ANSI.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall, CharSet = CharSet.Ansi)]
-        private delegate int OpenSessionDelegate(string p0, ushort p1, string p2, string p3, nint p4);
+        private delegate int OpenSessionDelegate(string host, ushort port, string user, string password, nint deviceInfo);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool RequestDelegate(int p0, ref RequestOptions p1, ref ResponseBuffer p2);
+        private delegate bool RequestDelegate(int login, ref RequestOptions options, ref ResponseBuffer result);
 
         /// <summary>
         /// The native side writes `returned` through the `ref` parameter. `FetchText` checks it
@@ -994,18 +994,18 @@ namespace CameraArchive
         }
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool FetchFrameDelegate(int p0, int p1, ref FrameOptions p2, nint p3, uint p4, out uint p5);
+        private delegate bool FetchFrameDelegate(int login, int channel, ref FrameOptions options, nint buffer, uint size, out uint returned);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate int SubscribeDelegate(int p0, nint p1, FrameCallback p2, nint p3);
+        private delegate int SubscribeDelegate(int login, nint settings, FrameCallback callback, nint user);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool ConfigureDelegate(int p0, uint p1);
+        private delegate bool ConfigureDelegate(int port, uint mode);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool AttachDelegate(int p0, nint p1);
+        private delegate bool AttachDelegate(int port, nint window);
 
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        private delegate bool ReadFrameDelegate(int p0, nint p1, uint p2, out uint p3);
+        private delegate bool ReadFrameDelegate(int port, nint buffer, uint capacity, out uint length);
     }
 }
