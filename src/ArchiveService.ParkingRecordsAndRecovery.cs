@@ -73,53 +73,53 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// Works on a copy of u, so the caller's dictionary is left unchanged. The record parsed
-        /// from v goes through ApplyRegistrations, and a confirmed registration location is
+        /// Works on a copy of request, so the caller's dictionary is left unchanged. The record parsed
+        /// from details goes through ApplyRegistrations, and a confirmed registration location is
         /// rejected. The name, start and end read back from that record then overwrite the copy's
         /// fields.
         /// </summary>
-        private Dictionary<string, object> BuildRecordPayload(DeviceConfig q, Dictionary<string, object> u, Dictionary<string, object> v) {
-            var l = new Dictionary<string, object>(u);
-            var p = ParseParkingRecord(ToStringDictionary(v), GetString(l, Resources.Messages.cc()));
-            var n = new List<VehicleRecord> { p };
+        private Dictionary<string, object> BuildRecordPayload(DeviceConfig camera, Dictionary<string, object> request, Dictionary<string, object> details) {
+            var result = new Dictionary<string, object>(request);
+            var record = ParseParkingRecord(ToStringDictionary(details), GetString(result, Resources.Messages.cc()));
+            var records = new List<VehicleRecord> { record };
             // The record is wrapped in a one-element list because ApplyRegistrations takes a list.
-            // The check and the field copies below read p after this call.
-            this.ApplyRegistrations(q, n);
-            if (IsConfirmedToken(p.registrationLocation))
+            // The check and the field copies below read record after this call.
+            this.ApplyRegistrations(camera, records);
+            if (IsConfirmedToken(record.registrationLocation))
                 throw new Exception(Resources.Messages.Ep());
 
-            l[Resources.Messages.z()] = p.name;
-            l[Resources.Messages.bs()] = p.start;
-            l[Resources.Messages.bT()] = p.end;
-            l[Resources.Messages.dv()] = GetString(v, Resources.Messages.dW());
+            result[Resources.Messages.z()] = record.name;
+            result[Resources.Messages.bs()] = record.start;
+            result[Resources.Messages.bT()] = record.end;
+            result[Resources.Messages.dv()] = GetString(details, Resources.Messages.dW());
 
             // Price and currency are filled in only when the incoming dictionary already has the A
             // key. They come from the current record found by replaying the receipt log.
-            if (l.ContainsKey(Resources.Messages.A())) {
-                var d = FindCurrentRecord(q.id, GetString(l, Resources.Messages.cc()), GetString(l, Resources.Messages.dU()));
+            if (result.ContainsKey(Resources.Messages.A())) {
+                var current = FindCurrentRecord(camera.id, GetString(result, Resources.Messages.cc()), GetString(result, Resources.Messages.dU()));
                 // When no current record exists, or its currency equals the B value, the b value
                 // is used instead.
-                l[Resources.Messages.a()] = d == null || d.currency == Resources.Messages.B() ? Resources.Messages.b() : d.currency;
+                result[Resources.Messages.a()] = current == null || current.currency == Resources.Messages.B() ? Resources.Messages.b() : current.currency;
                 // The price is formatted with the invariant culture, so 12.5 is written as "12.5"
                 // whatever the machine's locale.
-                l[Resources.Messages.A()] = d == null || !d.price.HasValue
+                result[Resources.Messages.A()] = current == null || !current.price.HasValue
                     ? Resources.Messages.B()
-                    : d.price.Value.ToString(CultureInfo.InvariantCulture);
-                ParseCapturePeriod(l);
+                    : current.price.Value.ToString(CultureInfo.InvariantCulture);
+                ParseCapturePeriod(result);
             }
 
-            return l;
+            return result;
         }
 
         /// <summary>
         /// Serializing and deserializing builds a dictionary that does not share mutable parts with
-        /// o. A null input gives an empty dictionary, so callers can read keys without checking for
+        /// value. A null input gives an empty dictionary, so callers can read keys without checking for
         /// null.
         /// </summary>
-        private static Dictionary<string, object> CloneViaJson(object o){
-            return o == null
+        private static Dictionary<string, object> CloneViaJson(object value){
+            return value == null
                            ? new Dictionary<string, object>()
-                           : CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(o));
+                           : CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(value));
         }
 
         /// <summary>
@@ -127,8 +127,8 @@ namespace CameraArchive
         /// null plate counts as the B value. For example, camera "c1", list "L" and plate " AB1 "
         /// give c1 + ai + L + ai + AB1.
         /// </summary>
-        private static string BuildCacheKey(string cameraId, string k, string o) {
-            return cameraId + Resources.Messages.ai() + k + Resources.Messages.ai() + (o ?? Resources.Messages.B()).Trim();
+        private static string BuildCacheKey(string cameraId, string list, string plate) {
+            return cameraId + Resources.Messages.ai() + list + Resources.Messages.ai() + (plate ?? Resources.Messages.B()).Trim();
         }
 
         /// <summary>
@@ -138,103 +138,103 @@ namespace CameraArchive
         /// ordered as an ordinal string, the order is right only when every timestamp has the same
         /// sortable fixed-width form.
         /// </summary>
-        private ReceiptIndex BuildReceiptIndex(IEnumerable<ParkingEvent> l) {
-            var z = new ReceiptIndex();
+        private ReceiptIndex BuildReceiptIndex(IEnumerable<ParkingEvent> events) {
+            var index = new ReceiptIndex();
             // Grouping uses a joined string key. OrderByDescending then First keeps the latest
             // entry of each group, and the final OrderBy puts the groups back in time order.
-            foreach (var r in l.GroupBy(x => x.id + Resources.Messages.ai() + x.cameraId + Resources.Messages.ai() + x.action)
+            foreach (var entry in events.GroupBy(x => x.id + Resources.Messages.ai() + x.cameraId + Resources.Messages.ai() + x.action)
                                .Select(g => g.OrderByDescending(v => v.time).First())
                                .OrderBy(x => x.time, StringComparer.Ordinal)) {
                 // Payment events become receipts unless they are imported records. The serializer
                 // round trip gives a separate copy, so later edits to current never change the log
-                // entry r.
-                if (r.action == Resources.Messages.CP()) {
-                    if (!IsImportedRecord(r)) {
-                        var p = CreateSerializer().Deserialize<ParkingEvent>(CreateSerializer().Serialize(r));
-                        z.receipts.Add(p);
-                        if (r.status == Resources.Messages.CS())
-                            z.current[BuildCacheKey(r.cameraId, r.list, r.plate)] = p;
+                // entry.
+                if (entry.action == Resources.Messages.CP()) {
+                    if (!IsImportedRecord(entry)) {
+                        var receipt = CreateSerializer().Deserialize<ParkingEvent>(CreateSerializer().Serialize(entry));
+                        index.receipts.Add(receipt);
+                        if (entry.status == Resources.Messages.CS())
+                            index.current[BuildCacheKey(entry.cameraId, entry.list, entry.plate)] = receipt;
                     }
-                } else if (r.status == Resources.Messages.CS() &&
-                           (new[] { Resources.Messages.Cp(), Resources.Messages.CQ(), Resources.Messages.Cq() }).Contains(r.action)) {
+                } else if (entry.status == Resources.Messages.CS() &&
+                           (new[] { Resources.Messages.Cp(), Resources.Messages.CQ(), Resources.Messages.Cq() }).Contains(entry.action)) {
                     // Absent before or after snapshots become empty dictionaries, so the plate
                     // lookups below fall through to their defaults.
-                    var prior = CloneViaJson(r.before);
-                    var o = CloneViaJson(r.after);
+                    var prior = CloneViaJson(entry.before);
+                    var after = CloneViaJson(entry.after);
                     // The old plate comes from bC in the before snapshot, then Bj, then the
                     // event's own plate, whichever is first not equal to the B value.
-                    var h = GetString(prior, Resources.Messages.bC());
-                    if (h == Resources.Messages.B())
-                        h = GetString(prior, Resources.Messages.Bj());
-                    if (h == Resources.Messages.B())
-                        h = r.plate;
-                    var k = BuildCacheKey(r.cameraId, r.list, h);
+                    var oldPlate = GetString(prior, Resources.Messages.bC());
+                    if (oldPlate == Resources.Messages.B())
+                        oldPlate = GetString(prior, Resources.Messages.Bj());
+                    if (oldPlate == Resources.Messages.B())
+                        oldPlate = entry.plate;
+                    var oldKey = BuildCacheKey(entry.cameraId, entry.list, oldPlate);
                     ParkingEvent current;
                     // The old key is removed whether or not it was found. For the CQ action
                     // nothing is added back, so the record leaves current.
-                    z.current.TryGetValue(k, out current);
-                    z.current.Remove(k);
-                    if (r.action != Resources.Messages.CQ()) {
-                        var e = GetString(o, Resources.Messages.bC());
-                        if (e == Resources.Messages.B())
-                            e = GetString(o, Resources.Messages.Bj());
-                        if (e == Resources.Messages.B())
-                            e = h;
+                    index.current.TryGetValue(oldKey, out current);
+                    index.current.Remove(oldKey);
+                    if (entry.action != Resources.Messages.CQ()) {
+                        var newPlate = GetString(after, Resources.Messages.bC());
+                        if (newPlate == Resources.Messages.B())
+                            newPlate = GetString(after, Resources.Messages.Bj());
+                        if (newPlate == Resources.Messages.B())
+                            newPlate = oldPlate;
                         // An additional-id payment that has a price adds a separate receipt under
                         // the new plate. That receipt does not become the current record.
-                        if (r.additionalIdPayment && r.price.HasValue) {
-                            var q = r.Clone();
-                            q.plate = e;
-                            z.receipts.Add(q);
+                        if (entry.additionalIdPayment && entry.price.HasValue) {
+                            var extra = entry.Clone();
+                            extra.plate = newPlate;
+                            index.receipts.Add(extra);
                         }
                         // An empty or missing targetList means the record stays on its original
                         // list.
-                        var v = string.IsNullOrEmpty(r.targetList) ? r.list : r.targetList;
+                        var targetList = string.IsNullOrEmpty(entry.targetList) ? entry.list : entry.targetList;
                         // A payment change with no tracked record creates one from this event,
                         // marked with the payment action and success status, so later events can
                         // update it.
-                        if (current == null && r.paymentChanged && r.price.HasValue) {
-                            current = CreateSerializer().Deserialize<ParkingEvent>(CreateSerializer().Serialize(r));
+                        if (current == null && entry.paymentChanged && entry.price.HasValue) {
+                            current = CreateSerializer().Deserialize<ParkingEvent>(CreateSerializer().Serialize(entry));
                             current.action = Resources.Messages.CP();
                             current.status = Resources.Messages.CS();
-                            z.receipts.Add(current);
+                            index.receipts.Add(current);
                         }
                         if (current != null) {
-                            current.plate = e;
-                            current.list = v;
-                            if (r.locationChanged)
-                                current.registrationLocation = r.registrationLocation;
+                            current.plate = newPlate;
+                            current.list = targetList;
+                            if (entry.locationChanged)
+                                current.registrationLocation = entry.registrationLocation;
                             // The phone is taken from the first source that applies: the event's
                             // local phone, then EI in the after snapshot, then a non-empty phone
                             // on a Cp action. Otherwise it stays as it was.
-                            if (r.localPhone)
-                                current.phoneNumber = r.phoneNumber;
-                            else if (o.ContainsKey(Resources.Messages.EI()))
-                                current.phoneNumber = GetString(o, Resources.Messages.EI());
-                            else if (r.action == Resources.Messages.Cp() && !string.IsNullOrEmpty(r.phoneNumber))
-                                current.phoneNumber = r.phoneNumber;
-                            if (r.paymentChanged) {
-                                current.price = r.price;
-                                current.currency = r.currency;
+                            if (entry.localPhone)
+                                current.phoneNumber = entry.phoneNumber;
+                            else if (after.ContainsKey(Resources.Messages.EI()))
+                                current.phoneNumber = GetString(after, Resources.Messages.EI());
+                            else if (entry.action == Resources.Messages.Cp() && !string.IsNullOrEmpty(entry.phoneNumber))
+                                current.phoneNumber = entry.phoneNumber;
+                            if (entry.paymentChanged) {
+                                current.price = entry.price;
+                                current.currency = entry.currency;
                             }
                             // The record is stored again under the new list and plate. For
                             // example, a change of plate X to Y on list L removes camera|L|X and
                             // sets camera|L|Y.
-                            z.current[BuildCacheKey(r.cameraId, v, e)] = current;
+                            index.current[BuildCacheKey(entry.cameraId, targetList, newPlate)] = current;
                         }
                     }
                 }
             }
-            return z;
+            return index;
         }
 
         /// <summary>
         /// Reloads the latest receipts and replays all of them on every call, so the cost grows
         /// with the log. Returns null when no current record matches the camera, list and plate.
         /// </summary>
-        private ParkingEvent FindCurrentRecord(string cameraId, string j, string k){
+        private ParkingEvent FindCurrentRecord(string cameraId, string list, string plate){
             ParkingEvent current;
-            return this.BuildReceiptIndex(this.LoadLatestReceipts().Values).current.TryGetValue(BuildCacheKey(cameraId, j, k), out current)
+            return this.BuildReceiptIndex(this.LoadLatestReceipts().Values).current.TryGetValue(BuildCacheKey(cameraId, list, plate), out current)
                        ? current
                        : null;
         }
@@ -252,59 +252,59 @@ namespace CameraArchive
         }
 
         /// <summary>
-        /// Handles each recovery action under the gate lock. s means the session has the EQ role, q
-        /// means no admin is enabled, and t is the caller's flag that is also returned as
+        /// Handles each recovery action under the gate lock. isAdmin means the session has the EQ role,
+        /// noAdmin means no admin is enabled, and loopback is the caller's flag that is also returned as
         /// currentWindows. Every branch checks its conditions before it changes anything.
         /// </summary>
-        private object HandleRecoveryAction(string x, Dictionary<string, object> d, string o, bool t, bool n)
+        private object HandleRecoveryAction(string action, Dictionary<string, object> request, string deviceId, bool loopback, bool desktopAuthenticated)
         {
             lock (this.gate) {
-                var session = this.accounts.ResolveSession(o, n);
-                var s = session != null && session.role == Resources.Messages.EQ();
-                var q = this.accounts.HasNoEnabledAdmin();
-                if (x == Resources.Messages.Eq())
+                var session = this.accounts.ResolveSession(deviceId, desktopAuthenticated);
+                var isAdmin = session != null && session.role == Resources.Messages.EQ();
+                var noAdmin = this.accounts.HasNoEnabledAdmin();
+                if (action == Resources.Messages.Eq())
                     return new {
                         available = this.Recovery.Ready,
                         adminConfigured = this.accounts.GetRecoveryEmail() != Resources.Messages.B(),
-                        currentWindows = t
+                        currentWindows = loopback
                     };
-                // Reading the mail settings needs t, and also either no enabled admin or an EQ
+                // Reading the mail settings needs loopback, and also either no enabled admin or an EQ
                 // session.
-                if (x == Resources.Messages.ER()) {
-                    if (!t || (!q && !s))
+                if (action == Resources.Messages.ER()) {
+                    if (!loopback || (!noAdmin && !isAdmin))
                         throw new Exception(Resources.Messages.Er());
                     // The settings are saved, and logged, only when ES equals Cz.
-                    if (GetString(d, Resources.Messages.ES()) == Resources.Messages.Cz())
-                        this.ExecuteLogged(Resources.Messages.Es(), s ? session.username : Resources.Messages.ET(), () => { Recovery.SaveSettings(d); return null; });
+                    if (GetString(request, Resources.Messages.ES()) == Resources.Messages.Cz())
+                        this.ExecuteLogged(Resources.Messages.Es(), isAdmin ? session.username : Resources.Messages.ET(), () => { Recovery.SaveSettings(request); return null; });
                     return new {
                         email = Recovery.GetSettingsSnapshot(),
-                        username = s ? this.accounts.GetRecoveryEmail() : Resources.Messages.B()
+                        username = isAdmin ? this.accounts.GetRecoveryEmail() : Resources.Messages.B()
                     };
                 }
 
                 // The e-mail address is checked before the remaining actions are told apart, so a
                 // bad address fails even for an action that is not known.
-                var e = VerificationService.ValidateEmail(GetString(d, Resources.Messages.Et()));
-                var mode = GetString(d, Resources.Messages.EU());
-                // Mode ET is allowed only when no admin is enabled and t is set, and mode DW needs
+                var email = VerificationService.ValidateEmail(GetString(request, Resources.Messages.Et()));
+                var mode = GetString(request, Resources.Messages.EU());
+                // Mode ET is allowed only when no admin is enabled and loopback is set, and mode DW needs
                 // an EQ session. Only ET, EW and DW are accepted.
-                if (x == Resources.Messages.Eu()) {
-                    if (mode == Resources.Messages.ET() && (!q || !t))
+                if (action == Resources.Messages.Eu()) {
+                    if (mode == Resources.Messages.ET() && (!noAdmin || !loopback))
                         throw new Exception(Resources.Messages.EV());
-                    if (mode == Resources.Messages.DW() && !s)
+                    if (mode == Resources.Messages.DW() && !isAdmin)
                         throw new Exception(Resources.Messages.Ev());
                     if (mode != Resources.Messages.ET() && mode != Resources.Messages.EW() && mode != Resources.Messages.DW())
                         throw new Exception(Resources.Messages.Ew());
-                    // y is true for every mode except EW. For EW it is true only when an admin is
+                    // deliver is true for every mode except EW. For EW it is true only when an admin is
                     // enabled and the address equals the stored recovery address.
-                    var y = mode != Resources.Messages.EW() || (!q && e == this.accounts.GetRecoveryEmail());
-                    // When n is false, the trimmed Dw value is applied as a registration change
+                    var deliver = mode != Resources.Messages.EW() || (!noAdmin && email == this.accounts.GetRecoveryEmail());
+                    // When desktopAuthenticated is false, the trimmed Dw value is applied as a registration change
                     // before the challenge is issued.
-                    if (!n)
-                        this.ApplyRegistrationChange(GetString(d, Resources.Messages.Dw()).Trim(), false);
-                    var token = Recovery.IssueChallenge(e, mode,
+                    if (!desktopAuthenticated)
+                        this.ApplyRegistrationChange(GetString(request, Resources.Messages.Dw()).Trim(), false);
+                    var token = Recovery.IssueChallenge(email, mode,
                         mode == Resources.Messages.ET() ? Resources.Messages.ET() : this.accounts.GetAdminFingerprint(),
-                        y, DateTime.UtcNow, n);
+                        deliver, DateTime.UtcNow, desktopAuthenticated);
                     return new { token, mode = mode == Resources.Messages.EW() ? Resources.Messages.Ex() : Resources.Messages.EX() };
                 }
 
@@ -312,27 +312,27 @@ namespace CameraArchive
                 // challenge is checked, so a 7-character password fails at once. Pending
                 // challenges are cleared only after the logged change has run. If verification or
                 // logging throws, they are left in place.
-                if (x == Resources.Messages.EY()) {
-                    var password = GetString(d, Resources.Messages.aA());
-                    var confirmation = GetString(d, Resources.Messages.Ey());
+                if (action == Resources.Messages.EY()) {
+                    var password = GetString(request, Resources.Messages.aA());
+                    var confirmation = GetString(request, Resources.Messages.Ey());
                     if (password.Length < 8 || password.Length > 128 || password != confirmation)
                         throw new Exception(Resources.Messages.EZ());
-                    var grant = this.Recovery.IssueResetGrant(GetString(d, Resources.Messages.Ez()), e, this.accounts.GetAdminFingerprint(), GetString(d, Resources.Messages.Do()), DateTime.UtcNow);
-                    this.ExecuteLogged(Resources.Messages.eA(), Resources.Messages.EQ(), () => { Recovery.ConsumeResetGrant(grant, e, this.accounts.GetAdminFingerprint(), DateTime.UtcNow); this.accounts.ChangePassword(password, confirmation); return null; });
+                    var grant = this.Recovery.IssueResetGrant(GetString(request, Resources.Messages.Ez()), email, this.accounts.GetAdminFingerprint(), GetString(request, Resources.Messages.Do()), DateTime.UtcNow);
+                    this.ExecuteLogged(Resources.Messages.eA(), Resources.Messages.EQ(), () => { Recovery.ConsumeResetGrant(grant, email, this.accounts.GetAdminFingerprint(), DateTime.UtcNow); this.accounts.ChangePassword(password, confirmation); return null; });
                     Recovery.ClearAll();
                     return new { replacementCompleted = true };
                 }
 
-                if (x == Resources.Messages.ea()) {
-                    if (!s)
+                if (action == Resources.Messages.ea()) {
+                    if (!isAdmin)
                         throw new Exception(Resources.Messages.Ev());
                     // VerifyChallenge returns the verified address, which becomes the recovery
                     // address and is returned as the mode.
-                    string z = Recovery.VerifyChallenge(GetString(d, Resources.Messages.Ez()), e, Resources.Messages.DW(),
-                        this.accounts.GetAdminFingerprint(), GetString(d, Resources.Messages.Do()), DateTime.UtcNow);
-                    this.ExecuteLogged(Resources.Messages.eB(), session.username, () => { this.accounts.SetRecoveryEmail(z); return null; });
+                    string verifiedEmail = Recovery.VerifyChallenge(GetString(request, Resources.Messages.Ez()), email, Resources.Messages.DW(),
+                        this.accounts.GetAdminFingerprint(), GetString(request, Resources.Messages.Do()), DateTime.UtcNow);
+                    this.ExecuteLogged(Resources.Messages.eB(), session.username, () => { this.accounts.SetRecoveryEmail(verifiedEmail); return null; });
                     Recovery.ClearAll();
-                    return new { verified = true, mode = z };
+                    return new { verified = true, mode = verifiedEmail };
                 }
 
                 throw new Exception(Resources.Messages.eb());
@@ -343,8 +343,8 @@ namespace CameraArchive
         /// Returns a new dictionary with the same keys and the same CameraInfo objects, so adding
         /// or removing keys does not affect the cached dictionary.
         /// </summary>
-        private static Dictionary<string, CameraInfo> CopyImportRows(Dictionary<string, CameraInfo> o){
-            return o.ToDictionary(p => p.Key, p => p.Value);
+        private static Dictionary<string, CameraInfo> CopyImportRows(Dictionary<string, CameraInfo> rows){
+            return rows.ToDictionary(p => p.Key, p => p.Value);
         }
 
         /// <summary>
@@ -414,12 +414,12 @@ namespace CameraArchive
         /// action issues an ef challenge. The final step checks confirmation, password and
         /// challenge, then creates a new account generation.
         /// </summary>
-        private object HandleEmailRegistration(string action,Dictionary<string,object> r,bool authorized){
+        private object HandleEmailRegistration(string action,Dictionary<string,object> request,bool authorized){
             if(authorized==false||demo==true || this.accounts.IsAccountFile(dataDir)==false)
                 throw new Exception(Resources.Messages.eD());
             if(this.accounts.HasNoEnabledAdmin())
                 throw new Exception(Resources.Messages.ed());
-            var email=VerificationService.ValidateEmail(GetString(r,Resources.Messages.Et()));
+            var email=VerificationService.ValidateEmail(GetString(request,Resources.Messages.Et()));
             if(accounts.HasRecoveryEmail(email)){
                 if(action.EndsWith(Resources.Messages.eE(),StringComparison.Ordinal))
                     return new{accountReplacement=true,email=email};
@@ -431,12 +431,12 @@ namespace CameraArchive
             object confirm;
             // Equals with a boxed true passes only for a boolean true. A string "true" or the
             // number 1 is rejected.
-            if(r.TryGetValue(Resources.Messages.aC(),out confirm)==false||Equals(confirm,true)==false)
+            if(request.TryGetValue(Resources.Messages.aC(),out confirm)==false||Equals(confirm,true)==false)
                 throw new Exception(Resources.Messages.eG());
-            var password=GetString(r,Resources.Messages.aA());
-            if(password.Length<8||password.Length>128||password!=GetString(r,Resources.Messages.Ey()))
+            var password=GetString(request,Resources.Messages.aA());
+            if(password.Length<8||password.Length>128||password!=GetString(request,Resources.Messages.Ey()))
                 throw new Exception(Resources.Messages.EZ());
-            Recovery.VerifyChallenge(GetString(r,Resources.Messages.Ez()),email,Resources.Messages.ef(),secret,GetString(r,Resources.Messages.Do()),DateTime.UtcNow);
+            Recovery.VerifyChallenge(GetString(request,Resources.Messages.Ez()),email,Resources.Messages.ef(),secret,GetString(request,Resources.Messages.Do()),DateTime.UtcNow);
             // CreateGeneration supplies the argument pw when it calls the lambda.
             AccountProfileStore.CreateGeneration(this.dataDir,pw=>this.accounts.d(Resources.Messages.EQ(),email,pw,password));
             this.accountReplacementPending=true;
@@ -492,22 +492,22 @@ namespace CameraArchive
         /// 1024 = 25,165,824 characters. Anything over the limit, or with a DTD, throws while
         /// loading.
         /// </summary>
-        private static XmlDocument ParseXmlDocument(string v){
+        private static XmlDocument ParseXmlDocument(string text){
             var settings=new XmlReaderSettings{DtdProcessing=DtdProcessing.Prohibit,
                 XmlResolver=null,MaxCharactersInDocument=24L*1024*1024};
             var document=new XmlDocument{XmlResolver=null};
-            using(var x=XmlReader.Create(new StringReader(v),settings))
-                document.Load(x);
+            using(var reader=XmlReader.Create(new StringReader(text),settings))
+                document.Load(reader);
             return document;
         }
 
         /// <summary>
-        /// Wraps x between eh and eI to build the XPath. Gives the inner text of the first match,
+        /// Wraps name between eh and eI to build the XPath. Gives the inner text of the first match,
         /// or the B value when nothing matches.
         /// </summary>
-        private static string ReadXmlValue(XmlNode e,string x){
-            var n=e.SelectSingleNode(Resources.Messages.eh()+x+Resources.Messages.eI());
-            return n==null?Resources.Messages.B():n.InnerText;
+        private static string ReadXmlValue(XmlNode node,string name){
+            var match=node.SelectSingleNode(Resources.Messages.eh()+name+Resources.Messages.eI());
+            return match==null?Resources.Messages.B():match.InnerText;
         }
 
         /// <summary>
@@ -515,8 +515,8 @@ namespace CameraArchive
         /// ones are cut to 19 characters, which drops any fraction or zone suffix, and the T
         /// separator becomes a space.
         /// </summary>
-        private static string NormalizeTimestamp(string v){
-            return v.Length<19?v:v.Substring(0,19).Replace('T',' ');
+        private static string NormalizeTimestamp(string value){
+            return value.Length<19?value:value.Substring(0,19).Replace('T',' ');
         }
 
         /// <summary>
@@ -524,13 +524,13 @@ namespace CameraArchive
         /// one. Five fields are mapped to the app's keys, with both times normalized, and the whole
         /// map is serialized under ek so it can be restored when the record is written back.
         /// </summary>
-        private Dictionary<string,object> ReadXmlFields(XmlNode x){
-            var r=new Dictionary<string,object>();
-            foreach(XmlNode n in x.ChildNodes)
-                if(n.NodeType==XmlNodeType.Element)
-                    r[n.LocalName]=n.InnerText;
-            return new Dictionary<string,object>{{Resources.Messages.bA(),GetString(r,Resources.Messages.aZ())},{Resources.Messages.bC(),GetString(r,Resources.Messages.ei())},{Resources.Messages.EL(),GetString(r,Resources.Messages.eJ())},
-                {Resources.Messages.Cy(),NormalizeTimestamp(GetString(r,Resources.Messages.ej()))},{Resources.Messages.CZ(),NormalizeTimestamp(GetString(r,Resources.Messages.eK()))},{Resources.Messages.ek(),CreateSerializer().Serialize(r)}};
+        private Dictionary<string,object> ReadXmlFields(XmlNode node){
+            var fields=new Dictionary<string,object>();
+            foreach(XmlNode child in node.ChildNodes)
+                if(child.NodeType==XmlNodeType.Element)
+                    fields[child.LocalName]=child.InnerText;
+            return new Dictionary<string,object>{{Resources.Messages.bA(),GetString(fields,Resources.Messages.aZ())},{Resources.Messages.bC(),GetString(fields,Resources.Messages.ei())},{Resources.Messages.EL(),GetString(fields,Resources.Messages.eJ())},
+                {Resources.Messages.Cy(),NormalizeTimestamp(GetString(fields,Resources.Messages.ej()))},{Resources.Messages.CZ(),NormalizeTimestamp(GetString(fields,Resources.Messages.eK()))},{Resources.Messages.ek(),CreateSerializer().Serialize(fields)}};
         }
 
         /// <summary>
@@ -551,14 +551,14 @@ namespace CameraArchive
                 if(xml.DocumentElement==null || xml.DocumentElement.LocalName!=Resources.Messages.eO())
                     throw new Exception(Resources.Messages.eo());
                 var status=xml.SelectSingleNode(Resources.Messages.eP());
-                int value,number;
-                if(status==null||!int.TryParse(ReadXmlValue(status,Resources.Messages.ep()),out value)||!int.TryParse(ReadXmlValue(status,Resources.Messages.eQ()),out number)||value<0||value>MaxParkingIds||number<0||number>100)
+                int reportedTotal,pageCount;
+                if(status==null||!int.TryParse(ReadXmlValue(status,Resources.Messages.ep()),out reportedTotal)||!int.TryParse(ReadXmlValue(status,Resources.Messages.eQ()),out pageCount)||reportedTotal<0||reportedTotal>MaxParkingIds||pageCount<0||pageCount>100)
                     throw new Exception(Resources.Messages.eq());
-                if(total>=0 && total!=value)
+                if(total>=0 && total!=reportedTotal)
                     throw new Exception(Resources.Messages.eR());
-                total=value;
+                total=reportedTotal;
                 var rows=status.SelectNodes(Resources.Messages.er());
-                if(rows.Count!=number)
+                if(rows.Count!=pageCount)
                     throw new Exception(Resources.Messages.eS());
                 foreach(XmlNode x in rows){
                     var tag=ReadXmlValue(x,Resources.Messages.es());
@@ -577,8 +577,8 @@ namespace CameraArchive
                         throw new Exception(Resources.Messages.eu());
                     result.Add(row);
                 }
-                offset+=number;
-                if(number==0&&offset<total)
+                offset+=pageCount;
+                if(pageCount==0&&offset<total)
                     throw new Exception(Resources.Messages.eV());
             }while(offset<total);
             // When a plate was given, only exact matches are returned, whatever the camera's own
@@ -590,19 +590,19 @@ namespace CameraArchive
         /// Exactly one row must match both list and id. No match or several matches throw, and
         /// otherwise the raw field map is returned.
         /// </summary>
-        private Dictionary<string,object> FindSingleRecord(DeviceConfig config,string apply,string id,string plate){
-            var rows=this.QueryParkingRecords(config,plate).Where(x=>x.list==apply&&x.id==id).ToList();
+        private Dictionary<string,object> FindSingleRecord(DeviceConfig config,string list,string id,string plate){
+            var rows=this.QueryParkingRecords(config,plate).Where(x=>x.list==list&&x.id==id).ToList();
             if(rows.Count!=1)
                 throw new Exception(Resources.Messages.ev());
             return (Dictionary<string,object>)rows[0].raw;
         }
 
         private DateTime GetServerTime(DeviceConfig config){
-            var x=ParseXmlDocument(this.SendDahuaRequest(config,Resources.Messages.cv(),Resources.Messages.eW()));
+            var xml=ParseXmlDocument(this.SendDahuaRequest(config,Resources.Messages.cv(),Resources.Messages.eW()));
             DateTime time;
             // The camera's time is normalized first and then parsed exactly in the Bp format with
             // the invariant culture.
-            if(!DateTime.TryParseExact(NormalizeTimestamp(ReadXmlValue(x.DocumentElement,Resources.Messages.ew())),Resources.Messages.Bp(),
+            if(!DateTime.TryParseExact(NormalizeTimestamp(ReadXmlValue(xml.DocumentElement,Resources.Messages.ew())),Resources.Messages.Bp(),
                 CultureInfo.InvariantCulture,DateTimeStyles.None,out time))
                 throw new Exception(Resources.Messages.eX());
             return time;
@@ -619,20 +619,20 @@ namespace CameraArchive
         /// serialized raw map, then sets plate, name, phone, list kind and apply. Times are turned
         /// back from space-separated to T form.
         /// </summary>
-        private static Dictionary<string,object> BuildParkingRecordFields(Dictionary<string,object> r,string p,string apply){
-            ResolveListKey(p);
+        private static Dictionary<string,object> BuildParkingRecordFields(Dictionary<string,object> record,string list,string apply){
+            ResolveListKey(list);
             if(apply!=Resources.Messages.dp() && apply!=Resources.Messages.eY())
                 throw new Exception(Resources.Messages.ey());
-            var plate=GetString(r,Resources.Messages.bC());
-            var phone=GetString(r,Resources.Messages.EL());
+            var plate=GetString(record,Resources.Messages.bC());
+            var name=GetString(record,Resources.Messages.EL());
             RejectBacktick(plate);
             // The limits count UTF-8 bytes, not characters. A plate of eleven 3-byte characters is
             // 33 bytes and fails the 32-byte limit.
-            if(Encoding.UTF8.GetByteCount(plate)>32||Encoding.UTF8.GetByteCount(phone)>48)
+            if(Encoding.UTF8.GetByteCount(plate)>32||Encoding.UTF8.GetByteCount(name)>48)
                 throw new Exception(Resources.Messages.eZ());
-            var result=GetString(r,Resources.Messages.ek())==Resources.Messages.B()
+            var result=GetString(record,Resources.Messages.ek())==Resources.Messages.B()
                 ?new Dictionary<string,object>()
-                :CreateSerializer().Deserialize<Dictionary<string,object>>(GetString(r,Resources.Messages.ek()));
+                :CreateSerializer().Deserialize<Dictionary<string,object>>(GetString(record,Resources.Messages.ek()));
             var card=new Dictionary<string,object>();
             string[] keep={Resources.Messages.ez(),Resources.Messages.FA(),Resources.Messages.Fa(),Resources.Messages.FB(),Resources.Messages.Fb(),Resources.Messages.FC(),Resources.Messages.Fc(),Resources.Messages.z(),Resources.Messages.FD(),Resources.Messages.Fd(),Resources.Messages.FE(),Resources.Messages.Fe()};
             foreach(var k in keep)
@@ -642,34 +642,34 @@ namespace CameraArchive
             if(result.ContainsKey(Resources.Messages.FF()))
                 card[Resources.Messages.ez()]=result[Resources.Messages.FF()];
             // When bA equals the B value, the plate is used in its place.
-            card[Resources.Messages.aZ()]=GetString(r,Resources.Messages.bA())==Resources.Messages.B()?plate:GetString(r,Resources.Messages.bA());
+            card[Resources.Messages.aZ()]=GetString(record,Resources.Messages.bA())==Resources.Messages.B()?plate:GetString(record,Resources.Messages.bA());
             card[Resources.Messages.ei()]=plate;
-            card[Resources.Messages.eJ()]=phone;
-            card[Resources.Messages.Ff()]=phone;
-            card[Resources.Messages.FG()]=p==Resources.Messages.ak()?Resources.Messages.FH():Resources.Messages.Fg();
+            card[Resources.Messages.eJ()]=name;
+            card[Resources.Messages.Ff()]=name;
+            card[Resources.Messages.FG()]=list==Resources.Messages.ak()?Resources.Messages.FH():Resources.Messages.Fg();
             card[Resources.Messages.Fh()]=apply;
             card[Resources.Messages.FI()]=apply==Resources.Messages.dp()?Resources.Messages.FJ():Resources.Messages.Fi();
-            if(GetString(r,Resources.Messages.Cy())!=Resources.Messages.B()){
-                card[Resources.Messages.ej()]=GetString(r,Resources.Messages.Cy()).Replace(' ','T');
+            if(GetString(record,Resources.Messages.Cy())!=Resources.Messages.B()){
+                card[Resources.Messages.ej()]=GetString(record,Resources.Messages.Cy()).Replace(' ','T');
                 // For dp records, the start time is also stored under Fj.
                 if(apply==Resources.Messages.dp()) card[Resources.Messages.Fj()]=card[Resources.Messages.ej()];
             }
-            if(GetString(r,Resources.Messages.CZ())!=Resources.Messages.B()) card[Resources.Messages.eK()]=GetString(r,Resources.Messages.CZ()).Replace(' ','T');
+            if(GetString(record,Resources.Messages.CZ())!=Resources.Messages.B()) card[Resources.Messages.eK()]=GetString(record,Resources.Messages.CZ()).Replace(' ','T');
             return card;
         }
 
-        private void PushParkingRecord(DeviceConfig config,Dictionary<string,object> r,string p,string apply){
+        private void PushParkingRecord(DeviceConfig config,Dictionary<string,object> record,string list,string apply){
             // The card is built first, so bad input throws before the write boundary runs and
             // before any request is sent.
-            var card=BuildParkingRecordFields(r,p,apply);
+            var card=BuildParkingRecordFields(record,list,apply);
             var payload=new{cards=new[]{card}};
             InvokeWriteBoundary();
             this.CheckResponseSuccess(this.SendDahuaRequest(config,Resources.Messages.FK(),Resources.Messages.Fk(),CreateSerializer().Serialize(payload),true));
         }
 
-        private void RemoveParkingRecord(DeviceConfig config,string p){
+        private void RemoveParkingRecord(DeviceConfig config,string plate){
             // The request body is JSON with block set to false and a single-element plates array.
-            var payload=new{block=false,plates=new[]{p}};
+            var payload=new{block=false,plates=new[]{plate}};
             InvokeWriteBoundary();
             this.CheckResponseSuccess(this.SendDahuaRequest(config,Resources.Messages.FK(),Resources.Messages.FL(),CreateSerializer().Serialize(payload),true));
         }
@@ -679,9 +679,9 @@ namespace CameraArchive
         /// the Fm text is added to the exception message.
         /// </summary>
         private void CheckResponseSuccess(string text){
-            var x=CreateSerializer().Deserialize<Dictionary<string,object>>(text);
-            if(GetInt(x,Resources.Messages.Fl(),0)!=1)
-                throw new Exception(Resources.Messages.FM()+GetString(x,Resources.Messages.Fm()));
+            var reply=CreateSerializer().Deserialize<Dictionary<string,object>>(text);
+            if(GetInt(reply,Resources.Messages.Fl(),0)!=1)
+                throw new Exception(Resources.Messages.FM()+GetString(reply,Resources.Messages.Fm()));
         }
 
         /// <summary>
@@ -690,23 +690,23 @@ namespace CameraArchive
         /// row. A match whose start time came back as the B value still succeeds, but with the FP
         /// reason added.
         /// </summary>
-        private object CreateVisitorRecord(DeviceConfig config,string plate,string phone,string list,DateTime start,DateTime end){
+        private object CreateVisitorRecord(DeviceConfig config,string plate,string name,string list,DateTime start,DateTime end){
             if(this.QueryParkingRecords(config,plate).Any())
                 throw new Exception(Resources.Messages.FN());
-            var purpose=new Dictionary<string,object>{{Resources.Messages.bA(),plate},{Resources.Messages.bC(),plate},{Resources.Messages.EL(),phone},
+            var requested=new Dictionary<string,object>{{Resources.Messages.bA(),plate},{Resources.Messages.bC(),plate},{Resources.Messages.EL(),name},
                 {Resources.Messages.Cy(),start.ToString(Resources.Messages.Bp(),CultureInfo.InvariantCulture)},
                 {Resources.Messages.CZ(),end.ToString(Resources.Messages.Bp(),CultureInfo.InvariantCulture)}};
-            this.PushParkingRecord(config,purpose,list,Resources.Messages.dp());
+            this.PushParkingRecord(config,requested,list,Resources.Messages.dp());
             var actual=this.FindSingleRecord(config,list,plate,plate);
-            var success=MatchRecords(purpose,actual,list==Resources.Messages.aL());
+            var success=MatchRecords(requested,actual,list==Resources.Messages.aL());
             return new{status=success?Resources.Messages.FO():Resources.Messages.Fn(),success=success,reasons=success?
                 (actual!=null && GetString(actual,Resources.Messages.Cy())==Resources.Messages.B()?
                 new[]{Resources.Messages.FP()}:new string[0])
-                :new[]{Resources.Messages.Fo()},controller=actual,requested=purpose};
+                :new[]{Resources.Messages.Fo()},controller=actual,requested=requested};
         }
 
         /// <summary>
-        /// Compares plate, phone, start and end by ordinal comparison. A key missing on both sides
+        /// Compares plate, name, start and end by ordinal comparison. A key missing on both sides
         /// reads as the same default, so it counts as a match.
         /// </summary>
         private static bool MatchRecords(Dictionary<string,object> expected, Dictionary<string,object> actual, bool block=false){
