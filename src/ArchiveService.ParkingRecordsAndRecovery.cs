@@ -393,8 +393,7 @@ namespace CameraArchive
                 var before = new FileInfo(ResolveSnapshotPath(this.ExcelStateFile));
                 var length = before.Length;
                 var ticks = before.LastWriteTimeUtc.Ticks;
-                Dictionary<string, CameraInfo> result;
-                result=CreateSerializer().Deserialize<Dictionary<string,CameraInfo>>(FileProtection.ReadEncryptedFile(this.ExcelStateFile));
+                var result=CreateSerializer().Deserialize<Dictionary<string,CameraInfo>>(FileProtection.ReadEncryptedFile(this.ExcelStateFile));
                 if(result==null)
                     throw new Exception(Resources.Messages.eC());
                 var after=new FileInfo(ResolveSnapshotPath(this.ExcelStateFile));
