@@ -16,7 +16,7 @@ using System.Threading;
 using System.Windows.Forms;
 namespace CameraArchive {
   sealed class DashboardWindow : Form {
-    const int Port = 8787;
+    internal const int Port = 8787;
     static readonly string ConsoleUrl = "http://127.0.0.1:" + Port + Resources.Messages.Jw();
     readonly string dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), Resources.Messages.T(), "Data");
     readonly bool demo = Environment.GetCommandLineArgs().Skip(1).Contains("--demo");

@@ -133,7 +133,7 @@ namespace CameraArchive {
         try {
           // A successful connection means the port is taken, so startup stops; a SocketException
           // means nothing answered and startup continues.
-          using (var probe = new TcpClient()) probe.Connect(Resources.Messages.OF(), 8787);
+          using (var probe = new TcpClient()) probe.Connect(Resources.Messages.OF(), DashboardWindow.Port);
           MessageBox.Show(Resources.Messages.Of(), Resources.Messages.T());
           return;
         } catch (SocketException) {}
