@@ -133,9 +133,9 @@ namespace CameraArchive
      {
       var message=CreateSerializer().Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(payload));
       var type=GetString(message,Resources.Messages.Dv());
-      // Only two message types are accepted. The reply is 200 only when desktopLifetime.A returns
+      // Only two message types are accepted. The reply is 200 only when desktopLifetime.Accept returns
       // true, and any parse or lookup exception gives 400.
-      if((type==Resources.Messages.jN()||type==Resources.Messages.jn())&&desktopLifetime.A(GetString(message,Resources.Messages.CH()),GetString(message,Resources.Messages.jO()),type==Resources.Messages.jn(),DateTime.UtcNow))WriteTextResponse(stream,200,Resources.Messages.aw(),Resources.Messages.HQ(),Resources.Messages.B());
+      if((type==Resources.Messages.jN()||type==Resources.Messages.jn())&&desktopLifetime.Accept(GetString(message,Resources.Messages.CH()),GetString(message,Resources.Messages.jO()),type==Resources.Messages.jn(),DateTime.UtcNow))WriteTextResponse(stream,200,Resources.Messages.aw(),Resources.Messages.HQ(),Resources.Messages.B());
       else WriteTextResponse(stream,403,Resources.Messages.JT(),Resources.Messages.jo(),Resources.Messages.B());
      }catch{WriteTextResponse(stream,400,Resources.Messages.JT(),Resources.Messages.jP(),Resources.Messages.B());}
      return;
@@ -282,7 +282,7 @@ namespace CameraArchive
        // run outside the lock on a detached copy. The content type depends on demo.
        var camera=FindCameraById(GetString(request,Resources.Messages.aZ()));var fetcher=new CameraImageFetcher{Api=new ApiScope{Host=this,client=client},cameraCopy=CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera))};var all=RunWithoutLock<byte[]>(fetcher.FetchImage);WriteBinaryResponse(stream,200,demo?Resources.Messages.jH():Resources.Messages.Km(),all,accounts.GetSessionCookieValue(id,desktopAuthenticated));return;
       }
-      if(path==Resources.Messages.dT()||path==Resources.Messages.KH()){ValidateOwnerRequest(request);if(!AsDictionary(request).HasValue)throw new Exception(Resources.Messages.KN());}
+      if(path==Resources.Messages.dT()||path==Resources.Messages.KH()){ValidateOwnerRequest(request);if(!ParseCapturePeriod(request).HasValue)throw new Exception(Resources.Messages.KN());}
       if(path==Resources.Messages.dw())TryUpdateLocation(request);
       // Commands that passed every gate run through ExecuteAction. The result is written with the
       // caller's session cookie.

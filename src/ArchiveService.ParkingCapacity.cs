@@ -407,9 +407,9 @@ namespace CameraArchive
             if (phoneChanged) { if (ownerPhone == "" || Encoding.UTF8.GetByteCount(ownerPhone) > 31 || ownerPhone.Any(char.IsControl)) throw new Exception("手机号码无效"); }
             // At least one of name, phone or plate must differ from the stored (trimmed) value.
             if (!nameChanged && !phoneChanged && plate == (vehicle.plate ?? "").Trim()) throw new Exception("请至少修改一个车主信息");
-            // AsDictionary yields a nullable amount; name or phone changes are refused when it has
+            // ParseCapturePeriod yields a nullable amount; name or phone changes are refused when it has
             // no value, and currency is read only when an amount exists.
-            decimal? payment = AsDictionary(request); if (nameChanged || phoneChanged) { if (!payment.HasValue) throw new Exception("当前事件没有支付金额；请先在金额为零的进入或离开事件上修改车主或手机号码。"); }
+            decimal? payment = ParseCapturePeriod(request); if (nameChanged || phoneChanged) { if (!payment.HasValue) throw new Exception("当前事件没有支付金额；请先在金额为零的进入或离开事件上修改车主或手机号码。"); }
             return new ChangeOptions { ownerChanged = nameChanged, phoneChanged = phoneChanged, previousName = storedName, previousPhone = storedPhone, location = vehicle.registrationLocation, payment = payment, currency = payment.HasValue ? GetString(request, "currency") : "" };
         }
     }

@@ -323,7 +323,7 @@ namespace CameraArchive {
             // mode stored.
             FileProtection.WriteEncryptedFile(System.IO.Path.Combine(dataDir,Messages.LL()),CreateSerializer().Serialize(state));
             // Turning on automatic mode starts an update step at once, except in demo mode.
-            if(state.automatic&&!demo)Updates.A(true);
+            if(state.automatic&&!demo)Updates.CheckFeed(true);
             return new UpdatePreferencesRequest<AutomaticStatus>(state);
         }
         private DesktopUpdater Updates {
@@ -332,17 +332,17 @@ namespace CameraArchive {
             // that.
             get{ return desktopUpdater??(desktopUpdater=new DesktopUpdater(dataDir,System.Text.Encoding.UTF8.GetString(LoadEmbeddedResource(Messages.LN())),System.Reflection.Assembly.GetExecutingAssembly().GetName().Version,new Func<bool>(IsAutomatic))); }
         }
-        private void CheckForUpdates() { if(!demo)Updates.A();}
+        private void CheckForUpdates() { if(!demo)Updates.CheckFeed();}
         /// <summary>
         /// Sends one of four update commands to the updater; loopback is passed only to the last
         /// one, and any other command throws.
         /// </summary>
         private object HandleUpdateCommand(string command,System.Collections.Generic.Dictionary<string,object> request,bool loopback) {
-            if(command==Messages.Ln())return Updates.a();
+            if(command==Messages.Ln())return Updates.GetState();
             // Applies the stored mode to the updater before returning its state.
-            if(command==Messages.LO()){Updates.A(LoadUpdateState().automatic);return Updates.a();}
-            if(command==Messages.Lo()){Updates.B();return Updates.a();}
-            if(command==Messages.LP())return Updates.A(GetString(request,Messages.aC())==Messages.Cz(),loopback);
+            if(command==Messages.LO()){Updates.CheckFeed(LoadUpdateState().automatic);return Updates.GetState();}
+            if(command==Messages.Lo()){Updates.StartDownload();return Updates.GetState();}
+            if(command==Messages.LP())return Updates.Install(GetString(request,Messages.aC())==Messages.Cz(),loopback);
             throw new Exception(Messages.Lp());
         }
         private CameraList LoadLogoSettings() {

@@ -99,7 +99,7 @@ namespace CameraArchive
         private volatile bool stopped;
         private volatile bool sdkReady;
         private fDisConnectCallBack disconnectCallback;
-        private fHaveReConnectCallBack ReconnectCallback;
+        private fHaveReConnectCallBack reconnectCallback;
         internal Action ShutdownRequested;
         private Dictionary<string, BatchRecord> localRegistrationViews;
         private int activeCameraReads;
@@ -109,7 +109,7 @@ namespace CameraArchive
         /// Returns null for a blank period, or else the parsed number as written in the chosen
         /// unit. No conversion to seconds happens here, whatever the key name says.
         /// </summary>
-        private decimal? AsDictionary(Dictionary<string, object> body)
+        private decimal? ParseCapturePeriod(Dictionary<string, object> body)
         {
             string raw = GetString(body, "capturePeriodSeconds").Trim();
             string unit = GetString(body, "capturePeriodUnit");
