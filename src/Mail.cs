@@ -1,5 +1,5 @@
 /*
- * Outgoing mail for verification codes: the stored settings (j), the sender over MailKit,
+ * Outgoing mail for verification codes: the stored settings (MailSettings), the sender over MailKit,
  * and the desktop prompt (i) that shows a code to the person at this machine when no mail server
  * is set up. I is a wrong code; h a failure that is not the caller's fault, so the try is not
  * counted.
@@ -13,7 +13,7 @@ using MimeKit;
 
 namespace CameraArchive
 {
-    class j
+    class MailSettings
     {
         public string host = Resources.Messages.B(), from = Resources.Messages.B(), username = Resources.Messages.B(), password = Resources.Messages.B();
         public int port;
@@ -25,7 +25,7 @@ namespace CameraArchive
 
     static class SmtpSender
     {
-        internal static void SendMail(j settings, string to, string code)
+        internal static void SendMail(MailSettings settings, string to, string code)
         {
             var message = new MimeMessage { Subject = "Verification code", Body = new TextPart("plain") { Text = "Your verification code is " + code + ". It is valid for 10 minutes." } };
             message.From.Add(MailboxAddress.Parse(settings.from));

@@ -63,11 +63,11 @@ namespace CameraArchive
             this.sender = sender;
         }
 
-        internal j LoadSettings()
+        internal MailSettings LoadSettings()
         {
             // With no settings file, a fresh default object is returned rather than an error.
-            if (!FileProtection.EncryptedFileExists(configPath)) { return new j(); }
-            return ArchiveService.CreateSerializer().Deserialize<j>(FileProtection.ReadEncryptedFile(configPath));
+            if (!FileProtection.EncryptedFileExists(configPath)) { return new MailSettings(); }
+            return ArchiveService.CreateSerializer().Deserialize<MailSettings>(FileProtection.ReadEncryptedFile(configPath));
         }
 
         public bool Ready { get { return true; } }
@@ -102,7 +102,7 @@ namespace CameraArchive
         public void SaveSettings(Dictionary<string, object> values)
         {
             var current = LoadSettings();
-            var updated = new j
+            var updated = new MailSettings
             {
                 host = ArchiveService.GetString(values, Resources.Messages.oL()).Trim(),
                 from = ValidateEmail(ArchiveService.GetString(values, Resources.Messages.ol())),
