@@ -194,7 +194,7 @@ namespace CameraArchive
             if (valid && challenge.remoteId != null)
             {
                 try { VerifyDesktopCode(challenge.remoteId, email, purpose, code); }
-                catch (I) { valid = false; }
+                catch (WrongCodeException) { valid = false; }
                 catch (h) { challenge.attempts--; throw; }
             }
             else if (valid) { valid = FixedTimeEquals(challenge.hash, Hash(token + code)); }
