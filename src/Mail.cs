@@ -1,7 +1,7 @@
 /*
  * Outgoing mail for verification codes: the stored settings (MailSettings), the sender over MailKit,
  * and the desktop prompt (i) that shows a code to the person at this machine when no mail server
- * is set up. WrongCodeException is a wrong code; h a failure that is not the caller's fault, so the try is not
+ * is set up. WrongCodeException is a wrong code; DesktopPromptException a failure that is not the caller's fault, so the try is not
  * counted.
  */
 using System;
@@ -21,7 +21,7 @@ namespace CameraArchive
 
     class WrongCodeException : Exception { }
 
-    class h : Exception { public h(string message) : base(message) { } }
+    class DesktopPromptException : Exception { public DesktopPromptException(string message) : base(message) { } }
 
     static class SmtpSender
     {
@@ -62,7 +62,7 @@ namespace CameraArchive
         internal static void A(string remoteId, string email, string purpose, string code)
         {
             string[] entry;
-            lock (pending) if (!pending.TryGetValue(remoteId, out entry)) throw new h("The desktop prompt holds no such code.");
+            lock (pending) if (!pending.TryGetValue(remoteId, out entry)) throw new DesktopPromptException("The desktop prompt holds no such code.");
             if (entry[0] != email || entry[1] != purpose || entry[2] != code) throw new WrongCodeException();
             lock (pending) pending.Remove(remoteId);
         }

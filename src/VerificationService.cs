@@ -195,7 +195,7 @@ namespace CameraArchive
             {
                 try { VerifyDesktopCode(challenge.remoteId, email, purpose, code); }
                 catch (WrongCodeException) { valid = false; }
-                catch (h) { challenge.attempts--; throw; }
+                catch (DesktopPromptException) { challenge.attempts--; throw; }
             }
             else if (valid) { valid = FixedTimeEquals(challenge.hash, Hash(token + code)); }
             // A fifth failed attempt removes the challenge; earlier failures leave it for another
