@@ -1,6 +1,6 @@
 /*
  * Outgoing mail for verification codes: the stored settings (MailSettings), the sender over MailKit,
- * and the desktop prompt (i) that shows a code to the person at this machine when no mail server
+ * and the desktop prompt (DesktopCodePrompt) that shows a code to the person at this machine when no mail server
  * is set up. WrongCodeException is a wrong code; DesktopPromptException a failure that is not the caller's fault, so the try is not
  * counted.
  */
@@ -41,7 +41,7 @@ namespace CameraArchive
         }
     }
 
-    static class i
+    static class DesktopCodePrompt
     {
         static readonly Dictionary<string, string[]> pending = new Dictionary<string, string[]>();
 

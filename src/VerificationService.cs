@@ -27,8 +27,8 @@ namespace CameraArchive
         /// never holds a usable grant.
         /// </summary>
         readonly Dictionary<string, ResetGrantRecord> resetGrants = new Dictionary<string, ResetGrantRecord>();
-        internal Func<string, string, string> RequestDesktopCode = i.A;
-        internal Action<string, string, string, string> VerifyDesktopCode = i.A;
+        internal Func<string, string, string> RequestDesktopCode = DesktopCodePrompt.A;
+        internal Action<string, string, string, string> VerifyDesktopCode = DesktopCodePrompt.A;
 
         private sealed class ChallengeRecord
         {
