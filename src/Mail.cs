@@ -48,7 +48,7 @@ namespace CameraArchive
         /// <summary>
         /// Makes a six-digit code, shows it in the desktop window and returns the id to check it by.
         /// </summary>
-        internal static string A(string email, string purpose)
+        internal static string ShowCode(string email, string purpose)
         {
             var bytes = new byte[4];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);

@@ -27,7 +27,7 @@ namespace CameraArchive
         /// never holds a usable grant.
         /// </summary>
         readonly Dictionary<string, ResetGrantRecord> resetGrants = new Dictionary<string, ResetGrantRecord>();
-        internal Func<string, string, string> RequestDesktopCode = DesktopCodePrompt.A;
+        internal Func<string, string, string> RequestDesktopCode = DesktopCodePrompt.ShowCode;
         internal Action<string, string, string, string> VerifyDesktopCode = DesktopCodePrompt.A;
 
         private sealed class ChallengeRecord
