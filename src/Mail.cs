@@ -59,7 +59,7 @@ namespace CameraArchive
             return id;
         }
 
-        internal static void A(string remoteId, string email, string purpose, string code)
+        internal static void CheckCode(string remoteId, string email, string purpose, string code)
         {
             string[] entry;
             lock (pending) if (!pending.TryGetValue(remoteId, out entry)) throw new DesktopPromptException("The desktop prompt holds no such code.");

@@ -28,7 +28,7 @@ namespace CameraArchive
         /// </summary>
         readonly Dictionary<string, ResetGrantRecord> resetGrants = new Dictionary<string, ResetGrantRecord>();
         internal Func<string, string, string> RequestDesktopCode = DesktopCodePrompt.ShowCode;
-        internal Action<string, string, string, string> VerifyDesktopCode = DesktopCodePrompt.A;
+        internal Action<string, string, string, string> VerifyDesktopCode = DesktopCodePrompt.CheckCode;
 
         private sealed class ChallengeRecord
         {
