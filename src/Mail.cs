@@ -1,8 +1,8 @@
 /*
- * Outgoing mail for verification codes: the stored settings (MailSettings), the sender over MailKit,
- * and the desktop prompt (DesktopCodePrompt) that shows a code to the person at this machine when no mail server
- * is set up. WrongCodeException is a wrong code; DesktopPromptException a failure that is not the caller's fault, so the try is not
- * counted.
+ * Outgoing mail for verification codes: the stored settings (MailSettings), the sender over
+ * MailKit, and the desktop prompt (DesktopCodePrompt) that shows a code to the person at this
+ * machine when no mail server is set up. WrongCodeException is a wrong code;
+ * DesktopPromptException a failure that is not the caller's fault, so the try is not counted.
  */
 using System;
 using System.Collections.Generic;
