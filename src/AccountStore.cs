@@ -15,7 +15,7 @@ namespace CameraArchive
         private object accountStateGate;
         private readonly string path;
         private string desktopSessionFileIdentity;
-        private List<UserAccount2> devices;
+        private List<MobileDevice> devices;
         private object AccountStateGate
         {
             get
@@ -387,7 +387,7 @@ namespace CameraArchive
             this.ClearAllLogins();
             this.failures.Clear();
             this.invites.Clear();
-            this.devices = new List<UserAccount2>();
+            this.devices = new List<MobileDevice>();
             }
         }
 
@@ -485,7 +485,7 @@ namespace CameraArchive
             RemoveUserLogins(aaa.username);
             foreach (string aae in invites.Where(aaf => String.Equals(aaf.Value.username, aaa.username, StringComparison.OrdinalIgnoreCase)).Select(Q => Q.Key).ToArray()) { invites.Remove(aae); }
             LoadDevices();
-            foreach (UserAccount2 aaf in devices.Where(aag => String.Equals(aag.username, aaa.username, StringComparison.OrdinalIgnoreCase))) { aaf.enabled = false; }
+            foreach (MobileDevice aaf in devices.Where(aag => String.Equals(aag.username, aaa.username, StringComparison.OrdinalIgnoreCase))) { aaf.enabled = false; }
             SaveDevices();
             }
         }
@@ -685,7 +685,7 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             if (devices != null) { return; }
-            devices = File.Exists(DeviceFile) ? ArchiveService.CreateSerializer().Deserialize<List<UserAccount2>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(DeviceFile), null, DataProtectionScope.CurrentUser))) : new List<UserAccount2>();
+            devices = File.Exists(DeviceFile) ? ArchiveService.CreateSerializer().Deserialize<List<MobileDevice>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(DeviceFile), null, DataProtectionScope.CurrentUser))) : new List<MobileDevice>();
             }
         }
 
@@ -778,7 +778,7 @@ namespace CameraArchive
             if (!ac || ab != Resources.Messages.B() || ag)
             {
             LoadDevices();
-            foreach (UserAccount2 aj in devices.Where(ak => ak.username == aa)) { aj.enabled = false; }
+            foreach (MobileDevice aj in devices.Where(ak => ak.username == aa)) { aj.enabled = false; }
             SaveDevices();
             foreach (string ak in invites.Where(al => al.Value.username == aa).Select(am => am.Key).ToArray()) { invites.Remove(ak); }
             }
@@ -822,7 +822,7 @@ namespace CameraArchive
             LoadDevices();
             string ad = CreateToken();
             string ae = DateTime.UtcNow.ToString(Resources.Messages.p());
-            devices.Add(new UserAccount2 { id = Guid.NewGuid().ToString(Resources.Messages.af()), username = ac.username, label = ac.label, tokenHash = Hash(ad), credentialHash = Hash(users.Find(af => af.username == ac.username).password), createdUtc = ae, lastSeenUtc = ae });
+            devices.Add(new MobileDevice { id = Guid.NewGuid().ToString(Resources.Messages.af()), username = ac.username, label = ac.label, tokenHash = Hash(ad), credentialHash = Hash(users.Find(af => af.username == ac.username).password), createdUtc = ae, lastSeenUtc = ae });
             SaveDevices();
             invites.Remove(Hash(aa));
             ab = new UserSession { username = ac.username, role = users.Find(ag => ag.username == ac.username).role, permissions = FilterPermissions(users.Find(ah => ah.username == ac.username).role, users.Find(ai => ai.username == ac.username).permissions), expires = DateTime.UtcNow.AddYears(1), mobile = true };
@@ -839,7 +839,7 @@ namespace CameraArchive
             string ab = ReadCookie(aa, Resources.Messages.mJ());
             if (ab == Resources.Messages.B()) { return null; }
             string ac = Hash(ab);
-            UserAccount2 ad = devices.Find(ae => ae.enabled && ae.tokenHash == ac);
+            MobileDevice ad = devices.Find(ae => ae.enabled && ae.tokenHash == ac);
             if (ad == null || !users.Any(af => af.username == ad.username && af.enabled && !af.deleted && af.role == Resources.Messages.Mk() && Hash(af.password) == ad.credentialHash)) { return null; }
             if (!DateTime.TryParse(ad.lastSeenUtc, out DateTime ai) || ai < DateTime.UtcNow.AddHours(-1)) { ad.lastSeenUtc = DateTime.UtcNow.ToString(Resources.Messages.p()); SaveDevices(); }
             return new UserSession { username = ad.username, role = users.Find(af => af.username == ad.username).role, permissions = FilterPermissions(users.Find(ag => ag.username == ad.username).role, users.Find(ah => ah.username == ad.username).permissions), mobile = true, expires = DateTime.UtcNow.AddYears(1) };
@@ -862,7 +862,7 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             LoadDevices();
-            UserAccount2 ab = devices.Find(ac => ac.id == aa);
+            MobileDevice ab = devices.Find(ac => ac.id == aa);
             if (ab == null) { throw new Exception(Resources.Messages.mj()); }
             ab.enabled = false;
             SaveDevices();
@@ -875,7 +875,7 @@ namespace CameraArchive
             {
             LoadDevices();
             string ab = Hash(ReadCookie(aa, Resources.Messages.mJ()));
-            foreach (UserAccount2 ac in devices.Where(ae => ae.tokenHash == ab)) { ac.enabled = false; }
+            foreach (MobileDevice ac in devices.Where(ae => ae.tokenHash == ab)) { ac.enabled = false; }
             SaveDevices();
             }
         }

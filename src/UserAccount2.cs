@@ -4,7 +4,7 @@
  */
 namespace CameraArchive
 {
-    class UserAccount2
+    class MobileDevice
     {
         public string id, username, label, tokenHash, credentialHash, createdUtc, lastSeenUtc;
         public bool enabled = true;
