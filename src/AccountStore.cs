@@ -734,7 +734,7 @@ namespace CameraArchive
         /// Writes the account file of a new profile generation into its staging folder: one
         /// enabled owner with the given name, recovery address and password.
         /// </summary>
-        internal void d(string aa, string ab, string ac, string ad)
+        internal void WriteOwnerAccount(string aa, string ab, string ac, string ad)
         {
             string ae = Path.Combine(ac, Path.GetFileName(Path.GetDirectoryName(path)), Path.GetFileName(path));
             Directory.CreateDirectory(Path.GetDirectoryName(ae));

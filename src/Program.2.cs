@@ -438,7 +438,7 @@ namespace CameraArchive
                 throw new Exception(Resources.Messages.EZ());
             Recovery.VerifyChallenge(GetString(r,Resources.Messages.Ez()),email,Resources.Messages.ef(),secret,GetString(r,Resources.Messages.Do()),DateTime.UtcNow);
             // CreateGeneration supplies the argument pw when it calls the lambda.
-            AccountProfileStore.CreateGeneration(this.dataDir,pw=>this.accounts.d(Resources.Messages.EQ(),email,pw,password));
+            AccountProfileStore.CreateGeneration(this.dataDir,pw=>this.accounts.WriteOwnerAccount(Resources.Messages.EQ(),email,pw,password));
             this.accountReplacementPending=true;
             Recovery.ClearAll();
             return new{accountReplacement=true};
