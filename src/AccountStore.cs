@@ -28,51 +28,51 @@ namespace CameraArchive
             }
         }
 
-        private static UserSession CloneSession(UserSession aa)
+        private static UserSession CloneSession(UserSession session)
         {
-            if (aa != null)
+            if (session != null)
             {
                 return new UserSession
                 {
-                    username = aa.username,
-                    role = aa.role,
-                    permissions = aa.permissions == null ? null : aa.permissions.ToArray(),
-                    mobile = aa.mobile,
-                    expires = aa.expires
+                    username = session.username,
+                    role = session.role,
+                    permissions = session.permissions == null ? null : session.permissions.ToArray(),
+                    mobile = session.mobile,
+                    expires = session.expires
                 };
             }
             return null;
         }
 
-        public static string[] FilterPermissions(string aa, string[] ab)
+        public static string[] FilterPermissions(string role, string[] permissions)
         {
-            if (aa == Resources.Messages.EQ()) { return PagePermissions.ToArray(); }
-            if (ab == null)
+            if (role == Resources.Messages.EQ()) { return PagePermissions.ToArray(); }
+            if (permissions == null)
             {
-                if (aa == Resources.Messages.ML()) { return new string[] { Resources.Messages.Ml(), Resources.Messages.Kk(), Resources.Messages.jz(), Resources.Messages.dg(), Resources.Messages.aY() }; }
+                if (role == Resources.Messages.ML()) { return new string[] { Resources.Messages.Ml(), Resources.Messages.Kk(), Resources.Messages.jz(), Resources.Messages.dg(), Resources.Messages.aY() }; }
                 return new string[] { Resources.Messages.Kk(), Resources.Messages.aY() };
             }
-            return ab.Where(ac => ac != Resources.Messages.KM()).Select(ad => ad == Resources.Messages.KL() ? Resources.Messages.Ml() : ad).Distinct().ToArray();
+            return permissions.Where(permission => permission != Resources.Messages.KM()).Select(permission => permission == Resources.Messages.KL() ? Resources.Messages.Ml() : permission).Distinct().ToArray();
         }
 
-        public static bool HasPermission(UserSession aa, string ab)
+        public static bool HasPermission(UserSession session, string permission)
         {
-            return aa != null && (aa.role == Resources.Messages.EQ() || FilterPermissions(aa.role, aa.permissions).Contains(ab));
+            return session != null && (session.role == Resources.Messages.EQ() || FilterPermissions(session.role, session.permissions).Contains(permission));
         }
 
-        public static bool IsAdmin(UserSession aa)
+        public static bool IsAdmin(UserSession session)
         {
-            return aa != null && (aa.role == Resources.Messages.EQ() || FilterPermissions(aa.role, aa.permissions).Contains(Resources.Messages.Ml()));
+            return session != null && (session.role == Resources.Messages.EQ() || FilterPermissions(session.role, session.permissions).Contains(Resources.Messages.Ml()));
         }
 
-        public static bool IsAdminSession(UserSession aa) { return IsAdmin(aa); }
+        public static bool IsAdminSession(UserSession session) { return IsAdmin(session); }
 
         private string fingerprint = Resources.Messages.B(); private List<UserAccount> users = new List<UserAccount>(); private readonly Dictionary<string, UserSession> sessions = new Dictionary<string, UserSession>(); private readonly Dictionary<string, Tuple<int, DateTime>> failures = new Dictionary<string, Tuple<int, DateTime>>(); private Dictionary<string, AccountStore.DesktopLogin> desktopLogins = new Dictionary<string, AccountStore.DesktopLogin>(); private readonly Dictionary<string, AccountStore.DesktopLogin> sessionLogins = new Dictionary<string, AccountStore.DesktopLogin>(); private readonly Dictionary<string, License> invites = new Dictionary<string, License>();
-        public AccountStore(string aa)
+        public AccountStore(string path)
         {
             lock (AccountStateGate)
             {
-                path = aa;
+                this.path = path;
             }
         }
 
@@ -81,59 +81,59 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             if (!FileProtection.EncryptedFileExists(path)) { throw new Exception(Resources.Messages.MM()); }
-            string aa = FileProtection.ReadEncryptedFile(path);
-            string ab;
-            using (SHA256 ac = SHA256.Create())
+            string text = FileProtection.ReadEncryptedFile(path);
+            string hash;
+            using (SHA256 sha = SHA256.Create())
             {
-            ab = Convert.ToBase64String(ac.ComputeHash(Encoding.UTF8.GetBytes(aa)));
+            hash = Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(text)));
             }
-            if (ab == fingerprint) { return; }
-            List<UserAccount> ad;
-            try { ad = ArchiveService.CreateSerializer().Deserialize<List<UserAccount>>(aa); }
+            if (hash == fingerprint) { return; }
+            List<UserAccount> loaded;
+            try { loaded = ArchiveService.CreateSerializer().Deserialize<List<UserAccount>>(text); }
             catch { throw new Exception(Resources.Messages.Mm()); }
-            if (ad == null) { throw new Exception(Resources.Messages.MN()); }
-            HashSet<string> ae = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (UserAccount af in ad)
+            if (loaded == null) { throw new Exception(Resources.Messages.MN()); }
+            HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (UserAccount account in loaded)
             {
-            if (!Regex.IsMatch(af.username ?? Resources.Messages.B(), Resources.Messages.Mn()) || !ae.Add(af.username) || (af.role != Resources.Messages.EQ() && af.role != Resources.Messages.Mk() && af.role != Resources.Messages.ML() && af.role != Resources.Messages.MO())) { throw new Exception(Resources.Messages.Mo()); }
+            if (!Regex.IsMatch(account.username ?? Resources.Messages.B(), Resources.Messages.Mn()) || !names.Add(account.username) || (account.role != Resources.Messages.EQ() && account.role != Resources.Messages.Mk() && account.role != Resources.Messages.ML() && account.role != Resources.Messages.MO())) { throw new Exception(Resources.Messages.Mo()); }
             }
-            foreach (UserAccount ag in ad)
+            foreach (UserAccount account in loaded)
             {
-            if (ag.permissions != null && (ag.permissions.Length == 0 || ag.permissions.Any(ak => !PagePermissions.Contains(ak)))) { throw new Exception(Resources.Messages.MP()); }
+            if (account.permissions != null && (account.permissions.Length == 0 || account.permissions.Any(permission => !PagePermissions.Contains(permission)))) { throw new Exception(Resources.Messages.MP()); }
             }
-            bool ah = false;
-            foreach (UserAccount ai in ad)
+            bool changed = false;
+            foreach (UserAccount account in loaded)
             {
-            if (ai.role != Resources.Messages.EQ())
+            if (account.role != Resources.Messages.EQ())
             {
-            string[] aj = FilterPermissions(ai.role, ai.permissions);
-            if (ai.role != Resources.Messages.Mk() || ai.permissions == null || !ai.permissions.SequenceEqual(aj))
+            string[] permissions = FilterPermissions(account.role, account.permissions);
+            if (account.role != Resources.Messages.Mk() || account.permissions == null || !account.permissions.SequenceEqual(permissions))
             {
-            ai.permissions = aj;
-            ai.role = Resources.Messages.Mk();
-            ah = true;
+            account.permissions = permissions;
+            account.role = Resources.Messages.Mk();
+            changed = true;
             }
             }
             }
-            if (ah && !FileProtection.EncryptedFileExists(path + Resources.Messages.Mp())) { FileProtection.WriteEncryptedFile(path + Resources.Messages.Mp(), aa); }
-            if (HashPlainPasswords(ad)) { ah = true; }
-            users = ad;
-            fingerprint = ab;
+            if (changed && !FileProtection.EncryptedFileExists(path + Resources.Messages.Mp())) { FileProtection.WriteEncryptedFile(path + Resources.Messages.Mp(), text); }
+            if (HashPlainPasswords(loaded)) { changed = true; }
+            users = loaded;
+            fingerprint = hash;
             LoadDesktopLogins();
             if (RebuildSessions())
             {
                 SaveDesktopLogins();
             }
-            if (ah) { SaveUsers(); }
+            if (changed) { SaveUsers(); }
             }
         }
 
-        public bool HasUser(string aa)
+        public bool HasUser(string username)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            return users.Any(ad => String.Equals(ad.username, aa, StringComparison.OrdinalIgnoreCase));
+            return users.Any(user => String.Equals(user.username, username, StringComparison.OrdinalIgnoreCase));
             }
         }
 
@@ -142,124 +142,124 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             LoadUsers();
-            return !users.Any(ab => ab.enabled && ab.role == Resources.Messages.EQ() && (ab.password ?? Resources.Messages.B()).Length >= 8);
+            return !users.Any(user => user.enabled && user.role == Resources.Messages.EQ() && (user.password ?? Resources.Messages.B()).Length >= 8);
             }
         }
 
-        public UserSession GetSession(string aa) { return ResolveSession(aa, true); }
+        public UserSession GetSession(string cookies) { return ResolveSession(cookies, true); }
 
-        public UserSession ResolveSession(string aa, bool ab)
+        public UserSession ResolveSession(string cookies, bool allowRemembered)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
             LoadDesktopLogins();
-            UserSession ac = FindSession(ReadCookie(aa, Resources.Messages.MQ()), ab);
-            if (ac == null) { return AuthenticateDevice(aa); }
-            return CloneSession(ac);
+            UserSession session = FindSession(ReadCookie(cookies, Resources.Messages.MQ()), allowRemembered);
+            if (session == null) { return AuthenticateDevice(cookies); }
+            return CloneSession(session);
             }
         }
 
-        public string GetSessionCookie(string aa) { return GetSessionCookieValue(aa, true); }
+        public string GetSessionCookie(string cookies) { return GetSessionCookieValue(cookies, true); }
 
-        public string GetSessionCookieValue(string aa, bool ab)
+        public string GetSessionCookieValue(string cookies, bool allowRemembered)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
             LoadDesktopLogins();
-            string ac = ReadCookie(aa, Resources.Messages.MQ());
-            UserSession ad = FindSession(ac, ab);
-            if (ad == null) { return Resources.Messages.B(); }
-            string ae = Resources.Messages.Mq() + ac + Resources.Messages.MR();
-            if (desktopLogins.ContainsKey(Hash(ac)))
+            string token = ReadCookie(cookies, Resources.Messages.MQ());
+            UserSession session = FindSession(token, allowRemembered);
+            if (session == null) { return Resources.Messages.B(); }
+            string header = Resources.Messages.Mq() + token + Resources.Messages.MR();
+            if (desktopLogins.ContainsKey(Hash(token)))
             {
-            TimeSpan aj = ad.expires - DateTime.UtcNow;
-            double af = Math.Ceiling(aj.TotalSeconds);
-            ae += Resources.Messages.Mr() + (int)Math.Max(0, Math.Min(af, RememberedSignInDuration.TotalSeconds));
+            TimeSpan remaining = session.expires - DateTime.UtcNow;
+            double seconds = Math.Ceiling(remaining.TotalSeconds);
+            header += Resources.Messages.Mr() + (int)Math.Max(0, Math.Min(seconds, RememberedSignInDuration.TotalSeconds));
             }
-            return ae + Resources.Messages.JU();
+            return header + Resources.Messages.JU();
             }
         }
 
-        private static bool FixedTimeEquals(string aa, string ab)
+        private static bool FixedTimeEquals(string left, string right)
         {
-            byte[] ac, ad;
-            using (SHA256 ae = SHA256.Create())
+            byte[] leftHash, rightHash;
+            using (SHA256 sha = SHA256.Create())
             {
-            ac = ae.ComputeHash(Encoding.UTF8.GetBytes(aa ?? Resources.Messages.B()));
-            ad = ae.ComputeHash(Encoding.UTF8.GetBytes(ab ?? Resources.Messages.B()));
+            leftHash = sha.ComputeHash(Encoding.UTF8.GetBytes(left ?? Resources.Messages.B()));
+            rightHash = sha.ComputeHash(Encoding.UTF8.GetBytes(right ?? Resources.Messages.B()));
             }
-            int af = 0;
-            for (int ag = 0; ag < ac.Length; ag++) { af |= ac[ag] ^ ad[ag]; }
-            return af == 0;
+            int diff = 0;
+            for (int index = 0; index < leftHash.Length; index++) { diff |= leftHash[index] ^ rightHash[index]; }
+            return diff == 0;
         }
 
         /// <summary>
         /// The stored form of a password: a random Base64 salt and the KeyDerivation.DeriveKey key
         /// of the password with it, after the "pbkdf2" marker, joined by ':'.
         /// </summary>
-        private static string HashPassword(string aa)
+        private static string HashPassword(string password)
         {
-            byte[] ab = new byte[16];
-            using (RandomNumberGenerator ac = RandomNumberGenerator.Create()) { ac.GetBytes(ab); }
-            string ad = Convert.ToBase64String(ab);
-            return "pbkdf2:" + ad + ":" + KeyDerivation.DeriveKey(aa, ad);
+            byte[] salt = new byte[16];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) { random.GetBytes(salt); }
+            string saltText = Convert.ToBase64String(salt);
+            return "pbkdf2:" + saltText + ":" + KeyDerivation.DeriveKey(password, saltText);
         }
 
         /// <summary>
         /// The marker, salt and key of a password stored by HashPassword; null for any other value.
         /// </summary>
-        private static string[] ReadPasswordHash(string aa) { string[] ab = (aa ?? Resources.Messages.B()).Split(':'); return ab.Length == 3 && ab[0] == "pbkdf2" ? ab : null; }
+        private static string[] ReadPasswordHash(string stored) { string[] parts = (stored ?? Resources.Messages.B()).Split(':'); return parts.Length == 3 && parts[0] == "pbkdf2" ? parts : null; }
 
-        private static bool VerifyPassword(string aa, string ab) { string[] ac = ReadPasswordHash(aa); return ac != null && FixedTimeEquals(ac[2], KeyDerivation.DeriveKey(ab ?? Resources.Messages.B(), ac[1])); }
+        private static bool VerifyPassword(string stored, string password) { string[] parts = ReadPasswordHash(stored); return parts != null && FixedTimeEquals(parts[2], KeyDerivation.DeriveKey(password ?? Resources.Messages.B(), parts[1])); }
 
         /// <summary>
         /// Hashes every password of 8 or more characters that an earlier version kept in plain
         /// text, and tells whether any was.
         /// </summary>
-        private static bool HashPlainPasswords(List<UserAccount> aa)
+        private static bool HashPlainPasswords(List<UserAccount> accounts)
         {
-            bool ab = false;
-            foreach (UserAccount ac in aa.Where(ad => (ad.password ?? Resources.Messages.B()).Length >= 8 && ReadPasswordHash(ad.password) == null)) { ac.password = HashPassword(ac.password); ab = true; }
-            return ab;
+            bool changed = false;
+            foreach (UserAccount account in accounts.Where(candidate => (candidate.password ?? Resources.Messages.B()).Length >= 8 && ReadPasswordHash(candidate.password) == null)) { account.password = HashPassword(account.password); changed = true; }
+            return changed;
         }
 
-        public string SignIn(string aa, string ab, out UserSession ac) { return SignInInternal(aa, ab, out ac, false); }
+        public string SignIn(string username, string password, out UserSession session) { return SignInInternal(username, password, out session, false); }
 
-        public string SignInInternal(string aa, string ab, out UserSession ac, bool ad)
+        public string SignInInternal(string username, string password, out UserSession session, bool remember)
         {
             lock (AccountStateGate)
             {
             this.LoadUsers();
             if (this.HasNoEnabledAdmin()) { throw new Exception(Resources.Messages.MS()); }
-            string ae = (aa ?? Resources.Messages.B()).Trim().ToLowerInvariant();
-            Tuple<int, DateTime> af;
-            if (failures.TryGetValue(ae, out af) && af.Item1 >= 5 && af.Item2 > DateTime.UtcNow) { throw new Exception(Resources.Messages.Ms()); }
-            UserAccount ag = users.Find(ah => ah.enabled && !ah.deleted && String.Equals(ah.username, ae, StringComparison.OrdinalIgnoreCase) && (ah.password ?? Resources.Messages.B()).Length >= 8);
-            if (ag == null || !VerifyPassword(ag.password, ab))
+            string name = (username ?? Resources.Messages.B()).Trim().ToLowerInvariant();
+            Tuple<int, DateTime> failure;
+            if (failures.TryGetValue(name, out failure) && failure.Item1 >= 5 && failure.Item2 > DateTime.UtcNow) { throw new Exception(Resources.Messages.Ms()); }
+            UserAccount account = users.Find(user => user.enabled && !user.deleted && String.Equals(user.username, name, StringComparison.OrdinalIgnoreCase) && (user.password ?? Resources.Messages.B()).Length >= 8);
+            if (account == null || !VerifyPassword(account.password, password))
             {
-            int ai = af != null && af.Item2 > DateTime.UtcNow ? af.Item1 + 1 : 1;
-            failures[ae] = Tuple.Create(ai, DateTime.UtcNow.AddMinutes(5));
+            int count = failure != null && failure.Item2 > DateTime.UtcNow ? failure.Item1 + 1 : 1;
+            failures[name] = Tuple.Create(count, DateTime.UtcNow.AddMinutes(5));
             throw new Exception(Resources.Messages.MT());
             }
-            failures.Remove(ae);
+            failures.Remove(name);
             this.LoadDesktopLogins();
-            if (ad) { this.RebuildSessions(); }
-            Dictionary<string, AccountStore.DesktopLogin> aj = ad ? desktopLogins : sessionLogins;
-            if (aj.Count >= 10000) { throw new Exception(Resources.Messages.Mt()); }
-            byte[] ak = new byte[32];
-            using (RandomNumberGenerator al = RandomNumberGenerator.Create())
+            if (remember) { this.RebuildSessions(); }
+            Dictionary<string, AccountStore.DesktopLogin> logins = remember ? desktopLogins : sessionLogins;
+            if (logins.Count >= 10000) { throw new Exception(Resources.Messages.Mt()); }
+            byte[] bytes = new byte[32];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create())
             {
-            al.GetBytes(ak);
+            random.GetBytes(bytes);
             }
-            string am = BitConverter.ToString(ak).Replace(Resources.Messages.aF(), Resources.Messages.B());
-            string an = Hash(am);
-            DateTime ao = ad ? DateTime.UtcNow.Add(RememberedSignInDuration) : DateTime.MaxValue;
-            ac = CreateSession(ag, ao);
-            aj[an] = new AccountStore.DesktopLogin { username = ag.username, securityStamp = ComputeSecurityStamp(ag), expiresUtc = ao };
-            sessions[an] = CloneSession(ac);
-            if (ad)
+            string token = BitConverter.ToString(bytes).Replace(Resources.Messages.aF(), Resources.Messages.B());
+            string tokenHash = Hash(token);
+            DateTime expires = remember ? DateTime.UtcNow.Add(RememberedSignInDuration) : DateTime.MaxValue;
+            session = CreateSession(account, expires);
+            logins[tokenHash] = new AccountStore.DesktopLogin { username = account.username, securityStamp = ComputeSecurityStamp(account), expiresUtc = expires };
+            sessions[tokenHash] = CloneSession(session);
+            if (remember)
             {
             try
             {
@@ -267,30 +267,30 @@ namespace CameraArchive
             }
             catch
             {
-            desktopLogins.Remove(an);
-            sessions.Remove(an);
+            desktopLogins.Remove(tokenHash);
+            sessions.Remove(tokenHash);
             throw;
             }
             }
-            return am;
+            return token;
             }
         }
 
-        public void SignOut(string aa) { RevokeSession(aa, true); }
+        public void SignOut(string cookies) { RevokeSession(cookies, true); }
 
-        public void RevokeSession(string aa, bool ab)
+        public void RevokeSession(string cookies, bool allowRemembered)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
             LoadDesktopLogins();
-            string ac = ReadCookie(aa, Resources.Messages.MQ());
-            if (!IsSessionToken(ac)) { return; }
-            string ad = Hash(ac);
-            if (!ab && desktopLogins.ContainsKey(ad)) { return; }
-            sessions.Remove(ad);
-            sessionLogins.Remove(ad);
-            if (desktopLogins.Remove(ad)) { SaveDesktopLogins(); }
+            string token = ReadCookie(cookies, Resources.Messages.MQ());
+            if (!IsSessionToken(token)) { return; }
+            string tokenHash = Hash(token);
+            if (!allowRemembered && desktopLogins.ContainsKey(tokenHash)) { return; }
+            sessions.Remove(tokenHash);
+            sessionLogins.Remove(tokenHash);
+            if (desktopLogins.Remove(tokenHash)) { SaveDesktopLogins(); }
             }
         }
 
@@ -301,13 +301,13 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             LoadUsers();
-            UserAccount[] aa = users.Where(ac => ac.role == Resources.Messages.EQ() && ac.enabled && !ac.deleted).ToArray();
-            UserAccount ab = users.SingleOrDefault(ad => ad.role == Resources.Messages.EQ() && String.Equals(ad.username, Resources.Messages.EQ(), StringComparison.OrdinalIgnoreCase));
-            if (ab != null && (!ab.enabled || ab.deleted)) { throw new Exception(Resources.Messages.MU()); }
-            if (ab == null && aa.Length != 1) { throw new Exception(Resources.Messages.Mu()); }
-            if (ab == null) { ab = aa[0]; }
-            if ((ab.password ?? Resources.Messages.B()).Length < 8) { throw new Exception(Resources.Messages.MU()); }
-            return ArchiveService.CreateSerializer().Deserialize<UserAccount>(ArchiveService.CreateSerializer().Serialize(ab));
+            UserAccount[] admins = users.Where(user => user.role == Resources.Messages.EQ() && user.enabled && !user.deleted).ToArray();
+            UserAccount owner = users.SingleOrDefault(user => user.role == Resources.Messages.EQ() && String.Equals(user.username, Resources.Messages.EQ(), StringComparison.OrdinalIgnoreCase));
+            if (owner != null && (!owner.enabled || owner.deleted)) { throw new Exception(Resources.Messages.MU()); }
+            if (owner == null && admins.Length != 1) { throw new Exception(Resources.Messages.Mu()); }
+            if (owner == null) { owner = admins[0]; }
+            if ((owner.password ?? Resources.Messages.B()).Length < 8) { throw new Exception(Resources.Messages.MU()); }
+            return ArchiveService.CreateSerializer().Deserialize<UserAccount>(ArchiveService.CreateSerializer().Serialize(owner));
             }
         }
 
@@ -315,12 +315,12 @@ namespace CameraArchive
         {
             lock (AccountStateGate)
             {
-            UserAccount aa = GetOwnerCopy();
-            aa.recoveryEmail = Resources.Messages.B();
-            aa.deleted = false;
-            aa.enabled = true;
-            aa.role = Resources.Messages.EQ();
-            return ArchiveService.CreateSerializer().Serialize(new[] { aa });
+            UserAccount owner = GetOwnerCopy();
+            owner.recoveryEmail = Resources.Messages.B();
+            owner.deleted = false;
+            owner.enabled = true;
+            owner.role = Resources.Messages.EQ();
+            return ArchiveService.CreateSerializer().Serialize(new[] { owner });
             }
         }
 
@@ -329,41 +329,41 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             LoadUsers();
-            return ArchiveService.CreateSerializer().Deserialize<List<UserAccount>>(ArchiveService.CreateSerializer().Serialize(users.Where(ab => ab.role != Resources.Messages.EQ()).ToList()));
+            return ArchiveService.CreateSerializer().Deserialize<List<UserAccount>>(ArchiveService.CreateSerializer().Serialize(users.Where(user => user.role != Resources.Messages.EQ()).ToList()));
             }
         }
 
-        internal static void ValidateUsers(List<UserAccount> aa)
+        internal static void ValidateUsers(List<UserAccount> accounts)
         {
-            if (aa == null || aa.Count > 500) { throw new Exception(Resources.Messages.MV()); }
-            HashSet<string> ab = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (UserAccount ac in aa)
+            if (accounts == null || accounts.Count > 500) { throw new Exception(Resources.Messages.MV()); }
+            HashSet<string> names = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            foreach (UserAccount account in accounts)
             {
-            if (ac == null || !Regex.IsMatch(ac.username ?? Resources.Messages.B(), Resources.Messages.Mn()) || string.Equals(ac.username, Resources.Messages.EQ(), StringComparison.OrdinalIgnoreCase) || !ab.Add(ac.username) || ac.role != Resources.Messages.Mk() || (ac.password ?? Resources.Messages.B()).Length < 8 || ac.password.Length > 128 || ac.permissions == null || ac.permissions.Length == 0 || ac.permissions.Any(ad => !PagePermissions.Contains(ad)) || FilterPermissions(Resources.Messages.Mk(), ac.permissions).Length == 0 || (ac.recoveryEmail ?? Resources.Messages.B()).Length > 254) { throw new Exception(Resources.Messages.Mv()); }
+            if (account == null || !Regex.IsMatch(account.username ?? Resources.Messages.B(), Resources.Messages.Mn()) || string.Equals(account.username, Resources.Messages.EQ(), StringComparison.OrdinalIgnoreCase) || !names.Add(account.username) || account.role != Resources.Messages.Mk() || (account.password ?? Resources.Messages.B()).Length < 8 || account.password.Length > 128 || account.permissions == null || account.permissions.Length == 0 || account.permissions.Any(permission => !PagePermissions.Contains(permission)) || FilterPermissions(Resources.Messages.Mk(), account.permissions).Length == 0 || (account.recoveryEmail ?? Resources.Messages.B()).Length > 254) { throw new Exception(Resources.Messages.Mv()); }
             }
         }
 
-        internal void EnsureOwnerNotDuplicated(List<UserAccount> aa)
-        {
-            lock (AccountStateGate)
-            {
-            ValidateUsers(aa);
-            string ab = GetOwnerCopy().username;
-            if (aa.Any(ad => string.Equals(ad.username, ab, StringComparison.OrdinalIgnoreCase))) { throw new Exception(Resources.Messages.MW()); }
-            }
-        }
-
-        internal void ReplaceUsers(List<UserAccount> aa)
+        internal void EnsureOwnerNotDuplicated(List<UserAccount> accounts)
         {
             lock (AccountStateGate)
             {
-            EnsureOwnerNotDuplicated(aa);
-            HashPlainPasswords(aa);
-            List<UserAccount> ab = new List<UserAccount> { GetOwnerCopy() };
-            ab.AddRange(aa);
-            string ac = ArchiveService.CreateSerializer().Serialize(ab);
-            FileProtection.WriteEncryptedFile(path, ac);
-            ImportUsers(ac);
+            ValidateUsers(accounts);
+            string ownerName = GetOwnerCopy().username;
+            if (accounts.Any(account => string.Equals(account.username, ownerName, StringComparison.OrdinalIgnoreCase))) { throw new Exception(Resources.Messages.MW()); }
+            }
+        }
+
+        internal void ReplaceUsers(List<UserAccount> accounts)
+        {
+            lock (AccountStateGate)
+            {
+            EnsureOwnerNotDuplicated(accounts);
+            HashPlainPasswords(accounts);
+            List<UserAccount> all = new List<UserAccount> { GetOwnerCopy() };
+            all.AddRange(accounts);
+            string json = ArchiveService.CreateSerializer().Serialize(all);
+            FileProtection.WriteEncryptedFile(path, json);
+            ImportUsers(json);
             SaveDevices();
             }
         }
@@ -372,18 +372,18 @@ namespace CameraArchive
         {
             lock (AccountStateGate)
             {
-            string aa = Path.GetDirectoryName(Path.GetFullPath(path));
-            string ab = Path.GetFileName(path);
-            return !Directory.Exists(aa) ? new string[0] : Directory.GetFiles(aa).Where(ac => ab.Equals(Path.GetFileName(ac), StringComparison.OrdinalIgnoreCase) || Path.GetFileName(ac).StartsWith(ab + Resources.Messages.s(), StringComparison.OrdinalIgnoreCase) || new[] { Resources.Messages.mb(), Resources.Messages.Mz(), Resources.Messages.Mw() }.Any(current => Path.GetFileName(ac).Equals(current, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(ac).StartsWith(current + Resources.Messages.s(), StringComparison.OrdinalIgnoreCase))).ToArray();
+            string folder = Path.GetDirectoryName(Path.GetFullPath(path));
+            string name = Path.GetFileName(path);
+            return !Directory.Exists(folder) ? new string[0] : Directory.GetFiles(folder).Where(file => name.Equals(Path.GetFileName(file), StringComparison.OrdinalIgnoreCase) || Path.GetFileName(file).StartsWith(name + Resources.Messages.s(), StringComparison.OrdinalIgnoreCase) || new[] { Resources.Messages.mb(), Resources.Messages.Mz(), Resources.Messages.Mw() }.Any(current => Path.GetFileName(file).Equals(current, StringComparison.OrdinalIgnoreCase) || Path.GetFileName(file).StartsWith(current + Resources.Messages.s(), StringComparison.OrdinalIgnoreCase))).ToArray();
             }
         }
 
-        internal void ImportUsers(string aa)
+        internal void ImportUsers(string json)
         {
             lock (AccountStateGate)
             {
-            this.users = ArchiveService.CreateSerializer().Deserialize<List<UserAccount>>(aa);
-            this.fingerprint = Hash(aa);
+            this.users = ArchiveService.CreateSerializer().Deserialize<List<UserAccount>>(json);
+            this.fingerprint = Hash(json);
             this.ClearAllLogins();
             this.failures.Clear();
             this.invites.Clear();
@@ -398,119 +398,119 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             LoadUsers();
-            return users.Where(ab => !ab.deleted).Select(ac => new global::App.Models.AccountAccess<string, bool, bool, string[]>(ac.username, ac.enabled, ac.onlineEnabled, FilterPermissions(ac.role, ac.permissions))).ToArray();
+            return users.Where(user => !user.deleted).Select(user => new global::App.Models.AccountAccess<string, bool, bool, string[]>(user.username, user.enabled, user.onlineEnabled, FilterPermissions(user.role, user.permissions))).ToArray();
             }
         }
 
-        public void SetOnlineUsers(string[] aa)
+        public void SetOnlineUsers(string[] usernames)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            if (aa == null || aa.Length > 500 || aa.Distinct().Count() != aa.Length || aa.Any(ac => !users.Any(ad => ad.username == ac && !ad.deleted))) { throw new Exception(Resources.Messages.MX()); }
-            foreach (UserAccount ab in users) { ab.onlineEnabled = !ab.deleted && aa.Contains(ab.username); }
+            if (usernames == null || usernames.Length > 500 || usernames.Distinct().Count() != usernames.Length || usernames.Any(name => !users.Any(user => user.username == name && !user.deleted))) { throw new Exception(Resources.Messages.MX()); }
+            foreach (UserAccount user in users) { user.onlineEnabled = !user.deleted && usernames.Contains(user.username); }
             SaveUsers();
             }
         }
 
-        public UserSession GetOnlineSession(string aa)
+        public UserSession GetOnlineSession(string username)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            UserAccount ab = users.Find(ac => ac.username == aa && ac.enabled && !ac.deleted && ac.onlineEnabled);
-            if (ab == null) { throw new UnauthorizedAccessException(Resources.Messages.Mx()); }
-            return new UserSession { username = ab.username, role = ab.role, permissions = FilterPermissions(ab.role, ab.permissions), expires = DateTime.UtcNow.AddMinutes(10) };
+            UserAccount account = users.Find(user => user.username == username && user.enabled && !user.deleted && user.onlineEnabled);
+            if (account == null) { throw new UnauthorizedAccessException(Resources.Messages.Mx()); }
+            return new UserSession { username = account.username, role = account.role, permissions = FilterPermissions(account.role, account.permissions), expires = DateTime.UtcNow.AddMinutes(10) };
             }
         }
 
         public object[] BuildCloudCache()
         {
-            for (int aa = 0; aa < 3; aa++)
+            for (int attempt = 0; attempt < 3; attempt++)
             {
-            UserAccount[] ab;
-            string ac;
-            Dictionary<string, AccountStore.PasswordVerifier> ad;
+            UserAccount[] online;
+            string seenFingerprint;
+            Dictionary<string, AccountStore.PasswordVerifier> verifiers;
             lock (AccountStateGate)
             {
             LoadUsers();
-            ac = this.fingerprint;
-            ab = ArchiveService.CreateSerializer().Deserialize<UserAccount[]>(ArchiveService.CreateSerializer().Serialize(users.Where(ag => ag.onlineEnabled && !ag.deleted).ToArray()));
-            ad = FileProtection.EncryptedFileExists(CloudCachePath) ? ArchiveService.CreateSerializer().Deserialize<Dictionary<string, AccountStore.PasswordVerifier>>(FileProtection.ReadEncryptedFile(CloudCachePath)) : new Dictionary<string, AccountStore.PasswordVerifier>();
+            seenFingerprint = this.fingerprint;
+            online = ArchiveService.CreateSerializer().Deserialize<UserAccount[]>(ArchiveService.CreateSerializer().Serialize(users.Where(user => user.onlineEnabled && !user.deleted).ToArray()));
+            verifiers = FileProtection.EncryptedFileExists(CloudCachePath) ? ArchiveService.CreateSerializer().Deserialize<Dictionary<string, AccountStore.PasswordVerifier>>(FileProtection.ReadEncryptedFile(CloudCachePath)) : new Dictionary<string, AccountStore.PasswordVerifier>();
             }
-            List<object> ae = new List<object>();
-            foreach (UserAccount af in ab)
+            List<object> result = new List<object>();
+            foreach (UserAccount account in online)
             {
-            string ag = KeyDerivation.HashToken(af.password);
-            if (!ad.TryGetValue(af.username, out AccountStore.PasswordVerifier ah) || ah.fingerprint != ag)
+            string passwordFingerprint = KeyDerivation.HashToken(account.password);
+            if (!verifiers.TryGetValue(account.username, out AccountStore.PasswordVerifier verifier) || verifier.fingerprint != passwordFingerprint)
             {
             // A stored password hash already holds the salt and key the cloud verifies against.
-            string[] al = ReadPasswordHash(af.password);
-            AccountStore.PasswordVerifier ai = new AccountStore.PasswordVerifier { fingerprint = ag, salt = al != null ? al[1] : Convert.ToBase64String(Guid.NewGuid().ToByteArray()) };
-            ah = ai;
-            ah.verifier = al != null ? al[2] : KeyDerivation.DeriveKey(af.password, ah.salt);
-            ad[af.username] = ah;
+            string[] stored = ReadPasswordHash(account.password);
+            AccountStore.PasswordVerifier created = new AccountStore.PasswordVerifier { fingerprint = passwordFingerprint, salt = stored != null ? stored[1] : Convert.ToBase64String(Guid.NewGuid().ToByteArray()) };
+            verifier = created;
+            verifier.verifier = stored != null ? stored[2] : KeyDerivation.DeriveKey(account.password, verifier.salt);
+            verifiers[account.username] = verifier;
             }
-            List<string> aj = FilterPermissions(af.role, af.permissions).Where(ak => new string[] { Resources.Messages.Ml(), Resources.Messages.Kk(), Resources.Messages.jz(), Resources.Messages.dg() }.Contains(ak)).ToList();
-            if (IsAdminSession(new UserSession { role = af.role, permissions = af.permissions })) { aj.Add(Resources.Messages.dN()); }
-            ae.Add(new global::App.Models.AccountCredentials<string, string, string, string[], bool>(af.username, ah.salt, ah.verifier, aj.ToArray(), af.enabled && af.password.Length >= 8));
+            List<string> permissions = FilterPermissions(account.role, account.permissions).Where(permission => new string[] { Resources.Messages.Ml(), Resources.Messages.Kk(), Resources.Messages.jz(), Resources.Messages.dg() }.Contains(permission)).ToList();
+            if (IsAdminSession(new UserSession { role = account.role, permissions = account.permissions })) { permissions.Add(Resources.Messages.dN()); }
+            result.Add(new global::App.Models.AccountCredentials<string, string, string, string[], bool>(account.username, verifier.salt, verifier.verifier, permissions.ToArray(), account.enabled && account.password.Length >= 8));
             }
             lock (AccountStateGate)
             {
             LoadUsers();
-            if (fingerprint != ac) { continue; }
-            FileProtection.WriteEncryptedFile(CloudCachePath, ArchiveService.CreateSerializer().Serialize(ad));
-            return ae.ToArray();
+            if (fingerprint != seenFingerprint) { continue; }
+            FileProtection.WriteEncryptedFile(CloudCachePath, ArchiveService.CreateSerializer().Serialize(verifiers));
+            return result.ToArray();
             }
             }
             throw new IOException(Resources.Messages.MY());
         }
 
-        public void SetUserDeleted(string aa, bool ab)
+        public void SetUserDeleted(string username, bool deleted)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            UserAccount aaa = users.Find(aaaa => String.Equals(aaaa.username, aa, StringComparison.OrdinalIgnoreCase));
-            if (aaa == null) { throw new Exception(Resources.Messages.My()); }
-            if (aaa.role == Resources.Messages.EQ()) { throw new Exception(Resources.Messages.MZ()); }
-            bool aab = aaa.deleted;
-            bool aac = aaa.enabled;
-            bool aad = aaa.onlineEnabled;
-            aaa.deleted = ab;
-            aaa.enabled = false;
-            aaa.onlineEnabled = false;
+            UserAccount account = users.Find(user => String.Equals(user.username, username, StringComparison.OrdinalIgnoreCase));
+            if (account == null) { throw new Exception(Resources.Messages.My()); }
+            if (account.role == Resources.Messages.EQ()) { throw new Exception(Resources.Messages.MZ()); }
+            bool wasDeleted = account.deleted;
+            bool wasEnabled = account.enabled;
+            bool wasOnline = account.onlineEnabled;
+            account.deleted = deleted;
+            account.enabled = false;
+            account.onlineEnabled = false;
             try { SaveUsers(); }
-            catch { aaa.deleted = aab; aaa.enabled = aac; aaa.onlineEnabled = aad; throw; }
-            RemoveUserLogins(aaa.username);
-            foreach (string aae in invites.Where(aaf => String.Equals(aaf.Value.username, aaa.username, StringComparison.OrdinalIgnoreCase)).Select(Q => Q.Key).ToArray()) { invites.Remove(aae); }
+            catch { account.deleted = wasDeleted; account.enabled = wasEnabled; account.onlineEnabled = wasOnline; throw; }
+            RemoveUserLogins(account.username);
+            foreach (string key in invites.Where(invite => String.Equals(invite.Value.username, account.username, StringComparison.OrdinalIgnoreCase)).Select(invite => invite.Key).ToArray()) { invites.Remove(key); }
             LoadDevices();
-            foreach (MobileDevice aaf in devices.Where(aag => String.Equals(aag.username, aaa.username, StringComparison.OrdinalIgnoreCase))) { aaf.enabled = false; }
+            foreach (MobileDevice device in devices.Where(candidate => String.Equals(candidate.username, account.username, StringComparison.OrdinalIgnoreCase))) { device.enabled = false; }
             SaveDevices();
             }
         }
 
         private string DesktopSessionFile { get { return Path.Combine(Path.GetDirectoryName(path), Resources.Messages.Mz()); } }
 
-        private static bool IsSessionToken(string aa) { return aa != null && aa.Length == 64 && aa.All(ab => ab >= '0' && ab <= '9' || ab >= 'a' && ab <= 'f' || ab >= 'A' && ab <= 'F'); }
-        private static string ComputeSecurityStamp(UserAccount aa) { return Hash(ArchiveService.CreateSerializer().Serialize(new global::App.Models.UserAccount<string, string, string, string[], bool, bool>(aa.username.ToLowerInvariant(), aa.password, aa.role, FilterPermissions(aa.role, aa.permissions).OrderBy(ab => ab, StringComparer.Ordinal).ToArray(), aa.enabled, aa.deleted))); }
-        private static UserSession CreateSession(UserAccount aa, DateTime ab) { return new UserSession { username = aa.username, role = aa.role, permissions = FilterPermissions(aa.role, aa.permissions), expires = ab }; }
+        private static bool IsSessionToken(string token) { return token != null && token.Length == 64 && token.All(ch => ch >= '0' && ch <= '9' || ch >= 'a' && ch <= 'f' || ch >= 'A' && ch <= 'F'); }
+        private static string ComputeSecurityStamp(UserAccount account) { return Hash(ArchiveService.CreateSerializer().Serialize(new global::App.Models.UserAccount<string, string, string, string[], bool, bool>(account.username.ToLowerInvariant(), account.password, account.role, FilterPermissions(account.role, account.permissions).OrderBy(permission => permission, StringComparer.Ordinal).ToArray(), account.enabled, account.deleted))); }
+        private static UserSession CreateSession(UserAccount account, DateTime expires) { return new UserSession { username = account.username, role = account.role, permissions = FilterPermissions(account.role, account.permissions), expires = expires }; }
         private string GetDesktopSessionFileIdentity()
         {
-            FileInfo aa = new FileInfo(DesktopSessionFile);
-            return aa.Exists ? aa.Length + Resources.Messages.ai() + aa.LastWriteTimeUtc.Ticks + Resources.Messages.ai() + aa.CreationTimeUtc.Ticks : Resources.Messages.mA();
+            FileInfo file = new FileInfo(DesktopSessionFile);
+            return file.Exists ? file.Length + Resources.Messages.ai() + file.LastWriteTimeUtc.Ticks + Resources.Messages.ai() + file.CreationTimeUtc.Ticks : Resources.Messages.mA();
         }
 
         private void LoadDesktopLogins()
         {
             lock (AccountStateGate)
             {
-            string aa = GetDesktopSessionFileIdentity();
-            if (aa == desktopSessionFileIdentity) { return; }
-            Dictionary<string, AccountStore.DesktopLogin> ab = new Dictionary<string, AccountStore.DesktopLogin>();
-            if (aa != Resources.Messages.mA()) { try { if (new FileInfo(DesktopSessionFile).Length > 4194304) { throw new Exception(); } ab = ArchiveService.CreateSerializer().Deserialize<Dictionary<string, AccountStore.DesktopLogin>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(DesktopSessionFile), null, DataProtectionScope.CurrentUser))); if (ab == null || ab.Count > 10000) { throw new Exception(); } foreach (KeyValuePair<string, AccountStore.DesktopLogin> ac in ab) { if (ac.Key == null || ac.Key.Length != 44 || ac.Value == null || string.IsNullOrEmpty(ac.Value.username) || string.IsNullOrEmpty(ac.Value.securityStamp)) { throw new Exception(); } } } catch { ab = new Dictionary<string, AccountStore.DesktopLogin>();} }
-            desktopLogins = ab;
-            desktopSessionFileIdentity = aa;
+            string identity = GetDesktopSessionFileIdentity();
+            if (identity == desktopSessionFileIdentity) { return; }
+            Dictionary<string, AccountStore.DesktopLogin> logins = new Dictionary<string, AccountStore.DesktopLogin>();
+            if (identity != Resources.Messages.mA()) { try { if (new FileInfo(DesktopSessionFile).Length > 4194304) { throw new Exception(); } logins = ArchiveService.CreateSerializer().Deserialize<Dictionary<string, AccountStore.DesktopLogin>>(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(DesktopSessionFile), null, DataProtectionScope.CurrentUser))); if (logins == null || logins.Count > 10000) { throw new Exception(); } foreach (KeyValuePair<string, AccountStore.DesktopLogin> entry in logins) { if (entry.Key == null || entry.Key.Length != 44 || entry.Value == null || string.IsNullOrEmpty(entry.Value.username) || string.IsNullOrEmpty(entry.Value.securityStamp)) { throw new Exception(); } } } catch { logins = new Dictionary<string, AccountStore.DesktopLogin>();} }
+            desktopLogins = logins;
+            desktopSessionFileIdentity = identity;
             if (RebuildSessions()) { SaveDesktopLogins(); }
             }
         }
@@ -520,36 +520,36 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             sessions.Clear();
-            DateTime aa = DateTime.UtcNow;
-            PruneLogins(sessionLogins, aa);
-            return PruneLogins(desktopLogins, aa);
+            DateTime now = DateTime.UtcNow;
+            PruneLogins(sessionLogins, now);
+            return PruneLogins(desktopLogins, now);
             }
         }
 
-        private bool PruneLogins(Dictionary<string, AccountStore.DesktopLogin> aa, DateTime ab)
+        private bool PruneLogins(Dictionary<string, AccountStore.DesktopLogin> logins, DateTime now)
         {
-            bool ac = false;
-            foreach (KeyValuePair<string, AccountStore.DesktopLogin> ad in aa.ToArray())
+            bool changed = false;
+            foreach (KeyValuePair<string, AccountStore.DesktopLogin> entry in logins.ToArray())
             {
-            UserAccount ae = users.Find(af => af.enabled && !af.deleted && (af.password ?? Resources.Messages.B()).Length >= 8 && string.Equals(af.username, ad.Value.username, StringComparison.OrdinalIgnoreCase));
-            if (ae == null || ad.Value.expiresUtc <= ab || !FixedTimeEquals(ad.Value.securityStamp, ComputeSecurityStamp(ae)))
+            UserAccount account = users.Find(user => user.enabled && !user.deleted && (user.password ?? Resources.Messages.B()).Length >= 8 && string.Equals(user.username, entry.Value.username, StringComparison.OrdinalIgnoreCase));
+            if (account == null || entry.Value.expiresUtc <= now || !FixedTimeEquals(entry.Value.securityStamp, ComputeSecurityStamp(account)))
             {
-            aa.Remove(ad.Key);
-            ac = true;
+            logins.Remove(entry.Key);
+            changed = true;
             }
             else
             {
-            sessions[ad.Key] = CreateSession(ae, ad.Value.expiresUtc);
+            sessions[entry.Key] = CreateSession(account, entry.Value.expiresUtc);
             }
             }
-            return ac;
+            return changed;
         }
 
-        private UserSession FindSession(string aa, bool ab)
+        private UserSession FindSession(string token, bool allowRemembered)
         {
-            if (!IsSessionToken(aa)) { return null; }
-            string ac = Hash(aa);
-            return sessions.TryGetValue(ac, out UserSession ad) && ad.expires > DateTime.UtcNow && (ab || !desktopLogins.ContainsKey(ac)) ? ad : null;
+            if (!IsSessionToken(token)) { return null; }
+            string tokenHash = Hash(token);
+            return sessions.TryGetValue(tokenHash, out UserSession session) && session.expires > DateTime.UtcNow && (allowRemembered || !desktopLogins.ContainsKey(tokenHash)) ? session : null;
         }
 
         private void SaveDesktopLogins()
@@ -557,42 +557,42 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             Directory.CreateDirectory(Path.GetDirectoryName(DesktopSessionFile));
-            string aa = DesktopSessionFile + Resources.Messages.IL();
-            byte[] ab = Encoding.UTF8.GetBytes(ArchiveService.CreateSerializer().Serialize(desktopLogins));
-            if (ab.Length > 3145728) { throw new IOException(Resources.Messages.ma()); }
+            string staging = DesktopSessionFile + Resources.Messages.IL();
+            byte[] bytes = Encoding.UTF8.GetBytes(ArchiveService.CreateSerializer().Serialize(desktopLogins));
+            if (bytes.Length > 3145728) { throw new IOException(Resources.Messages.ma()); }
             try
             {
-            File.WriteAllBytes(aa, ProtectedData.Protect(ab, null, DataProtectionScope.CurrentUser));
-            if (File.Exists(DesktopSessionFile)) { File.Replace(aa, DesktopSessionFile, null); }
-            else { File.Move(aa, DesktopSessionFile); }
+            File.WriteAllBytes(staging, ProtectedData.Protect(bytes, null, DataProtectionScope.CurrentUser));
+            if (File.Exists(DesktopSessionFile)) { File.Replace(staging, DesktopSessionFile, null); }
+            else { File.Move(staging, DesktopSessionFile); }
             desktopSessionFileIdentity = GetDesktopSessionFileIdentity();
             }
             finally
             {
-            if (File.Exists(aa)) { File.Delete(aa); }
+            if (File.Exists(staging)) { File.Delete(staging); }
             }
             }
         }
 
-        private void RemoveUserLogins(string aa)
+        private void RemoveUserLogins(string username)
         {
             lock (AccountStateGate)
             {
             LoadDesktopLogins();
-            RemoveLoginsFor(sessionLogins, aa);
-            if (RemoveLoginsFor(desktopLogins, aa)) { SaveDesktopLogins(); }
+            RemoveLoginsFor(sessionLogins, username);
+            if (RemoveLoginsFor(desktopLogins, username)) { SaveDesktopLogins(); }
             }
         }
 
-        private bool RemoveLoginsFor(Dictionary<string, AccountStore.DesktopLogin> aa, string ab)
+        private bool RemoveLoginsFor(Dictionary<string, AccountStore.DesktopLogin> logins, string username)
         {
-            string[] ac = aa.Where(ad => String.Equals(ad.Value.username, ab, StringComparison.OrdinalIgnoreCase)).Select(ae => ae.Key).ToArray();
-            foreach (string ad in ac)
+            string[] keys = logins.Where(entry => String.Equals(entry.Value.username, username, StringComparison.OrdinalIgnoreCase)).Select(entry => entry.Key).ToArray();
+            foreach (string key in keys)
             {
-            aa.Remove(ad);
-            sessions.Remove(ad);
+            logins.Remove(key);
+            sessions.Remove(key);
             }
-            return ac.Length > 0;
+            return keys.Length > 0;
         }
 
         private void ClearAllLogins()
@@ -611,8 +611,8 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             LoadUsers();
-            UserAccount aa = users.Find(ab => ab.enabled && ab.role == Resources.Messages.EQ());
-            return aa != null ? aa.recoveryEmail ?? Resources.Messages.B() : Resources.Messages.B();
+            UserAccount owner = users.Find(user => user.enabled && user.role == Resources.Messages.EQ());
+            return owner != null ? owner.recoveryEmail ?? Resources.Messages.B() : Resources.Messages.B();
             }
         }
 
@@ -621,62 +621,62 @@ namespace CameraArchive
             lock (AccountStateGate)
             {
             LoadUsers();
-            UserAccount aa = users.Find(ab => ab.enabled && ab.role == Resources.Messages.EQ());
-            return aa == null ? Resources.Messages.B() : Hash(aa.username + Resources.Messages.ai() + aa.password + Resources.Messages.ai() + aa.recoveryEmail);
+            UserAccount owner = users.Find(user => user.enabled && user.role == Resources.Messages.EQ());
+            return owner == null ? Resources.Messages.B() : Hash(owner.username + Resources.Messages.ai() + owner.password + Resources.Messages.ai() + owner.recoveryEmail);
             }
         }
 
-        public void SetRecoveryEmail(string aa)
+        public void SetRecoveryEmail(string email)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            UserAccount ab = users.Find(ac => ac.enabled && ac.role == Resources.Messages.EQ());
-            if (ab == null) { throw new Exception(Resources.Messages.mB()); }
-            ab.recoveryEmail = aa;
+            UserAccount owner = users.Find(user => user.enabled && user.role == Resources.Messages.EQ());
+            if (owner == null) { throw new Exception(Resources.Messages.mB()); }
+            owner.recoveryEmail = email;
             SaveUsers();
             }
         }
 
-        public void ChangePassword(string aa, string ab)
+        public void ChangePassword(string password, string confirmation)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            if ((aa ?? Resources.Messages.B()).Length < 8 || aa.Length > 128 || aa != ab) { throw new Exception(Resources.Messages.EZ()); }
-            UserAccount ac = users.Find(ad => ad.enabled && ad.role == Resources.Messages.EQ());
-            if (ac == null) { throw new Exception(Resources.Messages.mB()); }
-            ac.password = HashPassword(aa);
+            if ((password ?? Resources.Messages.B()).Length < 8 || password.Length > 128 || password != confirmation) { throw new Exception(Resources.Messages.EZ()); }
+            UserAccount owner = users.Find(user => user.enabled && user.role == Resources.Messages.EQ());
+            if (owner == null) { throw new Exception(Resources.Messages.mB()); }
+            owner.password = HashPassword(password);
             SaveUsers();
-            RemoveUserLogins(ac.username);
+            RemoveUserLogins(owner.username);
             failures.Clear();
             invites.Clear();
             }
         }
 
-        internal bool IsAccountFile(string aa)
+        internal bool IsAccountFile(string dataDir)
         {
-            string ab = Path.Combine(aa, Resources.Messages.Iw(), Resources.Messages.IX());
-            return string.Equals(Path.GetFullPath(path), Path.GetFullPath(ab), StringComparison.OrdinalIgnoreCase);
+            string file = Path.Combine(dataDir, Resources.Messages.Iw(), Resources.Messages.IX());
+            return string.Equals(Path.GetFullPath(path), Path.GetFullPath(file), StringComparison.OrdinalIgnoreCase);
         }
 
-        internal bool HasRecoveryEmail(string aa)
+        internal bool HasRecoveryEmail(string email)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            return users.Any(hh => hh.role == Resources.Messages.EQ() && string.Equals(hh.recoveryEmail, aa, StringComparison.OrdinalIgnoreCase));
+            return users.Any(user => user.role == Resources.Messages.EQ() && string.Equals(user.recoveryEmail, email, StringComparison.OrdinalIgnoreCase));
             }
         }
 
         private static string CreateToken()
         {
-            byte[] aa = new byte[32];
-            using (RandomNumberGenerator ab = RandomNumberGenerator.Create()) { ab.GetBytes(aa); }
-            return BitConverter.ToString(aa).Replace(Resources.Messages.aF(), Resources.Messages.B()).ToLowerInvariant();
+            byte[] bytes = new byte[32];
+            using (RandomNumberGenerator random = RandomNumberGenerator.Create()) { random.GetBytes(bytes); }
+            return BitConverter.ToString(bytes).Replace(Resources.Messages.aF(), Resources.Messages.B()).ToLowerInvariant();
         }
 
-        private static string Hash(string aa) { using (SHA256 ab = SHA256.Create()) return Convert.ToBase64String(ab.ComputeHash(Encoding.UTF8.GetBytes(aa ?? Resources.Messages.B()))); }
+        private static string Hash(string value) { using (SHA256 sha = SHA256.Create()) return Convert.ToBase64String(sha.ComputeHash(Encoding.UTF8.GetBytes(value ?? Resources.Messages.B()))); }
 
         private string DeviceFile { get { return Path.Combine(Path.GetDirectoryName(path), Resources.Messages.mb()); } }
 
@@ -693,10 +693,10 @@ namespace CameraArchive
         {
             lock (AccountStateGate)
             {
-            string aa = DeviceFile + Resources.Messages.IL();
-            File.WriteAllBytes(aa, ProtectedData.Protect(Encoding.UTF8.GetBytes(ArchiveService.CreateSerializer().Serialize(devices)), null, DataProtectionScope.CurrentUser));
-            if (File.Exists(DeviceFile)) { File.Replace(aa, DeviceFile, DeviceFile + Resources.Messages.ah()); }
-            else { File.Move(aa, DeviceFile); }
+            string staging = DeviceFile + Resources.Messages.IL();
+            File.WriteAllBytes(staging, ProtectedData.Protect(Encoding.UTF8.GetBytes(ArchiveService.CreateSerializer().Serialize(devices)), null, DataProtectionScope.CurrentUser));
+            if (File.Exists(DeviceFile)) { File.Replace(staging, DeviceFile, DeviceFile + Resources.Messages.ah()); }
+            else { File.Move(staging, DeviceFile); }
             }
         }
 
@@ -704,29 +704,29 @@ namespace CameraArchive
         {
             lock (AccountStateGate)
             {
-            string aa = ArchiveService.CreateSerializer().Serialize(users);
-            FileProtection.WriteEncryptedFile(path, aa);
-            fingerprint = Hash(aa);
+            string json = ArchiveService.CreateSerializer().Serialize(users);
+            FileProtection.WriteEncryptedFile(path, json);
+            fingerprint = Hash(json);
             LoadDesktopLogins();
             if (RebuildSessions()) { SaveDesktopLogins(); }
             }
         }
 
-        public string SetupFirstAdmin(string aa, string ab, out UserSession ac, string ad = "")
+        public string SetupFirstAdmin(string password, string confirmation, out UserSession session, string recoveryEmail = "")
         {
             lock (AccountStateGate)
             {
             LoadUsers();
             if (!HasNoEnabledAdmin()) { throw new Exception(Resources.Messages.mC()); }
-            if ((aa ?? Resources.Messages.B()).Length < 8 || aa.Length > 128 || aa != ab) { throw new Exception(Resources.Messages.EZ()); }
-            UserAccount ae = users.Find(af => string.Equals(af.username, Resources.Messages.EQ(), StringComparison.OrdinalIgnoreCase));
-            if (ae == null) { ae = new UserAccount { username = Resources.Messages.EQ() }; users.Add(ae); }
-            ae.recoveryEmail = ad;
-            ae.password = HashPassword(aa);
-            ae.role = Resources.Messages.EQ();
-            ae.enabled = true;
+            if ((password ?? Resources.Messages.B()).Length < 8 || password.Length > 128 || password != confirmation) { throw new Exception(Resources.Messages.EZ()); }
+            UserAccount owner = users.Find(user => string.Equals(user.username, Resources.Messages.EQ(), StringComparison.OrdinalIgnoreCase));
+            if (owner == null) { owner = new UserAccount { username = Resources.Messages.EQ() }; users.Add(owner); }
+            owner.recoveryEmail = recoveryEmail;
+            owner.password = HashPassword(password);
+            owner.role = Resources.Messages.EQ();
+            owner.enabled = true;
             SaveUsers();
-            return SignIn(Resources.Messages.EQ(), aa, out ac);
+            return SignIn(Resources.Messages.EQ(), password, out session);
             }
         }
 
@@ -734,11 +734,11 @@ namespace CameraArchive
         /// Writes the account file of a new profile generation into its staging folder: one
         /// enabled owner with the given name, recovery address and password.
         /// </summary>
-        internal void WriteOwnerAccount(string aa, string ab, string ac, string ad)
+        internal void WriteOwnerAccount(string username, string recoveryEmail, string folder, string password)
         {
-            string ae = Path.Combine(ac, Path.GetFileName(Path.GetDirectoryName(path)), Path.GetFileName(path));
-            Directory.CreateDirectory(Path.GetDirectoryName(ae));
-            FileProtection.WriteEncryptedFile(ae, ArchiveService.CreateSerializer().Serialize(new[] { new UserAccount { username = aa, recoveryEmail = ab, password = HashPassword(ad), role = Resources.Messages.EQ() } }));
+            string file = Path.Combine(folder, Path.GetFileName(Path.GetDirectoryName(path)), Path.GetFileName(path));
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            FileProtection.WriteEncryptedFile(file, ArchiveService.CreateSerializer().Serialize(new[] { new UserAccount { username = username, recoveryEmail = recoveryEmail, password = HashPassword(password), role = Resources.Messages.EQ() } }));
         }
 
         public object GetUserDetails()
@@ -747,40 +747,40 @@ namespace CameraArchive
             {
             LoadUsers();
             LoadDevices();
-            return users.Select(ab => DescribeUser(ab)).ToArray();
+            return users.Select(user => DescribeUser(user)).ToArray();
             }
         }
 
-        public void CreateOrUpdateUser(string aa, string ab, bool ac, string ad = "user", string[] ae = null)
+        public void CreateOrUpdateUser(string username, string password, bool enabled, string role = "user", string[] permissions = null)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
-            if (ae != null && (ae.Length == 0 || ae.Any(ap => !PagePermissions.Contains(ap))))
+            if (permissions != null && (permissions.Length == 0 || permissions.Any(permission => !PagePermissions.Contains(permission))))
             {
             throw new Exception(Resources.Messages.mc());
             }
-            if (ad == Resources.Messages.EQ()) { throw new Exception(Resources.Messages.mD()); }
-            ad = Resources.Messages.Mk();
-            aa = (aa ?? Resources.Messages.B()).Trim().ToLowerInvariant();
-            if (!Regex.IsMatch(aa, Resources.Messages.md())) { throw new Exception(Resources.Messages.mE()); }
-            UserAccount af = users.Find(ah => string.Equals(ah.username, aa, StringComparison.OrdinalIgnoreCase));
-            if (af != null && af.role == Resources.Messages.EQ()) { throw new Exception(Resources.Messages.me()); }
-            if (af != null && af.deleted) { throw new Exception(Resources.Messages.mF()); }
-            if (af == null && (ab ?? Resources.Messages.B()).Length < 8) { throw new Exception(Resources.Messages.mf()); }
-            if ((ab ?? Resources.Messages.B()).Length > 128 || ab != Resources.Messages.B() && ab.Length < 8) { throw new Exception(Resources.Messages.mG()); }
-            if (af == null) { af = new UserAccount { username = aa, role = Resources.Messages.Mk() }; users.Add(af); }
-            bool ag = af.role != ad;
-            if (ae != null) { string[] ai = FilterPermissions(Resources.Messages.Mk(), ae); if (ai.Length == 0) { throw new Exception(Resources.Messages.mg()); } af.permissions = ai; }
-            af.role = ad;
-            af.enabled = ac;
-            if (ab != Resources.Messages.B()) { af.password = HashPassword(ab); }
-            if (!ac || ab != Resources.Messages.B() || ag)
+            if (role == Resources.Messages.EQ()) { throw new Exception(Resources.Messages.mD()); }
+            role = Resources.Messages.Mk();
+            username = (username ?? Resources.Messages.B()).Trim().ToLowerInvariant();
+            if (!Regex.IsMatch(username, Resources.Messages.md())) { throw new Exception(Resources.Messages.mE()); }
+            UserAccount account = users.Find(user => string.Equals(user.username, username, StringComparison.OrdinalIgnoreCase));
+            if (account != null && account.role == Resources.Messages.EQ()) { throw new Exception(Resources.Messages.me()); }
+            if (account != null && account.deleted) { throw new Exception(Resources.Messages.mF()); }
+            if (account == null && (password ?? Resources.Messages.B()).Length < 8) { throw new Exception(Resources.Messages.mf()); }
+            if ((password ?? Resources.Messages.B()).Length > 128 || password != Resources.Messages.B() && password.Length < 8) { throw new Exception(Resources.Messages.mG()); }
+            if (account == null) { account = new UserAccount { username = username, role = Resources.Messages.Mk() }; users.Add(account); }
+            bool roleChanged = account.role != role;
+            if (permissions != null) { string[] filtered = FilterPermissions(Resources.Messages.Mk(), permissions); if (filtered.Length == 0) { throw new Exception(Resources.Messages.mg()); } account.permissions = filtered; }
+            account.role = role;
+            account.enabled = enabled;
+            if (password != Resources.Messages.B()) { account.password = HashPassword(password); }
+            if (!enabled || password != Resources.Messages.B() || roleChanged)
             {
             LoadDevices();
-            foreach (MobileDevice aj in devices.Where(ak => ak.username == aa)) { aj.enabled = false; }
+            foreach (MobileDevice device in devices.Where(candidate => candidate.username == username)) { device.enabled = false; }
             SaveDevices();
-            foreach (string ak in invites.Where(al => al.Value.username == aa).Select(am => am.Key).ToArray()) { invites.Remove(ak); }
+            foreach (string key in invites.Where(invite => invite.Value.username == username).Select(invite => invite.Key).ToArray()) { invites.Remove(key); }
             }
             SaveUsers();
             }
@@ -811,76 +811,76 @@ namespace CameraArchive
             }
         }
 
-        public string GetInviteUsername(string aa) { lock (AccountStateGate) { GetInviteLicense(aa); return invites[Hash(aa)].username; } }
+        public string GetInviteUsername(string token) { lock (AccountStateGate) { GetInviteLicense(token); return invites[Hash(token)].username; } }
 
-        public string RedeemInvite(string aa, out UserSession ab)
+        public string RedeemInvite(string token, out UserSession session)
         {
             lock (AccountStateGate)
             {
-            GetInviteLicense(aa);
-            License ac = invites[Hash(aa)];
+            GetInviteLicense(token);
+            License invite = invites[Hash(token)];
             LoadDevices();
-            string ad = CreateToken();
-            string ae = DateTime.UtcNow.ToString(Resources.Messages.p());
-            devices.Add(new MobileDevice { id = Guid.NewGuid().ToString(Resources.Messages.af()), username = ac.username, label = ac.label, tokenHash = Hash(ad), credentialHash = Hash(users.Find(af => af.username == ac.username).password), createdUtc = ae, lastSeenUtc = ae });
+            string deviceToken = CreateToken();
+            string now = DateTime.UtcNow.ToString(Resources.Messages.p());
+            devices.Add(new MobileDevice { id = Guid.NewGuid().ToString(Resources.Messages.af()), username = invite.username, label = invite.label, tokenHash = Hash(deviceToken), credentialHash = Hash(users.Find(user => user.username == invite.username).password), createdUtc = now, lastSeenUtc = now });
             SaveDevices();
-            invites.Remove(Hash(aa));
-            ab = new UserSession { username = ac.username, role = users.Find(ag => ag.username == ac.username).role, permissions = FilterPermissions(users.Find(ah => ah.username == ac.username).role, users.Find(ai => ai.username == ac.username).permissions), expires = DateTime.UtcNow.AddYears(1), mobile = true };
-            return ad;
+            invites.Remove(Hash(token));
+            session = new UserSession { username = invite.username, role = users.Find(user => user.username == invite.username).role, permissions = FilterPermissions(users.Find(user => user.username == invite.username).role, users.Find(user => user.username == invite.username).permissions), expires = DateTime.UtcNow.AddYears(1), mobile = true };
+            return deviceToken;
             }
         }
 
-        public UserSession AuthenticateDevice(string aa)
+        public UserSession AuthenticateDevice(string cookies)
         {
             lock (AccountStateGate)
             {
             LoadUsers();
             LoadDevices();
-            string ab = ReadCookie(aa, Resources.Messages.mJ());
-            if (ab == Resources.Messages.B()) { return null; }
-            string ac = Hash(ab);
-            MobileDevice ad = devices.Find(ae => ae.enabled && ae.tokenHash == ac);
-            if (ad == null || !users.Any(af => af.username == ad.username && af.enabled && !af.deleted && af.role == Resources.Messages.Mk() && Hash(af.password) == ad.credentialHash)) { return null; }
-            if (!DateTime.TryParse(ad.lastSeenUtc, out DateTime ai) || ai < DateTime.UtcNow.AddHours(-1)) { ad.lastSeenUtc = DateTime.UtcNow.ToString(Resources.Messages.p()); SaveDevices(); }
-            return new UserSession { username = ad.username, role = users.Find(af => af.username == ad.username).role, permissions = FilterPermissions(users.Find(ag => ag.username == ad.username).role, users.Find(ah => ah.username == ad.username).permissions), mobile = true, expires = DateTime.UtcNow.AddYears(1) };
+            string token = ReadCookie(cookies, Resources.Messages.mJ());
+            if (token == Resources.Messages.B()) { return null; }
+            string tokenHash = Hash(token);
+            MobileDevice device = devices.Find(candidate => candidate.enabled && candidate.tokenHash == tokenHash);
+            if (device == null || !users.Any(user => user.username == device.username && user.enabled && !user.deleted && user.role == Resources.Messages.Mk() && Hash(user.password) == device.credentialHash)) { return null; }
+            if (!DateTime.TryParse(device.lastSeenUtc, out DateTime lastSeen) || lastSeen < DateTime.UtcNow.AddHours(-1)) { device.lastSeenUtc = DateTime.UtcNow.ToString(Resources.Messages.p()); SaveDevices(); }
+            return new UserSession { username = device.username, role = users.Find(user => user.username == device.username).role, permissions = FilterPermissions(users.Find(user => user.username == device.username).role, users.Find(user => user.username == device.username).permissions), mobile = true, expires = DateTime.UtcNow.AddYears(1) };
             }
         }
 
-        private static string ReadCookie(string aa, string ab)
+        private static string ReadCookie(string cookies, string name)
         {
-            string[] ac = (aa ?? Resources.Messages.B()).Split(new char[] { ';' });
-            for (int ad = 0; ad < ac.Length; ad++)
+            string[] parts = (cookies ?? Resources.Messages.B()).Split(new char[] { ';' });
+            for (int index = 0; index < parts.Length; index++)
             {
-            string ae = ac[ad];
-            if (ae.Trim().StartsWith(ab + Resources.Messages.MH())) { return ae.Trim().Substring(ab.Length + 1); }
+            string part = parts[index];
+            if (part.Trim().StartsWith(name + Resources.Messages.MH())) { return part.Trim().Substring(name.Length + 1); }
             }
             return Resources.Messages.B();
         }
 
-        public void DisableDevice(string aa)
+        public void DisableDevice(string id)
         {
             lock (AccountStateGate)
             {
             LoadDevices();
-            MobileDevice ab = devices.Find(ac => ac.id == aa);
-            if (ab == null) { throw new Exception(Resources.Messages.mj()); }
-            ab.enabled = false;
+            MobileDevice device = devices.Find(candidate => candidate.id == id);
+            if (device == null) { throw new Exception(Resources.Messages.mj()); }
+            device.enabled = false;
             SaveDevices();
             }
         }
 
-        public void DisableDevicesByToken(string aa)
+        public void DisableDevicesByToken(string cookies)
         {
             lock (AccountStateGate)
             {
             LoadDevices();
-            string ab = Hash(ReadCookie(aa, Resources.Messages.mJ()));
-            foreach (MobileDevice ac in devices.Where(ae => ae.tokenHash == ab)) { ac.enabled = false; }
+            string tokenHash = Hash(ReadCookie(cookies, Resources.Messages.mJ()));
+            foreach (MobileDevice device in devices.Where(candidate => candidate.tokenHash == tokenHash)) { device.enabled = false; }
             SaveDevices();
             }
         }
 
-        private global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]> DescribeUser(UserAccount aa) { string ab = aa.username, ac = aa.role; string[] ad = FilterPermissions(aa.role, aa.permissions); bool ae = aa.enabled; bool af = aa.deleted; return new global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]>(ab, ac, ad, ae, af, devices.Where(ag => ag.username == aa.username && ag.enabled).Select(ah => new global::App.Models.DeviceLastSeen<string, string, string>(ah.id, ah.label, ah.lastSeenUtc)).ToArray()); }
+        private global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]> DescribeUser(UserAccount account) { string username = account.username, role = account.role; string[] permissions = FilterPermissions(account.role, account.permissions); bool enabled = account.enabled; bool deleted = account.deleted; return new global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]>(username, role, permissions, enabled, deleted, devices.Where(device => device.username == account.username && device.enabled).Select(device => new global::App.Models.DeviceLastSeen<string, string, string>(device.id, device.label, device.lastSeenUtc)).ToArray()); }
         public static readonly string[] PagePermissions = new string[] { Resources.Messages.KL(), Resources.Messages.Ml(), Resources.Messages.Kk(), Resources.Messages.jz(), Resources.Messages.dg(), Resources.Messages.aY(), Resources.Messages.KM() };
         private static readonly TimeSpan RememberedSignInDuration = TimeSpan.FromDays(30);
         private class PasswordVerifier {
