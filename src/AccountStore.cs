@@ -446,8 +446,7 @@ namespace CameraArchive
             {
             // A stored password hash already holds the salt and key the cloud verifies against.
             string[] stored = ReadPasswordHash(account.password);
-            AccountStore.PasswordVerifier created = new AccountStore.PasswordVerifier { fingerprint = passwordFingerprint, salt = stored != null ? stored[1] : Convert.ToBase64String(Guid.NewGuid().ToByteArray()) };
-            verifier = created;
+            verifier = new AccountStore.PasswordVerifier { fingerprint = passwordFingerprint, salt = stored != null ? stored[1] : Convert.ToBase64String(Guid.NewGuid().ToByteArray()) };
             verifier.verifier = stored != null ? stored[2] : KeyDerivation.DeriveKey(account.password, verifier.salt);
             verifiers[account.username] = verifier;
             }
@@ -880,7 +879,7 @@ namespace CameraArchive
             }
         }
 
-        private global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]> DescribeUser(UserAccount account) { string username = account.username, role = account.role; string[] permissions = FilterPermissions(account.role, account.permissions); bool enabled = account.enabled; bool deleted = account.deleted; return new global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]>(username, role, permissions, enabled, deleted, devices.Where(device => device.username == account.username && device.enabled).Select(device => new global::App.Models.DeviceLastSeen<string, string, string>(device.id, device.label, device.lastSeenUtc)).ToArray()); }
+        private global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]> DescribeUser(UserAccount account) { return new global::App.Models.UserRoleSummary<string, string, string[], bool, bool, global::App.Models.DeviceLastSeen<string, string, string>[]>(account.username, account.role, FilterPermissions(account.role, account.permissions), account.enabled, account.deleted, devices.Where(device => device.username == account.username && device.enabled).Select(device => new global::App.Models.DeviceLastSeen<string, string, string>(device.id, device.label, device.lastSeenUtc)).ToArray()); }
         public static readonly string[] PagePermissions = new string[] { Resources.Messages.KL(), Resources.Messages.Ml(), Resources.Messages.Kk(), Resources.Messages.jz(), Resources.Messages.dg(), Resources.Messages.aY(), Resources.Messages.KM() };
         private static readonly TimeSpan RememberedSignInDuration = TimeSpan.FromDays(30);
         private class PasswordVerifier {
