@@ -147,16 +147,16 @@ internal partial class ArchiveService : IDisposable {
   /// Keys are tried in the given order. The first value that is not whitespace wins.
   /// </summary>
   static string FirstNonEmpty(Dictionary<string,string> x,params string[] keys){foreach(string k in keys){string v;if(x.TryGetValue(k,out v)&&!string.IsNullOrWhiteSpace(v))return v;}return Messages.B();}
-  static bool IsValidPlateNumber(string x)=>Regex.IsMatch(x??Messages.B(),Messages.ih());
+  static bool IsPhoneNumber(string x)=>Regex.IsMatch(x??Messages.B(),Messages.ih());
   /// <summary>
   /// The extended owner takes precedence over the legacy owner as the name. The phone comes from
   /// the first filled phone key, and source records where it came from.
   /// </summary>
   static VehicleRecord ParseParkingRecord(Dictionary<string,string> x,string list){string old=FirstNonEmpty(x,Messages.EL(),Messages.iI()),ext=FirstNonEmpty(x,Messages.Em()),name=ext!=Messages.B()?ext:old;string phone=FirstNonEmpty(x,Messages.EI(),Messages.Ei(),Messages.EJ(),Messages.Ej(),Messages.EK(),Messages.ii()),source=phone!=Messages.B()?Messages.ij():Messages.iJ();
    // When no phone key is filled and both owner fields differ, the one that passes
-   // IsValidPlateNumber while the other fails becomes the phone, and the other becomes the name.
+   // IsPhoneNumber while the other fails becomes the phone, and the other becomes the name.
    // If both or neither pass, nothing is swapped.
-   if(phone==Messages.B()&&old!=Messages.B()&&ext!=Messages.B()&&old!=ext){if(IsValidPlateNumber(old)&&!IsValidPlateNumber(ext)){phone=old;name=ext;source=Messages.iK();}else if(IsValidPlateNumber(ext)&&!IsValidPlateNumber(old)){phone=ext;name=old;source=Messages.ik();}}
+   if(phone==Messages.B()&&old!=Messages.B()&&ext!=Messages.B()&&old!=ext){if(IsPhoneNumber(old)&&!IsPhoneNumber(ext)){phone=old;name=ext;source=Messages.iK();}else if(IsPhoneNumber(ext)&&!IsPhoneNumber(old)){phone=ext;name=old;source=Messages.ik();}}
    // Unparsable dates leave Messages.iM(). Otherwise the local time gives Messages.im() before the
    // start, Messages.Dk() after the end, and Messages.Iz() in between.
    string s=FirstNonEmpty(x,Messages.Cy(),Messages.iL()),e=FirstNonEmpty(x,Messages.CZ(),Messages.il()),status=Messages.iM();DateTime a,b;if(DateTime.TryParse(s,out a)&&DateTime.TryParse(e,out b))status=DateTime.Now<a?Messages.im():DateTime.Now>b?Messages.Dk():Messages.Iz();
