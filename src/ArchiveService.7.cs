@@ -49,7 +49,7 @@ namespace CameraArchive {
                 || device.username == Messages.B() || device.httpPort < 1 || device.httpPort > 65535 || device.sdkPort < 1 || device.sdkPort > 65535) throw new Exception(Messages.cu());
             // The secret is re-protected only when the request carries a new one, so editing a
             // camera without retyping its password keeps the stored secret.
-            if (GetString(request, Messages.aA()) != Messages.B()) device.secret = ProtectToken(GetString(request, Messages.aA()));
+            if (GetString(request, Messages.aA()) != Messages.B()) device.secret = ProtectSecret(GetString(request, Messages.aA()));
             // In demo mode the method reports success with 0 ms before any network contact.
             if (demo) return new OperationResult<bool, string, int>(true, Messages.cV(), 0);
             // When IsSameVendor holds, the device is probed over HTTP; every other device goes

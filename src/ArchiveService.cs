@@ -546,7 +546,7 @@ namespace CameraArchive
 				{
 					// The archive holds this credential in readable form. It is protected again
 					// and moved to the stored field name before each row becomes a DeviceConfig.
-					row[Messages.ag()] = this.ProtectToken(GetString(row, Messages.aA()));
+					row[Messages.ag()] = this.ProtectSecret(GetString(row, Messages.aA()));
 					row.Remove(Messages.aA());
 					restoredCameras.Add(CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(row)));
 				}

@@ -97,7 +97,7 @@ internal partial class ArchiveService : IDisposable {
    p[Messages.Il()]=state.firstUtc;p[Messages.IM()]=state.expiresUtc;return p;
   }
  }
- string ProtectToken(string s)=>Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(s),null,DataProtectionScope.CurrentUser));
+ string ProtectSecret(string s)=>Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(s),null,DataProtectionScope.CurrentUser));
  /// <summary>
  /// A camera with no stored secret yields Messages.B() and skips decryption.
  /// </summary>
@@ -131,7 +131,7 @@ internal partial class ArchiveService : IDisposable {
    t.phoneField=phoneField;
    // The stored secret is replaced only when a password value is supplied, otherwise the existing
    // one is kept.
-   if(GetString(p,Messages.aA())!=Messages.B())t.secret=ProtectToken(GetString(p,Messages.aA()));
+   if(GetString(p,Messages.aA())!=Messages.B())t.secret=ProtectSecret(GetString(p,Messages.aA()));
    // New cameras are appended only after every check has passed. Demo changes are never written to
    // disk.
    if(!cameras.Contains(t))cameras.Add(t);if(!demo)SaveCameras();else RefreshArchiveCameraConfiguration();return new{id=t.id,cameras=ListCameraSummaries()};
