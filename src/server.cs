@@ -39,13 +39,13 @@ internal partial class ArchiveService : IDisposable {
  readonly Dictionary<string,ExcelPlan> excelPlans=new Dictionary<string,ExcelPlan>(StringComparer.Ordinal);readonly Dictionary<string,ExcelJob> excelJobs=new Dictionary<string,ExcelJob>(StringComparer.Ordinal);readonly object excelJobsGate=new object();string latestExcelJobId=Messages.B();
  public ArchiveService(string root,string dataDir,int port,bool loopbackOnly,bool demo){this.root=root;this.dataDir=dataDir;this.demo=demo;
   if(!demo)AccountProfileStore.ReplaceGeneration(dataDir,ProfileAccountFile,FileProtection.EncryptedFileExists);Directory.CreateDirectory(dataDir);FileProtection.ProtectFolder(dataDir);
-  string kf=Path.Combine(dataDir,Messages.Im());
+  string keyFile=Path.Combine(dataDir,Messages.Im());
   // The key file can only be unprotected by the same Windows user. On first run, 24 random bytes
   // are formatted with BitConverter.ToString, Messages.aF() is replaced and the text is
   // lowercased, and the result is stored protected.
-  if(File.Exists(kf))key=Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(kf),null,DataProtectionScope.CurrentUser));
-  else {byte[] k=new byte[24];using(RandomNumberGenerator r=RandomNumberGenerator.Create())r.GetBytes(k);key=BitConverter.ToString(k).Replace(Messages.aF(),Messages.B()).ToLowerInvariant();File.WriteAllBytes(kf,ProtectedData.Protect(Encoding.UTF8.GetBytes(key),null,DataProtectionScope.CurrentUser));}
-  string cf=Path.Combine(dataDir,Messages.R());if(FileProtection.EncryptedFileExists(cf))cameras.AddRange(CreateSerializer().Deserialize<List<DeviceConfig>>(FileProtection.ReadEncryptedFile(cf)));
+  if(File.Exists(keyFile))key=Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(keyFile),null,DataProtectionScope.CurrentUser));
+  else {byte[] bytes=new byte[24];using(RandomNumberGenerator random=RandomNumberGenerator.Create())random.GetBytes(bytes);key=BitConverter.ToString(bytes).Replace(Messages.aF(),Messages.B()).ToLowerInvariant();File.WriteAllBytes(keyFile,ProtectedData.Protect(Encoding.UTF8.GetBytes(key),null,DataProtectionScope.CurrentUser));}
+  string camerasFile=Path.Combine(dataDir,Messages.R());if(FileProtection.EncryptedFileExists(camerasFile))cameras.AddRange(CreateSerializer().Deserialize<List<DeviceConfig>>(FileProtection.ReadEncryptedFile(camerasFile)));
   // Demo mode discards any loaded cameras and adds two fixed ones. The first camera gets two
   // sample records and the second gets one, and each camera starts with its own sample list.
   if(demo){cameras.Clear();cameras.Add(new DeviceConfig(){id=Messages.IN(),name=Messages.In(),location=Messages.IO(),ip=Messages.Io()});cameras.Add(new DeviceConfig(){id=Messages.IP(),name=Messages.Ip(),location=Messages.IQ(),ip=Messages.Iq()});foreach(DeviceConfig camera in cameras)samples[camera.id]=new List<VehicleRecord>();
@@ -97,11 +97,11 @@ internal partial class ArchiveService : IDisposable {
    p[Messages.Il()]=state.firstUtc;p[Messages.IM()]=state.expiresUtc;return p;
   }
  }
- string ProtectSecret(string s)=>Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(s),null,DataProtectionScope.CurrentUser));
+ string ProtectSecret(string value)=>Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(value),null,DataProtectionScope.CurrentUser));
  /// <summary>
  /// A camera with no stored secret yields Messages.B() and skips decryption.
  /// </summary>
- string DecryptSecret(DeviceConfig c)=>string.IsNullOrEmpty(c.secret)?Messages.B():Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(c.secret),null,DataProtectionScope.CurrentUser));
+ string DecryptSecret(DeviceConfig camera)=>string.IsNullOrEmpty(camera.secret)?Messages.B():Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(camera.secret),null,DataProtectionScope.CurrentUser));
  /// <summary>
  /// The whole camera list is rewritten each time, and the archive configuration is refreshed after
  /// every save.
@@ -116,73 +116,73 @@ internal partial class ArchiveService : IDisposable {
  /// a fresh GUID. The name must be 1 to 80 characters after trimming, the IP must be IPv4 and the
  /// username must not be blank.
  /// </summary>
- DeviceConfig FindCameraById(string cid){var c=cameras.Find(item=>item.id==cid);if(c==null)throw new Exception(Messages.aU());return c;} object UpsertCamera(Dictionary<string,object> p){DeviceConfig t=cameras.Find(item=>item.id==GetString(p,Messages.aZ()));if(t==null)t=new DeviceConfig{id=Guid.NewGuid().ToString(Messages.af())};string n=GetString(p,Messages.z()).Trim(),ip=GetString(p,Messages.Z()).Trim(),username=GetString(p,Messages.cU()).Trim();IPAddress parsed;if(n.Length<1||n.Length>80||!IPAddress.TryParse(ip,out parsed)||parsed.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork||username.Length<1)throw new Exception(Messages.iA());
+ DeviceConfig FindCameraById(string id){var camera=cameras.Find(item=>item.id==id);if(camera==null)throw new Exception(Messages.aU());return camera;} object UpsertCamera(Dictionary<string,object> request){DeviceConfig camera=cameras.Find(item=>item.id==GetString(request,Messages.aZ()));if(camera==null)camera=new DeviceConfig{id=Guid.NewGuid().ToString(Messages.af())};string name=GetString(request,Messages.z()).Trim(),ip=GetString(request,Messages.Z()).Trim(),username=GetString(request,Messages.cU()).Trim();IPAddress parsed;if(name.Length<1||name.Length>80||!IPAddress.TryParse(ip,out parsed)||parsed.AddressFamily!=System.Net.Sockets.AddressFamily.InterNetwork||username.Length<1)throw new Exception(Messages.iA());
    // Channel is not taken from the request. Existing cameras keep theirs and new ones get 1. The
    // ports default to 80 and 37777.
-   int http=GetInt(p,Messages.aa(),80),sdk=GetInt(p,Messages.aB(),37777),channel=cameras.Contains(t)?t.channel:1;if(http<1||http>65535||sdk<1||sdk>65535||channel<1||channel>256)throw new Exception(Messages.ia());
+   int http=GetInt(request,Messages.aa(),80),sdk=GetInt(request,Messages.aB(),37777),channel=cameras.Contains(camera)?camera.channel:1;if(http<1||http>65535||sdk<1||sdk>65535||channel<1||channel>256)throw new Exception(Messages.ia());
    // If the vendor parameter equals Messages.B(), the camera keeps its vendor, or gets
    // Messages.ct() if it has none. Only Messages.ct() and Messages.eg() are accepted.
-   string vendor=GetString(p,Messages.Bo())==Messages.B()?t.vendor??Messages.ct():GetString(p,Messages.Bo());if(vendor!=Messages.ct()&&vendor!=Messages.eg())throw new Exception(Messages.iB());
-   string phoneField=GetString(p,Messages.ib());if(!new[]{Messages.cT(),Messages.EI(),Messages.Ei(),Messages.EJ(),Messages.Ej(),Messages.EK(),Messages.Ek(),Messages.El()}.Contains(phoneField))throw new Exception(Messages.iC());
+   string vendor=GetString(request,Messages.Bo())==Messages.B()?camera.vendor??Messages.ct():GetString(request,Messages.Bo());if(vendor!=Messages.ct()&&vendor!=Messages.eg())throw new Exception(Messages.iB());
+   string phoneField=GetString(request,Messages.ib());if(!new[]{Messages.cT(),Messages.EI(),Messages.Ei(),Messages.EJ(),Messages.Ej(),Messages.EK(),Messages.Ek(),Messages.El()}.Contains(phoneField))throw new Exception(Messages.iC());
    // Snapshots held for this camera are released and its mutation revision is raised before any of
    // its fields change.
-   ReleaseSnapshots(t.id);t.vendor=vendor;IncrementMutationRevision(t);
-   t.name=n;t.location=GetString(p,Messages.Dt());t.ip=ip;t.username=username;t.httpPort=http;t.sdkPort=sdk;t.channel=channel;t.reader=GetString(p,Messages.cS())==Messages.cs()?Messages.cs():Messages.cT();
-   t.phoneField=phoneField;
+   ReleaseSnapshots(camera.id);camera.vendor=vendor;IncrementMutationRevision(camera);
+   camera.name=name;camera.location=GetString(request,Messages.Dt());camera.ip=ip;camera.username=username;camera.httpPort=http;camera.sdkPort=sdk;camera.channel=channel;camera.reader=GetString(request,Messages.cS())==Messages.cs()?Messages.cs():Messages.cT();
+   camera.phoneField=phoneField;
    // The stored secret is replaced only when a password value is supplied, otherwise the existing
    // one is kept.
-   if(GetString(p,Messages.aA())!=Messages.B())t.secret=ProtectSecret(GetString(p,Messages.aA()));
+   if(GetString(request,Messages.aA())!=Messages.B())camera.secret=ProtectSecret(GetString(request,Messages.aA()));
    // New cameras are appended only after every check has passed. Demo changes are never written to
    // disk.
-   if(!cameras.Contains(t))cameras.Add(t);if(!demo)SaveCameras();else RefreshArchiveCameraConfiguration();return new{id=t.id,cameras=ListCameraSummaries()};
+   if(!cameras.Contains(camera))cameras.Add(camera);if(!demo)SaveCameras();else RefreshArchiveCameraConfiguration();return new{id=camera.id,cameras=ListCameraSummaries()};
   }
-  string BuildCameraUrl(DeviceConfig c,string url,Dictionary<string,string> f)=>Messages.ic()+c.ip+Messages.iD()+c.httpPort+Messages.id()+url+Messages.iE()+string.Join(Messages.ie(),f.Select(x=>EncodeQueryPair(x)));
+  string BuildCameraUrl(DeviceConfig camera,string url,Dictionary<string,string> query)=>Messages.ic()+camera.ip+Messages.iD()+camera.httpPort+Messages.id()+url+Messages.iE()+string.Join(Messages.ie(),query.Select(pair=>EncodeQueryPair(pair)));
   /// <summary>
   /// Requests to Messages.iF() with one of three action values pass through InvokeWriteBoundary
   /// before downloading. The telemetry label joins the file name with the action and name
   /// parameters.
   /// </summary>
-  byte[] FetchCameraFile(DeviceConfig c,string file,Dictionary<string,string> q){var request=new ArchiveFileRequest{Account=c,file=file,queryParams=q,Host=this};if(file==Messages.iF()&&q.ContainsKey(Messages.Dv())&&new[]{Messages.@if(),Messages.iG(),Messages.ig()}.Contains(q[Messages.Dv()]))InvokeWriteBoundary();return Telemetry.Track<byte[]>(Messages.iH()+file+Messages.bp()+(q.ContainsKey(Messages.Dv())?q[Messages.Dv()]:Messages.B())+Messages.bp()+(q.ContainsKey(Messages.z())?q[Messages.z()]:Messages.B()),request.Download);}
+  byte[] FetchCameraFile(DeviceConfig camera,string file,Dictionary<string,string> query){var request=new ArchiveFileRequest{Account=camera,file=file,queryParams=query,Host=this};if(file==Messages.iF()&&query.ContainsKey(Messages.Dv())&&new[]{Messages.@if(),Messages.iG(),Messages.ig()}.Contains(query[Messages.Dv()]))InvokeWriteBoundary();return Telemetry.Track<byte[]>(Messages.iH()+file+Messages.bp()+(query.ContainsKey(Messages.Dv())?query[Messages.Dv()]:Messages.B())+Messages.bp()+(query.ContainsKey(Messages.z())?query[Messages.z()]:Messages.B()),request.Download);}
   /// <summary>
   /// Keys are tried in the given order. The first value that is not whitespace wins.
   /// </summary>
-  static string FirstNonEmpty(Dictionary<string,string> x,params string[] keys){foreach(string k in keys){string v;if(x.TryGetValue(k,out v)&&!string.IsNullOrWhiteSpace(v))return v;}return Messages.B();}
-  static bool IsPhoneNumber(string x)=>Regex.IsMatch(x??Messages.B(),Messages.ih());
+  static string FirstNonEmpty(Dictionary<string,string> row,params string[] keys){foreach(string key in keys){string value;if(row.TryGetValue(key,out value)&&!string.IsNullOrWhiteSpace(value))return value;}return Messages.B();}
+  static bool IsPhoneNumber(string value)=>Regex.IsMatch(value??Messages.B(),Messages.ih());
   /// <summary>
   /// The extended owner takes precedence over the legacy owner as the name. The phone comes from
   /// the first filled phone key, and source records where it came from.
   /// </summary>
-  static VehicleRecord ParseParkingRecord(Dictionary<string,string> x,string list){string old=FirstNonEmpty(x,Messages.EL(),Messages.iI()),ext=FirstNonEmpty(x,Messages.Em()),name=ext!=Messages.B()?ext:old;string phone=FirstNonEmpty(x,Messages.EI(),Messages.Ei(),Messages.EJ(),Messages.Ej(),Messages.EK(),Messages.ii()),source=phone!=Messages.B()?Messages.ij():Messages.iJ();
+  static VehicleRecord ParseParkingRecord(Dictionary<string,string> row,string list){string legacyOwner=FirstNonEmpty(row,Messages.EL(),Messages.iI()),extendedOwner=FirstNonEmpty(row,Messages.Em()),name=extendedOwner!=Messages.B()?extendedOwner:legacyOwner;string phone=FirstNonEmpty(row,Messages.EI(),Messages.Ei(),Messages.EJ(),Messages.Ej(),Messages.EK(),Messages.ii()),source=phone!=Messages.B()?Messages.ij():Messages.iJ();
    // When no phone key is filled and both owner fields differ, the one that passes
    // IsPhoneNumber while the other fails becomes the phone, and the other becomes the name.
    // If both or neither pass, nothing is swapped.
-   if(phone==Messages.B()&&old!=Messages.B()&&ext!=Messages.B()&&old!=ext){if(IsPhoneNumber(old)&&!IsPhoneNumber(ext)){phone=old;name=ext;source=Messages.iK();}else if(IsPhoneNumber(ext)&&!IsPhoneNumber(old)){phone=ext;name=old;source=Messages.ik();}}
+   if(phone==Messages.B()&&legacyOwner!=Messages.B()&&extendedOwner!=Messages.B()&&legacyOwner!=extendedOwner){if(IsPhoneNumber(legacyOwner)&&!IsPhoneNumber(extendedOwner)){phone=legacyOwner;name=extendedOwner;source=Messages.iK();}else if(IsPhoneNumber(extendedOwner)&&!IsPhoneNumber(legacyOwner)){phone=extendedOwner;name=legacyOwner;source=Messages.ik();}}
    // Unparsable dates leave Messages.iM(). Otherwise the local time gives Messages.im() before the
    // start, Messages.Dk() after the end, and Messages.Iz() in between.
-   string s=FirstNonEmpty(x,Messages.Cy(),Messages.iL()),e=FirstNonEmpty(x,Messages.CZ(),Messages.il()),status=Messages.iM();DateTime a,b;if(DateTime.TryParse(s,out a)&&DateTime.TryParse(e,out b))status=DateTime.Now<a?Messages.im():DateTime.Now>b?Messages.Dk():Messages.Iz();
-   return new VehicleRecord{id=FirstNonEmpty(x,Messages.bA(),Messages.iN()),plate=FirstNonEmpty(x,Messages.bC()),name=name,phone=phone,phoneSource=source,list=list,start=s,end=e,status=status,legacyOwner=old,extendedOwner=ext,vehicleLogo=FirstNonEmpty(x,Messages.@in(),Messages.iO(),Messages.io(),Messages.iP()),vehicleBrand=FirstNonEmpty(x,Messages.fq(),Messages.ip(),Messages.iQ(),Messages.iq(),Messages.iR()),vehicleColor=FirstNonEmpty(x,Messages.fs(),Messages.ir(),Messages.iS()),plateColor=FirstNonEmpty(x,Messages.fU(),Messages.@is()),vehicleModel=FirstNonEmpty(x,Messages.iT(),Messages.it(),Messages.iU(),Messages.iu()),vehicleType=FirstNonEmpty(x,Messages.fu(),Messages.iV()),plateType=FirstNonEmpty(x,Messages.iv(),Messages.iW()),raw=x};
+   string start=FirstNonEmpty(row,Messages.Cy(),Messages.iL()),end=FirstNonEmpty(row,Messages.CZ(),Messages.il()),status=Messages.iM();DateTime startTime,endTime;if(DateTime.TryParse(start,out startTime)&&DateTime.TryParse(end,out endTime))status=DateTime.Now<startTime?Messages.im():DateTime.Now>endTime?Messages.Dk():Messages.Iz();
+   return new VehicleRecord{id=FirstNonEmpty(row,Messages.bA(),Messages.iN()),plate=FirstNonEmpty(row,Messages.bC()),name=name,phone=phone,phoneSource=source,list=list,start=start,end=end,status=status,legacyOwner=legacyOwner,extendedOwner=extendedOwner,vehicleLogo=FirstNonEmpty(row,Messages.@in(),Messages.iO(),Messages.io(),Messages.iP()),vehicleBrand=FirstNonEmpty(row,Messages.fq(),Messages.ip(),Messages.iQ(),Messages.iq(),Messages.iR()),vehicleColor=FirstNonEmpty(row,Messages.fs(),Messages.ir(),Messages.iS()),plateColor=FirstNonEmpty(row,Messages.fU(),Messages.@is()),vehicleModel=FirstNonEmpty(row,Messages.iT(),Messages.it(),Messages.iU(),Messages.iu()),vehicleType=FirstNonEmpty(row,Messages.fu(),Messages.iV()),plateType=FirstNonEmpty(row,Messages.iv(),Messages.iW()),raw=row};
   }
   /// <summary>
   /// Cameras that pass IsSameVendor use QueryParkingRecords and keep only the requested list. The
   /// others are paged over HTTP by offset.
   /// </summary>
-  List<VehicleRecord> ReadParkingRecords(DeviceConfig c,string list,string count){if(IsSameVendor(c))return QueryParkingRecords(c,count).Where(n=>n.list==list).ToList();
+  List<VehicleRecord> ReadParkingRecords(DeviceConfig camera,string list,string plate){if(IsSameVendor(camera))return QueryParkingRecords(camera,plate).Where(record=>record.list==list).ToList();
    List<VehicleRecord> result=new List<VehicleRecord>();HashSet<string> ids=new HashSet<string>();int offset=0,found,returned;
    do{
     // The list value chooses between Messages.gf() and Messages.gF() as the name parameter. Offset
     // moves the page forward on each pass.
-    Dictionary<string,string> p=new Dictionary<string,string>{{Messages.Dv(),Messages.iw()},{Messages.z(),list==Messages.ak()?Messages.gf():Messages.gF()},{Messages.hm(),Messages.gr()},{Messages.iX(),Messages.gr()},{Messages.ix(),offset.ToString()}};
-    if(count!=Messages.B())p[Messages.iY()]=count;
-    string body=Encoding.UTF8.GetString(FetchCameraFile(c,Messages.iy(),p));var rows=new SortedDictionary<int,Dictionary<string,string>>();found=-1;returned=-1;
+    Dictionary<string,string> query=new Dictionary<string,string>{{Messages.Dv(),Messages.iw()},{Messages.z(),list==Messages.ak()?Messages.gf():Messages.gF()},{Messages.hm(),Messages.gr()},{Messages.iX(),Messages.gr()},{Messages.ix(),offset.ToString()}};
+    if(plate!=Messages.B())query[Messages.iY()]=plate;
+    string body=Encoding.UTF8.GetString(FetchCameraFile(camera,Messages.iy(),query));var rows=new SortedDictionary<int,Dictionary<string,string>>();found=-1;returned=-1;
     // The reply is read as key=value lines. Two keys give found and returned, and keys matching
     // Messages.JA() give a row index and a field name. The sorted map keeps rows in index order.
-    foreach(string line in body.Split('\n')){int eq=line.IndexOf('=');if(eq<0)continue;string key=line.Substring(0,eq).Trim(),value=line.Substring(eq+1).TrimEnd('\r');if(key==Messages.iZ())int.TryParse(value,out found);if(key==Messages.iz())int.TryParse(value,out returned);Match m=Regex.Match(key,Messages.JA());if(m.Success){int i=int.Parse(m.Groups[1].Value);if(!rows.ContainsKey(i))rows[i]=new Dictionary<string,string>();rows[i][m.Groups[2].Value]=value;}}
+    foreach(string line in body.Split('\n')){int eq=line.IndexOf('=');if(eq<0)continue;string key=line.Substring(0,eq).Trim(),value=line.Substring(eq+1).TrimEnd('\r');if(key==Messages.iZ())int.TryParse(value,out found);if(key==Messages.iz())int.TryParse(value,out returned);Match match=Regex.Match(key,Messages.JA());if(match.Success){int index=int.Parse(match.Groups[1].Value);if(!rows.ContainsKey(index))rows[index]=new Dictionary<string,string>();rows[index][match.Groups[2].Value]=value;}}
     // A reply without a found count, or with a row count that differs from it, is rejected as
     // incomplete.
     if(found<0||found!=rows.Count)throw new Exception(Messages.Ja());
     // A repeated id and plate pair anywhere across the pages throws, rather than being silently
     // merged.
-    foreach(var r in rows.Values){VehicleRecord n=ParseParkingRecord(r,list);if(!ids.Add(n.id+Messages.ai()+n.plate))throw new Exception(Messages.JB());result.Add(n);}
+    foreach(var row in rows.Values){VehicleRecord record=ParseParkingRecord(row,list);if(!ids.Add(record.id+Messages.ai()+record.plate))throw new Exception(Messages.JB());result.Add(record);}
     // With found 100 and returned 250, offset goes to 100, 200 and then 300, and the loop stops
     // once 300 is at least 250. Without a returned count, a page of fewer than 100 rows ends the
     // loop. An empty page ends it too, but only after checking that fewer records were promised
@@ -194,21 +194,21 @@ internal partial class ArchiveService : IDisposable {
   /// <summary>
   /// RunWithSdkLock serializes SDK sessions around each query.
   /// </summary>
-  List<VehicleRecord> QueryArchivedRecords(DeviceConfig c,string list,string plate=""){return RunWithSdkLock<List<VehicleRecord>>(()=>QueryTrafficRecords(c,list,plate));}
+  List<VehicleRecord> QueryArchivedRecords(DeviceConfig camera,string list,string plate=""){return RunWithSdkLock<List<VehicleRecord>>(()=>QueryTrafficRecords(camera,list,plate));}
   /// <summary>
   /// Each query logs in on its own. The finally block closes the search and logs out even when
   /// reading fails.
   /// </summary>
-  List<VehicleRecord> QueryTrafficRecords(DeviceConfig c,string list,string plate=""){if(!sdkReady)throw new Exception(Messages.JC());NET_DEVICEINFO_Ex info=new NET_DEVICEINFO_Ex();IntPtr login=NETClient.LoginWithHighLevelSecurity(c.ip,(ushort)c.sdkPort,c.username,DecryptSecret(c),EM_LOGIN_SPAC_CAP_TYPE.TCP,IntPtr.Zero,ref info);if(login==IntPtr.Zero)throw new Exception(NETClient.GetLastError());IntPtr handle=IntPtr.Zero;
+  List<VehicleRecord> QueryTrafficRecords(DeviceConfig camera,string list,string plate=""){if(!sdkReady)throw new Exception(Messages.JC());NET_DEVICEINFO_Ex info=new NET_DEVICEINFO_Ex();IntPtr login=NETClient.LoginWithHighLevelSecurity(camera.ip,(ushort)camera.sdkPort,camera.username,DecryptSecret(camera),EM_LOGIN_SPAC_CAP_TYPE.TCP,IntPtr.Zero,ref info);if(login==IntPtr.Zero)throw new Exception(NETClient.GetLastError());IntPtr handle=IntPtr.Zero;
    try{
     // The list value selects the record type, and the plate acts as a filter on the search.
-    var cond=new NET_FIND_RECORD_TRAFFICREDLIST_CONDITION{dwSize=(uint)Marshal.SizeOf(typeof(NET_FIND_RECORD_TRAFFICREDLIST_CONDITION)),szPlateNumber=plate};if(!NETClient.FindRecord(login,list==Messages.ak()?EM_NET_RECORD_TYPE.NET_RECORD_TRAFFICREDLIST:EM_NET_RECORD_TYPE.NET_RECORD_TRAFFICBLACKLIST,cond,typeof(NET_FIND_RECORD_TRAFFICREDLIST_CONDITION),ref handle,MaxParkingIdsPerFolder))throw new Exception(NETClient.GetLastError());
+    var condition=new NET_FIND_RECORD_TRAFFICREDLIST_CONDITION{dwSize=(uint)Marshal.SizeOf(typeof(NET_FIND_RECORD_TRAFFICREDLIST_CONDITION)),szPlateNumber=plate};if(!NETClient.FindRecord(login,list==Messages.ak()?EM_NET_RECORD_TYPE.NET_RECORD_TRAFFICREDLIST:EM_NET_RECORD_TYPE.NET_RECORD_TRAFFICBLACKLIST,condition,typeof(NET_FIND_RECORD_TRAFFICREDLIST_CONDITION),ref handle,MaxParkingIdsPerFolder))throw new Exception(NETClient.GetLastError());
     var result=new List<VehicleRecord>();var ids=new HashSet<string>();
     while(true){var raw=new List<object>();for(int i=0;i<100;i++)raw.Add(new NET_TRAFFIC_LIST_RECORD{dwSize=(uint)Marshal.SizeOf(typeof(NET_TRAFFIC_LIST_RECORD)),stAuthrityTypes=new NET_AUTHORITY_TYPE[16]});int count=0;if(NETClient.FindNextRecord(handle,100,ref count,ref raw,typeof(NET_TRAFFIC_LIST_RECORD),MaxParkingIdsPerFolder)<0)throw new Exception(NETClient.GetLastError());if(count<0||count>100||count>raw.Count)throw new Exception(Messages.Jc());
      // The SDK fields are mapped onto the same keys that HTTP rows use, so both paths share
      // ParseParkingRecord.
-     foreach(object o in raw.Take(count)){var x=(NET_TRAFFIC_LIST_RECORD)o;var d=new Dictionary<string,string>{{Messages.bA(),x.nRecordNo.ToString()},{Messages.bC(),x.szPlateNumber??Messages.B()},{Messages.EL(),x.szMasterofCar??Messages.B()},{Messages.Em(),x.szMasterOfCarEx??Messages.B()},{Messages.Cy(),x.stBeginTime.ToString()},{Messages.CZ(),x.stCancelTime.ToString()}};d[Messages.iv()]=x.emPlateType.ToString();d[Messages.fU()]=x.emPlateColor.ToString();d[Messages.fu()]=x.emVehicleType.ToString();d[Messages.fs()]=x.emVehicleColor.ToString();
-      VehicleRecord n=ParseParkingRecord(d,list);if(!ids.Add(n.id+Messages.ai()+n.plate))throw new Exception(Messages.JD());result.Add(n);}
+     foreach(object o in raw.Take(count)){var entry=(NET_TRAFFIC_LIST_RECORD)o;var row=new Dictionary<string,string>{{Messages.bA(),entry.nRecordNo.ToString()},{Messages.bC(),entry.szPlateNumber??Messages.B()},{Messages.EL(),entry.szMasterofCar??Messages.B()},{Messages.Em(),entry.szMasterOfCarEx??Messages.B()},{Messages.Cy(),entry.stBeginTime.ToString()},{Messages.CZ(),entry.stCancelTime.ToString()}};row[Messages.iv()]=entry.emPlateType.ToString();row[Messages.fU()]=entry.emPlateColor.ToString();row[Messages.fu()]=entry.emVehicleType.ToString();row[Messages.fs()]=entry.emVehicleColor.ToString();
+      VehicleRecord record=ParseParkingRecord(row,list);if(!ids.Add(record.id+Messages.ai()+record.plate))throw new Exception(Messages.JD());result.Add(record);}
      // Only a full batch of 100 asks for more. A shorter batch ends the search.
      if(count<100)break;
     }
