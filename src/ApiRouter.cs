@@ -59,7 +59,7 @@ namespace CameraArchive {
                 /// runs only when this method is called.
                 /// </summary>
                 public object LoadSnapshot() {
-                    return Api.Host.ProcessRequest(copy);
+                    return Api.Host.ReadVehicleLists(copy);
                 }
             }
         }

@@ -302,9 +302,9 @@ namespace CameraArchive
 
 			public object Clone()
 			{
-				// Returns whatever the one-argument Host.ProcessRequest produces for the captured
+				// Returns whatever Host.ReadVehicleLists produces for the captured
 				// DeviceConfig.
-				return this.Host.ProcessRequest(this.copy);
+				return this.Host.ReadVehicleLists(this.copy);
 			}
 		}
 
