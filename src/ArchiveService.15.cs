@@ -586,15 +586,15 @@ namespace CameraArchive {
 
         /// <summary>
         /// Same-vendor cameras outside demo mode go to AddRecord, and a Messages.Bs() type goes to
-        /// ParseRecords. Other requests need a valid date range, a plate and an offset from 0 to
-        /// MaxParkingIds.
+        /// SearchPassageRecords. Other requests need a valid date range, a plate and an offset from 0
+        /// to MaxParkingIds.
         /// </summary>
         private object ResolveRecordRequest(DeviceConfig camera, Dictionary<string, object> request) {
             if (IsSameVendor(camera) && !demo) {
                 return this.SearchRecords(camera, request);
             }
             if (GetString(request, Messages.bw()) == Messages.Bs()) {
-                return this.ParseRecords(camera, request);
+                return this.SearchPassageRecords(camera, request);
             }
             if (GetString(request, Messages.bw()) != Messages.B() && GetString(request, Messages.bw()) != Messages.BI()) {
                 throw new Exception(Messages.bX());

@@ -393,7 +393,7 @@ namespace CameraArchive
             {
                 // A serializer round trip turns the parsed response into plain dictionaries and
                 // lists.
-                query = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(ParseRecords(job.camera, new Dictionary<string, object> { { Messages.bs(), job.start.ToString(Messages.Bp()) }, { Messages.bT(), job.end.ToString(Messages.Bp()) }, { Messages.Bj(), job.plate }, { Messages.K(), page } })));
+                query = CreateSerializer().Deserialize<Dictionary<string, object>>(CreateSerializer().Serialize(SearchPassageRecords(job.camera, new Dictionary<string, object> { { Messages.bs(), job.start.ToString(Messages.Bp()) }, { Messages.bT(), job.end.ToString(Messages.Bp()) }, { Messages.Bj(), job.plate }, { Messages.K(), page } })));
                 var list = ((Dictionary<string, object>)query)[Messages.Bg()] as IEnumerable;
                 if (list == null) throw new Exception(Messages.bt());
                 var pageCount = 0;
