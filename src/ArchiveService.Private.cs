@@ -470,7 +470,7 @@ namespace CameraArchive {
         /// Otherwise the camera's existing records are searched for the first candidate field they
         /// already use, with Ek() as the fallback.
         /// </summary>
-        string ChecksumHelper(DeviceConfig camera) {
+        string ResolvePhoneField(DeviceConfig camera) {
             var finder = new ExistingFieldFinder();
             if (camera.phoneField != Resources.Messages.cT()) {
                 return camera.phoneField;

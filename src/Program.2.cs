@@ -34,7 +34,7 @@ namespace CameraArchive
         /// can appear in one result.
         /// </summary>
         private object RegisterParkingRecord(DeviceConfig camera, string plate, string name, string phone, string list, DateTime start, DateTime end) {
-            var checksum = this.ChecksumHelper(camera);
+            var checksum = this.ResolvePhoneField(camera);
             var listKey = ResolveListKey(list);
             var payload = this.BuildRecordPayload(plate, name, phone, checksum, start, end);
             using (var client = new ApiClient(camera, this.DecryptSecret(camera))) {
