@@ -395,7 +395,7 @@ namespace CameraArchive {
             // The client is built with the camera's decrypted secret and disposed once the list
             // has been read.
             using (ApiClient client = new ApiClient(camera, DecryptSecret(camera))) {
-                return MatchesAnyRange(client.ListItems(ResolveListKey(listName)), listName);
+                return ParseListItems(client.ListItems(ResolveListKey(listName)), listName);
             }
         }
         /// <summary>
@@ -404,7 +404,7 @@ namespace CameraArchive {
         /// instead of being skipped; for example, ids "5" and "5" fail on the second seen.Add. Each
         /// record keeps its source row in raw.
         /// </summary>
-        static List<VehicleRecord> MatchesAnyRange(IEnumerable<Dictionary<string, object>> rows, string listName) {
+        static List<VehicleRecord> ParseListItems(IEnumerable<Dictionary<string, object>> rows, string listName) {
             var seen = new HashSet<string>(StringComparer.Ordinal);
             var result = new List<VehicleRecord>();
             foreach (var row in rows) {
