@@ -129,7 +129,7 @@ namespace CameraArchive {
             /// property, while its trimmed plate differs from this plate.
             /// </summary>
             public bool MatchesRegistration(VehicleRecord record) {
-                return NormalizePlate3(record.registrationLocation) == NormalizePlate3(GetString(Properties, Resources.Messages.dn()))
+                return NormalizeForComparison(record.registrationLocation) == NormalizeForComparison(GetString(Properties, Resources.Messages.dn()))
                     && !string.Equals(record.plate.Trim(), plate, StringComparison.OrdinalIgnoreCase);
             }
         }

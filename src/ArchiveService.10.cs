@@ -613,9 +613,9 @@ namespace CameraArchive
 			var names = new HashSet<string>(StringComparer.Ordinal);
 			foreach (FolderEntry folder in result) {
 				// Every entry needs a valid key and name. Keys must be unique after
-				// NormalizePlate3 across all entries, while names need to be unique only among
+				// NormalizeForComparison across all entries, while names need to be unique only among
 				// active folders, so a deleted folder keeps its key reserved but frees its name.
-				if (folder == null || !IsValidName(folder.key) || !IsValidName(folder.name) || !keys.Add(NormalizePlate3(folder.key)) || (!folder.deleted && !names.Add(NormalizePlate3(folder.name)))) {
+				if (folder == null || !IsValidName(folder.key) || !IsValidName(folder.name) || !keys.Add(NormalizeForComparison(folder.key)) || (!folder.deleted && !names.Add(NormalizeForComparison(folder.name)))) {
 					throw new Exception(Resources.Messages.HR());
 				}
 			}
@@ -679,7 +679,7 @@ namespace CameraArchive
 					throw new Exception(Resources.Messages.HU());
 				}
 
-				nameCheck.normalized = NormalizePlate3(nameCheck.name);
+				nameCheck.normalized = NormalizeForComparison(nameCheck.name);
 				if (folders.Any((folder) => nameCheck.Matches(folder))) {
 					throw new Exception(Resources.Messages.Hu());
 				}

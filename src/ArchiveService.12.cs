@@ -154,7 +154,7 @@ internal partial class ArchiveService : IDisposable {
                 if (!folders.TryGetValue(range.folder, out var plates))
                     folders[range.folder] = plates = new HashSet<string>(StringComparer.Ordinal);
                 for (int id = range.start; id <= range.end; id++) {
-                    if (!plates.Add(NormalizePlate3(FormatId(range, id))))
+                    if (!plates.Add(NormalizeForComparison(FormatId(range, id))))
                         throw new Exception(Messages.hv());
                 }
             }

@@ -339,7 +339,7 @@ namespace CameraArchive
   /// <summary>
   /// Null becomes empty, and the value is trimmed before the pattern replacement and uppercasing.
   /// </summary>
-  static string NormalizePlate3(string value){return Regex.Replace((value??Resources.Messages.B()).Trim(),Resources.Messages.Kq(),Resources.Messages.bp()).ToUpperInvariant();}
+  static string NormalizeForComparison(string value){return Regex.Replace((value??Resources.Messages.B()).Trim(),Resources.Messages.Kq(),Resources.Messages.bp()).ToUpperInvariant();}
   List<VehicleRecord> ReadRecords(DeviceConfig a)
   {
    // Same-vendor cameras are queried directly, and demo mode copies the samples. Both paths apply

@@ -222,10 +222,10 @@ namespace CameraArchive
 
 			public bool Matches(ArchiveService.FolderEntry entry)
 			{
-				// Finds a different, non-deleted folder whose name gives the same NormalizePlate3
+				// Finds a different, non-deleted folder whose name gives the same NormalizeForComparison
 				// result as normalized. The held folder is excluded by reference.
 				// FolderHolder.folder may be null here.
-				return entry != this.FolderHolder.folder && !entry.deleted && ArchiveService.NormalizePlate3(entry.name) == this.normalized;
+				return entry != this.FolderHolder.folder && !entry.deleted && ArchiveService.NormalizeForComparison(entry.name) == this.normalized;
 			}
 
 			public bool IsLongEnough(ArchiveService.FolderRange range)
@@ -250,7 +250,7 @@ namespace CameraArchive
 				// The normalized key is compared with both the entry's key and its name, so a key
 				// that collides with an existing folder name also matches. NameMatcher and
 				// FolderHolder are not read here.
-				return ArchiveService.NormalizePlate3(entry.key) == ArchiveService.NormalizePlate3(this.key) || ArchiveService.NormalizePlate3(entry.name) == ArchiveService.NormalizePlate3(this.key);
+				return ArchiveService.NormalizeForComparison(entry.key) == ArchiveService.NormalizeForComparison(this.key) || ArchiveService.NormalizeForComparison(entry.name) == ArchiveService.NormalizeForComparison(this.key);
 			}
 		}
 
