@@ -169,7 +169,7 @@ namespace CameraArchive {
             }
         }
 
-        private sealed class CameraIdMatcher3 {
+        private sealed class CameraRowMatcher {
             public DeviceConfig Camera;
 
             public bool MatchesCamera(CameraInfo row) {
@@ -178,7 +178,7 @@ namespace CameraArchive {
         }
 
         private sealed class ParkedVehicleCapture {
-            public CameraIdMatcher3 CameraMatcher;
+            public CameraRowMatcher CameraMatcher;
             public CameraInfo Vehicle;
 
             /// <summary>
