@@ -252,22 +252,21 @@ namespace CameraArchive
      // The indexer throws when the license header is absent. The outer catch turns that into a
      // 400.
      var license=headers[Resources.Messages.Id()];
-     headers.TryGetValue(Resources.Messages.jT(),out var device);
+     headers.TryGetValue(Resources.Messages.jT(),out var cookies);
      // Camera requests are tried before taking gate, so slow camera I/O does not block account
      // routes.
-     if(HandleCameraRequest(path,request,device,stream,desktopAuthenticated))return;
+     if(HandleCameraRequest(path,request,cookies,stream,desktopAuthenticated))return;
      lock(gate)
      {
-      headers.TryGetValue(Resources.Messages.jT(),out var id);
       // The check runs under gate, after Dispose has set stopped, so late requests get 503 instead
       // of touching released state.
       if(stopped){WriteTextResponse(stream,503,Resources.Messages.aw(),Resources.Messages.aX(),Resources.Messages.B());return;}
-      var current=accounts.ResolveSession(id,desktopAuthenticated);
+      var current=accounts.ResolveSession(cookies,desktopAuthenticated);
       // Account routes run before the null-session check, so they can serve callers without a
       // session. Everything after that requires one.
-      if(HandleAccountRoute(path,request,id,desktopAuthenticated,stream))return;
+      if(HandleAccountRoute(path,request,cookies,desktopAuthenticated,stream))return;
       if(current==null){WriteTextResponse(stream,401,Resources.Messages.aw(),Resources.Messages.ax(),Resources.Messages.B());return;}
-      if(path.StartsWith(Resources.Messages.jY())){object accountReply=HandleSyncAction(path.Substring(Resources.Messages.jY().Length),id,current,request);WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(accountReply),accounts.GetSessionCookieValue(id,desktopAuthenticated));return;}
+      if(path.StartsWith(Resources.Messages.jY())){object accountReply=HandleSyncAction(path.Substring(Resources.Messages.jY().Length),cookies,current,request);WriteTextResponse(stream,200,Resources.Messages.aw(),CreateSerializer().Serialize(accountReply),accounts.GetSessionCookieValue(cookies,desktopAuthenticated));return;}
       // The permission gates run in order and the first failure returns 403 with its own message.
       // Sync routes returned earlier and skip them.
       if(path==Resources.Messages.jy()&&!AccountStore.HasPermission(current,Resources.Messages.dg())||path==Resources.Messages.jZ()&&!AccountStore.HasPermission(current,Resources.Messages.jz())){WriteTextResponse(stream,403,Resources.Messages.aw(),Resources.Messages.KA(),Resources.Messages.B());return;}
@@ -280,14 +279,14 @@ namespace CameraArchive
       {
        // The camera is copied by a serialize and deserialize round trip, so CameraImageFetcher can
        // run outside the lock on a detached copy. The content type depends on demo.
-       var camera=FindCameraById(GetString(request,Resources.Messages.aZ()));var fetcher=new CameraImageFetcher{Api=new ApiScope{Host=this,client=client},cameraCopy=CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera))};var all=RunWithoutLock<byte[]>(fetcher.FetchImage);WriteBinaryResponse(stream,200,demo?Resources.Messages.jH():Resources.Messages.Km(),all,accounts.GetSessionCookieValue(id,desktopAuthenticated));return;
+       var camera=FindCameraById(GetString(request,Resources.Messages.aZ()));var fetcher=new CameraImageFetcher{Api=new ApiScope{Host=this,client=client},cameraCopy=CreateSerializer().Deserialize<DeviceConfig>(CreateSerializer().Serialize(camera))};var image=RunWithoutLock<byte[]>(fetcher.FetchImage);WriteBinaryResponse(stream,200,demo?Resources.Messages.jH():Resources.Messages.Km(),image,accounts.GetSessionCookieValue(cookies,desktopAuthenticated));return;
       }
       if(path==Resources.Messages.dT()||path==Resources.Messages.KH()){ValidateOwnerRequest(request);if(!AsDictionary(request).HasValue)throw new Exception(Resources.Messages.KN());}
       if(path==Resources.Messages.dw())TryUpdateLocation(request);
       // Commands that passed every gate run through ExecuteAction. The result is written with the
       // caller's session cookie.
-      var router=new ApiRouter{Context=new ConnectionScope{parameters=request,license=license},Request=new RequestInfo{path=path},Client=new ApiScope{Host=this,client=client},current=current};var r=ExecuteAction(path,request,current,router.Route);
-      WriteJsonResponse(stream,r,id,desktopAuthenticated);
+      var router=new ApiRouter{Context=new ConnectionScope{parameters=request,license=license},Request=new RequestInfo{path=path},Client=new ApiScope{Host=this,client=client},current=current};var result=ExecuteAction(path,request,current,router.Route);
+      WriteJsonResponse(stream,result,cookies,desktopAuthenticated);
      }
   }
   /// <summary>
@@ -316,18 +315,18 @@ namespace CameraArchive
   /// at most 2500 ms, so disposal cannot hang on them.
   /// </summary>
   public void Dispose(){stopped=true;if(cloudStop!=null)cloudStop.Cancel();if(desktopUpdater!=null)desktopUpdater.Dispose();listener.Stop();TimedRunner.RunWithTimeout(InitSdk,2500);TimedRunner.RunWithTimeout(ReleaseSdk,2500);}
-  ConfirmationInfo BuildProjection(Dictionary<string,object> c,bool confirm)
+  ConfirmationInfo BuildProjection(Dictionary<string,object> request,bool confirm)
   {
    // Returns null when a required field is empty, when the camera has no known plates, or when the
    // plate is already among them. In those cases nothing needs confirming.
-   if(GetString(c,Resources.Messages.hP())==Resources.Messages.B())return null;
-   var camera=GetString(c,Resources.Messages.dn());var plate=NormalizePlate2(GetString(c,Resources.Messages.Bj()));var existing=BuildPlateLookup(camera);if(existing==null||existing.Count==0||existing.ContainsKey(plate))return null;
+   if(GetString(request,Resources.Messages.hP())==Resources.Messages.B())return null;
+   var camera=GetString(request,Resources.Messages.dn());var plate=NormalizePlate2(GetString(request,Resources.Messages.Bj()));var existing=BuildPlateLookup(camera);if(existing==null||existing.Count==0||existing.ContainsKey(plate))return null;
    // The token hashes the camera, the uppercased plate, the id and the uppercased plates sorted
    // ordinally ignoring case. Any change to that set yields a different token.
-   var plates=existing.Keys.OrderBy(v=>v,StringComparer.OrdinalIgnoreCase).ToArray();var token=ComputeSha256Base64(CreateSerializer().Serialize(new{camera,plate=plate.ToUpperInvariant(),id=GetString(c,Resources.Messages.aZ()),plates=plates.Select(v=>v.ToUpperInvariant()).ToArray()}));
+   var plates=existing.Keys.OrderBy(v=>v,StringComparer.OrdinalIgnoreCase).ToArray();var token=ComputeSha256Base64(CreateSerializer().Serialize(new{camera,plate=plate.ToUpperInvariant(),id=GetString(request,Resources.Messages.aZ()),plates=plates.Select(v=>v.ToUpperInvariant()).ToArray()}));
    // In confirm mode, a flag field must hold a fixed value and the echoed token must match, or the
    // call throws.
-   if(confirm&&(GetString(c,Resources.Messages.dR())!=Resources.Messages.Cz()||GetString(c,Resources.Messages.ds())!=token))throw new Exception(Resources.Messages.KQ());
+   if(confirm&&(GetString(request,Resources.Messages.dR())!=Resources.Messages.Cz()||GetString(request,Resources.Messages.ds())!=token))throw new Exception(Resources.Messages.KQ());
    // With 3 existing plates, existing is 3 and projected is 4. The plate list is returned only on
    // the first, non-confirming call.
    return new ConfirmationInfo{existing=existing.Count,projected=existing.Count+1,token=token,plates=confirm?null:plates.Select(v=>existing[v]).ToArray()};
@@ -340,57 +339,57 @@ namespace CameraArchive
   /// Null becomes empty, and the value is trimmed before the pattern replacement and uppercasing.
   /// </summary>
   static string NormalizeForComparison(string value){return Regex.Replace((value??Resources.Messages.B()).Trim(),Resources.Messages.Kq(),Resources.Messages.bp()).ToUpperInvariant();}
-  List<VehicleRecord> ReadRecords(DeviceConfig a)
+  List<VehicleRecord> ReadRecords(DeviceConfig camera)
   {
    // Same-vendor cameras are queried directly, and demo mode copies the samples. Both paths apply
    // registrations before returning.
-   if(IsSameVendor(a)&&!demo){var real=QueryParkingRecords(a,Resources.Messages.B());ApplyRegistrations(a,real);return real;}if(demo){var sample=samples[a.id].ToList();ApplyRegistrations(a,sample);return sample;}
+   if(IsSameVendor(camera)&&!demo){var real=QueryParkingRecords(camera,Resources.Messages.B());ApplyRegistrations(camera,real);return real;}if(demo){var sample=samples[camera.id].ToList();ApplyRegistrations(camera,sample);return sample;}
    var all=new List<VehicleRecord>();
    foreach (var list in new[] {Resources.Messages.ak(), Resources.Messages.aL()})
    {
     // Both lists are read. Cameras with the matching reader use the archive query, and the others
     // use the fallback fetch.
-    if(a.reader==Resources.Messages.cs())all.AddRange(QueryArchivedRecords(a,list,Resources.Messages.B()));else all.AddRange(FetchRecordsWithFallback(a,list,out _));
+    if(camera.reader==Resources.Messages.cs())all.AddRange(QueryArchivedRecords(camera,list,Resources.Messages.B()));else all.AddRange(FetchRecordsWithFallback(camera,list,out _));
    }
-   ApplyRegistrations(a,all);return all;
+   ApplyRegistrations(camera,all);return all;
   }
-  List<VehicleRecord> LoadCameraRecords(DeviceConfig a)
+  List<VehicleRecord> LoadCameraRecords(DeviceConfig camera)
   {
-   if(demo)return ReadRecords(a);
+   if(demo)return ReadRecords(camera);
    // Any load failure gives an empty list. Results pair with backup records by index, because
    // Select keeps order, and an empty registration location is filled from the backup's location.
-   StorageModels.CaptureBatch r;try{r=LoadBackupFile(a.id);}catch{return new List<VehicleRecord>();}var rotation=r;var result=rotation.records.Select(v=>ToVehicleRecord(v)).ToList();ApplyRegistrations(a,result);for(int i=0;i<result.Count;i++)if(result[i].registrationLocation==Resources.Messages.B())result[i].registrationLocation=rotation.records[i].location;return result;
+   StorageModels.CaptureBatch backup;try{backup=LoadBackupFile(camera.id);}catch{return new List<VehicleRecord>();}var rotation=backup;var result=rotation.records.Select(v=>ToVehicleRecord(v)).ToList();ApplyRegistrations(camera,result);for(int i=0;i<result.Count;i++)if(result[i].registrationLocation==Resources.Messages.B())result[i].registrationLocation=rotation.records[i].location;return result;
   }
-  bool HasPlate(DeviceConfig a,string plate)
+  bool HasPlate(DeviceConfig camera,string plate)
   {
    // Same-vendor cameras are searched by plate directly, skipping the per-list loop.
-   if(IsSameVendor(a)&&!demo)return QueryParkingRecords(a,plate).Any();
-   List<VehicleRecord> l;
+   if(IsSameVendor(camera)&&!demo)return QueryParkingRecords(camera,plate).Any();
+   List<VehicleRecord> records;
    foreach (var list in new[] {Resources.Messages.ak(), Resources.Messages.aL()})
    {
     // If the direct read fails, the archive is queried instead. If both fail, the two error
     // messages are joined into one exception.
-    if(demo)l=samples[a.id];else if(a.reader==Resources.Messages.cs())l=QueryArchivedRecords(a,list,plate);else{try{l=ReadParkingRecords(a,list,plate);}catch(Exception ex){try{l=QueryArchivedRecords(a,list,plate);}catch(Exception ex2){throw new Exception(Resources.Messages.KR()+ex.Message+Resources.Messages.Eh()+ex2.Message);}}}
+    if(demo)records=samples[camera.id];else if(camera.reader==Resources.Messages.cs())records=QueryArchivedRecords(camera,list,plate);else{try{records=ReadParkingRecords(camera,list,plate);}catch(Exception ex){try{records=QueryArchivedRecords(camera,list,plate);}catch(Exception ex2){throw new Exception(Resources.Messages.KR()+ex.Message+Resources.Messages.Eh()+ex2.Message);}}}
     // A match needs the record's list to equal the list being scanned and the normalized plates to
     // be equal.
-    if(l.Any(v=>v.list==list&&NormalizePlate2(v.plate)==NormalizePlate2(plate)))return true;
+    if(records.Any(v=>v.list==list&&NormalizePlate2(v.plate)==NormalizePlate2(plate)))return true;
    }
    return false;
   }
-  object CollectPlateMatches(Dictionary<string,object> c,bool confirm)
+  object CollectPlateMatches(Dictionary<string,object> request,bool confirm)
   {
    // Rejects an empty plate and validates the location. If the plate already exists on the target
    // camera, that error is wrapped with the camera name, like any other lookup error.
-   var camera=FindCameraById(GetString(c,Resources.Messages.aZ()));var plate=GetString(c,Resources.Messages.Bj()).Trim();if(plate==Resources.Messages.B())throw new Exception(Resources.Messages.Kr());if(IsSameVendor(camera))RejectBacktick(plate);ValidateLocation(c);var unavailable=HasValidSettings(c);try{if(HasPlate(camera,plate))throw new Exception(Resources.Messages.KS());}catch(Exception ex){throw new Exception(Resources.Messages.Ks()+camera.name+Resources.Messages.CT()+ex.Message);}
+   var camera=FindCameraById(GetString(request,Resources.Messages.aZ()));var plate=GetString(request,Resources.Messages.Bj()).Trim();if(plate==Resources.Messages.B())throw new Exception(Resources.Messages.Kr());if(IsSameVendor(camera))RejectBacktick(plate);ValidateLocation(request);var unavailable=HasValidSettings(request);try{if(HasPlate(camera,plate))throw new Exception(Resources.Messages.KS());}catch(Exception ex){throw new Exception(Resources.Messages.Ks()+camera.name+Resources.Messages.CT()+ex.Message);}
    // When HasValidSettings returns true, the cross-camera scan is skipped and only the projection
    // is returned. Otherwise every camera's records are searched for the normalized plate.
-   var other=new List<object>();if(unavailable)return new{cameras=other,failures=Resources.Messages.B(),disclosure=BuildProjection(c,confirm)};foreach(var a in cameras){var cons=LoadCameraRecords(a);foreach(var rec in cons.Where(v=>NormalizePlate2(v.plate)==NormalizePlate2(plate)))other.Add(new{id=a.id,name=a.name,list=rec.list,recordId=rec.id,localPlate=rec.plate,registrationLocation=rec.registrationLocation});}
+   var matches=new List<object>();if(unavailable)return new{cameras=matches,failures=Resources.Messages.B(),disclosure=BuildProjection(request,confirm)};foreach(var candidate in cameras){var records=LoadCameraRecords(candidate);foreach(var record in records.Where(v=>NormalizePlate2(v.plate)==NormalizePlate2(plate)))matches.Add(new{id=candidate.id,name=candidate.name,list=record.list,recordId=record.id,localPlate=record.plate,registrationLocation=record.registrationLocation});}
    // Matches are sorted by their own serialized text, so the token stays the same whatever order
    // the cameras are enumerated in.
-   var serializer=CreateSerializer();var order=serializer.Serialize(other.OrderBy(v=>CreateSerializer().Serialize(v),StringComparer.Ordinal).ToArray());var token=ComputeSha256Base64(order);
+   var serializer=CreateSerializer();var order=serializer.Serialize(matches.OrderBy(v=>CreateSerializer().Serialize(v),StringComparer.Ordinal).ToArray());var token=ComputeSha256Base64(order);
    // Confirmation is demanded only when another camera has a match. The token is still returned
    // with an empty list.
-   if(confirm&&other.Count>0&&(GetString(c,Resources.Messages.dR())!=Resources.Messages.Cz()||GetString(c,Resources.Messages.ds())!=token))throw new Exception(Resources.Messages.KT());return new{cameras=other,token=token};
+   if(confirm&&matches.Count>0&&(GetString(request,Resources.Messages.dR())!=Resources.Messages.Cz()||GetString(request,Resources.Messages.ds())!=token))throw new Exception(Resources.Messages.KT());return new{cameras=matches,token=token};
   }
   void ValidateLocation(Dictionary<string,object> request)
   {
@@ -400,19 +399,19 @@ namespace CameraArchive
    if(explicitLocation.Length<1||explicitLocation.Length>160||explicitLocation.Any(char.IsWhiteSpace))throw new Exception(Resources.Messages.Kt());
    request[Resources.Messages.dn()]=explicitLocation;
   }
-  void UpdateOwnerDetails(ParkingEvent a,Dictionary<string,object> request,bool hasPlate)
+  void UpdateOwnerDetails(ParkingEvent parkingEvent,Dictionary<string,object> request,bool hasPlate)
   {
    if(hasPlate)
    {
     // Owner name and phone are assigned before the location is validated. If validation throws,
     // those two fields have already changed.
-    a.ownerName=GetString(request,Resources.Messages.z());a.phoneNumber=GetString(request,Resources.Messages.DT());
+    parkingEvent.ownerName=GetString(request,Resources.Messages.z());parkingEvent.phoneNumber=GetString(request,Resources.Messages.DT());
    }
    if(hasPlate&&GetString(request,Resources.Messages.dn())!=Resources.Messages.B())
    {
     ValidateLocation(request);
     // The old location is saved and the change flag set before the new value is stored.
-    a.locationChanged=true;a.previousRegistrationLocation=a.registrationLocation;a.registrationLocation=GetString(request,Resources.Messages.dn());
+    parkingEvent.locationChanged=true;parkingEvent.previousRegistrationLocation=parkingEvent.registrationLocation;parkingEvent.registrationLocation=GetString(request,Resources.Messages.dn());
    }
   }
   string BuildHistoryPath(string[] values)
