@@ -358,7 +358,7 @@ namespace CameraArchive
    if(demo)return ReadRecords(camera);
    // Any load failure gives an empty list. Results pair with backup records by index, because
    // Select keeps order, and an empty registration location is filled from the backup's location.
-   StorageModels.CaptureBatch backup;try{backup=LoadBackupFile(camera.id);}catch{return new List<VehicleRecord>();}var rotation=backup;var result=rotation.records.Select(v=>ToVehicleRecord(v)).ToList();ApplyRegistrations(camera,result);for(int i=0;i<result.Count;i++)if(result[i].registrationLocation==Resources.Messages.B())result[i].registrationLocation=rotation.records[i].location;return result;
+   StorageModels.CaptureBatch backup;try{backup=LoadBackupFile(camera.id);}catch{return new List<VehicleRecord>();}var result=backup.records.Select(v=>ToVehicleRecord(v)).ToList();ApplyRegistrations(camera,result);for(int i=0;i<result.Count;i++)if(result[i].registrationLocation==Resources.Messages.B())result[i].registrationLocation=backup.records[i].location;return result;
   }
   bool HasPlate(DeviceConfig camera,string plate)
   {
