@@ -89,8 +89,8 @@ namespace CameraArchive {
             Dictionary<string, ParkingEvent> queue;
             List<object> queueRows;
             object[] users;
-            LicenseInfo vehicle;
-            CameraList privacy;
+            LicenseInfo license;
+            CameraList branding;
             int limit;
             // Everything sent in this cycle is read under gate, so receipts, users, license and
             // camera data come from one consistent moment.
@@ -99,34 +99,34 @@ namespace CameraArchive {
                 queue = LoadLatestReceipts();
                 queueRows = AsDictionary(queue);
                 users = accounts.BuildCloudCache();
-                vehicle = LoadLicense();
-                privacy = LoadLogoSettings();
-                payload = new ParkingConfig<NamedLocation<string, string, string>[], ExpiringOption<bool, string, string>, CameraList, Dictionary<string, object>[], string, string>(cameras.Select<DeviceConfig, NamedLocation<string, string, string>>(ToNamedLocation).ToArray(), new ExpiringOption<bool, string, string>(vehicle.enabled, vehicle.expiryDate, vehicle.version), privacy, cameras.Select<DeviceConfig, Dictionary<string, object>>(BuildDeviceRecord).ToArray(), demo ? Resources.Messages.dE() : Resources.Messages.dd(), DateTime.UtcNow.ToString(Resources.Messages.p()));
+                license = LoadLicense();
+                branding = LoadLogoSettings();
+                payload = new ParkingConfig<NamedLocation<string, string, string>[], ExpiringOption<bool, string, string>, CameraList, Dictionary<string, object>[], string, string>(cameras.Select<DeviceConfig, NamedLocation<string, string, string>>(ToNamedLocation).ToArray(), new ExpiringOption<bool, string, string>(license.enabled, license.expiryDate, license.version), branding, cameras.Select<DeviceConfig, Dictionary<string, object>>(BuildDeviceRecord).ToArray(), demo ? Resources.Messages.dE() : Resources.Messages.dd(), DateTime.UtcNow.ToString(Resources.Messages.p()));
             }
             // Rows are keyed by their aZ() field. ToDictionary throws if two rows share an id.
             var submitRows = queueRows.Select((object item) => AsDictionary(item)).ToDictionary((Dictionary<string, object> item) => item[Resources.Messages.aZ()].ToString());
-            var past = submitRows.Where<KeyValuePair<string, Dictionary<string, object>>>(IsChangedRecord).Select<KeyValuePair<string, Dictionary<string, object>>, Dictionary<string, object>>(GetRecordValue).ToList();
+            var changedRecords = submitRows.Where<KeyValuePair<string, Dictionary<string, object>>>(IsChangedRecord).Select<KeyValuePair<string, Dictionary<string, object>>, Dictionary<string, object>>(GetRecordValue).ToList();
             // Ids the cloud already holds in cloudOptions.records that are no longer in the local
             // queue become deletions.
-            var submitted = cloudOptions.records.Keys.Except(submitRows.Keys).ToList();
+            var deletedIds = cloudOptions.records.Keys.Except(submitRows.Keys).ToList();
             // Events whose status is CS() are left out of receipts and history. IsReceiptPending
             // and IsHistoryPending then filter what remains.
-            var ledger = BuildReceiptIndex(queue.Values).receipts.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToSighting).Select(ToSightingDictionary).Where(IsChangedReceipt).ToList();
-            var operations = queue.Values.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToActionEntry).Select(ToActionLogDictionary).Where(IsChangedHistory).ToList();
+            var changedReceipts = BuildReceiptIndex(queue.Values).receipts.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToSighting).Select(ToSightingDictionary).Where(IsChangedReceipt).ToList();
+            var changedHistory = queue.Values.Where((ParkingEvent item) => item.status != Resources.Messages.CS()).Select(projector.ToActionEntry).Select(ToActionLogDictionary).Where(IsChangedHistory).ToList();
             // The hash of the user list lets the list be sent only when it differs from the last
             // one uploaded.
             var usersHash = KeyDerivation.HashToken(CreateSerializer().Serialize(users));
             // limit is the batch count the longest list needs, and never less than 1, so the
             // configuration payload is always sent. Example: 600 records give (600+249)/250 = 3,
             // 10 deletions give 1, so limit is 3.
-            limit = Math.Max(1, Math.Max((past.Count + 249) / 250, Math.Max((submitted.Count + 249) / 250, Math.Max((ledger.Count + 249) / 250, (operations.Count + 249) / 250))));
+            limit = Math.Max(1, Math.Max((changedRecords.Count + 249) / 250, Math.Max((deletedIds.Count + 249) / 250, Math.Max((changedReceipts.Count + 249) / 250, (changedHistory.Count + 249) / 250))));
             for (int index = 0; index < limit; index++) {
-                var records = past.Skip(index * 250).Take(250).ToArray();
-                var deleted = submitted.Skip(index * 250).Take(250).ToArray();
-                var receipts = ledger.Skip(index * 250).Take(250).ToArray();
+                var records = changedRecords.Skip(index * 250).Take(250).ToArray();
+                var deleted = deletedIds.Skip(index * 250).Take(250).ToArray();
+                var receipts = changedReceipts.Skip(index * 250).Take(250).ToArray();
                 // Each batch takes its own 250-item slice of every list. A list shorter than the
                 // others yields empty slices in the later batches.
-                var commit = new Dictionary<string, object>{{ Resources.Messages.Dv(), Resources.Messages.de() }, { Resources.Messages.dF(), records }, { Resources.Messages.df(), deleted }, { Resources.Messages.dG(), receipts }, { Resources.Messages.dg(), operations.Skip(index * 250).Take(250).ToArray() }};
+                var commit = new Dictionary<string, object>{{ Resources.Messages.Dv(), Resources.Messages.de() }, { Resources.Messages.dF(), records }, { Resources.Messages.df(), deleted }, { Resources.Messages.dG(), receipts }, { Resources.Messages.dg(), changedHistory.Skip(index * 250).Take(250).ToArray() }};
                 // The configuration payload, and the user list when its hash changed, go only in
                 // the first batch.
                 if (index == 0) {
@@ -147,7 +147,7 @@ namespace CameraArchive {
                     foreach (var id in deleted) {
                         cloudOptions.records.Remove(id);
                     }
-                    foreach (var item in operations.Skip(index * 250).Take(250)) {
+                    foreach (var item in changedHistory.Skip(index * 250).Take(250)) {
                         cloudOptions.history[GetString(item, Resources.Messages.aZ())] = KeyDerivation.HashToken(CreateSerializer().Serialize(item));
                     }
                     foreach (var item in receipts) {
@@ -204,12 +204,12 @@ namespace CameraArchive {
             FileProtection.WriteEncryptedFile(CloudJournalFile, Resources.Messages.dl());
         }
         /// <summary>
-        /// Runs the command in cloudJournal under gate. execute becomes true only once the action
+        /// Runs the command in cloudJournal under gate. started becomes true only once the action
         /// is about to run; the catch block uses it to choose the final state and to decide whether
         /// a pending receipt is marked as failed.
         /// </summary>
         void ExecuteJournaledOperation() {
-            bool execute = false;
+            bool started = false;
             try {
                 lock (gate) {
                     var context = new ConfigRowMatcher();
@@ -267,28 +267,28 @@ namespace CameraArchive {
                         actionName = Resources.Messages.dT();
                         action = context.RunImport;
                     } else {
-                        // Change path. The booking name falls back to the cc() input and the
-                        // location falls back to the Bj() input when the first key holds the B()
+                        // Change path. The old list falls back to the cc() input and the old
+                        // plate falls back to the Bj() input when the first key holds the B()
                         // value.
-                        var bookingName = GetString(context.input, Resources.Messages.dt());
-                        if (bookingName == Resources.Messages.B()) {
-                            bookingName = GetString(context.input, Resources.Messages.cc());
+                        var oldList = GetString(context.input, Resources.Messages.dt());
+                        if (oldList == Resources.Messages.B()) {
+                            oldList = GetString(context.input, Resources.Messages.cc());
                         }
-                        var location2 = GetString(context.input, Resources.Messages.dU());
-                        if (location2 == Resources.Messages.B()) {
-                            location2 = GetString(context.input, Resources.Messages.Bj());
+                        var oldPlate = GetString(context.input, Resources.Messages.dU());
+                        if (oldPlate == Resources.Messages.B()) {
+                            oldPlate = GetString(context.input, Resources.Messages.Bj());
                         }
-                        var slot = GetString(context.input, Resources.Messages.DS());
-                        var parsed = FetchRecordDetails(context.camera, bookingName, slot, location2);
-                        var vehicle = ParseParkingRecord(ToStringDictionary(parsed), bookingName);
+                        var recordId = GetString(context.input, Resources.Messages.DS());
+                        var parsed = FetchRecordDetails(context.camera, oldList, recordId, oldPlate);
+                        var vehicle = ParseParkingRecord(ToStringDictionary(parsed), oldList);
                         ApplyRegistrations(context.camera, new List<VehicleRecord> { vehicle });
-                        var current = FindCurrentRecord(context.camera.id, bookingName, vehicle.plate);
-                        var replicatedProposed = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(BuildReceiptRecord(context.camera, vehicle, new LocationResolver(LoadFolders(), null), current, LoadBackupFile(context.camera.id).records.Where(new RecordKey { list = bookingName, id = slot, plate = location2 }.Matches).Any(IsSampleRecord)))));
+                        var current = FindCurrentRecord(context.camera.id, oldList, vehicle.plate);
+                        var rebuiltReceipt = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(BuildReceiptRecord(context.camera, vehicle, new LocationResolver(LoadFolders(), null), current, LoadBackupFile(context.camera.id).records.Where(new RecordKey { list = oldList, id = recordId, plate = oldPlate }.Matches).Any(IsSampleRecord)))));
                         // The receipt rebuilt from the camera's current record must have the same
                         // DV() hash as the command's input. A different hash means the record is
                         // not the one the command was built against, so the command stops before
                         // any change.
-                        if (GetString(replicatedProposed, Resources.Messages.DV()) != GetString(context.input, Resources.Messages.DV())) {
+                        if (GetString(rebuiltReceipt, Resources.Messages.DV()) != GetString(context.input, Resources.Messages.DV())) {
                             throw new Exception(Resources.Messages.du());
                         }
                         context.request[Resources.Messages.z()] = vehicle.name;
@@ -297,10 +297,10 @@ namespace CameraArchive {
                         // The currency falls back to the b() value when there is no current record
                         // or its currency is the B() value.
                         context.request[Resources.Messages.a()] = current == null || current.currency == Resources.Messages.B() ? Resources.Messages.b() : current.currency;
-                        context.request[Resources.Messages.cc()] = bookingName;
+                        context.request[Resources.Messages.cc()] = oldList;
                         context.request[Resources.Messages.dV()] = GetString(context.input, Resources.Messages.cc());
-                        context.request[Resources.Messages.DS()] = slot;
-                        context.request[Resources.Messages.dU()] = location2;
+                        context.request[Resources.Messages.DS()] = recordId;
+                        context.request[Resources.Messages.dU()] = oldPlate;
                         context.request[Resources.Messages.DV()] = ComputeHash(parsed);
                         context.request[Resources.Messages.dv()] = GetString(parsed, Resources.Messages.dW());
                         // Confirmation is applied to every change operation except dN().
@@ -323,26 +323,26 @@ namespace CameraArchive {
                     // failure, or a recovery after a crash, marks the pending receipt as dD().
                     cloudJournal.phase = Resources.Messages.dz();
                     FileProtection.WriteEncryptedFile(CloudJournalFile, CreateSerializer().Serialize(cloudJournal));
-                    execute = true;
+                    started = true;
                     // cloudCurrentRequestId is set only while the action runs. The finally block
                     // resets it even when the action throws.
                     cloudCurrentRequestId = cloudJournal.id;
-                    object printed;
+                    object actionResult;
                     try {
-                        printed = ExecuteAction(actionName, context.request, context.user, action);
+                        actionResult = ExecuteAction(actionName, context.request, context.user, action);
                     } finally {
                         cloudCurrentRequestId = Resources.Messages.B();
                     }
-                    var printedRaw = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(printed)));
+                    var resultFields = AsDictionary(CreateSerializer().DeserializeObject(CreateSerializer().Serialize(actionResult)));
                     // The action's result must contain EA() set to true, or the command counts as
                     // failed.
-                    if (!printedRaw.ContainsKey(Resources.Messages.EA()) || !Equals(printedRaw[Resources.Messages.EA()], true)) {
+                    if (!resultFields.ContainsKey(Resources.Messages.EA()) || !Equals(resultFields[Resources.Messages.EA()], true)) {
                         throw new Exception(Resources.Messages.Ea());
                     }
                     // The result is checked against the camera's backup file. For dN() the
                     // matching record must be gone; for every other operation it must be present.
-                    var result = LoadBackupFile(context.camera.id);
-                    var found = result.records.Any(context.MatchesRecord);
+                    var backup = LoadBackupFile(context.camera.id);
+                    var found = backup.records.Any(context.MatchesRecord);
                     if (context.operation == Resources.Messages.dN() ? found : !found) {
                         throw new Exception(Resources.Messages.EB());
                     }
@@ -356,7 +356,7 @@ namespace CameraArchive {
                 // A failure after execution began moves a receipt still in CS() to dD(), with the
                 // exception text. The state is dC() if execution began and ED() if not. Phase db()
                 // keeps the startup recovery from rewriting the outcome.
-                if (execute) {
+                if (started) {
                     lock (gate) {
                         var snapshot = LoadLatestReceipts();
                         ParkingEvent item;
@@ -365,7 +365,7 @@ namespace CameraArchive {
                         }
                     }
                 }
-                cloudJournal.state = execute ? Resources.Messages.dC() : Resources.Messages.ED();
+                cloudJournal.state = started ? Resources.Messages.dC() : Resources.Messages.ED();
                 cloudJournal.message = exception.Message;
                 cloudJournal.phase = Resources.Messages.db();
                 FileProtection.WriteEncryptedFile(CloudJournalFile, CreateSerializer().Serialize(cloudJournal));
