@@ -70,9 +70,9 @@ namespace CameraArchive {
     }
   }
   static class KeyDerivation {
-    [DllImport("bcrypt.dll",CharSet=CharSet.Unicode)]static extern int BCryptOpenAlgorithmProvider(out IntPtr it,string algorithm,string impl,uint flags);
-    [DllImport("bcrypt.dll")]static extern int BCryptDeriveKeyPBKDF2(IntPtr it,byte[]password,int length,byte[]salt,int salt2,ulong iterations,byte[]key,int output,uint flags);
-    [DllImport("bcrypt.dll")]static extern int BCryptCloseAlgorithmProvider(IntPtr it,uint flags);
+    [DllImport("bcrypt.dll",CharSet=CharSet.Unicode)]static extern int BCryptOpenAlgorithmProvider(out IntPtr provider,string algorithm,string implementation,uint flags);
+    [DllImport("bcrypt.dll")]static extern int BCryptDeriveKeyPBKDF2(IntPtr provider,byte[]password,int passwordLength,byte[]salt,int saltLength,ulong iterations,byte[]key,int keyLength,uint flags);
+    [DllImport("bcrypt.dll")]static extern int BCryptCloseAlgorithmProvider(IntPtr provider,uint flags);
     /// <summary>
     /// Derives a 32-byte key from the UTF-8 password and the Base64 salt with 210000 iterations,
     /// using the provider for the algorithm named by Nl(), and returns it as Base64. A nonzero
@@ -87,7 +87,7 @@ namespace CameraArchive {
     /// <summary>
     /// Fills 32 bytes from the system random generator and returns them as lower-case hex text.
     /// </summary>
-    internal static string CreateRandomToken(){byte[]salt=new byte[32];using(var random=RandomNumberGenerator.Create())random.GetBytes(salt);return BitConverter.ToString(salt).Replace(Resources.Messages.aF(),Resources.Messages.B()).ToLowerInvariant();}
+    internal static string CreateRandomToken(){byte[]bytes=new byte[32];using(var random=RandomNumberGenerator.Create())random.GetBytes(bytes);return BitConverter.ToString(bytes).Replace(Resources.Messages.aF(),Resources.Messages.B()).ToLowerInvariant();}
     /// <summary>
     /// A null value is hashed as the B() string instead of throwing.
     /// </summary>
