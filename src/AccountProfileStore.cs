@@ -44,42 +44,42 @@ namespace CameraArchive {
 			return Guid.TryParseExact(text, Resources.Messages.af(), out guid) ? text : Resources.Messages.B();
 		}
 		internal static void CreateGeneration(string root, Action<string> populate) {
-			string active = ResolveRoot(root);
-			EnsurePlainDirectory(active);
-			string live = active + Resources.Messages.MJ();
-			if (Directory.Exists(live)) throw new IOException(Resources.Messages.jr());
+			string current = ResolveRoot(root);
+			EnsurePlainDirectory(current);
+			string pending = current + Resources.Messages.MJ();
+			if (Directory.Exists(pending)) throw new IOException(Resources.Messages.jr());
 			string token = Guid.NewGuid().ToString(Resources.Messages.af());
-			string stage = live + Resources.Messages.aF() + token;
+			string stage = pending + Resources.Messages.aF() + token;
 			Directory.CreateDirectory(stage);
 			// The token file is written after populate returns, so an exception from populate
 			// leaves an unstamped staging folder and no live folder.
 			populate(stage);
 			File.WriteAllText(Path.Combine(stage, Resources.Messages.Mi()), token);
-			Directory.Move(stage, live);
+			Directory.Move(stage, pending);
 		}
 		internal static void ReplaceGeneration(string root, string relativePath, Func<string, bool> validate) {
-			string live = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Resources.Messages.MJ();
-			if (!Directory.Exists(live)) return;
-			string stale = ResolveRoot(root);
-			EnsurePlainDirectory(live);
-			string itemToken = ReadGeneration(live);
+			string pending = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Resources.Messages.MJ();
+			if (!Directory.Exists(pending)) return;
+			string current = ResolveRoot(root);
+			EnsurePlainDirectory(pending);
+			string token = ReadGeneration(pending);
 			// Both an unreadable token and a failed validation of the file at relativePath stop
 			// the swap before anything is moved.
-			if (itemToken == Resources.Messages.B() || !validate(Path.Combine(live, relativePath))) throw new IOException(Resources.Messages.Mj());
+			if (token == Resources.Messages.B() || !validate(Path.Combine(pending, relativePath))) throw new IOException(Resources.Messages.Mj());
 			// Adding the UTC timestamp and token to the archive name keeps successive archives
 			// from colliding.
-			string archive = stale + Resources.Messages.MK() + DateTime.UtcNow.ToString(Resources.Messages.ae()) + Resources.Messages.aF() + itemToken;
-			bool active = Directory.Exists(stale);
-			if (active) {
-				EnsurePlainDirectory(stale);
-				Directory.Move(stale, archive);
+			string archive = current + Resources.Messages.MK() + DateTime.UtcNow.ToString(Resources.Messages.ae()) + Resources.Messages.aF() + token;
+			bool rootExists = Directory.Exists(current);
+			if (rootExists) {
+				EnsurePlainDirectory(current);
+				Directory.Move(current, archive);
 			}
 			try {
-				Directory.Move(live, stale);
+				Directory.Move(pending, current);
 			} catch {
 				// The restore runs only if the root was moved away and nothing has since taken its
 				// place.
-				if (active && !Directory.Exists(stale)) Directory.Move(archive, stale);
+				if (rootExists && !Directory.Exists(current)) Directory.Move(archive, current);
 				throw;
 			}
 		}
