@@ -150,7 +150,7 @@ namespace CameraArchive
             // A new challenge replaces any pending one for the same address and purpose, so only
             // the latest code can succeed.
             foreach (var key in challenges.Where(c => c.Value.email == email && c.Value.purpose == purpose).Select(c => c.Key).ToArray()) { challenges.Remove(key); }
-            var first = Guid.NewGuid(); var token = first.ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
+            var token = Guid.NewGuid().ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
             // Without delivery the token is returned but no challenge is stored, so
             // VerifyChallenge will reject it.
             if (!deliver) { return token; }
@@ -212,8 +212,7 @@ namespace CameraArchive
             // Issuing a grant drops expired grants and any earlier grant for the same binding,
             // leaving at most one live grant per binding.
             foreach (var key in resetGrants.Where(g => g.Value.expires <= now || g.Value.binding == binding).Select(g => g.Key).ToArray()) { resetGrants.Remove(key); }
-            var first = Guid.NewGuid();
-            var grant = first.ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
+            var grant = Guid.NewGuid().ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
             resetGrants[Hash(grant)] = new ResetGrantRecord { email = email, binding = binding, expires = now.AddMinutes(5) };
             return grant;
         }
