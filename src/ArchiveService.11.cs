@@ -1,7 +1,7 @@
 /*
  * Keeps per-camera parking capacity settings, works out whether a save would push a camera past
  * its limit, and runs a step-by-step read of every camera for each site. Sync progress is a
- * CacheWindow in loginSync, keyed by a hash of the site string and replaced whenever the
+ * CacheWindow in siteSyncStates, keyed by a hash of the site string and replaced whenever the
  * serialized camera list changes: "start" clears progress, each "read" clones one camera and marks
  * it done, and "finish" only reports. Capacity settings sit in an encrypted JSON file. Those
  * settings plus a snapshot of the counted rows give a QuotaStatus, whose fingerprint goes into an
@@ -61,12 +61,12 @@ namespace CameraArchive
         {
             string bl = ComputeSiteHash(bk), bm = SerializeCameras();
             CacheWindow bn;
-            if (!loginSync.TryGetValue(bl, out bn) || bn.expires < DateTime.UtcNow || bn.configuration != bm)
+            if (!siteSyncStates.TryGetValue(bl, out bn) || bn.expires < DateTime.UtcNow || bn.configuration != bm)
             {
                 // ToArray copies the keys first, because removing entries from a Dictionary while
                 // enumerating it throws.
-                foreach (string bo in loginSync.Where(bp => bp.Value.expires < DateTime.UtcNow).Select(bp => bp.Key).ToArray()) loginSync.Remove(bo);
-                bn = new CacheWindow { configuration = bm }; loginSync[bl] = bn;
+                foreach (string bo in siteSyncStates.Where(bp => bp.Value.expires < DateTime.UtcNow).Select(bp => bp.Key).ToArray()) siteSyncStates.Remove(bo);
+                bn = new CacheWindow { configuration = bm }; siteSyncStates[bl] = bn;
             }
             return bn;
         }

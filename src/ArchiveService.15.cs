@@ -293,7 +293,7 @@ namespace CameraArchive {
         /// </summary>
         private void EnsureNoActiveWork() {
             // CompareExchange with equal values reads the counter atomically without changing it.
-            if (backupWriting || Interlocked.CompareExchange(ref activeCameraReads, 0, 0) > 0 || loginSync.Values.Any((sync) => sync.reading)) {
+            if (backupWriting || Interlocked.CompareExchange(ref activeCameraReads, 0, 0) > 0 || siteSyncStates.Values.Any((sync) => sync.reading)) {
                 throw new Exception(Messages.Kw());
             }
             lock (excelJobsGate) {
@@ -483,7 +483,7 @@ namespace CameraArchive {
                         latestExcelJobId = Messages.B();
                     }
 
-                    loginSync.Clear();
+                    siteSyncStates.Clear();
                     capacityMutationRevisions = null;
                     parkingCapacityTokenSecret = null;
                     recoveryMail = null;
