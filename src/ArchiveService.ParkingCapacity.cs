@@ -1,7 +1,7 @@
 /*
  * Keeps per-camera parking capacity settings, works out whether a save would push a camera past
  * its limit, and runs a step-by-step read of every camera for each site. Sync progress is a
- * CacheWindow in loginSync, keyed by a hash of the site string and replaced whenever the
+ * CacheWindow in siteSyncStates, keyed by a hash of the site string and replaced whenever the
  * serialized camera list changes: "start" clears progress, each "read" clones one camera and marks
  * it done, and "finish" only reports. Capacity settings sit in an encrypted JSON file. Those
  * settings plus a snapshot of the counted rows give a QuotaStatus, whose fingerprint goes into an
@@ -61,12 +61,12 @@ namespace CameraArchive
         {
             string key = ComputeSiteHash(cookie), configuration = SerializeCameras();
             CacheWindow state;
-            if (!loginSync.TryGetValue(key, out state) || state.expires < DateTime.UtcNow || state.configuration != configuration)
+            if (!siteSyncStates.TryGetValue(key, out state) || state.expires < DateTime.UtcNow || state.configuration != configuration)
             {
                 // ToArray copies the keys first, because removing entries from a Dictionary while
                 // enumerating it throws.
-                foreach (string expired in loginSync.Where(entry => entry.Value.expires < DateTime.UtcNow).Select(entry => entry.Key).ToArray()) loginSync.Remove(expired);
-                state = new CacheWindow { configuration = configuration }; loginSync[key] = state;
+                foreach (string expired in siteSyncStates.Where(entry => entry.Value.expires < DateTime.UtcNow).Select(entry => entry.Key).ToArray()) siteSyncStates.Remove(expired);
+                state = new CacheWindow { configuration = configuration }; siteSyncStates[key] = state;
             }
             return state;
         }

@@ -154,7 +154,7 @@ internal partial class ArchiveService : IDisposable {
                 if (!idsByFolder.TryGetValue(range.folder, out var ids))
                     idsByFolder[range.folder] = ids = new HashSet<string>(StringComparer.Ordinal);
                 for (int id = range.start; id <= range.end; id++) {
-                    if (!ids.Add(NormalizePlate3(FormatId(range, id))))
+                    if (!ids.Add(NormalizeForComparison(FormatId(range, id))))
                         throw new Exception(Messages.hv());
                 }
             }

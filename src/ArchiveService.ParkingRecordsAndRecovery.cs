@@ -34,7 +34,7 @@ namespace CameraArchive
         /// can appear in one result.
         /// </summary>
         private object RegisterParkingRecord(DeviceConfig camera, string plate, string name, string phone, string list, DateTime start, DateTime end) {
-            var checksum = this.ChecksumHelper(camera);
+            var checksum = this.ResolvePhoneField(camera);
             var listKey = ResolveListKey(list);
             var payload = this.BuildRecordPayload(plate, name, phone, checksum, start, end);
             using (var client = new ApiClient(camera, this.DecryptSecret(camera))) {
@@ -437,7 +437,7 @@ namespace CameraArchive
                 throw new Exception(Resources.Messages.EZ());
             Recovery.VerifyChallenge(GetString(request,Resources.Messages.Ez()),email,Resources.Messages.ef(),secret,GetString(request,Resources.Messages.Do()),DateTime.UtcNow);
             // CreateGeneration supplies the argument pw when it calls the lambda.
-            AccountProfileStore.CreateGeneration(this.dataDir,pw=>this.accounts.d(Resources.Messages.EQ(),email,pw,password));
+            AccountProfileStore.CreateGeneration(this.dataDir,pw=>this.accounts.WriteOwnerAccount(Resources.Messages.EQ(),email,pw,password));
             this.accountReplacementPending=true;
             Recovery.ClearAll();
             return new{accountReplacement=true};

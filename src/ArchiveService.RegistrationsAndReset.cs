@@ -293,7 +293,7 @@ namespace CameraArchive {
         /// </summary>
         private void EnsureNoActiveWork() {
             // CompareExchange with equal values reads the counter atomically without changing it.
-            if (backupWriting || Interlocked.CompareExchange(ref activeCameraReads, 0, 0) > 0 || loginSync.Values.Any((sync) => sync.reading)) {
+            if (backupWriting || Interlocked.CompareExchange(ref activeCameraReads, 0, 0) > 0 || siteSyncStates.Values.Any((sync) => sync.reading)) {
                 throw new Exception(Messages.Kw());
             }
             lock (excelJobsGate) {
@@ -483,7 +483,7 @@ namespace CameraArchive {
                         latestExcelJobId = Messages.B();
                     }
 
-                    loginSync.Clear();
+                    siteSyncStates.Clear();
                     capacityMutationRevisions = null;
                     parkingCapacityTokenSecret = null;
                     recoveryMail = null;
@@ -586,15 +586,15 @@ namespace CameraArchive {
 
         /// <summary>
         /// Same-vendor cameras outside demo mode go to SearchRecords, and a Messages.Bs() type goes to
-        /// ParseRecords. Other requests need a valid date range, a plate and an offset from 0 to
-        /// MaxParkingIds.
+        /// SearchPassageRecords. Other requests need a valid date range, a plate and an offset from 0
+        /// to MaxParkingIds.
         /// </summary>
         private object ResolveRecordRequest(DeviceConfig camera, Dictionary<string, object> request) {
             if (IsSameVendor(camera) && !demo) {
                 return this.SearchRecords(camera, request);
             }
             if (GetString(request, Messages.bw()) == Messages.Bs()) {
-                return this.ParseRecords(camera, request);
+                return this.SearchPassageRecords(camera, request);
             }
             if (GetString(request, Messages.bw()) != Messages.B() && GetString(request, Messages.bw()) != Messages.BI()) {
                 throw new Exception(Messages.bX());

@@ -1,8 +1,8 @@
 /*
- * Outgoing mail for verification codes: the stored settings (j), the sender over MailKit,
- * and the desktop prompt (i) that shows a code to the person at this machine when no mail server
- * is set up. I is a wrong code; h a failure that is not the caller's fault, so the try is not
- * counted.
+ * Outgoing mail for verification codes: the stored settings (MailSettings), the sender over
+ * MailKit, and the desktop prompt (DesktopCodePrompt) that shows a code to the person at this
+ * machine when no mail server is set up. WrongCodeException is a wrong code;
+ * DesktopPromptException a failure that is not the caller's fault, so the try is not counted.
  */
 using System;
 using System.Collections.Generic;
@@ -13,19 +13,19 @@ using MimeKit;
 
 namespace CameraArchive
 {
-    class j
+    class MailSettings
     {
         public string host = Resources.Messages.B(), from = Resources.Messages.B(), username = Resources.Messages.B(), password = Resources.Messages.B();
         public int port;
     }
 
-    class I : Exception { }
+    class WrongCodeException : Exception { }
 
-    class h : Exception { public h(string message) : base(message) { } }
+    class DesktopPromptException : Exception { public DesktopPromptException(string message) : base(message) { } }
 
     static class SmtpSender
     {
-        internal static void SendMail(j settings, string to, string code)
+        internal static void SendMail(MailSettings settings, string to, string code)
         {
             var message = new MimeMessage { Subject = "Verification code", Body = new TextPart("plain") { Text = "Your verification code is " + code + ". It is valid for 10 minutes." } };
             message.From.Add(MailboxAddress.Parse(settings.from));
@@ -41,14 +41,14 @@ namespace CameraArchive
         }
     }
 
-    static class i
+    static class DesktopCodePrompt
     {
         static readonly Dictionary<string, string[]> pending = new Dictionary<string, string[]>();
 
         /// <summary>
         /// Makes a six-digit code, shows it in the desktop window and returns the id to check it by.
         /// </summary>
-        internal static string A(string email, string purpose)
+        internal static string ShowCode(string email, string purpose)
         {
             var bytes = new byte[4];
             using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(bytes);
@@ -59,11 +59,11 @@ namespace CameraArchive
             return id;
         }
 
-        internal static void A(string remoteId, string email, string purpose, string code)
+        internal static void CheckCode(string remoteId, string email, string purpose, string code)
         {
             string[] entry;
-            lock (pending) if (!pending.TryGetValue(remoteId, out entry)) throw new h("The desktop prompt holds no such code.");
-            if (entry[0] != email || entry[1] != purpose || entry[2] != code) throw new I();
+            lock (pending) if (!pending.TryGetValue(remoteId, out entry)) throw new DesktopPromptException("The desktop prompt holds no such code.");
+            if (entry[0] != email || entry[1] != purpose || entry[2] != code) throw new WrongCodeException();
             lock (pending) pending.Remove(remoteId);
         }
     }

@@ -27,8 +27,8 @@ namespace CameraArchive
         /// never holds a usable grant.
         /// </summary>
         readonly Dictionary<string, ResetGrantRecord> resetGrants = new Dictionary<string, ResetGrantRecord>();
-        internal Func<string, string, string> RequestDesktopCode = i.A;
-        internal Action<string, string, string, string> VerifyDesktopCode = i.A;
+        internal Func<string, string, string> RequestDesktopCode = DesktopCodePrompt.ShowCode;
+        internal Action<string, string, string, string> VerifyDesktopCode = DesktopCodePrompt.CheckCode;
 
         private sealed class ChallengeRecord
         {
@@ -63,11 +63,11 @@ namespace CameraArchive
             this.sender = sender;
         }
 
-        internal j LoadSettings()
+        internal MailSettings LoadSettings()
         {
             // With no settings file, a fresh default object is returned rather than an error.
-            if (!FileProtection.EncryptedFileExists(configPath)) { return new j(); }
-            return ArchiveService.CreateSerializer().Deserialize<j>(FileProtection.ReadEncryptedFile(configPath));
+            if (!FileProtection.EncryptedFileExists(configPath)) { return new MailSettings(); }
+            return ArchiveService.CreateSerializer().Deserialize<MailSettings>(FileProtection.ReadEncryptedFile(configPath));
         }
 
         public bool Ready { get { return true; } }
@@ -102,7 +102,7 @@ namespace CameraArchive
         public void SaveSettings(Dictionary<string, object> values)
         {
             var current = LoadSettings();
-            var updated = new j
+            var updated = new MailSettings
             {
                 host = ArchiveService.GetString(values, Resources.Messages.oL()).Trim(),
                 from = ValidateEmail(ArchiveService.GetString(values, Resources.Messages.ol())),
@@ -150,7 +150,7 @@ namespace CameraArchive
             // A new challenge replaces any pending one for the same address and purpose, so only
             // the latest code can succeed.
             foreach (var key in challenges.Where(c => c.Value.email == email && c.Value.purpose == purpose).Select(c => c.Key).ToArray()) { challenges.Remove(key); }
-            var first = Guid.NewGuid(); var token = first.ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
+            var token = Guid.NewGuid().ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
             // Without delivery the token is returned but no challenge is stored, so
             // VerifyChallenge will reject it.
             if (!deliver) { return token; }
@@ -194,8 +194,8 @@ namespace CameraArchive
             if (valid && challenge.remoteId != null)
             {
                 try { VerifyDesktopCode(challenge.remoteId, email, purpose, code); }
-                catch (I) { valid = false; }
-                catch (h) { challenge.attempts--; throw; }
+                catch (WrongCodeException) { valid = false; }
+                catch (DesktopPromptException) { challenge.attempts--; throw; }
             }
             else if (valid) { valid = FixedTimeEquals(challenge.hash, Hash(token + code)); }
             // A fifth failed attempt removes the challenge; earlier failures leave it for another
@@ -212,8 +212,7 @@ namespace CameraArchive
             // Issuing a grant drops expired grants and any earlier grant for the same binding,
             // leaving at most one live grant per binding.
             foreach (var key in resetGrants.Where(g => g.Value.expires <= now || g.Value.binding == binding).Select(g => g.Key).ToArray()) { resetGrants.Remove(key); }
-            var first = Guid.NewGuid();
-            var grant = first.ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
+            var grant = Guid.NewGuid().ToString(Resources.Messages.af()) + Guid.NewGuid().ToString(Resources.Messages.af());
             resetGrants[Hash(grant)] = new ResetGrantRecord { email = email, binding = binding, expires = now.AddMinutes(5) };
             return grant;
         }

@@ -59,7 +59,7 @@ namespace CameraArchive {
                 /// runs only when this method is called.
                 /// </summary>
                 public object LoadSnapshot() {
-                    return Api.Host.ProcessRequest(copy);
+                    return Api.Host.ReadVehicleLists(copy);
                 }
             }
         }
@@ -129,7 +129,7 @@ namespace CameraArchive {
             /// property, while its trimmed plate differs from this plate.
             /// </summary>
             public bool MatchesRegistration(VehicleRecord record) {
-                return NormalizePlate3(record.registrationLocation) == NormalizePlate3(GetString(Properties, Resources.Messages.dn()))
+                return NormalizeForComparison(record.registrationLocation) == NormalizeForComparison(GetString(Properties, Resources.Messages.dn()))
                     && !string.Equals(record.plate.Trim(), plate, StringComparison.OrdinalIgnoreCase);
             }
         }
@@ -169,7 +169,7 @@ namespace CameraArchive {
             }
         }
 
-        private sealed class CameraIdMatcher3 {
+        private sealed class CameraRowMatcher {
             public DeviceConfig Camera;
 
             public bool MatchesCamera(CameraInfo row) {
@@ -178,7 +178,7 @@ namespace CameraArchive {
         }
 
         private sealed class ParkedVehicleCapture {
-            public CameraIdMatcher3 CameraMatcher;
+            public CameraRowMatcher CameraMatcher;
             public CameraInfo Vehicle;
 
             /// <summary>
